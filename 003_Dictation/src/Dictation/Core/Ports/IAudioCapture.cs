@@ -1,0 +1,1 @@
+namespace Dictation.Core.Ports; public interface IAudioCapture : IAsyncDisposable { string CaptureId{get;} int SampleRate{get;} event Action<float>? InputLevelChanged; Task StartAsync(CancellationToken ct=default); Task<byte[]> GetAccumulatedPcm16LeSnapshotAsync(CancellationToken ct=default); Task<byte[]> StopAndGetPcm16LeAsync(CancellationToken ct=default);}

@@ -1,0 +1,1 @@
+namespace Dictation.Core.Ports; public interface IDictationSession : IAsyncDisposable{bool IsListening{get;}Task StartAsync(CancellationToken ct=default);Task StopAsync(CancellationToken ct=default);}

@@ -1,0 +1,1 @@
+namespace Dictation.Core.Ports; public interface ISpeechToText{string EngineId{get;}Task<string> TranscribeAsync(ReadOnlyMemory<byte> pcm16Le,int sampleRate,CancellationToken ct=default);}

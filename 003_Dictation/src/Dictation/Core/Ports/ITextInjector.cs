@@ -1,0 +1,1 @@
+namespace Dictation.Core.Ports; public interface ITextInjector{Task InjectAsync(string text, CancellationToken ct=default);}

@@ -1,0 +1,5 @@
+namespace Dictation.Input {
+    public interface IClipboardWriter {
+        Task SetTextAsync(string text, CancellationToken ct);
+    }
+}

@@ -1,0 +1,6 @@
+namespace Dictation.Input {
+    public interface IKeyboardSimulator {
+        Task TypeUnicodeAsync(string text, CancellationToken ct);
+        Task SendPasteChordAsync(CancellationToken ct);
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using Dictation.Audio.Windows;
+using Dictation.Core.Ports;
+using Dictation.Core.Services;
+using Dictation.Input;
+using Dictation.Whisper;
+using LorveTor.Core.Repositories;
+using LorveTor.Core.Settings;
+
+namespace DictationUiLib.Services;
+
+internal static class DictationServiceMagicWindows
+{
+    public static DictationBackendBundle Create(
+        DictationSettings settings,
+        IDictationExperimentHost host)
+    {
+        ArgumentNullException.ThrowIfNull(settings);
+        ArgumentNullException.ThrowIfNull(host);
+
+        WhisperModelCatalog.SyncResolvedModel(settings);
+
+        IDictationCapture capture = new WasapiAudioCapture(settings.MicrophoneDeviceId);
+
+        var repository = WhisperGgmlModelRepository.CreateDefault();
+        var modelPath = repository.ResolveModelPath(settings.WhisperModel);
+        DictationUiLog.Info($"Dictation UI: Windows backend modelPath={modelPath}");
+        ISpeechToTextEngine speech = new WhisperSpeechToText(new WhisperSpeechToTextOptions
+        {
+            ModelPath = modelPath,
+            LanguageHint = WhisperModelCatalog.ResolveWhisperLanguageHint(settings.BaseLanguage)
+        });
+
+        var focusInjector = new Win32TextInjector(new Win32TextInjectorOptions
+        {
+            ShortTextMaxLength = 0
+        });
+        var service = new DictationService(new DictationServiceOptions
+        {
+            Capture = capture,
+            SpeechToText = speech,
+            TextInjector = new NoOpTextInjector(),
+            ModelRepository = repository,
+            WhisperModelId = settings.WhisperModel,
+            ExperimentHost = host
+        });
+
+        return new DictationBackendBundle
+        {
+            Service = service,
+            FocusInjector = focusInjector,
+            CaptureDisposable = capture
+        };
+    }
+}

@@ -1,0 +1,18 @@
+using System.Diagnostics;
+
+namespace DesktopCoreLib.Services.ProcessService
+{
+    public class ProcessService : IProcessService
+    {
+        public void Start(string cmd)
+        {
+            new Process
+            {
+                StartInfo = new ProcessStartInfo(cmd)
+                {
+                    UseShellExecute = true
+                }
+            }.Start();
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using Avalonia.Controls;
+
+namespace IxleZo.Services.WindowOwner
+{
+	interface IWindowOwner
+	{
+		Window GetWindow();
+	}
+}
