@@ -59,7 +59,7 @@ public sealed class TrayModule : IAppModule, IDesktopShellContributor
         {
             Icon = Glyph("logout-01")
         };
-        logoutItem.Click += (_, _) => shell.Logout();
+        logoutItem.Click += (_, _) => shell.SignOut();
         var exitItem = new NativeMenuItem("Exit");
         exitItem.Click += (_, _) => shell.Exit();
 
