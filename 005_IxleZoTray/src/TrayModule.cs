@@ -38,7 +38,7 @@ public sealed class TrayModule : IAppModule, IDesktopShellContributor
                 return;
             }
 
-            Dispatcher.UIThread.Post(() => _shell.SetDictationEnabled(_onItem.IsChecked));
+            Dispatcher.UIThread.Post(() => _shell.SetDictationEnabled(!_shell.IsDictationEnabled));
         };
         _stopItem = new NativeMenuItem("Stop listening")
         {

@@ -4,8 +4,10 @@ using MapsuiLayerEdit.Extensions;
 using Mapsui;
 using Mapsui.Extensions;
 using Mapsui.Layers;
+using Mapsui.Manipulations;
 using Mapsui.Nts.Extensions;
 using Mapsui.Projections;
+using Mapsui.Rendering;
 using Mapsui.Styles;
 using Mapsui.Styles.Thematics;
 using Mapsui.UI.Avalonia;
@@ -46,7 +48,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
     private WritableLayer _vertexesLayer;
     private MPoint? _prevCursorPosition;
     private MPoint _currentCursorPosition;
-    private MPoint _currentScreenCursorPosition;
+    private ScreenPosition _currentScreenCursorPosition;
 
     private readonly List<Coordinate> _coordinates;
 
@@ -55,6 +57,9 @@ public class LayerEditManager : ILayerEditManager, IDisposable
     private MapInfo? _draggingGeom;
 
     public int VertexRadius { get; set; } = 12;
+
+    // Taps and presses pick features from the edit and vertex layers only.
+    private IEnumerable<ILayer> InfoLayers => new ILayer[] { _writableLayer, _vertexesLayer };
 
     public LayerEditManager(MapControl mapControl)
     {
@@ -65,7 +70,6 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         _selectedLayer = new WritableLayer()
         {
             Name = $"SelectLayerSys",
-            IsMapInfoLayer = false,
             Style = new ThemeStyle(f =>
                 (f as Nts.GeometryFeature).Geometry.GeometryType.ToUpper().Contains("POINT") ?
                 new SymbolStyle
@@ -85,7 +89,6 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         _writableLayer = new WritableLayer
         {
             Name = $"EditLayerSys",
-            IsMapInfoLayer = true,
             Style = new ThemeStyle(f =>
                 (f as Nts.GeometryFeature).Geometry.GeometryType.ToUpper().Contains("POINT") ?
                 new SymbolStyle
@@ -105,7 +108,6 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         _vertexesLayer = new WritableLayer
         {
             Name = $"VertexesLayerSys",
-            IsMapInfoLayer = true,
             Style = new SymbolStyle
             {
                 SymbolScale = _vertexPointSize,
@@ -206,14 +208,14 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         // These static values are captured when style objects are built. The ThemeStyle lambdas
         // read them per feature, but the vertex SymbolStyle copies them once at construction, so
         // Init should run before any manager is created.
-        if (editObjFill != null) _fillEditModeColor = editObjFill;
-        if (editObjLine != null) _lineEditModeColor = editObjLine;
-        if (editObjOutline != null) _outlineEditModeColor = editObjOutline;
+        if (editObjFill != null) _fillEditModeColor = editObjFill.Value;
+        if (editObjLine != null) _lineEditModeColor = editObjLine.Value;
+        if (editObjOutline != null) _outlineEditModeColor = editObjOutline.Value;
         if (pointSize != null) _pointSize = (double)pointSize;
         if (penWidth != null) _penWidth = (double)penWidth;
         if (outlineWidth != null) _outlineWidth = (double)outlineWidth;
-        if (vertexFill != null) _vertexFillEditModeColor = vertexFill;
-        if (vertexOutline != null) _vertexOutlineEditModeColor = vertexOutline;
+        if (vertexFill != null) _vertexFillEditModeColor = vertexFill.Value;
+        if (vertexOutline != null) _vertexOutlineEditModeColor = vertexOutline.Value;
         if (vertexPointSize != null) _vertexPointSize = (double)vertexPointSize;
         if (vertexOutlineWidth != null) _vertexOutlineWidth = (double)vertexOutlineWidth;
     }
@@ -252,11 +254,11 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         // The fallback sizes 377 by 369 are used only while the control has no explicit positive
         // Width or Height.
         double resolution = ZoomHelper.CalculateResolutionForWorldSize(
-            worldSizeX: width,
-            worldSizeY: height,
-            mapSizeX: MapControl.Width > 0 ? MapControl.Bounds.Width : 377,
-            mapSizeY: MapControl.Height > 0 ? MapControl.Bounds.Height : 369,
-            fit: MBoxFit.Fit);
+            worldWidth: width,
+            worldHeight: height,
+            screenWidth: MapControl.Width > 0 ? MapControl.Bounds.Width : 377,
+            screenHeight: MapControl.Height > 0 ? MapControl.Bounds.Height : 369,
+            boxFit: MBoxFit.Fit);
         // The computed resolution is snapped to one of the navigator's levels via
         // ZoomHelper.GetResolutionToZoomIn.
         resolution = ZoomHelper.GetResolutionToZoomIn(MapControl.Map.Navigator.Resolutions, resolution);
@@ -390,10 +392,10 @@ public class LayerEditManager : ILayerEditManager, IDisposable
             else if (gf.Geometry is MultiPolygon mpoly)
             {
                 var geomnum = 1;
-                foreach (var polygon in mpoly.Geometries.Select(w => w as Polygon))
+                foreach (var part in mpoly.Geometries.Select(w => w as Polygon))
                 {
                     var order = 1;
-                    foreach (var p in polygon.ExteriorRing.Coordinates.Take(polygon.ExteriorRing.Coordinates.Length - 1))
+                    foreach (var p in part.ExteriorRing.Coordinates.Take(part.ExteriorRing.Coordinates.Length - 1))
                     {
                         var f = new Nts.GeometryFeature { Geometry = new Point((p).Copy()) };
                         f["geomnum"] = geomnum;
@@ -402,7 +404,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
                     }
 
                     var holenum = 1;
-                    foreach (var hole in polygon.Holes)
+                    foreach (var hole in part.Holes)
                     {
                         order = 1;
                         foreach (var p in hole.Coordinates.Take(hole.Coordinates.Length - 1))
@@ -424,13 +426,14 @@ public class LayerEditManager : ILayerEditManager, IDisposable
 
     private void MapControlInfo(object sender, MapInfoEventArgs e)
     {
-        LogEvent?.Invoke($"MapControlInfo: {_currentCursorPosition} {e.NumTaps}");
+        var mapInfo = e.GetMapInfo(InfoLayers);
+        LogEvent?.Invoke($"MapControlInfo: {_currentCursorPosition} {e.GestureType}");
 
         if (Mode == EMapActionMode.AddPoint || Mode == EMapActionMode.SelectObject)
         {
             _writableLayer.Clear();
             // In point modes each tap replaces the single edit feature and reports it as created.
-            var f = new Nts.GeometryFeature { Geometry = e.MapInfo?.WorldPosition?.ToCoordinate().ToMPoint().ToPoint() };
+            var f = new Nts.GeometryFeature { Geometry = mapInfo?.WorldPosition?.ToCoordinate().ToMPoint().ToPoint() };
             _writableLayer.Add(f);
             _writableLayer.DataHasChanged();
             LogEvent?.Invoke($"AddPoint: {f.Geometry}");
@@ -440,7 +443,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         {
             // The tap that ends a double tap must not add an extra corner. _wasDbClick stays set
             // until the pointer is released.
-            if (e.NumTaps == 1 && !_wasDbClick)
+            if (e.GestureType == GestureType.SingleTap && !_wasDbClick)
             {
                 var last = _coordinates.LastOrDefault();
 
@@ -458,7 +461,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         {
             // TryInsertCoordinate edits the hit geometry itself. The edit layer is refreshed and
             // the vertex handles are rebuilt so the new corner gets its own handle.
-            if (e.MapInfo.TryInsertCoordinate(VertexRadius))
+            if (mapInfo.TryInsertCoordinate(VertexRadius))
             {
                 _writableLayer.DataHasChanged();
                 PaintVertexes();
@@ -469,7 +472,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         }
         else if (Mode == EMapActionMode.RemoveVertex)
         {
-            if (e.MapInfo.Layer == _vertexesLayer)
+            if (mapInfo.Layer == _vertexesLayer)
             {
                 var count = _vertexesLayer.GetFeatures().Count();
                 var geom = _writableLayer.GetFeatures().FirstOrDefault() as Nts.GeometryFeature;
@@ -478,7 +481,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
                 if ((geom.NormalizeGeomType().Contains("line") && count > 2) ||
                     (geom.NormalizeGeomType().Contains("polygon") && count > 3))
                 {
-                    if (_vertexesLayer.TryRemove(e.MapInfo.Feature))
+                    if (_vertexesLayer.TryRemove(mapInfo.Feature))
                     {
                         RebuildEditGeomByVertexes();
                     }
@@ -649,7 +652,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
 
         // The hit test happens at press time, using the screen position from the last move event.
         // VertexRadius serves as the tolerance in screen pixels.
-        _draggingGeom = _mapControl.GetMapInfo(_currentScreenCursorPosition, VertexRadius);
+        _draggingGeom = DefaultRendererFactory.GetRenderer().GetMapInfo(_currentScreenCursorPosition, _mapControl.Map.Navigator.Viewport, InfoLayers, _mapControl.Map.RenderService, VertexRadius);
         if (_draggingGeom?.Feature != null)
         {
             // Panning is locked only when a feature was hit in a move mode, so an empty press
@@ -673,7 +676,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
     private void MapControlPointerMoved(object? sender, PointerEventArgs e)
     {
         _prevCursorPosition = _currentCursorPosition?.Copy();
-        _currentScreenCursorPosition = e.GetPosition(_mapControl).ToMapsui();
+        _currentScreenCursorPosition = e.GetPosition(_mapControl).ToScreenPosition();
         _currentCursorPosition = _mapControl.Map.Navigator.Viewport.ScreenToWorld(_currentScreenCursorPosition);
 
         if (Mode == EMapActionMode.AddLine)
@@ -744,7 +747,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
                     (geom.Geometry as Point).Y = _currentCursorPosition.Y;
                     (geom.Geometry as Point).GeometryChanged();
 
-                    geom.RenderedGeometry.Clear();
+                    geom.Modified();
                     _vertexesLayer.DataHasChanged();
                 }
             }
@@ -765,7 +768,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
                         poly.Y = _currentCursorPosition.Y;
                         poly.GeometryChanged();
 
-                        geom.RenderedGeometry.Clear();
+                        geom.Modified();
                         _writableLayer.DataHasChanged();
                     }
                     else if (geom.Geometry.GeometryType == "MultiPoint")
@@ -785,7 +788,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
 
                         multi.GeometryChanged();
 
-                        geom.RenderedGeometry.Clear();
+                        geom.Modified();
                         _writableLayer.DataHasChanged();
                     }
                     else if (geom.Geometry.GeometryType == "LineString")
@@ -803,7 +806,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
 
                         multi.GeometryChanged();
 
-                        geom.RenderedGeometry.Clear();
+                        geom.Modified();
                         _writableLayer.DataHasChanged();
                     }
                     else if (geom.Geometry.GeometryType == "MultiLineString")
@@ -820,7 +823,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
                         }
                         mlinestr.GeometryChanged();
 
-                        geom.RenderedGeometry.Clear();
+                        geom.Modified();
                         _writableLayer.DataHasChanged();
                     }
                     else if (geom.Geometry.GeometryType == "Polygon")
@@ -846,7 +849,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
                         }
                         poly.GeometryChanged();
 
-                        geom.RenderedGeometry.Clear();
+                        geom.Modified();
                         _writableLayer.DataHasChanged();
                     }
                     else if (geom.Geometry.GeometryType == "MultiPolygon")
@@ -874,7 +877,7 @@ public class LayerEditManager : ILayerEditManager, IDisposable
 
                         multipoly.GeometryChanged();
 
-                        geom.RenderedGeometry.Clear();
+                        geom.Modified();
                         _writableLayer.DataHasChanged();
                     }
                 }

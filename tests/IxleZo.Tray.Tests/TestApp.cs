@@ -8,5 +8,5 @@ namespace IxleZo.Tray.Tests;
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure<IxleZo.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }

@@ -55,6 +55,7 @@ public sealed partial class D3ScreenWin : NKScreen
 
     void Props(Graphics g, RectangleF r)
     {
+        pg = g;
         var bg = St("props");
         if (bg.HasBg) using (var b = new SolidBrush(bg.BgC)) g.FillRectangle(b, r);
         // The Design / Mass tabs are a segmented pair on a card, an accent fill on the chosen half.

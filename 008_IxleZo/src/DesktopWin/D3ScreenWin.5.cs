@@ -12,7 +12,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json.Nodes;
 using System.Windows.Forms;
-using static DesktopMac.NK;
+using static DesktopWin.NK;
 
 namespace DesktopWin
 {
@@ -32,7 +32,7 @@ namespace DesktopWin
             float x = r.X + nb.PadX * Px + 8f * Px;
             var ctl = new DTStyle(12, 600, fg: St("play").Fg);
             foreach (var b in Txt("play", "⏮|◀|▶|⏭").Split('|'))
-                x += DesktopMac.NK.T(g, b, ctl, Px, x, r.Y + (r.Height - LineH(ctl, Px)) / 2, 1e6f) + 18f * Px;
+                x += NK.T(g, b, ctl, Px, x, r.Y + (r.Height - LineH(ctl, Px)) / 2, 1e6f) + 18f * Px;
             x += 2 * Px;
             // Clipping to the strip keeps chips that run past the right edge from drawing outside
             // it; the saved state is restored after the end marker.
@@ -74,7 +74,7 @@ namespace DesktopWin
             if (T.Grad.TryGetValue("main", out var dg) && dg.Stops.Length > 0)
             {
                 // Stops whose colour fails to parse are dropped before slots are filled.
-                var st = dg.Stops.Select(q => new { C = DTTheme.Parse(q.c), P = q.pos }).Where(q => q.C.HasValue).ToList();
+                var st = dg.Stops.Select(q => new { C = DTTheme.Parse(q.Color), P = q.Pos }).Where(q => q.C.HasValue).ToList();
                 if (st.Count > 0)
                 {
                     // Layout: four slots of red, green, blue and position at 0-15, geometry at

@@ -100,7 +100,7 @@ public sealed partial class D3ScreenWin : NKScreen
     /// One entry per band key, holding a signature string, a cached bitmap, the clickable child
     /// regions with their cursors and tips, and the field keys.
     /// </summary>
-    readonly Dictionary<string, (string sig, Bitmap bmp, List<(RectangleF r, Action act, Cursor cur, string tip)> kids, List<string> fields)> layers = new();
+    readonly Dictionary<string, (string key, Bitmap img, List<(RectangleF r, Action act, Cursor cur, string tip)> hits, List<string> fields)> layers = new();
     readonly List<(RectangleF r, string id, bool surface)> rowMenus = new();
     readonly double[] moveBy = new double[3];      // the open move popover's deltas, in the model's mm
     double turnDeg = 90;                             // the turn popover's angle, in degrees
@@ -218,7 +218,7 @@ public sealed partial class D3ScreenWin : NKScreen
                     {
                         // Fall back to one complete pass rather than losing the
                         // whole scene.
-                        var (mf, meshesF) = R.Scene(full: true);
+                        var (mf, meshesF) = R.Scene(whole: true);
                         // The fallback copies the design name just as the normal path does, so the
                         // shown scene keeps its name.
                         mf["name"] = NK.S(V["name"]);
@@ -264,7 +264,7 @@ public sealed partial class D3ScreenWin : NKScreen
         // decimals, so float noise below 0.001 is ignored.
         string Sig(N3Scene s) => s == null ? "none" : string.Join(";",
             s.Parts.Select(p => $"{p.Id}:{p.Nv}/{p.Ni}/{p.Ne}/{p.Lo.X:0.###},{p.Lo.Y:0.###},{p.Lo.Z:0.###}/{p.Hi.X:0.###},{p.Hi.Y:0.###},{p.Hi.Z:0.###}"));
-        var (m, meshes) = R.Scene(full: true);
+        var (m, meshes) = R.Scene(whole: true);
         m["name"] = NK.S(V["name"]);
         var fresh = new N3Scene(new JsonObject { ["meta"] = m }, meshes);
         var a = Sig(N3.Scene); var b = Sig(fresh);

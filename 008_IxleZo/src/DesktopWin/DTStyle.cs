@@ -17,7 +17,7 @@ public sealed class DTStyle
     public readonly bool Caps;
     public readonly string Fg, Bg, Border;
 
-    public DTStyle(float size, int weight, float track, bool caps, string fg, string bg, string border, float bw, float radius, float padX, float padY, float h, float w, float x = 0, float y = 0, float gap = 0)
+    public DTStyle(float size, int weight = 400, float track = 0, bool caps = false, string fg = "", string bg = "", string border = "", float bw = 0, float radius = 0, float padX = 0, float padY = 0, float h = 0, float w = 0, float x = 0, float y = 0, float gap = 0)
     {
         Size = size; Weight = weight; Track = track; Caps = caps; Fg = fg; Bg = bg; Border = border;
         Bw = bw; Radius = radius; PadX = padX; PadY = padY; H = h; W = w; X = x; Y = y; Gap = gap;

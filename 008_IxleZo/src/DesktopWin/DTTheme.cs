@@ -219,14 +219,16 @@ public static partial class DTTheme {
 				// for as long as it is in use.
 				var p = Marshal.AllocCoTaskMem(bytes.Length); Marshal.Copy(bytes, 0, p, bytes.Length);
 				var pfc = new PrivateFontCollection(); pfc.AddMemoryFont(p, bytes.Length); pfcs.Add(pfc);
-				// Also registers the font with GDI, so text drawn through GDI can use the family
-				// as well; the font count written to n is not used.
-				uint n = 0; AddFontMemResourceEx(p, (uint)bytes.Length, IntPtr.Zero, ref n);
+				// Also registers the font with GDI (Windows only), so text drawn through GDI can use
+				// the family as well; the font count written to n is not used.
+				uint n = 0; if (Environment.OSVersion.Platform == PlatformID.Win32NT) AddFontMemResourceEx(p, (uint)bytes.Length, IntPtr.Zero, ref n);
 				var f = pfc.Families.FirstOrDefault();
 				if (f is null) continue;
 				// If neither style is available, FirstOrDefault yields the default enum value,
 				// FontStyle.Regular.
 				var draw = new[] { FontStyle.Regular, FontStyle.Bold }.FirstOrDefault(x => f.IsStyleAvailable(x));
+				// libgdiplus (Mono) can't measure a font of a private collection: the installed family of that name.
+				try { new Font(f, 10, draw, GraphicsUnit.Pixel).GetHeight(); } catch (ArgumentException) { f = new FontFamily(f.Name); }
 				by[w] = (f, draw);
 			} catch { }
 	}

@@ -2,8 +2,7 @@ using System.Diagnostics;
 using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.Text.Json.Nodes;
-using IxleZo;
-using static IxleZo.NK;
+using static DesktopWin.NK;
 
 namespace DesktopWin;
 

@@ -29,10 +29,10 @@ public sealed class HLModelWin
     public readonly Dictionary<string, string> F = [];
     public List<HLColW> Cols = [];
     public List<HLRowW> Rows = [];
-    public List<(string K, string Label, int N)> Tabs = [];
-    public List<(string Code, string Name)> CoOpts = [];
+    public List<(string Id, string Label, int Count)> Tabs = [];
+    public List<(string V, string L)> CoOpts = [];
     public List<(string K, string Label)> SortOpts = [];
-    public List<(string B, string L)> Stats = [];
+    public List<(string Value, string Label)> Stats = [];
     public List<(string Id, string Label, bool Go)> Btns = [];
     public string Title = "", Sub = "", Hint = "", Note = "", NoteLink = "", Err = "", Level = "edit";
     /// <summary>

@@ -246,7 +246,7 @@ internal sealed class NatWinNest1743
         // 144 DPI gives 1.5.
         screen.Bounds = f.NatWinWeb.Bounds;
         screen.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-        screen.Px = f.NatWinWeb.DeviceDpi / 96f;
+        screen.Px = f.NatWinWeb.ScreenDpi() / 96f;
         f.Controls.Add(screen);
         screen.BringToFront();
         f.NatWinWeb.Visible = false;   // no worklist compositing under it
@@ -583,7 +583,7 @@ internal sealed class NatWinCad1745
         model.OnClose = (d, v, act, pr) => f.BeginInvoke(new Action(() => Close(d, v, act, pr)));
         model.OnPop = Pop;
         var web = f.NatWinWeb;
-        float px = web.DeviceDpi / 96f;
+        float px = web.ScreenDpi() / 96f;
         // The drawing area is the web view's size in 96-DPI units minus fixed margins, floored at
         // 400 by 300. For example, a 1920 by 1080 view at ratio 1.5 gives 1280 - 350 = 930 wide
         // and 720 - 235 = 485 high.
@@ -602,7 +602,7 @@ internal sealed class NatWinCad1745
         var web = f.NatWinWeb;
         screen.Bounds = web.Bounds;
         screen.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
-        screen.Px = web.DeviceDpi / 96f;
+        screen.Px = web.ScreenDpi() / 96f;
         f.Controls.Add(screen);
         screen.BringToFront();
         web.Visible = false;

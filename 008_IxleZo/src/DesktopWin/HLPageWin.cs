@@ -267,7 +267,7 @@ public sealed class HLPageWin : NKScreen {
     // the web's .ogflt: one rounded panel, its controls wrapping the way flex-wrap would
     var ft = T.St( "ogFilters" );
     // each control is a label over its box, so a row is the label plus the box
-    var lab = T.St( "ogLabel" ), se = T.St( "ogSelect" );
+    DTStyle lab = T.St( "ogLabel" ), se = T.St( "ogSelect" );
     float sh = Math.Max( se.H, 34 ) * Px, labH = NK.LineH( lab, Px ) + 4 * Px;
     // Each control is sized now and drawn later through its delegate, because the panel's height
     // depends on how many rows the widths wrap into.
@@ -340,7 +340,7 @@ public sealed class HLPageWin : NKScreen {
       var views = M.Views();
       var opts = new List< ( string, bool, Action ) >();
       foreach ( var v in views ) {
-        string nm = v.N;
+        string nm = v.Name;
         opts.Add( ( nm, false, () => {
           // The list/cards mode is set aside before the clear and restored after the copy, so
           // applying a view never changes it.
@@ -354,7 +354,7 @@ public sealed class HLPageWin : NKScreen {
       // entries.
       opts.Add( ( "", false, null ) );
       opts.Add( ( "Save these filters…", false, Save ) );
-      foreach ( var v in views ) { string nm = v.N;
+      foreach ( var v in views ) { string nm = v.Name;
         // One delete entry for each saved name, calling ViewSave with true.
         opts.Add( ( "Delete " + nm, false, () => { M.ViewSave( nm, true ); Invalidate(); } ) ); }
       NK.Pop( this, opts ); }
@@ -487,7 +487,7 @@ public sealed class HLPageWin : NKScreen {
     float bw = Math.Max( 0, ( on0.X - ( tabSt.X + tabSt.W ) ) );
     bw = ( bw < 40 ? bw : 4 ) * Px;
     var pre = M.Tabs.Select( t => { bool on = t.Id == M.Page;
-      var st = T.St( on ? "tabOn" : "tab" ), cs = T.St( on ? "tabCountOn" : "tabCount" );
+      DTStyle st = T.St( on ? "tabOn" : "tab" ), cs = T.St( on ? "tabCountOn" : "tabCount" );
       float cw = NK.W( g, t.Count.ToString(), cs, Px ) + cs.PadX * 2 * Px;
       // A tab's width is its label, 8px, its count pill, and the tab's padding on both sides.
       return ( T: t, On: on, St: st, Cs: cs, Cw: cw, W: NK.W( g, t.Label, st, Px ) + 8 * Px + cw + st.PadX * 2 * Px ); } ).ToList();
@@ -770,6 +770,62 @@ public sealed class HLPageWin : NKScreen {
     // Jobs rows are spaced by the row style's gap; CRM rows sit flush and are at least 44px tall.
     float rowGap = M.IsJobs ? row.Gap * Px : 0;
     float minH = ( M.IsJobs ? row.H : Math.Max( row.H, 44 ) ) * Px;
-    foreach ( var r in M.Rows ) { }
+    // Cells are measured on a scratch surface first, so each row's box can be drawn under them
+    // as tall as its tallest cell.
+    using var mb = new Bitmap( 1, 1 ); using var mg = Graphics.FromImage( mb );
+    float av = !M.IsJobs ? ( T.St( "avatar" ).W + 10 ) * Px : 0;
+    foreach ( var r in M.Rows ) {
+      float rh = minH;
+      for ( int i = 0; i < M.Cols.Count && i < r.Cells.Count; i++ )
+        rh = Math.Max( rh, Cell( mg, r.Cells[ i ], i == 0, M.Cols[ i ].Num, 0, 0, fit[ i ] - cell.PadX * 2 * Px - ( i == 0 ? av : 0 ) ) + row.PadY * 2 * Px );
+      var rr = new RectangleF( x0, y, w, rh );
+      bool on = M.Sel.Contains( r.Id );
+      NK.Box( g, rr, row, Px, on ? T.Color( "--go-soft" ) : null );
+      x = x0;
+      if ( ticks ) { var id = r.Id; Tick( g, x + 13 * Px, y + ( rh - 18 * Px ) / 2, on, v => { if ( v ) M.Sel.Add( id ); else M.Sel.Remove( id ); Invalidate(); } ); x += tick; }
+      for ( int i = 0; i < M.Cols.Count; i++ ) {
+        if ( i < r.Cells.Count ) {
+          float cx = x + cell.PadX * Px, cw = fit[ i ] - cell.PadX * 2 * Px;
+          // The CRM pages put the name's initials before the first cell.
+          if ( i == 0 && av > 0 ) { Avatar( g, cx, y + row.PadY * Px, r.Cells[ 0 ].T ); cx += av; cw -= av; }
+          Cell( g, r.Cells[ i ], i == 0, M.Cols[ i ].Num, cx, y + row.PadY * Px, cw ); }
+        x += fit[ i ]; }
+      Kebab( g, new RectangleF( x0 + w - act, y, act, rh ), r );
+      rowHits.Add( ( rr, r ) );
+      y += rh + rowGap; }
     return y; }
+
+  // Organisations as cards: a grid of boxes, each with the initials, the name and the other
+  // columns as label and value lines.
+  float Cards( Graphics g, float x0, float y, float w, DTStyle box ) {
+    float gap = 12 * Px, cw0 = 280 * Px;
+    int per = Math.Max( 1, (int)( ( w + gap ) / ( cw0 + gap ) ) );
+    float cw = ( w - gap * ( per - 1 ) ) / per;
+    var main = T.St( "main" ); var second = T.St( "second" );
+    float lh = NK.LineH( main, Px ), sl = NK.LineH( second, Px ), pad = Math.Max( box.PadX, 12 ) * Px;
+    float ch = pad * 2 + Math.Max( lh, Math.Max( T.St( "avatar" ).W, 28 ) * Px ) + 6 * Px + Math.Max( 0, M.Cols.Count - 1 ) * sl;
+    for ( int i = 0; i < M.Rows.Count; i++ ) {
+      var r = M.Rows[ i ];
+      var rr = new RectangleF( x0 + i % per * ( cw + gap ), y + i / per * ( ch + gap ), cw, ch );
+      NK.Box( g, rr, box, Px, M.Sel.Contains( r.Id ) ? T.Color( "--go-soft" ) : null );
+      string name = r.Cells.Count > 0 ? r.Cells[ 0 ].T : "";
+      Avatar( g, rr.X + pad, rr.Y + pad, name );
+      float tx = rr.X + pad + ( T.St( "avatar" ).W + 10 ) * Px;
+      NK.T( g, name, main, Px, tx, rr.Y + pad, rr.Right - pad - tx );
+      float ly = rr.Y + pad + Math.Max( lh, Math.Max( T.St( "avatar" ).W, 28 ) * Px ) + 6 * Px;
+      for ( int c = 1; c < M.Cols.Count && c < r.Cells.Count; c++ ) {
+        string v = r.Cells[ c ].T.Length > 0 ? r.Cells[ c ].T : r.Cells[ c ].S;
+        NK.T( g, M.Cols[ c ].Label + ": " + v, second, Px, rr.X + pad, ly, rr.Width - pad * 2 ); ly += sl; }
+      rowHits.Add( ( rr, r ) ); }
+    int lines = ( M.Rows.Count + per - 1 ) / per;
+    return y + lines * ( ch + gap ); }
+
+  // A double click opens the row under the pointer; a right click shows its actions menu.
+  HLRowW RowAt( Point p ) { foreach ( var h in rowHits ) if ( h.R.Contains( p ) ) return h.Row; return null; }
+  protected override void OnMouseDoubleClick( MouseEventArgs e ) {
+    base.OnMouseDoubleClick( e );
+    if ( e.Button == MouseButtons.Left && RowAt( e.Location ) is HLRowW r ) M.OnOpen( M.OpenKind, r.Id ); }
+  protected override void OnMouseUp( MouseEventArgs e ) {
+    base.OnMouseUp( e );
+    if ( e.Button == MouseButtons.Right && RowAt( e.Location ) is HLRowW r ) PopRow( r ); }
 }

@@ -217,7 +217,7 @@ public sealed class JobPageWin : NKScreen
             using (var ci = new SolidBrush(here ? T.Color("--go") : done ? T.Color("--go-soft") : T.Color("--surface-2")))
                 g.FillEllipse(ci, circ);
             string no = done && !here ? "✓" : $"{i + 1}";
-            var ds = new DTStyle(12, 700, flag: false);
+            var ds = new DTStyle(12, 700, caps: false);
             NK.T(g, no, ds, Px, circ.X + (circ.Width - NK.W(g, no, ds, Px)) / 2,
                 circ.Y + (circ.Height - L(ds)) / 2, 1e6f, here ? T.Color("--go-ink") : done ? T.Color("--go-txt") : T.Color("--ink-2"));
 
@@ -226,7 +226,7 @@ public sealed class JobPageWin : NKScreen
             float ty = box.Y + (sh - L(s) - (note.Length > 0 ? 16 * Px : 0)) / 2;
             NK.T(g, t, s, Px, circ.Right + 10 * Px, ty, box.Right - circ.Right - 14 * Px, null);
             if (note.Length > 0)
-                NK.T(g, note, new DTStyle(11f, flag: false), Px,
+                NK.T(g, note, new DTStyle(11f, caps: false), Px,
                   circ.Right + 10 * Px, ty + L(s), 200 * Px, Color.FromArgb(180, s.FgC));
 
             string key = k;
@@ -244,7 +244,7 @@ public sealed class JobPageWin : NKScreen
         using (var p = NK.Round(r, 12 * Px))
         using (var bg = new SolidBrush(T.Color("--warn-soft")))
             g.FillPath(bg, p);
-        var ns = new DTStyle(14f, 500, flag: false);
+        var ns = new DTStyle(14f, 500, caps: false);
         NK.T(g, t, ns, Px, x + 12 * Px, y + (r.Height - L(ns)) / 2, w * 0.7f, T.Color("--ink"));
         if (btn != null)
         {
@@ -805,7 +805,7 @@ public sealed class JobPageWin : NKScreen
         float bx = x + boxStyle.PadX * Px, bw = w - boxStyle.PadX * 2 * Px;
         float by = y + boxStyle.PadY * Px;
         NK.T(g, "Cost breakdown", St("cardTitle"), Px, bx, by);
-        NK.T(g, $"ex {tax}", new DTStyle(12f, flag: false), Px, bx + bw, by + 2 * Px, 1e6f, T.Color("--ink-2"), true);
+        NK.T(g, $"ex {tax}", new DTStyle(12f, caps: false), Px, bx + bw, by + 2 * Px, 1e6f, T.Color("--ink-2"), true);
         by += L(St("cardTitle"));
         foreach (var o in brow)
         {

@@ -255,7 +255,7 @@ public sealed partial class MainForm : Form
                 // A "ui" key in the overlay update forces a repaint.
                 if (o != null && o.ContainsKey("ui"))
                     w.Refresh();
-            }, rank: 140, backdrop: w.UnderPop);
+            }, popRight: 140, under: w.UnderPop);
             // Camera changes are pushed to the page as unsolicited dtNative3d messages, which
             // carry no reply id.
             w.View.OnCam = o => from.PostWebMessageAsJson(new JsonObject
@@ -338,7 +338,7 @@ public sealed partial class MainForm : Form
                     win.SyncSize();
                     win.SyncOverlay(o);
                     if (o != null && o.ContainsKey("ui")) win.Refresh();
-                }, rank: 10, backdrop: () => win.UnderPop());
+                }, popRight: 10, under: () => win.UnderPop());
                 // 9.3.3: view changes in the window go back to the page.
                 win.Canvas.OnView = o => from.PostWebMessageAsJson(new JsonObject
                     { ["dtNativeCad"] = new JsonObject { ["view"] = o } }.ToJsonString());

@@ -142,7 +142,7 @@ public sealed partial class MainForm : Form
             var s = JsonSerializer.Deserialize<string>(raw) ?? "";
             // Takes every number in the colour string: rgb(30, 30, 30) gives three values and is
             // used; rgba(0, 0, 0, 0.2) gives four with alpha below 0.5 and is skipped.
-            var n = Regex.Matches(s, @"[0-9.]+").Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture)).ToArray();
+            var n = Regex.Matches(s, @"[0-9.]+").Cast<Match>().Select(m => double.Parse(m.Value, CultureInfo.InvariantCulture)).ToArray();
             if (n.Length < 3 || n.Length >= 4 && n[3] < 0.5)
                 return;
             // Alpha is forced to 255 and each channel is clamped to 0..255, so 300 becomes 255.
@@ -309,7 +309,7 @@ public sealed partial class MainForm : Form
         {
             Response r;
             try { r = this.native.Handle(req); }
-            catch (Exception ex) { r = Response.Error(ex.Message); }
+            catch (Exception ex) { r = Response.Error(ex.Message, 500); }
             this.BeginInvoke(new Action(() =>
             {
                 try

@@ -218,7 +218,7 @@ public sealed partial class MainForm : Form
                                                Num(r, "vw"), Num(r, "vh"));
                 e.At = at;
                 // Too small -> nothing this round.
-                if (NativeEmbedMath.TooSmall(at, f.DeviceDpi / 96f)) e.On = false;
+                if (NativeEmbedMath.TooSmall(at, f.ScreenDpi() / 96f)) e.On = false;
                 if (e.Box.Bare)
                 {
                     // The cut-out windows under this one: their holes,

@@ -379,7 +379,7 @@ public sealed partial class MainForm
             try
             {
               w = new NativeTubeWindow(scene, part, msg["cam"], msg["view"],
-                ed.IsSymetro ? "SYMETRO Tube" : "ValvoLin", t0, NativeMemMB)
+                ed.IsSims ? "SYMETRO Tube" : "ValvoLin", t0, NativeMemMB)
               { MemBefore = mem, WebView = from };
             }
             catch (Exception ex) { Back(null, "The native tube view couldn't start: " + ex.Message); return; }

@@ -246,8 +246,8 @@ public sealed partial class MainForm
 			catch { Back(null, "This PDF couldn't be opened here."); return; }
 			// The page number is 1-based, defaults to 1 and is clamped to the document: page 9 of
 			// a 5-page drawing gives 5, passed on as 4 after the minus one.
-			int page = Math.Max(1, Math.Min(doc.Pages.Count, (int)N3J.Num(o["page"], 1)));
-			int rot = (int)N3J.Num(o["rot"], -1);
+			int page = Math.Max(1, Math.Min(doc.Pages.Count, (int)(N3J.Num(o["page"]) ?? 1)));
+			int rot = (int)(N3J.Num(o["rot"]) ?? -1);
 			// An empty or missing name falls back to "Drawing".
 			NativePdfWindow pw = new NativePdfWindow(doc, o["name"]?.ToString() is { Length: > 0 } nm ? nm : "Drawing", ed.IsSims ? "SIMS PDF" : "Driven PDF",
 				page - 1, rot, o["author"]?.ToString() ?? "", t0, NativeMemMB, o) { MemBefore = memBefore };
@@ -262,7 +262,7 @@ public sealed partial class MainForm
 		// Declared after use; it reads id, which is set before any path that calls it.
 		void Back(JsonNode? result, string? error)
 		{
-			JsonObject reply = new() { ["dtNativePdf"] = id };
+			JsonObject reply = new() { ["dtNativePdfBack"] = id };
 			if (error is not null) reply["error"] = error; else reply["result"] = result;
 			try { from.PostWebMessageAsJson(reply.ToJsonString()); } catch { }
 		}

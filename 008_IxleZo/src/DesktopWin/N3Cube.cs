@@ -21,11 +21,11 @@ internal static class N3Cube
     /// Projected face: N and L come from Faces, D is its depth along the view direction, Pts holds
     /// its four screen corners in loop order and C is its projected centre.
     /// </summary>
-    public sealed class Face { public V3 N; public string L; public double D; public (double, double)[] Pts; public (double, double) C; }
+    public sealed class Face { public V3 N; public string L; public double D; public (double X, double Y)[] Pts; public (double X, double Y) C; }
     /// <summary>
     /// Projected corner: V is the cube vertex, S its screen point and D its depth.
     /// </summary>
-    public sealed class Corner { public V3 V; public (double, double) S; public double D; }
+    public sealed class Corner { public V3 V; public (double X, double Y) S; public double D; }
     /// <summary>
     /// A cube hit holds either a face label with its normal or a corner vector C.
     /// </summary>
@@ -105,7 +105,7 @@ internal static class N3Cube
     /// JS <c>n3_showCube</c>'s <c>look(hit)</c>: the yaw/pitch the view snaps to for a picked corner
     /// (its own vector) or face (its normal); <c>null</c> for no hit.
     /// </summary>
-    public static (double yaw, double pitch)? Look(HitT h)
+    public static (double Yaw, double Pitch)? Look(HitT h)
     {
         if (h == null) return null;
         // A corner's pitch divides by √3, its length: (1,1,1) gives yaw π/4 and pitch about
@@ -136,7 +136,7 @@ internal static class N3Cube
     /// <summary>
     /// JS <c>n3_showCube</c>'s drag handler: applies the mouse deltas to yaw/pitch, with pitch clamped.
     /// </summary>
-    public static (double yaw, double pitch) Drag(double yaw0, double pitch0, double dx, double dy) =>
+    public static (double Yaw, double Pitch) Drag(double yaw0, double pitch0, double dx, double dy) =>
         (yaw0 - dx * .012, System.Math.Max(-1.5607, System.Math.Min(1.5607, pitch0 + dy * .012)));
 
     /// <summary>Ray-casting point-in-polygon test for one projected face.</summary>

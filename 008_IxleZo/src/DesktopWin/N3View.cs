@@ -129,7 +129,7 @@ internal sealed class N3View : Control
     /// Never below 1; pointer pixels divided by this give the logical pixels the Stage2 helpers
     /// use. At 144 DPI it is 1.5.
     /// </summary>
-    public double Dpi => Math.Max(1, DeviceDpi / 96.0);
+    public double Dpi => Math.Max(1, this.ScreenDpi() / 96.0);
 
     /// Set up (or refresh) Direct3D for this window and push the scene.
     public void StartGpu()

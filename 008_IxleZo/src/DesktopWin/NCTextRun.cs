@@ -8,8 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using static DesktopWin.NCTabControl;
-using static DesktopWin.UIColor;
 
 namespace DesktopWin;
 

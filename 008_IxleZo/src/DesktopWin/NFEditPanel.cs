@@ -95,7 +95,7 @@ internal sealed class NFEditPanel : Panel
     /// </summary>
     private TextBox Num(string v, int w, Action<double?> go, string tip = "")
     {
-        var t = new TextBox { Text = v, Width = (int)(w * DeviceDpi / 96.0), Margin = new Padding(2, 0, 2, 0), PlaceholderText = tip };
+        var t = new TextBox { Text = v, Width = (int)(w * this.ScreenDpi() / 96.0), Margin = new Padding(2, 0, 2, 0), PlaceholderText = tip };
         void g()
         {
             // Because v is updated before go runs, a Leave that follows an Enter, or a focus

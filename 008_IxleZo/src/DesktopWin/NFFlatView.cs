@@ -49,7 +49,7 @@ internal sealed class NFFlatView : Control
     /// The scale factor for high-DPI screens is never below 1, so padding, pen widths and drag
     /// thresholds never shrink under 96 dpi.
     /// </summary>
-    double Dpi => Math.Max(1, DeviceDpi / 96.0);
+    double Dpi => Math.Max(1, this.ScreenDpi() / 96.0);
     public NFFlatView(NFPart p) { part = p; SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.Selectable | ControlStyles.ResizeRedraw | ControlStyles.UserPaint, true); TabStop = true; }
     static Color C(int rgb, int a = 255) => Color.FromArgb(a, (rgb >> 16) & 255, (rgb >> 8) & 255, rgb & 255);
 
@@ -291,7 +291,7 @@ internal sealed class NFBrakeView : Control
     {
         var sw = Stopwatch.GetTimestamp();
         Graphics g = e.Graphics;
-        bool dk = part.Dark; float d = (float)Math.Max(1, DeviceDpi / 96.0);
+        bool dk = part.Dark; float d = (float)Math.Max(1, this.ScreenDpi() / 96.0);
         Color page = dk ? C(0x15181C) : C(0xFFFFFF), muted = dk ? C(0x98A9B6) : C(0x5B6B62), line = dk ? C(0xE6EBF0) : C(0x1B1B19);
         g.Clear(page); g.SmoothingMode = SmoothingMode.AntiAlias; g.PixelOffsetMode = PixelOffsetMode.HighQuality; g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.ClearTypeGridFit;
         using var font = new Font(SystemFonts.MessageBoxFont.FontFamily, 8.5f);

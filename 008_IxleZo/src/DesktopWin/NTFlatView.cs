@@ -357,7 +357,7 @@ internal sealed class NTFlatView : Control
         {
             // Manhattan threshold of 3 px at 96 DPI, 4.5 px at 144 DPI; until it is crossed
             // nothing moves, so a shaky click stays a click.
-            if (!moved && Math.Abs(e.X - d.X) + Math.Abs(e.Y - d.Y) < 3 * DeviceDpi / 96.0) return;
+            if (!moved && Math.Abs(e.X - d.X) + Math.Abs(e.Y - d.Y) < 3 * this.ScreenDpi() / 96.0) return;
             moved = true;
             if (drag is { } dr && Data != null)
             {

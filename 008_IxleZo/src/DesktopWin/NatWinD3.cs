@@ -20,7 +20,7 @@ namespace DesktopWin;
 /// owns the area, carries `settings` + `dark` onto the screen, and announces an engine that could
 /// not start so the page can fall back to its own view.
 /// </summary>
-internal sealed class NatWinD3
+internal sealed class NatWinD3_1745
 {
     /// <summary>
     /// The shell form: every page message goes through its NatWinJs, and the screen is added to its
@@ -39,7 +39,7 @@ internal sealed class NatWinD3
     /// </summary>
     private bool hidWeb;      // the webview is hidden under the 3D screen
 
-    public NatWinD3(MainForm f) => this.f = f;
+    public NatWinD3_1745(MainForm f) => this.f = f;
 
     private string RulesPath => Path.Combine(f.NatWinAppDir, "d3-rules.js");
 

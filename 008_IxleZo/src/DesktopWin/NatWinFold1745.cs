@@ -107,7 +107,7 @@ internal sealed class NatWinFold1745
         screen.Bounds = web.Bounds;
         screen.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom;
         // Scale from the 96-dpi base, e.g. 144 dpi gives 1.5.
-        screen.Px = web.DeviceDpi / 96f;
+        screen.Px = web.ScreenDpi() / 96f;
         f.Controls.Add(screen);
         screen.BringToFront();
         web.Visible = false;             // the WebView cannot hide behind

@@ -240,7 +240,7 @@ internal sealed class NatWinPdf1745 {
         Microsoft.Web.WebView2.WinForms.WebView2 w = f.NatWinWeb;
         screen.Bounds = w.Bounds;
         screen.Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top | AnchorStyles.Bottom;
-        screen.Px = w.DeviceDpi / 96f;            // the toolbars size in real pixels
+        screen.Px = w.ScreenDpi() / 96f;            // the toolbars size in real pixels
         if (screen.Parent != f) f.Controls.Add(screen);
         screen.Visible = true; screen.BringToFront();
         w.Visible = false;

@@ -108,6 +108,19 @@ sealed class Native3DWindow : Form
         return Color.FromArgb(B(p[0]), B(p[1]), B(p[2]));
     }
 
+    /// <summary>Brings the window back when the app covered it or it was minimised.</summary>
+    public void RestoreIfCovered()
+    {
+        if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+        if (!OcctRender.AlreadyFront(Handle)) OcctRender.BelowPop(Handle);
+    }
+
+    /// <summary>The page's view for the overlay: its camera, when it carries one.</summary>
+    public void SyncOverlay(JsonObject? o)
+    {
+        if (o != null) Follow(o);
+    }
+
     /// <summary>
     /// The stage bars must be built before Apply runs, because ApplyStage2 and ApplyStage3 only
     /// touch controls that already exist (SyncBar returns while bar2 is null, and ApplyStage3
@@ -126,7 +139,7 @@ sealed class Native3DWindow : Form
         // Scales the base size by the window's dpi and caps it at 85% of the working area. At 144
         // dpi, d is 1.5, so the window asks for 2100 by 1350 and gets whichever is smaller in each
         // direction.
-        double d = DeviceDpi / 96.0;
+        double d = this.ScreenDpi() / 96.0;
         Size = new Size((int)Math.Min(1400 * d, work.Width * 0.85), (int)Math.Min(900 * d, work.Height * 0.85));
         StartPosition = FormStartPosition.CenterScreen;
         MinimumSize = new Size((int)(560 * d), (int)(380 * d));
@@ -1242,4 +1255,11 @@ sealed class Native3DWindow : Form
             ["view"] = o?["view"]?.DeepClone()
         });
     }
+}
+
+/// <summary>Keeps a docked native view just under the app's pop windows.</summary>
+internal static class OcctRender
+{
+    public static bool AlreadyFront(nint h) => Control.FromHandle(h) is Control c && (c.ContainsFocus || c.Parent == null || c.Parent.Controls.GetChildIndex(c) == 0);
+    public static void BelowPop(nint h) => Control.FromHandle(h)?.BringToFront();
 }

@@ -113,7 +113,7 @@ sealed class NativeCadWindow : Form
         AutoScaleMode = AutoScaleMode.Dpi;
         Font = SystemFonts.MessageBoxFont;
         var wa = Screen.FromPoint(Cursor.Position).WorkingArea;
-        double sc = DeviceDpi / 96d;    // the sizes below are scaled by hand to the screen's DPI
+        double sc = this.ScreenDpi() / 96d;    // the sizes below are scaled by hand to the screen's DPI
         // Example: at 144 DPI sc is 1.5, so 2250 × 1470 is asked for; on a 1920 × 1040 working
         // area the 90% caps give 1728 × 936.
         Size = new Size((int)Math.Min(1500 * sc, wa.Width * .9),

@@ -52,7 +52,7 @@ internal sealed class NativeCrmBoard : ScrollableControl
     /// <summary>
     /// At 120 DPI K is 1.25.
     /// </summary>
-    float K => DeviceDpi / 96f;
+    float K => this.ScreenDpi() / 96f;
 
     public NativeCrmBoard()
     {

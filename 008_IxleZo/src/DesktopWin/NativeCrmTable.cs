@@ -57,7 +57,7 @@ internal sealed class NativeCrmTable : Control
     /// Scale factor for the monitor, for example 1.5 at 144 DPI, which turns a 36-pixel row into 54
     /// pixels.
     /// </summary>
-    private float K => DeviceDpi / 96f;
+    private float K => this.ScreenDpi() / 96f;
     private int HeadH => (int)(34 * K);
     private int RowH => (int)((Two ? 48 : 36) * K);  // taller rows for two-line cells
     private int MenuW => (int)(40 * K);

@@ -56,7 +56,7 @@ internal sealed class NativeCrmView : UserControl
         Font = SystemFonts.MessageBoxFont!;
         // Scale from 96 DPI; at 144 DPI k is 1.5, so the status line is 36 pixels high with 18
         // pixels of left padding.
-        var k = DeviceDpi / 96f;
+        var k = this.ScreenDpi() / 96f;
         status.Height = (int)(24 * k);
         status.Padding = new Padding((int)(12 * k), 0, 0, 0);
 

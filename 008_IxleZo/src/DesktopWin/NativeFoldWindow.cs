@@ -86,6 +86,8 @@ sealed class NativeFoldWindow : Form {
     public int MemBefore;
     public Microsoft.Web.WebView2.Core.CoreWebView2? WebView;
     public Action<JsonObject>? OnDone;
+    /// <summary>The window ran and reported its result.</summary>
+    public bool WasOk => finished;
 
     public NativeFoldWindow(JsonNode o, long t0, Func<int> memMB) {
         this.t0 = t0; this.memMB = memMB;
@@ -98,7 +100,7 @@ sealed class NativeFoldWindow : Form {
         var work = Screen.FromPoint(Cursor.Position).WorkingArea;
         // At 144 DPI dpr is 1.5, so the wanted size is 2100×1350; on a 1920×1040 working area the
         // 85% cap gives 1632×884.
-        double dpr = DeviceDpi / 96.0;
+        double dpr = this.ScreenDpi() / 96.0;
         Size = new Size((int)Math.Min(1400 * dpr, work.Width * 0.85), (int)Math.Min(900 * dpr, work.Height * 0.85));
         StartPosition = FormStartPosition.CenterScreen;
         MinimumSize = new Size((int)(560 * dpr), (int)(380 * dpr));

@@ -88,7 +88,7 @@ sealed class NativeJobsTable : Control
     /// <summary>
     /// DPI scale for the legacy layout; at 144 DPI it is 1.5, so a 34 px row becomes 51 px.
     /// </summary>
-    float K => DeviceDpi / 96f;
+    float K => this.ScreenDpi() / 96f;
     /// Legacy header height; the look has no header.
     int HeadH => Look == null ? (int)(34 * K) : 0;
     /// <summary>

@@ -68,7 +68,7 @@ internal sealed class NativeJobsView : UserControl
         Font = SystemFonts.MessageBoxFont;
         // Layout sizes are written for 96 DPI and scaled; at 144 DPI d is 1.5, so the 118-pixel
         // header becomes 177.
-        float d = DeviceDpi / 96f;
+        float d = this.ScreenDpi() / 96f;
         top.Height = (int)(118 * d); top.Padding = new((int)(16 * d), (int)(10 * d), (int)(16 * d), (int)(6 * d));
         title.Font = new(Font.FontFamily, 18 * d, FontStyle.Bold, GraphicsUnit.Pixel);
         title.Location = new((int)(16 * d), (int)(10 * d)); stats.Location = new((int)(16 * d), (int)(42 * d));
@@ -145,7 +145,7 @@ internal sealed class NativeJobsView : UserControl
         // position.
         bool same = L != null && L.St == n.St;
         L = n; Table.L = n;
-        float d = DeviceDpi / 96f;
+        float d = this.ScreenDpi() / 96f;
         var look = NJLook.From(n.Look);
         Table.Look = look;
         // A hosted table owns its layout; the header and status line are hidden then.

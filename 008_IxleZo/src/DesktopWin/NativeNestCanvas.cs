@@ -114,7 +114,7 @@ sealed class NativeNestCanvas : Control
         NNPart me = d.Sheets[Sheet].Parts.FirstOrDefault(p => p.Me) ?? d.Sheets.SelectMany(s => s.Parts).FirstOrDefault(p => p.Me);
         PickMark = me != null ? me.Mark : null;
     }
-    double K { get { return DeviceDpi / 96.0; } }                // device px per CSS px
+    double K { get { return this.ScreenDpi() / 96.0; } }                // device px per CSS px
     /// <summary>
     /// Client size in CSS pixels, the unit that S and the NativeNestMath calls work in.
     /// </summary>

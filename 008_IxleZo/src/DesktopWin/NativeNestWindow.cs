@@ -100,7 +100,7 @@ sealed class NativeNestWindow : Form
         // The size follows the screen under the cursor; at 144 DPI, 1500 × 1.5 = 2250 is capped to
         // 90% of a 1920-wide work area, giving 1728.
         var work = Screen.FromPoint(Cursor.Position).WorkingArea;
-        var dpi = DeviceDpi / 96.0;
+        var dpi = this.ScreenDpi() / 96.0;
         Size = new Size((int)Math.Min(1500 * dpi, work.Width * 0.9), (int)Math.Min(980 * dpi, work.Height * 0.9));
         StartPosition = FormStartPosition.CenterScreen;
         MinimumSize = new Size((int)(640 * dpi), (int)(420 * dpi));

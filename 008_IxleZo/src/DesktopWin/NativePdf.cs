@@ -171,7 +171,7 @@ internal sealed class NativePdfDoc : IDisposable
                 // Rotation comes in quarter turns. The double modulo keeps it in 0 to 3 even when
                 // negative, and ×90 gives degrees: 3 becomes 270.
                 var pr = ((Pdfium.FPDFPage_GetRotation(p) % 4) + 4) % 4 * 90;
-                Pages.Add((v.X, v.Y, v.X + v.W, v.Y + v.H, pr));
+                Pages.Add((v.x, v.y, v.x + v.w, v.y + v.h, pr));
                 Pdfium.FPDF_ClosePage(p);
             }
             // A document with no pages is closed and its buffer freed before throwing, the same as
@@ -288,6 +288,50 @@ internal sealed class NativePdfDoc : IDisposable
             }
             finally { if (tp != IntPtr.Zero) Pdfium.FPDFText_ClosePage(tp); Pdfium.FPDF_ClosePage(page); }
         }
+    }
+
+    /// <summary>
+    /// The page's drawn lines as flat x1,y1,x2,y2 quads in the view units vs maps to; curves go
+    /// point to point. What the canvas snaps to.
+    /// </summary>
+    public double[] Segments(int p, double[] vs)
+    {
+        var f = new List<double>();
+        lock (PdfEngine.PdfiumLock)
+        {
+            if (closed) return null;
+            var page = Pdfium.FPDF_LoadPage(doc, p);
+            if (page == IntPtr.Zero) return null;
+            void Walk(Func<int, nint> get, int n, double[] M, int depth)
+            {
+                for (int i = 0; i < n && f.Count < 800000; i++)
+                {
+                    nint o = get(i);
+                    if (o == 0) continue;
+                    int t = Pdfium.FPDFPageObj_GetType(o);
+                    if (t != 2 && (t != 5 || depth >= 12)) continue;   // 2 = path, 5 = form
+                    Pdfium.FPDFPageObj_GetMatrix(o, out var fm);
+                    var C = NativePdfMath.Then(new double[] { fm.a, fm.b, fm.c, fm.d, fm.e, fm.f }, M);
+                    if (t == 5) { nint form = o; Walk(k => Pdfium.FPDFFormObj_GetObject(form, (uint)k), Pdfium.FPDFFormObj_CountObjects(o), C, depth + 1); continue; }
+                    Pdfium.FPDFPath_GetDrawMode(o, out int fill, out int stroke);
+                    if (fill == 0 && stroke == 0) continue;
+                    double[] first = null, last = null;
+                    for (int j = 0, ns = Pdfium.FPDFPath_CountSegments(o); j < ns; j++)
+                    {
+                        nint seg = Pdfium.FPDFPath_GetPathSegment(o, j);
+                        Pdfium.FPDFPathSegment_GetPoint(seg, out var x, out var y);
+                        var v = NativePdfMath.Apply(C, x, y);
+                        if (Pdfium.FPDFPathSegment_GetType(seg) == 2 || last == null) first = v;   // 2 = move
+                        else f.AddRange(new[] { last[0], last[1], v[0], v[1] });
+                        last = v;
+                        if (Pdfium.FPDFPathSegment_GetClose(seg) != 0 && first != null) { f.AddRange(new[] { v[0], v[1], first[0], first[1] }); last = first; }
+                    }
+                }
+            }
+            try { Walk(k => Pdfium.FPDFPage_GetObject(page, k), Pdfium.FPDFPage_CountObjects(page), vs, 0); }
+            finally { Pdfium.FPDF_ClosePage(page); }
+        }
+        return f.ToArray();
     }
 
     public void Dispose()

@@ -152,7 +152,7 @@ internal sealed partial class NativePdfCanvas : Control
         }
         else
         {
-            using (var tint = new SolidBrush(Color.FromArgb(18, Blue)))
+            using (var tint = new SolidBrush(System.Drawing.Color.FromArgb(18, Blue)))
             using (var thick = new Pen(Blue, 2f * k) { DashPattern = new float[] { 3, 1.5f } })
             {
                 g.FillRectangle(tint, (float)(b[0] - 4 * k), (float)(b[1] - 4 * k), (float)(b[2] - b[0] + 8 * k), (float)(b[3] - b[1] + 8 * k));
@@ -195,7 +195,7 @@ internal sealed partial class NativePdfCanvas : Control
         if (cur != null && Tool is "polyline" or "polygon" or "callbox" or "len" or "cal" or "ang" or "vol" or "poly" or "area" or "perim")
         {
             var p0 = dpts[^1];
-            using (var halo = new Pen(Color.FromArgb(204, 255, 255, 255), 4f * k) { StartCap = LineCap.Round, EndCap = LineCap.Round })
+            using (var halo = new Pen(System.Drawing.Color.FromArgb(204, 255, 255, 255), 4f * k) { StartCap = LineCap.Round, EndCap = LineCap.Round })
             {
                 g.DrawLine(halo, Pt(p0), Pt(cur));
             }
@@ -212,9 +212,9 @@ internal sealed partial class NativePdfCanvas : Control
             // The preview panel is 90k by 24k. Its left edge sits at the cursor and it is centred
             // on the cursor vertically, drawn translucent with a dashed border.
             var (lx, ly) = (cur[0], cur[1]);
-            using var line = MakePen(Col(Color), LineW);
+            using var line = MakePen(Col(Color), LineW, null, true);
             g.DrawLine(line, Pt(dpts[0]), Pt(cur));
-            using var panel = new SolidBrush(Color.FromArgb(178, 255, 255, 255));
+            using var panel = new SolidBrush(System.Drawing.Color.FromArgb(178, 255, 255, 255));
             using var border = new Pen(Col(Color), 1f * k) { DashPattern = new float[] { 4, 3 } };
             g.FillRectangle(panel, (float)lx, (float)(ly - 12 * k), 90 * k, 24 * k);
             g.DrawRectangle(border, (float)lx, (float)(ly - 12 * k), 90 * k, 24 * k);

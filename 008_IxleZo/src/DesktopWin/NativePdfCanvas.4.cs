@@ -204,7 +204,7 @@ namespace DesktopWin
                 snapGen++;
                 // The seen-table is kept between queries and told apart by
                 // generation; it is only cleared when the counter runs out.
-                if (snapGen == int.MaxValue) { Array.Clear(snapSeen); snapGen = 1; }
+                if (snapGen == int.MaxValue) { Array.Clear(snapSeen, 0, snapSeen.Length); snapGen = 1; }
                 var hit = NativePdfEdit.SnapNear(snapF, snapMeta, snapStart, snapEnt, snapSeen, snapGen,
                     v[0], v[1], reach, 20000);
                 double[] pt = NativePdfEdit.SnapAt(hit, v[0], v[1], reach);
@@ -503,7 +503,7 @@ namespace DesktopWin
                 var eg = EdgeAt(own, at);
                 if (eg?.kind == "seg")
                 {
-                    edge = (own, "seg", eg.Value.a, eg.Value.b, null, own.Pts.Select(q => (double[])q.Clone()).ToList(), p, (false, true));
+                    edge = (own, "seg", eg.Value.a, eg.Value.b, null, own.Pts.Select(q => (double[])q.Clone()).ToList(), p, false, true);
                     Capture = true;
                     return;
                 }
@@ -526,7 +526,7 @@ namespace DesktopWin
                 if (grab != null)
                 {
                     edge = (own, grab.Value.kind, grab.Value.a, grab.Value.b, grab.Value.dir,
-                        own.Pts.Select(q => (double[])q.Clone()).ToList(), p, (false, shift));
+                        own.Pts.Select(q => (double[])q.Clone()).ToList(), p, false, shift);
                     Capture = true;
                     return;
                 }

@@ -117,7 +117,7 @@ sealed partial class NativePdfCanvas : Control
         if (hit is not null)
         {
             // Picking an unselected markup replaces the selection with it and its group.
-            if (!Sels.Contains(hit)) { Sels.Clear(); Sels.AddRange(WithGroup(hit)); Picked?.Invoke(); }
+            if (!Sels.Contains(hit)) { Sels.Clear(); Sels.AddRange(WithGroup(hit, false)); Picked?.Invoke(); }
             if (hit.K is "poly" or "polyline")
             {
                 // The vertex nearer the point is the one the line goes on from, so the next line starts where this one stopped and the corners meet.

@@ -46,7 +46,7 @@ namespace DesktopWin {
                 tb.TextAlign = HorizontalAlignment.Center;
                 tb.PlaceholderText = "the length";
                 tb.ForeColor = System.Drawing.Color.FromArgb(22, 32, 26);
-                tb.Font = NativePdfFonts.Font(600, 14 * DeviceDpi / 96d);
+                tb.Font = NativePdfFonts.Font(600, 14 * this.ScreenDpi() / 96d);
             }
             // The text held before editing is kept so FinishEdit can skip edits that changed
             // nothing.

@@ -187,7 +187,7 @@ internal sealed class NativePdfWindow : Form
         AutoScaleMode = AutoScaleMode.Dpi;
         Font = SystemFonts.MessageBoxFont!;
         var wa = Screen.FromPoint(Cursor.Position).WorkingArea;
-        double dpi = DeviceDpi / 96.0;
+        double dpi = this.ScreenDpi() / 96.0;
         Size = new Size((int)Math.Min(1500 * dpi, wa.Width * 0.9),
                         (int)Math.Min(980 * dpi, wa.Height * 0.9));
         StartPosition = FormStartPosition.CenterScreen;
@@ -1047,7 +1047,7 @@ internal sealed class NativePdfWindow : Form
         // Width is 420 logical pixels scaled by DPI. Docking runs from the back of the z-order to
         // the front, so bringing the canvas to the front last lets it fill what the bars and panel
         // leave.
-        panels4 = new TabControl { Dock = DockStyle.Right, Width = (int)(420 * DeviceDpi / 96.0), Visible = false };
+        panels4 = new TabControl { Dock = DockStyle.Right, Width = (int)(420 * this.ScreenDpi() / 96.0), Visible = false };
         panels4.TabPages.Add(ListTab4());
         panels4.TabPages.Add(MeasTab4());
         panels4.TabPages.Add(LayerTab4());

@@ -54,7 +54,7 @@ sealed class NativeProdView : UserControl
         DoubleBuffered = true;
         Font = SystemFonts.MessageBoxFont!;
         // Scale from 96 DPI; at 144 DPI k is 1.5, so the title font becomes 30 pixels.
-        float k = DeviceDpi / 96f;
+        float k = this.ScreenDpi() / 96f;
         title.Font = new Font(Font.FontFamily, 20 * k, FontStyle.Bold, GraphicsUnit.Pixel);
         title.Height = (int)(34 * k); title.Padding = new Padding((int)(14 * k), (int)(6 * k), 0, 0);
         sub.Height = (int)(20 * k); sub.Padding = new Padding((int)(16 * k), 0, 0, 0);
@@ -88,7 +88,7 @@ sealed class NativeProdView : UserControl
         // The old scroll position is kept only when St is unchanged; see Filter(same) at the end.
         bool same = L != null && L.St == n.St;
         L = n; Canvas.L = n;
-        float k = DeviceDpi / 96f;
+        float k = this.ScreenDpi() / 96f;
         BackColor = n.Bg;
         foreach (Control c in new Control[] { title, sub, notes, bar, status }) c.BackColor = n.Bg;
         Canvas.BackColor = n.Bg;

@@ -57,7 +57,7 @@ internal sealed class NativeRepCanvas : Control
     /// <summary>
     /// DPI scale factor. At 144 DPI it is 1.5, so a 40-unit scroll step becomes 60 pixels.
     /// </summary>
-    private float K => (float)DeviceDpi / 96;
+    private float K => (float)this.ScreenDpi() / 96;
     private readonly VScrollBar vs = new() { Dock = DockStyle.Right };
     /// <summary>
     /// Laid-out block rectangles in unscrolled content coordinates; each one's B indexes D.Blocks.

@@ -49,7 +49,7 @@ internal sealed class NativeRepView : UserControl
         Font = SystemFonts.MessageBoxFont;
         // Scale factor for the pixel sizes below: at 144 DPI it is 1.5, so the top strip is 60 px
         // high.
-        float dpi = DeviceDpi / 96f;
+        float dpi = this.ScreenDpi() / 96f;
         top.Height = (int)(40 * dpi);
         top.Padding = new Padding((int)(16 * dpi), (int)(8 * dpi), (int)(16 * dpi), (int)(4 * dpi));
         search.Dock = DockStyle.Left;

@@ -100,7 +100,7 @@ internal sealed class NativeScaffWindow : Form
         var wa = Screen.FromPoint(Cursor.Position).WorkingArea;
         // k scales the design sizes by DPI: at 144 DPI k is 1.5, so the window asks for 2100 by
         // 1350, capped at 85% of the working area of the screen under the cursor.
-        double k = DeviceDpi / 96.0;
+        double k = this.ScreenDpi() / 96.0;
         Size = new Size((int)Math.Min(1400 * k, wa.Width * 0.85), (int)Math.Min(900 * k, wa.Height * 0.85));
         StartPosition = FormStartPosition.CenterScreen;
         MinimumSize = new Size((int)(560 * k), (int)(380 * k));

@@ -142,7 +142,7 @@ sealed class NativeTubeWindow : WF.Form
         // of that screen's working area. For example, at 144 dpi the scale is 1.5, so a width of
         // 2100 on a 1920-wide area is cut to 1632.
         var sc = WF.Screen.FromPoint(WF.Cursor.Position).WorkingArea;
-        double dpi = DeviceDpi / 96.0;
+        double dpi = this.ScreenDpi() / 96.0;
         Size = new((int)Math.Min(1400 * dpi, sc.Width * 0.85),
                    (int)Math.Min(900 * dpi, sc.Height * 0.85));
         StartPosition = WF.FormStartPosition.CenterScreen;
@@ -432,7 +432,7 @@ sealed class NativeTubeWindow : WF.Form
         var e = part.Edit;
         foreach (var it in editItems) it.Visible = e != null;
         // Wider while editing, to hold the fields.
-        side.Width = e != null ? (int)(330 * DeviceDpi / 96.0) : (int)(300 * DeviceDpi / 96.0);
+        side.Width = e != null ? (int)(330 * this.ScreenDpi() / 96.0) : (int)(300 * this.ScreenDpi() / 96.0);
         editHost.Visible = checksList.Visible = e != null;
         if (e == null) { flat.Edit = null; return; }
         flat.Edit = e;

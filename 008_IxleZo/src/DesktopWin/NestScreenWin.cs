@@ -191,7 +191,7 @@ public sealed class NestScreenWin : NKScreen
         // A missing meta becomes an empty object, so NativeNestData is always built from an
         // object.
         var meta = set["meta"] as JsonObject ?? new JsonObject();
-        var d = new NativeNestData(meta);
+        var d = new NativeNestData(meta, 0);
         foreach (var s in NK.A(set["sheets"])) d.AddSheet(s);
         // The canvas events are wired only here, once per canvas; later loads just swap its data
         // with SetData.
@@ -248,7 +248,7 @@ public sealed class NestScreenWin : NKScreen
         if (nset != null && canvas != null)
         {
             var meta = nset["meta"] as JsonObject ?? new JsonObject();
-            var d = new NativeNestData(meta);
+            var d = new NativeNestData(meta, 0);
             foreach (var s in NK.A(nset["sheets"])) d.AddSheet(s);
             canvas.SetData(d);
         }
@@ -1003,8 +1003,11 @@ public sealed class NestScreenWin : NKScreen
             return cr.Bottom + 12 * Px;
         }
 
-        // Draws a label left and a value right-aligned in one row; it reads row, rowV and rh,
-        // which are set further down, so it may only be called after them.
+        var row = St("row");
+        var rowV = St("rowV");
+        float rh = Math.Max(row.H, 30) * Px;
+        // Draws a label left and a value right-aligned in one row, in the row and rowV styles and
+        // rh high.
         void RowLine(string a, string b, float ry)
         {
             NK.T(g, a, row, Px, cx0, ry + (rh - NK.LineH(row, Px)) / 2, cw0 / 2);
@@ -1027,9 +1030,6 @@ public sealed class NestScreenWin : NKScreen
         // Holes
         bool prims = p["prims"] is JsonArray;
         var holesA = NK.A(p["holes"]);
-        var row = St("row");
-        var rowV = St("rowV");
-        float rh = Math.Max(row.H, 30) * Px;
         // A plate with prims shows one summary row; otherwise one row per hole plus the holes text
         // field.
         int nRows = prims ? 1 : holesA.Count;

@@ -29,10 +29,10 @@ internal sealed class N3Tag : Control
     /// Builds a new Font on every access, so each caller must dispose it; 12.5 px at 96 DPI becomes
     /// 18.75 px at 144.
     /// </summary>
-    private Font Fnt => new("Segoe UI", (float)((Small ? 12.0 : 12.5) * DeviceDpi / 96.0), FontStyle.Bold, GraphicsUnit.Pixel);
+    private Font Fnt => new("Segoe UI", (float)((Small ? 12.0 : 12.5) * this.ScreenDpi() / 96.0), FontStyle.Bold, GraphicsUnit.Pixel);
     public void Put(string text, Point at, bool above, Func<Point, Color> bgAt)
     {
-        double k = DeviceDpi / 96.0; using var f = Fnt;
+        double k = this.ScreenDpi() / 96.0; using var f = Fnt;
         var sz = TextRenderer.MeasureText(text, f, Size.Empty, TextFormatFlags.NoPadding); int w = sz.Width + (int)((Small ? 16 : 16) * k), h = (int)((Small ? 23 : 22) * k);
         // With above, the tag is centred on the anchor and raised 26 scaled pixels; otherwise the
         // anchor is its top-left corner.
@@ -51,7 +51,7 @@ internal sealed class N3Tag : Control
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics; g.Clear(under); g.SmoothingMode = SmoothingMode.AntiAlias;
-        double k = DeviceDpi / 96.0; float rad = (float)((Small ? 6.0 : 7.0) * k);
+        double k = this.ScreenDpi() / 96.0; float rad = (float)((Small ? 6.0 : 7.0) * k);
         using var path = new GraphicsPath(); var rc = new RectangleF(0, 0, Width - 1, Height - 1);
         path.AddArc(rc.X, rc.Y, 2 * rad, 2 * rad, 180, 90);
         path.AddArc(rc.Right - 2 * rad, rc.Y, 2 * rad, 2 * rad, 270, 90);
@@ -83,7 +83,7 @@ internal sealed class N3CubeCtl : Control
     /// <summary>
     /// Never below 1, so on low DPI the cube keeps its base size.
     /// </summary>
-    private double K => Math.Max(1.0, DeviceDpi / 96.0);              // scale up for HiDPI
+    private double K => Math.Max(1.0, this.ScreenDpi() / 96.0);              // scale up for HiDPI
     /// <summary>
     /// Turns pixels into the cube's unscaled drawing units, undoing the scale and the (8,4)
     /// translate in OnPaint; with K=1.5, pixel (12,12) becomes (0,4).

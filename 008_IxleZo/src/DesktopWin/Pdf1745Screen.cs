@@ -38,6 +38,23 @@ namespace DesktopWin
 
         public Pdf1745Screen(Pdf1745Model m) { M = m; Dark = m.Dark; }
 
+        /// Raised when the screen can't paint this sheet; the host hands back to the web screen.
+        public event Action<Exception> Failed;
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            try { base.OnPaint(e); }
+            catch (Exception ex) { Failed?.Invoke(ex); }
+        }
+
+        /// The screen's own drawing, toolbars and drawing together, at w by h.
+        internal Bitmap Shot(int w, int h)
+        {
+            if (Width != w || Height != h) Size = new Size(w, h);
+            var b = new Bitmap(w, h);
+            DrawToBitmap(b, new Rectangle(0, 0, w, h));
+            return b;
+        }
+
         private DTStyle St(string k) => PdfTheme1745.Cur(M.Dark).St("pdf." + k);
         private RectangleF? At(string id) =>
             PdfTheme1745.At(M.Dark).TryGetValue(id, out var a) ? a : (RectangleF?)null;

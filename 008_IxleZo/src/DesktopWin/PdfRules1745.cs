@@ -53,6 +53,7 @@ public sealed class PdfPool
         if (exe == null) return null;
         ProcessStartInfo si = new(exe) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, CreateNoWindow = true };
         si.ArgumentList.Add("--pdf-worker"); si.ArgumentList.Add(cache);
+        SelfStart.Fix(si, SelfStart.Exe);
         try { Process p = Process.Start(si); return p == null ? null : new() { P = p }; }
         catch { return null; }
     }

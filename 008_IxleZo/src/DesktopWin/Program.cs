@@ -80,6 +80,7 @@ static class Program
 
         // One window per user. A second launch hands its files to the first and steps back.
         var only = new Mutex(true, @"Local\" + ed.Name.Replace(" ", "") + "-desktop", out var first);
+        if (first && !OneWindow.Take(Path.Combine(dataDir, "desktop.lock"))) first = false;
         // The mutex name drops the spaces from the edition name, so "Driven Takeoff" gives
         // Local\DrivenTakeoff-desktop. first is true only for the launch that created the mutex
         // and so holds it.
@@ -102,7 +103,7 @@ static class Program
             if (Updater.CheckLastUpdate(dataDir, ver, ed.Name, appDir))
             {
                 try { only.ReleaseMutex(); } catch { }   // hand the one-window lock to the installer
-                Updater.RunPendingInstall(debug: false);
+                Updater.RunPendingInstall(quiet: false);
                 return;
             }
             Native state;
@@ -123,8 +124,8 @@ static class Program
             {
                 // With Off1745 set, the lock is released before the installer starts; otherwise
                 // the installer runs first and the lock is released after it returns.
-                if (Updater.Off1745) { try { only.ReleaseMutex(); } catch { } Updater.RunPendingInstall(debug: true); }
-                else { Updater.RunPendingInstall(debug: true); try { only.ReleaseMutex(); } catch { } }
+                if (Updater.Off1745) { try { only.ReleaseMutex(); } catch { } Updater.RunPendingInstall(quiet: true); }
+                else { Updater.RunPendingInstall(quiet: true); try { only.ReleaseMutex(); } catch { } }
             }
         }
         finally { only.Dispose(); }
@@ -154,7 +155,7 @@ static class Program
             if (k?.GetValue("InstallLocation") is not string dir || string.IsNullOrEmpty(dir)) return false;
             if (Norm(dir) == Norm(exeDir)) return false;          // this IS the installed one
             // Start the installed exe only when both copies carry a VERSION and the installed one is newer.
-            var target = Path.Combine(dir, Path.GetFileName(Environment.ProcessPath ?? "IxleZo.exe"));
+            var target = Path.Combine(dir, Path.GetFileName(SelfStart.Exe));
             var inner = Path.Combine(dir, "app", "VERSION");
             var mine = Path.Combine(appDir, "VERSION");
             // All three files must exist: the installed exe under this process's own file name,
@@ -167,6 +168,7 @@ static class Program
             // ArgumentList passes each argument unchanged, so a path with spaces arrives as one
             // argument.
             foreach (var a in args) si.ArgumentList.Add(a);
+            SelfStart.Fix(si, target);
             Process.Start(si);
             return true;
         }

@@ -64,7 +64,7 @@ internal sealed class SCSheetView : Control
     /// <summary>
     /// The scale never drops below 1, even at DPI settings under 96.
     /// </summary>
-    private double Dpi => Math.Max(1, DeviceDpi / 96.0);
+    private double Dpi => Math.Max(1, this.ScreenDpi() / 96.0);
     /// <summary>
     /// An out-of-range sheet index yields null, and paint then shows only the blank page.
     /// </summary>

@@ -320,11 +320,9 @@ private async void Check(bool manual = false) {
                 // The signature file holds base64 text; Trim drops a trailing newline before
                 // decoding.
                 sig = Convert.FromBase64String((await http.GetStringAsync(new Uri(feed!, "latest.json.sig"))).Trim());
-                using var ec = ECDsa.Create();
-                ec.ImportFromPem(keyPem);
                 // ECDSA over SHA-256 with a DER-encoded signature; a key that fails to import
                 // throws and ends in the catch below.
-                if (!ec.VerifyData(man, sig, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)) { if (manual) Say("The update list could not be verified, so nothing was installed. This computer has " + current + "."); return; }
+                if (!EcP256.Verify(keyPem!, man, sig)) { if (manual) Say("The update list could not be verified, so nothing was installed. This computer has " + current + "."); return; }
                 using var doc = JsonDocument.Parse(man);
                 var l = doc.RootElement;
                 var v = l.GetProperty("version").GetString();
@@ -347,6 +345,7 @@ private async void Check(bool manual = false) {
                 // folder, the name Installing looks for.
                 var path = Path.Combine(Path.GetTempPath(), name.Replace(' ', '-') + "-update-" + v + ".exe");
                 await File.WriteAllBytesAsync(path, data);
+                Runnable.Mark(path);
                 var notes = l.TryGetProperty("notes", out var n) ? n.GetString() ?? "" : "";
                 // Everything inside runs on the form's thread; answering No leaves the file on
                 // disk with no marker, so the next check downloads it again.

@@ -124,7 +124,7 @@ internal static class N3Math
         (f, r, u) = cam.Frame;
         V3 lo = scene.Lo, hi = scene.Hi;
         float[] gp = scene.Grid;
-        for (int i = 0; i + 2 < gp.Length; i += 3) { var p = new V3(gp[i], gp[i + 1], gp[i + 2]); lo = V3.Min(lo, p); hi = V3.Max(hi, p); }
+        for (int i = 0; i + 2 < gp.Length; i += 3) { var gv = new V3(gp[i], gp[i + 1], gp[i + 2]); lo = V3.Min(lo, gv); hi = V3.Max(hi, gv); }
         // When the combined box of scene and grid is not finite, a fixed box is used so that near
         // and far stay finite.
         if (!double.IsFinite(lo.X)) { lo = new(-300, -300, 0); hi = new(300, 300, 300); }

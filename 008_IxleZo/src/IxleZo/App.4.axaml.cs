@@ -1,20 +1,16 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
-using Avalonia.Controls.DataGridLocalization;
 using Avalonia.Controls.Primitives;
 using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using Avalonia.ReactiveUI;
 using IxleZo.Models;
-using IxleZo.Models.Exceptions;
 using IxleZo.ViewModels;
 using IxleZo.Views;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using NLog;
-using ProjNET.IO.CoordinateSystems;
 using Mapsui;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -62,7 +58,7 @@ namespace IxleZo
             // foreground instead of failing.
             if (this.TryFindResource("LableColorBrush", out var labelResource) && labelResource is IBrush labelBrush)
                 label.Foreground = labelBrush;
-            label.Bind(TextBlock.TextProperty, new Binding("CustomField.NameRus", BindingMode.OneWay));
+            label.Bind(TextBlock.TextProperty, new Binding("CustomField.NameRus") { Mode = BindingMode.OneWay });
             header.Children.Add(label);
 
             var requiredMark = new TextBlock

@@ -4,17 +4,13 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using IxleZo.Views;
 using Microsoft.Extensions.Logging;
-using IxleZo.Entities;
-using IxleZo.Commands;
 using IxleZo.ViewModels;
 using Avalonia.Markup.Xaml.Templates;
-using IxleZo.Controls.EditableText;
 using Avalonia.Layout;
 using IxleZo.Controls.Combobox;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using ComboBox = IxleZo.Controls.Combobox.Combobox;
 using Combobox = IxleZo.Controls.Combobox.Combobox;
-using IxleZo.Common;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
@@ -24,11 +20,6 @@ namespace IxleZo;
 
 public partial class App : Application
 {
-    public override void Initialize()
-    {
-        AvaloniaXamlLoader.Load(this);        
-    }
-
     /// <summary>
     /// Two-row grid shared by every custom-field piece: row 0 holds the label and required star,
     /// row 1 is left for the editor the caller adds.

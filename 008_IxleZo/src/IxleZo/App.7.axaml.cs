@@ -5,16 +5,9 @@ using Avalonia.Data.Core.Plugins;
 using Avalonia.Markup.Xaml;
 using IxleZo.ViewModels;
 using IxleZo.Services;
-using DesktopCoreLib.Localization;
-using DesktopCoreLib.Settings;
 using Avalonia.Controls;
 using DynamicData;
-using IxleZo.Contracts;
 using Microsoft.Extensions.Logging;
-using DesktopCoreLib;
-using DesktopCoreLib.Pages;
-using Splat;
-using CerebellumRestLib;
 using SkiaSharp;
 using Avalonia.Platform;
 using Avalonia.Media.Imaging;
@@ -22,7 +15,6 @@ using Avalonia.Controls.Primitives;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using MsBox.Avalonia;
-using DesktopCoreLib.Exceptions;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
@@ -32,23 +24,6 @@ namespace IxleZo
 {
     public partial class App : Application
     {
-        public override void Initialize()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        public override void OnFrameworkInitializationCompleted()
-        {
-            if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-            {
-                // Both statics must be set before Avalonia starts; if the window is null the
-                // following DataContext assignment throws.
-                desktop.MainWindow = Program.mainWindow;
-                desktop.MainWindow.DataContext = Program.mainWindowViewModel;
-            }
-            base.OnFrameworkInitializationCompleted();
-        }
-
         /// <summary>
         /// Builds one bordered group whose delete button sits over the subfield list; the group's
         /// own DataContext is the group item, while commands and flags come from the list's view

@@ -26,7 +26,6 @@ using Avalonia.Media.Immutable;
 
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using Avalonia.ReactiveUI;
 
 using Avalonia.Threading;
 
@@ -35,10 +34,7 @@ using CerebellumRestLib;
 using CerebellumRestLib.WS;
 
 using DesktopCoreLib;
-using DesktopCoreLib.Configuration;
 
-using DesktopCoreLib.Logging;
-using DesktopCoreLib.Model.Log;
 
 using Mapsui;
 
@@ -46,7 +42,6 @@ using Mapsui.Layers;
 using Microsoft.Extensions.Logging;
 
  
-using PluginBase.Model;
 
  
 namespace IxleZo
@@ -84,7 +79,7 @@ namespace IxleZo
                 Grid.SetRow(countText, 0);
                 grid.Children.Add(countText);
                 countText.Foreground = new StaticResourceExtension("LableColorBrush").ProvideValue(serviceProvider) as IBrush;
-                countText.Bind(TextBlock.TextProperty, new Binding("CountStatText", BindingMode.OneWay));
+                countText.Bind(TextBlock.TextProperty, new Binding("CountStatText") { Mode = BindingMode.OneWay });
 
                 var filesBox = new ListBox
                 {
@@ -165,8 +160,9 @@ namespace IxleZo
             /// </summary>
             private static Binding CreateLocalizedBinding(object localization, string key)
             {
-                return new Binding($"[{key}]", BindingMode.OneWay)
+                return new Binding($"[{key}]")
                 {
+                    Mode = BindingMode.OneWay,
                     Source = localization
                 };
             }

@@ -1,6 +1,6 @@
 using IxleZo.ViewModels;
 using IxleZo.Views;
-using DesktopCoreLib;
+using IxleZo.Converters;
 using System;
 using System.Collections.Generic;
 using Avalonia;

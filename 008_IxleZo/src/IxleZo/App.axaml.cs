@@ -35,6 +35,7 @@ public partial class App : Application
         _httpUserAgetn = $"{assemblyName.Name}/{assemblyName.Version}";
         // A blank or whitespace SelectedCulture leaves the system UI culture in place.
         SetupUICulture();
+        ReactiveUI.RxApp.MainThreadScheduler = Tools.AvaloniaScheduler.Instance;
         InitializeServices();
         amy(this);
         BrandProperties = _serviceProvider.GetService<IBrandProperties>();
@@ -58,7 +59,7 @@ public partial class App : Application
         // A main window and view model are created only under the classic desktop lifetime.
         if (lifetime is IClassicDesktopStyleApplicationLifetime desktop)
         {
-            var mainWindowVM = new MainWindowVM(_serviceProvider);
+            var mainWindowVM = _serviceProvider.GetRequiredService<MainWindowVM>();
             desktop.MainWindow = new MainWindow()
             {
                 DataContext = mainWindowVM

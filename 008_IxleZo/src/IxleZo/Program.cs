@@ -1,17 +1,8 @@
 using Avalonia;
 using Avalonia.Dialogs;
-using IxleZo.Services;
 using IxleZo.ViewModels;
 using IxleZo.Views;
-using DesktopCoreLib;
-using DesktopCoreLib.Localization;
-using DesktopCoreLib.Pages;
-using DesktopCoreLib.Settings;
 using DynamicData;
-using LogServiceLib;
-using LogServiceLib.Contracts;
-using LogServiceLib.Logger;
-using LogServiceLib.Providers;
 using Mapsui;
 using Mapsui.Limiting;
 using Mapsui.Logging;
@@ -29,9 +20,6 @@ namespace IxleZo
 {
     public partial class Program
     {
-        internal static MainWindow? mainWindow;
-        internal static MainWindowViewModel? mainWindowViewModel;
-
         enum MessageBoxStyle
         {
             OK = 0x00000000,
@@ -72,7 +60,9 @@ namespace IxleZo
             }
             catch (Exception ex)
             {
-                ShowCriticalErrorMessageBox(ex.Message);
+                Console.Error.WriteLine(ex);
+                if (OperatingSystem.IsWindows())
+                    ShowCriticalErrorMessageBox(ex.Message);
                 // Exit code 1 tells the caller that start-up failed; it runs only after the user
                 // closes the message box.
                 Environment.Exit(1);
@@ -80,22 +70,11 @@ namespace IxleZo
         }
 
 
-        private static void InitLogger()
-        {
-            ServiceCellebellumNETLogger.Init();
-            ServiceCellebellumNETLogger.l().InfoFormat($"Запуск {Global.AppName}");
-        }
-
-
-        private static void InitLocalization()
-        {
-            LocalizationManager.Init(new LocalstaionStorageFolders()
-            {
-                AbsolutePathCommon = Const.LOCALIZATION_COMMON_FOLDER_ABSOLUTE_PATH,
-                RelativePathModules = Const.LOCALIZATION_FOLDER_RELATIVE_PATH
-            });
-        }
-
+#if DEBUG
+        private static bool IsDebug => true;
+#else
+        private static bool IsDebug => false;
+#endif
 
         // Avalonia configuration, don't remove; also used by visual designer.
         private static AppBuilder BuildAvaloniaApp()
@@ -112,7 +91,7 @@ namespace IxleZo
             {
                 return AppBuilder.Configure<App>()
                     .UsePlatformDetect()
-                    .With(new Win32PlatformOptions { RenderingMode = new[] { Avalonia.Win32.Win32RenderingMode.AngleEgl } })
+                    .With(new Win32PlatformOptions { RenderingMode = new[] { Win32RenderingMode.AngleEgl } })
                     .With(new X11PlatformOptions { RenderingMode = new[] { X11RenderingMode.Glx, X11RenderingMode.Egl } })
                     .With(new MacOSPlatformOptions { ShowInDock = true, DisableDefaultApplicationMenuItems = true, DisableNativeMenus = false, DisableSetProcessName = true })
                     .LogToTrace();

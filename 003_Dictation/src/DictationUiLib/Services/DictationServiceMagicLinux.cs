@@ -20,12 +20,12 @@ internal static class DictationServiceMagicLinux
 
         WhisperModelCatalog.SyncResolvedModel(settings);
 
-        IDictationCapture capture = new PulseAudioCapture(settings.MicrophoneDeviceId);
+        IAudioCapture capture = new PulseAudioCapture(settings.MicrophoneDeviceId);
 
         var repository = WhisperGgmlModelRepository.CreateDefault();
         var modelPath = repository.ResolveModelPath(settings.WhisperModel);
         DictationUiLog.Info($"Dictation UI: Linux backend modelPath={modelPath}");
-        ISpeechToTextEngine speech = new WhisperSpeechToText(new WhisperSpeechToTextOptions
+        ISpeechToText speech = new WhisperSpeechToText(new WhisperSpeechToTextOptions
         {
             ModelPath = modelPath,
             LanguageHint = WhisperModelCatalog.ResolveWhisperLanguageHint(settings.BaseLanguage)

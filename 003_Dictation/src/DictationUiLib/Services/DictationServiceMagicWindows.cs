@@ -20,12 +20,12 @@ internal static class DictationServiceMagicWindows
 
         WhisperModelCatalog.SyncResolvedModel(settings);
 
-        IDictationCapture capture = new WasapiAudioCapture(settings.MicrophoneDeviceId);
+        IAudioCapture capture = new WasapiAudioCapture(settings.MicrophoneDeviceId);
 
         var repository = WhisperGgmlModelRepository.CreateDefault();
         var modelPath = repository.ResolveModelPath(settings.WhisperModel);
         DictationUiLog.Info($"Dictation UI: Windows backend modelPath={modelPath}");
-        ISpeechToTextEngine speech = new WhisperSpeechToText(new WhisperSpeechToTextOptions
+        ISpeechToText speech = new WhisperSpeechToText(new WhisperSpeechToTextOptions
         {
             ModelPath = modelPath,
             LanguageHint = WhisperModelCatalog.ResolveWhisperLanguageHint(settings.BaseLanguage)

@@ -10,6 +10,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.Platform;
 
 namespace DictationUiLib.Views;
 
@@ -17,6 +18,7 @@ internal sealed class ListeningIndicatorWindow : Window
 {
     private const double BaseHeight = 140;
     private const double BarHeight = 7;
+    private const string IconFontFile = "avares://IxleZo/Assets/Icons/Fonts/HugeIcons/hgi-stroke-rounded.ttf";
     private readonly TextBlock _titleText;
     private readonly TextBlock _hintText;
     private readonly Border _levelTrack;
@@ -51,8 +53,11 @@ internal sealed class ListeningIndicatorWindow : Window
         var icon = new TextBlock
         {
             Text = char.ConvertFromUtf32(0xF211C),
-            FontFamily = new FontFamily(
-                "avares://IxleZo/Assets/Icons/Fonts/HugeIcons/hgi-stroke-rounded.ttf#Hugeicons Stroke Rounded"),
+            // The icon font ships with the app (assembly IxleZo). Avalonia throws when a font family
+            // cannot be made, so without the file the default font keeps the overlay opening.
+            FontFamily = AssetLoader.Exists(new Uri(IconFontFile))
+                ? new FontFamily(IconFontFile + "#Hugeicons Stroke Rounded")
+                : FontFamily.Default,
             FontSize = 22,
             Foreground = Brushes.White,
             VerticalAlignment = VerticalAlignment.Center,

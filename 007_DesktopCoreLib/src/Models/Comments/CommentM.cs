@@ -48,7 +48,7 @@ namespace DesktopCoreLib.Models.Comments
                     .Replace("</li>", "\n")
                     .Replace("<b>", "")
                     .Replace("</b>", "");
-                commentText = commentText.StripHTML().TrimEnd('\n');
+                commentText = StrConverters.StripHTML(commentText).TrimEnd('\n');
 
                 // When the comment records a new stage, every line containing that stage name is
                 // dropped, e.g. 'Stage: Done\nChecked' with new stage 'Done' leaves 'Checked';

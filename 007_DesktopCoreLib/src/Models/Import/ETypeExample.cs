@@ -20,6 +20,15 @@ namespace DesktopCoreLib.Models.Import
         /// <summary>
         /// Пример по умолчанию
         /// </summary>
-        Default
+        Default,
+
+        // The names the export services use for the same rows.
+        Green = WithCoordinate,
+        Yellow = WithAddress,
+        Red = WithoutCoordinateAndUser,
+        CorrectFull = WithCoordinate,
+        CorrectRequired = WithAddress,
+        Empty = WithoutCoordinateAndUser,
+        AllEqual = Default
     }
 }

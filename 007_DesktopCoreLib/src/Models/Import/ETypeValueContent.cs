@@ -16,6 +16,11 @@ namespace DesktopCoreLib.Models.Import
         /// <summary>
         /// NULL значения
         /// </summary>
-        NullValue
+        NullValue,
+
+        // The names the export template service uses for the same variants.
+        Correct = Varint1,
+        Required = Varint2,
+        Empty = NullValue
     }
 }

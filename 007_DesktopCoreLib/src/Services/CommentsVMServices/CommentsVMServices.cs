@@ -111,7 +111,7 @@ namespace DesktopCoreLib.Services.CommentsVMServices
         /// The location comes from the task, not the file, and is null when the task has no
         /// geolocation. A download failure or an unsupported file type propagates as an exception.
         /// </summary>
-        public async Task<(IFileM fileResult, LocationPoint fileGeoLocation)> DownloadCommentFile(FileEntry fileEntry, IEnumerable<FileGroupM> fileGroups, ITaskM taskM)
+        public async Task<(IFileM file, LocationPoint location)> DownloadCommentFile(FileEntry fileEntry, IEnumerable<FileGroupM> fileGroups, ITaskM taskM)
         {
             _cerebellumConfigurationProvider.GetCerebellumConfigSynchronously();
 

@@ -5,8 +5,6 @@ using DesktopCoreLib.Models.Files;
 using DesktopCoreLib.Models.Geo;
 using CerebellumRestLib.Models.JSON.Entities;
 using DesktopCoreLib.Models.TaskModels;
-using CerebellumRestLib.WS.Models;
-using CerebellumRestLib.Models.JSON.Entities.Files;
 
 namespace DesktopCoreLib.Services.CommentsVMServices
 {
@@ -17,7 +15,7 @@ namespace DesktopCoreLib.Services.CommentsVMServices
         /// </summary>
         Task LoadComments(IList<CommentM> commentsList, int taskId);
 
-        CommentM GetCommentM(Comment comment);
+        CommentM GetCommentM(CerebellumRestLib.WS.Models.Comment comment);
 
         /// <summary>
         /// Overload for the REST entity Comment, while the one above takes

@@ -16,7 +16,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CerebellumRestLib.Models.Enums;
 using CerebellumRestLib.Queries.Providers.Abstract;
-using CerebellumRestLib.WS.Helpers;
 using DesktopCoreLib.Services.FileService.Models;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

@@ -15,7 +15,7 @@ namespace DesktopCoreLib.Services.FilterDateServices
         /// <summary>
         /// Unknown keywords, including null, fall back to today.
         /// </summary>
-        public (DateTime? date_from, DateTime? date_to) GetFilterDates(string dateType)
+        public (DateTime? beginDate, DateTime? endDate) GetFilterDates(string dateType)
         {
             switch (dateType)
             {

@@ -79,7 +79,8 @@ namespace DesktopCoreLib.Services.LocalizationService
                 {
                     return backResource.Value;
                 }
-                else if (_resourseLocalizationValues.TryGetValue(resourceName, out string value)
+                else if (_resourseLocalizationValues != null
+                         && _resourseLocalizationValues.TryGetValue(resourceName, out string value)
                          && !string.IsNullOrWhiteSpace(value))
                 {
                     return value;

@@ -10,8 +10,6 @@ using CerebellumRestLib.Queries.Providers.Abstract;
 using CerebellumRestLib.Queries.Services.Abstract;
 using IxleZo.Controls.BatchEdit.ViewModels;
 using IxleZo.Controls.BatchEdit.Views;
-using IxleZo.DataWriters;
-using IxleZo.Domain.TaskEdit.Models;
 using IxleZo.Extensions;
 using IxleZo.Fabrics.CustomFieldValueModelFabric;
 using IxleZo.Fabrics.ProgressBarServiceFabric;
@@ -19,25 +17,18 @@ using IxleZo.Fabrics.TaskEditVMFabric;
 using IxleZo.Fabrics.TaskModelFabric;
 using IxleZo.Fabrics.TimerServiceFabric;
 using IxleZo.Models;
-using IxleZo.Models.DisplayModel;
-using IxleZo.Models.DisplayModel.Base;
 using IxleZo.Models.Enums;
-using IxleZo.Models.Extensions;
 using IxleZo.Models.Settings;
 using IxleZo.Models.TaskModels;
 using IxleZo.Models.TaskModels.Filter;
 using IxleZo.Schedules.ViewModels;
 using IxleZo.Schedules.Views;
-using IxleZo.Services.CerebellumClients;
 using IxleZo.Services.DialogOpenService;
 using IxleZo.Services.ExportFiles;
 using IxleZo.Services.ExportToExcelService;
 using IxleZo.Services.ProgressBarService.ModelViews;
 using IxleZo.Services.SettingsManagerService;
 using IxleZo.Services.TaskCreationFabric;
-using IxleZo.Services.ThemeChangeService;
-using IxleZo.Services.URI;
-using IxleZo.Services.WindowLoadEnd;
 using IxleZo.Services.WindowOwner;
 using IxleZo.TaskEdit.ViewModels;
 using DesktopCoreLib.Models.Abstract;
@@ -60,7 +51,6 @@ using System.Windows.Input;
 using IxleZo.Controls.BatchEdit.Models;
 using IxleZo.Controls.EditFileStickers.ViewModels;
 using IxleZo.Controls.EditFileStickers.Views;
-using IxleZo.Models.Enums.API;
 using IxleZo.ViewModels.Filter;
 
 namespace IxleZo.ViewModels
@@ -499,6 +489,17 @@ namespace IxleZo.ViewModels
 
         public TaskEditVM SelectedTask
         { get => _selectedTask; }
+
+        /// <summary>The tab of the task panel, kept by the tab index service for every task shown.</summary>
+        public int TabControlSelectedIndex
+        {
+            get => _tabControlIndexService.GetTabIndex();
+            set
+            {
+                _tabControlIndexService.SetTabIndex(value);
+                this.RaisePropertyChanged();
+            }
+        }
 
         public bool IsAllLoaded => _isAllLoaded;
 

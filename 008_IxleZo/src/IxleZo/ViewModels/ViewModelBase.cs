@@ -1,6 +1,7 @@
 using ReactiveUI;
 using System;
 using System.Linq.Expressions;
+using System.Runtime.CompilerServices;
 
 
 namespace IxleZo.ViewModels;
@@ -19,6 +20,19 @@ public class ViewModelBase: ReactiveObject
             return;
         Value = newValue;
         this.RaisePropertyChanged(GetPropertyName(action));
+    }
+
+    /// <summary>
+    /// The same as above for the calling property, named by the compiler.
+    /// </summary>
+    public void OnPropertyChanged<T>(ref T Value, T newValue, [CallerMemberName] string propertyName = null)
+    {
+        if (Value == null && newValue == null)
+            return;
+        if (Value != null && Value.Equals(newValue))
+            return;
+        Value = newValue;
+        this.RaisePropertyChanged(propertyName);
     }
 
     public void OnPropertyChanged<T>(Expression<Func<T>> action)

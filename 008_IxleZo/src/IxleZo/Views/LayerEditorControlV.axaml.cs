@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using IxleZo.CustomEventArgs;
 using IxleZo.ViewModels;
 using Mapsui.UI.Avalonia;
 using Mapsui.Providers;

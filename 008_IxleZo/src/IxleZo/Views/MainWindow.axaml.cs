@@ -18,6 +18,19 @@ namespace IxleZo.Views
             InitializeComponent();
 
             Icon = new WindowIcon(App.BrandProperties.AppIcon);
+            Opened += MainWindow_Opened;
+        }
+
+        /// <summary>
+        /// The window owns its view model: it hands itself to it and runs the first load.
+        /// </summary>
+        private async void MainWindow_Opened(object? sender, System.EventArgs e)
+        {
+            if (DataContext is MainWindowVM vm)
+            {
+                vm.Init(this);
+                await vm.Load();
+            }
         }
 
         public Window GetWindow()

@@ -18,6 +18,8 @@ namespace DesktopCoreLib.Models.Schedule.Import
         /// <summary>
         /// Поле графика
         /// </summary>
-        Schedule
+        Schedule,
+
+        ScheduleField = Schedule
     }
 }

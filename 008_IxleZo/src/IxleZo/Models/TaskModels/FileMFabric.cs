@@ -6,6 +6,8 @@
  * receives the entry, the task, the file groups and a wrapper from
  * FileInfoTools.GetFileInfoWrapper.
  */
+using System;
+using System.Collections.Generic;
 using CerebellumRestLib.Models.Enums;
 using CerebellumRestLib.Models.JSON.Entities;
 using DesktopCoreLib.Models.Files;

@@ -29,6 +29,7 @@ using DesktopCoreLib.Services.LocalizationService;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
+using ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -710,7 +711,7 @@ public class TaskM : ViewModelBase, IDataErrorInfo, ITaskM
                         Id = mainPhoto.Id,
                         SystemName = mainPhoto.FileName,
                         FileType = FileType.Image
-                    });
+                    }, null, null);
 
                     // Decoded scaled to a height of 154 pixels (160 − 6) with medium-quality
                     // interpolation.

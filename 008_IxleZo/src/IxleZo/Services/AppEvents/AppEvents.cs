@@ -1,4 +1,8 @@
+using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using DesktopCoreLib.Services.AppEvents;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -7,6 +11,8 @@ namespace IxleZo.Services.AppEvents;
 internal partial class AppEvents : IAppEvents
 {
     private readonly ILogger<AppEvents> _logger;
+    private readonly List<string> _freezedEvents;
+    private readonly IServiceProvider _serviceProvider;
     /// <summary>
     /// Tracks the time of the pending delayed call for each event name; only the call whose time
     /// still matches fires.

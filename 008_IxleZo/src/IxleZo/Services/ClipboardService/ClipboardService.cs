@@ -83,7 +83,7 @@ internal class ClipboardService : IClipboardService
 
                 // Native file lists are preferred; the uri-list branch handles clipboards that
                 // only offer raw "text/uri-list" bytes, as on Linux.
-                if (await clipboard.GetDataAsync(DataFormats.Files) is IEnumerable<IStorageItem> files)
+                if (await clipboard.GetDataAsync(ClipboardData.Files) is IEnumerable<IStorageItem> files)
                 {
                     foreach (var i in files)
                     {
@@ -162,8 +162,8 @@ internal class ClipboardService : IClipboardService
                 }
                 if (files.Any())
                 {
-                    var dataObject = new DataObject();
-                    dataObject.Set(DataFormats.Files, files);
+                    var dataObject = new ClipboardData();
+                    dataObject.Set(ClipboardData.Files, files);
                     await clipboard.SetDataObjectAsync(dataObject);
                     _logger.LogTrace("SetDataObjectAsync is Ok");
                     // On Linux the same object is written again with a "text/uri-list" entry
@@ -253,7 +253,7 @@ internal class ClipboardService : IClipboardService
     public async Task SetImage(Bitmap image)
     {
         var w = _viewsService.GetCurrentOwner(true);
-        var dataObject = new DataObject();
+        var dataObject = new ClipboardData();
 
         // The stream is handed to the clipboard object, so it must stay open here.
         var stream = new MemoryStream();
@@ -347,7 +347,7 @@ internal class ClipboardService : IClipboardService
                         }
                         else
                         {
-                            if (await clipboard.GetDataAsync(DataFormats.Files) is IEnumerable<IStorageItem> files && files.Any())
+                            if (await clipboard.GetDataAsync(ClipboardData.Files) is IEnumerable<IStorageItem> files && files.Any())
                             {
                                 CanPaste = true;
                             }

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Media.Imaging;
 using CerebellumRestLib.Models.JSON.Entities;
-using CerebellumRestLib.Models.Search;
 using IxleZo.Controls.ErrorsControl.ViewModels;
 using IxleZo.Controls.ErrorsControl.Views;
 using IxleZo.Fabrics.ProgressBarServiceFabric;
@@ -41,6 +40,7 @@ using IxleZo.Controls.ModalWindow.ViewModels;
 using IxleZo.Controls.ModalWindow.Views;
 using Avalonia.Controls.Shapes;
 using Microsoft.Extensions.DependencyInjection;
+using FileType = CerebellumRestLib.Models.Enums.FileType;
 
 namespace IxleZo.Services.DialogOpenService;
 
@@ -88,9 +88,9 @@ internal class DialogOpenService : IDialogOpenService
                 WindowStartupLocation = WindowStartupLocation.CenterOwner,
                 ContentTitle = caption,
                 ContentMessage = messageBoxText,
-                Icon = icon,
+                Icon = (Icon)icon,
                 ButtonDefinitions = buttons,
-                SystemDecorations = SystemDecorations.Full
+                WindowDecorations = WindowDecorations.Full
             });
 
         var result = await msBox.ShowWindowDialogAsync(owner);
@@ -506,7 +506,7 @@ internal class DialogOpenService : IDialogOpenService
     /// Выбор слоя и объекта карты
     /// </summary>
     /// <returns>Id слоя, свойства выбранного объекта</returns>
-    public async Task<(int? layerId, Dictionary<string, object>? properties)> GetSelectLayerObject()
+    public async Task<(int? LayerId, Dictionary<string, object>? LayerObjFieldsData)> GetSelectLayerObject()
     {
         _logger.LogInformation("GetSelectLayerObject");
         var layers = _serviceProvider.GetService<IMapSurferLayersProvider>()!;

@@ -1,7 +1,9 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using ActiveMapLayersRestAPI.Models.Rest;
 using ActiveMapLayersRestAPI.Services.Abstract;
+using DesktopCoreLib.Services.LayersDictionaryesProvider;
 
 namespace IxleZo.Services.LayersDictionaryesProvider {
     /// <summary>
@@ -41,6 +43,13 @@ namespace IxleZo.Services.LayersDictionaryesProvider {
 
             return dictionaryValues;
         }
+
+        /// <summary>
+        /// The values of the dictionaries loaded so far (the cache keeps no field type, so every
+        /// reference kind gets them all).
+        /// </summary>
+        public IEnumerable<LayerDictionaryValue> GetDictionaryValues(LayerFieldType layerFieldType) =>
+            _dictionaryValues.Values.SelectMany(w => w.Values).SelectMany(w => w).GroupBy(w => w.RefValue).Select(w => w.First());
 
         public void ClearLayersDictionaryValues() => _dictionaryValues.Clear();
     }

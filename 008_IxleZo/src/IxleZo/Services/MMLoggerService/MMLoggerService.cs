@@ -67,7 +67,13 @@ internal class MMLoggerService : IMMLoggerService
         public string OSVersionPlatform { get; set; }
     }
 
-    public MMLoggerService(ICurrentUserProvider currentUserProvider) => _currentUserProvider = currentUserProvider;
+    private readonly BrandProperties.IBrandProperties _brandProperties;
+
+    public MMLoggerService(ICurrentUserProvider currentUserProvider, BrandProperties.IBrandProperties brandProperties)
+    {
+        _currentUserProvider = currentUserProvider;
+        _brandProperties = brandProperties;
+    }
     #endregion
     #region Functions
     #region Public
@@ -75,7 +81,7 @@ internal class MMLoggerService : IMMLoggerService
     {
         // The endpoint is fixed here; both send methods do nothing until this has run, since they
         // return early while the URI is null.
-        _logServiceUri = new Uri("http://logs.example/mmlogger/api/crossLogger");
+        _logServiceUri = new Uri(_brandProperties.StatsLogUrl);
         return Task.CompletedTask;
     }
 

@@ -9,7 +9,6 @@ using BruTile.Web;
 using BruTile.Wmsc;
 
 using DesktopCoreLib.Extensions;
-using DesktopCoreLib.Interfaces.MapInterfaces;
 using DesktopCoreLib.Services.AppDictionariesService;
 
 using Mapsui;

@@ -1,4 +1,5 @@
 using IxleZo.Services.MapSurfer.Models;
+using LayerGroup = IxleZo.Services.MapSurfer.Models.LayerGroup;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

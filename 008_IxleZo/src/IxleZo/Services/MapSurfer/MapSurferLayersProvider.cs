@@ -1,8 +1,8 @@
 using ActiveMapLayersRestAPI.Models.Result;
 using ActiveMapLayersRestAPI.Services.Abstract;
 using IxleZo.Extensions;
-using IxleZo.Layers.Widgets;
 using IxleZo.Services.MapSurfer.Models;
+using LayerGroup = IxleZo.Services.MapSurfer.Models.LayerGroup;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;

@@ -34,6 +34,7 @@ using IxleZo.Models.TaskModels;
 using IxleZo.Services.SettingsManagerService;
 using IxleZo.ViewModels.Filter;
 using ReactiveUI;
+using Comment = CerebellumRestLib.WS.Models.Comment;
 
 namespace IxleZo.Services.NotificationService
 {

@@ -4,7 +4,6 @@ using ActiveMapLayersRestAPI.Services.Abstract;
 using Avalonia.Controls;
 using CerebellumRestLib.Helpers;
 using CerebellumRestLib.Models.JSON.Entities;
-using IxleZo.Models.CustomFields;
 using IxleZo.Models.TaskModels.CustomFields;
 using IxleZo.Services.ClipboardService;
 using IxleZo.Services.DialogOpenService;

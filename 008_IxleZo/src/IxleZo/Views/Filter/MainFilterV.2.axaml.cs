@@ -12,7 +12,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Styling;
 using Avalonia.Threading;
-using IxleZo.ControlEx;
 using IxleZo.Models;
 using IxleZo.ViewModels;
 

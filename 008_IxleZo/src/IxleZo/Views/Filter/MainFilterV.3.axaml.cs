@@ -9,12 +9,7 @@ namespace IxleZo.Views.Filter
 {
     public partial class MainFilterV : UserControl
     {
-        public MainFilterV()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
-        private static IBinding CreateNeedValueBinding()
+        private static BindingBase CreateNeedValueBinding()
         {
             // Binds to DataContext of the nearest ContentControl ancestor, not the editor's own
             // DataContext, so visibility follows that ancestor's selected operation. If the path

@@ -19,6 +19,7 @@ public partial class MainFilterV : UserControl
     public MainFilterV()
     {
         this.InitializeComponent();
+        SetTemplates();
     }
 
     /// <summary>

@@ -10,7 +10,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform;
-using Avalonia.ReactiveUI;
 using IxleZo.Controls.BatchEdit.ViewModels;
 using IxleZo.Controls.DateTimePicker;
 using Newtonsoft.Json;

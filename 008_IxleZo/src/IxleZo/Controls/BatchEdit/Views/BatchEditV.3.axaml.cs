@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform;
-using Avalonia.Svg.Skia;
 using ComboboxControl = IxleZo.Controls.Combobox.Combobox;
 using DateTimePickerControl = IxleZo.Controls.DateTimePicker.DateTimePicker;
 

@@ -8,7 +8,6 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using Avalonia.ReactiveUI;
 using Avalonia.Threading;
 using IxleZo.Controls.AutoComplete.ViewModels;
 using IxleZo.Controls.BatchEdit.ViewModels;

@@ -6,6 +6,7 @@ using DesktopCoreLib.Services.FileInfoService;
 using DesktopCoreLib.Services.LocalizationService;
 using Microsoft.Extensions.Logging;
 using NLog;
+using LogLevel = NLog.LogLevel;
 using ReactiveUI;
 using System;
 using System.Collections.Generic;

@@ -27,7 +27,6 @@ using Mapsui.Styles;
 using Mapsui.UI.Avalonia;
 using Mapsui.Projections;
 
-using DesktopCoreLib.ExtentionMethods;
 using DesktopCoreLib.Services.LocalizationService;
 
 using IxleZo.Extensions;

@@ -2,7 +2,6 @@ using CerebellumRestLib.Helpers;
 using CerebellumRestLib.Models;
 using CerebellumRestLib.Models.Base;
 using CerebellumRestLib.Models.JSON.Entities.V2;
-using CerebellumRestLib.Models.Reports.TaskContentFilterReportConstants.Models.TaskProperties;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,7 +15,6 @@ using System.Windows.Input;
 using IxleZo.Models.TaskModels;
 using IxleZo.Tools;
 using CerebellumRestLib.Queries.Services;
-using CerebellumRestLib.WS.ServiceConsts;
 
 namespace IxleZo.Controls.RelatedTasks.Services
 {

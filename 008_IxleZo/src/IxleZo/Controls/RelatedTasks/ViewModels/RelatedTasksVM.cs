@@ -3,7 +3,6 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using CerebellumRestLib.Helpers;
-using CerebellumRestLib.MappingProfiles;
 using CerebellumRestLib.Models;
 using CerebellumRestLib.Models.JSON.Entities.V2;
 using CerebellumRestLib.Queries.Services.Abstract;

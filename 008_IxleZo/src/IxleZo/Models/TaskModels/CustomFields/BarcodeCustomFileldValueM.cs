@@ -3,7 +3,6 @@ using DesktopCoreLib;
 using DesktopCoreLib.Models.TaskModels;
 using CerebellumRestLib.Models.JSON.Entities.V2;
 using DesktopCoreLib.Services.LocalizationService;
-using IxleZo.Models.TaskModels.Tasks;
 
 namespace IxleZo.Models.TaskModels.CustomFields;
 public class BarcodeCustomFileldValueM : CustomFieldValueM

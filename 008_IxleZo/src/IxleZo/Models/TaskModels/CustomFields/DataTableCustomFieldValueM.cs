@@ -5,6 +5,7 @@ using IxleZo.Controls.LayerObjectSearch.Models;
 using IxleZo.Controls.LayerObjectSearch.ViewModels;
 using IxleZo.Services.DialogOpenService;
 using IxleZo.Tools;
+using IxleZo.ViewModels;
 using DesktopCoreLib.Helpers;
 using DesktopCoreLib.Models.TaskModels;
 using Newtonsoft.Json;

@@ -174,7 +174,7 @@ internal class FileCustomFieldValueM : CustomFieldValueM
                         Id = photoFileM.Id,
                         FileType = photoFileM.Type,
                         SystemName = photoFileM.RemoteFileName
-                    }, null);
+                    }, null, null);
 
                     photoFileM.FilePath = f.Name;
                     photoFileM.File = f;

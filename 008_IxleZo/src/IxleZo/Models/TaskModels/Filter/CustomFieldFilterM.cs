@@ -1,4 +1,3 @@
-using IxleZo.Models.AppEvents;
 using IxleZo.Models.TaskModels.CustomFields;
 using IxleZo.ViewModels;
 using DesktopCoreLib.Domain.CustomFields.Models;

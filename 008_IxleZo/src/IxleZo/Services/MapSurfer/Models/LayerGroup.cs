@@ -1,4 +1,3 @@
-using IxleZo.App.Extensions;
 using IxleZo.ViewModels;
 using ReactiveUI;
 using System.Collections.ObjectModel;

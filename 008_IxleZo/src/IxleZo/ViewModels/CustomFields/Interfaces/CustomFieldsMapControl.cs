@@ -6,7 +6,6 @@ using IxleZo.ViewModels.CustomFields.Tools;
 using DesktopCoreLib.Models.Enums;
 using MapsuiLayerEdit;
 using MapsuiLayerEdit.Extensions;
-using MapsuiLayerEdit.Tools;
 using Microsoft.Extensions.Logging;
 using Mapsui;
 using Mapsui.Extensions;

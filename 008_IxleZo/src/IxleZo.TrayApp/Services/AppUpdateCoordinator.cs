@@ -191,14 +191,14 @@ public sealed class AppUpdateCoordinator
 
     private void ApplyProbe(AppUpdateProbe probe)
     {
-        UpdateAvailable = probe.Kind == AppUpdateProbeKind.ReadyToInstall;
+        UpdateAvailable = probe.Kind == AppUpdateProbeKind.Available;
         var current = string.IsNullOrWhiteSpace(probe.CurrentVersion) ? _fallbackVersion : probe.CurrentVersion;
         Status = probe.Kind switch
         {
-            AppUpdateProbeKind.Unconfigured => "Updates are not configured.",
-            AppUpdateProbeKind.Unavailable => probe.Status,
+            AppUpdateProbeKind.NotConfigured => "Updates are not configured.",
+            AppUpdateProbeKind.NotInstalled => probe.Status,
             AppUpdateProbeKind.UpToDate => "No update found. You are on " + current + ".",
-            AppUpdateProbeKind.ReadyToInstall => string.IsNullOrWhiteSpace(probe.AvailableVersion)
+            AppUpdateProbeKind.Available => string.IsNullOrWhiteSpace(probe.AvailableVersion)
                 ? "Update found. You are on " + current + "."
                 : $"Update found: {probe.AvailableVersion} (you are on {current}).",
             _ => Fail()

@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+
+namespace IxleZo.Controls.UserAvatar.Views
+{
+    public partial class UserProfileEditV : Window
+    {
+        public UserProfileEditV()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,406 @@
+// Stand-in for ActiveMapLayersRestAPI's layer service: layers, layer objects (with GeoJSON
+// geometry), their files and dictionaries are kept in the local store; lists are filtered
+// (simple CQL: "field = value", "field LIKE '%text%'", "field IN (1,2)", joined by AND), sorted and
+// paged there.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using ActiveMapLayersRestAPI.Models.Rest;
+using ActiveMapLayersRestAPI.Models.Rest.Result;
+using ActiveMapLayersRestAPI.Models.Result;
+using ActiveMapLayersRestAPI.Services.Abstract;
+using ActiveMapLayersRestAPI.StandIn;
+using CerebellumRestLib.Models.JSON.Models;
+using CerebellumRestLib.StandIn;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using WebException = ActiveMapLayersRestAPI.Helpers.WebException;
+
+namespace ActiveMapLayersRestAPI.Services
+{
+    public class LayersService : ILayersService
+    {
+        public const string GeomField = "geom";
+
+        private static LocalStore Store => LocalStore.Instance;
+
+        public Task<IEnumerable<Layer>> GetDatatablesAll() => Task.FromResult<IEnumerable<Layer>>(Store.List<Layer>(LayerSections.Layers));
+
+        public Task<IEnumerable<LayerGroup>> GetGroups() => Task.FromResult<IEnumerable<LayerGroup>>(Store.List<LayerGroup>(LayerSections.LayerGroups));
+
+        public Task<IEnumerable<LayerGroup>> GetUserLayerGroups() => GetGroups();
+
+        public Task<Layer> GetLayerById(int layerId) => Task.FromResult(FindLayer(layerId));
+
+        public Task<Layer> AddLayer(LayerEdit edit)
+        {
+            var id = Store.NextId("layer");
+            var layer = new Layer
+            {
+                Id = id,
+                Title = edit.Title,
+                NameDb = edit.Name,
+                IsLayer = !string.IsNullOrEmpty(edit.LayerInfoEdit?.GeometryType),
+                EisTable = true,
+                SystemCode = Enum.TryParse<SystemCode>(edit.SystemCode, true, out var code) ? code : SystemCode.LAYER,
+                Access = new LayerAccess { Read = true, Write = true, Edit = true, ServiceObjects = edit.DefaultAccess.Any(a => a.ServiceObjects) },
+                GroupInfo = new LayerGroupInfo { GroupId = edit.GroupId },
+                LayerInfo = new LayerInfo { GeometryType = edit.LayerInfoEdit?.GeometryType, Info = new LayerInfoDetails { TypeName = edit.Name, Style = edit.LayerInfoEdit?.Styles?.Style } },
+                Fields = edit.Attributes.Select((a, i) => new LayerField
+                {
+                    Id = i + 1,
+                    NameDb = a.Name,
+                    Title = a.Title,
+                    View = a.View,
+                    FieldType = Enum.TryParse<LayerFieldType>(a.Type, true, out var t) ? t : LayerFieldType.String,
+                }).ToList(),
+                TitleFields = edit.TitleFields ?? new TitleFields { Fields = edit.ServiceObjects?.TitleFields ?? Array.Empty<string>(), Format = edit.ServiceObjects?.TitleFormat },
+            };
+            Store.Update<List<Layer>, Layer>(LayerSections.Layers, layers =>
+            {
+                layers.Add(layer);
+                return layer;
+            });
+            return Task.FromResult(layer);
+        }
+
+        public Task<LayerObjects> GetLayerObjects(int layerId, LayerItemsRequestParams request)
+        {
+            var layer = FindLayer(layerId);
+            var limit = request?.Limit > 0 ? request.Limit : 100;
+            var page = Math.Max(request?.PageNumber ?? 1, 1);
+            var features = Query(layer, request).Skip((page - 1) * limit).Take(limit).Select(f => ToValues(layer, f)).ToList();
+            return Task.FromResult(new LayerObjects { GeomFieldName = GeomField, Features = features });
+        }
+
+        public Task<int> GetLayerObjectsCount(int layerId, LayerItemsRequestParams request) => Task.FromResult(Query(FindLayer(layerId), request).Count());
+
+        public Task<LayerObject> GetLayerObject(int layerId, long objectId, long? taskId = null)
+        {
+            var layer = FindLayer(layerId);
+            var feature = Features(layerId).FirstOrDefault(f => f.Id == objectId) ?? throw new WebException(HttpStatusCode.NotFound, "Объект не найден");
+            return Task.FromResult(new LayerObject { Features = ToValues(layer, feature) });
+        }
+
+        public Task<IEnumerable<LayerObjectFile>> GetLayerObjectFiles(int layerId, long objectId, long? taskId = null) =>
+            Task.FromResult<IEnumerable<LayerObjectFile>>(Store.List<StoredLayerFile>(LayerSections.LayerFiles)
+                .Where(f => f.LayerId == layerId && f.ObjectId == objectId)
+                .Select(ToLayerObjectFile).ToList());
+
+        public Task<Dictionary<string, LayerObjects>> GetLayerObjectsByPolygon(IEnumerable<int> layerIds, Dictionary<int, string> filters, IEnumerable<double[]> polygon, string operation = "INTERSECTS")
+        {
+            var ring = polygon?.ToList() ?? new List<double[]>();
+            var found = new Dictionary<string, LayerObjects>();
+            foreach (var layerId in layerIds)
+            {
+                var result = new List<Dictionary<string, object>>();
+                var layer = FindLayer(layerId);
+                filters ??= new Dictionary<int, string>();
+                filters.TryGetValue(layerId, out var cql);
+                foreach (var feature in Query(layer, new LayerItemsRequestParams { CqlFilter = cql, Limit = int.MaxValue }))
+                {
+                    var points = Points(feature.Geometry).ToList();
+                    if (points.Any(p => Inside(p, ring)) || ring.Any(p => Inside(p, BoundingRing(points))))
+                    {
+                        result.Add(ToValues(layer, feature));
+                    }
+                }
+
+                if (result.Count > 0)
+                    found[layer.LayerInfo?.Info?.TypeName ?? layer.NameDb] = new LayerObjects { TableId = layerId, GeomFieldName = GeomField, Features = result };
+            }
+
+            return Task.FromResult(found);
+        }
+
+        public Task<BoundingBox> GetBoundingBox(int layerId, LayerItemsRequestParams request)
+        {
+            var points = Query(FindLayer(layerId), request).SelectMany(f => Points(f.Geometry)).ToList();
+            var box = points.Count == 0 ? null : new BBox
+            {
+                MinX = points.Min(p => p[0]),
+                MinY = points.Min(p => p[1]),
+                MaxX = points.Max(p => p[0]),
+                MaxY = points.Max(p => p[1]),
+            };
+            return Task.FromResult(new BoundingBox { BBox = box });
+        }
+
+        public Task<AddFeatureResult> AddFeature(int layerId, Feature feature)
+        {
+            FindLayer(layerId);
+            var id = Store.NextId("feature");
+            var stored = new StoredFeature
+            {
+                LayerId = layerId,
+                Id = id,
+                Attributes = (feature.Attributes ?? new List<AttributeValue>()).Where(a => a.Name != null).ToDictionary(a => a.Name, a => a.Value),
+                Geometry = ToGeoJson(feature.Geometry),
+            };
+            Store.Update<List<StoredFeature>, StoredFeature>(LayerSections.Features, list =>
+            {
+                list.Add(stored);
+                return stored;
+            }, f => new StoreChangedEventArgs(LayerSections.Features, StoreChangeKinds.Insert, f.Id, 0, f));
+            ChangeFiles(layerId, id, feature);
+            return Task.FromResult(new AddFeatureResult { Id = id });
+        }
+
+        public Task<EditFeatureResult> EditFeature(int layerId, long objectId, Feature feature)
+        {
+            Store.Update<List<StoredFeature>, StoredFeature>(LayerSections.Features, list =>
+            {
+                var stored = list.FirstOrDefault(f => f.LayerId == layerId && f.Id == objectId) ?? throw new WebException(HttpStatusCode.NotFound, "Объект не найден");
+                foreach (var attribute in feature.Attributes ?? new List<AttributeValue>())
+                {
+                    if (attribute.Name != null)
+                        stored.Attributes[attribute.Name] = attribute.Value;
+                }
+
+                if (feature.RemoveGeometry)
+                    stored.Geometry = null;
+                else if (feature.Geometry is { } geometry && ToGeoJson(geometry) is { } json)
+                    stored.Geometry = json;
+                return stored;
+            }, f => new StoreChangedEventArgs(LayerSections.Features, StoreChangeKinds.Update, f.Id, 0, f));
+            ChangeFiles(layerId, (int)objectId, feature);
+            return Task.FromResult(new EditFeatureResult { Update = true });
+        }
+
+        public Task DeleteObject(int layerId, long objectId)
+        {
+            Store.Update<List<StoredFeature>, StoredFeature>(LayerSections.Features, list =>
+            {
+                var stored = list.FirstOrDefault(f => f.LayerId == layerId && f.Id == objectId) ?? throw new WebException(HttpStatusCode.NotFound, "Объект не найден");
+                list.Remove(stored);
+                return stored;
+            }, f => new StoreChangedEventArgs(LayerSections.Features, StoreChangeKinds.Delete, f.Id, 0, f));
+            Store.Update<List<StoredLayerFile>, int>(LayerSections.LayerFiles, files => files.RemoveAll(f => f.LayerId == layerId && f.ObjectId == objectId));
+            return Task.CompletedTask;
+        }
+
+        public Task<IEnumerable<LayerDictionaryValue>> GetDictionaryValues(int layerId, string dictionaryName) =>
+            Task.FromResult<IEnumerable<LayerDictionaryValue>>(Store.List<StoredDictionary>(LayerSections.LayerDictionaries)
+                .FirstOrDefault(d => d.LayerId == layerId && string.Equals(d.Name, dictionaryName, StringComparison.OrdinalIgnoreCase))?.Values
+                ?? new List<LayerDictionaryValue>());
+
+        internal static Layer FindLayer(int layerId) =>
+            Store.List<Layer>(LayerSections.Layers).FirstOrDefault(l => l.Id == layerId) ?? throw new WebException(HttpStatusCode.NotFound, "Слой не найден");
+
+        internal static IEnumerable<StoredFeature> Features(int layerId) => Store.List<StoredFeature>(LayerSections.Features).Where(f => f.LayerId == layerId);
+
+        /// <summary>The attribute values of an object as the server lists them: key field, attributes and GeoJSON geometry.</summary>
+        internal static Dictionary<string, object> ToValues(Layer layer, StoredFeature feature)
+        {
+            var values = new Dictionary<string, object> { [layer.PkField ?? "id"] = (long)feature.Id };
+            foreach (var field in layer.Fields.Where(f => f.NameDb != null && f.NameDb != layer.PkField))
+                values[field.NameDb] = feature.Attributes.TryGetValue(field.NameDb, out var v) ? v : null;
+            if (layer.IsLayer)
+            {
+                values[GeomField] = feature.Geometry?.ToString(Formatting.None);
+                var points = Points(feature.Geometry).ToList();
+                values["sys_geom_center"] = points.Count == 0 ? null
+                    : new JObject { ["type"] = "Point", ["coordinates"] = new JArray(points.Average(p => p[0]), points.Average(p => p[1])) }.ToString(Formatting.None);
+            }
+
+            return values;
+        }
+
+        private static IEnumerable<StoredFeature> Query(Layer layer, LayerItemsRequestParams request)
+        {
+            var conditions = ParseCql(request?.CqlFilter);
+            var features = Features(layer.Id).Where(f => conditions.All(c => c(layer, f)));
+            if (string.IsNullOrWhiteSpace(request?.OrderBy))
+                return features.OrderBy(f => f.Id);
+            object Key(StoredFeature f) => request.OrderBy == layer.PkField ? f.Id : f.Attributes.TryGetValue(request.OrderBy, out var v) ? v?.ToString() : null;
+            return request.ASC ? features.OrderBy(Key, Comparer<object>.Create(CompareValues)) : features.OrderByDescending(Key, Comparer<object>.Create(CompareValues));
+        }
+
+        private static int CompareValues(object a, object b)
+        {
+            if (double.TryParse(a?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var x) &&
+                double.TryParse(b?.ToString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var y))
+                return x.CompareTo(y);
+            return string.Compare(a?.ToString(), b?.ToString(), StringComparison.CurrentCultureIgnoreCase);
+        }
+
+        private static readonly Regex Condition = new(
+            @"^\s*(?<field>[\w.]+)\s*(?<op>=|<>|!=|>=|<=|>|<|ILIKE|LIKE|IN)\s*(?<value>.+?)\s*$",
+            RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+        private static List<Func<Layer, StoredFeature, bool>> ParseCql(string cql)
+        {
+            var result = new List<Func<Layer, StoredFeature, bool>>();
+            if (string.IsNullOrWhiteSpace(cql))
+                return result;
+            foreach (var part in Regex.Split(cql, @"\s+AND\s+", RegexOptions.IgnoreCase))
+            {
+                var match = Condition.Match(part.Trim().Trim('(', ')'));
+                if (!match.Success)
+                    throw new WebException(HttpStatusCode.BadRequest, "Неверный фильтр: " + part);
+                var field = match.Groups["field"].Value;
+                var op = match.Groups["op"].Value.ToUpperInvariant();
+                var raw = match.Groups["value"].Value.Trim();
+                result.Add((layer, f) =>
+                {
+                    var value = field == layer.PkField ? f.Id : f.Attributes.TryGetValue(field, out var v) ? v : null;
+                    var text = value?.ToString() ?? string.Empty;
+                    switch (op)
+                    {
+                        case "IN":
+                            return raw.Trim('(', ')').Split(',').Select(Unquote).Contains(text);
+                        case "LIKE":
+                        case "ILIKE":
+                            var pattern = "^" + Regex.Escape(Unquote(raw)).Replace("%", ".*").Replace("_", ".") + "$";
+                            return Regex.IsMatch(text, pattern, RegexOptions.IgnoreCase);
+                        case "<>":
+                        case "!=":
+                            return CompareValues(text, Unquote(raw)) != 0;
+                        case ">": return CompareValues(text, Unquote(raw)) > 0;
+                        case "<": return CompareValues(text, Unquote(raw)) < 0;
+                        case ">=": return CompareValues(text, Unquote(raw)) >= 0;
+                        case "<=": return CompareValues(text, Unquote(raw)) <= 0;
+                        default: return CompareValues(text, Unquote(raw)) == 0;
+                    }
+                });
+            }
+
+            return result;
+        }
+
+        private static string Unquote(string value) => value.Trim().Trim('\'', '"');
+
+        internal static IEnumerable<double[]> Points(JToken geometry)
+        {
+            var coordinates = geometry?["coordinates"];
+            if (coordinates == null)
+                yield break;
+            foreach (var point in Flatten(coordinates))
+                yield return point;
+        }
+
+        private static IEnumerable<double[]> Flatten(JToken token)
+        {
+            if (token is JArray array && array.Count >= 2 && array[0].Type is JTokenType.Float or JTokenType.Integer)
+            {
+                yield return new[] { array[0].Value<double>(), array[1].Value<double>() };
+                yield break;
+            }
+
+            foreach (var child in token.Children())
+            foreach (var point in Flatten(child))
+                yield return point;
+        }
+
+        private static List<double[]> BoundingRing(List<double[]> points) => points.Count == 0 ? new List<double[]>() : new List<double[]>
+        {
+            new[] { points.Min(p => p[0]), points.Min(p => p[1]) },
+            new[] { points.Max(p => p[0]), points.Min(p => p[1]) },
+            new[] { points.Max(p => p[0]), points.Max(p => p[1]) },
+            new[] { points.Min(p => p[0]), points.Max(p => p[1]) },
+        };
+
+        /// <summary>Ray casting; a ring of fewer than three points holds nothing.</summary>
+        private static bool Inside(double[] p, List<double[]> ring)
+        {
+            if (ring.Count < 3)
+                return false;
+            var inside = false;
+            for (int i = 0, j = ring.Count - 1; i < ring.Count; j = i++)
+            {
+                if ((ring[i][1] > p[1]) != (ring[j][1] > p[1]) &&
+                    p[0] <= (ring[j][0] - ring[i][0]) * (p[1] - ring[i][1]) / (ring[j][1] - ring[i][1]) + ring[i][0])
+                    inside = !inside;
+            }
+
+            return inside;
+        }
+
+        private static JObject ToGeoJson(FeatureGeom geometry)
+        {
+            object coordinates = geometry switch
+            {
+                PointFeatureGeom g => g.Coordinates,
+                MultiPointFeatureGeom g => g.Coordinates,
+                LineFeatureGeom g => g.Coordinates,
+                MultiLineFeatureGeom g => g.Coordinates,
+                PolygonFeatureGeom g => g.Coordinates,
+                MultiPolygonFeatureGeom g => g.Coordinates,
+                _ => null,
+            };
+            if (coordinates == null)
+                return null;
+            var type = geometry switch
+            {
+                PointFeatureGeom => "Point",
+                MultiPointFeatureGeom => "MultiPoint",
+                LineFeatureGeom => "LineString",
+                MultiLineFeatureGeom => "MultiLineString",
+                PolygonFeatureGeom => "Polygon",
+                _ => "MultiPolygon",
+            };
+            return new JObject { ["type"] = type, ["coordinates"] = JToken.FromObject(coordinates) };
+        }
+
+        /// <summary>Attaches uploaded files, photos and pages to the object and drops the removed ones.</summary>
+        private static void ChangeFiles(int layerId, int objectId, Feature feature)
+        {
+            var attach = (feature.Files ?? new List<FeatureFile>()).Select(f => (f, "file"))
+                .Concat((feature.Photos ?? new List<FeatureFile>()).Select(f => (f, "photo"))).ToList();
+            var remove = (feature.RemoveFiles ?? new List<string>()).Concat(feature.RemovePhotos ?? new List<string>())
+                .Concat(feature.RemovePages ?? new List<string>()).ToHashSet();
+            var pages = feature.Pages ?? new List<FeaturePage>();
+            if (attach.Count == 0 && remove.Count == 0 && pages.Count == 0)
+                return;
+            Store.Update<List<StoredLayerFile>, int>(LayerSections.LayerFiles, files =>
+            {
+                foreach (var (file, kind) in attach)
+                {
+                    var stored = files.FirstOrDefault(x => x.Uuid == file.Uuid);
+                    if (stored == null)
+                        continue;
+                    stored.LayerId = layerId;
+                    stored.ObjectId = objectId;
+                    stored.Kind = kind;
+                    stored.Name = file.Name ?? stored.Name;
+                }
+
+                foreach (var page in pages)
+                {
+                    files.Add(new StoredLayerFile
+                    {
+                        Id = Store.NextId("layerFile"),
+                        Uuid = Guid.NewGuid().ToString(),
+                        LayerId = layerId,
+                        ObjectId = objectId,
+                        Kind = "page",
+                        Name = page.Description,
+                        Url = page.Url,
+                        Description = page.Description,
+                        Width = page.Size?.Width,
+                        Height = page.Size?.Height,
+                    });
+                }
+
+                return files.RemoveAll(f => f.LayerId == layerId && f.ObjectId == objectId &&
+                                            (remove.Contains(f.Id.ToString()) || remove.Contains(f.Uuid)));
+            });
+        }
+
+        internal static LayerObjectFile ToLayerObjectFile(StoredLayerFile f) => new()
+        {
+            Id = f.Id,
+            FileName = f.Name,
+            Url = f.Kind == "page" ? f.Url : FileServer.Instance.BaseUri + ServiceObjectFileService.Folder + "/" + f.StoredName,
+            Type = new LayerObjectFileType { Name = f.Kind switch { "photo" => FileType.IMAGE, "page" => FileType.HTML, _ => FileType.FILE } },
+            Width = f.Width,
+            Height = f.Height,
+            AsUrl = f.Kind == "page",
+        };
+    }
+}

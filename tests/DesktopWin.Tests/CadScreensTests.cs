@@ -1,0 +1,223 @@
+// The generation-1 native screens opened by the page: 3D viewer, fold, nest, tube and scaffold.
+// Each is opened with the page's own message, used with the mouse and keys, and read back from
+// the answers it posts to the page (or the scripts it runs there).
+using System.Text.Json;
+using Xunit;
+
+namespace DesktopWin.Tests;
+
+public class CadScreensTests
+{
+    /// <summary>A scene message's "meta" parts and "bin": one box mesh per part (24 corners, 12 triangles, 24 edges).</summary>
+    static (object[] Parts, string Bin) Boxes(params (string Id, string Name, string Col, float[] B)[] boxes)
+    {
+        var raw = new MemoryStream(); var w = new BinaryWriter(raw); var parts = new List<object>();
+        foreach (var (id, name, col, b) in boxes)
+        {
+            float x0 = b[0], y0 = b[1], z0 = b[2], x1 = b[3], y1 = b[4], z1 = b[5];
+            var faces = new (float[] N, float[][] C)[]
+            {
+                (new float[] { 0, 0, -1 }, new[] { new[] { x0, y0, z0 }, new[] { x1, y0, z0 }, new[] { x1, y1, z0 }, new[] { x0, y1, z0 } }),
+                (new float[] { 0, 0, 1 }, new[] { new[] { x0, y0, z1 }, new[] { x1, y0, z1 }, new[] { x1, y1, z1 }, new[] { x0, y1, z1 } }),
+                (new float[] { 0, -1, 0 }, new[] { new[] { x0, y0, z0 }, new[] { x1, y0, z0 }, new[] { x1, y0, z1 }, new[] { x0, y0, z1 } }),
+                (new float[] { 0, 1, 0 }, new[] { new[] { x0, y1, z0 }, new[] { x1, y1, z0 }, new[] { x1, y1, z1 }, new[] { x0, y1, z1 } }),
+                (new float[] { -1, 0, 0 }, new[] { new[] { x0, y0, z0 }, new[] { x0, y1, z0 }, new[] { x0, y1, z1 }, new[] { x0, y0, z1 } }),
+                (new float[] { 1, 0, 0 }, new[] { new[] { x1, y0, z0 }, new[] { x1, y1, z0 }, new[] { x1, y1, z1 }, new[] { x1, y0, z1 } }),
+            };
+            long pos = raw.Position; foreach (var f in faces) foreach (var c in f.C) foreach (var v in c) w.Write(v);
+            long nor = raw.Position; foreach (var f in faces) for (int k = 0; k < 4; k++) foreach (var v in f.N) w.Write(v);
+            long idx = raw.Position; for (uint k = 0; k < 6; k++) foreach (var i in new uint[] { 0, 1, 2, 0, 2, 3 }) w.Write(k * 4 + i);
+            long edge = raw.Position; foreach (var f in faces) for (int k = 0; k < 4; k++) { foreach (var v in f.C[k]) w.Write(v); foreach (var v in f.C[(k + 1) % 4]) w.Write(v); }
+            parts.Add(new { id, name, col, nv = 24, ni = 36, ne = 48, pos, nor, idx, edge });
+        }
+        w.Flush();
+        return (parts.ToArray(), Convert.ToBase64String(raw.ToArray()));
+    }
+
+    /// <summary>The reply the program posted under key = id.</summary>
+    static JsonElement Reply(Shell s, string key, string id)
+    {
+        JsonElement r = default;
+        Shell.Until(() =>
+        {
+            foreach (var l in s.Log.Split('\n'))
+                if (l.StartsWith("post ") && l.Contains($"\"{key}\":\"{id}\""))
+                { r = JsonDocument.Parse(l[5..]).RootElement.Clone(); return true; }
+            return false;
+        }, "the reply " + id);
+        return r;
+    }
+
+    static List<JsonElement> Cams(Shell s) => s.Log.Split('\n').Where(l => l.StartsWith("post {\"dtNative3d\":{\"cam\""))
+        .Select(l => JsonDocument.Parse(l[5..]).RootElement.GetProperty("dtNative3d").GetProperty("cam").Clone()).ToList();
+
+    [Fact]
+    public void The_3D_viewer_draws_orbits_zooms_picks_and_answers_the_page()
+    {
+        using var s = new Shell();
+        s.Open();
+        var (parts, bin) = Boxes(("p1", "Plate", "#8899aa", new float[] { 0, 0, 0, 400, 300, 20 }), ("p2", "Post", "#cc8844", new float[] { 50, 50, 20, 110, 110, 400 }));
+        s.Post(new { dtNative3d = new { id = "t1", op = "open", meta = new { name = "Test model", parts }, bin = new[] { bin } } });
+        Shell.Until(() => Cams(s).Count > 0, "the first frame");
+        Thread.Sleep(1500);
+        s.X("mousemove", "850", "480", "click", "1");                       // the plate, under the post
+        Thread.Sleep(500);
+        s.X("mousemove", "400", "600", "mousedown", "1", "mousemove", "450", "620", "mousemove", "500", "640", "mouseup", "1");
+        Thread.Sleep(800);
+        s.X("mousemove", "600", "400", "click", "4", "click", "4");
+        Thread.Sleep(800);
+        var cams = Cams(s);
+        Assert.True(cams[^1].GetProperty("yaw").GetDouble() < cams[0].GetProperty("yaw").GetDouble() - 0.3, "a drag to the right turns the model");
+        Assert.True(cams[^1].GetProperty("dist").GetDouble() < cams[0].GetProperty("dist").GetDouble(), "the wheel zooms in");
+        s.Post(new { dtNative3d = new { id = "c1", op = "close" } });
+        var r = Reply(s, "dtNative3dBack", "t1").GetProperty("result");
+        Assert.Equal("p1", r.GetProperty("sel")[0].GetString());
+        Assert.Equal(24, r.GetProperty("stats").GetProperty("triangles").GetInt32());
+        Assert.Equal("software", r.GetProperty("stats").GetProperty("driver").GetString());
+        Assert.True(r.GetProperty("stats").GetProperty("frames").GetInt32() > 0);
+    }
+
+    [Fact]
+    public void The_fold_window_unfolds_a_part_and_sends_a_bend_edit()
+    {
+        using var s = new Shell();
+        s.Open();
+        var part = new
+        {
+            mark = "B-101", matName = "S235", desc = "Bracket", t = 2, L = 300, dev = 236.4, ri = 2,
+            flat = new { W = 236.4, H = 300, holes = new[] { new { x = 40, y = 60, dia = 10 } } },
+            bends = new[] { new { i = 0, x = 80, up = true, label = "B1 90° up", order = 1 }, new { i = 1, x = 160, up = false, label = "B2 90° down", order = 2 } },
+            seq = new { steps = new object[] { new { b = -1, flat = true, label = "Flat blank" }, new { b = 0, label = "Bend B1" }, new { b = 1, label = "Bend B2" } }, cur = 1 },
+            edit = new
+            {
+                on = true, rev = 1, ri = 2,
+                figs = new { blank = "236.4 × 300", K = "0.33", bends = new[] { new { ba = "3.6" }, new { ba = "3.6" } } },
+                bends = new[] { new { i = 0, ang = 90, up = true }, new { i = 1, ang = 90, up = false } },
+            },
+        };
+        s.Post(new { dtNativeFold = new { op = "open", part }, rq = "f1" });
+        Thread.Sleep(3000);
+        s.X("mousemove", "913", "271", "click", "1", "key", "ctrl+a", "BackSpace", "BackSpace", "BackSpace", "type", "120");
+        s.X("key", "Return");
+        Shell.Until(() => s.Log.Contains("DT_NATFOLD2.fromNative({\"op\":\"ang\",\"i\":0,\"a\":120,\"seq\":1})"), "the bend edit sent to the page");
+        // A refused angle sends nothing.
+        s.X("mousemove", "913", "321", "click", "1", "key", "ctrl+a", "BackSpace", "BackSpace", "BackSpace", "type", "180");
+        s.X("key", "Return");
+        Thread.Sleep(800);
+        Assert.DoesNotContain("\"i\":1,\"a\":180", s.Log);
+        s.Post(new { dtNativeFold = new { op = "close" }, rq = "f2" });
+        var r = Reply(s, "dtNativeFoldBack", "f1").GetProperty("result");
+        Assert.Equal(2, r.GetProperty("stats").GetProperty("bends").GetInt32());
+        Assert.Equal(3, r.GetProperty("stats").GetProperty("steps").GetInt32());
+    }
+
+    [Fact]
+    public void The_nest_window_shows_the_sheets_and_reports_them()
+    {
+        using var s = new Shell();
+        s.Open();
+        static object P(string mark, int k, int w, int l, int x, int y) => new { mark, id = mark, qty = 2, k, w, l, x, y };
+        s.Post(new { dtNativeNest = new { op = "begin", id = "N1", name = "Job 42 nest", totals = new { sheets = 2, pieces = 4, util = 61.5 } }, rq = "n1" });
+        s.Post(new { dtNativeNest = new { op = "sheet", id = "N1", w = 1500, l = 3000, util = 0.81, parts = new[] { P("A1", 1, 800, 400, 10, 10), P("A1", 2, 800, 400, 10, 420), P("B2", 1, 600, 900, 820, 10) } }, rq = "n2" });
+        s.Post(new { dtNativeNest = new { op = "sheet", id = "N1", w = 1500, l = 3000, util = 0.42, parts = new[] { P("C3", 1, 700, 700, 10, 10) } }, rq = "n3" });
+        Assert.Equal(1, Reply(s, "dtNativeNestBack", "n3").GetProperty("result").GetProperty("parts").GetInt32());
+        s.Post(new { dtNativeNest = new { op = "show", id = "N1" }, rq = "n4" });
+        Thread.Sleep(3000);
+        s.X("mousemove", "1173", "55", "click", "1");                      // Done
+        var r = Reply(s, "dtNativeNestBack", "n4").GetProperty("result");
+        Assert.Equal(2, r.GetProperty("stats").GetProperty("sheets").GetInt32());
+        Assert.Equal(4, r.GetProperty("stats").GetProperty("parts").GetInt32());
+    }
+
+    [Fact]
+    public void The_tube_window_selects_a_cut_and_sends_its_edit()
+    {
+        using var s = new Shell();
+        s.Open();
+        var (parts, bin) = Boxes(("tube", "Tube", "#9aa4ad", new float[] { 0, 0, 0, 1200, 60, 60 }), ("mk-h1", "Hole 1", "#333333", new float[] { 290, 20, 58, 310, 40, 62 }), ("mk-c1", "End cut", "#d07030", new float[] { 1190, -2, -2, 1202, 62, 62 }));
+        s.Post(new
+        {
+            dtNativeTube = new
+            {
+                op = "open", id = "T1", name = "Tube T1", meta = new { name = "Tube T1", parts }, bin = new[] { bin },
+                part = new { mark = "T1", profile = "SHS 60x60x3", len = 1200, qty = 4 },
+                features = new[] { new { id = "h1", kind = "hole", name = "Hole 1", size = "Ø12", at = "300 mm", markers = new[] { "mk-h1" } }, new { id = "c1", kind = "cut", name = "End cut", size = "45°", at = "end", markers = new[] { "mk-c1" } } },
+                edit = new { where = "tube", len = 1200, fields = new { c1 = new[] { new { k = "angle", label = "Angle", type = "num", v = 45 } } } },
+            },
+            rq = "t1"
+        });
+        Thread.Sleep(2000);
+        s.Post(new { dtNativeTube = new { op = "select", pick = "c1" }, rq = "t2" });
+        Assert.True(Reply(s, "dtNativeTubeBack", "t2").GetProperty("result").GetProperty("ok").GetBoolean());
+        Thread.Sleep(1500);
+        s.X("mousemove", "1100", "360", "click", "1", "key", "ctrl+a", "BackSpace", "BackSpace", "BackSpace", "type", "30");
+        s.X("key", "Return");
+        Shell.Until(() => s.Log.Contains("DT_NATTUBE2.fromNative({\"op\":\"set\",\"f\":\"c1\",\"k\":\"angle\",\"v\":30,\"seq\":1,\"id\":\"T1\"})"), "the cut edit sent to the page");
+    }
+
+    [Fact]
+    public void The_scaffold_window_shows_a_layout_and_takes_its_changes()
+    {
+        using var s = new Shell();
+        s.Open();
+        var std = new List<(string, string, string, float[])>(); var items = new List<object>();
+        foreach (var x in new[] { 0f, 2500f, 5000f })
+            foreach (var y in new[] { 0f, 1000f })
+            {
+                var id = "std" + (std.Count + 1);
+                std.Add((id, "Standard 4.0 m", "#b0b8c0", new[] { x - 24, y - 24, 0, x + 24, y + 24, 4000 }));
+                items.Add(new { k = "std", id, o = new[] { x, y, 24 } });
+            }
+        var (parts, bin) = Boxes(std.ToArray());
+        object Scaff(int bays) => new
+        {
+            name = "North wall", comps = 14, bays, lifts = 2,
+            counts = new Dictionary<string, int> { ["Standard 4.0 m"] = 6, ["Ledger 2.5 m"] = 8 },
+            sheets = new[] { new { name = "Plan", kind = "plan", items } },
+        };
+        s.Post(new { dtNativeScaff = new { op = "open", scaff = Scaff(2), meta = new { name = "North wall", parts }, bin = new[] { bin } }, rq = "s1" });
+        Thread.Sleep(2000);
+        s.Post(new { dtNativeScaff = new { op = "update", scaff = Scaff(3), meta = new { name = "North wall", parts = parts[..4] }, bin = new[] { bin } }, rq = "s2" });
+        Assert.True(Reply(s, "dtNativeScaffBack", "s2").GetProperty("result").GetProperty("ok").GetBoolean());
+        s.Post(new { dtNativeScaff = new { op = "update", scaff = new { name = "x" } }, rq = "s3" });
+        Assert.Contains("couldn't be read", Reply(s, "dtNativeScaffBack", "s3").GetProperty("error").GetString());
+        s.Post(new { dtNativeScaff = new { op = "close" }, rq = "s4" });
+        var r = Reply(s, "dtNativeScaffBack", "s1").GetProperty("result");
+        Assert.Equal(14, r.GetProperty("stats").GetProperty("components").GetInt32());
+        Assert.Equal(48, r.GetProperty("stats").GetProperty("triangles").GetInt32());      // the four standards of the update
+    }
+
+    [Fact]
+    public void The_D3_screen_opens_a_design_edits_a_part_and_undoes_it()
+    {
+        using var s = new Shell();
+        s.Open();
+        var design = JsonSerializer.Serialize(new
+        {
+            id = "d1", name = "Gate frame", mode = "simple", bodies = new object[]
+            {
+                new { id = "b1", kind = "plate", name = "Base plate", qty = 1, mat = "mild", pos = new[] { 0, 0, 0 }, w = 600, l = 400, t = 12 },
+                new { id = "b2", kind = "section", name = "Post", qty = 2, mat = "mild", pos = new[] { 0, 0, 12 }, fam = "SHS", sec = "75x75x4", len = 1200 },
+            }
+        });
+        object D3(string rq, object o) => new { dtNatWin1743 = new { ch = "d3", o }, rq };
+        s.Post(D3("d1", new { op = "open", design, rect = new { x = 0, y = 0, w = 1200, h = 760, vw = 1200, vh = 760 } }));
+        Assert.True(Reply(s, "dtNatWin1743Back", "d1").GetProperty("result").GetProperty("ok").GetBoolean());
+        Thread.Sleep(2000);
+        s.X("mousemove", "155", "309", "click", "1");                           // "Base plate" in the part list
+        Shell.Until(() => s.Log.Contains("DT_NAT3D1744.pick([\"b1\"])"), "the pick told to the page");
+        Thread.Sleep(800);
+        s.X("mousemove", "960", "547", "click", "1", "key", "ctrl+a", "BackSpace", "BackSpace", "type", "3");   // its quantity
+        s.X("key", "Return");
+        Shell.Until(() => s.Log.Contains("\"name\":\"Base plate\",\"qty\":3"), "the edited design sent to the page");
+        s.X("mousemove", "405", "85", "click", "1");                            // undo
+        Shell.Until(() => s.Log.Split('\n').Last(l => l.Contains("DT_NAT3D1744.change")).Contains("\"qty\":1,"), "the undone design");
+        s.Post(D3("d2", new { op = "rect", rect = new { x = 100, y = 50, w = 900, h = 600, vw = 1200, vh = 760 } }));
+        s.Post(D3("d3", new { op = "timings" }));
+        var tm = Reply(s, "dtNatWin1743Back", "d3").GetProperty("result");
+        Assert.Equal("software", tm.GetProperty("driver").GetString());
+        Assert.True(tm.GetProperty("open").GetDouble() > 0);
+        s.Post(D3("d4", new { op = "close" }));
+        Assert.True(Reply(s, "dtNatWin1743Back", "d4").GetProperty("result").GetProperty("ok").GetBoolean());
+    }
+}

@@ -1,0 +1,39 @@
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using CerebellumRestLib.Queries.Providers.Abstract;
+using IxleZo.ViewModels;
+using Xunit;
+
+namespace IxleZo.Client.Tests;
+
+public class StartTests
+{
+    [AvaloniaFact]
+    public async Task Start_shows_the_seed_user_with_its_clusters_dictionaries_and_tasks()
+    {
+        var window = await TestApp.MainWindow();
+        var vm = (MainWindowVM)window.DataContext!;
+        var user = TestApp.Get<ICurrentUserProvider>().GetCurrentUser();
+
+        Assert.Equal(user.FullName, vm.FullUserName);
+        Assert.NotNull(vm.Cluster);
+        Assert.NotEmpty(vm.MainFilterVM.Stages);
+        Assert.NotEmpty(vm.MainFilterVM.WorkTypes.GetOriginalFilterItems());
+        Assert.Equal(vm.TasksVM.TotalTasks, vm.MainFilterVM.AllCount);
+        var cards = window.GetVisualDescendants().OfType<ListBoxItem>().Count();
+        Assert.True(cards > 0);
+    }
+
+    [AvaloniaFact]
+    public async Task Exit_closes_the_main_window()
+    {
+        var window = new Views.MainWindow();
+        bool closed = false;
+        window.Closed += (s, e) => closed = true;
+        window.Show();
+
+        TestApp.Get<MainWindowVM>().ExitCmd.Execute(window);
+
+        Assert.True(closed);
+    }
+}

@@ -1,0 +1,84 @@
+using System.Diagnostics;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using IxleZo.ViewModels;
+using IxleZo.Views;
+using Microsoft.Extensions.DependencyInjection;
+
+[assembly: AvaloniaTestApplication(typeof(IxleZo.Client.Tests.TestApp))]
+
+namespace IxleZo.Client.Tests;
+
+/// <summary>
+/// The client as its App starts it, headless, on a fresh copy of the stand-ins' seed and with the
+/// user's settings in a folder of its own.
+/// </summary>
+public static class TestApp
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "ixlezo-client-tests-" + Environment.ProcessId);
+
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Directory.CreateDirectory(Home);
+        Environment.SetEnvironmentVariable("IXLEZO_STANDIN_STORE", Path.Combine(Home, "store", "store.json"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
+        Environment.CurrentDirectory = AppContext.BaseDirectory;
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    }
+
+    public static IServiceProvider Services => ((App)Application.Current!).Services;
+
+    public static T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    private static MainWindow? _window;
+
+    /// <summary>The main window with its view model, opened once and loaded (the first load of the start).</summary>
+    public static async Task<MainWindow> MainWindow()
+    {
+        if (_window == null)
+        {
+            _window = new MainWindow { DataContext = Get<MainWindowVM>() };
+            _window.Show();
+            var vm = Get<MainWindowVM>();
+            await WaitUntil(() => vm.TasksVM.Tasks.Count > 0 && !vm.ProgressHelper.IsActive, 30000);
+        }
+        return _window;
+    }
+
+    public static async Task WaitUntil(Func<bool> condition, int timeoutMs = 10000)
+    {
+        var watch = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (watch.ElapsedMilliseconds > timeoutMs)
+                throw new TimeoutException("The condition was not met in time.");
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>
+    /// Answers the next message box that opens by pressing its button with the given text.
+    /// </summary>
+    public static void AnswerNextDialog(string buttonText)
+    {
+        IDisposable? subscription = null;
+        subscription = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (sender, e) =>
+        {
+            if (sender is not Window window || window is MainWindow)
+                return;
+            subscription?.Dispose();
+            Dispatcher.UIThread.Post(() =>
+            {
+                var button = window.GetVisualDescendants().OfType<Button>()
+                    .First(b => (b.Content as string ?? b.GetVisualDescendants().OfType<TextBlock>().FirstOrDefault()?.Text) == buttonText);
+                button.Command?.Execute(button.CommandParameter);
+                button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            });
+        });
+    }
+}
