@@ -210,6 +210,7 @@ public class CadScreensTests
         s.X("mousemove", "960", "547", "click", "1", "key", "ctrl+a", "BackSpace", "BackSpace", "type", "3");   // its quantity
         s.X("key", "Return");
         Shell.Until(() => s.Log.Contains("\"name\":\"Base plate\",\"qty\":3"), "the edited design sent to the page");
+        Thread.Sleep(800);
         s.X("mousemove", "405", "85", "click", "1");                            // undo
         Shell.Until(() => s.Log.Split('\n').Last(l => l.Contains("DT_NAT3D1744.change")).Contains("\"qty\":1,"), "the undone design");
         s.Post(D3("d2", new { op = "rect", rect = new { x = 100, y = 50, w = 900, h = 600, vw = 1200, vh = 760 } }));
@@ -219,5 +220,49 @@ public class CadScreensTests
         Assert.True(tm.GetProperty("open").GetDouble() > 0);
         s.Post(D3("d4", new { op = "close" }));
         Assert.True(Reply(s, "dtNatWin1743Back", "d4").GetProperty("result").GetProperty("ok").GetBoolean());
+    }
+
+    [Fact]
+    public void The_CAD_window_draws_snaps_offsets_fillets_and_sends_the_drawing_back()
+    {
+        using var s = new Shell();
+        s.Open();
+        s.Post(new { dtNativeCad = new { op = "begin", id = "D1", name = "Bracket.dxf", edit = true, cur = 0,
+            layers = new[] { new { id = "0", name = "0", color = "#ffffff", on = true }, new { id = "CUT", name = "CUT", color = "#ff5050", on = true } } }, rq = "c1" });
+        s.Post(new { dtNativeCad = new { op = "chunk", id = "D1", ents = new object[]
+        {
+            new { id = 1, t = 1, v = new[] { 0, 0, 200, 0 }, l = 0 }, new { id = 2, t = 1, v = new[] { 200, 0, 200, 100 }, l = 0 },
+            new { id = 3, t = 2, v = new[] { 100, 50, 20 }, l = 1 }, new { id = 4, t = 4, v = new[] { 0, 0, 0, 0, 100, 0, 200, 100, 0 }, l = 0 },
+            new { id = 5, t = 5, v = new[] { 10, 110, 8, 0, 1 }, l = 0, s = "BRACKET" },
+        } }, rq = "c2" });
+        s.Post(new { dtNativeCad = new { op = "show", id = "D1" }, rq = "c3" });
+        Shell.Until(() => s.Log.Contains("\"op\":\"hello\""), "the window");
+        Thread.Sleep(1500);
+        // The drawing fills the view: world (0,0) is at (124,637) and (200,100) at (918,241).
+        void Do(params string[] a) { s.X(a); Thread.Sleep(700); }
+        Do("mousemove", "273", "55", "click", "1");                         // Line
+        Do("mousemove", "127", "634", "click", "1");                        // near (0,0): snaps to the end
+        Do("mousemove", "520", "400", "click", "1");
+        Do("key", "Escape");
+        Shell.Until(() => s.Log.Contains("\"what\":\"line\",\"add\":[{\"id\":6,\"t\":1,\"v\":[0,0,"), "the line from the snapped end");
+        Do("mousemove", "992", "134", "click", "1");                        // layer CUT off
+        Do("mousemove", "889", "55", "click", "1");                         // Offset: asks the distance
+        Do("type", "20"); Do("key", "Return");
+        Do("mousemove", "500", "637", "click", "1"); Do("mousemove", "500", "600", "click", "1");
+        Shell.Until(() => s.Log.Contains("\"what\":\"offset\",\"add\":[{\"id\":7,\"t\":1,\"v\":[0,20,200,20]"), "the offset 20 above");
+        Do("mousemove", "942", "55", "click", "1");                         // Fillet: asks the radius
+        Do("key", "ctrl+a", "type", "30"); Do("key", "Return");
+        Do("mousemove", "700", "637", "click", "1"); Do("mousemove", "918", "500", "click", "1");
+        Shell.Until(() => s.Log.Contains("\"what\":\"fillet\",\"add\":[{\"id\":8,\"t\":3,\"v\":[170,30,30,270,0]"), "the fillet arc");
+        Assert.Contains("\"mod\":[{\"id\":1,\"t\":1,\"v\":[0,0,170,0],\"l\":0},{\"id\":2,\"t\":1,\"v\":[200,100,200,30],\"l\":0}]", s.Log);
+        // DrivenCAD's own edit comes back through did.
+        s.Post(new { dtNativeCad = new { op = "did", id = "D1", add = new[] { new { id = 9, t = 2, v = new[] { 50, 50, 10 }, l = 0 } } }, rq = "c4" });
+        Assert.True(Reply(s, "dtNativeCadBack", "c4").GetProperty("result").GetProperty("ok").GetBoolean());
+        Do("mousemove", "1200", "55", "click", "1");                        // the toolbar's overflow
+        Do("mousemove", "1164", "135", "click", "1");                       // Done
+        var r = Reply(s, "dtNativeCadBack", "c3").GetProperty("result");
+        Assert.Equal(9, r.GetProperty("stats").GetProperty("objects").GetInt32());   // 5 + line, offset, arc + DrivenCAD's circle
+        Assert.Equal(100, r.GetProperty("view").GetProperty("x").GetDouble());
+        Assert.Equal(59, r.GetProperty("view").GetProperty("y").GetDouble());
     }
 }

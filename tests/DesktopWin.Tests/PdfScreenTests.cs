@@ -92,7 +92,7 @@ public class PdfScreenTests
     /// <summary>Enter puts the window's changes on the sheet; the reply to the page.</summary>
     static JsonElement Done(Shell s, string w)
     {
-        s.Keys(w, "Return");
+        s.Keys("Plan", "Return");
         return Reply(s, "dtNativePdfBack", "np1");
     }
 
@@ -102,9 +102,9 @@ public class PdfScreenTests
         using var s = new Shell();
         var w = Review(s);
         var (x, y) = Middle(s, w);
-        s.Keys(w, "r");
+        s.Keys("Plan", "r");
         Drag(s, w, x + 40, y - 60, x + 140, y + 20);
-        s.Keys(w, "ctrl+z", "ctrl+y");
+        s.Keys("Plan", "ctrl+z", "ctrl+y");
         var r = Done(s, w);
         var m = Assert.Single(r.GetProperty("marks").EnumerateArray());
         Assert.Equal("rect", m.GetProperty("k").GetString());
@@ -119,7 +119,7 @@ public class PdfScreenTests
     {
         using var s = new Shell();
         var w = Review(s);
-        s.Keys(w, "ctrl+a", "ctrl+c", "Delete", "ctrl+shift+v", "ctrl+d");
+        s.Keys("Plan", "ctrl+a", "ctrl+c", "Delete", "ctrl+shift+v", "ctrl+d");
         var r = Done(s, w);
         Assert.Equal("m1", Assert.Single(r.GetProperty("deleted").EnumerateArray()).GetString());
         var marks = r.GetProperty("marks").EnumerateArray().ToList();
@@ -139,15 +139,15 @@ public class PdfScreenTests
         using var s = new Shell();
         var w = Review(s);
         var (x, y) = Middle(s, w);
-        s.Keys(w, "r");
+        s.Keys("Plan", "r");
         Drag(s, w, x + 40, y - 60, x + 140, y);
-        s.Keys(w, "ctrl+equal");                 // zoom in by 1.25 about the middle
+        s.Keys("Plan", "ctrl+equal");                 // zoom in by 1.25 about the middle
         Drag(s, w, x + 40, y - 60, x + 140, y);
-        s.Keys(w, "Right");                      // pan 60 screen pixels
+        s.Keys("Plan", "Right");                      // pan 60 screen pixels
         Drag(s, w, x + 40, y - 60, x + 140, y);
-        s.Keys(w, "Next");                       // page 2: markups go on page 1 only
+        s.Keys("Plan", "Next");                       // page 2: markups go on page 1 only
         Drag(s, w, x + 40, y - 60, x + 140, y);
-        s.Keys(w, "Prior");
+        s.Keys("Plan", "Prior");
         var marks = Done(s, w).GetProperty("marks").EnumerateArray().Select(m => m.GetProperty("pts")).ToList();
         Assert.Equal(3, marks.Count);
         double W(JsonElement p) => P(p[1])[0] - P(p[0])[0];
@@ -165,9 +165,9 @@ public class PdfScreenTests
         var page = Shot(s, $"-crop {x * 2 - 40}x{y * 2 - 120}+{x - (x * 2 - 40) / 2 + Pos(s, w).X}+{Pos(s, w).Y + 70} -fuzz 3% -fill black +opaque white -trim -format %w,%h");
         var wh = page.Split(',').Select(int.Parse).ToArray();
         Assert.True(wh[0] > wh[1], "a landscape page, " + page);
-        s.Keys(w, "ctrl+f");
+        s.Keys("Plan", "ctrl+f");
         s.X("type", "WORLD");
-        s.Keys(w, "Return");
+        s.Keys("Plan", "Return");
         Thread.Sleep(1500);
         // The found words are shaded yellow over white.
         Assert.True(double.Parse(Shot(s, "-fuzz 6% -fill red -opaque rgb(255,239,178) -fill black +opaque red -format %[fx:mean.r] ")) > 0.0001);

@@ -773,7 +773,7 @@ public sealed class HLPageWin : NKScreen {
     // Cells are measured on a scratch surface first, so each row's box can be drawn under them
     // as tall as its tallest cell.
     using var mb = new Bitmap( 1, 1 ); using var mg = Graphics.FromImage( mb );
-    float av = !M.IsJobs ? ( T.St( "avatar" ).W + 10 ) * Px : 0;
+    float av = !M.IsJobs ? ( Math.Max( T.St( "avatar" ).W, 28 ) + 10 ) * Px : 0;
     foreach ( var r in M.Rows ) {
       float rh = minH;
       for ( int i = 0; i < M.Cols.Count && i < r.Cells.Count; i++ )
@@ -810,7 +810,7 @@ public sealed class HLPageWin : NKScreen {
       NK.Box( g, rr, box, Px, M.Sel.Contains( r.Id ) ? T.Color( "--go-soft" ) : null );
       string name = r.Cells.Count > 0 ? r.Cells[ 0 ].T : "";
       Avatar( g, rr.X + pad, rr.Y + pad, name );
-      float tx = rr.X + pad + ( T.St( "avatar" ).W + 10 ) * Px;
+      float tx = rr.X + pad + ( Math.Max( T.St( "avatar" ).W, 28 ) + 10 ) * Px;
       NK.T( g, name, main, Px, tx, rr.Y + pad, rr.Right - pad - tx );
       float ly = rr.Y + pad + Math.Max( lh, Math.Max( T.St( "avatar" ).W, 28 ) * Px ) + 6 * Px;
       for ( int c = 1; c < M.Cols.Count && c < r.Cells.Count; c++ ) {

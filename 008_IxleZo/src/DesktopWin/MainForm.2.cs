@@ -357,7 +357,7 @@ public sealed partial class MainForm : Form
                 if (!nativeCadPending.Remove(id, out var dg)) { Back(null, "no drawing begun"); return; }
                 string win = req["win"]?.ToString() ?? "";
                 // The target window is found by its Name, not by the drawing id.
-                var cur = nativeCadWins.FirstOrDefault(w => w.Name == win);
+                var cur = nativeCadWins.FirstOrDefault(w => w.DrawingId == win);
                 if (cur == null) { Back(null, "no window"); return; }
                 // a delta builds on whatever the window is showing NOW, which can be a
                 // full send that landed while the delta was downloading
@@ -375,14 +375,14 @@ public sealed partial class MainForm : Form
                 // 4.38.33: a drawing step, replayed live. "ok" is false for a window
                 // that's gone – the page drops back to a whole send.
                 string win = req["win"]?.ToString() ?? id;
-                var doc = nativeCadWins.FirstOrDefault(w => w.Name == win);
+                var doc = nativeCadWins.FirstOrDefault(w => w.DrawingId == win);
                 doc?.Did(req);
                 Back(new JsonObject { ["ok"] = doc != null }, null);
                 break;
             }
             case "pvw": {
                 string win = req["win"]?.ToString() ?? id;
-                var doc = nativeCadWins.FirstOrDefault(w => w.Name == win);
+                var doc = nativeCadWins.FirstOrDefault(w => w.DrawingId == win);
                 // Like "did", ok false tells the page that no window took the preview.
                 doc?.Preview(req);
                 Back(new JsonObject { ["ok"] = doc != null }, null);

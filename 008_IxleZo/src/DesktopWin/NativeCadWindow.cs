@@ -341,6 +341,20 @@ sealed class NativeCadWindow : Form
     /// <summary>DrivenCAD's preview of a command waiting in this drawing, handed to the canvas to draw.</summary>
     public void Preview(JsonNode o) => view.Preview(o);
 
+    /// <summary>The embed box changed size: the canvas lays out again at its new size.</summary>
+    public void SyncSize() { PerformLayout(); view.Invalidate(); }
+
+    /// <summary>The page's view for the overlay: its centre and scale, when it carries them.</summary>
+    public void SyncOverlay(JsonObject? o)
+    {
+        if (o?["view"] is not JsonObject v || N3J.Num(v["s"]) is not double s || s <= 0) return;
+        view.Vx = N3J.Num(v["x"]) ?? view.Vx; view.Vy = N3J.Num(v["y"]) ?? view.Vy; view.S = s;
+        view.Invalidate();
+    }
+
+    /// <summary>The colour under the pop buttons: the drawing's background.</summary>
+    public Color UnderPop() => view.BackColor;
+
     /// <summary>Words for a command that needs one (a layer's name, a block's name): one line, the title the
     /// command's own words, Add/Cancel. Null when it is cancelled, the text as typed otherwise.</summary>
     static string? AskText(IWin32Window owner, string title, string def)

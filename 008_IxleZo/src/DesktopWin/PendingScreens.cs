@@ -15,24 +15,6 @@ internal sealed partial class Cad1745Model
     public Cad1745Model(params object[] a) => throw Pending.Not("Cad1745Model");
 }
 
-internal sealed partial class NativeCadWindow : Form
-{
-    public NativeCadWindow(params object[] a) => throw Pending.Not("NativeCadWindow");
-    public Action<JsonObject>? OnDone;
-    public void CloseFromPage() { }
-    public void Did(JsonNode? o) { }
-    public CoreWebView2? Page;
-    public NativeCadCanvas Canvas => throw Pending.Not("NativeCadWindow");
-    public NativeCadDrawing? Current;
-    public void SyncSize() { }
-    public void SyncOverlay(JsonObject? o) { }
-    public Color UnderPop() => BackColor;
-    public void Update(NativeCadDrawing d) { }
-    public void Preview(JsonNode? o) { }
-}
-
-
-
 internal sealed partial class Cad1745SheetForm : Form
 {
     public Cad1745SheetForm(params object[] a) => throw Pending.Not("Cad1745SheetForm");
@@ -44,23 +26,6 @@ internal sealed partial class NatWinTube1745
     public void Handle(JsonObject o, Action<JsonNode, string> back) => back(null!, GetType().Name + " is not in this build yet");
 }
 
-internal sealed partial class NativeCadCanvas : Control
-{
-    public NativeCadCanvas(params object[] a) => throw Pending.Not("NativeCadCanvas");
-    public Action<JsonObject>? OnView;
-}
-
-internal sealed partial class NativeCadDrawing
-{
-    public NativeCadDrawing(params object[] a) => throw Pending.Not("NativeCadDrawing");
-    public bool IsDelta;
-    public int ItemCount;
-    public void AddChunk(JsonNode? o) { }
-    public void Finish() { }
-    public static NativeCadDrawing? Merge(NativeCadDrawing? cur, NativeCadDrawing d) => null;
-}
-
-// Called by NatWinCad1745 (HLNat.cs) until the CAD screen (issue 15) is in the build.
 internal sealed partial class Cad1745Model
 {
     public bool Popped;

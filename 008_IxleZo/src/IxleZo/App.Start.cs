@@ -26,13 +26,13 @@ public partial class App
     internal IServiceProvider Services => _serviceProvider;
 
     /// <summary>
-    /// Loads App.axaml into this application (the XAML loader's populate) and puts the services the
-    /// markup looks up by key into the resources.
+    /// Loads App.axaml into this application (the XAML loader's populate; the XAML compiler turns
+    /// this call into the generated one, so it stays a direct call on this) and puts the services
+    /// the markup looks up by key into the resources.
     /// </summary>
     private void amy(App app)
     {
-        amo ??= AvaloniaXamlLoader.Load;
-        amo(app);
+        AvaloniaXamlLoader.Load(this);
         app.Resources["LocalizationService"] = _serviceProvider.GetRequiredService<ILocalizationService>();
         app.AddIconsAndTemplates();
     }

@@ -5,7 +5,6 @@ using DesktopCoreLib.Services.LayersDataServices.Models;
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Linq;
-using DesktopCoreLib.Services.LayersDataServices.Services;
 
 namespace IxleZo.LayersDataEdit.Models
 {

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using ActiveMapLayersRestAPI.Models.Rest;
 using IxleZo.Services.DialogOpenService;
 using IxleZo.Services.WindowOwner;
-using DesktopCoreLib.Services.LayersDataServices.Services;
 using Newtonsoft.Json;
 using ReactiveUI;
 

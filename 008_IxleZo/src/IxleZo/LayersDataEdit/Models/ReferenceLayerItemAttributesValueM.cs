@@ -4,7 +4,6 @@ using DesktopCoreLib.Services.LayersDataServices.Models;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using System.Linq;
-using DesktopCoreLib.Services.LayersDataServices.Services;
 
 namespace IxleZo.LayersDataEdit.Models
 {

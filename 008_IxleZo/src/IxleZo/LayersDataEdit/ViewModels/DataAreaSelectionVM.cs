@@ -1,4 +1,5 @@
 using ClosedXML.Excel;
+using System.Collections.Generic;
 
 using IxleZo.ViewModels;
 

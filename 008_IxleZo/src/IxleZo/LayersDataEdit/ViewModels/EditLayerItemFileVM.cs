@@ -2,7 +2,6 @@ using ActiveMapLayersRestAPI.Models.Rest;
 using ActiveMapLayersRestAPI.Services.Abstract;
 using Avalonia.Controls;
 using IxleZo.Extensions;
-using DesktopCoreLib.Domain.AppSettings.Implementations;
 using DesktopCoreLib.Domain.Layers.Models;
 using DesktopCoreLib.Helpers;
 using DesktopCoreLib.Services.LocalizationService;

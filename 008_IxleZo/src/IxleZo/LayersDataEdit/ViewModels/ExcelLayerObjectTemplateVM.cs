@@ -1,6 +1,8 @@
 using ActiveMapLayersRestAPI.Models.Rest;
 using Avalonia.Controls;
 using ClosedXML.Excel;
+using System.Collections.Generic;
+using System.Threading.Tasks;
 using CerebellumRestLib.Queries.Providers.Abstract;
 using Microsoft.Extensions.Logging;
 using Color = System.Drawing.Color;
@@ -10,7 +12,6 @@ using DesktopCoreLib.Services.LocalizationService;
 using DesktopCoreLib.Services.LayersDictionaryesProvider;
 using DesktopCoreLib.Services.ProcessService;
 using IxleZo.Tools;
-using MapsuiLayerEdit.Model.Features;
 
 namespace IxleZo.LayersDataEdit.ViewModels;
 

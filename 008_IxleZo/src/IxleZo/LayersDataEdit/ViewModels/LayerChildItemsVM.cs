@@ -15,6 +15,7 @@ using IxleZo.Services.ProgressBarService.ModelViews;
 using IxleZo.Services.ViewsService;
 using IxleZo.TaskEdit.Models;
 using IxleZo.ViewModels;
+using IxleZo.Tools;
 using DesktopCoreLib.Domain.Layers.Models;
 using DesktopCoreLib.Services.LayersDataServices.Models;
 using DesktopCoreLib.Services.LayersDictionaryesProvider;
@@ -187,6 +188,11 @@ namespace IxleZo.LayersDataEdit.ViewModels
 		/// Заголовок
 		/// </summary>
 		public string WindowTitle => _layer.Title ?? "";
+
+		/// <summary>
+		/// Header of this child table's tab in the object editor.
+		/// </summary>
+		public string TabHeader => WindowTitle;
 
 		/// <summary>
 		/// Фильтры
@@ -722,6 +728,38 @@ namespace IxleZo.LayersDataEdit.ViewModels
 		{
 			_initMapExtent = initMapExtent;
 		}
+
+		/// <summary>
+		/// The object model a map control of this table edits (set by its owner).
+		/// </summary>
+		public LayerObjectM LayerObjectM { get; set; }
+
+		/// <summary>
+		/// The map control created for this table.
+		/// </summary>
+		public void MapControlCreated(IxleZo.ExternalLayerObjectsMap.MapControlForEdit mapControl)
+		{
+			_mapControlForEdit = mapControl;
+		}
+
+		/// <summary>
+		/// Shows the parent object's map extent on the table's map.
+		/// </summary>
+		public void LoadLayerObjectOnMap(Mapsui.Map map)
+		{
+			if (_initMapExtent != null && _mapControlForEdit?.MapControl != null)
+				MapHelper.SetMapExtent(_mapControlForEdit.MapControl, _initMapExtent);
+		}
+
+		/// <summary>
+		/// A geometry edited on the table's map marks the table as changed.
+		/// </summary>
+		public void OnMapControlItemUpdate(object sender, Mapsui.Nts.GeometryFeature geometry)
+		{
+			HasChange = !HasChange;
+		}
+
+		private IxleZo.ExternalLayerObjectsMap.MapControlForEdit _mapControlForEdit;
 
 		/// <summary>
 		/// Создать и загрузить данные в таблицу

@@ -183,6 +183,11 @@ namespace IxleZo.LayersDataEdit.ViewModels
 
         public EMapActionMode CurrMapOperation => _mapWrapper.Mode;
 
+        /// <summary>
+        /// The geometries (by object id) that this window shows on the map.
+        /// </summary>
+        public Dictionary<int, string> ObjectsOnMap => _rowGeoms;
+
         public bool IsSelectMode => _isSelectMode;
 
         public DataView? Items => _items.DefaultView;
@@ -1907,7 +1912,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
         private async void MapWrapperNewObjectCreatedEvent(GeometryFeature geometryFeature)
         {
             Window view = _viewsService.GetCurrentOwner(true);
-            if (CurrMapOperation == EMapActionMode.AddRow || CurrMapOperation == EMapActionMode.Copy || CurrMapOperation == EMapActionMode.Move)
+            if (CurrMapOperation == EMapActionMode.NewPoint || CurrMapOperation == EMapActionMode.NewLine || CurrMapOperation == EMapActionMode.NewPolygon)
             {
                 try
                 {
@@ -1936,7 +1941,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                     await _dialogWindowsService.Show(ex.Message, _ls.Localize("Error"), EMessageBoxButton.OK, EMessageBoxImage.Error, view);
                 }
             }
-            else if (CurrMapOperation == EMapActionMode.Select)
+            else if (CurrMapOperation == EMapActionMode.SelectPolygon)
             {
                 string geomType = _layer.LayerInfo.GeometryType;
 
@@ -1974,7 +1979,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
         /// </summary>
         private async void MapWrapperMapClickedEvent(MapClickEventArgs e)
         {
-            if (CurrMapOperation == EMapActionMode.SelectRectangle)
+            if (CurrMapOperation == EMapActionMode.SelectObject)
             {
                 _mapWrapper.SetNoneInMapCursor();
                 this.RaisePropertyChanged(nameof(CurrMapOperation));

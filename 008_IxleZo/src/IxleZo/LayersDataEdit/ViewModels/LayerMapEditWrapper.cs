@@ -17,6 +17,7 @@ using ActiveMapLayersRestAPI.Models.Result;
 using ReactiveUI;
 using Microsoft.Extensions.DependencyInjection;
 using Mapsui.Layers;
+using Layer = ActiveMapLayersRestAPI.Models.Rest.Layer;
 using IxleZo.Models.TaskModels.Map;
 
 namespace IxleZo.LayersDataEdit.ViewModels

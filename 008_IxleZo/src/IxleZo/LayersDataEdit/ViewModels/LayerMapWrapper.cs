@@ -18,6 +18,7 @@ using ActiveMapLayersRestAPI.Models.Rest.Result;
 using Microsoft.Extensions.DependencyInjection;
 using CerebellumRestLib.Queries.Providers.Abstract;
 using Mapsui.Layers;
+using Layer = ActiveMapLayersRestAPI.Models.Rest.Layer;
 using ActiveMapLayersRestAPI.Providers.Abstract;
 using System.Linq;
 
@@ -182,15 +183,12 @@ namespace IxleZo.LayersDataEdit.ViewModels
 
         public void SetFilterRectangleCursor()
         {
-            SetMode(EMapActionMode.FilterRectangle);
+            SetMode(EMapActionMode.SelectObject);
         }
 
-        /// <summary>
-        /// This sets the same FilterRectangle mode as the rectangle cursor.
-        /// </summary>
         public void SetFilterPolygonCursor()
         {
-            SetMode(EMapActionMode.FilterRectangle);
+            SetMode(EMapActionMode.SelectPolygon);
         }
 
         public void SetMoveInMapCursor()

@@ -25,7 +25,6 @@ using DesktopCoreLib.Services.ProcessService;
 using IxleZo.Extensions;
 using IxleZo.LayersDataEdit.Models;
 using IxleZo.Services.ClipboardService;
-using IxleZo.LayersDataEdit.ViewModels.LayersDataEdit;
 using IxleZo.LayersDataEdit.Views;
 using IxleZo.ViewModels;
 

@@ -15,15 +15,6 @@ namespace IxleZo.LayersDataEdit.Views
 {
     public partial class LayerItemEditV : Avalonia.Controls.Window, IWindowOwner, IDisposable
     {
-        public LayerItemEditV()
-        {
-            InitializeComponent();
-        }
-        private void InitializeComponent()
-        {
-            AvaloniaXamlLoader.Load(this);
-        }
-
         /// <summary>
         /// A new template is built each time the property is read, and each use of it builds a
         /// separate row control.

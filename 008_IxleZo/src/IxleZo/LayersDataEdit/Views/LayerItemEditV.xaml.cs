@@ -115,18 +115,18 @@ public partial class LayerItemEditV : Window, IWindowOwner, IDisposable
         var attributesList = new ItemsControl { Margin = new Thickness(5, 0, 0, 0) };
         attributesScroll.Content = attributesList;
         attributesList.Bind(ItemsControl.ItemsSourceProperty, new Binding("LayerObjectM.AttributeValues"));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<StringLayerItemAttributesValueM>((_, _) => CreateStringAttributeContent()));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<RFidLayerItemAttributesValueM>((_, _) => CreateRFidAttributeContent()));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<IntLayerItemAttributesValueM>((_, _) => CreateIntAttributeContent()));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<NumItemAttributesValueM>((_, _) => CreateNumAttributeContent()));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<LongLayerItemAttributesValueM>((_, _) => CreateLongAttributeContent()));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<DateLayerItemAttributesValueM>((_, _) => CreateDateAttributeContent()));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<DateTimeLayerItemAttributesValueM>((_, _) => CreateDateTimeAttributeContent()));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<BooleanTimeLayerItemAttributesValueM>((_, _) => CreateBooleanAttributeContent()));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<ComboBoxLayerItemAttributesValueM>((_, _) => CreateComboBoxAttributeContent()));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<MultiComboBoxLayerItemAttributesValueM>((_, _) => CreateMultiComboBoxAttributeContent()));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<ReferenceLayerItemAttributesValueM>((_, _) => CreateReferenceAttributeContent()));
-        attributesList.DataTemplates.Add(new FuncDataTemplate<DataTableLayerItemAttributesValueM>((_, _) => CreateDataTableAttributeContent()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<StringLayerItemAttributesValueM>((_, _) => BuildStringPresenter()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<RFidLayerItemAttributesValueM>((_, _) => BuildBasePresenter()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<IntLayerItemAttributesValueM>((_, _) => BuildIntPresenter()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<NumItemAttributesValueM>((_, _) => BuildSecondBasePresenter()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<LongLayerItemAttributesValueM>((_, _) => BuildSecondIntPresenter()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<DateLayerItemAttributesValueM>((_, _) => BuildDateEditor()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<DateTimeLayerItemAttributesValueM>((_, _) => BuildDateTimeEditor()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<BooleanTimeLayerItemAttributesValueM>((_, _) => BuildBoolEditor()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<ComboBoxLayerItemAttributesValueM>((_, _) => BuildSingleChoiceRow()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<MultiComboBoxLayerItemAttributesValueM>((_, _) => BuildMultiChoiceRow()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<ReferenceLayerItemAttributesValueM>((_, _) => BuildRelatedObjectFieldTemplate()));
+        attributesList.DataTemplates.Add(new FuncDataTemplate<DataTableLayerItemAttributesValueM>((_, _) => BuildLayerValueItem()));
 
         // Map with geometry tools
         var mapGrid = new Grid

@@ -15,26 +15,19 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Media.Imaging;
 using Avalonia.Styling;
-using IxleZo.Controls.FDO.Models;
-using IxleZo.Controls.FDO.ViewModels;
 using IxleZo.Controls.FoundLayerObjectsMap.ViewModels;
 using IxleZo.Controls.FoundLayerObjectsMap.Views;
-using IxleZo.Controls.MapView;
 using IxleZo.LayersDataEdit.ViewModels;
-using IxleZo.MapNavigator.Views;
 using IxleZo.Services.WindowOwner;
-using IxleZo.Services.WindowService;
 using IxleZo.Tools;
+using IxleZo.LayersDataEdit.Converters;
 
 namespace IxleZo.LayersDataEdit.Views
 {
     public partial class LayerItemsV : Window, IWindowOwner, IDisposable
     {
-        public LayerItemsV()
-        {
-            InitializeComponent();
-
-        }
+        private DataGrid dataGrid;
+        private Panel mapPanel;
 
         #region разметка окна
 
@@ -257,7 +250,7 @@ namespace IxleZo.LayersDataEdit.Views
             grid.Children.Add(sortPanel);
 
             //таблица объектов
-            var dataGrid = new DataGrid
+            dataGrid = new DataGrid
             {
                 Name = "dataGrid",
                 SelectionMode = DataGridSelectionMode.Extended,
@@ -503,7 +496,7 @@ namespace IxleZo.LayersDataEdit.Views
             grid.Children.Add(toolsPanel);
 
             //панель карты
-            var mapPanel = new Panel
+            mapPanel = new Panel
             {
                 Name = "mapPanel",
                 Margin = new Thickness(3, 0, 0, 0),
@@ -626,6 +619,9 @@ namespace IxleZo.LayersDataEdit.Views
             // NullControl inspects DataContext, so it has to run before the view model is disposed
             // and DataContext is set to null.
             NullControl();
+            this.Opened -= LayerItemsV_Opened;
+            dataGrid.SelectionChanged -= DataGrid_SelectionChanged;
+            this.DataContextChanged -= LayerItemsV_DataContextChanged;
             GC.SuppressFinalize(this);
             (DataContext as IDisposable)?.Dispose();
             DataContext = null;

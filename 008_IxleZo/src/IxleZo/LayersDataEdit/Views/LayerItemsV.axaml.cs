@@ -112,12 +112,5 @@ namespace IxleZo.LayersDataEdit.Views
             };
         }
 
-
-        public void Dispose()
-        {
-            this.Opened -= LayerItemsV_Opened;
-            dataGrid.SelectionChanged -= DataGrid_SelectionChanged;
-            this.DataContextChanged -= LayerItemsV_DataContextChanged;
-        }
     }
 }

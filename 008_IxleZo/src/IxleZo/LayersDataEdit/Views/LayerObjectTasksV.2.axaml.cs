@@ -19,9 +19,7 @@ namespace IxleZo.LayersDataEdit.Views
         {
             var nameScope = new NameScope();
 
-            // Registered as deferred, so the converter is created on first lookup rather than when
-            // the layout is built.
-            Resources.AddDeferred("DrawingColorToMediaColorConverter", _ => CreateDrawingColorToMediaColorConverter());
+            Resources.Add("DrawingColorToMediaColorConverter", CreateDrawingColorToMediaColorConverter());
 
             Styles.Add(new Style(x => x.OfType<TextBlock>().Class("TextblockStyle"))
             {

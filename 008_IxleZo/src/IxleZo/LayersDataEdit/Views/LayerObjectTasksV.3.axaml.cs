@@ -1,4 +1,3 @@
-using IxleZo.LayersDataEdit.UseCases;
 
 using Avalonia;
 using Avalonia.Controls;
@@ -20,11 +19,6 @@ namespace IxleZo.LayersDataEdit.Views;
 
 public partial class LayerObjectTasksV : UserControl
 {
-    public LayerObjectTasksV()
-    {
-        AvaloniaXamlLoader.Load(this);
-    }
-
     /// <summary>
     /// Each call builds a fresh control tree, so every list item gets its own controls. Both
     /// template parameters are ignored, and bindings resolve against whatever DataContext the item

@@ -19,6 +19,6 @@ public partial class LayerObjectTasksV : UserControl
     public void InitializeComponent(bool loadXaml = true)
     {
         if (loadXaml)
-            AvaloniaXamlLoader.Load(this);
+            BuildLayout();
     }
 }

@@ -10,7 +10,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Platform;
 using Avalonia.Styling;
-using IxleZo.LayersDataEdit.Abstract;
+using DesktopCoreLib.Services.Abstract;
 using MsBox.Avalonia;
 using MsBox.Avalonia.Enums;
 
@@ -27,6 +27,8 @@ namespace IxleZo.LayersDataEdit.Views
         /// and Close buttons bind their command parameter to ElementName "view", so the window must
         /// be registered under that name before those bindings resolve.
         /// </summary>
+        private DataGrid importGrid;
+
         private void InitializeComponent()
         {
             var nameScope = new NameScope();
@@ -70,7 +72,7 @@ namespace IxleZo.LayersDataEdit.Views
             matchCaption.Bind(TextBlock.TextProperty, Localized("MatchColumnsLayerObjectsImport"));
             root.Children.Add(matchCaption);
 
-            var importGrid = new DataGrid
+            importGrid = new DataGrid
             {
                 AutoGenerateColumns = true,
                 IsReadOnly = true,
@@ -507,7 +509,7 @@ namespace IxleZo.LayersDataEdit.Views
         /// using a path such as "[Load]". An optional StringFormat wraps the result, for example
         /// adding a trailing colon.
         /// </summary>
-        private IBinding Localized(string key, string? format = null)
+        private Binding Localized(string key, string? format = null)
         {
             return new Binding
             {

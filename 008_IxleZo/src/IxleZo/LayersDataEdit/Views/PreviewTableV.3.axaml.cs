@@ -4,7 +4,7 @@ using Avalonia.Data;
 using Avalonia.Media;
 using CerebellumRestLib;
 using IxleZo.LayersDataEdit.ViewModels;
-using IxleZo.LayersDataEdit.Abstract;
+using DesktopCoreLib.Services.Abstract;
 
 namespace IxleZo.LayersDataEdit.Views
 {

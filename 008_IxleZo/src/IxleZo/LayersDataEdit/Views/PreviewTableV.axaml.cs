@@ -2,7 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using IxleZo.Controls.Combobox;
-using IxleZo.LayersDataEdit.Abstract;
+using DesktopCoreLib.Services.Abstract;
 using IxleZo.LayersDataEdit.ViewModels;
 using DynamicData.Kernel;
 using System;
@@ -48,6 +48,7 @@ namespace IxleZo.LayersDataEdit.Views
 
         private bool _loaded;
         public bool _hasRepeatFields;
+        public bool HasRepeatFields => !string.IsNullOrEmpty(RepeatFieldsError);
 
         Dictionary<string, LayerField> _matchedFields;
 

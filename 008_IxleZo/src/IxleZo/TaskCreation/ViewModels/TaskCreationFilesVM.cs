@@ -523,6 +523,12 @@ namespace IxleZo.TaskCreation.ViewModels
         }
         #endregion
 
+        /// <summary>The "move to group" entry of a tile's menu: opens the group choice for the selected files.</summary>
+        public void OnGroupMenuClick(Avalonia.Controls.MenuItem menuItem) => OpenSetFileStickeCmd.Execute(menuItem.DataContext);
+
+        /// <summary>A group of the tile's group menu: the selected files move to it.</summary>
+        public void OnSelectFileGroupClick(Avalonia.Controls.MenuItem menuItem) => SetFileStickerCmd.Execute(menuItem.DataContext);
+
         public void AddFile(string fileName, FileType fileType, FileEntry? fileEntry = null)
         {
             var startPhotoCount = Photos.OfType<LocalFileM>().Count();

@@ -19,7 +19,7 @@ namespace IxleZo.TaskCreation.Views
         /// Builds the visual for one attached file; its DataContext is the file item, so
         /// unqualified bindings ("FileIcon", "IsMainPhoto", "StickerName") read from that item.
         /// </summary>
-        private Control BuildFileItem()
+        private Control CreatePhotoItem()
         {
             var panel = new StackPanel
             {

@@ -42,7 +42,7 @@ namespace IxleZo.TaskCreation.Views
         /// <summary>
         /// Focus moves to the whole view whenever the list receives focus.
         /// </summary>
-        private void FilesBox_GettingFocus(object sender, GotFocusEventArgs e)
+        private void FilesBox_GettingFocus(object sender, FocusChangedEventArgs e)
         {
             this.Focus();
         }
@@ -61,7 +61,7 @@ namespace IxleZo.TaskCreation.Views
 
         private IDataTemplate CreateFileItemTemplate()
         {
-            return new FuncDataTemplate<object>((item, scope) => BuildFileItem());
+            return new FuncDataTemplate<object>((item, scope) => CreateDocumentItem());
         }
 
         private ITemplate<Panel> CreateAlternateFilesItemsPanel()
@@ -88,7 +88,7 @@ namespace IxleZo.TaskCreation.Views
         /// a sticker label. The template calls it once per item, so each item gets its own menu and
         /// controls.
         /// </summary>
-        private Control BuildFileItem()
+        private Control CreateDocumentItem()
         {
             var localization = this.FindResource("LocalizationService");
             var booleanConverter = this.FindResource("BooleanResultConverter") as IValueConverter;

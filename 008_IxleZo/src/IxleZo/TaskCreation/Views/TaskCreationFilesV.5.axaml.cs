@@ -43,7 +43,7 @@ namespace IxleZo.TaskCreation.Views
         }
 
         // Плитка файла со значком, именем, меткой группы и контекстным меню
-        private Control BuildFileItem()
+        private Control CreateVideoItem()
         {
             var panel = new StackPanel
             {

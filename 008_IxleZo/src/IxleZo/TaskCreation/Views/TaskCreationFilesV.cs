@@ -7,8 +7,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml.Templates;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Styling;
-using IxleZo.TaskCreation.ViewModel;
-using IxleZo.Utils;
+using IxleZo.TaskCreation.ViewModels;
 using DynamicData;
 using Directory = System.IO.Directory;
 using Path = System.IO.Path;
@@ -58,6 +57,24 @@ namespace IxleZo.TaskCreation.Views
             NameScope.SetNameScope(this, nameScope);
             nameScope.Complete();
         }
+
+        private IDataTemplate CreateFilesItemTemplate() => CreateFileItemTemplate();
+
+        /// <summary>The tile of each tab: photos, documents, audio and video each have their own.</summary>
+        private IDataTemplate CreateItemTemplate(string kind) => kind switch
+        {
+            "photo" => new FuncDataTemplate<object>((_, _) => CreatePhotoItem()),
+            "audio" => new FuncDataTemplate<object>((_, _) => FileTemplates.BuildFileItem(this)),
+            "video" => new FuncDataTemplate<object>((_, _) => CreateVideoItem()),
+            _ => CreateFileItemTemplate(),
+        };
+
+        private ITemplate<Panel> CreateItemsPanel(string kind) => kind switch
+        {
+            "audio" => new FuncTemplate<Panel>(FileTemplates.BuildFilesPanel),
+            "file" => CreateAlternateFilesItemsPanel(),
+            _ => CreateFilesItemsPanel(),
+        };
 
         private static Binding Localized(string key, BindingMode mode = BindingMode.OneWay)
         {

@@ -18,18 +18,13 @@ namespace IxleZo.TaskEdit.Views
 {
     public partial class TaskEditFilesV : UserControl
     {
-        public TaskEditFilesV()
-        {
-            this.InitializeComponent();
-        }
-
         /// <summary>
         /// A new template instance is returned on every property read, and each built tile ignores
         /// the item passed in: all values come from bindings against the tile's DataContext.
         /// </summary>
-        public IDataTemplate FileItemTemplate => new FuncDataTemplate<object>((item, scope) => BuildFileItem());
+        public IDataTemplate FileItemTemplate => new FuncDataTemplate<object>((item, scope) => CreatePhotoItem());
 
-        private Control BuildFileItem()
+        private Control CreatePhotoItem()
         {
             var root = new Grid
             {
@@ -325,7 +320,7 @@ namespace IxleZo.TaskEdit.Views
             return border;
         }
 
-        private static MenuItem MenuEntry(IBinding header, IBinding command, IBinding parameter)
+        private static MenuItem MenuEntry(BindingBase header, BindingBase command, BindingBase parameter)
         {
             var item = new MenuItem();
             item.Bind(MenuItem.HeaderProperty, header);

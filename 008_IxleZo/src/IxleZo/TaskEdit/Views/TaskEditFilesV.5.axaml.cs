@@ -16,18 +16,7 @@ namespace IxleZo.TaskEdit.Views;
 
 public partial class TaskEditFilesV : UserControl
 {
-    public TaskEditFilesV()
-    {
-        InitializeComponent();
-    }
-
-    /// <summary>
-    /// A fresh tile is built for each item, and the delegate ignores its arguments; everything the
-    /// tile shows comes from bindings on the item it is given.
-    /// </summary>
-    public IDataTemplate FileItemTemplate => new FuncDataTemplate<object>((_, _) => BuildFileItem());
-
-    private Control BuildFileItem()
+    private Control CreateFileItem()
     {
         // Header text is read through the localization service's indexer, so each header is bound
         // to a "[key]" path on that resource.

@@ -20,12 +20,7 @@ namespace IxleZo.TaskEdit.Views
     public partial class TaskEditFilesV : UserControl
     {
 
-        public TaskEditFilesV()
-        {
-            InitializeComponent();
-        }
-
-        private static Grid BuildFileItem()
+        private static Grid CreateAudioItem()
         {
             var grid = new Grid();
 
@@ -133,7 +128,7 @@ namespace IxleZo.TaskEdit.Views
             return grid;
         }
 
-        private static MenuItem CreateMenuItem(IBinding header, IBinding command, IBinding commandParameter)
+        private static MenuItem CreateMenuItem(BindingBase header, BindingBase command, BindingBase commandParameter)
         {
             var item = new MenuItem();
             item.Bind(MenuItem.HeaderProperty, header);
@@ -161,18 +156,6 @@ namespace IxleZo.TaskEdit.Views
             return new Binding("Tag.DataContext." + commandName)
             {
                 ElementName = "AudiosBox"
-            };
-        }
-
-        private static Binding SelectedItemsBinding()
-        {
-            return new Binding("SelectedItems")
-            {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
-                {
-                    AncestorType = typeof(ListBox),
-                    Tree = TreeType.Logical
-                }
             };
         }
 

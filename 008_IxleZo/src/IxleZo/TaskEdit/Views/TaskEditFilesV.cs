@@ -1,6 +1,9 @@
+using System;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Templates;
+using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
 
 namespace IxleZo.TaskEdit.Views
@@ -20,5 +23,28 @@ namespace IxleZo.TaskEdit.Views
         {
             this.InitializeComponent();
         }
+
+        // The items panels of the four tabs.
+        private static Panel CreatePhotosPanel() => FilesItemsPanel.Build();
+        private static Panel CreateFilesPanel() => FilesItemsPanel.Build();
+        private static Panel CreateAudiosPanel() => FilesItemsPanel.Build();
+        private static Panel CreateVideosPanel() => FilesItemsPanel.Build();
+
+        // The usage-statistics parts: chart header on the toggle, one line per sticker.
+        private static Control CreateStatToggleContent() => BuildChartHeader(new NameScope());
+        private static Panel CreateUsageStatisticPanel() => (Panel)BuildVerticalStackPanel();
+        private static Control CreateUsageStatisticItem() => BuildItemText();
+
+        /// <summary>
+        /// The main-photo mark of a photo tile shows when the task's main photo number is the
+        /// photo's own number.
+        /// </summary>
+        private static IMultiValueConverter CreateSetMainPhotoMenuVisible() =>
+            new FuncMultiValueConverter<object?, bool>(values =>
+            {
+                var list = values.ToList();
+                return list.Count == 2 && list[0] is not null && list[1] is not null
+                       && Convert.ToInt64(list[0]) == Convert.ToInt64(list[1]);
+            });
     }
 }

@@ -19,7 +19,7 @@ namespace IxleZo.TaskEdit.Views
         /// Builds one file card: a three-row grid with thumbnail, wrapped name and group badge,
         /// plus a context menu whose commands live on the view model reached through VideosBox.Tag.
         /// </summary>
-        private Control BuildFileItem()
+        private Control CreateVideoItem()
         {
             // Held weakly so the bindings created per card do not keep this view's name scope
             // alive after the view is discarded.
