@@ -179,6 +179,9 @@ public class CadScreensTests
         Thread.Sleep(2000);
         s.Post(new { dtNativeScaff = new { op = "update", scaff = Scaff(3), meta = new { name = "North wall", parts = parts[..4] }, bin = new[] { bin } }, rq = "s2" });
         Assert.True(Reply(s, "dtNativeScaffBack", "s2").GetProperty("result").GetProperty("ok").GetBoolean());
+        // The parts list's changes: a delta over the scene on screen.
+        s.Post(new { dtNativeScaff = new { op = "parts", scaff = Scaff(3), meta = new { name = "North wall", parts = parts[..3] }, bin = new[] { bin } }, rq = "s5" });
+        Assert.True(Reply(s, "dtNativeScaffBack", "s5").GetProperty("result").GetProperty("ok").GetBoolean());
         s.Post(new { dtNativeScaff = new { op = "update", scaff = new { name = "x" } }, rq = "s3" });
         Assert.Contains("couldn't be read", Reply(s, "dtNativeScaffBack", "s3").GetProperty("error").GetString());
         s.Post(new { dtNativeScaff = new { op = "close" }, rq = "s4" });
@@ -264,5 +267,52 @@ public class CadScreensTests
         Assert.Equal(9, r.GetProperty("stats").GetProperty("objects").GetInt32());   // 5 + line, offset, arc + DrivenCAD's circle
         Assert.Equal(100, r.GetProperty("view").GetProperty("x").GetDouble());
         Assert.Equal(59, r.GetProperty("view").GetProperty("y").GetDouble());
+    }
+
+    [Fact]
+    public void The_nest_designer_nests_a_jobs_plates_and_saves_an_edit()
+    {
+        using var s = new Shell();
+        s.Open();
+        var job = JsonSerializer.Serialize(new
+        {
+            name = "Job 42", stock = new { w = 3000, l = 1500 }, gap = 10, plates = new object[]
+            {
+                new { mark = "B1", desc = "Base", qty = 4, mat = "mild", grade = "250", thk = 10, w = 800, l = 600, holes = new[] { new[] { 100, 100, 18 } } },
+                new { mark = "G2", desc = "Gusset", qty = 6, mat = "mild", grade = "250", thk = 10, w = 300, l = 300, holes = Array.Empty<int[]>() },
+            }
+        });
+        s.Post(new { dtNatWin1743 = new { ch = "nest", o = new { op = "open", state = job, name = "Job 42 nest", sel = 0 } }, rq = "n1" });
+        Thread.Sleep(4000);
+        s.X("mousemove", "1060", "218", "click", "1", "key", "ctrl+a", "BackSpace", "BackSpace", "type", "8");   // B1's quantity
+        s.X("key", "Return");
+        Shell.Until(() => s.Log.Contains("DT_NATNEST1742.fromNative({\"op\":\"save\",\"changes\":{\"n\":1,\"plates\":[{\"mark\":\"B1\",\"desc\":\"Base\",\"qty\":8"), "the edit saved to the page");
+        Thread.Sleep(800);
+        s.X("mousemove", "1205", "89", "click", "1");                           // Done
+        var r = Reply(s, "dtNatWin1743Back", "n1").GetProperty("result");
+        Assert.Equal(0, r.GetProperty("sel").GetInt32());
+    }
+
+    [Fact]
+    public void The_tube_designer_edits_a_parts_length_and_answers_the_page()
+    {
+        using var s = new Shell();
+        s.Open();
+        var job = JsonSerializer.Serialize(new
+        {
+            name = "Frame tubes", stock = 6000, parts = new object[]
+            {
+                new { id = "t1", mark = "T1", profile = "SHS 75x75x4", len = 2400, qty = 3, cuts = new[] { new { end = "a", angle = 45 } }, holes = Array.Empty<object>() },
+                new { id = "t2", mark = "T2", profile = "RHS 100x50x3", len = 1500, qty = 2, cuts = Array.Empty<object>(), holes = Array.Empty<object>() },
+            }
+        });
+        s.Post(new { dtNatWin1743 = new { ch = "tube", o = new { op = "open", state = job, name = "Frame tubes", sel = 0 } }, rq = "u1" });
+        Thread.Sleep(4000);
+        s.X("mousemove", "1100", "296", "click", "1", "key", "ctrl+a", "BackSpace", "BackSpace", "BackSpace", "BackSpace", "type", "3000");   // T1's length
+        s.X("key", "Return");
+        Shell.Until(() => s.Log.Contains("DT_NATTUBE1743.fromNative({\"op\":\"save\",\"changes\":{\"n\":1,\"parts\":[{\"id\":\"t1\",\"mark\":\"T1\",\"profile\":\"SHS 75x75x4\",\"len\":3000"), "the edit saved to the page");
+        Thread.Sleep(800);
+        s.X("mousemove", "1204", "89", "click", "1");                           // Done
+        Assert.Equal(0, Reply(s, "dtNatWin1743Back", "u1").GetProperty("result").GetProperty("sel").GetInt32());
     }
 }

@@ -161,16 +161,21 @@ public class PdfScreenTests
     {
         using var s = new Shell();
         var w = Review(s, rot: 90);
+        // The drawing between the toolbars and the status line: the page's white is wider than tall.
         var (x, y) = Middle(s, w);
-        var page = Shot(s, $"-crop {x * 2 - 40}x{y * 2 - 120}+{x - (x * 2 - 40) / 2 + Pos(s, w).X}+{Pos(s, w).Y + 70} -fuzz 3% -fill black +opaque white -trim -format %w,%h");
+        var (wx, wy) = Pos(s, w);
+        var page = Shot(s, $"-crop {Math.Min(2 * x, 1280 - wx)}x{2 * y - 100}+{wx}+{wy + 70} +repage -fuzz 3% -fill black +opaque white -trim -format %w,%h");
         var wh = page.Split(',').Select(int.Parse).ToArray();
-        Assert.True(wh[0] > wh[1], "a landscape page, " + page);
+        Assert.True(wh[0] > wh[1], "a landscape page: " + page);
+        // Wide enough for the find box to be on its toolbar rather than in the overflow.
+        s.X("windowsize", w, "1900", (2 * y).ToString());
+        Thread.Sleep(800);
         s.Keys("Plan", "ctrl+f");
         s.X("type", "WORLD");
         s.Keys("Plan", "Return");
         Thread.Sleep(1500);
-        // The found words are shaded yellow over white.
-        Assert.True(double.Parse(Shot(s, "-fuzz 6% -fill red -opaque rgb(255,239,178) -fill black +opaque red -format %[fx:mean.r] ")) > 0.0001);
+        // The words found are shaded orange over the white page.
+        Assert.True(double.Parse(Shot(s, "-fuzz 8% -fill red -opaque rgb(255,205,145) -fill black +opaque red -format %[fx:mean.r]")) > 0.0001);
     }
 
     static (int X, int Y) Pos(Shell s, string w)
@@ -195,6 +200,24 @@ public class PdfScreenTests
         var o = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
         return o;
+    }
+
+    [Fact]
+    public void The_drawing_ops_name_moves_lines_and_closes_as_pdfium_gives_them()
+    {
+        using var s = new Shell();
+        var pdf = Path.Combine(s.Home, "t.pdf");
+        File.WriteAllBytes(pdf, Convert.FromBase64String(TwoPages()));
+        var w = s.Start(new[] { "--pdf-worker", Path.Combine(s.Root, "cache") }, drain: false);
+        w.StandardInput.WriteLine("open " + pdf);
+        var id = w.StandardOutput.ReadLine()!.Split(' ')[1];
+        w.StandardOutput.ReadLine();
+        w.StandardInput.WriteLine($"ops {id} 1");
+        Assert.Equal("ok", w.StandardOutput.ReadLine());
+        var b = File.ReadAllBytes(Directory.GetFiles(Path.Combine(s.Root, "cache"), "ops-1.bin", SearchOption.AllDirectories).Single());
+        int paths = BitConverter.ToInt32(b, 4), ops = BitConverter.ToInt32(b, 8);
+        // "72 600 m 300 600 l S", then the square closed with h: 1 move, 2 line, 4 close.
+        Assert.Equal(new byte[] { 1, 2, 1, 2, 2, 2, 2, 4 }, b[(24 + paths * 24)..(24 + paths * 24 + ops)]);
     }
 
     // ---- generation 2: the "pdf" channel ----

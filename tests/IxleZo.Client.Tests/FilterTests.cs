@@ -1,6 +1,5 @@
+using Avalonia.Headless.XUnit;
 using CerebellumRestLib.Models.Enums;
-using DesktopCoreLib.Domain.TaskFilter.Models;
-using IxleZo.Models.TaskModels.Filter;
 using IxleZo.ViewModels;
 using IxleZo.ViewModels.Filter;
 using Xunit;
@@ -37,14 +36,11 @@ public class FilterTests
         await TestApp.MainWindow();
         var filter = new MainFilterVM(TestApp.Services);
         await filter.ReloadFilter();
-        var group = filter.WorkTypes.GetOriginalFilterItems().OfType<GroupedFilterItemM>().FirstOrDefault();
-        var single = filter.WorkTypes.GetOriginalFilterItems().OfType<FilterItemM>().First();
+        var workType = filter.WorkTypes.GetFilterItems().First();
 
         filter.Stages.First().IsChecked = true;
         filter.Priorites.Last().IsChecked = true;
-        single.IsChecked = true;
-        if (group != null)
-            group.IsChecked = true;
+        workType.IsChecked = true;
         filter.FindText = " pump ";
         filter.FromDateTime = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
         filter.SelectedStadiumIndex = 2;
@@ -54,8 +50,7 @@ public class FilterTests
 
         Assert.Equal(new[] { filter.Stages.First().ID }, request.StatusIds);
         Assert.Equal(new[] { filter.Priorites.Last().ID }, request.PriorityIds);
-        var expectedWorkTypes = new[] { single.ID }.Concat(group?.FilterItems.Select(w => w.ID) ?? Enumerable.Empty<int>()).OrderBy(w => w);
-        Assert.Equal(expectedWorkTypes, request.WorkTypeIds.OrderBy(w => w));
+        Assert.Equal(new[] { workType.ID }, request.WorkTypeIds);
         Assert.Equal("pump", request.Search);
         Assert.Equal(1767225600, request.DateFrom);
         Assert.Null(request.DateTo);

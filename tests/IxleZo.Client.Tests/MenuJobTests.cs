@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using System.Net;
 using System.Text;
 using IxleZo.AboutBox.ViewModels;
@@ -29,6 +30,7 @@ public class MenuJobTests
         settings.ImageSizeSelectedIndex = 2;
         settings.ImageQualityValue = 70;
         settings.TaskCacheStr = "500";
+        await TestApp.WaitUntil(() => CanApply(settings));
 
         settings.ApplyCmd.Execute(window).Subscribe();
 
@@ -37,7 +39,9 @@ public class MenuJobTests
         settings.SelectedCulture = null;
         settings.SortType = 0;
         settings.SortDirection = 0;
-        settings.ApplyCmd.Execute(new Window()).Subscribe();
+        var window2 = new Window();
+        window2.Show();
+        settings.ApplyCmd.Execute(window2).Subscribe();
     }
 
     [AvaloniaFact]
@@ -47,11 +51,18 @@ public class MenuJobTests
         var settings = new SettingsVM(TestApp.Services);
 
         settings.TaskCacheStr = "5";
-        Assert.False(await settings.ApplyCmd.CanExecute.FirstAsync());
+        Assert.False(CanApply(settings));
         settings.TaskCacheStr = "abc";
-        Assert.False(await settings.ApplyCmd.CanExecute.FirstAsync());
+        Assert.False(CanApply(settings));
         settings.TaskCacheStr = "100";
-        Assert.True(await settings.ApplyCmd.CanExecute.FirstAsync());
+        Assert.True(CanApply(settings));
+    }
+
+    private static bool CanApply(SettingsVM settings)
+    {
+        bool canApply = false;
+        using (settings.ApplyCmd.CanExecute.Subscribe(w => canApply = w))
+            return canApply;
     }
 
     [AvaloniaFact]

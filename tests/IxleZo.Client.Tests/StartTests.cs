@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using CerebellumRestLib.Queries.Providers.Abstract;

@@ -1,6 +1,11 @@
+using Avalonia.Headless.XUnit;
 using CerebellumRestLib.Models.JSON.Entities;
 using CerebellumRestLib.Models.JSON.Entities.V2;
+using CerebellumRestLib.Helpers;
+using CerebellumRestLib.Queries.Providers.Abstract;
 using CerebellumRestLib.Queries.Services.Abstract;
+using CerebellumRestLib.StandIn;
+using DesktopCoreLib.Services.AppDictionariesService;
 using IxleZo.ViewModels;
 using Xunit;
 
@@ -23,6 +28,25 @@ public class TaskActionTests
         return task.Id;
     }
 
+    /// <summary>Another user adds a task on the server (the stand-in's store).</summary>
+    private static int AddTaskAsOtherUser(string title)
+    {
+        var me = TestApp.Get<ICurrentUserProvider>().GetCurrentUser().Id;
+        var other = TestApp.Get<IAppDictionariesService>().GetDepUsers().First(w => w.Id != me).Id;
+        var template = TestApp.Get<MainWindowVM>().TasksVM.Tasks[0].GetModel();
+        var store = LocalStore.Instance;
+        var id = store.NextId("task");
+        var now = DateTime.Now.GetUnixTime();
+        store.Update<List<TaskEntity>, TaskEntity>(StoreSections.Tasks, tasks =>
+        {
+            var task = new TaskEntity { Id = id, Nomer = id, Title = title, WorkTypeId = template.WorkTypeId, PriorityId = template.PriorityId,
+                StatusId = template.StatusId, OrganizationId = template.OrganizationId, UserId = other, TaskDate = now, UpdateDate = now };
+            tasks.Add(task);
+            return task;
+        }, t => new StoreChangedEventArgs(StoreSections.Tasks, StoreChangeKinds.Insert, t.Id, other, t));
+        return id;
+    }
+
     [AvaloniaFact]
     public async Task A_task_added_in_the_store_shows_a_notification_that_opens_it()
     {
@@ -30,7 +54,7 @@ public class TaskActionTests
         var notifications = vm.NotificationService.NotificationVM;
         var before = notifications.Notifications.Count;
 
-        var id = await AddTask("Notified task");
+        var id = AddTaskAsOtherUser("Notified task");
 
         await TestApp.WaitUntil(() => notifications.Notifications.Count > before);
         Assert.Equal(id, notifications.Notifications[0].TaskId);

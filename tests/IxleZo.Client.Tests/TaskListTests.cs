@@ -1,3 +1,4 @@
+using Avalonia.Headless.XUnit;
 using CerebellumRestLib.Models.JSON.Entities.V2;
 using CerebellumRestLib.Queries.Services.Abstract;
 using IxleZo.Extensions;

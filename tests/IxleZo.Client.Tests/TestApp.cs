@@ -10,6 +10,7 @@ using IxleZo.Views;
 using Microsoft.Extensions.DependencyInjection;
 
 [assembly: AvaloniaTestApplication(typeof(IxleZo.Client.Tests.TestApp))]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace IxleZo.Client.Tests;
 
@@ -35,16 +36,29 @@ public static class TestApp
     public static T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
     private static MainWindow? _window;
+    private static Application? _windowApp;
 
-    /// <summary>The main window with its view model, opened once and loaded (the first load of the start).</summary>
+    /// <summary>
+    /// The main window with its view model, opened once for the test's application (each test has
+    /// its own) and loaded (the first load of the start).
+    /// </summary>
     public static async Task<MainWindow> MainWindow()
     {
-        if (_window == null)
+        if (_window == null || _windowApp != Application.Current)
         {
+            _windowApp = Application.Current;
             _window = new MainWindow { DataContext = Get<MainWindowVM>() };
             _window.Show();
             var vm = Get<MainWindowVM>();
-            await WaitUntil(() => vm.TasksVM.Tasks.Count > 0 && !vm.ProgressHelper.IsActive, 30000);
+            // The first load has ended when the list and the progress have stayed settled for a second.
+            var progress = (Services.ProgressBarService.ProgressBarService)vm.ProgressHelper;
+            var settled = Stopwatch.StartNew();
+            await WaitUntil(() =>
+            {
+                if (vm.TasksVM.Tasks.Count == 0 || progress.IsActive || vm.TasksVM.IsLoading)
+                    settled.Restart();
+                return settled.ElapsedMilliseconds > 1000;
+            }, 30000);
         }
         return _window;
     }

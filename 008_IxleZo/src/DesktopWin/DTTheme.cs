@@ -229,6 +229,8 @@ public static partial class DTTheme {
 				var draw = new[] { FontStyle.Regular, FontStyle.Bold }.FirstOrDefault(x => f.IsStyleAvailable(x));
 				// libgdiplus (Mono) can't measure a font of a private collection: the installed family of that name.
 				try { new Font(f, 10, draw, GraphicsUnit.Pixel).GetHeight(); } catch (ArgumentException) { f = new FontFamily(f.Name); }
+				// Nor draw one (its words come out as boxes): on Mono the installed family is always taken.
+				if (Type.GetType("Mono.Runtime") != null) f = new FontFamily(f.Name);
 				by[w] = (f, draw);
 			} catch { }
 	}

@@ -85,7 +85,8 @@ internal sealed unsafe partial class N3Gpu
                 Off(extra?.Off?.Invoke(p)); Mdl(p);
                 for (int t = p.IStart; t + 2 < p.IStart + p.Ni && t + 2 < s.Idx.Length; t += 3)
                     Tri(s.Pos, p.VStart + (int)s.Idx[t], p.VStart + (int)s.Idx[t + 1], p.VStart + (int)s.Idx[t + 2], m, eye, c, pass == 0 && !wire);
-                layers++;
+                // What was drawn, in triangles (the windows show it as the frame's triangle count).
+                layers += p.Ni / 3;
                 Draws++;
             }
         foreach (var p in s.Parts)

@@ -6,6 +6,9 @@
  * Every edit is made on the canvas's own copy at once (so it can be undone here) and sent to
  * DrivenCAD's page through Send as { op: "edit", add, del, mod }; the page's own edits come back
  * through Did, its previews through Preview.
+ * With Rules set (generation 2, Cad1745Model) the canvas only shows: the rules' view (Vx, Vy, S in
+ * document pixels, Kpx device pixels each), the pointer, wheel and typed characters go to the rules,
+ * and the rules paint their overlay over the drawing.
  */
 using System.Diagnostics;
 using System.Drawing.Drawing2D;
@@ -63,13 +66,32 @@ public sealed class NativeCadCanvas : Control
     }
 
     public NativeCadDrawing Drawing => d;
+
+    // ---- generation 2: the rules drive the canvas ----
+
+    internal INCRules1745? Rules;
+    /// <summary>Device pixels per document pixel.</summary>
+    public double Kpx => this.ScreenDpi() / 96.0;
+    double Sd => Rules != null ? S * Kpx : S;
+    public void ToScreen(double x, double y, out double ox, out double oy) { var p = ToScreen(x, y); ox = p.X; oy = p.Y; }
+    /// <summary>The rules moved the view or republished the drawing.</summary>
+    public void RulesRedraw() { viewSet = true; LayerOn = d.Layers.Select(l => l.On).ToArray(); Invalidate(); }
+
+    bool RulesMouse(string op, MouseEventArgs e)
+    {
+        if (Rules == null) return false;
+        Rules.Pointer(op, e.X / Kpx, e.Y / Kpx);
+        return true;
+    }
+
+    protected override void OnKeyPress(KeyPressEventArgs e) { base.OnKeyPress(e); if (Rules != null) { Rules.Char(e.KeyChar); e.Handled = true; } }
     List<NCEnt> Ents => d.Ents;
     Color Fg => d.Dark ? Color.White : Color.Black;
 
     // ---- the view ----
 
     double[] World(double x, double y) => NativeCadMath.ToWorld(x, y, Vx, Vy, S, Width, Height);
-    public PointF ToScreen(double x, double y) { var p = NativeCadMath.ToScreen(x, y, Vx, Vy, S, Width, Height); return new PointF((float)p[0], (float)p[1]); }
+    public PointF ToScreen(double x, double y) { var p = NativeCadMath.ToScreen(x, y, Vx, Vy, Sd, Width, Height); return new PointF((float)p[0], (float)p[1]); }
 
     public void ZoomExtents()
     {
@@ -277,6 +299,7 @@ public sealed class NativeCadCanvas : Control
     {
         base.OnMouseDown(e);
         Focus();
+        if (RulesMouse(e.Button == MouseButtons.Middle ? (e.Clicks > 1 ? "mdbl" : "mdown") : e.Button == MouseButtons.Right ? "right" : e.Clicks > 1 ? "dbl" : "down", e)) return;
         if (e.Button == MouseButtons.Middle || (e.Button == MouseButtons.Left && tool == Tool.Pan)) { panFrom = e.Location; panVx = Vx; panVy = Vy; return; }
         if (e.Button != MouseButtons.Left) return;
         Click(e.Location);
@@ -285,16 +308,20 @@ public sealed class NativeCadCanvas : Control
     protected override void OnMouseMove(MouseEventArgs e)
     {
         base.OnMouseMove(e);
+        if (RulesMouse(e.Button == MouseButtons.Left ? "drag" : e.Button == MouseButtons.Middle ? "mdrag" : "move", e)) return;
         if (panFrom is { } f) { Vx = panVx - (e.X - f.X) / S; Vy = panVy + (e.Y - f.Y) / S; ViewChanged(); return; }
         PointerWorld = tool == Tool.Select || tool == Tool.Pan ? World(e.X, e.Y) : Point3(e.Location);
         Invalidate(); Painted?.Invoke();
     }
 
-    protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); panFrom = null; }
+    protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); Rules?.Pointer("leave", 0, 0); }
+
+    protected override void OnMouseUp(MouseEventArgs e) { base.OnMouseUp(e); panFrom = null; if (e.Button != MouseButtons.Right) RulesMouse(e.Button == MouseButtons.Middle ? "mup" : "up", e); }
 
     protected override void OnMouseWheel(MouseEventArgs e)
     {
         base.OnMouseWheel(e);
+        if (Rules != null) { Rules.Wheel(e.X / Kpx, e.Y / Kpx, -e.Delta, 0); return; }
         var z = NativeCadMath.ZoomAt(NativeCadMath.WheelFactor(e.Delta), e.X, e.Y, Vx, Vy, S, Width, Height);
         Vx = z[0]; Vy = z[1]; S = z[2];
         ViewChanged();
@@ -482,6 +509,7 @@ public sealed class NativeCadCanvas : Control
         }
         using (var mp = new Pen(Color.FromArgb(255, 214, 10), 1.2f))
             foreach (var m in Measures) g.DrawLine(mp, ToScreen(m[0], m[1]), ToScreen(m[2], m[3]));
+        Rules?.Overlay(g, this);
         if (snap.Ok && tool != Tool.Select && tool != Tool.Pan)
         {
             var q = ToScreen(snap.X, snap.Y);
@@ -519,7 +547,7 @@ public sealed class NativeCadCanvas : Control
     {
         if (e.T == 5 && e.V.Length >= 3)
         {
-            var q = ToScreen(e.V[0], e.V[1]); float h = (float)Math.Max(4, e.V[2] * S);
+            var q = ToScreen(e.V[0], e.V[1]); float h = (float)Math.Max(4, e.V[2] * Sd);
             using var f = new Font(FontFamily.GenericSansSerif, h, GraphicsUnit.Pixel);
             using var b = new SolidBrush(pen.Color);
             var st = g.Save(); g.TranslateTransform(q.X, q.Y); if (e.V.Length > 3) g.RotateTransform((float)-e.V[3]);
@@ -529,7 +557,7 @@ public sealed class NativeCadCanvas : Control
         foreach (var s in G.Segs(e))
         {
             if (s.T == 0) { g.DrawLine(pen, ToScreen(s.Ax, s.Ay), ToScreen(s.Bx, s.By)); continue; }
-            var c = ToScreen(s.Cx, s.Cy); float r = (float)(s.R * S);
+            var c = ToScreen(s.Cx, s.Cy); float r = (float)(s.R * Sd);
             if (r < 0.5f) continue;
             var rc = new RectangleF(c.X - r, c.Y - r, 2 * r, 2 * r);
             if (s.T == 2) g.DrawEllipse(pen, rc);

@@ -5,6 +5,9 @@
  *   begin: { id, name, edit, stage3, space, cur, dark, layers: [{ id, name, color: "#rrggbb", on }] }
  *   chunk: { ents: [{ id, t, v: [...], l, s, just, closed }] }
  * An "update" with delta: true carries only changed entities (and del: [ids]) for Merge.
+ * Generation 2 (Cad1745Model) reads the same drawing, from the rules' scene ({ meta, chunks }), as
+ * painted items: Finish also lays each entity out as an NCItem over Pool (polyline points, circle
+ * and arc figures), Texts and one NCStyle per layer.
  */
 using System.Diagnostics;
 using System.Globalization;
@@ -28,6 +31,8 @@ public sealed class NativeCadDrawing
     int total;
     public int ItemCount => Ents.Count;
     public bool SpaceIsLayout => Space.Length > 0 && !Space.Equals("Model", StringComparison.OrdinalIgnoreCase);
+
+    public NativeCadDrawing(JsonNode o) : this(o, 0) { }
 
     public NativeCadDrawing(JsonNode o, int mem0)
     {
@@ -87,6 +92,67 @@ public sealed class NativeCadDrawing
     {
         int next = Ents.Count == 0 ? 1 : Ents.Max(e => e.Ent) + 1;
         foreach (var e in Ents) if (e.Ent < 0) e.Ent = next++;
+        Lay();
+    }
+
+    // ---- generation 2: the painted items ----
+
+    public NCItem[] Items = Array.Empty<NCItem>();
+    public double[] Pool = Array.Empty<double>();
+    public readonly List<NCText> Texts = new();
+    public readonly List<NCStyle> Styles = new();
+    /// <summary>The rules' id of an item's entity (its number, as the state's sel and hov give it).</summary>
+    public string EntId(int ent) => ent.ToString(CultureInfo.InvariantCulture);
+
+    /// <summary>Each entity as one item: lines and polylines as points (arcs of a polyline in 10° steps),
+    /// circles as centre and radius, arcs with their start and sweep, text in Texts.</summary>
+    void Lay()
+    {
+        Styles.Clear(); Texts.Clear();
+        foreach (var l in Layers) Styles.Add(new NCStyle { Color = l.Color, Lw = 1 });
+        var pool = new List<double>(); Items = new NCItem[Ents.Count];
+        for (int i = 0; i < Ents.Count; i++)
+        {
+            var e = Ents[i];
+            var it = new NCItem { Ent = e.Ent, Layer = e.L, Style = Math.Max(0, e.L), Off = pool.Count, Closed = e.Closed, X0 = e.X0, Y0 = e.Y0, X1 = e.X1, Y1 = e.Y1 };
+            if (e.T == NET.Circle || e.T == NET.Arc)
+            {
+                it.Kind = e.T == NET.Circle ? NIKind.Circ : NIKind.Arc;
+                pool.AddRange(e.V.Take(3));
+                if (e.T == NET.Arc) { pool.Add(e.V[3]); pool.Add(NativeCadGeo.Sweep(e.V[3], e.V[4])); }
+            }
+            else if (e.T == NET.Text) { it.Kind = NIKind.Text; it.Off = Texts.Count; Texts.Add(new NCText { X = e.V[0], Y = e.V[1], H = e.V[2], Rot = e.V.Length > 3 ? e.V[3] : 0, Wf = e.V.Length > 4 ? e.V[4] : 1, S = e.S, Just = e.Just }); }
+            else
+            {
+                it.Kind = NIKind.Poly;
+                foreach (var s in NativeCadGeo.Segs(e))
+                {
+                    if (s.T == 0) { if (pool.Count == it.Off) { pool.Add(s.Ax); pool.Add(s.Ay); } pool.Add(s.Bx); pool.Add(s.By); continue; }
+                    var sw = NativeCadGeo.Sweep(s.A0, s.A1); int n = Math.Max(2, (int)Math.Ceiling(sw / 10));
+                    for (int k = 0; k <= n; k++)
+                    {
+                        if (k == 0 && pool.Count > it.Off) continue;
+                        var a = s.Rev ? s.A0 + sw * (n - k) / n : s.A0 + sw * k / n;
+                        NativeCadGeo.OnC(s.Cx, s.Cy, s.R, a, out var x, out var y); pool.Add(x); pool.Add(y);
+                    }
+                }
+                it.Closed = false;   // a closed polyline's segments already return to its start
+            }
+            it.N = it.Kind == NIKind.Poly ? (pool.Count - it.Off) / 2 : 1;
+            Items[i] = it;
+        }
+        Pool = pool.ToArray();
+    }
+
+    /// <summary>A regenerated scene republished into this drawing, so the canvas on it stays.</summary>
+    public void TakeFrom(NativeCadDrawing n)
+    {
+        Layers.Clear(); Layers.AddRange(n.Layers);
+        Ents.Clear(); Ents.AddRange(n.Ents);
+        Cur = n.Cur; total = n.total;
+        Items = n.Items; Pool = n.Pool;
+        Texts.Clear(); Texts.AddRange(n.Texts);
+        Styles.Clear(); Styles.AddRange(n.Styles);
     }
 
     /// <summary>A delta over the drawing on screen: its entities replace those of the same id, new ones are added,
@@ -110,3 +176,9 @@ public sealed class NativeCadDrawing
     /// <summary>Two decimals, invariant: 1234.5 gives "1234.50".</summary>
     public static string F2(double v) => v.ToString("0.00", CultureInfo.InvariantCulture);
 }
+
+/// <summary>The entity kinds of NCEnt.T (NativeCadGeo's entity model).</summary>
+internal static class NET { public const int Line = 1, Circle = 2, Arc = 3, Poly = 4, Text = 5; }
+
+/// <summary>The kinds of a painted NCItem.</summary>
+internal static class NIKind { public const byte Poly = 0, Arc = 1, Circ = 2, Text = 3; }

@@ -433,12 +433,12 @@ public sealed class PdfEngine
                     {
                         nint seg = Pdfium.FPDFPath_GetPathSegment(o, j);
                         Pdfium.FPDFPathSegment_GetPoint(seg, out var x, out var y);
-                        int ty = Pdfium.FPDFPathSegment_GetType(seg); // 0 move,1 line,2 bezier
+                        int ty = Pdfium.FPDFPathSegment_GetType(seg); // 0 line,1 bezier,2 move
                         C.Add(CTM[0] * x + CTM[2] * y + CTM[4]); C.Add(CTM[1] * x + CTM[3] * y + CTM[5]);
                         // Output codes are 0 for a bezier point, 1 for a move and 2 for a line.
                         // Each segment adds exactly one x,y pair. The close code 4 carries no
                         // point.
-                        S.Add((byte)(ty == 2 ? 0 : ty == 1 ? 2 : 1));
+                        S.Add((byte)(ty == 1 ? 0 : ty == 2 ? 1 : 2));
                         if (Pdfium.FPDFPathSegment_GetClose(seg) != 0) S.Add(4); // closePath
                     }
                     Pdfium.FPDFPageObj_GetStrokeWidth(o, out var lw);

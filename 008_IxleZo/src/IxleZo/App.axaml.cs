@@ -50,7 +50,8 @@ public partial class App : Application
     {
         // ExceptionObject is cast to Exception without a type check.
         _appLogger.LogCritical((Exception)e.ExceptionObject, "Error in CurrentDomain_UnhandledException");
-        _mMLoggerService.SendExeption((Exception)e.ExceptionObject);
+        // The process ends when this handler returns, so the report is sent before it does.
+        System.Threading.Tasks.Task.Run(() => _mMLoggerService.SendExeption((Exception)e.ExceptionObject)).Wait(TimeSpan.FromSeconds(10));
     }
 
     public override void OnFrameworkInitializationCompleted()

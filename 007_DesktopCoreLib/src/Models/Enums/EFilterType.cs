@@ -32,6 +32,26 @@ namespace DesktopCoreLib.Models.Enums
         /// <summary>
         /// Договор
         /// </summary>
-        Contract
+        Contract,
+        /// <summary>
+        /// Организация (фильтр расписаний)
+        /// </summary>
+        Organization,
+        /// <summary>
+        /// Пользователь (фильтр расписаний)
+        /// </summary>
+        User,
+        /// <summary>
+        /// Задание (фильтр расписаний)
+        /// </summary>
+        Task,
+        /// <summary>
+        /// Статус (фильтр расписаний)
+        /// </summary>
+        Status,
+        /// <summary>
+        /// Тип работ (фильтр расписаний)
+        /// </summary>
+        TaskType
     }
 }

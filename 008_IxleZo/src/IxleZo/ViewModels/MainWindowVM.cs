@@ -28,6 +28,7 @@ using IxleZo.Controls.LoggerManager.Views;
 using IxleZo.Controls.MapSurferReportGenerator.View;
 using IxleZo.Controls.MapSurferReportGenerator.ViewModels;
 using IxleZo.Controls.MapTasks.ViewModels;
+using IxleZo.Controls.MapTasks.Views;
 using IxleZo.Controls.RestLayers.ViewModels;
 using IxleZo.Controls.UserAvatar.ViewModels;
 using IxleZo.Fabrics.ProgressBarServiceFabric;
@@ -407,7 +408,7 @@ namespace IxleZo.ViewModels
             if (TasksVM.Filter.IsTemplate == false)
             {
                 TasksVM.Filter.IsTemplate = !TasksVM.Filter.IsTemplate;
-                TasksVM.Filter.ApplyFilterCmd.Execute();
+                TasksVM.Filter.ApplyFilterCmd.Execute().Subscribe();
             }
         }
 

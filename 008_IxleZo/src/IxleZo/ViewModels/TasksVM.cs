@@ -48,7 +48,6 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using IxleZo.Controls.BatchEdit.Models;
 using IxleZo.Controls.EditFileStickers.ViewModels;
 using IxleZo.Controls.EditFileStickers.Views;
 using IxleZo.ViewModels.Filter;

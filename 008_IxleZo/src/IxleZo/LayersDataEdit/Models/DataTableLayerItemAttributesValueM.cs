@@ -84,7 +84,7 @@ namespace IxleZo.LayersDataEdit.Models
         /// </summary>
         private async Task SelectTableItem()
         {
-            var objData = await _dialogOpenService.SelectLayerObjectWindow(LayerField.RefInfo.TableId);
+            var objData = await _dialogOpenService.SelectLayerObjectWindow((int)LayerField.RefInfo.TableId);
             if (objData != null)
             {
                 // Both the id field and the name field are looked up in this layer's fields by the

@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.IO;
 using System.Linq;
+using UserRole = CerebellumRestLib.Models.Enums.UserRole;
 
 namespace IxleZo.LayersDataEdit.Models
 {

@@ -2,6 +2,7 @@ using ActiveMapLayersRestAPI.Models.Rest;
 using Avalonia.Media;
 using IxleZo.Tools;
 using IxleZo.ViewModels;
+using ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -35,7 +36,7 @@ namespace IxleZo.LayersDataEdit.Models
             SelectedForm = Forms.FirstOrDefault();
             Background = Color.FromRgb(0, 0, 255);
             Stroke = Color.FromRgb(0, 0, 0);
-            RaisePropertyChanged(nameof(Forms));
+            this.RaisePropertyChanged(nameof(Forms));
         }
         public string SelectedForm { get => _selectedForm; set => OnPropertyChanged(ref _selectedForm, value, () => SelectedForm); }
         public IEnumerable<string> Forms { get => _forms; }

@@ -12,7 +12,7 @@ namespace IxleZo.LayersDataEdit.Tools
     {
         /// <summary>Возвращает ID выбранной записи в DataGrid</summary>
         /// <exception cref="ArgumentException"></exception>
-        public static int GetSelectedObjId(ObservableCollection<object> selectedItems)
+        public static int GetSelectedObjId(this ObservableCollection<object> selectedItems)
         {
             // Zero or several selected rows throw, so callers always act on exactly one record.
             if (selectedItems.Count != 1)
@@ -24,6 +24,6 @@ namespace IxleZo.LayersDataEdit.Tools
 
         /// <summary><para>Возвращает ID записи</para>
         /// <para>ID предполагается первым элементом в массиве данных строки</para></summary>
-        public static int GetObjId(DataRowView row) => Convert.ToInt32(row.Row.ItemArray[0]);
+        public static int GetObjId(this DataRowView row) => Convert.ToInt32(row.Row.ItemArray[0]);
     }
 }

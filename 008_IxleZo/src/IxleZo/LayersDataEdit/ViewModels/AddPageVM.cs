@@ -6,6 +6,7 @@ using IxleZo.ViewModels;
 
 using ReactiveUI;
 
+using System;
 using System.Reactive;
 using System.Reactive.Linq;
 

@@ -210,7 +210,7 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 			_logger.LogDebug("Add files in layer object");
 			// A null result means the dialog was cancelled. Folders among the picked paths are
 			// expanded into their files before upload.
-			string[] selectedFilsPath = await _dialogOpenService.OpenFileDialog(allowMultiple: true, "*", "Files");
+			string[] selectedFilsPath = await _dialogOpenService.OpenFileDialog(multiselect: true, "*", "Files");
 			if (selectedFilsPath == null)
 			{
 				return;
@@ -546,7 +546,7 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 		try
 		{
 			// Folders on the clipboard are expanded into their files before upload.
-			IEnumerable<FileInfo> selectedFiles = (await _clipboardService.GetFileDropList()).Cast<string>().ToArray().GetAllFilesRecursively()
+			IEnumerable<FileInfo> selectedFiles = IoHelpers.GetAllFilesRecursively((await _clipboardService.GetFileDropList()).Cast<string>().ToArray())
 				.Select((string x) => new FileInfo(x));
 			if (!selectedFiles.Any())
 			{

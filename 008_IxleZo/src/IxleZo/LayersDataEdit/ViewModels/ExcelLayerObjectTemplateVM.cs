@@ -1,8 +1,11 @@
 using ActiveMapLayersRestAPI.Models.Rest;
 using Avalonia.Controls;
 using ClosedXML.Excel;
+using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using System.IO;
 using CerebellumRestLib.Queries.Providers.Abstract;
 using Microsoft.Extensions.Logging;
 using Color = System.Drawing.Color;

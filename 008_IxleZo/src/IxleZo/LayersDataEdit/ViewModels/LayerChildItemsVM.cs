@@ -420,11 +420,10 @@ namespace IxleZo.LayersDataEdit.ViewModels
 					serviceProvider: _serviceProvider,
 					progressBarService: _serviceProvider
 						.GetRequiredService<IProgressBarServiceFabric>().CreateProgressBarService(),
-					map: map,
+					mapEditWrapper: map,
 					layer: _layer,
-					objectId: SelectedObjectId,
-					initMapExtent: _initMapExtent,
-					isGeometryChanged: false);
+					idObject: SelectedObjectId,
+					initMapExtent: _initMapExtent);
 
 				// Data is loaded before the view shows; attachments are loaded only after the
 				// window opens.
@@ -490,10 +489,10 @@ namespace IxleZo.LayersDataEdit.ViewModels
 					progressBarService: _serviceProvider
 						.GetRequiredService<IProgressBarServiceFabric>()
 						.CreateProgressBarService(),
-					map: map,
+					mapEditWrapper: map,
 					layer: _layer,
+					idObject: null,
 					initMapExtent: _currentUserProvider.GetCurrentUser().MapExtent,
-					isGeometryChanged: false,
 					childFilter: _childFilter);
 
 				await data.Load(view);

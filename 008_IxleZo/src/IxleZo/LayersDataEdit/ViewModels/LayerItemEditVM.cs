@@ -219,7 +219,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 if (CanCreateTask() == false)
                     return;
 
-                var result = await _dialogOpenService.OpenTaskCreationVM(relatedObject: _layer, selectedObject: GetSelectedObject(), currentMapScale: _mapEditWrapper.GetScale());
+                var result = await _dialogOpenService.OpenTaskCreationVM(false, layer: _layer, serviceObjInfo: GetSelectedObject(), scale: _mapEditWrapper.GetScale());
 
                 // The task list reloads only when the tasks tab is visible and a task was actually
                 // created. Otherwise the list loads the next time the tab is selected.
@@ -462,7 +462,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                             var field = refTableLayer.Fields.FirstOrDefault(w => w.NameDb?.Equals(refTableLayer.PkField) == true && w.Id == layerAttibute.RefInfo.FieldId);
                             if (field != null)
                             {
-                                await _dialogOpenService.OpenLayerObject(refTableLayer, objectId: Convert.ToInt32(item.GetValue()), initMapExtent: _mapEditWrapper?.GetMapExtent());
+                                await _dialogOpenService.OpenLayerObject(refTableLayer, layerObjectId: Convert.ToInt32(item.GetValue()), mapExtent: _mapEditWrapper?.GetMapExtent());
                             }
                             else
                             {
@@ -473,7 +473,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                                 if (!(layerObjects is not null && layerObjects.Features.Any()))
                                     return;
 
-                                await _dialogOpenService.OpenLayerObject(refTableLayer, objectId: Convert.ToInt32(layerObjects.Features.FirstOrDefault()[refTableLayer.PkField]), initMapExtent: _mapEditWrapper?.GetMapExtent());
+                                await _dialogOpenService.OpenLayerObject(refTableLayer, layerObjectId: Convert.ToInt32(layerObjects.Features.FirstOrDefault()[refTableLayer.PkField]), mapExtent: _mapEditWrapper?.GetMapExtent());
                             }
                         }
                     }
@@ -541,7 +541,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 // Reports are filtered to this single object. Casting a null id throws, and the
                 // catch block reports that in a dialog.
                 int[] ids = new int[] { (int)_idObject };
-                await reportVM.Load(new ReportFilters(layerId: _layer.Id, ids: ids));
+                await reportVM.Load(new ReportFilters(layerId: _layer.Id, selectedLayerObjects: ids));
                 await reportV.ShowDialog(view);
             }
             catch (Exception ex)
@@ -568,17 +568,17 @@ namespace IxleZo.LayersDataEdit.ViewModels
                     var downLoadedFiles = await _layersService.GetLayerObjectFiles(_layer.Id, (int)_idObject, _taskId);
 
                     var editLayerItemFileVM = new EditLayerItemFileVM(logger: _serviceProvider.GetService<ILogger<EditLayerItemFileVM>>(),
-                                      servicesObjectFileService: _serviceProvider.GetService<IServiceObjectFileService>(),
+                                      serviceObjectFileService: _serviceProvider.GetService<IServiceObjectFileService>(),
                                       processService: _serviceProvider.GetService<IProcessService>(),
                                       dialogOpenService: _dialogOpenService,
                                       localizationService: _localizationService,
                                       progressBarService: _progressBarService,
                                       layerObjectFilesService: _serviceProvider.GetService<ILayerObjectFilesService>(),
-                                      service: _serviceProvider.GetRequiredService<IClipboardService>(),
+                                      clipboardService: _serviceProvider.GetRequiredService<IClipboardService>(),
                                       windowOwner: windowOwner,
                                       layer: _layer,
-                                      idObject: (int)_idObject,
-                                      saveFilesAction: async () =>
+                                      layerObjectId: (int)_idObject,
+                                      filesActions: async () =>
                                       {
                                           await SaveFiles(window);
                                       }
@@ -590,13 +590,13 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 else
                 {
                     _fileVM = new NewFileLayerItemVM(logger: _serviceProvider.GetService<ILogger<NewFileLayerItemVM>>(),
-                                                     servicesObjectFileService: _serviceProvider.GetService<IServiceObjectFileService>(),
+                                                     serviceObjectFileService: _serviceProvider.GetService<IServiceObjectFileService>(),
                                                      processService: _serviceProvider.GetService<IProcessService>(),
                                                      dialogOpenService: _dialogOpenService,
                                                      localizationService: _localizationService,
                                                      progressBarService: _progressBarService,
                                                      windowOwner: windowOwner,
-                                                     service: _serviceProvider.GetRequiredService<IClipboardService>(),
+                                                     clipboardService: _serviceProvider.GetRequiredService<IClipboardService>(),
                                                      layer: _layer);
 
                     if (selectedObjectId.HasValue)
@@ -604,7 +604,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                         var layerObjectFilesService = _serviceProvider.GetService<ILayerObjectFilesService>();
 
                         IEnumerable<LayerObjectFile> layerObjectFiles = await _layersService.GetLayerObjectFiles(_layer.Id, (long)selectedObjectId);
-                        var files = await layerObjectFilesService.DownloadLayerObjectFiles(layerObjectFiles, _layer.Id, (int)selectedObjectId, isSystemApplication: true);
+                        var files = await layerObjectFilesService.DownloadLayerObjectFiles(layerObjectFiles, _layer.Id, (int)selectedObjectId, needDownloadFile: true);
                         (_fileVM as NewFileLayerItemVM).AddFiles(files);
                     }
                 }
@@ -652,7 +652,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                                                      progressBarService: _progressBarService,
                                                      windowOwner: windowOwner,
                                                      layerId: _layer.Id,
-                                                     layerObjectId: (int)_idObject
+                                                     objectId: (int)_idObject
                                                      );
                     this.RaisePropertyChanged(nameof(LayerObjectTasksVM));
                 }

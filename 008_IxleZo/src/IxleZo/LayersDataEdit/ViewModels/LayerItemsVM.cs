@@ -1031,7 +1031,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 try
                 {
                     await _dialogWindowsService.OpenTaskCreationVM(false, scale: _mapWrapper.GetScale(), layer: _layer,
-                        values: await GetSelectedObject());
+                        serviceObjInfo: await GetSelectedObject());
                 }
                 catch (Exception ex)
                 {
@@ -1952,7 +1952,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 {
                     _lastMapClickEventArgs = new MapClickEventArgs()
                     {
-                        Polygon = feature.Coordinates.First().FirstOrDefault()
+                        Polygon = feature.Coordinates.First().FirstOrDefault().ToList()
                     };
                 }
                 else
@@ -1962,7 +1962,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                     {
                         _lastMapClickEventArgs = new MapClickEventArgs()
                         {
-                            Polygon = feat.Coordinates.FirstOrDefault()
+                            Polygon = feat.Coordinates.FirstOrDefault().ToList()
                         };
                     }
                 }
@@ -1991,7 +1991,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
 
             try
             {
-                await SearchObjectInMap.LoadFoundObjects(new MapPoint(e.ClickCoord.Lon, e.ClickCoord.Lat));
+                await SearchObjectInMap.LoadFoundObjects(new MapPoint(e.ClickCoord.Lon, e.ClickCoord.Lat, null));
                 if (SearchObjectInMap.IsSearchEnabled && SearchObjectInMap.FoundObjectsOnMap.Count > 0)
                 {
                     SearchObjectInMap.OpenObject();

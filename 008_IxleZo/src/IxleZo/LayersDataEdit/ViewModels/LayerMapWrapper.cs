@@ -227,9 +227,9 @@ namespace IxleZo.LayersDataEdit.ViewModels
 
             _logger.LogDebug($"RestLayersVM_ChangeBaselayer: [{baselayer.Id}] - {baselayer.Name}");
 
-            MapControl.RemoveLayer("basemap");
+            MapHelper.RemoveLayer(MapControl, "basemap");
             var layer = _layersCreatorService.CreateBaseMapTmsLayer(baselayer);
-            MapControl.InsertLayer(layer, 0);
+            MapHelper.InsertLayer(MapControl, layer, 0);
         }
 
         /// <summary>
@@ -264,7 +264,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
         {
             _logger.LogDebug($"Add layer: {layer.Id} - {layer.Name}");
 
-            MapControl.AddLayer(layer);
+            MapHelper.AddLayer(MapControl, layer);
         }
 
         private void LayerEditManagerCreatedGeom(GeometryFeature obj)

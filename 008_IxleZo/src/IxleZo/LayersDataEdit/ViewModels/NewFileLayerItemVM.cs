@@ -395,7 +395,7 @@ internal class NewFileLayerItemVM : ViewModelBase, IFileLayerItemVM
         {
             var fileNames = (await _clipboardService.GetFileDropList()).Cast<string>().ToArray();
             // Pasted directories are expanded recursively, the same way as picked files.
-            var files = FilePathExtensions.GetAllFilesRecursively(fileNames).Select(x => new FileInfo(x));
+            var files = IoHelpers.GetAllFilesRecursively(fileNames).Select(x => new FileInfo(x));
 
             // Both Any and the loop enumerate the deferred query, so paths are expanded twice.
             if (!files.Any()) return;

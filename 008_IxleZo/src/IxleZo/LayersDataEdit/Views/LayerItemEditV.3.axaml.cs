@@ -36,10 +36,9 @@ namespace IxleZo.LayersDataEdit.Views
             // always fills column 0.
             titleText.Bind(Visual.IsVisibleProperty, new Binding("!IsVisible")
             {
-                ElementName = "TitleTextBlock",
-                NameScope = new WeakReference<INameScope>(nameScope)
+                ElementName = "TitleTextBlock"
             });
-            titleText.Bind(TextBlock.TextProperty, new Binding("Title", BindingMode.OneWay));
+            titleText.Bind(TextBlock.TextProperty, new Binding("Title") { Mode = BindingMode.OneWay });
 
             var titleButton = new Button();
             grid.Children.Add(titleButton);
@@ -55,8 +54,8 @@ namespace IxleZo.LayersDataEdit.Views
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
             });
-            titleButton.Bind(ToolTip.TipProperty, new Binding("[OpenRelatedObject]", BindingMode.OneWay)
-            {
+            titleButton.Bind(ToolTip.TipProperty, new Binding("[OpenRelatedObject]")
+            { Mode = BindingMode.OneWay,
                 Source = this.FindResource("LocalizationService")
             });
 
@@ -69,8 +68,7 @@ namespace IxleZo.LayersDataEdit.Views
             commandParameter.Bindings.Add(new Binding());
             commandParameter.Bindings.Add(new Binding
             {
-                ElementName = "view",
-                NameScope = new WeakReference<INameScope>(viewScope)
+                Source = this
             });
             titleButton.Bind(Button.CommandParameterProperty, commandParameter);
 
@@ -85,7 +83,7 @@ namespace IxleZo.LayersDataEdit.Views
             titleButton.Bind(Visual.IsVisibleProperty, linkVisibility);
 
             var linkText = new TextBlock { TextWrapping = TextWrapping.Wrap };
-            linkText.Bind(TextBlock.TextProperty, new Binding("Title", BindingMode.OneWay));
+            linkText.Bind(TextBlock.TextProperty, new Binding("Title") { Mode = BindingMode.OneWay });
             titleButton.Content = linkText;
 
             var combobox = new Combobox();
@@ -101,7 +99,7 @@ namespace IxleZo.LayersDataEdit.Views
             ScrollViewer.SetHorizontalScrollBarVisibility(combobox, ScrollBarVisibility.Disabled);
             combobox.VerticalAlignment = VerticalAlignment.Top;
             // Two-way so picking or clearing an entry writes straight back to the row's Value.
-            combobox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Value", BindingMode.TwoWay));
+            combobox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
             combobox.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildDictionaryItemTemplate());
 
             nameScope.Complete();

@@ -36,13 +36,12 @@ namespace IxleZo.LayersDataEdit.Views
 
             var titleText = new TextBlock { TextWrapping = TextWrapping.Wrap };
             Grid.SetColumn(titleText, 0);
-            titleText.Bind(TextBlock.TextProperty, new Binding("Title", BindingMode.OneWay));
+            titleText.Bind(TextBlock.TextProperty, new Binding("Title") { Mode = BindingMode.OneWay });
             // The plain title shows only while the link button is hidden, so exactly one of the
             // two is visible. ElementName resolves in this row's own name scope, not the window's.
             titleText.Bind(Visual.IsVisibleProperty, new Binding("!IsVisible")
             {
-                ElementName = "TitleTextBlockDataTable",
-                NameScope = new WeakReference<INameScope>(nameScope)
+                ElementName = "TitleTextBlockDataTable"
             });
             grid.Children.Add(titleText);
 
@@ -52,15 +51,15 @@ namespace IxleZo.LayersDataEdit.Views
             // Registration is needed for the ElementName binding on the title text to find this
             // button by name.
             nameScope.Register("TitleTextBlockDataTable", titleButton);
-            titleButton.Bind(ContentControl.ContentProperty, new Binding("Title", BindingMode.OneWay));
+            titleButton.Bind(ContentControl.ContentProperty, new Binding("Title") { Mode = BindingMode.OneWay });
             // Commands on the row resolve against the row item, so the window's command is reached
             // through the ancestor Window's DataContext.
             titleButton.Bind(Button.CommandProperty, new Binding("DataContext.OpenRelatedObjectCmd")
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
             });
-            titleButton.Bind(ToolTip.TipProperty, new Binding("[OpenRelatedObject]", BindingMode.OneWay)
-            {
+            titleButton.Bind(ToolTip.TipProperty, new Binding("[OpenRelatedObject]")
+            { Mode = BindingMode.OneWay,
                 Source = this.FindResource("LocalizationService")
             });
             // The converter receives the row item and its Value, and decides from both whether the
@@ -84,8 +83,7 @@ namespace IxleZo.LayersDataEdit.Views
                     new Binding(),
                     new Binding
                     {
-                        ElementName = "view",
-                        NameScope = new WeakReference<INameScope>(windowNameScope)
+                        Source = this
                     }
                 }
             });
@@ -103,7 +101,7 @@ namespace IxleZo.LayersDataEdit.Views
                 BorderThickness = new Thickness(1, 1, 1, 1)
             };
             Grid.SetColumn(valueBox, 0);
-            valueBox.Bind(TextBox.TextProperty, new Binding("Value", BindingMode.OneWay));
+            valueBox.Bind(TextBox.TextProperty, new Binding("Value") { Mode = BindingMode.OneWay });
             valueGrid.Children.Add(valueBox);
 
             // The clear button has no left border so it joins the value box's right edge.

@@ -41,7 +41,7 @@ public partial class LayerItemEditV : Window, IWindowOwner, IDisposable
         Width = 800;
 
         var pasteKeyBinding = new KeyBinding { Gesture = KeyGesture.Parse("Ctrl+V") };
-        pasteKeyBinding.Bind(KeyBinding.CommandProperty, new Binding("FileVM.FilePasteCmd"), this);
+        pasteKeyBinding.Bind(KeyBinding.CommandProperty, new Binding("DataContext.FileVM.FilePasteCmd") { Source = this });
         KeyBindings.Add(pasteKeyBinding);
 
         Resources.Add("HyperLinkVisibleConverter", CreateHyperLinkVisibleConverter());

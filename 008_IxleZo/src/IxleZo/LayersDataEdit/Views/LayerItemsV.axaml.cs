@@ -101,14 +101,14 @@ namespace IxleZo.LayersDataEdit.Views
                 {
                     Header = dataColumn.Caption,
                     MaxWidth = 200,
-                    Binding = new Avalonia.Data.Binding($"Row.ItemArray[{index}]", Avalonia.Data.BindingMode.TwoWay),
+                    Binding = new Avalonia.Data.Binding($"Row.ItemArray[{index}]") { Mode = Avalonia.Data.BindingMode.TwoWay },
                 };
             }
             return new DataGridTextColumn()
             {
                 Header = dataColumn.Caption,
                 MaxWidth = 200,
-                Binding = new Avalonia.Data.Binding($"Row.ItemArray[{index}]", Avalonia.Data.BindingMode.TwoWay),
+                Binding = new Avalonia.Data.Binding($"Row.ItemArray[{index}]") { Mode = Avalonia.Data.BindingMode.TwoWay },
             };
         }
 

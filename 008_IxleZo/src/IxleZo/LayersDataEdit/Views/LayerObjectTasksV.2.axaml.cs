@@ -474,8 +474,7 @@ namespace IxleZo.LayersDataEdit.Views
                         [!MenuItem.CommandProperty] = new Binding("ExportFilesCmd"),
                         [!MenuItem.CommandParameterProperty] = new Binding
                         {
-                            ElementName = "view",
-                            NameScope = new WeakReference<INameScope>(nameScope)
+                            Source = this
                         }
                     }
                 }

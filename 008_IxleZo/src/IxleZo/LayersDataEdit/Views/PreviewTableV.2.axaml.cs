@@ -62,7 +62,7 @@ namespace IxleZo.LayersDataEdit.Views
 
             var resetEmptyFields = new CheckBox { Margin = new Thickness(0, 3, 0, 0) };
             Grid.SetRow(resetEmptyFields, 3);
-            resetEmptyFields.Bind(ToggleButton.IsCheckedProperty, new Binding("ResetEmptyFields", BindingMode.TwoWay));
+            resetEmptyFields.Bind(ToggleButton.IsCheckedProperty, new Binding("ResetEmptyFields") { Mode = BindingMode.TwoWay });
             resetEmptyFields.Bind(ContentControl.ContentProperty, Localized("ResetEmptyFields"));
             resetEmptyFields.Bind(IsVisibleProperty, new Binding("!IsInsert"));
             root.Children.Add(resetEmptyFields);
@@ -98,7 +98,7 @@ namespace IxleZo.LayersDataEdit.Views
                 Foreground = new ImmutableSolidColorBrush(0xFFEE0000)
             };
             Grid.SetRow(canCreateText, 8);
-            canCreateText.Bind(TextBlock.TextProperty, new Binding("CanCreateText", BindingMode.OneWay));
+            canCreateText.Bind(TextBlock.TextProperty, new Binding("CanCreateText") { Mode = BindingMode.OneWay });
             root.Children.Add(canCreateText);
 
             var buttons = new StackPanel
@@ -207,7 +207,7 @@ namespace IxleZo.LayersDataEdit.Views
             fileInfo.Children.Add(fileCaption);
 
             var fileName = Place(new TextBlock { Margin = new Thickness(15, 0, 0, 0) }, 0, 1);
-            fileName.Bind(TextBlock.TextProperty, new Binding("FileName", BindingMode.OneWay));
+            fileName.Bind(TextBlock.TextProperty, new Binding("FileName") { Mode = BindingMode.OneWay });
             fileInfo.Children.Add(fileName);
 
             var layerCaption = Place(new TextBlock { FontWeight = FontWeight.SemiBold }, 1, 0);
@@ -219,7 +219,7 @@ namespace IxleZo.LayersDataEdit.Views
             fileInfo.Children.Add(layerCaption);
 
             var layerName = Place(new TextBlock { Margin = new Thickness(15, 0, 0, 0) }, 1, 1);
-            layerName.Bind(TextBlock.TextProperty, new Binding("LayerName", BindingMode.OneWay));
+            layerName.Bind(TextBlock.TextProperty, new Binding("LayerName") { Mode = BindingMode.OneWay });
             layerName.Bind(IsVisibleProperty, new Binding("!CreateLayer"));
             fileInfo.Children.Add(layerName);
 
@@ -265,7 +265,7 @@ namespace IxleZo.LayersDataEdit.Views
 
             var worksheets = Place(new ComboBox { Margin = new Thickness(5, 0, 0, 0), MinWidth = 200 }, 1, 0);
             worksheets.Bind(ItemsControl.ItemsSourceProperty, new Binding("DataAreaSelectionVM.Worksheets"));
-            worksheets.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("DataAreaSelectionVM.SelectWorkSheet", BindingMode.TwoWay));
+            worksheets.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("DataAreaSelectionVM.SelectWorkSheet") { Mode = BindingMode.TwoWay });
             rangeBody.Children.Add(worksheets);
 
             var rangeCaption = Place(new TextBlock { Margin = new Thickness(5, 0, 0, 0) }, 0, 1);
@@ -277,11 +277,11 @@ namespace IxleZo.LayersDataEdit.Views
             // entered values. The rows are reloaded only through FillDataCmd, the Recalculate
             // button.
             var headerRow = Place(new TextBox { Margin = new Thickness(5, 0, 0, 0), MinWidth = 100 }, 1, 1);
-            headerRow.Bind(TextBox.TextProperty, new Binding("DataAreaSelectionVM.HeaderRow", BindingMode.TwoWay));
+            headerRow.Bind(TextBox.TextProperty, new Binding("DataAreaSelectionVM.HeaderRow") { Mode = BindingMode.TwoWay });
             rangeBody.Children.Add(headerRow);
 
             var endRow = Place(new TextBox { Margin = new Thickness(5, 0, 0, 0), MinWidth = 100 }, 1, 2);
-            endRow.Bind(TextBox.TextProperty, new Binding("DataAreaSelectionVM.EndRow", BindingMode.TwoWay));
+            endRow.Bind(TextBox.TextProperty, new Binding("DataAreaSelectionVM.EndRow") { Mode = BindingMode.TwoWay });
             rangeBody.Children.Add(endRow);
 
             var recalculate = Place(new Button { Margin = new Thickness(5, 0, 0, 0) }, 1, 3);
@@ -300,7 +300,7 @@ namespace IxleZo.LayersDataEdit.Views
             // The error text spans both rows and sits at the bottom of the star column. Long
             // messages wrap there instead of widening the range controls.
             Grid.SetRowSpan(errors, 2);
-            errors.Bind(TextBlock.TextProperty, new Binding("Errors", BindingMode.OneWay));
+            errors.Bind(TextBlock.TextProperty, new Binding("Errors") { Mode = BindingMode.OneWay });
             // The "!!" double negation turns Errors into a boolean. A null or empty value hides
             // the block, and any text shows it.
             errors.Bind(IsVisibleProperty, new Binding("!!Errors"));
@@ -327,7 +327,7 @@ namespace IxleZo.LayersDataEdit.Views
             var loadedCount = new TextBlock { Margin = new Thickness(2, 0, 0, 0) };
             // This binds to the row count of the loaded DataTable. It is compared against
             // RowCount, which is bound separately, so the label reads as "Loaded N out of M".
-            loadedCount.Bind(TextBlock.TextProperty, new Binding("DataTable.Rows.Count", BindingMode.OneWay));
+            loadedCount.Bind(TextBlock.TextProperty, new Binding("DataTable.Rows.Count") { Mode = BindingMode.OneWay });
             counter.Children.Add(loadedCount);
 
             var outOf = new TextBlock { Margin = new Thickness(2, 0, 0, 0) };
@@ -335,7 +335,7 @@ namespace IxleZo.LayersDataEdit.Views
             counter.Children.Add(outOf);
 
             var rowCount = new TextBlock { Margin = new Thickness(2, 0, 0, 0) };
-            rowCount.Bind(TextBlock.TextProperty, new Binding("RowCount", BindingMode.OneWay));
+            rowCount.Bind(TextBlock.TextProperty, new Binding("RowCount") { Mode = BindingMode.OneWay });
             counter.Children.Add(rowCount);
 
             return counter;
@@ -422,7 +422,7 @@ namespace IxleZo.LayersDataEdit.Views
 
         private StackPanel CreateFormatHeader(RadioButton radioButton, string formatPath, string titleKey, string descriptionKey)
         {
-            radioButton.Bind(ToggleButton.IsCheckedProperty, new Binding(formatPath, BindingMode.TwoWay));
+            radioButton.Bind(ToggleButton.IsCheckedProperty, new Binding(formatPath) { Mode = BindingMode.TwoWay });
             radioButton.Bind(ContentControl.ContentProperty, Localized(titleKey));
 
             var header = new StackPanel { Orientation = Orientation.Horizontal };
@@ -487,9 +487,9 @@ namespace IxleZo.LayersDataEdit.Views
             combobox.SelectionChanged += SelectionChanged;
             // The tooltip is bound to the selected field value, so a name cut off by the MinWidth
             // box can still be read in full on hover.
-            combobox.Bind(ToolTip.TipProperty, new Binding(selectedPath, BindingMode.TwoWay));
-            combobox.Bind(SelectingItemsControl.SelectedValueProperty, new Binding(selectedPath, BindingMode.TwoWay));
-            combobox.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath, BindingMode.OneWay));
+            combobox.Bind(ToolTip.TipProperty, new Binding(selectedPath) { Mode = BindingMode.TwoWay });
+            combobox.Bind(SelectingItemsControl.SelectedValueProperty, new Binding(selectedPath) { Mode = BindingMode.TwoWay });
+            combobox.Bind(ItemsControl.ItemsSourceProperty, new Binding(itemsPath) { Mode = BindingMode.OneWay });
             return combobox;
         }
 

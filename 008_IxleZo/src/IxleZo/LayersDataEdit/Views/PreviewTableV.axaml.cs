@@ -225,7 +225,7 @@ namespace IxleZo.LayersDataEdit.Views
             column.MaxWidth = 200;
             // Each grid row is bound to a row view, so the cell reads the value at this column's
             // position in the row's ItemArray.
-            column.Binding = new Avalonia.Data.Binding($"Row.ItemArray[{index}]", Avalonia.Data.BindingMode.OneWay);
+            column.Binding = new Avalonia.Data.Binding($"Row.ItemArray[{index}]") { Mode = Avalonia.Data.BindingMode.OneWay };
             return column;
         }
 

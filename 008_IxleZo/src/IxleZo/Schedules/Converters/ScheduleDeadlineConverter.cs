@@ -12,6 +12,8 @@ internal class ScheduleDeadlineConverter : IValueConverter
     {
         // Shows only the largest whole unit, truncated; 90061 seconds gives 1 day, and 3599
         // seconds gives 59 minutes.
+        // The timetable's Worktime comes as an int of seconds.
+        if (value is int worktime) value = (long)worktime;
         if (value is long seconds)
         {
             // The cast to int applies before the division, so values beyond the int range wrap

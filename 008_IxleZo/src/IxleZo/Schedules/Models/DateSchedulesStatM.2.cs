@@ -47,8 +47,7 @@ internal class DateSchedulesStatM : BaseDateM
     {
         Stats.Clear();
 
-        // Each ScheduleStatus name must match an int property of TimetableStat, or the reflection
-        // lookup throws.
+        // Each ScheduleStatus name is read as an int property of TimetableStat.
         foreach (ScheduleStatus scheduleStatus in (ScheduleStatus[])Enum.GetValues(typeof(ScheduleStatus)))
         {
             var val = GetPropertyValue<int>(stats, scheduleStatus.ToString());
@@ -107,11 +106,11 @@ internal class DateSchedulesStatM : BaseDateM
     #region private
 
     /// <summary>
-    /// Reads a property by name; a missing name makes GetProperty return null and the call throws.
+    /// Reads a property by name; a status the stats have no count for (a filter status) counts 0.
     /// </summary>
     private T GetPropertyValue<T>(object obj, string propName)
     {
-        return (T)obj.GetType().GetProperty(propName).GetValue(obj, null);
+        return obj.GetType().GetProperty(propName)?.GetValue(obj, null) is T value ? value : default;
     }
 
     #endregion

@@ -107,8 +107,7 @@ internal class ScheduleRunM : ViewModelBase
             var val = 0;
             foreach (Run run in runs)
             {
-                // Every ScheduleStatus name must exist as an int property of the run stats, or
-                // this throws.
+                // Every ScheduleStatus name is read as an int property of the run stats.
                 val += GetPropertyValue<int>(run.Stats, scheduleStatus.ToString());
 
                 switch (scheduleStatus)
@@ -180,11 +179,11 @@ internal class ScheduleRunM : ViewModelBase
     #region private
 
     /// <summary>
-    /// Reads a property by name; a missing name makes GetProperty return null and the call throws.
+    /// Reads a property by name; a status the stats have no count for (a filter status) counts 0.
     /// </summary>
     private T GetPropertyValue<T>(object obj, string propName)
     {
-        return (T)obj.GetType().GetProperty(propName).GetValue(obj, null);
+        return obj.GetType().GetProperty(propName)?.GetValue(obj, null) is T value ? value : default;
     }
 
     #endregion

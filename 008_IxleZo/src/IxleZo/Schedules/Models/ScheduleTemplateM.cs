@@ -1,6 +1,5 @@
 #nullable enable
 using Avalonia.Media.Imaging;
-using CerebellumRestLib.Enums;
 using CerebellumRestLib.Models.JSON.Results.Timetables;
 using IxleZo.Models.TaskModels;
 using IxleZo.ViewModels;

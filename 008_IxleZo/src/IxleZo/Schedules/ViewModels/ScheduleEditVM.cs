@@ -34,13 +34,11 @@ using CerebellumRestLib.Models;
 using CerebellumRestLib.Models.RequestParams;
 using IxleZo.Fabrics.TimerServiceFabric;
 using Contract = CerebellumRestLib.Models.JSON.Entities.Сontracts.Contract;
-using IxleZo.Tools.Extensions.Object;
 using DesktopCoreLib.Services.AppEvents;
 using System.Text.Json;
 using CerebellumRestLib.Models.Enums;
 using DesktopCoreLib.Services.CerebellumConfigurationProvider;
 using IxleZo.Controls.EditFileStickers.ViewModels;
-using IxleZo.Controls.EditFileStickers.Views;
 using DesktopCoreLib.Services.PerformersManager;
 using DesktopCoreLib.Services.OrganizationsManager;
 using DesktopCoreLib.Services.PublicOrgUseServices;
@@ -184,7 +182,7 @@ namespace IxleZo.Schedules.ViewModels
             Name = _schedule?.Title;
             if (_schedule?.Id > 0)
             {
-                IsEnabled = _schedule.On.GetValueOrDefault();
+                IsEnabled = _schedule.On;
                 // Worktime holds the review period in seconds; a missing value becomes 0, which is
                 // sent back as null on save.
                 PeriodOfReview = new PeriodOfReviewM((int?)(_schedule.Worktime ?? 0), ChangeAction);
@@ -1580,7 +1578,7 @@ namespace IxleZo.Schedules.ViewModels
         /// </summary>
         private void _appEvents_OnSendedEvent(object sender, string e)
         {
-            if (e == nameof(ScheduleTemplateM.CheckedScheduleTemplate))
+            if (e == "CheckedScheduleTemplate")
             {
                 this.RaisePropertyChanged(nameof(UnattachTemplateCmdEnable));
 

@@ -1,12 +1,9 @@
-using CerebellumRestLib.Domain.SystemSettings;
 using CerebellumRestLib.Models.JSON.Entities;
 using CerebellumRestLib.Models.JSON.Entities.Configurations;
 using CerebellumRestLib.Models.JSON.Entities.Сontracts;
 using CerebellumRestLib.Models.RequestParams;
-using CerebellumRestLib.Models.TaskModels;
 using ActiveMapLayersRestAPI.Helpers;
 using IxleZo.Fabrics.TimerServiceFabric;
-using IxleZo.Helpers;
 using IxleZo.Models.TaskModels.Filter;
 using IxleZo.Tools;
 using IxleZo.ViewModels;

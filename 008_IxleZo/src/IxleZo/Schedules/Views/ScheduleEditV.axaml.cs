@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using IxleZo.Services.WindowOwner;
 
 namespace IxleZo.Schedules.Views
@@ -9,6 +10,10 @@ namespace IxleZo.Schedules.Views
         public ScheduleEditV()
         {
             InitializeComponent();
+            // Template and task cards: the job card of XamlClosure_42.
+            var card = new FuncDataTemplate<object>((_, _) => (Control)XamlClosure_42.Build_15(null));
+            TemplatesList.ItemTemplate = card;
+            TasksList.ItemTemplate = card;
         }
 
         /// <summary>

@@ -48,7 +48,7 @@ namespace IxleZo.Schedules.Views
             return new StackPanel();
         }
 
-        private static Border CreateBadge(string onPath, IBinding textBinding)
+        private static Border CreateBadge(string onPath, BindingBase textBinding)
         {
             var border = new Border
             {
@@ -101,6 +101,18 @@ namespace IxleZo.Schedules.Views
         {
             return CreateBadge(ItemsControlTagPath, new Binding { StringFormat = "{0:dd.MM.yy}" });
         }
+
+        // The schedule card's recurrence rows (BuildScheduleItem): times and weekdays in a row, days and dates as badges.
+        private static Panel BuildTimesItemsPanel() => (Panel)CreateHorizontalWrapPanel();
+        private static Control BuildTimeItem() => CreateTimeBadge();
+        private static Panel BuildWeeklyItemsPanel() => (Panel)CreateHorizontalWrapPanel();
+        private Control BuildWeeklyDayItem() => CreateLocalizedTagBadge();
+        private static Panel BuildMonthlyItemsPanel() => (Panel)CreateWrapPanel();
+        private static Control BuildMonthDayItem() => CreateTagBadge();
+        private static Panel BuildYearlyItemsPanel() => (Panel)CreateWrapPanel();
+        private static Control BuildYearlyDayItem() => CreateShortDateBadge();
+        private static Panel BuildRandomItemsPanel() => (Panel)CreateWrapPanel();
+        private static Control BuildRandomDateItem() => CreateDateBadge();
 
         private static Control CreateItemContainerTemplate(INameScope scope)
         {

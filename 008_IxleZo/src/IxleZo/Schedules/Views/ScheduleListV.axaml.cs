@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using IxleZo.Services.WindowOwner;
 
 namespace IxleZo.Schedules.Views
@@ -10,6 +11,8 @@ namespace IxleZo.Schedules.Views
             // Must run before setting Icon so the XAML-defined window is built first.
             this.InitializeComponent();
             this.Icon = new WindowIcon(App.BrandProperties.AppIcon);
+            // The schedule card (BuildScheduleItem) is the list's item template.
+            SchedulesList.ItemTemplate = new FuncDataTemplate<object>((_, _) => BuildScheduleItem());
         }
 
         /// <summary>

@@ -9,9 +9,7 @@ using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Media.Transformation;
-using CerebellumRestLib.Classes;
 using IxleZo.Converters;
-using IxleZo.ListsForDialogs.Models;
 using IxleZo.Schedules.ViewModels;
 using IxleZo.Services;
 using IxleZo.Services.WindowOwner;
@@ -37,14 +35,8 @@ namespace IxleZo.Schedules.Views
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
             });
-            // Resolved through this window's name scope, so the parameter is whatever element is
-            // named "view" there. The scope is held through a weak reference so the card does not
-            // keep it alive.
-            card.Bind(DoubleTappedBehav.CommandParameterProperty, new Binding
-            {
-                ElementName = "view",
-                NameScope = new WeakReference<INameScope>(NameScope.GetNameScope(this))
-            });
+            // The parameter is this window (the element named "view").
+            card.Bind(DoubleTappedBehav.CommandParameterProperty, new Binding { Source = this });
 
             var grid = new Grid
             {
@@ -208,7 +200,7 @@ namespace IxleZo.Schedules.Views
             header.Children.Add(idPanel);
 
             var check = new CheckBox { Margin = new Thickness(0) };
-            check.Bind(CheckBox.IsCheckedProperty, new Binding("IsChecked", BindingMode.TwoWay));
+            check.Bind(CheckBox.IsCheckedProperty, new Binding("IsChecked") { Mode = BindingMode.TwoWay });
             idPanel.Children.Add(check);
 
             var idText = new TextBlock
@@ -217,7 +209,7 @@ namespace IxleZo.Schedules.Views
                 VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(5, 0, 0, 0)
             };
-            idText.Bind(TextBlock.TextProperty, new Binding("Id", BindingMode.OneWay) { StringFormat = "#{0}" });
+            idText.Bind(TextBlock.TextProperty, new Binding("Id") { Mode = BindingMode.OneWay, StringFormat = "#{0}" });
             idPanel.Children.Add(idText);
 
             var offImage = new Image
@@ -316,7 +308,7 @@ namespace IxleZo.Schedules.Views
 
             var count = new TextBlock { Margin = new Thickness(2, 0, 0, 0) };
             // Shows the recurrence count in brackets with a colon, e.g. 4 entries become "(4):".
-            count.Bind(TextBlock.TextProperty, new Binding(recurrencePath + ".Value.Count", BindingMode.OneWay) { StringFormat = "({0}):" });
+            count.Bind(TextBlock.TextProperty, new Binding(recurrencePath + ".Value.Count") { Mode = BindingMode.OneWay, StringFormat = "({0}):" });
             titlePanel.Children.Add(count);
 
             var days = new ItemsControl { Margin = new Thickness(5, 0, 0, 0) };
@@ -355,7 +347,7 @@ namespace IxleZo.Schedules.Views
         /// </summary>
         private Binding Localized(string key)
         {
-            return new Binding(key, BindingMode.OneWay) { Source = this.FindResource("LocalizationService") };
+            return new Binding(key) { Mode = BindingMode.OneWay, Source = this.FindResource("LocalizationService") };
         }
 
         private Binding WithConverter(string path, string converterKey)

@@ -8,6 +8,7 @@
  * nullable layer id and nullable field data.
  */
 using ActiveMapLayersRestAPI.Models.Rest;
+using DesktopCoreLib.Services.LayersDataServices.Models;
 using CerebellumRestLib.Models.JSON.Entities;
 using IxleZo.Models.TaskModels;
 using IxleZo.Services.WindowOwner;

@@ -1,3 +1,8 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Data;
 using System.Net;
 using System.Text;
@@ -82,21 +87,9 @@ internal partial class ImportExcelService : IImportExcelService
                 matchedGeomFields, resetEmptyFields, cancelTokenSource.Token);
 
             // Runs after GetUpdateTasks, so it reports duplicates found while building that list.
-            string? duplicatePoints = _excelTaskImporter.CheckDuplicatePoints();
-
-            if (!string.IsNullOrWhiteSpace(duplicatePoints))
-            {
-                duplicatePoints = duplicatePoints + Environment.NewLine + _ls.Loc("Continue") + "?";
-
-                if (await _dialogWindowsService.Show(duplicatePoints,
-                        _ls.Loc("DuplicatePointsGeometricField"),
-                        EMessageBoxButton.YesNo,
-                        EMessageBoxImage.Question, window) == EMessageBoxResult.No)
-                {
-                    // The finally block still removes the progress task when the user declines.
-                    return;
-                }
-            }
+            // The finally block still removes the progress task when the user declines.
+            if (!await ContinueWithDuplicatePoints(window))
+                return;
 
             StringBuilder localErrorList = new();
 
@@ -232,6 +225,28 @@ internal partial class ImportExcelService : IImportExcelService
     }
 
     public string? Errors => _errors;
+
+    /// <summary>
+    /// Asks whether to go on when the last Get*Tasks run skipped rows with repeated points.
+    /// </summary>
+    private async Task<bool> ContinueWithDuplicatePoints(Window window)
+    {
+        string? duplicatePoints = _excelTaskImporter.CheckDuplicatePoints();
+
+        if (!string.IsNullOrWhiteSpace(duplicatePoints))
+        {
+            duplicatePoints = duplicatePoints + Environment.NewLine + _ls.Loc("Continue") + "?";
+
+            if (await _dialogWindowsService.Show(duplicatePoints,
+                    _ls.Loc("DuplicatePointsGeometricField"),
+                    EMessageBoxButton.YesNo,
+                    EMessageBoxImage.Question, window) == EMessageBoxResult.No)
+            {
+                return false;
+            }
+        }
+        return true;
+    }
 
     /// <summary>
     /// Returns the required custom fields for task type id, or for every type when IsForAll is set.

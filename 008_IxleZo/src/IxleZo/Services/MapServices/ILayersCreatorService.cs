@@ -17,7 +17,7 @@ namespace IxleZo.Services.MapServices
         /// <summary>
         /// cqlFilter is passed with the WMS layer to limit what it shows.
         /// </summary>
-        ILayer CreateLayerMapSurferWMS(string cqlFilter, Layer layer);
+        ILayer CreateLayerMapSurferWMS(string cqlFilter, ActiveMapLayersRestAPI.Models.Rest.Layer layer);
 
         /// <summary>
         /// Name of the task point layer, so the layer can be found in the map later.

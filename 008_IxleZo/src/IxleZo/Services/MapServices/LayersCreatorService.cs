@@ -185,14 +185,13 @@ namespace IxleZo.Services.MapServices
             // Transparency is requested so the overlay tiles can be drawn on top of the base map.
             var parameters = new Dictionary<string, string> { { "transparent", "true" } };
 
-            var source = new TileSource(new HttpTileProvider(
+            var source = new HttpTileSource(globalSphericalMercator,
                 new WmscRequest(new Uri(url), 
                                 globalSphericalMercator,
                                 new List<string> { layer.LayerInfo.Info.TypeName }.ToList(),
                                 new List<string> { layer.LayerInfo.Info.Style }.ToList(),
                                 parameters), 
-                persistentCache: _defaultCache), 
-                globalSphericalMercator) { Name = layer.NameDb };
+                name: layer.NameDb, persistentCache: _defaultCache);
 
             return source;
         }

@@ -11,7 +11,7 @@ namespace IxleZo.Services.SettingsManagerService
     class SettingsManagerService : ISettingsManagerService
     {
         public static string SettingsPath { get; set; } = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxleZo", "settings.json");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "IxleZo", "settings.json");
 
         private SettingsM _settings;
 

@@ -1,5 +1,4 @@
 using System;
-using IxleZo.Common;
 using IxleZo.Controls.SetSticker.ViewModels;
 using IxleZo.Controls.SetSticker.Views;
 using DesktopCoreLib.Models.TaskModels;
@@ -22,7 +21,6 @@ using CerebellumRestLib.Helpers;
 using CerebellumRestLib.Models.Enums;
 using CerebellumRestLib.Models.JSON.Entities;
 using CerebellumRestLib.Queries;
-using CerebellumRestLib.WebRequest;
 using IxleZo.Extensions;
 using IxleZo.Models.TaskModels;
 using IxleZo.Services.ClipboardService;

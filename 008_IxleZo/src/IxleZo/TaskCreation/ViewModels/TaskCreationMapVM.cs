@@ -13,7 +13,6 @@ using IxleZo.Services.DialogOpenService;
 using IxleZo.Services.MapControlWrapper;
 using IxleZo.Services.MapServices;
 using IxleZo.Services.MapSurfer;
-using IxleZo.Services.MapSurfer.Layers;
 using IxleZo.Services.MapSurfer.Models;
 using IxleZo.Services.ViewsService;
 using IxleZo.Tools;
@@ -21,7 +20,6 @@ using Mapsui.UI.Avalonia;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using System;
-using CerebellumRestLib.Queries.RESTQueryConstructor;
 
 namespace IxleZo.TaskCreation.ViewModels;
     /// <summary>
@@ -139,7 +137,7 @@ namespace IxleZo.TaskCreation.ViewModels;
 
             foreach (RestLayer restLayer in restLayers)
             {
-                var layer = _layersService.CreateLayerMapSurferWMS(layerSettings: null, layer: restLayer.Layer);
+                var layer = _layersService.CreateLayerMapSurferWMS(cqlFilter: null, layer: restLayer.Layer);
                 _mapControlWrap.AddLayer(layer);
             }
         }

@@ -4,7 +4,6 @@ using CerebellumRestLib.Models.Enums;
 using CerebellumRestLib.Models.JSON.Entities;
 using CerebellumRestLib.Models.JSON.Entities.Configurations;
 using CerebellumRestLib.Models.JSON.Entities.Сontracts;
-using CerebellumRestLib.Models.JSON.User;
 using CerebellumRestLib.Queries.Providers.Abstract;
 using CerebellumRestLib.Queries.Services.Abstract;
 using IxleZo.Controls.LayerObjectSearch.Models;
@@ -36,16 +35,12 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using ActiveMapLayersRestAPI.Services.Abstract;
-using CerebellumRestLib.Queries.Services.V1;
-using CerebellumRestLib.Services;
 using DesktopCoreLib.Helpers;
-using DesktopCoreLib.Models.Vec2;
 using DesktopCoreLib.Services.PublicOrgUseServices;
-using DesktopCoreLib.Services.User;
-using DesktopCoreLib.Services.UserCapabilities;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using ActiveMapLayersRestAPI.Models;
+using UserRole = CerebellumRestLib.Models.Enums.UserRole;
 
 namespace IxleZo.TaskCreation.ViewModels;
 partial class TaskCreationMetadataVM : ViewModelBase

@@ -28,6 +28,7 @@ using System.Linq;
 using System.Reactive;
 using System.Threading;
 using System.Threading.Tasks;
+using FileType = CerebellumRestLib.Models.Enums.FileType;
 
 namespace IxleZo.TaskCreation.ViewModels;
 
@@ -137,7 +138,8 @@ internal class TaskCreationVM : ViewModelBase, IDisposable
         {
             var question = new ParentCopyQuestionVM(false, copyFiles);
             var view = new ParentCopyQuestionV { DataContext = question };
-            if (await view.ShowDialog<bool>(windowOwner.GetWindow()))
+            // The dialog itself is not shown yet, so the question is put over the window in front.
+            if (await view.ShowDialog<bool>(_dialogOpenService.GetActiveWindow()))
             {
                 await CopyFromTask(parentTask, question);
             }
@@ -331,7 +333,7 @@ internal class TaskCreationVM : ViewModelBase, IDisposable
 
             if (_isTemplate)
             {
-                await _tasksService.EditTask(created.Id, new TaskEdit { IsTemplate = true });
+                await _tasksService.EditTask(created.Id, new CerebellumRestLib.Models.JSON.Entities.V2.TaskEdit { IsTemplate = true });
             }
 
             Result = true;
@@ -379,7 +381,7 @@ internal class TaskCreationVM : ViewModelBase, IDisposable
 
         if (mainPhotoIndex > 0)
         {
-            await _tasksService.EditTask(taskId, new TaskEdit { PhotoMain = mainPhotoIndex });
+            await _tasksService.EditTask(taskId, new CerebellumRestLib.Models.JSON.Entities.V2.TaskEdit { PhotoMain = mainPhotoIndex });
         }
     }
 }

@@ -170,8 +170,6 @@ namespace IxleZo.TaskCreation.Views
             // than from the file item.
             return new Binding(path)
             {
-                ElementName = "PhotosBox",
-                NameScope = new WeakReference<INameScope>(Avalonia.Controls.NameScope.GetNameScope(this)),
                 TypeResolver = ResolveType
             };
         }

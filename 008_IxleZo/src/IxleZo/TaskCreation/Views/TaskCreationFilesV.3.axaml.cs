@@ -42,7 +42,7 @@ namespace IxleZo.TaskCreation.Views
         /// <summary>
         /// Focus moves to the whole view whenever the list receives focus.
         /// </summary>
-        private void FilesBox_GettingFocus(object sender, FocusChangedEventArgs e)
+        private void FilesBox_GettingFocus(object sender, Avalonia.Input.FocusChangedEventArgs e)
         {
             this.Focus();
         }
@@ -78,8 +78,7 @@ namespace IxleZo.TaskCreation.Views
         {
             return new Binding(path)
             {
-                ElementName = "FilesBox",
-                NameScope = new WeakReference<INameScope>(NameScope.GetNameScope(this))
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox), Tree = TreeType.Logical }
             };
         }
 

@@ -20,7 +20,7 @@ namespace IxleZo.TaskCreation.Views
             {
                 // The tile's DataContext is the file item, so view-model members are reached
                 // through the enclosing UserControl's DataContext.
-                return new Binding("$parent[UserControl].DataContext." + path) { ElementName = FilesBoxName };
+                return new Binding("$parent[UserControl].DataContext." + path);
             }
 
             private static Binding LocalizedBinding(IResourceHost resources, string key)

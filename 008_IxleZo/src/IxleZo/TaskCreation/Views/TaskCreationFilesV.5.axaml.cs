@@ -161,8 +161,6 @@ namespace IxleZo.TaskCreation.Views
         private static Binding VideosBoxBinding(string path)
         {
             var binding = ParentBinding(path);
-            // ElementName sets the starting element the path is resolved from.
-            binding.ElementName = "VideosBox";
             return binding;
         }
 

@@ -12,6 +12,7 @@ using IxleZo.Tools;
 using IxleZo.ViewModels;
 using DesktopCoreLib.Helpers;
 using DesktopCoreLib.Services.LocalizationService;
+using DesktopCoreLib.Services.LayersDataServices.Models;
 using DynamicData;
 using Newtonsoft.Json;
 using System;

@@ -334,11 +334,11 @@ namespace IxleZo.TaskEdit.ViewModels
                     logger: _serviceProvider.GetService<ILogger<SearchObjectInMap>>(),
                     layersService: _serviceProvider.GetService<ILayersService>(),
                     dialogOpenService: _serviceProvider.GetService<IDialogOpenService>(),
-                    ls: _ls,
+                    localizationService: _ls,
                     viewsService: _serviceProvider.GetService<IViewsService>(),
                     foundLayerObjectsMapViewFabric: _serviceProvider.GetService<IFoundLayerObjectsMapViewFabric>(),
-                    currentMapExtent: _mapControl.GetMapExtent(),
-                    mapSurferLayersProvider: _serviceProvider.GetService<IMapSurferLayersProvider>()
+                    extent: _mapControl.GetMapExtent(),
+                    restLayers: _serviceProvider.GetService<IMapSurferLayersProvider>()
                     );
                 
                 #endregion

@@ -65,6 +65,7 @@ namespace IxleZo.TaskEdit.ViewModels
         private bool _isChanged;
         private bool _pointChanged;
         private bool _loading;
+        private bool _saved;
 
         public TaskEditVM(IServiceProvider serviceProvider, TaskM task, IWindowOwner owner, IProgressBarService progressBarService,
             double? scale = null, Func<bool, TaskM, Task>? savedAction = null, Action<int>? reloadFiles = null)
@@ -119,7 +120,7 @@ namespace IxleZo.TaskEdit.ViewModels
         public CapabilityRights Caps => _caps;
 
         /// <summary>True once something of the task was saved, or its files or comments changed.</summary>
-        public bool HasChange { get; private set; }
+        public bool HasChange => _saved || FilesVM.HasChange || CommentsVM.HasChange || RelatedTasksVM.HasChange;
 
         /// <summary>True while edited fields are not saved yet.</summary>
         public bool IsChanged
@@ -433,7 +434,7 @@ namespace IxleZo.TaskEdit.ViewModels
             try
             {
                 var model = Task.GetModel();
-                var edit = new TaskEdit
+                var edit = new CerebellumRestLib.Models.JSON.Entities.V2.TaskEdit
                 {
                     Title = Task.Title,
                     Text = Task.Text,
@@ -470,7 +471,7 @@ namespace IxleZo.TaskEdit.ViewModels
                 var saved = await _tasksService.EditTask(Task.Id, edit);
                 Task.UpdateModel(saved);
 
-                HasChange = true;
+                _saved = true;
                 await LoadFields();
                 MapVM.ReloadGeometryCustomFields();
 

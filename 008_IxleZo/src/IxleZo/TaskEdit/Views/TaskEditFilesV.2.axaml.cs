@@ -319,7 +319,6 @@ namespace IxleZo.TaskEdit.Views {
         private static Binding ElementBinding(INameScope nameScope, string elementName, string path, BindingMode mode = BindingMode.Default) =>
             new Binding(path) {
                 ElementName = elementName,
-                NameScope = new WeakReference<INameScope>(nameScope),
                 Mode = mode
             };
 

@@ -365,8 +365,7 @@ namespace IxleZo.TaskEdit.Views
         {
             return new Binding(path)
             {
-                ElementName = "PhotosBox",
-                NameScope = new WeakReference<INameScope>(NameScope.GetNameScope(this))
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox), Tree = TreeType.Logical }
             };
         }
 

@@ -27,10 +27,10 @@ public partial class TaskEditFilesV : UserControl
         // Reaches the view model through the element named "FilesBox" and its Tag, because inside
         // a context menu the tile's own DataContext is the file item, not the screen's view model.
         // Renaming FilesBox or changing what its Tag holds breaks every command bound this way.
-        Binding FromFilesBox(string path) => new Binding("Tag.DataContext." + path) { ElementName = "FilesBox" };
+        Binding FromFilesBox(string path) => new Binding("Tag.DataContext." + path) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox), Tree = TreeType.Logical } };
         Binding DefaultGroupsVisible(string parameter) => new Binding("Tag.DataContext.DefaultSelectFileGroups")
         {
-            ElementName = "FilesBox",
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox), Tree = TreeType.Logical },
             Converter = booleanResult,
             ConverterParameter = parameter
         };

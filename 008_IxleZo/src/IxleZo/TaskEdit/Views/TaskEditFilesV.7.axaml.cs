@@ -155,7 +155,7 @@ namespace IxleZo.TaskEdit.Views
         {
             return new Binding("Tag.DataContext." + commandName)
             {
-                ElementName = "AudiosBox"
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox), Tree = TreeType.Logical }
             };
         }
 
@@ -163,7 +163,7 @@ namespace IxleZo.TaskEdit.Views
         {
             return new Binding("Tag.DataContext.DefaultSelectFileGroups")
             {
-                ElementName = "AudiosBox",
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox), Tree = TreeType.Logical },
                 Converter = FindAppResource("BooleanResultConverter") as IValueConverter,
                 ConverterParameter = parameter
             };

@@ -34,8 +34,7 @@ namespace IxleZo.TaskEdit.Views
             // outside the card's visual tree.
             Binding FromVideosBox(string path) => new Binding(path)
             {
-                ElementName = "VideosBox",
-                NameScope = nameScope
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox), Tree = TreeType.Logical }
             };
 
             // Walks the logical tree because the menu is not a visual child of the list; the

@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Data;
 using IxleZo.Interfaces;
 using IxleZo.Services.WindowOwner;
-using IxleZo.TaskEdit.Helpers;
 using IxleZo.TaskEdit.Models;
 using IxleZo.TaskEdit.ViewModels;
 using System;
@@ -58,7 +57,7 @@ namespace IxleZo.TaskEdit.Views
 
                         // Sourced on the table itself rather than the tab's DataContext, so
                         // selecting the tab and the table's IsSelected stay in step.
-                        tabItem.Bind(TabItem.IsSelectedProperty, new Binding(nameof(table.IsSelected), BindingMode.Default) { Source = table });
+                        tabItem.Bind(TabItem.IsSelectedProperty, new Binding(nameof(table.IsSelected)) { Source = table, Mode = BindingMode.Default });
 
                         items.Add(tabItem);
                     }

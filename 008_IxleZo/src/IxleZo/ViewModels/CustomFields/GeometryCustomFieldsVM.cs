@@ -114,7 +114,7 @@ internal class GeometryCustomFieldsVM : ViewModelBase, IGeometryCustomFieldsVM, 
         {
             return;
         }
-        _mapControl.ChangeCursor(EMapActionMode.Select);
+        _mapControl.ChangeCursor(EMapActionMode.Move_vertex);
         IsOpenPanel = false;
     }
 
@@ -271,7 +271,7 @@ internal class GeometryCustomFieldsVM : ViewModelBase, IGeometryCustomFieldsVM, 
             return;
         }
         _logger.LogDebug($"Move to onject. Geometry: {fieldValue.CustomField.Id}");
-        _mapControl.ChangeCursor(EMapActionMode.MoveToOject, fieldValue);
+        _mapControl.ChangeCursor(EMapActionMode.Move_object, fieldValue);
     }
 
     public ReactiveCommand<GeometryCustomFieldValueM, Unit> ShowInfoCmd

@@ -2,7 +2,7 @@ using CerebellumRestLib.Models.Enums;
 using CerebellumRestLib.Models.JSON.Entities.V2;
 using CerebellumRestLib.Models.RequestParams;
 using CerebellumRestLib.Queries.Services.Abstract;
-using ActiveMapLayersRestAPI.Helpers;
+using CerebellumRestLib.Helpers;
 using IxleZo.Controls.FilterItemSearch;
 using IxleZo.Fabrics.TimerServiceFabric;
 using IxleZo.Models.TaskModels.Filter;
@@ -305,7 +305,8 @@ namespace IxleZo.ViewModels.Filter
         }
 
         /// <summary>
-        /// Fills the lists from the dictionaries; the ticks of items that are still there stay.
+        /// Fills the lists from the dictionaries (the ticks of items that are still there stay) and
+        /// applies the filter, which loads the task list.
         /// </summary>
         public async Task ReloadFilter()
         {
@@ -367,6 +368,7 @@ namespace IxleZo.ViewModels.Filter
             this.RaisePropertyChanged(nameof(Stages));
             this.RaisePropertyChanged(nameof(WorkTypes));
             this.RaisePropertyChanged(nameof(Priorites));
+            ApplyFilter();
         }
 
         private static T NewItem<T>(T item, Func<EFilterType, int, bool> wasChecked) where T : FilterItemM

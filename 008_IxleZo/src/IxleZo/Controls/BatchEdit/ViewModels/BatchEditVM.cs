@@ -369,7 +369,7 @@ namespace IxleZo.Controls.BatchEdit.ViewModels
 
         private void Close(Window window)
         {
-            window.Close(value: false);
+            window.Close(false);
         }
 
         private void LoadWorkTypes()

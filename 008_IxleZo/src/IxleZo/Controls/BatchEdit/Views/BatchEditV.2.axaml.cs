@@ -14,11 +14,9 @@ using IxleZo.Controls.BatchEdit.ViewModels;
 using IxleZo.Controls.DateTimePicker;
 using Newtonsoft.Json;
 using ReactiveUI;
-using IxleZo.Controls.DragTreeView;
 using Avalonia;
 using Avalonia.Markup.Xaml;
 using Mapsui.Utilities;
-using IxleZo.ExtensionMethod;
 using Object = System.Object;
 
 namespace IxleZo.Controls.BatchEdit.Views

@@ -9,10 +9,8 @@ using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Avalonia.Threading;
-using IxleZo.Controls.AutoComplete.ViewModels;
 using IxleZo.Controls.BatchEdit.ViewModels;
 using IxleZo.Controls.LayerObjectSearch.Views;
-using IxleZo.Controls.ReportEditor.ViewModels;
 using ReactiveUI;
 using NLog;
 

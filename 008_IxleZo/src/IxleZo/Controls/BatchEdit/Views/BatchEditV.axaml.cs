@@ -6,7 +6,6 @@ using Avalonia.LogicalTree;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using IxleZo.Managers;
 using CerebellumRestLib;
 
 namespace IxleZo.Controls.BatchEdit.Views;
@@ -23,18 +22,13 @@ public partial class BatchEditV:Window
     internal global::Avalonia.Controls.CheckBox NeedChangeOrg;
     [System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.2.0")]
     internal global::Avalonia.Controls.CheckBox NeedChangePerformer;
-    public BatchEditV()
-    {
-        this.InitializeComponent();
-    }
-
     [System.CodeDom.Compiler.GeneratedCodeAttribute("Avalonia.Generators.NameGenerator.InitializeComponentCodeGenerator", "11.2.2.0")]
     [global::System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverageAttribute]
     public void InitializeComponent(bool loadXaml = true, bool attachDevTools = true)
     {
         if (loadXaml)
         {
-            global::Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
+            PopulateLayout();
         }
         global::Avalonia.Controls.INameScope NameScope = global::Avalonia.Controls.NameScopeExtensions.FindNameScope(this);
         batchEditView = NameScope?.Find<global::Avalonia.Controls.Window>("batchEditView");

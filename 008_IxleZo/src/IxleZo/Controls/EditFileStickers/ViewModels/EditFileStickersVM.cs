@@ -21,7 +21,7 @@ using Microsoft.Extensions.Logging;
 using MsBox.Avalonia.Enums;
 using ReactiveUI;
 using IxleZo.Services.DialogOpenService;
-using IxleZo.Utils;
+using DesktopCoreLib.Models.Files;
 using CerebellumRestLib.Helpers;
 using DesktopCoreLib.Services.LocalizationService;
 using DesktopCoreLib.Services.AppDictionariesService;
@@ -136,15 +136,15 @@ namespace IxleZo.Controls.EditFileStickers.ViewModels
 
         public async Task Start(Window window)
         {
-            _progressBarService.OnCancel += _progressBarService_OnCancel;
             // The progress total includes skipped attachments; each one still calls Tick, so the
             // bar reaches the end. For example, 3 tasks with 4 files each give 12 ticks.
             int totalCount = _tasks?.Select(w => w.Attachments.Count())?.Sum() ?? 0;
-            UserTask userTask = new UserTask(_localizationService.Loc("ProcessingFiles"), totalCount, "Editing");
             CancellationTokenSource source = new CancellationTokenSource();
-            userTask.UiTask = Task.Run(async () =>
+            UserTask userTask = new UserTask(_progressBarService, _localizationService.Loc("ProcessingFiles"), source);
+            int ticks = 0;
+            void Tick() => userTask.Progress = totalCount == 0 ? 1 : (double)++ticks / totalCount;
             {
-                _progressBarService.Add(userTask);
+                _progressBarService.AddUserTask(userTask);
                 int existCount = 0;
                 // Does nothing but add and remove the progress entry when no tasks or no target
                 // group are set.
@@ -158,7 +158,7 @@ namespace IxleZo.Controls.EditFileStickers.ViewModels
                             {
                                 if (!_fileTypes.Any(t => t.IsChecked && t.Data.FileType == file.FileType))
                                 {
-                                    userTask.Tick();
+                                    Tick();
                                     continue;
                                 }
 
@@ -170,7 +170,7 @@ namespace IxleZo.Controls.EditFileStickers.ViewModels
                                     cancellationToken: source.Token,
                                     progress: null);
                                 }
-                                userTask.Tick();
+                                Tick();
                                 // Cancellation is checked only after a completed file, and again
                                 // after each task. An in-flight SetSticker is stopped only through
                                 // the token.
@@ -182,66 +182,42 @@ namespace IxleZo.Controls.EditFileStickers.ViewModels
                                 // exception text.
                                 if (ex.StatusCode == 0)
                                 {
-                                    _errorList.Append($"Error Id: {task.Id}; Guid: {task.Guid}; {userTask.Description}: {_localizationService.Loc("NoResponse")}\n");
+                                    _errorList.Append($"Error Id: {task.Id}; {userTask.Caption}: {_localizationService.Loc("NoResponse")}\n");
                                 }
                                 else
                                 {
-                                    _errorList.Append($"Error Id: {task.Id}; Guid: {task.Guid}; {userTask.Description}: {ex.Message}; {ex.ServerMessage}\n");
+                                    _errorList.Append($"Error Id: {task.Id}; {userTask.Caption}: {ex.Message}; {ex.ServerMessage}\n");
                                 }
-                                _logger.LogWarning(ex, "Error Id: {id}; Guid: {guid}", task.Id, task.Guid);
+                                _logger.LogWarning(ex, "Error Id: {id}", task.Id);
                                 // A failed file is still ticked, so the progress total stays
                                 // consistent.
                                 existCount++;
-                                userTask.Tick();
+                                Tick();
                             }
                         }
                         if (source.Token.IsCancellationRequested) break;
                     }
                 }
-                // The entry is removed here after normal completion. The cancel command also
-                // removes it.
-                _progressBarService.Remove(userTask);
-            });
-            userTask.CancelCmd = ReactiveCommand.Create(() =>
-            {
-                source.Cancel();
-                _progressBarService.Remove(userTask);
-                return Unit.Default;
-            });
-            await userTask.UiTask.ConfigureAwait(true);
+                // The entry is removed here after the run, cancelled or not.
+                _progressBarService.RemoveUserTask(userTask);
+            }
 
-
-            _progressBarService.OnCancel -= _progressBarService_OnCancel;
-            // Runs when the progress service raises OnCancel. It offers to save the collected
-            // errors, then closes the window.
-            void _progressBarService_OnCancel()
+            // When the run was cancelled from the progress bar, it offers to save the collected errors.
+            if (source.IsCancellationRequested && _errorList.Length > 0)
             {
-                _ = DispatcherHelper.RunUI(async () =>
+                string messageBoxText = $"{_localizationService.Loc("editingErrors")}. {_localizationService.Loc("SaveToFile")}?";
+                if (await _dialogOpenService.Show(messageBoxText, _localizationService.Loc("ChangingFileStickers"), EMessageBoxButton.YesNo, EMessageBoxImage.Question, window) == EMessageBoxResult.Yes)
                 {
-                    if (_errorList.Length > 0)
+                    string? path = await _dialogOpenService.SaveFileDialog("CEREBELLUM_editingErrors_", "*.txt", "Text", window);
+                    try
                     {
-                        string messageBoxText = $"{_localizationService.Loc("editingErrors")}. {_localizationService.Loc("SaveToFile")}?";
-                        if (await _dialogOpenService.ShowMessageBox(null, messageBoxText, ButtonEnum.YesNo, Icon.Question) == EMessageBoxResult.Yes)
-                        {
-                            if (_dialogOpenService.SelectTextFileForSave("", "CEREBELLUM_editingErrors_", out string? path))
-                            {
-                                try
-                                {
-                                    // The file is opened even if path is null. Any failure in
-                                    // writing or opening is shown in an error box instead of being
-                                    // thrown.
-                                    if (path is not null) File.WriteAllText(path, _errorList.ToString());
-                                    _ = _dialogOpenService.OpenFileOrUrl(null, path);
-                                }
-                                catch (Exception ex)
-                                {
-                                    _ = _dialogOpenService.ShowMessageBox(null, ex.Message, ButtonEnum.Ok, Icon.Error);
-                                }
-                            }
-                        }
+                        if (path is not null) File.WriteAllText(path, _errorList.ToString());
                     }
-                    window.Close();
-                });
+                    catch (Exception ex)
+                    {
+                        _ = _dialogOpenService.Show(ex.Message, _localizationService.Loc("Error"), EMessageBoxButton.OK, EMessageBoxImage.Error, window);
+                    }
+                }
             }
         }
 

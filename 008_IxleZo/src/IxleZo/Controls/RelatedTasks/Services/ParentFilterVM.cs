@@ -22,7 +22,7 @@ namespace IxleZo.Controls.RelatedTasks.Services
     /// Backs the parent-task picker. Typing a number runs a debounced lookup, and the single match
     /// is offered in a popup. Editing requires CanEdit or CanUpdateParentTask.
     /// </summary>
-    class ParentFilterVM : ViewModels.ViewModelBase
+    class ParentFilterVM : IxleZo.ViewModels.ViewModelBase
     {
 
         private readonly ITasksServiceV2 _tasksService;

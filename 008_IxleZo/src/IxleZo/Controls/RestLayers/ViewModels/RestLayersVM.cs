@@ -19,7 +19,6 @@ using IxleZo.Services.MapSurfer.Models;
 using ActiveMapLayersRestAPI.Models.Rest;
 using IxleZo.Services.SettingsManagerService;
 using DesktopCoreLib.Services.LocalizationService;
-using IxleZo.Services.RestLayers.Models;
 
 
 namespace IxleZo.Controls.RestLayers.ViewModels

@@ -8,7 +8,7 @@
  * handlers, so the layers stay on the map.
  */
 using Avalonia.Input;
-using IxleZo.Controls.Map.Layers;
+using Mapsui.Nts;
 using IxleZo.Controls.UserTrack.Events;
 using IxleZo.Controls.UserTrack.Models;
 using Mapsui;

@@ -33,6 +33,7 @@ internal class TrackService : ViewModelBase, IDisposable
     private readonly object _locker = new();
     private bool _selectedInMap;
     private bool _isLoading;
+    private bool _isActive;
     private Guid _last;
 
     public TrackService(MapControl map,
@@ -65,6 +66,16 @@ internal class TrackService : ViewModelBase, IDisposable
     {
         get => _isLoading;
         set => OnPropertyChanged(ref _isLoading, value, () => IsLoading);
+    }
+
+    public bool IsActive
+    {
+        get => _isActive;
+        set
+        {
+            OnPropertyChanged(ref _isActive, value, () => IsActive);
+            _ = ReloadTrackPointsAsync();
+        }
     }
 
     public void Dispose()

@@ -1,10 +1,7 @@
 using Avalonia.Controls;
-using CerebellumRestLib.Models.Base.Request;
 using CerebellumRestLib.Models.JSON.Entities;
-using CerebellumRestLib.Models.JSON.Entities.Base;
 using CerebellumRestLib.Models.JSON.Entities.Timetables;
 using CerebellumRestLib.Models.JSON.Results.Timetables;
-using CerebellumRestLib.Models.JSON.Results.V1.Tasks;
 using CerebellumRestLib.Models.RequestParams;
 using CerebellumRestLib.Queries.Services;
 using CerebellumRestLib.Queries.Services.Abstract;
@@ -37,7 +34,7 @@ namespace IxleZo.Schedules.ViewModels.SchedulesStat
     /// Lists the scheduled runs of one day and loads the tasks of whichever run is selected.
     /// Disposing it disposes the timer service it was given.
     /// </summary>
-    internal class ScheduleStatListVM : ViewModelBase, IDisposable
+    internal class ScheduleStatListVM : ViewModelBase, IDisposable, IScheduleStatsVM
     {
         #region Private fields
 
@@ -166,7 +163,7 @@ namespace IxleZo.Schedules.ViewModels.SchedulesStat
         {
             if (SelectedScheduleRun?.SelectedScheduleTask != null)
             {
-                return SelectedScheduleRun.Stats.Any(w => w.Stat == ETimetableStats.Error && w.Count > 0);
+                return SelectedScheduleRun.Stats.Any(w => w.Stat == ScheduleStatus.Fail && w.Count > 0);
             }
 
             return false;

@@ -1,5 +1,4 @@
 using IxleZo.Schedules.Models;
-using DesktopCoreLib.Helper.Models.DataGenerate;
 using System;
 using System.Collections.ObjectModel;
 using System.Globalization;

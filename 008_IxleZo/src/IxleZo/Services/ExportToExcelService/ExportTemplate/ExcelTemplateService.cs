@@ -1,3 +1,9 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using ClosedXML.Excel;
 using CerebellumRestLib.Models;
 using CerebellumRestLib.Models.Enums;
@@ -325,7 +331,7 @@ internal class ExcelTemplateService
 		var data = wb.Worksheets.Add("Values");
 		// InsertData writes a list down a column; the transpose turns the headers into row 1.
 		var headersRange = template.Cell(1, 1).InsertData(headers);
-		headersRange.Transpose();
+		headersRange.Transpose(XLTransposeOptions.MoveCells);
 
 		int columnVal = 1;
 		int line = 2;

@@ -4,7 +4,6 @@ using Avalonia.Media.Imaging;
 using CerebellumRestLib.Models.JSON.Entities;
 using IxleZo.Models.TaskModels;
 using IxleZo.Services.DialogOpenService;
-using IxleZo.Services.FileServerClient;
 using IxleZo.ViewModels;
 using DesktopCoreLib.Services.ProcessService;
 using Microsoft.Extensions.Logging;

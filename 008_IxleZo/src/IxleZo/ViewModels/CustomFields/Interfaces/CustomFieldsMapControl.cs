@@ -1,7 +1,7 @@
 using IxleZo.Models.CustomFields;
 using IxleZo.Models.TaskModels.CustomFields;
 using IxleZo.Services.MapControlWrapper;
-using IxleZo.Tools.Geometry;
+using IMapControl = IxleZo.Services.MapControlWrapper.IMapControl;
 using IxleZo.ViewModels.CustomFields.Tools;
 using DesktopCoreLib.Models.Enums;
 using MapsuiLayerEdit;
@@ -107,8 +107,8 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             _mapControl.MapControl.DoubleTapped += MapContolDoubleTapped;
         }
 
-        public Action<(int CustomFieldId, GeometryFeature CreatedGeom)>? EditedGeom { get; set; }
-        public Action<(int CustomFieldId, GeometryFeature CreatedGeom)>? CreatedGeom { get; set; }
+        public Action<(int iD, GeometryFeature feature)>? EditedGeom { get; set; }
+        public Action<(int iD, GeometryFeature feature)>? CreatedGeom { get; set; }
         public Action<GeometryFeature?>? MapClicked { get; set; }
 
         public void ChangeCursor(EMapActionMode cursor, GeometryCustomFieldValueM? fieldValue)

@@ -6,8 +6,8 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
     {
         IStyle GetSelectedLayerStyle(string geomType);
         IStyle GetVertexLayerStyle();
-        IStyle GetWritableLayerStyle(string geomType);
-        void Init(Color editObjFill = null, Color editObjLine = null, Color editObjOutline = null, double? pointSize = null, double? penWidth = null, double? outlineWidth = null, Color vertexFill = null, Color vertexOutline = null, double? vertexPointSize = null, double? vertexOutlineWidth = null);
+        IStyle GetWritableLayerStyle(string geomType = null);
+        void Init(Color? editObjFill = null, Color? editObjLine = null, Color? editObjOutline = null, double? pointSize = null, double? penWidth = null, double? outlineWidth = null, Color? vertexFill = null, Color? vertexOutline = null, double? vertexPointSize = null, double? vertexOutlineWidth = null);
     }
 
     internal class GeometryStyles : IGeometryStyles
@@ -87,21 +87,21 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
         /// The values are read only when a style is built, so styles returned before Init keep the
         /// old settings.
         /// </summary>
-        public void Init(Color editObjFill = null, Color editObjLine = null, Color editObjOutline = null, double? pointSize = null, double? penWidth = null, double? outlineWidth = null, Color vertexFill = null, Color vertexOutline = null, double? vertexPointSize = null, double? vertexOutlineWidth = null)
+        public void Init(Color? editObjFill = null, Color? editObjLine = null, Color? editObjOutline = null, double? pointSize = null, double? penWidth = null, double? outlineWidth = null, Color? vertexFill = null, Color? vertexOutline = null, double? vertexPointSize = null, double? vertexOutlineWidth = null)
         {
             // Each argument left null keeps the current value, so Init can be called several times
             // to change single settings; there is no way to reset to the defaults.
             if (editObjFill != null)
             {
-                _fillEditModeColor = editObjFill;
+                _fillEditModeColor = editObjFill.Value;
             }
             if (editObjLine != null)
             {
-                _lineEditModeColor = editObjLine;
+                _lineEditModeColor = editObjLine.Value;
             }
             if (editObjOutline != null)
             {
-                _outlineEditModeColor = editObjOutline;
+                _outlineEditModeColor = editObjOutline.Value;
             }
             if (pointSize != null)
             {
@@ -118,11 +118,11 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             }
             if (vertexFill != null)
             {
-                _vertexFillEditModeColor = vertexFill;
+                _vertexFillEditModeColor = vertexFill.Value;
             }
             if (vertexOutline != null)
             {
-                _vertexOutlineEditModeColor = vertexOutline;
+                _vertexOutlineEditModeColor = vertexOutline.Value;
             }
             if (vertexPointSize != null)
             {

@@ -3,7 +3,6 @@ using CerebellumRestLib.Helpers;
 using CerebellumRestLib.Models;
 using CerebellumRestLib.Models.Enums;
 using CerebellumRestLib.Models.JSON.Entities;
-using CerebellumRestLib.Models.JSON.Entities.ScheduleORM;
 using CerebellumRestLib.Models.JSON.Entities.Timetables;
 using CerebellumRestLib.Models.JSON.Entities.Сontracts;
 using CerebellumRestLib.Queries.Providers.Abstract;

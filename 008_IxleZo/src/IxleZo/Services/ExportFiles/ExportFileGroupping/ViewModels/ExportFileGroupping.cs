@@ -3,7 +3,6 @@ using IxleZo.Models.TaskModels;
 using IxleZo.Models.TaskModels.CustomFields;
 using IxleZo.Tools;
 using IxleZo.ViewModels;
-using IxleZo.Views.Windows;
 using DesktopCoreLib.Services.LocalizationService;
 using Microsoft.Extensions.Logging;
 using ReactiveUI;
@@ -387,6 +386,15 @@ namespace IxleZo.Services.ExportFiles.ExportFileGroupping.ViewModels
     public class CustomExportGrouppingField : ExportGrouppingField
     {
         public CustomExportGrouppingField(string title) : base(null, title)
+        { }
+    }
+
+    /// <summary>
+    /// A grouping by a property path of the exported file itself (for example "Sticker.Title").
+    /// </summary>
+    public class ExportGrouppingAttachmentField : ExportGrouppingField
+    {
+        public ExportGrouppingAttachmentField(string name, string title) : base(name, title)
         { }
     }
 }

@@ -1,5 +1,10 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Avalonia.Controls;
 using IxleZo.Services.ExcelServices;
+using IxleZo.Fabrics.ProgressBarServiceFabric;
 using IxleZo.Services.ImportExcelService.ExcelImportPreviewTable.Models;
 using IxleZo.Services.ProgressBarService.ModelViews;
 using IxleZo.Services.ProgressBarService;
@@ -57,6 +62,24 @@ internal abstract class ExcelImportPreviewTable : ViewModelBase
     private bool _hasChange;
     private string _requiredFieldsError;
     private string _repeatFieldsError;
+
+    protected ExcelImportPreviewTable(ILocalizationService ls, IProgressBarServiceFabric progressHelper,
+        IAppDictionariesService dictionaryService, ICurrentUserProvider currentUserProvider,
+        IExcelFileServices excelFileServices, IExcelLoaderServices excelLoaderServices, IViewsService viewsService,
+        bool isInsert = true)
+    {
+        _ls = ls;
+        _progressHelper = progressHelper.CreateProgressBarService();
+        _dictionaryService = dictionaryService;
+        _currentUserProvider = currentUserProvider;
+        _excelFileServices = excelFileServices;
+        _excelLoaderServices = excelLoaderServices;
+        _viewsService = viewsService;
+        _isInsert = isInsert;
+        _exportCoordinates = new ExportCoordinatesM();
+        _fields = new List<ExcelField>();
+        Organisations = new ObservableCollection<OrgM>();
+    }
 
     public DataTable DataTable => _dataTable;
 

@@ -21,32 +21,13 @@ namespace IxleZo.Services.ImportExcelService.ExcelImportPreviewTable.Views;
 public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
 {
     /// <summary>
-    /// Direct properties that mirror plain CLR properties, so the window can bind them to
-    /// same-named paths on the DataContext (see InitializeComponent). The setters do not raise
-    /// change notification, so a value set in code is not pushed to bound targets.
-    /// </summary>
-    public static readonly DirectProperty<ExcelImportPreviewTableV, string> RepeatFieldsErrorProperty =
-            AvaloniaProperty.RegisterDirect<ExcelImportPreviewTableV, string>(
-                nameof(RepeatFieldsError), t => t.RepeatFieldsError,
-                (customer, value) => customer.RepeatFieldsError = value);
-
-    public static readonly DirectProperty<ExcelImportPreviewTableV, string> RequiredFieldsErrorProperty =
-            AvaloniaProperty.RegisterDirect<ExcelImportPreviewTableV, string>(
-                nameof(RequiredFieldsError), t => t.RequiredFieldsError,
-                (customer, value) => customer.RequiredFieldsError = value);
-
-    public static readonly DirectProperty<ExcelImportPreviewTableV, bool> HasChangeProperty =
-            AvaloniaProperty.RegisterDirect<ExcelImportPreviewTableV, bool>(
-                nameof(HasChange), t => t.HasChange,
-                (customer, value) => customer.HasChange = value);
-
-    /// <summary>
     /// Calling InitializeComponent first means the controls and bindings exist before a DataContext
     /// is assigned in the other constructor.
     /// </summary>
     public ExcelImportPreviewTableV()
     {
         InitializeComponent();
+        InitializeColumnMatching();
         DataContextChanged += UpdateSelectedColumn;
     }
 
@@ -75,22 +56,17 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
         if (DataContext is not ExcelImportPreviewTableVM vm)
             return;
 
-        // Update runs before the loop because the loop reads the chosen format and field names
-        // from ExportCoordinates. Earlier results are cleared since they came from the previous
-        // column choice.
-        vm.ExportCoordinates.Update();
-        vm.ClearResults();
-
+        // Earlier marks are cleared since they came from the previous column choice. The mark goes on the
+        // caption (the header text), so the column's name still matches the loaded rows.
+        var coordinates = vm.ExportCoordinates;
         foreach (DataColumn column in vm.DataTable.Columns)
         {
-            column.ColumnName = column.ColumnName.Replace("*", "");
+            column.Caption = column.ColumnName;
 
-            // With the combined format, only the one column named by CompineLatLonFormat is
-            // marked. When that is null, nothing is marked.
-            if (vm.ExportCoordinates.AddressGeocoding.CombinedLatLonFormat)
+            // With the combined format, only the one column chosen for it is marked.
+            if (coordinates.CombinedLatLonFormat)
             {
-                if (vm.ExportCoordinates.CompineLatLon.CompineLatLonFormat is null
-                    || vm.ExportCoordinates.CompineLatLon.CompineLatLonFormat.ColumnField != column.ColumnName)
+                if (coordinates.SelectedLatLonField?.ColumnName != column.ColumnName)
                     continue;
 
                 ApplyColumn(column);
@@ -98,10 +74,9 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
             }
 
             // Otherwise up to two columns are marked, the latitude field and the longitude field.
-            // Nothing is marked when LatLonFormat is null, even when the address format is active.
-            if (vm.ExportCoordinates.AddressGeocoding.LatLonFormat is null
-                    || (vm.ExportCoordinates.LatLon.Latitude.Field != column.ColumnName
-                        && vm.ExportCoordinates.LatLon.Longitude.Field != column.ColumnName))
+            if (!coordinates.LatLonFormat
+                    || (coordinates.SelectedLatitudeField?.ColumnName != column.ColumnName
+                        && coordinates.SelectedLongitudeField?.ColumnName != column.ColumnName))
                 continue;
 
             ApplyColumn(column);
@@ -110,16 +85,9 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
 
     private void ApplyColumn(DataColumn column)
     {
-        // The asterisk is added in front of the name. The next SelectionChanged pass removes it
-        // before comparing, so a name is never compared with its marker on.
-        column.ColumnName = $"*{column.ColumnName}";
+        // The asterisk is added in front of the caption. The next SelectionChanged pass resets it.
+        column.Caption = $"*{column.ColumnName}";
     }
-
-    public string? RepeatFieldsError { get; set; }
-
-    public string? RequiredFieldsError { get; set; }
-
-    public bool HasChange { get; set; }
 
     /// <summary>
     /// Shows the window only when it is hidden, so calling it repeatedly does not call Show again
@@ -133,7 +101,7 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
 
     private void ExcelImportPreviewTableVM_RequestClose(object? sender, EventArgs e)
     {
-        Close(DialogResult.Cancel);
+        Close(false);
     }
 
     /// <summary>
@@ -223,7 +191,7 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
         matchColumns.Bind(TextBlock.TextProperty, LocalizedBinding(localization, "MatchColumnsLayerObjectsImport"));
         root.Children.Add(matchColumns);
 
-        var importGrid = new DataGrid
+        importGrid = new DataGrid
         {
             AutoGenerateColumns = true,
             IsReadOnly = true,
@@ -297,14 +265,12 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
         };
 
     /// <summary>
-    /// The buttons pass the window itself as the command parameter. The name scope is held through
-    /// a weak reference, so this binding does not keep the scope alive.
+    /// The buttons pass the window itself (the scope's "view") as the command parameter.
     /// </summary>
     private static Binding ViewBinding(INameScope nameScope) =>
         new Binding
         {
-            ElementName = "view",
-            NameScope = new WeakReference<INameScope?>(nameScope)
+            Source = nameScope.Find("view")
         };
 
     private static Style EllipseSizeStyle(string name, double size) =>

@@ -6,9 +6,6 @@ using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.VisualTree;
 using IxleZo.Controls.Combobox;
-using IxleZo.Helpers;
-using IxleZo.Services.DialogService;
-using IxleZo.Views.Index;
 using DesktopCoreLib.Helpers;
 using DesktopCoreLib.Models.Schedule.Import;
 using DesktopCoreLib.Services.LocalizationService;
@@ -38,6 +35,7 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
     /// it so new columns get matched again.
     /// </summary>
     bool _loaded;
+    DataGrid importGrid;
     #region DependencyProerties
 
     public static readonly DirectProperty<ExcelImportPreviewTableV, string> RepeatFieldsErrorProperty =
@@ -150,10 +148,13 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
     DataGridColumn GetDataColumn(DataColumn dataColumn, int index)
     {
         DataGridTextColumn col = new();
-        col.Header = dataColumn.Caption;
+        // The header holds the column's caption and the field picker that GetDataGridComboBoxes finds.
+        Combobox fieldPicker = new() { ItemsSource = (DataContext as ViewModels.ExcelImportPreviewTable)?.Fields, MinWidth = 120, IsClearButtonEnabled = true };
+        fieldPicker.SelectionChanged += ColumnFieldSelectionChanged;
+        col.Header = new StackPanel { Children = { new TextBlock { Text = dataColumn.Caption }, fieldPicker } };
         col.MaxWidth = 200;
         // Binds by position, so a column name with spaces or dots cannot break the binding path.
-        col.Binding = new Binding($"Row.ItemArray[{index}]", BindingMode.OneWay);
+        col.Binding = new Binding($"Row.ItemArray[{index}]") { Mode = BindingMode.OneWay };
         return col;
     }
 
@@ -202,7 +203,7 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
         }
     }
 
-    private void SelectionChanged(object sender, SelectionChangedEventArgs e)
+    private void ColumnFieldSelectionChanged(object sender, SelectionChangedEventArgs e)
     {
         CheckFields();
     }
@@ -271,10 +272,9 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
     /// <summary>
     /// Конструктор
     /// </summary>
-    public ExcelImportPreviewTableV()
+    private void InitializeColumnMatching()
     {
         Opened += ExcelImportPreviewTableV_Opened;
-        InitializeComponent();
         // Matching waits 300 ms so the row combo boxes exist in the visual tree before they are
         // searched.
         importGrid.LoadingRow += async (o, e) =>

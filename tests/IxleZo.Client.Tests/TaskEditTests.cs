@@ -1,0 +1,127 @@
+using System.Reactive.Linq;
+using Avalonia.Headless.XUnit;
+using CerebellumRestLib.Queries.Services.Abstract;
+using IxleZo.Fabrics.TaskEditVMFabric;
+using IxleZo.Models.TaskModels.CustomFields;
+using IxleZo.Services.WindowOwner;
+using IxleZo.TaskCreation.ViewModels;
+using IxleZo.TaskEdit.ViewModels;
+using IxleZo.ViewModels;
+using Xunit;
+
+namespace IxleZo.Client.Tests;
+
+/// <summary>The task editor and the create-task dialog, made as the client's DI makes them.</summary>
+public class TaskEditTests
+{
+    private static async Task<TaskEditVM> OpenTask(int taskId)
+    {
+        var window = await TestApp.MainWindow();
+        var vm = (MainWindowVM)window.DataContext!;
+        var task = vm.TasksVM.Tasks.First(w => w.Id == taskId);
+        var edit = TestApp.Get<ITaskEditVMFabric>().CreateTaskEditVM(task, (IWindowOwner)window, vm.ProgressHelper);
+        await edit.Load();
+        return edit;
+    }
+
+    private static CustomFieldValueM Field(IEnumerable<CustomFieldValueM> fields, string name) =>
+        fields.First(w => w is not GroupCustomFieldValueM && w.CustomField.NameTranslit == name);
+
+    [AvaloniaFact]
+    public async Task Edited_fields_are_saved_to_the_server()
+    {
+        var edit = await OpenTask(2);
+        var priority = edit.Priorities.First(w => w.Id != edit.Task.IdPriority);
+
+        edit.Title = "Edited in the editor";
+        edit.SelectedPriority = priority;
+        Field(edit.Task.CustomFields, "nomer_opory").Value = "A-17";
+        await edit.SaveCmd.Execute();
+
+        var stored = await TestApp.Get<ITasksServiceV2>().GetTask(2);
+        Assert.Equal("Edited in the editor", stored.Title);
+        Assert.Equal(priority.Id, stored.PriorityId);
+        Assert.Equal("A-17", stored.CustomFieldDictionary["nomer_opory"].Value?.ToString());
+        Assert.True(edit.HasChange);
+    }
+
+    [AvaloniaFact]
+    public async Task An_empty_title_or_a_field_over_its_limit_is_refused()
+    {
+        var edit = await OpenTask(4);
+
+        edit.Title = " ";
+        Assert.NotNull(edit.IsValid());
+
+        edit.Title = "Title";
+        Field(edit.Task.CustomFields, "nomer_opory").Value = new string('9', 30);
+        Assert.NotNull(edit.IsValid());
+
+        Field(edit.Task.CustomFields, "nomer_opory").Value = "9";
+        Assert.Null(edit.IsValid());
+    }
+
+    [AvaloniaFact]
+    public async Task A_comment_added_in_the_editor_reaches_the_server()
+    {
+        var edit = await OpenTask(3);
+
+        edit.CommentsVM.AddCommentText = "Comment from the editor";
+        edit.CommentsVM.AddCommentCmd.Execute(null);
+
+        var tasksService = TestApp.Get<ITasksServiceV2>();
+        await TestApp.WaitUntil(() => edit.CommentsVM.Comments.Any(w => w.CommentText == "Comment from the editor"));
+        Assert.Contains(await tasksService.GetTaskCommentsList(3, 1, 100), w => w.CommentText == "Comment from the editor");
+    }
+
+    [AvaloniaFact]
+    public async Task A_task_of_a_service_object_shows_the_object_and_its_related_tables()
+    {
+        var edit = await OpenTask(1);
+
+        Assert.NotNull(edit.ServiceObjectInfoVM);
+        Assert.NotEmpty(edit.ServiceObjectInfoVM!.LayerObjectFeatures);
+        Assert.NotNull(edit.RelatedTablesDataVM);
+    }
+
+    [AvaloniaFact]
+    public async Task A_task_created_in_the_dialog_is_stored_with_its_metadata_fields_and_point()
+    {
+        var window = await TestApp.MainWindow();
+        var vm = TestApp.Get<TaskCreationVM>();
+        int? created = null;
+        vm.MapVM.Init();
+        await vm.Load(false, (IWindowOwner)window, true, id => created = id);
+
+        vm.MetadataVM.Title = "Created in the dialog";
+        vm.MetadataVM.SelectedOrganisation = vm.MetadataVM.AvailableOrganisations.First();
+        Field(vm.CustomFieldsVM.CustomFields, "nomer_opory").Value = "B-2";
+        vm.MapVM.SetMapPoint(37.61, 55.75);
+        await vm.CreateCmd.Execute(null!);
+        vm.Dispose();
+
+        Assert.True(vm.Result);
+        var stored = await TestApp.Get<ITasksServiceV2>().GetTask(created!.Value);
+        Assert.Equal("Created in the dialog", stored.Title);
+        Assert.Equal(vm.MetadataVM.SelectedOrganisation.Id, stored.AssignedTo);
+        Assert.Equal("B-2", stored.CustomFieldDictionary["nomer_opory"].Value?.ToString());
+        Assert.NotNull(stored.Longitude);
+    }
+
+    [AvaloniaFact]
+    public async Task The_dialog_refuses_a_task_without_title_and_narrows_performers_to_the_organisation()
+    {
+        var window = await TestApp.MainWindow();
+        var vm = TestApp.Get<TaskCreationVM>();
+        vm.MapVM.Init();
+        await vm.Load(false, (IWindowOwner)window);
+
+        vm.MetadataVM.Title = "";
+        Assert.NotNull(vm.IsValid());
+
+        var org = vm.MetadataVM.AvailableOrganisations.First();
+        vm.MetadataVM.SelectedOrganisation = org;
+        Assert.All(vm.MetadataVM.AvailablePerformers, w => Assert.Equal(org.Id, w.IdOrg));
+        vm.Dispose();
+    }
+}
