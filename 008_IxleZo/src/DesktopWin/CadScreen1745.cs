@@ -120,7 +120,7 @@ internal sealed class CadScreen1745 : NKScreen
         using var line = new Pen(T.Color("--line"), k);
 
         // ---- the top bar ----
-        using (var b = new SolidBrush(T.Color("--surface"))) g.FillRectangle(b, 0, 0, W, Top * k);
+        using (var b = new SolidBrush(T.Color("--surfacePressed"))) g.FillRectangle(b, 0, 0, W, Top * k);
         g.DrawString(st.Name.Length > 0 ? st.Name : "DrivenCAD", F(14, 700), ink, 10 * k, 14 * k);
         float x = 180 * k, y = 10 * k, h = 28 * k;
         foreach (var grp in M.Layout)
@@ -145,7 +145,7 @@ internal sealed class CadScreen1745 : NKScreen
 
         // ---- the right panel: layers and properties ----
         float px0 = W - Right * k;
-        using (var b = new SolidBrush(T.Color("--surface"))) g.FillRectangle(b, px0, Top * k, Right * k, H - Top * k);
+        using (var b = new SolidBrush(T.Color("--surfacePressed"))) g.FillRectangle(b, px0, Top * k, Right * k, H - Top * k);
         g.DrawLine(line, px0, Top * k, px0, H);
         var fs = F(12);
         var fb = F(12, 700);
@@ -178,7 +178,7 @@ internal sealed class CadScreen1745 : NKScreen
 
         // ---- the command line and the status ----
         float by = H - Bottom * k;
-        using (var b = new SolidBrush(T.Color("--surface"))) g.FillRectangle(b, 0, by, px0, Bottom * k);
+        using (var b = new SolidBrush(T.Color("--surfacePressed"))) g.FillRectangle(b, 0, by, px0, Bottom * k);
         g.DrawLine(line, 0, by, px0, by);
         var hist = st.Hist;
         float hy = by + 4 * k;

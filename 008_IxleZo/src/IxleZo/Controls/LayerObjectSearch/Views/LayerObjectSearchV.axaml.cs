@@ -10,6 +10,14 @@ namespace IxleZo.Controls.LayerObjectSearch.Views
         public LayerObjectSearchV()
         {
             AvaloniaXamlLoader.Load(this);
+            // The view model fills its results after a delayed search; the list drops down when they come.
+            DataContextChanged += (_, _) =>
+            {
+                if (DataContext is LayerObjectSearchVM vm)
+                {
+                    vm.LayerObjectSearches.CollectionChanged += (_, _) => vm.IsOpen = vm.LayerObjectSearches.Count > 0;
+                }
+            };
         }
 
         private void FindTextGotFocus(object? sender, FocusChangedEventArgs e)
