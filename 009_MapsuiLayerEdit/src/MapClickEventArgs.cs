@@ -5,7 +5,7 @@ namespace MapsuiLayerEdit;
 /// </summary>
 public class MapClickEventArgs
 {
-    public List<double[]> Polygon { get; init; }
+    public IEnumerable<double[]> Polygon { get; init; }
     public Coords ClickCoord { get; init; }
 }
 

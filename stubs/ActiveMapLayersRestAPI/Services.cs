@@ -108,7 +108,7 @@ namespace ActiveMapLayersRestAPI.Services
                 files.Add(stored);
                 return stored;
             });
-            return Task.FromResult(new UploadedFile { Data = new FeatureFile { Uuid = stored.Uuid, Name = stored.Name } });
+            return Task.FromResult(new UploadedFile { Data = new List<string> { stored.Uuid } });
         }
     }
 

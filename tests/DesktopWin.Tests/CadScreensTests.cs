@@ -270,6 +270,75 @@ public class CadScreensTests
     }
 
     [Fact]
+    public void The_DrivenCAD_screen_draws_snaps_offsets_fillets_and_sends_the_drawing_back()
+    {
+        using var s = new Shell();
+        s.Open();
+        var d = JsonSerializer.Serialize(new
+        {
+            id = "D1", name = "Bracket.dxf", cur = "0",
+            layers = new[] { new { id = "0", n = "0", c = "#ffffff" }, new { id = "CUT", n = "CUT", c = "#ff5050" } },
+            ents = new object[]
+            {
+                new { id = "w1", t = "line", a = new[] { 0, 0 }, b = new[] { 200, 0 }, L = "0" }, new { id = "w2", t = "line", a = new[] { 200, 0 }, b = new[] { 200, 100 }, L = "0" },
+                new { id = "w3", t = "circle", c = new[] { 100, 50 }, r = 20, L = "CUT" }, new { id = "w4", t = "arc", c = new[] { 0, 50 }, r = 30, a0 = 90, a1 = 270, L = "0" },
+                new { id = "w5", t = "pline", pts = new[] { new[] { 20, 80 }, new[] { 60, 80 }, new[] { 60, 100 } }, L = "0" },
+                new { id = "w6", t = "text", p = new[] { 10, 110 }, h = 8, s = "BRACKET", L = "0" },
+            }
+        });
+        s.Post(new { dtNatWin1743 = new { ch = "cad", o = new { op = "open", d, opts = "{}" } }, rq = "k1" });
+        Thread.Sleep(3000);
+        // The drawing fills the view: world (0,0) is at (246,565) and (200,100) at (893,242).
+        void Do(params string[] a) { s.X(a); Thread.Sleep(700); }
+        Do("mousemove", "252", "84", "click", "1");                                          // Line
+        Do("mousemove", "249", "562", "click", "1"); Do("mousemove", "500", "400", "click", "1");   // snaps: the end (0,0), the circle's quadrant
+        Do("key", "Escape");
+        Do("mousemove", "1007", "174", "click", "1");                                        // layer CUT off
+        Do("mousemove", "602", "84", "click", "1"); Do("type", "20"); Do("key", "Return");   // Offset 20
+        Do("mousemove", "600", "565", "click", "1"); Do("mousemove", "600", "530", "click", "1");
+        Do("key", "Escape");
+        Do("mousemove", "651", "84", "click", "1"); Do("type", "30"); Do("key", "Return");   // Fillet 30
+        Do("mousemove", "800", "565", "click", "1"); Do("mousemove", "893", "400", "click", "1");
+        Shell.Until(() => s.Log.Contains("DT_NATCAD1744.fromNative({op:'save'"), "the edits saved to the page");
+        Do("mousemove", "1188", "84", "click", "1");                                         // Done
+        var r = JsonDocument.Parse(Reply(s, "dtNatWin1743Back", "k1").GetProperty("result").GetProperty("d").GetString()!).RootElement;
+        var ents = r.GetProperty("ents").EnumerateArray().Select(e => e.GetRawText()).ToList();
+        Assert.Contains(ents, e => e.Contains("\"t\":\"line\",\"a\":[0,0],\"b\":[80,50]"));
+        Assert.Contains(ents, e => e.Contains("\"t\":\"line\",\"a\":[0,20],\"b\":[200,20]"));
+        Assert.Contains(ents, e => e.Contains("\"t\":\"arc\",\"c\":[170,30],\"r\":30,\"a0\":270,\"a1\":0"));
+        Assert.Contains(ents, e => e.Contains("\"a\":[0,0],\"b\":[170,0]"));                     // both lines trimmed to the arc
+        Assert.Contains(ents, e => e.Contains("\"a\":[200,30],\"b\":[200,100]"));
+        Assert.False(r.GetProperty("layers")[1].GetProperty("on").GetBoolean());
+    }
+
+    [Fact]
+    public void The_fold_designer_opens_a_part_and_edits_a_bend()
+    {
+        using var s = new Shell();
+        s.Open();
+        var job = JsonSerializer.Serialize(new
+        {
+            name = "Job 42", parts = new object[]
+            {
+                new { mark = "B-101", mat = "mild", thk = 2, grade = "250", len = 300, qty = 4, ri = 2, fl = new[] { 50, 100, 50 }, fa = new[] { 90, 90 }, up = new[] { true, true } },
+                new { mark = "Z-7", mat = "alu", thk = 1.6, len = 1200, qty = 2, ri = 1.6, fl = new[] { 30, 60, 30 }, fa = new[] { 90, 90 }, up = new[] { true, false } },
+            }
+        });
+        s.Post(new { dtNatWin1743 = new { ch = "fold", o = new { op = "open", state = job, name = "Job 42 folds", flags = "{}", light = true } }, rq = "f1" });
+        Thread.Sleep(4000);
+        s.X("mousemove", "1065", "244", "click", "1", "key", "ctrl+a", "BackSpace", "BackSpace", "BackSpace", "type", "120");   // bend B's angle
+        s.X("key", "Return");
+        Shell.Until(() => s.Log.Contains("\"fl\":[50,100,50],\"fa\":[120,90],\"up\":[true,true]"), "the bend edit saved to the page");
+        s.X("mousemove", "1182", "244", "click", "1");                                           // bend B down
+        Shell.Until(() => s.Log.Contains("\"fa\":[120,90],\"up\":[false,true]"), "the bend's direction saved to the page");
+        Thread.Sleep(800);
+        s.X("mousemove", "1190", "90", "click", "1");                                            // Done
+        var r = Reply(s, "dtNatWin1743Back", "f1").GetProperty("result");
+        Assert.Equal("done", r.GetProperty("act").GetString());
+        Assert.Equal(120, r.GetProperty("changes").GetProperty("parts")[0].GetProperty("fa")[0].GetDouble());
+    }
+
+    [Fact]
     public void The_nest_designer_nests_a_jobs_plates_and_saves_an_edit()
     {
         using var s = new Shell();

@@ -107,7 +107,7 @@ public class ExcelJobTests
         var unmatched = coordinates == null ? 0 : 1;
         await TestApp.WaitUntil(() => view.GetMatchedFields().Count == preview.DataTable.Columns.Count - unmatched);
         if (coordinates != null)
-            preview.ExportCoordinates.SelectedLatLonField = preview.Columns.First(c => c.ColumnName == coordinates);
+            preview.ExportCoordinates.SelectedLatLonField = preview.Columns.First(c => c.Caption == coordinates);
         if (isInsert)
             preview.SelectedOrganisation ??= preview.Organisations.First();
         preview.ApplyCmd.Execute(view);

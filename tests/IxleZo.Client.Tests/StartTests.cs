@@ -26,6 +26,19 @@ public class StartTests
     }
 
     [AvaloniaFact]
+    public async Task Reload_dictionaries_loads_the_lists_and_the_tasks_again()
+    {
+        var window = await TestApp.MainWindow();
+        var vm = (MainWindowVM)window.DataContext!;
+        var stages = vm.MainFilterVM.Stages.Count;
+
+        await vm.ReloadDictionaries(window);
+
+        Assert.Equal(stages, vm.MainFilterVM.Stages.Count);
+        Assert.NotEmpty(vm.TasksVM.Tasks);
+    }
+
+    [AvaloniaFact]
     public async Task Exit_closes_the_main_window()
     {
         var window = new Views.MainWindow();

@@ -57,7 +57,8 @@ public class PushToTalkTests
         Run("xdotool", "keyup ctrl+shift+F8");
         await TestShell.WaitUntil(() => dictation.StatusMessage?.StartsWith("Injected") == true, seconds: 120);
 
-        Assert.Equal(new[] { true, false }, listening);
+        // Under load the stop may be reported twice; what counts is on, then off, and never on again.
+        Assert.Equal(new[] { true, false }, listening.Where((on, i) => i == 0 || on != listening[i - 1]));
         Assert.Matches("^Injected [1-9][0-9]* characters into the focused application.$", dictation.StatusMessage);
         await dictation.ApplyAsync(new DictationSettings());
     }

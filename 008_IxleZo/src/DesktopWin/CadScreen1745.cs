@@ -61,7 +61,9 @@ internal sealed class CadScreen1745 : NKScreen
             if (sheet != null) { var f = sheet; sheet = null; f.Quiet = true; f.Close(); }
             return;
         }
-        var key = s.ToJsonString();
+        // Keyed on the rules' own sheet: the dialog's edits (SheetSet) must not rebuild the rows
+        // under the pointer.
+        var key = M.St.Sheet.ToJsonString();
         if (sheet != null && key == sheetKey) return;
         sheetKey = key;
         if (sheet == null)
@@ -77,6 +79,7 @@ internal sealed class CadScreen1745 : NKScreen
             sheet = f;
             f.Fill(s);
             f.Show(FindForm());
+            f.Activate();
         }
         else sheet.Fill(s);
     }

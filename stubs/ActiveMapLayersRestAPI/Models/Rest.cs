@@ -378,18 +378,6 @@ namespace ActiveMapLayersRestAPI.Models.Rest
         public int Id { get; set; }
     }
 
-    public class Coords
-    {
-        public double Lat { get; init; }
-        public double Lon { get; init; }
-    }
-
-    public class MapClickEventArgs : EventArgs
-    {
-        public Coords ClickCoord { get; init; }
-        public IEnumerable<double[]> Polygon { get; init; }
-    }
-
     public class ListItemValue
     {
         public ListItemValue(object id, string name)
@@ -435,9 +423,10 @@ namespace ActiveMapLayersRestAPI.Models.Rest
         public List<int> References { get; set; } = new();
     }
 
+    /// <summary>The uuids of the uploaded files.</summary>
     public class UploadedFile
     {
-        public FeatureFile Data { get; set; }
+        public List<string> Data { get; set; } = new();
     }
 }
 

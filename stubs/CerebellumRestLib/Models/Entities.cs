@@ -413,7 +413,7 @@ namespace CerebellumRestLib.Models.JSON.Entities
 
     public class VersionInfo
     {
-        public string NewVersion { get; set; }
+        public Version NewVersion { get; set; }
     }
 }
 
@@ -431,10 +431,18 @@ namespace CerebellumRestLib.Models.JSON.Entities.Сontracts
         public Organization AssignedOrganization { get; set; }
     }
 
-    /// <summary>Work types a contract allows (no types: any).</summary>
+    /// <summary>Work types and layer objects a contract allows (none given: any).</summary>
     public class Group
     {
         public List<WorkType> Types { get; set; } = new();
+        public List<GroupObject> Objects { get; set; } = new();
+    }
+
+    /// <summary>One layer object of a contract group.</summary>
+    public class GroupObject
+    {
+        public int LayerId { get; set; }
+        public int ObjectId { get; set; }
     }
 
     public class Сontracts

@@ -39,7 +39,7 @@ namespace CerebellumRestLib.Models.JSON.Entities.V2
 
     public class DataTemplateCustomFieldResult
     {
-        public int TableId { get; init; }
+        public int? TableId { get; init; }
         public IEnumerable<DataTemplateCustomFieldValue> Values { get; init; } = new List<DataTemplateCustomFieldValue>();
     }
 

@@ -266,7 +266,7 @@ namespace CerebellumRestLib.Queries.Services
 
         /// <summary>
         /// Applies one custom-field condition, given as {"name":..,"op":..,"value":..} with op one of
-        /// CONTAINS, BEGINS, ENDS, EQ, NE, LT, LE, GT, GE, EMPTY, NOT EMPTY.
+        /// CONTAINS, NOT CONTAINS, BEGINS, ENDS, EQ, NE, LT, LE, GT, GE, EMPTY, NOT EMPTY.
         /// </summary>
         private static bool FieldMatches(TaskEntity task, string name, string json)
         {
@@ -279,13 +279,14 @@ namespace CerebellumRestLib.Queries.Services
             if (op == "NOT EMPTY")
                 return !string.IsNullOrEmpty(value);
             if (value == null)
-                return op == "NE";
+                return op == "NE" || op == "NOT CONTAINS";
             var numeric = double.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var x) &
                           double.TryParse(wanted, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var y);
             var order = numeric ? x.CompareTo(y) : string.Compare(value, wanted, StringComparison.CurrentCultureIgnoreCase);
             return op switch
             {
                 "CONTAINS" => Contains(value, wanted),
+                "NOT CONTAINS" => !Contains(value, wanted),
                 "BEGINS" => value.StartsWith(wanted ?? "", StringComparison.CurrentCultureIgnoreCase),
                 "ENDS" => value.EndsWith(wanted ?? "", StringComparison.CurrentCultureIgnoreCase),
                 "NE" => order != 0,

@@ -301,7 +301,7 @@ var DrivenCAD = (function () {
       if (p.length === 1) { C.prompt = "Specify second point:"; return; }
       var dx = p[1][0] - p[0][0], dy = p[1][1] - p[0][1], s = sel.slice();
       edit(function () { D.ents = D.ents.map(function (e) { return s.indexOf(String(e.n)) >= 0 ? moved(e, dx, dy) : e; }); });
-      say("Moved " + s.length + " object(s)"); return end();
+      say("Moved " + s.length + " object(s)"); sel = []; return end();
     }
     if (k === "offset") {
       var o = offset(C.obj, last.off, q);

@@ -63,6 +63,16 @@ namespace DesktopCoreLib.Models.Enums
         /// <summary>
         /// Не пусто
         /// </summary>
-        NotEmpty
+        NotEmpty,
+
+        /// <summary>
+        /// Не содержит
+        /// </summary>
+        NotLike,
+
+        Like = Contains,
+        Start = StartWith,
+        End = EndsWith,
+        Durability = NotEmpty
     }
 }

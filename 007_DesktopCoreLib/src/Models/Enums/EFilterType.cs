@@ -52,6 +52,12 @@ namespace DesktopCoreLib.Models.Enums
         /// <summary>
         /// Тип работ (фильтр расписаний)
         /// </summary>
-        TaskType
+        TaskType,
+        /// <summary>
+        /// Тип работ, статус системы, причина удаления: имя без счётчика
+        /// </summary>
+        WorkTypes,
+        StatusSystems,
+        TypeDeleteReasons
     }
 }

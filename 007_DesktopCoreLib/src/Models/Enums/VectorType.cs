@@ -8,21 +8,25 @@ namespace DesktopCoreLib.Models.Enums
         /// <summary>
         /// Точка
         /// </summary>
-        MultiPoint, 
+        POINT,
         
         /// <summary>
         /// Линия
         /// </summary>
-        LineString, 
+        LINE,
         
         /// <summary>
         /// Область
         /// </summary>
-        Polygon, 
+        POLYGON,
         
         /// <summary>
         /// Маршрут
         /// </summary>
-        MultiLineString
+        MULTILINE,
+        point = POINT,
+        line = LINE,
+        polygon = POLYGON,
+        LINE_MULTI = MULTILINE
     }
 }

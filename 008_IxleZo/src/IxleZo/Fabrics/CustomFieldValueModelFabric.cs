@@ -8,6 +8,7 @@ using IxleZo.Services.ClipboardService;
 using IxleZo.Services.DialogOpenService;
 using IxleZo.Services.MapSurfer;
 using CerebellumRestLib.Queries.Providers.Abstract;
+using DesktopCoreLib.Models.Files;
 using DesktopCoreLib.Models.TaskModels;
 using DesktopCoreLib.Services.AppDictionariesService;
 using DesktopCoreLib.Services.FileService;

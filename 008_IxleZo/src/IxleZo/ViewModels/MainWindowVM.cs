@@ -758,7 +758,7 @@ namespace IxleZo.ViewModels
                     _dialogOpenService,
                     _appDictionariesService,
                     _currentUserProvider,
-                    _changeClusterServices);
+                    _changeClusterServices, createLayer: true);
                 var loadTask = new UserTask(_progressHelper, _ls.Loc("GetDataProcess"));
 
                 try

@@ -60,6 +60,7 @@ namespace DesktopCoreLib.Domain.CustomFields.Models
                 { CustomFieldFilterTypeOperationE.MoreOrEqual, "≥" },
                 { CustomFieldFilterTypeOperationE.Empty, LocalizationService.Current["OperationEmpty"]},
                 { CustomFieldFilterTypeOperationE.NotEmpty, LocalizationService.Current["OperationNotEmpty"]},
+                { CustomFieldFilterTypeOperationE.NotLike, LocalizationService.Current["OperationNotContain"]},
             };
         }
 
@@ -109,6 +110,8 @@ namespace DesktopCoreLib.Domain.CustomFields.Models
                     return "NOT EMPTY";
                 case CustomFieldFilterTypeOperationE.NotEqual:
                     return "NE";
+                case CustomFieldFilterTypeOperationE.NotLike:
+                    return "NOT CONTAINS";
                 case CustomFieldFilterTypeOperationE.StartWith:
                     return "BEGINS";
                 default:

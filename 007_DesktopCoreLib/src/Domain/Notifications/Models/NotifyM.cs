@@ -21,7 +21,10 @@ namespace DesktopCoreLib.Domain.Notifications.Models
         ///<summary>
         /// Добавление
         ///</summary>
-        Insert
+        Insert,
+        CommentNew = Comment,
+        TaskUpdate = Update,
+        TaskNew = Insert
     }
 
     /// <summary>
@@ -44,7 +47,9 @@ namespace DesktopCoreLib.Domain.Notifications.Models
         ///<summary>
         ///Комментарий
         ///</summary>
-        Comment
+        Comment,
+        InsertAndEdit = Edit,
+        EnteringAndExitingTheRadius = ZoneInOut
     }
 
     /// <summary>

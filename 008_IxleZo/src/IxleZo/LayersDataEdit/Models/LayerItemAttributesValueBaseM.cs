@@ -40,6 +40,7 @@ namespace IxleZo.LayersDataEdit.Models
                 HasChange = true;
                 _hasChange?.Invoke();
                 ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(nameof(Value)));
+                this.RaisePropertyChanged(nameof(Error));
             }
         }
 

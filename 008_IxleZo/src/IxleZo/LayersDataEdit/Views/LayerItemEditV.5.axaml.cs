@@ -59,7 +59,7 @@ namespace IxleZo.LayersDataEdit.Views
         private static Control CreateValidationErrorsContent()
         {
             var panel = new StackPanel();
-            var presenter = new ContentPresenter();
+            var presenter = new ContentPresenter { Name = "PART_ContentPresenter" };
             presenter.Bind(ContentPresenter.ContentProperty, new TemplateBinding(ContentControl.ContentProperty));
             panel.Children.Add(presenter);
             var error = new TextBlock { Foreground = Brushes.Red, FontSize = 11, TextWrapping = TextWrapping.Wrap };
@@ -69,7 +69,7 @@ namespace IxleZo.LayersDataEdit.Views
             return panel;
         }
 
-        /// <summary>A child table tab: its rows (paged) with create, open, delete.</summary>
+        /// <summary>A child table tab: its filter and its rows (paged) with create, open, delete.</summary>
         private static Control CreateLayerChildItemsContent()
         {
             var root = new DockPanel { Margin = new Thickness(5) };
@@ -96,6 +96,10 @@ namespace IxleZo.LayersDataEdit.Views
                 Bindings = { new Binding("PageNumber"), new Binding("Pages"), new Binding("ObjectsCount") }
             });
             toolbar.Children.Add(pageText);
+
+            var filter = new LayerItemsFilterV();
+            DockPanel.SetDock(filter, Dock.Top);
+            root.Children.Add(filter);
 
             var grid = new DataGrid { IsReadOnly = true, SelectionMode = DataGridSelectionMode.Extended, CanUserSortColumns = false };
             root.Children.Add(grid);

@@ -39,6 +39,7 @@ using System.Text.Json;
 using CerebellumRestLib.Models.Enums;
 using DesktopCoreLib.Services.CerebellumConfigurationProvider;
 using IxleZo.Controls.EditFileStickers.ViewModels;
+using IxleZo.Controls.EditFileStickers.Views;
 using DesktopCoreLib.Services.PerformersManager;
 using DesktopCoreLib.Services.OrganizationsManager;
 using DesktopCoreLib.Services.PublicOrgUseServices;
@@ -1359,7 +1360,7 @@ namespace IxleZo.Schedules.ViewModels
                     {
                         userTask.Caption = _localizationService.Localize("ConvertingTaskToTemplate", task.TaskNomer);
                         _logger.LogDebug($"Task {task.Id} to Template");
-                        await _tasksService.EditTask(task.Id, new TaskEdit { IsTemplate = true });
+                        await _tasksService.EditTask(task.Id, new CerebellumRestLib.Models.JSON.Entities.V2.TaskEdit { IsTemplate = true });
                     }
                     result.Add(new Template { Id = task.Id });
                 }

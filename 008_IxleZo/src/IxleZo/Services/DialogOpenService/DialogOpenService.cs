@@ -433,9 +433,6 @@ internal class DialogOpenService : IDialogOpenService
                 layer,
                 layerObjectId,
                 mapExtent,
-                inTask: false,
-                ownerWindow: null,
-                changeCoordinateSystem: null,
                 taskId: taskId
                 )
             ;

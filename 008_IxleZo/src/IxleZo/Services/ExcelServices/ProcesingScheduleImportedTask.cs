@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using DesktopCoreLib.Models.Import;
 using DesktopCoreLib.Models.Schedule.Import;
 using DynamicData;

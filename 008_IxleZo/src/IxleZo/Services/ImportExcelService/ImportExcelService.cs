@@ -25,6 +25,7 @@ using Microsoft.Extensions.Logging;
 using WebException = CerebellumRestLib.Helpers.WebException;
 
 namespace IxleZo.Services.ImportExcelService;
+using TaskEdit = CerebellumRestLib.Models.JSON.Entities.V2.TaskEdit;
 
 internal partial class ImportExcelService : IImportExcelService
 {

@@ -57,6 +57,7 @@ namespace IxleZo.Services.MapControlWrapper
         private Mapsui.MPoint _currentCursorPosition;
         private Mapsui.MPoint _currentScreenCursorPosition;
         private EMapActionMode _currentCursor;
+        private IEnumerable<ILayer> InfoLayers => new[] { _taskLayer, _photoPointsLayer, _videoTrackLayer }.Where(w => w != null);
 
         /// <summary>
         /// True once the shown point differs from the one passed to Init; both null counts as
@@ -359,8 +360,8 @@ namespace IxleZo.Services.MapControlWrapper
         {
             _logger.LogDebug($"{e?.RoutedEvent?.Name} {_point.X}-{_point.Y}");
 
-            MPoint screenPoint = new() { X = _point.X, Y = _point.Y };
-            var info = _mapControl.GetMapInfo(screenPoint);            
+            var screenPoint = new Mapsui.Manipulations.ScreenPosition(_point.X, _point.Y);
+            var info = _mapControl.GetMapInfo(screenPoint, InfoLayers);            
 
             // Any active action mode suppresses double-tap selection, including selecting files.
             if (_currentCursor != EMapActionMode.None)
@@ -395,11 +396,11 @@ namespace IxleZo.Services.MapControlWrapper
 
         private void MapControlTapped(object sender, TappedEventArgs e)
         {
-            MPoint screenPoint = new() { X = _point.X, Y = _point.Y };
+            var screenPoint = new Mapsui.Manipulations.ScreenPosition(_point.X, _point.Y);
 
             _logger.LogInformation($"Tapped map control: {screenPoint}");
 
-            var info = _mapControl.GetMapInfo(screenPoint);
+            var info = _mapControl.GetMapInfo(screenPoint, InfoLayers);
 
             // Tapping outside the photo and track layers clears every selection highlight.
             if (info.Layer != _photoPointsLayer && info.Layer != _videoTrackLayer)
@@ -444,7 +445,7 @@ namespace IxleZo.Services.MapControlWrapper
         /// </summary>
         private void OnMapInfo(object sender, MapInfoEventArgs e)
         {
-            if ((e.MapInfo?.Layer?.Name == "PhotoPoints") && e.MapInfo?.Feature != null)
+            if ((e.GetMapInfo(InfoLayers)?.Layer?.Name == "PhotoPoints") && e.GetMapInfo(InfoLayers)?.Feature != null)
             {
                 foreach (IFeature feature in (_photoPointsLayer as WritableLayer).GetFeatures())
                 {
@@ -453,7 +454,7 @@ namespace IxleZo.Services.MapControlWrapper
                     feature.Styles.Add(CreatePointStyle(Convert.ToInt32(feature["distanceType"]) == 1));
                 }
 
-                IFeature info = e.MapInfo.Feature;
+                IFeature info = e.GetMapInfo(InfoLayers).Feature;
                 info["Selected"] = true;
                 info.Styles.Clear();
                 info.Styles.Add(CreateSelectionStyle());
@@ -462,7 +463,7 @@ namespace IxleZo.Services.MapControlWrapper
                 MapControl.Refresh();
             }
 
-            if ((e.MapInfo?.Layer?.Name == "VideoTracks") && e.MapInfo?.Feature != null)
+            if ((e.GetMapInfo(InfoLayers)?.Layer?.Name == "VideoTracks") && e.GetMapInfo(InfoLayers)?.Feature != null)
             {
                 foreach (IFeature feature in (_videoTrackLayer as WritableLayer).GetFeatures())
                 {
@@ -472,7 +473,7 @@ namespace IxleZo.Services.MapControlWrapper
                     feature.Styles.Clear();
                 }
 
-                IFeature info = e.MapInfo.Feature;
+                IFeature info = e.GetMapInfo(InfoLayers).Feature;
                 info["Selected"] = true;
                 info.Styles.Clear();
                 info.Styles.Add(GetVectorStyle());
@@ -482,27 +483,27 @@ namespace IxleZo.Services.MapControlWrapper
             }
         }
 
-        private SymbolStyle CreatePointStyle(bool near)
+        private ImageStyle CreatePointStyle(bool near)
         {
-            int image;
+            string image;
 
             if (near)
                 image = GetBitmapIdForFile("./Images/photo_green.png");
             else
                 image = GetBitmapIdForFile("./Images/photo_red.png");
 
-            return new SymbolStyle
+            return new ImageStyle
             {
-                BitmapId = image,
+                Image = image,
                 SymbolScale = 1.0
             };
         }
 
-        private Mapsui.Styles.VectorStyle CreateSelectionStyle()
+        private IStyle CreateSelectionStyle()
         {                        
-            return new SymbolStyle
+            return new ImageStyle
             {
-                BitmapId = GetBitmapIdForFile("./Images/photo_blue.png"),
+                Image = GetBitmapIdForFile("./Images/photo_blue.png"),
                 SymbolScale = 1.0
             };
         }
@@ -520,16 +521,11 @@ namespace IxleZo.Services.MapControlWrapper
         }
 
         /// <summary>
-        /// The image is copied into memory so the file can be closed while the bitmap registry
-        /// keeps the stream; each call registers a new bitmap.
+        /// The image file as the map's image source; the map loads and caches it on first use.
         /// </summary>
-        private int GetBitmapIdForFile(string imagePath)
+        private string GetBitmapIdForFile(string imagePath)
         {
-            using var fStream = new FileStream(imagePath, FileMode.Open, FileAccess.Read);
-            var ms = new MemoryStream();
-            fStream.CopyTo(ms);
-            ms.Position = 0;
-            return BitmapRegistry.Instance.Register(ms);
+            return "file://" + Path.GetFullPath(imagePath);
         }
         #endregion
     }

@@ -50,34 +50,30 @@ namespace IxleZo.Services.MapServices
         public string TaskPhotoPointsLayerName => "PhotoPoints";
         public string TaskVideoTrackLayerName => "VideoTracks";
         /// <summary>
-        /// Task, map-task and photo layers are marked as map info layers so clicks on them return
-        /// feature info.
+        /// Task, map-task and photo layers are the ones the map wrappers ask for feature info when
+        /// the map is clicked.
         /// </summary>
         public ILayer CreateTaskPointLayer() => new MemoryLayer
         {
             Name = TaskPointLayerName,
-            IsMapInfoLayer = true,
             Style = CreateTaskLayerStyle()
         };
 
         public WritableLayer CreateMapTasksPointLayer() => new WritableLayer
         {
             Name = TaskPointLayerName,
-            IsMapInfoLayer = true,
             Style = CreateMapTasksLayerStyle()
         };
 
         public ILayer CreateTaskPhotoPointsLayer() => new WritableLayer()
         {
             Name = TaskPhotoPointsLayerName,
-            IsMapInfoLayer = true,
             Style = null,
         };
 
         public ILayer CreateVideoTrackLayer() => new WritableLayer()
         {
             Name = TaskVideoTrackLayerName,
-            IsMapInfoLayer = true,
             Style = GetVectorStyle(),
         };
         public ILayer CreateBaseMapTmsLayer(Baselayer baselayer) => new TileLayer(CreateBaseMapTileSource(baselayer))

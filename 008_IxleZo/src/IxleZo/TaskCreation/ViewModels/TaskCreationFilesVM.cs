@@ -245,10 +245,9 @@ namespace IxleZo.TaskCreation.ViewModels
 
                 // Folders in the drop list are expanded to the files they contain, and paths that
                 // no longer exist are dropped.
-                var convertList = dropList
+                var convertList = IoHelpers.GetAllFilesRecursively(dropList
                     .Cast<string>()
-                    .ToArray()
-                    .GetAllFilesRecursively()
+                    .ToArray())
                     .Select(x => new FileInfo(x))
                     .Where(x => x.Exists)
                     .Select(x =>

@@ -870,7 +870,7 @@ namespace IxleZo.TaskEdit.ViewModels
                 }
 
                 var files = ((IEnumerable)list).Cast<string>().ToArray();
-                var fileInfos = FilePathExtensions.GetAllFilesRecursively(files)
+                var fileInfos = IoHelpers.GetAllFilesRecursively(files)
                     .Select(x =>
                     {
                         _logger.LogTrace("FileInfo('" + x + "')");
@@ -1638,7 +1638,7 @@ namespace IxleZo.TaskEdit.ViewModels
                     // below.
                     var file = AllFiles.FirstOrDefault(w => w.Id == fileInfo.Id);
                     var stream = await _taskFileCacheService.GetTaskFileStream(
-                        new TaskFileInfoM() { Id = file.Id, FileType = file.Type, SystemName = file.RemoteFileName });
+                        new TaskFileInfoM() { Id = file.Id, FileType = file.Type, SystemName = file.RemoteFileName }, null, null);
                     file.FilePath = stream.Name;
                     file.File = stream;
 

@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using CerebellumRestLib.Helpers;
 using CerebellumRestLib.Models.JSON.Entities;
 using IxleZo.Models.TaskModels.CustomFields;
+using IxleZo.Models.CustomFields;
 using IxleZo.Services.ClipboardService;
 using IxleZo.Services.DialogOpenService;
 using IxleZo.Services.MapControlWrapper;

@@ -41,6 +41,7 @@ using System.Windows.Input;
 
 namespace IxleZo.Controls.BatchEdit.ViewModels
 {
+    using TaskEdit = CerebellumRestLib.Models.JSON.Entities.V2.TaskEdit;
     /// <summary>
     /// Applies one set of chosen changes to every task in the list. It checks each task's rights
     /// first and reports which tasks were updated or skipped.

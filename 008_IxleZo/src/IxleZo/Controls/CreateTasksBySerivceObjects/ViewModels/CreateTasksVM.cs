@@ -39,6 +39,8 @@ using System.Text;
 using System.Threading.Tasks;
 using WebException = ActiveMapLayersRestAPI.Helpers.WebException;
 
+using UserRole = CerebellumRestLib.Models.Enums.UserRole;
+
 namespace IxleZo.Controls.CreateTasksBySerivceObjects.ViewModels
 {
     /// <summary>
@@ -112,6 +114,8 @@ namespace IxleZo.Controls.CreateTasksBySerivceObjects.ViewModels
         public Layer Layer => _layer;
 
         public int ObjectCount => _objIds.Count();
+
+        public bool IsGlobalUser => _currentUserProvider.GetCurrentUser().Role is UserRole.Admin or UserRole.Client;
         
         public CapabilityRights Rights => _rights;
 
@@ -450,7 +454,7 @@ namespace IxleZo.Controls.CreateTasksBySerivceObjects.ViewModels
                 // dialog shows how many are left.
                 succsedIds.ForEach(w => _objIds.Remove(w));
 
-                this.OnPropertyChanged(nameof(ObjectCount));
+                this.RaisePropertyChanged(nameof(ObjectCount));
             }
 
             if (errors.Length > 0)
@@ -523,7 +527,7 @@ namespace IxleZo.Controls.CreateTasksBySerivceObjects.ViewModels
             // Field visibility starts for the current role with no work type. It is updated again
             // when a work type is selected.
             _taskFieldsManager = new TaskFieldsVisibleManager(_modelDictionariesProvider.GetFieldsAll(), (int)_currentUserProvider.GetCurrentUser().Role);
-            _taskFieldsManager.SetWorkType();
+            _taskFieldsManager.SetWorkType(SelectedWorkType?.Id);
         }
 
         #endregion constructor
@@ -760,14 +764,14 @@ namespace IxleZo.Controls.CreateTasksBySerivceObjects.ViewModels
                     // start empty.
                     if (_customFieldsMapping?.Any(w => w.CustomFieldId == item.Id) == true)
                     {
-                        await data.SetInitValue(data.ConvertValue(item.DefaultValue));
+                        await data.SetInitValue(data.ConvertValue(item.DefaultValue), null);
                     }
                     data.SetCapabilityRights(_rights);
                     CustomFields.Add(data);
                 }
             }
 
-            this.OnPropertyChanged(nameof(CustomFields));
+            this.RaisePropertyChanged(nameof(CustomFields));
         }
 
         /// <summary>

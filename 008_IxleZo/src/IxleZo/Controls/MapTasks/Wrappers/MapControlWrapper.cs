@@ -349,11 +349,12 @@ namespace IxleZo.Controls.MapTasks.Wrappers
         /// </summary>
         private void MapInfoHandler(object? sender, MapInfoEventArgs e)
         {
-            if (e.MapInfo.Layer is not null)
+            var mapInfo = e.GetMapInfo(new ILayer[] { _tasksLayer });
+            if (mapInfo.Layer is not null)
             {
                 UnselectAll();
-                e.MapInfo.Feature["selected"] = true;
-                _selectedObjects.Add(e.MapInfo.Feature);
+                mapInfo.Feature["selected"] = true;
+                _selectedObjects.Add(mapInfo.Feature);
             }
             else
             {
@@ -430,11 +431,11 @@ namespace IxleZo.Controls.MapTasks.Wrappers
         /// </summary>
         private void MapControlTapped(object? sender, TappedEventArgs e)
         {
-            var screenPosition = new MPoint { X = _point.X, Y = _point.Y };
+            var screenPosition = new Mapsui.Manipulations.ScreenPosition(_point.X, _point.Y);
 
             _logger.LogInformation($"Tapped map control: {screenPosition}");
 
-            var mapInfo = _mapControl.GetMapInfo(screenPosition, 0);
+            var mapInfo = _mapControl.GetMapInfo(screenPosition, new ILayer[] { _tasksLayer });
 
             var point = _mapControl.Map.Navigator.Viewport.ScreenToWorld(mapInfo.ScreenPosition).GetNormalPoint();
             var mapPoint = new MapPoint(point[0], point[1], _ls["SelectedPoint"]);

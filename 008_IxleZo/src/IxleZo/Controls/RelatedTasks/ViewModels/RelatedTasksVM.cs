@@ -387,7 +387,7 @@ namespace IxleZo.Controls.RelatedTasks.ViewModels
                     {
                         "parent_id"
                     };
-                    await _tasksService.EditTask(SelectRelatedTask.Id, new TaskEdit
+                    await _tasksService.EditTask(SelectRelatedTask.Id, new CerebellumRestLib.Models.JSON.Entities.V2.TaskEdit
                     {
                         ParentId = null
                     }, updateColumns);
@@ -403,7 +403,7 @@ namespace IxleZo.Controls.RelatedTasks.ViewModels
                     };
                     // Detaching the parent clears parent_id on the current task itself, not on the
                     // parent.
-                    await _tasksService.EditTask(_currentTask.Id, new TaskEdit
+                    await _tasksService.EditTask(_currentTask.Id, new CerebellumRestLib.Models.JSON.Entities.V2.TaskEdit
                     {
                         ParentId = null
                     }, updateColumns);
@@ -470,7 +470,7 @@ namespace IxleZo.Controls.RelatedTasks.ViewModels
                 _progressBarService.AddUserTask(userTask);
 
                 // Unlike detaching, no update column list is passed here.
-                await _tasksService.EditTask(_currentTask.Id, new TaskEdit
+                await _tasksService.EditTask(_currentTask.Id, new CerebellumRestLib.Models.JSON.Entities.V2.TaskEdit
                 {
                     ParentId = FilterVM.SelectedTask.Id
                 });

@@ -61,15 +61,13 @@ namespace IxleZo.Controls.UserTrack.ViewModels
       _trackLayer = new WritableLayer
       {
         Name = _trackLayerName,
-        Style = GetVectorStyle(),
-        IsMapInfoLayer = false
+        Style = GetVectorStyle()
       };
 
       _trackPointsLayer = new WritableLayer
       {
         Name = _trackPointsLayerName,
-        Style = GetPointVectorStyle(),
-        IsMapInfoLayer = true
+        Style = GetPointVectorStyle()
       };
 
       // Layers render in the order they are added, so the control points are drawn above the route
@@ -170,7 +168,6 @@ namespace IxleZo.Controls.UserTrack.ViewModels
         // marker shows both the image and the full timestamp.
         mapPoint.Styles.Add(CreateBitmapStyle("Images.location.png", 0.7));
 
-        pointsLayer.IsMapInfoLayer = true;
         pointsLayer.Features = new List<IFeature> { mapPoint };
 
         _map.Map.Layers.Add(pointsLayer);
@@ -183,18 +180,18 @@ namespace IxleZo.Controls.UserTrack.ViewModels
       _map.PointerMoved -= MapPanel_PointerMoved;
     }
 
-    private SymbolStyle CreateBitmapStyle(
+    private ImageStyle CreateBitmapStyle(
       String embeddedResourcePath, 
       Double scale)
     {
       // Resolves the image embedded in this assembly to a bitmap id that the symbol style refers
       // to.
-      var bitmapId = typeof(TrackMapLayer).LoadBitmapId(embeddedResourcePath);
-      return new SymbolStyle
+      var bitmapId = "embedded://" + typeof(TrackMapLayer).Assembly.GetName().Name + "." + embeddedResourcePath;
+      return new ImageStyle
         {
-          BitmapId = bitmapId,
+          Image = bitmapId,
           SymbolScale = scale,
-          SymbolOffset = new Offset(0, 32)
+          Offset = new Offset(0, 32)
       };
     }
 
@@ -302,9 +299,9 @@ namespace IxleZo.Controls.UserTrack.ViewModels
     {
       // The tap event's own position is not used; the point comes from the latest PointerMoved,
       // and before any pointer movement it is the default of zero.
-      MPoint screenPosition = new() { X = _point.X, Y = _point.Y };
+      var screenPosition = new Mapsui.Manipulations.ScreenPosition(_point.X, _point.Y);
 
-      var info = _map.GetMapInfo(screenPosition);
+      var info = _map.GetMapInfo(screenPosition, new ILayer[] { _trackPointsLayer });
 
       // Only hits on the control-point layer raise an event; hits on the current-point layer are
       // ignored even though it is also a map-info layer.

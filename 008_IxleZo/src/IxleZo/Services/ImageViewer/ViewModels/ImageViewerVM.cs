@@ -18,6 +18,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using DesktopCoreLib.Models.Geo;
+using DesktopCoreLib.Models.Files;
 using Avalonia.Media;
 
 namespace IxleZo.Services.ImageViewer.ViewModels

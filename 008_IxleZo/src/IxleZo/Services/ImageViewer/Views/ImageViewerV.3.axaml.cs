@@ -60,7 +60,7 @@ namespace IxleZo.Services.ImageViewer.Views
         /// <summary>
         /// Items panel that stacks entries top to bottom.
         /// </summary>
-        private static Panel BuildVerticalItemsPanel()
+        private static Panel CreateUsageStatisticItemsPanel()
         {
             return new StackPanel
             {
@@ -71,7 +71,7 @@ namespace IxleZo.Services.ImageViewer.Views
         /// <summary>
         /// Text item bound to its own DataContext, so each item shows the item value's string form.
         /// </summary>
-        private static Control BuildTextItem()
+        private static Control CreateUsageStatisticItem()
         {
             var textBlock = new TextBlock();
             textBlock.Bind(TextBlock.TextProperty, new Binding());

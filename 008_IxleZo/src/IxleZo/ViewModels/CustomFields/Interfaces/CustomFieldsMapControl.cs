@@ -25,6 +25,8 @@ using Newtonsoft.Json.Linq;
 using Point = NetTopologySuite.Geometries.Point;
 using Mapsui.UI.Avalonia.Extensions;
 using DynamicData;
+using Mapsui.Manipulations;
+using Mapsui.Rendering;
 
 namespace IxleZo.ViewModels.CustomFields.Interfaces
 {
@@ -44,12 +46,13 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
         private GeometryCustomFieldValueM? _selectedCustomField;
         private MPoint? _prevCursorPosition;
         private MPoint? _currentCursorPosition;
-        private MPoint? _currentScreenCursorPosition;
+        private ScreenPosition _currentScreenCursorPosition;
         private List<Coordinate> _coordinates;
         private bool _wasDbClick;
         private bool _dragging;
         private MapInfo? _draggingGeom;
         private readonly int _vertexRadius = 12;
+        private IEnumerable<ILayer> InfoLayers => new ILayer[] { _lineLayer, _pointLayer, _polygonLayer, _vertexesLayer, _createGeomLayer };
 
         public CustomFieldsMapControl(ILogger<CustomFieldsMapControl> logger, IGeometryStyles geometryStyles)
         {
@@ -58,28 +61,23 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             _coordinates = new List<Coordinate>();
             _lineLayer = new WritableLayer()
             {
-                Name = "LineLayerSys",
-                IsMapInfoLayer = true
+                Name = "LineLayerSys"
             };
             _pointLayer = new WritableLayer()
             {
-                Name = "PointLayerSys",
-                IsMapInfoLayer = true
+                Name = "PointLayerSys"
             };
             _polygonLayer = new WritableLayer()
             {
-                Name = "PolygonLayerSys",
-                IsMapInfoLayer = true
+                Name = "PolygonLayerSys"
             };
             _vertexesLayer = new WritableLayer()
             {
-                Name = "VertexesLayerSys",
-                IsMapInfoLayer = true
+                Name = "VertexesLayerSys"
             };
             _createGeomLayer = new WritableLayer()
             {
-                Name = "CreateGeomLayerSys",
-                IsMapInfoLayer = true
+                Name = "CreateGeomLayerSys"
             };
         }
 
@@ -416,7 +414,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
         private void MapControlPointerMoved(object? sender, PointerEventArgs e)
         {
             _prevCursorPosition = _currentCursorPosition?.Copy();
-            _currentScreenCursorPosition = e.GetPosition(_mapControl.MapControl).ToMapsui();
+            _currentScreenCursorPosition = e.GetPosition(_mapControl.MapControl).ToScreenPosition();
             _currentCursorPosition = _mapControl.MapControl.Map.Navigator.Viewport.ScreenToWorld(_currentScreenCursorPosition);
             if (_mapControl.CurrentCursor == EMapActionMode.Create_multiline)
             {
@@ -516,7 +514,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                             // Mapsui caches rendered geometry per feature. Clearing it makes the
                             // new coordinates visible on the next redraw, and GeometryChanged
                             // resets NetTopologySuite's cached envelope.
-                            feature.RenderedGeometry.Clear();
+                            feature.Modified();
                             _vertexesLayer.DataHasChanged();
                         }
                     }
@@ -539,7 +537,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                             point.X = _currentCursorPosition.X;
                             point.Y = _currentCursorPosition.Y;
                             multiPoint.GeometryChanged();
-                            feature.RenderedGeometry.Clear();
+                            feature.Modified();
                             _pointLayer.DataHasChanged();
                         }
                         else if (feature.Geometry.GeometryType == nameof(LineString) && _draggingGeom.Layer == _lineLayer)
@@ -555,7 +553,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                                 coordinate.Y += lenX.Y;
                             }
                             lineString.GeometryChanged();
-                            feature.RenderedGeometry.Clear();
+                            feature.Modified();
                             _lineLayer.DataHasChanged();
                         }
                         else if (feature.Geometry.GeometryType == nameof(MultiLineString) && _draggingGeom.Layer == _lineLayer)
@@ -571,7 +569,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                                 }
                             }
                             multiLineString.GeometryChanged();
-                            feature.RenderedGeometry.Clear();
+                            feature.Modified();
                             _lineLayer.DataHasChanged();
                         }
                         else if (feature.Geometry.GeometryType == nameof(Polygon) && _draggingGeom.Layer == _polygonLayer)
@@ -594,7 +592,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                                 }
                             }
                             polygon.GeometryChanged();
-                            feature.RenderedGeometry.Clear();
+                            feature.Modified();
                             _polygonLayer.DataHasChanged();
                         }
                     }
@@ -607,7 +605,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             _logger.LogInformation($"MapControlPointerPressed: {_currentCursorPosition}");
             // Hit test within _vertexRadius pixels (12) of the last screen position. The result is
             // kept as the drag target until release.
-            _draggingGeom = _mapControl.MapControl.GetMapInfo(_currentScreenCursorPosition, _vertexRadius);
+            _draggingGeom = DefaultRendererFactory.GetRenderer().GetMapInfo(_currentScreenCursorPosition, _mapControl.MapControl.Map.Navigator.Viewport, InfoLayers, _mapControl.MapControl.Map.RenderService, _vertexRadius);
             // Every feature hit must carry a CustomFieldId, or int.Parse throws. Panning is locked
             // only when the hit belongs to the selected field and a move mode is active, so the
             // drag moves the geometry instead of the map.
@@ -649,7 +647,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
 
         private void MapControlInfo(object? sender, MapInfoEventArgs e)
         {
-            _logger.LogInformation($"MapControlInfo: {_currentCursorPosition} {e.NumTaps}");
+            _logger.LogInformation($"MapControlInfo: {_currentCursorPosition} {e.GestureType}");
             if (_mapControl.CurrentCursor == EMapActionMode.Create_multiline ||
                 _mapControl.CurrentCursor == EMapActionMode.Create_polygon ||
                 _mapControl.CurrentCursor == EMapActionMode.Create_multipolygon)
@@ -657,7 +655,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                 // Only single taps add vertices, and not while _wasDbClick is set. This keeps the
                 // double tap that finishes a shape from also adding points. The flag is cleared on
                 // pointer release.
-                if (e.NumTaps == 1 && !_wasDbClick)
+                if (e.GestureType == GestureType.SingleTap && !_wasDbClick)
                 {
                     var lastPoint = _coordinates.LastOrDefault();
                     // The first point is always added. After that, a tap must differ from the last
@@ -676,7 +674,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             }
             else if (_mapControl.CurrentCursor == EMapActionMode.Create_point_vertex)
             {
-                if (e.MapInfo.TryInsertCoordinate(_vertexRadius))
+                if (e.GetMapInfo(InfoLayers).TryInsertCoordinate(_vertexRadius))
                 {
                     if (_selectedCustomField.Value is not GeometryCustomField geometry)
                     {
@@ -691,7 +689,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             }
             else if (_mapControl.CurrentCursor == EMapActionMode.Delete_point_vertex)
             {
-                if (e.MapInfo.Layer == _vertexesLayer)
+                if (e.GetMapInfo(InfoLayers).Layer == _vertexesLayer)
                 {
                     // Counted before TryRemove so the minimum check above sees the number of
                     // vertices as they were when the tap arrived.
@@ -710,7 +708,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                     if (geomFeature.NormalizeGeomType().Contains("line") && verticesCount > 2 ||
                         geomFeature.NormalizeGeomType().Contains("polygon") && verticesCount > 3)
                     {
-                        if (_vertexesLayer.TryRemove(e.MapInfo.Feature))
+                        if (_vertexesLayer.TryRemove(e.GetMapInfo(InfoLayers).Feature))
                         {
                             RebuildEditGeomByVertexes();
                         }

@@ -24,7 +24,7 @@ internal interface ICustomFieldsMapControl : IDisposable
 	/// <summary>
 	/// Passing fieldValue names the field that the next map edit applies to.
 	/// </summary>
-	void ChangeCursor(EMapActionMode cursor, GeometryCustomFieldValueM fieldValue);
+	void ChangeCursor(EMapActionMode cursor, GeometryCustomFieldValueM fieldValue = null);
 	void PaintCustomFieldsInMap(IEnumerable<GeometryCustomFieldValueM> geometryes);
 	/// <summary>
 	/// Redraws a single field's geometry without repainting the rest.

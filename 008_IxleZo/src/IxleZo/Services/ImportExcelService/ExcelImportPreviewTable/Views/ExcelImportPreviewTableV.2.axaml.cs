@@ -61,7 +61,7 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
         var coordinates = vm.ExportCoordinates;
         foreach (DataColumn column in vm.DataTable.Columns)
         {
-            column.Caption = column.ColumnName;
+            column.Caption = column.Caption.TrimStart('*');
 
             // With the combined format, only the one column chosen for it is marked.
             if (coordinates.CombinedLatLonFormat)
@@ -86,7 +86,7 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
     private void ApplyColumn(DataColumn column)
     {
         // The asterisk is added in front of the caption. The next SelectionChanged pass resets it.
-        column.Caption = $"*{column.ColumnName}";
+        column.Caption = $"*{column.Caption}";
     }
 
     /// <summary>
