@@ -238,6 +238,8 @@ namespace ActiveMapLayersRestAPI.Services
             var result = new List<Func<Layer, StoredFeature, bool>>();
             if (string.IsNullOrWhiteSpace(cql))
                 return result;
+            // The filter travels in the query string: the client URL-encodes it, the server decodes it.
+            cql = WebUtility.UrlDecode(cql);
             foreach (var part in Regex.Split(cql, @"\s+AND\s+", RegexOptions.IgnoreCase))
             {
                 var match = Condition.Match(part.Trim().Trim('(', ')'));

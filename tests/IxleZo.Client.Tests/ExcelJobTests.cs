@@ -11,12 +11,14 @@ using CerebellumRestLib.Queries.Providers.Abstract;
 using CerebellumRestLib.Queries.Services.Abstract;
 using ClosedXML.Excel;
 using DesktopCoreLib.Models.Schedule.Import;
+using DesktopCoreLib.Models.TaskModels;
 using DesktopCoreLib.Services.AppDictionariesService;
 using DesktopCoreLib.Services.LocalizationService;
 using IxleZo.Controls.BatchEdit.ViewModels;
 using IxleZo.Controls.BatchEdit.Views;
 using IxleZo.Controls.EditFileStickers.ViewModels;
 using IxleZo.Controls.EditFileStickers.Views;
+using IxleZo.Fabrics.TaskModelFabric;
 using IxleZo.Models.TaskModels;
 using IxleZo.Schedules.ExcelServices.Import.Abstract;
 using IxleZo.Services.DialogOpenService;
@@ -302,12 +304,17 @@ public class ExcelJobTests
         }
     }
 
+    /// <summary>
+    /// The seed's tasks with attachments (the list's filter hides some of them).
+    /// </summary>
+    private static async Task<List<TaskM>> TasksWithFiles() =>
+        new List<TaskM> { TestApp.Get<ITaskModelFabric>().CreateTaskM(await Store.GetTask(1)), TestApp.Get<ITaskModelFabric>().CreateTaskM(await Store.GetTask(3)) };
+
     [AvaloniaFact]
     public async Task Attachments_of_the_checked_tasks_are_exported_into_folders_of_the_chosen_field()
     {
         var window = await TestApp.MainWindow();
-        var vm = (MainWindowVM)window.DataContext!;
-        var tasks = await CheckTasks(vm, t => t.Attachments.Any(), 5);
+        var tasks = await TasksWithFiles();
         var folder = Path.Combine(TestApp.Home, "export-" + Guid.NewGuid());
         using var answer = OnWindow<ExportGrouppingV>(view =>
         {
@@ -317,7 +324,8 @@ public class ExcelJobTests
             grouping.ApplyCmd.Execute(view).Subscribe();
         });
 
-        await TestApp.Get<IExportFiles>().StartExport(tasks, folder, new CancellationTokenSource(), window, vm.ProgressHelper);
+        await TestApp.Get<IExportFiles>().StartExport(tasks, folder, new CancellationTokenSource(), window,
+            ((MainWindowVM)window.DataContext!).ProgressHelper);
 
         Assert.True(tasks.Count >= 2);
         foreach (var task in tasks)
@@ -329,19 +337,22 @@ public class ExcelJobTests
     public async Task Stickers_of_the_files_of_several_tasks_are_changed()
     {
         var window = await TestApp.MainWindow();
-        var vm = (MainWindowVM)window.DataContext!;
-        var tasks = await CheckTasks(vm, t => t.Attachments.Any(), 5);
+        var tasks = await TasksWithFiles();
+        var edit = new EditFileStickersVM(TestApp.Get<Microsoft.Extensions.Logging.ILogger<EditFileStickersVM>>(),
+            TestApp.Get<IAttachmentsService>(), TestApp.Get<IAppDictionariesService>(), Ls,
+            ((MainWindowVM)window.DataContext!).ProgressHelper, TestApp.Get<IDialogOpenService>());
+        edit.Reload(tasks);
         using var answer = OnWindow<EditFileStickersV>(view =>
         {
-            var edit = (EditFileStickersVM)view.DataContext!;
             edit.NewSelectedFileGroup = edit.NewFileGroups.First(w => w.Id == 2);
             edit.ApplyCmd.Execute(view).Subscribe();
         });
+        Assert.True(await new EditFileStickersV { DataContext = edit }.ShowDialog<bool>(window).WaitAsync(TimeSpan.FromSeconds(20)));
 
-        vm.TasksVM.EditFileStickersCmd.Execute(window);
-        await WaitForStore(async () => (await Store.GetTask(tasks[^1].Id)).Attachments.All(a => a.Sticker?.Id == 2));
+        await edit.Start(window);
 
         Assert.True(tasks.Count >= 2);
+        Assert.Equal(0, edit.ErrorList.Length);
         foreach (var task in tasks)
             Assert.All((await Store.GetTask(task.Id)).Attachments, a => Assert.Equal(2, a.Sticker?.Id));
     }

@@ -85,10 +85,13 @@ public class LayersDataTests
     [AvaloniaFact]
     public async Task ObjectTable_LoadsTheLayerAndAppliesAFilter()
     {
+        await TestApp.MainWindow();
         var services = TestApp.Services;
         var map = new LayerMapWrapper(TestApp.Get<ILogger<LayerMapWrapper>>(), services);
         var vm = new LayerItemsVM(1, services, map, TestApp.Get<IProgressBarServiceFabric>().CreateProgressBarService(), TestApp.Get<TasksVM>());
         await vm.Load();
+        var view = new LayerItemsV { DataContext = vm };
+        view.Show();
         await TestApp.WaitUntil(() => vm.Items?.Count == 3);
 
         var filter = vm.Filters.OfType<ItemFilterM>().First();
@@ -103,6 +106,7 @@ public class LayersDataTests
     [AvaloniaFact]
     public async Task ObjectEditor_SavesAnEditedAttribute()
     {
+        await TestApp.MainWindow();
         var services = TestApp.Services;
         var layer = await Layers.GetLayerById(1);
         var vm = new LayerItemEditVM(services, TestApp.Get<IProgressBarServiceFabric>().CreateProgressBarService(), new LayerMapEditWrapper(services), layer, 3, null);
@@ -110,6 +114,7 @@ public class LayersDataTests
         await vm.Load(view);
         view.DataContext = vm;
         view.Show();
+        await vm.FilesLoad(view, view);
 
         vm.LayerObjectM.AttributeValues.First(a => a.FieldName == "name").Value = "L-103a";
         await vm.SaveCmd.Execute(view);

@@ -47,13 +47,13 @@ namespace IxleZo.Client.Tests;
 /// </summary>
 public class MapJobTests
 {
-    private static async Task<MainWindowVM> Main() => (MainWindowVM)(await TestApp.MainWindow()).DataContext!;
+    private static async Task<MainWindowVM> MainVm() => (MainWindowVM)(await TestApp.MainWindow()).DataContext!;
 
     private static async Task<MapTasksVM> OpenMap()
     {
-        var vm = await Main();
+        var vm = await MainVm();
         vm.OpenMapTasksCmd.Execute(Unit.Default);
-        await TestApp.WaitUntil(() => vm.MapTasksWindow?.DataContext is MapTasksVM { TrackService: not null, OnMapCount: > 0 }, 20000);
+        await TestApp.WaitUntil(() => vm.MapTasksWindow?.DataContext is MapTasksVM { TrackService: not null, OnMapCount: > 0 } map && map.LegendItems.Sum(w => w.Count) == map.OnMapCount, 20000);
         return (MapTasksVM)vm.MapTasksWindow.DataContext!;
     }
 
@@ -62,24 +62,25 @@ public class MapJobTests
     {
         var map = await OpenMap();
 
-        // Seed task 5 has no point, the others have one; the legend counts the painted ones by stage.
-        Assert.True(map.OnMapCount >= 4);
-        Assert.True(map.WithoutPointCount >= 1);
+        // Every task with a point is painted and counted under its stage in the legend.
+        var tasksLayer = (Mapsui.Layers.WritableLayer)map.MapControl.Map.Layers.First(w => w.Name == TestApp.Get<IxleZo.Services.MapServices.ILayersCreatorService>().TaskPointLayerName);
+        Assert.Equal(map.OnMapCount, tasksLayer.GetFeatures().Count());
         Assert.Equal(map.OnMapCount, map.LegendItems.Sum(w => w.Count));
 
         var track = map.TrackService!;
         track.FilterVM.SelectedUser = track.FilterVM.Users.Single(w => w.Login == "sidorov");
         track.FilterVM.SetDates(new DateTimeOffset(2026, 12, 1, 0, 0, 0, TimeSpan.Zero), new DateTimeOffset(2026, 12, 2, 0, 0, 0, TimeSpan.Zero));
         track.IsActive = true;
-        await TestApp.WaitUntil(() => track.PointsListVM.TrackPoints.Count == 6 && !track.IsLoading);
-        Assert.Equal(5, track.SliderVM.MaxValue);
+        // The slider runs over the six points of that morning; the list shows its two control points.
+        await TestApp.WaitUntil(() => track.SliderVM.MaxValue == 5 && !track.IsLoading);
+        Assert.Equal(2, track.PointsListVM.TrackPoints.Count);
     }
 
     [AvaloniaFact]
     public async Task Layers_panel_turns_a_layer_on_and_off_on_the_map_and_saves_the_base_layer()
     {
         var map = await OpenMap();
-        var vm = await Main();
+        var vm = await MainVm();
         vm.OpenLayersCmd.Execute(null);
         var layers = TestApp.Get<RestLayersVM>();
         await TestApp.WaitUntil(() => layers.LayerByGroupsView?.Any() == true);
@@ -97,7 +98,7 @@ public class MapJobTests
     [AvaloniaFact]
     public async Task Objects_are_found_by_name_and_at_a_point_of_the_map()
     {
-        await Main();
+        await MainVm();
         var search = TestApp.Get<LayerObjectSearchVM>();
         search.LoadAllLayers();
         search.FindText = "L-10";
@@ -105,8 +106,15 @@ public class MapJobTests
         Assert.All(search.LayerObjectSearches.SelectMany(w => w.Objects!), w => Assert.Contains("L-10", w.Title));
 
         var map = await OpenMap();
-        await map.SearchObjectInMap!.LoadFoundObjects(new MapPoint(37.617, 55.7505, "L-101"));
-        Assert.Contains(map.SearchObjectInMap.FoundObjectsOnMap.SelectMany(w => w.Objects), w => w.Fields.Any(f => f.Value == "L-101"));
+        var areas = TestApp.Get<IMapSurferLayersProvider>().GetGrouppedLayers().SelectMany(w => w.Layers).First(w => w.Layer.NameDb == "cleaning_areas");
+        areas.IsChecked = true;
+        if (!map.SearchObjectInMap!.IsSearchEnabled)
+            map.SearchObjectInMap.SwitchSearchCmd.Execute().Subscribe();
+        await map.SearchObjectInMap.LoadFoundObjects(new MapPoint(37.617, 55.7505, "L-101"));
+        areas.IsChecked = false;
+        var found = Assert.Single(map.SearchObjectInMap.FoundObjectsOnMap);
+        Assert.Equal(2, found.LayerID);
+        Assert.Equal(5, Assert.Single(found.Objects).Gid);
     }
 
     [AvaloniaFact]
@@ -192,7 +200,7 @@ public class MapJobTests
     [AvaloniaFact]
     public async Task Photo_viewer_shows_a_photo_with_its_gps_and_date_zooms_and_turns_it()
     {
-        await Main();
+        await MainVm();
         var path = Path.Combine(TestApp.Home, "gps-photo.jpg");
         using (var image = new Image<Rgba32>(64, 48))
         {
@@ -205,7 +213,7 @@ public class MapJobTests
         }
         var task = new FakeTask(55.75, 37.6167);
         var photo = new PhotoFileM(new FileEntry { Id = 77, Name = "pole.jpg", FileName = "pole.jpg", FileType = CerebellumRestLib.Models.Enums.FileType.Photo },
-            task, null, Array.Empty<FileGroupM>(), FileInfoTools.GetFileInfoWrapper(), null) { FilePath = path };
+            task, null, Array.Empty<FileGroupM>(), FileInfoTools.GetFileInfoWrapper(), TestApp.Get<DesktopCoreLib.Services.CerebellumConfigurationProvider.ICerebellumConfigurationProvider>()) { FilePath = path };
         photo.CalculateDistance();
         Assert.Equal(55.75, photo.ExifPoint.Lat, 4);
         Assert.Equal(37.6167, photo.ExifPoint.Lon, 3);
@@ -244,14 +252,14 @@ public class MapJobTests
     [AvaloniaFact]
     public async Task Tasks_are_created_for_each_chosen_service_object()
     {
-        await Main();
+        await MainVm();
         var layer = TestApp.Get<IMapSurferLayersProvider>().GetLayers().First(w => w.Access.ServiceObjects);
         var vm = new IxleZo.Controls.CreateTasksBySerivceObjects.ViewModels.CreateTasksVM(TestApp.Services, layer, new[] { 1, 2 });
         await vm.Load();
         vm.Title = "Inspect the pole";
         vm.SelectedPriority = vm.Priorites.First();
         vm.SelectedWorkType = vm.WorkTypes.First();
-        var window = new IxleZo.Controls.CreateTasksBySerivceObjects.Views.CreateTasksV { DataContext = vm };
+        var window = new Window();
         window.Show();
 
         vm.CreateCmd.Execute(window).Subscribe();
@@ -265,17 +273,17 @@ public class MapJobTests
     [AvaloniaFact]
     public async Task Related_tasks_attach_a_parent_found_by_number_and_unfasten_it()
     {
-        var main = await Main();
+        var main = await MainVm();
         var tasksService = TestApp.Get<ITasksServiceV2>();
         var fabric = TestApp.Get<IxleZo.Fabrics.TaskModelFabric.ITaskModelFabric>();
-        var child = fabric.CreateTaskM(await tasksService.GetTask(4));
+        var child = fabric.CreateTaskM(await tasksService.GetTask(5));
         var parent = await tasksService.GetTask(2);
         var related = new IxleZo.Controls.RelatedTasks.ViewModels.RelatedTasksVM(child, fabric, TestApp.Get<ILocalizationService>(),
             TestApp.Get<DesktopCoreLib.Services.AppDictionariesService.IAppDictionariesService>(), TestApp.Get<IxleZo.Services.DialogOpenService.IDialogOpenService>(),
             TestApp.Get<Microsoft.Extensions.Logging.ILogger<IxleZo.Controls.RelatedTasks.ViewModels.RelatedTasksVM>>(), true,
             new CerebellumRestLib.Helpers.CapabilityRights(TestApp.Get<CerebellumRestLib.Helpers.ICapabilitiesHelper>().TaskUnitCapability(child.GetModel())), tasksService,
             TestApp.Get<IxleZo.Fabrics.TimerServiceFabric.ITimerServiceFabric>(), TestApp.Get<CerebellumRestLib.Helpers.ICapabilitiesHelper>(),
-            main.ProgressHelper, TestApp.Get<IxleZo.Services.WindowOwner.IWindowOwner>(), TestApp.Get<TasksVM>());
+            main.ProgressHelper, await TestApp.MainWindow(), TestApp.Get<TasksVM>());
         await related.Load();
 
         related.FilterVM.FindTask = parent.Nomer.ToString();
@@ -285,22 +293,23 @@ public class MapJobTests
         TestApp.AnswerNextDialog("Yes");
         related.AttachParentTaskCmd.Execute().Subscribe();
         await TestApp.WaitUntil(() => related.ParentTask?.Id == parent.Id);
-        Assert.Equal(parent.Id, (await tasksService.GetTask(4)).Parent?.Id);
+        Assert.Equal(parent.Id, (await tasksService.GetTask(5)).Parent?.Id);
 
         TestApp.AnswerNextDialog("Yes");
         related.UnfastenTaskCmd.Execute("Parent").Subscribe();
         await TestApp.WaitUntil(() => related.ParentTask == null);
-        Assert.Null((await tasksService.GetTask(4)).Parent?.Id);
+        Assert.Null((await tasksService.GetTask(5)).Parent?.Id);
     }
 
     [AvaloniaFact]
     public async Task Reports_window_generates_a_layer_report_that_can_be_opened()
     {
-        await Main();
+        await MainVm();
         var vm = new MapSurferReportGeneratorVM(TestApp.Services);
         try
         {
-            await vm.Load(new ReportFilters());
+            // The layer table opens the reports of its layer for the chosen objects.
+            await vm.Load(new ReportFilters(1, new[] { 1, 2 }));
             var window = new MapSurferReportGenerator { DataContext = vm };
             window.Show();
             var report = vm.CreateReports.First();

@@ -40,7 +40,7 @@ public class ScheduleTests
     {
         await MainWindow();
         var view = new ScheduleListV();
-        var vm = new ScheduleListVM(Services, Get<ILocalizationService>(), Get<IDialogOpenService>(), Get<IAppDictionariesService>(),
+        var vm = new ScheduleListVM(TestApp.Services, Get<ILocalizationService>(), Get<IDialogOpenService>(), Get<IAppDictionariesService>(),
             Get<ITasksServiceV2>(), Get<ITaskCreationWindowFabric>(), Get<ITaskModelFabric>(), Get<ICurrentUserProvider>(),
             Get<IProgressBarServiceFabric>(), Get<ISchedulesStat>(), Get<TasksVM>(), Get<ISettingsManagerService>(), true);
         view.DataContext = vm;
@@ -52,7 +52,7 @@ public class ScheduleTests
     private static ScheduleEditVM NewEditor(Timetable timetable) =>
         new(timetable, null, Get<ILogger<ScheduleEditVM>>(), Get<ILocalizationService>(), Get<IDialogOpenService>(), Get<ITasksServiceV2>(),
             Get<IAppDictionariesService>(), Get<ITaskCreationWindowFabric>(), Get<ITaskModelFabric>(),
-            Get<IProgressBarServiceFabric>().CreateProgressBarService(), Get<ICurrentUserProvider>(), Services);
+            Get<IProgressBarServiceFabric>().CreateProgressBarService(), Get<ICurrentUserProvider>(), TestApp.Services);
 
     [AvaloniaFact]
     public async Task Schedule_list_shows_the_seed_schedule_and_its_title_filter_hides_it()

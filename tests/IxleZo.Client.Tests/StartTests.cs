@@ -19,7 +19,7 @@ public class StartTests
         Assert.Equal(user.FullName, vm.FullUserName);
         Assert.NotNull(vm.Cluster);
         Assert.NotEmpty(vm.MainFilterVM.Stages);
-        Assert.NotEmpty(vm.MainFilterVM.WorkTypes.GetOriginalFilterItems());
+        Assert.NotEmpty(vm.MainFilterVM.WorkTypes.View);
         Assert.Equal(vm.TasksVM.TotalTasks, vm.MainFilterVM.AllCount);
         var cards = window.GetVisualDescendants().OfType<ListBoxItem>().Count();
         Assert.True(cards > 0);

@@ -1,6 +1,7 @@
 using System.Reactive.Linq;
 using Avalonia.Headless.XUnit;
 using CerebellumRestLib.Queries.Services.Abstract;
+using DesktopCoreLib.Services.AppDictionariesService;
 using IxleZo.Fabrics.TaskEditVMFabric;
 using IxleZo.Models.TaskModels.CustomFields;
 using IxleZo.Services.WindowOwner;
@@ -64,14 +65,14 @@ public class TaskEditTests
     [AvaloniaFact]
     public async Task A_comment_added_in_the_editor_reaches_the_server()
     {
-        var edit = await OpenTask(3);
+        var edit = await OpenTask(4);
 
         edit.CommentsVM.AddCommentText = "Comment from the editor";
         edit.CommentsVM.AddCommentCmd.Execute(null);
 
         var tasksService = TestApp.Get<ITasksServiceV2>();
         await TestApp.WaitUntil(() => edit.CommentsVM.Comments.Any(w => w.CommentText == "Comment from the editor"));
-        Assert.Contains(await tasksService.GetTaskCommentsList(3, 1, 100), w => w.CommentText == "Comment from the editor");
+        Assert.Contains(await tasksService.GetTaskCommentsList(4, 1, 100), w => w.CommentText == "Comment from the editor");
     }
 
     [AvaloniaFact]
@@ -121,7 +122,9 @@ public class TaskEditTests
 
         var org = vm.MetadataVM.AvailableOrganisations.First();
         vm.MetadataVM.SelectedOrganisation = org;
-        Assert.All(vm.MetadataVM.AvailablePerformers, w => Assert.Equal(org.Id, w.IdOrg));
+        var orgUsers = TestApp.Get<IAppDictionariesService>().GetDepUsers(org.Id).Select(w => w.Id);
+        Assert.NotEmpty(vm.MetadataVM.AvailablePerformers);
+        Assert.All(vm.MetadataVM.AvailablePerformers, w => Assert.Contains(w.Id, orgUsers));
         vm.Dispose();
     }
 }

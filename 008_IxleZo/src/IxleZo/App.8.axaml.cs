@@ -58,7 +58,7 @@ namespace IxleZo
             /// </summary>
             public static object Build_41(IServiceProvider serviceProvider)
             {
-                var localization = new StaticResourceExtension("LocalizationService").ProvideValue(serviceProvider);
+                var localization = Current.FindResource("LocalizationService");
 
                 var grid = new Grid
                 {
@@ -78,7 +78,7 @@ namespace IxleZo
                 };
                 Grid.SetRow(countText, 0);
                 grid.Children.Add(countText);
-                countText.Foreground = new StaticResourceExtension("LableColorBrush").ProvideValue(serviceProvider) as IBrush;
+                countText.Foreground = Current.FindResource("LableColorBrush") as IBrush;
                 countText.Bind(TextBlock.TextProperty, new Binding("CountStatText") { Mode = BindingMode.OneWay });
 
                 var filesBox = new ListBox

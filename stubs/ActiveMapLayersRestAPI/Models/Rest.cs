@@ -124,16 +124,17 @@ namespace ActiveMapLayersRestAPI.Models.Rest
 
     public enum SystemCode
     {
+        // The client's parts name one kind under several spellings: a map layer, a data table, a dictionary.
         GIS,
         MapCache,
-        LAYER,
-        Layer,
-        LAYERS,
+        LAYER = GIS,
+        Layer = GIS,
+        LAYERS = GIS,
         Table,
-        TABLES,
-        DataTable,
+        TABLES = Table,
+        DataTable = Table,
         DICTIONARIES,
-        geoDataDictionary,
+        geoDataDictionary = DICTIONARIES,
     }
 
     /// <summary>A role as the map-layer server names it; Id is the task server's role number.</summary>

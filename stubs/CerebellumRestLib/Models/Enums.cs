@@ -36,10 +36,10 @@ namespace CerebellumRestLib.Models.Enums
         PrescriptionPlan = 25,
         TaskOrder = 26,
         Undefined = 27,
-        audio = 28,
-        file = 29,
-        photo = 30,
-        video = 31,
+        audio = Audio,
+        file = File,
+        photo = Photo,
+        video = Video,
     }
 
     /// <summary>Role of a user on the task server, with every role name the client's call sites use.</summary>

@@ -101,7 +101,7 @@ namespace CerebellumRestLib.Queries.Services.Abstract
 
         Task<TaskEntity> AddTask(TaskCreate task);
 
-        Task<TaskEntity> EditTask(long taskId, TaskEdit edit, List<string> removeFields = null);
+        Task<TaskEntity> EditTask(long taskId, TaskEdit edit, List<string> updateColumns = null);
 
         Task DeleteTask(long taskId);
 

@@ -87,7 +87,7 @@ namespace CerebellumRestLib.Queries.Services
             return GetTask(id);
         }
 
-        public Task<TaskEntity> EditTask(long taskId, TaskEdit edit, List<string> removeFields = null)
+        public Task<TaskEntity> EditTask(long taskId, TaskEdit edit, List<string> updateColumns = null)
         {
             Store.Update<List<TaskEntity>, TaskEntity>(StoreSections.Tasks, tasks =>
             {
@@ -120,8 +120,8 @@ namespace CerebellumRestLib.Queries.Services
                 task.CustomFieldDictionary ??= new Dictionary<string, FieldData>();
                 foreach (var field in ToFieldData(edit.Fields))
                     task.CustomFieldDictionary[field.Key] = field.Value;
-                foreach (var name in removeFields ?? new List<string>())
-                    task.CustomFieldDictionary.Remove(name);
+                // Columns the caller lists are written even where the edit leaves them empty (unfastening clears parent_id).
+                if (updateColumns?.Contains("parent_id") == true && !edit.ParentId.HasValue) task.Parent = null;
                 task.UpdateDate = DateTime.Now.GetUnixTime();
                 return task;
             }, t => new StoreChangedEventArgs(StoreSections.Tasks, StoreChangeKinds.Update, t.Id, CurrentUserId, t));

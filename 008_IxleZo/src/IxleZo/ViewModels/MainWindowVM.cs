@@ -566,7 +566,7 @@ namespace IxleZo.ViewModels
             try
             {
                 var scheduleV = new ScheduleListV();
-                var scheduleVM = new ScheduleListVM(_serviceProvider, _ls, _dialogOpenService, _appDictionariesService, _serviceProvider.GetService<ITasksServiceV2>(), _serviceProvider.GetService<ITaskCreationWindowFabric>(), _serviceProvider.GetService<ITaskModelFabric>(), _currentUserProvider, _progressBarServiceFabric, _serviceProvider.GetService<ISchedulesStat>(), _tasks, _settingsManagerService);
+                var scheduleVM = new ScheduleListVM(_serviceProvider, _ls, _dialogOpenService, _appDictionariesService, _serviceProvider.GetService<ITasksServiceV2>(), _serviceProvider.GetService<ITaskCreationWindowFabric>(), _serviceProvider.GetService<ITaskModelFabric>(), _currentUserProvider, _progressBarServiceFabric, _serviceProvider.GetService<ISchedulesStat>(), _tasks, _settingsManagerService, true);
                 _progressHelper.AddUserTask(loadTask);
                 await scheduleVM.Load(_serviceProvider.GetService<ILogger<ScheduleFilterVM>>(), _serviceProvider.GetService<ITimeService>(), _currentWindow);
                 scheduleV.DataContext = scheduleVM;

@@ -37,13 +37,13 @@ namespace IxleZo.LayersDataEdit.Views
             var titleText = new TextBlock { TextWrapping = TextWrapping.Wrap };
             Grid.SetColumn(titleText, 0);
             titleText.Bind(TextBlock.TextProperty, new Binding("Title") { Mode = BindingMode.OneWay });
+            grid.Children.Add(titleText);
             // The plain title shows only while the link button is hidden, so exactly one of the
             // two is visible. ElementName resolves in this row's own name scope, not the window's.
             titleText.Bind(Visual.IsVisibleProperty, new Binding("!IsVisible")
             {
                 ElementName = "TitleTextBlockDataTable"
             });
-            grid.Children.Add(titleText);
 
             var titleButton = new Button { Name = "TitleTextBlockDataTable" };
             titleButton.Classes.Add("link");

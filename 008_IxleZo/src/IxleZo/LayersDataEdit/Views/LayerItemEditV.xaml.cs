@@ -205,19 +205,19 @@ public partial class LayerItemEditV : Window, IWindowOwner, IDisposable
         createTaskButton.Bind(IsEnabledProperty, new Binding("IsLayerAndDataTable"));
         createTaskButton.Bind(Button.CommandProperty, new Binding("CreateTaskCmd"));
         createTaskButton.Bind(IsVisibleProperty, new Binding("!IsSelectMode"));
-        createTaskButton.Bind(Button.CommandParameterProperty, new Binding { ElementName = "view" });
+        createTaskButton.Bind(Button.CommandParameterProperty, new Binding { Source = this });
         createTaskButton.Bind(ContentControl.ContentProperty, Localized("CreateTask", BindingMode.OneTime));
 
         var saveButton = new Button { Margin = new Thickness(5, 0, 0, 0) };
         actionsPanel.Children.Add(saveButton);
         saveButton.Bind(Button.CommandProperty, new Binding("SaveCmd"));
-        saveButton.Bind(Button.CommandParameterProperty, new Binding { ElementName = "view" });
+        saveButton.Bind(Button.CommandParameterProperty, new Binding { Source = this });
         saveButton.Bind(ContentControl.ContentProperty, Localized("Save", BindingMode.OneTime));
 
         var closeButton = new Button { Margin = new Thickness(5, 0, 0, 0) };
         actionsPanel.Children.Add(closeButton);
         closeButton.Bind(Button.CommandProperty, new Binding("CloseCmd"));
-        closeButton.Bind(Button.CommandParameterProperty, new Binding { ElementName = "view" });
+        closeButton.Bind(Button.CommandParameterProperty, new Binding { Source = this });
         closeButton.Bind(ContentControl.ContentProperty, Localized("Close", BindingMode.OneWay));
 
         // Reports
@@ -235,7 +235,7 @@ public partial class LayerItemEditV : Window, IWindowOwner, IDisposable
         var reportsButton = new Button();
         reportsPanel.Children.Add(reportsButton);
         reportsButton.Bind(Button.CommandProperty, new Binding("MapSurferReportsShowCmd"));
-        reportsButton.Bind(Button.CommandParameterProperty, new Binding { ElementName = "view" });
+        reportsButton.Bind(Button.CommandParameterProperty, new Binding { Source = this });
         reportsButton.Bind(ContentControl.ContentProperty, Localized("MenuReports", BindingMode.OneWay));
 
         // Progress

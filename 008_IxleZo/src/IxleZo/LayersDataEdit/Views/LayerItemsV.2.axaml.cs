@@ -604,7 +604,7 @@ namespace IxleZo.LayersDataEdit.Views
 
             foreach (var item in temp)
             {
-                if (item.DataContext as FoundObjectsVM is FoundObjectsVM vm)
+                if (item.DataContext as SearchObjectInMap is SearchObjectInMap vm)
                 {
                     // Each found-objects view model removes the objects that this window placed on
                     // the map from the map display.

@@ -24,8 +24,7 @@ namespace IxleZo.LayersDataEdit.Views
         /// <summary>
         /// Builds the whole window in code instead of loading AXAML. The name scope is registered
         /// here and completed at the end, so "view" and "importGrid" can be found by name. The Load
-        /// and Close buttons bind their command parameter to ElementName "view", so the window must
-        /// be registered under that name before those bindings resolve.
+        /// and Close buttons pass the window itself as their command parameter.
         /// </summary>
         private DataGrid importGrid;
 
@@ -499,7 +498,7 @@ namespace IxleZo.LayersDataEdit.Views
             button.Bind(Button.CommandProperty, new Binding(commandPath));
             // Passes the window itself as the command parameter, found through the "view" name in
             // the name scope.
-            button.Bind(Button.CommandParameterProperty, new Binding { ElementName = "view" });
+            button.Bind(Button.CommandParameterProperty, new Binding { Source = this });
             button.Bind(ContentControl.ContentProperty, Localized(captionKey));
             return button;
         }

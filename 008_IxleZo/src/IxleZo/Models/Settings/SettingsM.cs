@@ -24,6 +24,7 @@ namespace IxleZo.Models.Settings
 
         public int? SelectBaselayerId { get; set; }
 
-        public string FileMemberSort { get; set; }
+        /// <summary>Property the task files are sorted by (Id, Name, CreationDateTime or Group).</summary>
+        public string FileMemberSort { get; set; } = "Id";
     }
 }

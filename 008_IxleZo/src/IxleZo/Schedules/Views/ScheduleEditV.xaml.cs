@@ -256,9 +256,9 @@ namespace IxleZo.Schedules.Views
                 Grid.SetColumn(badOrgText, 0);
                 Grid.SetColumnSpan(badOrgText, 3);
 
-                // Resolved once through the given service provider and shared by both warning
-                // bindings.
-                object localizationService = new StaticResourceExtension("LocalizationService").ProvideValue(serviceProvider);
+                // Resolved once from the application's resources (the card is built in code, with no XAML
+                // service provider) and shared by both warning bindings.
+                object localizationService = Application.Current?.FindResource("LocalizationService");
 
                 // The indexer path reads the ScheduleBadOrg key from the localization service, so
                 // the text follows its current language.

@@ -56,10 +56,10 @@ namespace IxleZo.Schedules.Views
                 Margin = new Thickness(0, 2, 2, 0),
                 HorizontalAlignment = HorizontalAlignment.Left
             };
-            border.BindClass("TimeOnTrue", new Binding(onPath), null);
+            border.BindClass("TimeOnTrue", OnBinding(onPath), null);
             // The "!" negates the same path, so exactly one of TimeOnTrue and TimeOnFalse is set
             // whenever the value is a boolean; the style for each class supplies the colours.
-            border.BindClass("TimeOnFalse", new Binding("!" + onPath), null);
+            border.BindClass("TimeOnFalse", OnBinding("!" + onPath), null);
 
             var text = new TextBlock();
             border.Child = text;
@@ -67,6 +67,14 @@ namespace IxleZo.Schedules.Views
             text.Bind(TextBlock.TextProperty, textBinding);
             return border;
         }
+
+        /// <summary>
+        /// A path through "$parent[ItemsControl]" needs a type resolver that bindings made in code lack: the list's
+        /// Tag is found as the ancestor ItemsControl's instead.
+        /// </summary>
+        private static Binding OnBinding(string path) => path.Contains(ItemsControlTagPath)
+            ? new Binding(path.Replace(ItemsControlTagPath, "Tag")) { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ItemsControl) } }
+            : new Binding(path);
 
         private static Control CreateTimeBadge()
         {

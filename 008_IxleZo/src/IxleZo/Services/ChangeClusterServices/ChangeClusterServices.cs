@@ -73,6 +73,8 @@ internal class ChangeClusterServices : IChangeClusterServices
         };
         var view = new ChangeClusterV { DataContext = vm };
         var result = await view.ShowDialog<bool>(_viewsService.GetCurrentOwner());
+        // The result comes inside the dialog's Apply command; the caller's reload runs after it.
+        await Task.Yield();
         if (!result || vm.SelectCluster == null || vm.SelectCluster.Id == Cluster?.Id)
             return false;
 

@@ -98,7 +98,11 @@ internal class ExcelRowProcessingService
             var matched = matchedNames.Contains(field.CustomField.NameRus);
             if (onlyMatched && !matched)
                 continue;
-            if (string.IsNullOrWhiteSpace(field.Value?.ToString()) && !(withEmpty && matched))
+            var empty = string.IsNullOrWhiteSpace(field.Value?.ToString());
+            if (empty && !(withEmpty && matched))
+                continue;
+            // A value its field refuses is already in the row's errors.
+            if (!empty && !string.IsNullOrWhiteSpace(field.Error))
                 continue;
             var entry = field.CustomEntry;
             task.TaskUnitCreate.Fields[entry.Key] = entry.Value;

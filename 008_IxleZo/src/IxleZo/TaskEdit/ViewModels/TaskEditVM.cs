@@ -403,9 +403,10 @@ namespace IxleZo.TaskEdit.ViewModels
         /// </summary>
         internal string? IsValid()
         {
-            if (_taskFieldsManager.IsVisibleTitle && string.IsNullOrWhiteSpace(Task.Title))
+            var titleError = Task[nameof(TaskM.Title)];
+            if (titleError is not null)
             {
-                return Task[nameof(TaskM.Title)];
+                return titleError;
             }
 
             foreach (var field in Task.CustomFields.Where(w => w.IsVisible && w is not GroupCustomFieldValueM))

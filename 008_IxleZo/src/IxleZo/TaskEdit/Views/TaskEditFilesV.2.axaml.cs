@@ -316,11 +316,27 @@ namespace IxleZo.TaskEdit.Views {
         private static Binding LocalizedBinding(object localization, string key, BindingMode mode = BindingMode.Default) =>
             new Binding(key) { Source = localization, Mode = mode };
 
+        // Avalonia 12 bindings carry no name scope and the controls are bound before they join the
+        // view, so the element is taken from the view's scope once it is registered there.
         private static Binding ElementBinding(INameScope nameScope, string elementName, string path, BindingMode mode = BindingMode.Default) =>
-            new Binding(path) {
-                ElementName = elementName,
+            new Binding(string.IsNullOrEmpty(path) ? nameof(ElementSource.Element) : nameof(ElementSource.Element) + "." + path) {
+                Source = new ElementSource(nameScope, elementName),
                 Mode = mode
             };
+
+        private sealed class ElementSource : System.ComponentModel.INotifyPropertyChanged {
+            public ElementSource(INameScope nameScope, string elementName) {
+                var found = nameScope.FindAsync(elementName);
+                found.OnCompleted(() => {
+                    Element = found.GetResult();
+                    PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Element)));
+                });
+            }
+
+            public object? Element { get; private set; }
+
+            public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+        }
 
         private static RelativeSource UserControlAncestor() =>
             new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(UserControl) };

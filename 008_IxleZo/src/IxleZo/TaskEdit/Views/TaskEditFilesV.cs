@@ -5,6 +5,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.Templates;
 using Avalonia.Data.Converters;
 using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
 
 namespace IxleZo.TaskEdit.Views
 {
@@ -21,7 +23,27 @@ namespace IxleZo.TaskEdit.Views
         /// </summary>
         public TaskEditFilesV()
         {
+            AddTileResources();
             this.InitializeComponent();
+        }
+
+        /// <summary>
+        /// What the photo tiles look up and the program's resources may lack: the colour of the
+        /// GPS mark (near green, far light coral, as the legend shows them) and the main-photo and
+        /// beacon marks (no image then).
+        /// </summary>
+        private void AddTileResources()
+        {
+            if (Application.Current?.TryGetResource("DistanceTypeToSolidColorBrushConverter", null, out _) != true)
+                Resources.Add("DistanceTypeToSolidColorBrushConverter", new FuncValueConverter<int, IBrush>(type => type switch
+                {
+                    1 => new ImmutableSolidColorBrush(0xFF008000),
+                    2 => new ImmutableSolidColorBrush(0xFFF08080),
+                    _ => Brushes.Transparent
+                }));
+            foreach (var key in new[] { "newsfile_choise", "bluetooth_beacon" })
+                if (Application.Current?.TryGetResource(key, null, out _) != true)
+                    Resources.Add(key, null);
         }
 
         // The items panels of the four tabs.
@@ -43,7 +65,7 @@ namespace IxleZo.TaskEdit.Views
             new FuncMultiValueConverter<object?, bool>(values =>
             {
                 var list = values.ToList();
-                return list.Count == 2 && list[0] is not null && list[1] is not null
+                return list.Count == 2 && list[0] is IConvertible && list[1] is IConvertible
                        && Convert.ToInt64(list[0]) == Convert.ToInt64(list[1]);
             });
     }

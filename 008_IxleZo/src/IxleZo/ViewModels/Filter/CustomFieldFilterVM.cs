@@ -215,7 +215,7 @@ namespace IxleZo.ViewModels.Filter
                 value = SelectedCustomField.StringValue;
             if (SelectedOperationType.NeedValue)
             {
-                if (string.IsNullOrEmpty(value))
+                if (string.IsNullOrEmpty(value) || string.IsNullOrEmpty(SelectedCustomField.Value?.ToString()))
                     return null;
                 // The value is inserted without quotes, so StringValue must already be valid JSON
                 // for the field's format.

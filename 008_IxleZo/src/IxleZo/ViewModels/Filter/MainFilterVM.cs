@@ -365,6 +365,8 @@ namespace IxleZo.ViewModels.Filter
 
             await LoadSchedules();
 
+            // The work types' View is a snapshot taken when the search text changes: take it again.
+            WorkTypes.FindText = WorkTypes.FindText == null ? string.Empty : null;
             this.RaisePropertyChanged(nameof(Stages));
             this.RaisePropertyChanged(nameof(WorkTypes));
             this.RaisePropertyChanged(nameof(Priorites));

@@ -82,8 +82,6 @@ internal class TrackFilterVM : ViewModelBase
     public bool IsValid => SelectedUser != null && StartDateTimeOffset < EndDateTimeOffset &&
                            StartDateTimeOffset <= new DateTimeOffset(_timeService.Now);
 
-    public string ErrorText => IsValid ? string.Empty : _ls.Loc(SelectedUser == null ? "SelectUser" : "IncorrectPeriod");
-
     public void SetUsers(IEnumerable<PerformerM> users, int? defaultUserId)
     {
         Users.Clear();
@@ -97,7 +95,6 @@ internal class TrackFilterVM : ViewModelBase
     public void SetDates(DateTimeOffset start, DateTimeOffset end)
     {
         _startDateTimeOffset = start;
-        _endDateTimeOffset = end;
         OnPropertyChanged(() => StartDateTimeOffset);
         EndDateTimeOffset = end;
     }
@@ -110,7 +107,6 @@ internal class TrackFilterVM : ViewModelBase
             _rememberEnd = EndDateTimeOffset;
         }
         OnPropertyChanged(() => IsValid);
-        OnPropertyChanged(() => ErrorText);
         FilterChanged?.Invoke(this, EventArgs.Empty);
     }
 }

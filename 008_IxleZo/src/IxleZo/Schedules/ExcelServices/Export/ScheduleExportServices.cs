@@ -59,7 +59,7 @@ namespace IxleZo.Schedules.ExcelServices
                 if (cancellationToken.IsCancellationRequested)
                     return null;
                 var preview = await _timetableServices.GetEditPreviewTimetable(timetable.Id, month, new CerebellumRestLib.Models.JSON.Entities.Timetables.TimetablesEdit { Id = timetable.Id });
-                runs.AddRange(preview.Runs.Where(r => DateTime.TryParse(r.Date, CultureInfo.InvariantCulture, out var d) && d >= start.Date && d <= finish.Date));
+                runs.AddRange(preview.Runs.Where(r => DateTime.TryParseExact(r.Date, new[] { "dd.MM.yyyy", "yyyy-MM-dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) && d >= start.Date && d <= finish.Date));
             }
 
             var stream = new MemoryStream();

@@ -60,6 +60,7 @@ public partial class ImageViewerV : Window
         Resources.Add("BrightSeparatorGradient", CreateBrightSeparatorGradient());
         Resources.Add("GroupStyleHeaderTemplate", CreateGroupStyleHeaderTemplate());
         Resources.Add("Background", CreateBackground());
+        Resources.Add("BeaconStatusToSolidColorBrushConverter", CreateBeaconStatusToSolidColorBrushConverter());
 
         AddStyles();
 
@@ -190,10 +191,11 @@ public partial class ImageViewerV : Window
         return grid;
     }
 
-    private static ColumnDefinition CreateBoundColumn(string path)
+    private ColumnDefinition CreateBoundColumn(string path)
     {
         var column = new ColumnDefinition();
-        column.Bind(ColumnDefinition.WidthProperty, new Binding(path) { Mode = BindingMode.TwoWay });
+        // A column has no DataContext of its own, so the width is bound through the window's.
+        column.Bind(ColumnDefinition.WidthProperty, new Binding("DataContext." + path) { Mode = BindingMode.TwoWay, Source = this });
         return column;
     }
 
@@ -314,7 +316,7 @@ public partial class ImageViewerV : Window
         // The rotation is bound to RotateAngle, so the rotate commands only change the view model
         // value and never touch the bitmap.
         var rotation = new RotateTransform();
-        rotation.Bind(RotateTransform.AngleProperty, new Binding("RotateAngle"));
+        rotation.Bind(RotateTransform.AngleProperty, new Binding("DataContext.RotateAngle") { Source = this });
         currentImage.RenderTransform = rotation;
 
         var createTaskItem = new MenuItem();

@@ -26,6 +26,7 @@ public partial class ImageViewerV
     private static IValueConverter CreateFileStickerCommandParametrConverter() => new FileStickerCommandParametrConverter();
     private static IMultiValueConverter CreatePhotoListBoxSelectedItemBorederBrushColorConverter() => new PhotoListBoxSelectedItemBorederBrushColorConverter();
     private static IValueConverter CreateFilePathToBitmapConverter() => new FilePathToBitmapConverter();
+    private static IValueConverter CreateBeaconStatusToSolidColorBrushConverter() => new BeaconStatusToSolidColorBrushConverter();
     private static IBrush CreateBackground() => SolidBrush(0xFF2D2D30);
 
     private static IBrush CreateBrightSeparatorGradient() => new LinearGradientBrush
@@ -52,7 +53,7 @@ public partial class ImageViewerV
         border.Bind(Border.BorderBrushProperty, new MultiBinding
         {
             Converter = new PhotoListBoxSelectedItemBorederBrushColorConverter(),
-            Bindings = { new Binding("Id"), new Binding("$parent[Window].DataContext.CurrentFile.Id") },
+            Bindings = { new Binding("Id"), new Binding("DataContext.CurrentFile.Id") { RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) } } },
         });
         var image = new Image { Height = 70, Stretch = Stretch.Uniform };
         image.Bind(Image.SourceProperty, new Binding { Converter = Converter("FilePathToBitmapConverter") });

@@ -6,8 +6,9 @@ namespace IxleZo.Services.ExportToExcelService.ExcelFieldsExport.Models;
 /// <summary>
 /// One saved column selection. Each Can* flag turns on one standard task column in the export, and
 /// an entry with IsSystem set holds the choice from the last export rather than a user-named
-/// selection.
+/// selection. ReactiveObject is a data contract, so the saved file names the properties to keep (all of them).
 /// </summary>
+[Newtonsoft.Json.JsonObject(Newtonsoft.Json.MemberSerialization.OptOut)]
 internal class ExcelFieldsConfig : ViewModelBase
 {
     private string _name;
