@@ -1,7 +1,9 @@
 // Stand-in for ActiveMapLayersRestAPI's layer service: layers, layer objects (with GeoJSON
 // geometry), their files and dictionaries are kept in the local store; lists are filtered
-// (simple CQL: "field = value", "field LIKE '%text%'", "field IN (1,2)", joined by AND), sorted and
-// paged there.
+// (the CQL the client builds: "field = 'value'", "field ILIKE '%text%'", "field IN ('1','2')",
+// "field IS [NOT] NULL", a quoted "_RealValue_<field>" for the stored value of a reference field,
+// joined by AND/OR with brackets), sorted and paged there. Reference fields are stored as ids and
+// answered as {RefValue, RefValueName} (an array of them for multi-value fields).
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -194,27 +196,94 @@ namespace ActiveMapLayersRestAPI.Services
 
         internal static IEnumerable<StoredFeature> Features(int layerId) => Store.List<StoredFeature>(LayerSections.Features).Where(f => f.LayerId == layerId);
 
-        /// <summary>The attribute values of an object as the server lists them: key field, attributes and GeoJSON geometry.</summary>
+        /// <summary>
+        /// The attribute values of an object as the server lists them: key field, attributes and GeoJSON geometry; a value
+        /// the object does not have (an empty attribute, the geometry of an object without one) is left out.
+        /// </summary>
         internal static Dictionary<string, object> ToValues(Layer layer, StoredFeature feature)
         {
             var values = new Dictionary<string, object> { [layer.PkField ?? "id"] = (long)feature.Id };
             foreach (var field in layer.Fields.Where(f => f.NameDb != null && f.NameDb != layer.PkField))
-                values[field.NameDb] = feature.Attributes.TryGetValue(field.NameDb, out var v) ? v : null;
-            if (layer.IsLayer)
             {
-                values[GeomField] = feature.Geometry?.ToString(Formatting.None);
-                var points = Points(feature.Geometry).ToList();
-                values["sys_geom_center"] = points.Count == 0 ? null
-                    : new JObject { ["type"] = "Point", ["coordinates"] = new JArray(points.Average(p => p[0]), points.Average(p => p[1])) }.ToString(Formatting.None);
+                if (feature.Attributes.TryGetValue(field.NameDb, out var v) && RefValue(layer, field, v) is { } value)
+                    values[field.NameDb] = value;
+            }
+
+            var points = Points(feature.Geometry).ToList();
+            if (layer.IsLayer && feature.Geometry != null && points.Count > 0)
+            {
+                values[GeomField] = feature.Geometry.ToString(Formatting.None);
+                values["sys_geom_center"] = new JObject { ["type"] = "Point", ["coordinates"] = new JArray(points.Average(p => p[0]), points.Average(p => p[1])) }.ToString(Formatting.None);
             }
 
             return values;
         }
 
-        private static IEnumerable<StoredFeature> Query(Layer layer, LayerItemsRequestParams request)
+        private static readonly LayerFieldType[] SingleReferenceTypes =
         {
-            var conditions = ParseCql(request?.CqlFilter);
-            var features = Features(layer.Id).Where(f => conditions.All(c => c(layer, f)));
+            LayerFieldType.LIST, LayerFieldType.dictionary, LayerFieldType.extendeddictionary, LayerFieldType.REFERENCE,
+            LayerFieldType.REFERENCE_READ, LayerFieldType.REFERENCE_LINK, LayerFieldType.REFERENCE_LINK_REV, LayerFieldType.REFERENCE_LIST,
+            LayerFieldType.REFERENCE_LIST_ICON, LayerFieldType.Reference, LayerFieldType.ListReferencePanel, LayerFieldType.ListReferenceListBox,
+            LayerFieldType.ListReferenceCheckBox, LayerFieldType.ListReferenceLink, LayerFieldType.ListReferenceTree, LayerFieldType.ListReferenceScalList,
+            LayerFieldType.PickList, LayerFieldType.SuggestionTextbox, LayerFieldType.TreeView, LayerFieldType.OuterPickList, LayerFieldType.OuterTreeView,
+            LayerFieldType.Classifier, LayerFieldType.Attachment, LayerFieldType.User, LayerFieldType.Organization, LayerFieldType.Plast,
+            LayerFieldType.Partner, LayerFieldType.WellPlatform, LayerFieldType.FieldTripSubject, LayerFieldType.parenttable, LayerFieldType.tas,
+            LayerFieldType.objectslist,
+        };
+
+        private static readonly LayerFieldType[] MultiReferenceTypes =
+        {
+            LayerFieldType.REFERENCES, LayerFieldType.REFERENCE_S_ICON, LayerFieldType.REFERENCE_S_READ, LayerFieldType.REFERENCE_S_LINK,
+            LayerFieldType.REFERENCE_S_LINK_REV, LayerFieldType.REFERENCE_S_LIST, LayerFieldType.REFERENCE_S_LIST_ICON, LayerFieldType.MultipleReference,
+            LayerFieldType.MultipleListReferenceListBox, LayerFieldType.MultipleListReferenceCheckBox, LayerFieldType.MultipleListReferenceLink,
+            LayerFieldType.MultipleListReferenceTree, LayerFieldType.MultipleListReferenceScalList, LayerFieldType.MultiPickList,
+            LayerFieldType.MultiTreeView, LayerFieldType.TechnicalState, LayerFieldType.OuterMultiPickList, LayerFieldType.ImmovableObject,
+            LayerFieldType.Privacy, LayerFieldType.AttachmentMulti, LayerFieldType.UserMulti, LayerFieldType.OrganizationMulti, LayerFieldType.Unit,
+            LayerFieldType.PartnerMulti, LayerFieldType.FieldTripSubjectMulti, LayerFieldType.tasmultiple,
+        };
+
+        /// <summary>
+        /// A reference field's stored id (or ids) as the server answers it: {RefValue, RefValueName}, named from the
+        /// field's dictionary or else from the title of the referenced object; other fields as stored.
+        /// </summary>
+        private static object RefValue(Layer layer, LayerField field, object stored)
+        {
+            if (stored == null || field.FieldType is not { } type)
+                return stored;
+            var multi = MultiReferenceTypes.Contains(type);
+            if (!multi && !SingleReferenceTypes.Contains(type))
+                return stored;
+            var names = Store.List<StoredDictionary>(LayerSections.LayerDictionaries)
+                .FirstOrDefault(d => d.LayerId == layer.Id && string.Equals(d.Name, field.NameDb, StringComparison.OrdinalIgnoreCase))?.Values
+                ?? new List<LayerDictionaryValue>();
+            JObject One(string id)
+            {
+                var name = names.FirstOrDefault(n => n.RefValue?.ToString(CultureInfo.InvariantCulture) == id)?.RefValueName;
+                if (name == null && field.RefInfo?.TableId is { } tableId && int.TryParse(id, out var objectId) &&
+                    Features(tableId).FirstOrDefault(f => f.Id == objectId) is { } target)
+                    name = ReportBuilder.Title(FindLayer(tableId), target);
+                return new JObject { ["RefValue"] = int.TryParse(id, out var refValue) ? refValue : null, ["RefValueName"] = name };
+            }
+
+            var ids = Texts(stored).Where(t => t.Length > 0).ToList();
+            if (multi)
+                return new JArray(ids.Select(One));
+            return ids.Count == 0 ? null : One(ids[0]);
+        }
+
+        /// <summary>A stored value as texts: the items of a list, the ids of a comma-separated text, or the value itself.</summary>
+        private static IEnumerable<string> Texts(object value) => value switch
+        {
+            null => Enumerable.Empty<string>(),
+            JArray array => array.Select(t => t.ToString().Trim()),
+            string text => text.Split(',').Select(t => t.Trim()),
+            _ => new[] { Convert.ToString(value, CultureInfo.InvariantCulture) },
+        };
+
+        internal static IEnumerable<StoredFeature> Query(Layer layer, LayerItemsRequestParams request)
+        {
+            var condition = new CqlParser(request?.CqlFilter).Parse();
+            var features = Features(layer.Id).Where(f => condition(layer, f));
             if (string.IsNullOrWhiteSpace(request?.OrderBy))
                 return features.OrderBy(f => f.Id);
             object Key(StoredFeature f) => request.OrderBy == layer.PkField ? f.Id : f.Attributes.TryGetValue(request.OrderBy, out var v) ? v?.ToString() : null;
@@ -229,53 +298,137 @@ namespace ActiveMapLayersRestAPI.Services
             return string.Compare(a?.ToString(), b?.ToString(), StringComparison.CurrentCultureIgnoreCase);
         }
 
-        private static readonly Regex Condition = new(
-            @"^\s*(?<field>[\w.]+)\s*(?<op>=|<>|!=|>=|<=|>|<|ILIKE|LIKE|IN)\s*(?<value>.+?)\s*$",
-            RegexOptions.IgnoreCase | RegexOptions.Compiled);
-
-        private static List<Func<Layer, StoredFeature, bool>> ParseCql(string cql)
+        /// <summary>
+        /// Reads a CQL filter into one condition on a layer object. A comparison of a list value holds when one of its
+        /// items matches; IS NULL holds for a missing, empty or empty-list value.
+        /// </summary>
+        private sealed class CqlParser
         {
-            var result = new List<Func<Layer, StoredFeature, bool>>();
-            if (string.IsNullOrWhiteSpace(cql))
-                return result;
+            private static readonly Regex Comparison = new(
+                @"\G\s*(?:""(?<field>[^""]+)""|(?<field>[\w.]+))\s*(?:(?<null>IS\s+(?<not>NOT\s+)?NULL)|" +
+                @"(?<op>=|<>|!=|>=|<=|>|<|NOT\s+I?LIKE|ILIKE|LIKE|NOT\s+IN|IN)\s*(?<value>'(?:[^']|'')*'|\((?:[^()']|'(?:[^']|'')*')*\)|[^\s()]+))",
+                RegexOptions.IgnoreCase | RegexOptions.Compiled);
+
+            private readonly string _text;
+            private int _position;
+
             // The filter travels in the query string: the client URL-encodes it, the server decodes it.
-            cql = WebUtility.UrlDecode(cql);
-            foreach (var part in Regex.Split(cql, @"\s+AND\s+", RegexOptions.IgnoreCase))
+            public CqlParser(string cql) => _text = string.IsNullOrWhiteSpace(cql) ? string.Empty : WebUtility.UrlDecode(cql);
+
+            public Func<Layer, StoredFeature, bool> Parse()
             {
-                var match = Condition.Match(part.Trim().Trim('(', ')'));
-                if (!match.Success)
-                    throw new WebException(HttpStatusCode.BadRequest, "Неверный фильтр: " + part);
-                var field = match.Groups["field"].Value;
-                var op = match.Groups["op"].Value.ToUpperInvariant();
-                var raw = match.Groups["value"].Value.Trim();
-                result.Add((layer, f) =>
-                {
-                    var value = field == layer.PkField ? f.Id : f.Attributes.TryGetValue(field, out var v) ? v : null;
-                    var text = value?.ToString() ?? string.Empty;
-                    switch (op)
-                    {
-                        case "IN":
-                            return raw.Trim('(', ')').Split(',').Select(Unquote).Contains(text);
-                        case "LIKE":
-                        case "ILIKE":
-                            var pattern = "^" + Regex.Escape(Unquote(raw)).Replace("%", ".*").Replace("_", ".") + "$";
-                            return Regex.IsMatch(text, pattern, RegexOptions.IgnoreCase);
-                        case "<>":
-                        case "!=":
-                            return CompareValues(text, Unquote(raw)) != 0;
-                        case ">": return CompareValues(text, Unquote(raw)) > 0;
-                        case "<": return CompareValues(text, Unquote(raw)) < 0;
-                        case ">=": return CompareValues(text, Unquote(raw)) >= 0;
-                        case "<=": return CompareValues(text, Unquote(raw)) <= 0;
-                        default: return CompareValues(text, Unquote(raw)) == 0;
-                    }
-                });
+                if (_text.Trim().Length == 0)
+                    return (_, _) => true;
+                var condition = Or();
+                if (_text[_position..].Trim().Length > 0)
+                    throw Error();
+                return condition;
             }
 
-            return result;
-        }
+            private Func<Layer, StoredFeature, bool> Or()
+            {
+                var left = And();
+                while (Word("OR"))
+                {
+                    var (first, second) = (left, And());
+                    left = (layer, f) => first(layer, f) || second(layer, f);
+                }
 
-        private static string Unquote(string value) => value.Trim().Trim('\'', '"');
+                return left;
+            }
+
+            private Func<Layer, StoredFeature, bool> And()
+            {
+                var left = Primary();
+                while (Word("AND"))
+                {
+                    var (first, second) = (left, Primary());
+                    left = (layer, f) => first(layer, f) && second(layer, f);
+                }
+
+                return left;
+            }
+
+            private Func<Layer, StoredFeature, bool> Primary()
+            {
+                if (Word("NOT"))
+                {
+                    var inner = Primary();
+                    return (layer, f) => !inner(layer, f);
+                }
+
+                var match = Comparison.Match(_text, _position);
+                if (!match.Success)
+                {
+                    if (!Symbol('('))
+                        throw Error();
+                    var group = Or();
+                    if (!Symbol(')'))
+                        throw Error();
+                    return group;
+                }
+
+                _position = match.Index + match.Length;
+                var field = match.Groups["field"].Value;
+                // "_RealValue_<field>" names the value stored in a reference field (its id), which is what the store keeps.
+                if (field.StartsWith("_RealValue_", StringComparison.Ordinal))
+                    field = field["_RealValue_".Length..];
+                if (match.Groups["null"].Success)
+                {
+                    var not = match.Groups["not"].Success;
+                    return (layer, f) => !Values(layer, f, field).Any(v => v.Length > 0) != not;
+                }
+
+                var op = Regex.Replace(match.Groups["op"].Value.ToUpperInvariant(), @"\s+", " ");
+                var raw = match.Groups["value"].Value;
+                var negate = op.StartsWith("NOT ", StringComparison.Ordinal) || op is "<>" or "!=";
+                Func<string, bool> test = op.TrimStart('N', 'O', 'T', ' ') switch
+                {
+                    "IN" => text => List(raw).Contains(text),
+                    "LIKE" or "ILIKE" => text => Regex.IsMatch(text, "^" + Regex.Escape(Unquote(raw)).Replace("%", ".*").Replace("_", ".") + "$", RegexOptions.IgnoreCase | RegexOptions.Singleline),
+                    ">" => text => CompareValues(text, Unquote(raw)) > 0,
+                    "<" => text => CompareValues(text, Unquote(raw)) < 0,
+                    ">=" => text => CompareValues(text, Unquote(raw)) >= 0,
+                    "<=" => text => CompareValues(text, Unquote(raw)) <= 0,
+                    _ => text => CompareValues(text, Unquote(raw)) == 0,
+                };
+                return (layer, f) => Values(layer, f, field).DefaultIfEmpty(string.Empty).Any(test) != negate;
+            }
+
+            private static IEnumerable<string> Values(Layer layer, StoredFeature f, string field) =>
+                field == layer.PkField ? new[] { f.Id.ToString(CultureInfo.InvariantCulture) }
+                : f.Attributes.TryGetValue(field, out var v) ? v is string text ? new[] { text } : Texts(v) : Enumerable.Empty<string>();
+
+            private static List<string> List(string raw) =>
+                Regex.Matches(raw.Trim().TrimStart('(').TrimEnd(')'), @"'(?:[^']|'')*'|[^,\s]+").Select(m => Unquote(m.Value)).ToList();
+
+            private static string Unquote(string value)
+            {
+                value = value.Trim();
+                return value.Length >= 2 && value[0] == '\'' && value[^1] == '\'' ? value[1..^1].Replace("''", "'") : value.Trim('"');
+            }
+
+            private bool Word(string word)
+            {
+                var match = Regex.Match(_text[_position..], @"^\s*" + word + @"\b", RegexOptions.IgnoreCase);
+                if (match.Success)
+                    _position += match.Length;
+                return match.Success;
+            }
+
+            private bool Symbol(char symbol)
+            {
+                var skipped = _position;
+                while (skipped < _text.Length && char.IsWhiteSpace(_text[skipped]))
+                    skipped++;
+                if (skipped >= _text.Length || _text[skipped] != symbol)
+                    return false;
+                _position = skipped + 1;
+                return true;
+            }
+
+            private WebException Error() => new(HttpStatusCode.BadRequest, "Неверный фильтр: " + _text);
+        }
 
         internal static IEnumerable<double[]> Points(JToken geometry)
         {

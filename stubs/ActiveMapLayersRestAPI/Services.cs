@@ -25,7 +25,12 @@ namespace ActiveMapLayersRestAPI.Providers
         private readonly ICurrentUserProvider _currentUserProvider;
         private AuthInfo _authInfo;
 
-        public CerebellumUserProvider(ICurrentUserProvider currentUserProvider) => _currentUserProvider = currentUserProvider;
+        public CerebellumUserProvider(ICurrentUserProvider currentUserProvider)
+        {
+            _currentUserProvider = currentUserProvider;
+            // The session's address is the local file server: its WMS answers there.
+            FileServer.Instance.Route(Services.WmsMap.Path, Services.WmsMap.GetMap);
+        }
 
         public AuthInfo GetCurrentUser()
         {

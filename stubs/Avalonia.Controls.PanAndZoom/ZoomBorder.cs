@@ -91,7 +91,10 @@ namespace Avalonia.Controls.PanAndZoom
             if (Child != null)
             {
                 Child.RenderTransformOrigin = RelativePoint.TopLeft;
-                Child.RenderTransform = new MatrixTransform(_matrix);
+                // As the real decorator does: the child's transform is a TransformOperations (the photo viewer looks for one after ResetMatrix).
+                var operations = Avalonia.Media.Transformation.TransformOperations.CreateBuilder(1);
+                operations.AppendMatrix(_matrix);
+                Child.RenderTransform = operations.Build();
             }
         }
     }

@@ -146,6 +146,12 @@ public class ExcelJobTests
         Assert.Equal(tasks[0].Id, (int)sheet.Cell(2, Col("ID")).GetDouble());
         Assert.Equal(tasks[0].Title, sheet.Cell(2, Col(Ls["Title"])).GetString());
         Assert.Equal(tasks[0].StageName, sheet.Cell(2, Col(Ls["State"])).GetString());
+        // The list loads custom field values lazily; the export writes them.
+        var poles = tasks.Select((t, i) => (t, i)).Where(w => w.t.Id is 1 or 2).ToList();
+        Assert.NotEmpty(poles);
+        foreach (var (task, index) in poles)
+            Assert.Equal((await TestApp.Get<ITasksServiceV2>().GetTask(task.Id)).CustomFieldDictionary["nomer_opory"].Value?.ToString(),
+                sheet.Cell(index + 2, Col("Номер опоры")).GetString());
         // The choice is saved as the system configuration and opens the next chooser.
         var next = new ExcelFieldsExportVM(Array.Empty<CustomField>(), TestApp.Get<ICurrentUserProvider>(), Ls, TestApp.Get<IDialogOpenService>());
         Assert.False(next.ExportFieldsM.CanText);
@@ -202,9 +208,9 @@ public class ExcelJobTests
         try
         {
             var path = Sheet(
-                new object[] { Ls["Title"], Ls["WorkType"], Ls["Priority"], Ls["TaskCoordinates"], "Номер опоры" },
-                new object[] { "Import with pole", "Ремонт опоры", "Средний", "55.75, 37.61", "A-1" },
-                new object[] { "Import without pole", "Ремонт опоры", "Средний", "55.76, 37.62", "" });
+                new object[] { Ls["Title"], Ls["WorkType"], Ls["Priority"], Ls["TaskCoordinates"], "Номер опоры", "Дата обследования" },
+                new object[] { "Import with pole", "Ремонт опоры", "Средний", "55.75, 37.61", "A-1", "01.12.2026 09:30:00" },
+                new object[] { "Import without pole", "Ремонт опоры", "Средний", "55.76, 37.62", "", "" });
             var preview = await Preview(path, true, Ls["TaskCoordinates"]);
             var service = TestApp.Get<IImportExcelService>();
 
@@ -216,6 +222,8 @@ public class ExcelJobTests
             var created = Assert.Single(stored, w => w.Title == "Import with pole");
             Assert.DoesNotContain(stored, w => w.Title == "Import without pole");
             Assert.Equal("A-1", created.CustomFieldDictionary["nomer_opory"].Value?.ToString());
+            Assert.Equal(new DateTimeOffset(new DateTime(2026, 12, 1, 9, 30, 0, DateTimeKind.Local)).ToUnixTimeSeconds(),
+                Convert.ToInt64(created.CustomFieldDictionary["data_obsledovaniya"].Value));
             Assert.Equal(preview.SelectedOrganisation.Id, created.OrganizationId);
         }
         finally
@@ -231,7 +239,7 @@ public class ExcelJobTests
         var table = new DataTable();
         foreach (var column in new[] { "T", "W", "P", "Where", "D" })
             table.Columns.Add(column);
-        table.Rows.Add("One", " замена светильника ", "ВЫСОКИЙ", "55,5, 37.25", "");
+        table.Rows.Add("One", " замена светильника ", "ВЫСОКИЙ", "55,5, 37.25", "25.12.2030 10:00:00");
         table.Rows.Add("Two", "Замена светильника", "Высокий", "55.5, 37.25", "");
         var matched = new Dictionary<string, ExcelField>
         {
@@ -244,6 +252,7 @@ public class ExcelJobTests
 
         Assert.Equal((1, 3), (task.TaskUnitCreate.WorkTypeId, task.TaskUnitCreate.PriorityId));
         Assert.Equal(new[] { 37.25, 55.5 }, task.TaskUnitCreate.Point);
+        Assert.Equal(new DateTimeOffset(new DateTime(2030, 12, 25, 10, 0, 0, DateTimeKind.Local)).ToUnixTimeSeconds(), task.TaskUnitCreate.Deadline);
         Assert.Contains("[3]", importer.CheckDuplicatePoints());
 
         table.Rows[1]["Where"] = "55.6, 37.3";

@@ -91,8 +91,8 @@ public class MapJobTests
         poles.IsChecked = false;
         await TestApp.WaitUntil(() => map.MapControl.Map.Layers.All(w => w.Name != "lighting_poles"));
 
-        layers.SelectedBaselayer = layers.Baselayers.First();
-        Assert.Equal(layers.Baselayers.First().Id, TestApp.Get<ISettingsManagerService>().GetSettings().SelectBaselayerId);
+        layers.SelectedBaselayer = layers.Baselayers.Last();
+        Assert.Equal(layers.Baselayers.Last().Id, TestApp.Get<ISettingsManagerService>().GetSettings().SelectBaselayerId);
     }
 
     [AvaloniaFact]
@@ -219,6 +219,12 @@ public class MapJobTests
         Assert.Equal(37.6167, photo.ExifPoint.Lon, 3);
         Assert.Equal(new DateTime(2026, 12, 1, 9, 5, 0), photo.ExifDate);
         Assert.Equal(1, photo.DistanceType);
+        // The photo's file info shows when it was taken.
+        var info = new FileInfoV { DataContext = new FileInfoVM(photo, "http://127.0.0.1:8080/", TestApp.Get<IClipboardService>(), TestApp.Get<DesktopCoreLib.Services.ProcessService.IProcessService>()) };
+        info.Show();
+        Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        Assert.Contains("01.12.2026 09:05:00", info.GetVisualDescendants().OfType<TextBlock>().Select(w => w.Text));
+        info.Close();
 
         var viewer = new ImageViewerVM(photo, new[] { photo }, null, TestApp.Get<DesktopCoreLib.Services.ProcessService.IProcessService>(), null, null);
         var window = new ImageViewerV { DataContext = viewer };
@@ -268,6 +274,9 @@ public class MapJobTests
         var created = tasks.List.Where(w => w.Title == "Inspect the pole").ToList();
         Assert.Equal(new long?[] { 1, 2 }, created.Select(w => w.ServiceObjectId).OrderBy(w => w).ToArray());
         Assert.All(created, w => Assert.Equal(layer.Id, w.ServiceObjectLayerId));
+        // The store is shared by the tests of this run: the objects' linked tasks are as seeded again.
+        foreach (var task in created)
+            await TestApp.Get<ITasksServiceV2>().DeleteTask(task.Id);
     }
 
     [AvaloniaFact]
@@ -313,6 +322,8 @@ public class MapJobTests
             var window = new MapSurferReportGenerator { DataContext = vm };
             window.Show();
             var report = vm.CreateReports.First();
+            // Each report shows its parameters to fill in.
+            await TestApp.WaitUntil(() => window.GetVisualDescendants().OfType<TextBlock>().Any(w => w.Text == "ФИО составителя"));
             var before = vm.AnswerReports.Count;
             vm.CreateReportCmd.Execute(report);
             await TestApp.WaitUntil(() => vm.AnswerReports.Count > before && vm.AnswerReports.OfType<ReportItemM>().First().OpenVisibility, 20000);

@@ -36,7 +36,7 @@ public class ScheduleTests
 {
     private const string SeedSchedule = "Еженедельный осмотр освещения";
 
-    private static async Task<(ScheduleListVM Vm, ScheduleListV View)> OpenList()
+    internal static async Task<(ScheduleListVM Vm, ScheduleListV View)> OpenList()
     {
         await MainWindow();
         var view = new ScheduleListV();

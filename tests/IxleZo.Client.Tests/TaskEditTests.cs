@@ -15,7 +15,7 @@ namespace IxleZo.Client.Tests;
 /// <summary>The task editor and the create-task dialog, made as the client's DI makes them.</summary>
 public class TaskEditTests
 {
-    private static async Task<TaskEditVM> OpenTask(int taskId)
+    internal static async Task<TaskEditVM> OpenTask(int taskId)
     {
         var window = await TestApp.MainWindow();
         var vm = (MainWindowVM)window.DataContext!;
@@ -81,7 +81,7 @@ public class TaskEditTests
         var edit = await OpenTask(1);
 
         Assert.NotNull(edit.ServiceObjectInfoVM);
-        Assert.NotEmpty(edit.ServiceObjectInfoVM!.LayerObjectFeatures);
+        Assert.Equal("Натриевый", edit.ServiceObjectInfoVM!.LayerObjectFeatures["Тип светильника"]);
         Assert.NotNull(edit.RelatedTablesDataVM);
     }
 

@@ -195,7 +195,9 @@ namespace CerebellumRestLib.Models.JSON.Results.Timetables
     public class TimetablePreview
     {
         public List<Run> Runs { get; set; } = new();
-        public List<Run> Holidays { get; set; } = new();
+
+        /// <summary>Holiday days of the month, "dd.MM.yyyy".</summary>
+        public List<string> Holidays { get; set; } = new();
     }
 
     public class IdRef

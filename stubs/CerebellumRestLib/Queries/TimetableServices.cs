@@ -93,6 +93,9 @@ namespace CerebellumRestLib.Queries.Services
                 {
                     removed = edit.Templates.Remove.Select(x => x.Id).ToList();
                     t.TemplateIds.RemoveAll(removed.Contains);
+                    // A removed task that a run created no longer belongs to that run.
+                    foreach (var run in s.Runs.Where(r => r.TaskId is { } taskId && removed.Contains(taskId)))
+                        run.TaskId = null;
                     t.TemplateIds.AddRange(edit.Templates.Add.Select(x => x.Id).Where(x => !t.TemplateIds.Contains(x)));
                 }
 
@@ -136,7 +139,7 @@ namespace CerebellumRestLib.Queries.Services
                 .Select(s => new TimetableRun
                 {
                     Schedule = s.Timetable,
-                    Runs = TimetablePatterns.RunTimes(s.Timetable, day, day).Select(r => RunOf(s, r)).ToList(),
+                    Runs = TimetablePatterns.RunTimes(s.Timetable, day, day).Select(r => RunOf(s, r, request.Status)).Where(r => Total(r.Stats) > 0).ToList(),
                 })
                 .Where(r => r.Runs.Count > 0)
                 .Skip((Math.Max(request.Page, 1) - 1) * Math.Max(request.Limit, 1))
@@ -158,8 +161,8 @@ namespace CerebellumRestLib.Queries.Services
                     return new TimetableTaskInfo
                     {
                         Run = new Run { Date = Day(run), Time = Time(run) },
-                        Task = task == null ? null : ToTimetableTask(task),
-                        Template = template == null ? new TimetableTask { Id = templateId } : ToTimetableTask(template),
+                        Task = task == null ? null : ToTimetableTask<TimetableTask>(task),
+                        Template = template == null ? new TimetableTask { Id = templateId } : ToTimetableTask<TimetableTask>(template),
                         Fail = created?.Fail,
                     };
                 }))
@@ -180,16 +183,7 @@ namespace CerebellumRestLib.Queries.Services
                 .Where(t => request.AssignedUserId == null || request.AssignedUserId.Length == 0 || request.AssignedUserId.Contains(t.AssignedToUser ?? 0))
                 .Skip((Math.Max(request.Page, 1) - 1) * Math.Max(request.Limit, 1))
                 .Take(Math.Max(request.Limit, 1))
-                .Select(t => new TimetableTemplate
-                {
-                    Id = t.Id,
-                    Nomer = t.Nomer,
-                    Title = t.Title,
-                    Stage = (int)t.ConfirmedType,
-                    Priority = new IdRef { Id = t.PriorityId },
-                    WorkType = new IdRef { Id = t.WorkTypeId },
-                    Organization = new IdRef { Id = t.OrganizationId },
-                })
+                .Select(ToTimetableTask<TimetableTemplate>)
                 .ToList();
             return Task.FromResult(new TimetableTemplateResult { Templates = templates });
         }
@@ -203,9 +197,12 @@ namespace CerebellumRestLib.Queries.Services
             {
                 foreach (var run in TimetablePatterns.RunTimes(stored.Timetable, first, last))
                 {
+                    var counted = RunOf(stored, run, request.Status).Stats;
+                    if (Total(counted) == 0)
+                        continue;
                     if (!stats.TryGetValue(run.Date, out var stat))
                         stats[run.Date] = stat = new TimetableStat { Date = Day(run) };
-                    Add(stat, RunOf(stored, run).Stats);
+                    Add(stat, counted);
                 }
             }
 
@@ -242,7 +239,7 @@ namespace CerebellumRestLib.Queries.Services
                     OrganizationId = template.OrganizationId,
                     ContractId = template.ContractId,
                     TaskDate = run.GetUnixTime(),
-                    Deadline = stored.Timetable.Worktime is > 0 ? run.AddHours(stored.Timetable.Worktime.Value).GetUnixTime() : null,
+                    Deadline = stored.Timetable.Worktime is > 0 ? run.AddSeconds(stored.Timetable.Worktime.Value).GetUnixTime() : null,
                     Point = template.Longitude.HasValue && template.Latitude.HasValue ? new[] { template.Longitude.Value, template.Latitude.Value } : null,
                 }).Result;
                 created.Add(new StoredRun { Date = Day(run), Time = Time(run), TemplateId = templateId, TaskId = task.Id });
@@ -282,8 +279,12 @@ namespace CerebellumRestLib.Queries.Services
 
         private static bool Empty(int[] values) => values == null || values.Length == 0;
 
-        /// <summary>The state of one run: planned in the future; else counted from the tasks created for it.</summary>
-        private static Run RunOf(StoredTimetable stored, DateTime run)
+        /// <summary>
+        /// The state of one run: planned in the future; else counted from the tasks created for it. With statuses asked
+        /// (the schedule list's toggles), only their kinds are counted: planned; not created (missed, failed); in work;
+        /// completed. The runs of a switched-off timetable are always counted as off.
+        /// </summary>
+        private static Run RunOf(StoredTimetable stored, DateTime run, ScheduleStatusFilter[] status = null)
         {
             var stat = new TimetableStat { Date = Day(run) };
             var t = stored.Timetable;
@@ -299,7 +300,7 @@ namespace CerebellumRestLib.Queries.Services
             {
                 var tasks = Store.List<TaskEntity>(StoreSections.Tasks);
                 var statuses = Store.List<Status>(StoreSections.Statuses);
-                var expired = t.Worktime is > 0 && run.AddHours(t.Worktime.Value) < DateTime.Now;
+                var expired = t.Worktime is > 0 && run.AddSeconds(t.Worktime.Value) < DateTime.Now;
                 foreach (var templateId in t.TemplateIds)
                 {
                     var created = stored.Runs.FirstOrDefault(r => r.Date == Day(run) && r.Time == Time(run) && r.TemplateId == templateId);
@@ -315,8 +316,22 @@ namespace CerebellumRestLib.Queries.Services
                 }
             }
 
+            if (status != null)
+            {
+                bool Asked(params ScheduleStatusFilter[] kinds) => kinds.Any(status.Contains);
+                var (planned, notCreated) = (Asked(ScheduleStatusFilter.Move_Next_Period, ScheduleStatusFilter.Plan_To_Do), Asked(ScheduleStatusFilter.Не_Создан, ScheduleStatusFilter.Work_Not_Created));
+                var (working, done) = (Asked(ScheduleStatusFilter.Not_Completed, ScheduleStatusFilter.Part_Completed), Asked(ScheduleStatusFilter.Work_Completed, ScheduleStatusFilter.Completed_Without_Payment));
+                stat.Planned = planned ? stat.Planned : 0;
+                (stat.Missed, stat.Fail) = notCreated ? (stat.Missed, stat.Fail) : (0, 0);
+                (stat.WorkingExpired, stat.WorkingNotExpired) = working ? (stat.WorkingExpired, stat.WorkingNotExpired) : (0, 0);
+                (stat.DoneExpired, stat.DoneNotExpired) = done ? (stat.DoneExpired, stat.DoneNotExpired) : (0, 0);
+            }
+
             return new Run { Date = Day(run), Time = Time(run), Stats = stat };
         }
+
+        private static int Total(TimetableStat s) =>
+            s.Off + s.Fail + s.New + s.Started + s.Checked + s.Planned + s.Missed + s.WorkingExpired + s.WorkingNotExpired + s.DoneExpired + s.DoneNotExpired;
 
         private static void Add(TimetableStat sum, TimetableStat run)
         {
@@ -335,23 +350,32 @@ namespace CerebellumRestLib.Queries.Services
             var probe = new Timetable { On = true, StartDateTime = start, FinishDateTime = finish, Weekdays = weekdays, Holidays = new List<Day>() };
             var first = new DateTime(month.Year, month.Month, 1);
             var last = first.AddMonths(1).AddDays(-1);
-            var runs = TimetablePatterns.RunTimes(probe, first, last).Select(r => new Run { Date = Day(r), Time = Time(r) }).ToList();
+            // The preview names its days "dd.MM.yyyy" (the client matches its calendar cells by that text).
+            var runs = TimetablePatterns.RunTimes(probe, first, last).Select(r => new Run { Date = r.ToString("dd.MM.yyyy"), Time = Time(r) }).ToList();
             var holidayDays = TimetablePatterns.Days(new Timetable { StartDateTime = start, FinishDateTime = finish, Weekdays = holidays }, first, last)
-                .Select(d => new Run { Date = d.ToString("yyyy-MM-dd") }).ToList();
-            var holidaySet = holidayDays.Select(h => h.Date).ToHashSet();
-            return new TimetablePreview { Runs = runs.Where(r => !holidaySet.Contains(r.Date)).ToList(), Holidays = holidayDays };
+                .Select(d => d.ToString("dd.MM.yyyy")).ToList();
+            return new TimetablePreview { Runs = runs.Where(r => !holidayDays.Contains(r.Date)).ToList(), Holidays = holidayDays };
         }
 
-        private static TimetableTask ToTimetableTask(TaskEntity t) => new()
+        /// <summary>A task as the timetable lists it, its priority, work type, organisations and user named from the store.</summary>
+        private static T ToTimetableTask<T>(TaskEntity t) where T : TimetableTask, new()
         {
-            Id = t.Id,
-            Nomer = t.Nomer,
-            Title = t.Title,
-            Stage = (int)t.ConfirmedType,
-            Priority = new IdRef { Id = t.PriorityId },
-            WorkType = new IdRef { Id = t.WorkTypeId },
-            Organization = new IdRef { Id = t.OrganizationId },
-        };
+            var organizations = Store.List<Organization>(StoreSections.Organizations);
+            IdRef Org(int? id) => id is { } value ? new IdRef { Id = value, Name = organizations.FirstOrDefault(o => o.Id == value)?.Name } : null;
+            var user = Store.List<StoredUser>(StoreSections.Users).FirstOrDefault(u => u.Id == t.AssignedToUser);
+            return new T
+            {
+                Id = t.Id,
+                Nomer = t.Nomer,
+                Title = t.Title,
+                Stage = (int)t.ConfirmedType,
+                Priority = new IdRef { Id = t.PriorityId, Name = Store.List<Priority>(StoreSections.Priorities).FirstOrDefault(p => p.Id == t.PriorityId)?.Name },
+                WorkType = new IdRef { Id = t.WorkTypeId, Name = Store.List<WorkType>(StoreSections.WorkTypes).FirstOrDefault(w => w.Id == t.WorkTypeId)?.Name },
+                Organization = Org(t.OrganizationId),
+                AssignedOrganization = Org(t.AssignedTo),
+                AssignedUser = user == null ? null : new TimetableUser { Id = user.Id, Fio = user.Fio },
+            };
+        }
 
         private static void MarkTemplates(IEnumerable<int> ids, bool isTemplate)
         {

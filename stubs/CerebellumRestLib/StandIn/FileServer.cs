@@ -1,7 +1,9 @@
 // Stand-in for the task server's file downloads: a small HTTP server on this machine's loopback
 // that serves the files of the local store (task files, icons, avatars) under the paths the
 // client asks for ("department_files/..."). IXLEZO_STANDIN_PORT sets its port; else a free one is taken.
+// Other stand-ins may answer a path of their own (Route), e.g. the map-layer server's WMS.
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -14,6 +16,7 @@ namespace CerebellumRestLib.StandIn
         private static readonly object InstanceLock = new();
         private static FileServer _instance;
         private readonly HttpListener _listener = new();
+        private readonly ConcurrentDictionary<string, Func<HttpListenerRequest, (byte[] Body, string ContentType)>> _routes = new();
 
         private FileServer()
         {
@@ -34,6 +37,9 @@ namespace CerebellumRestLib.StandIn
         }
 
         public string BaseUri { get; }
+
+        /// <summary>Answers requests of the path (relative to BaseUri, without the query) with what the handler makes.</summary>
+        public void Route(string path, Func<HttpListenerRequest, (byte[] Body, string ContentType)> answer) => _routes[path] = answer;
 
         private static int FreePort()
         {
@@ -62,13 +68,22 @@ namespace CerebellumRestLib.StandIn
             }
         }
 
-        private static void Answer(HttpListenerContext context)
+        private void Answer(HttpListenerContext context)
         {
             using var response = context.Response;
             try
             {
                 var root = Path.GetFullPath(LocalStore.Instance.FilesFolder);
                 var relative = Uri.UnescapeDataString(context.Request.Url!.AbsolutePath).TrimStart('/');
+                if (_routes.TryGetValue(relative, out var route))
+                {
+                    var (body, contentType) = route(context.Request);
+                    response.ContentType = contentType;
+                    response.ContentLength64 = body.Length;
+                    response.OutputStream.Write(body);
+                    return;
+                }
+
                 var path = Path.GetFullPath(Path.Combine(root, relative));
                 if (!path.StartsWith(root, StringComparison.Ordinal) || !File.Exists(path))
                 {

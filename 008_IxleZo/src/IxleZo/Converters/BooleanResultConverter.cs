@@ -6,7 +6,7 @@ using Avalonia.Data.Converters;
 namespace IxleZo.Converters
 {
     /// <summary>
-    /// A condition on the bound value: "null" / "!null", "true" / "false", "empty" / "!empty";
+    /// A condition on the bound value: "null" / "!null", "true" / "false", "empty" / "!empty", a number ("0" / "!0");
     /// without a parameter the value's truth (true, non-zero, non-empty).
     /// </summary>
     public class BooleanResultConverter : IValueConverter
@@ -24,6 +24,8 @@ namespace IxleZo.Converters
                 "true" => value is true,
                 "false" => value is false,
                 "empty" => IsEmpty(value),
+                _ when double.TryParse(condition, NumberStyles.Float, CultureInfo.InvariantCulture, out var number) =>
+                    value is IConvertible n && value is not string && n.ToDouble(CultureInfo.InvariantCulture) == number,
                 _ => !IsEmpty(value) && value is not false && !(value is IConvertible c && value is not string && c.ToDouble(culture) == 0)
             };
             return negate ? !result : result;

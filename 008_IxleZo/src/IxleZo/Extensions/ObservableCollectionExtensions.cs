@@ -8,11 +8,12 @@ namespace IxleZo.Extensions
     public static class ObservableCollectionExtensions
     {
         /// <summary>
-        /// Inserts the item before the first element it must precede; isAfter(element, item) is true
-        /// when the element sorts after the item.
+        /// Inserts the item, unless it is there already, before the first element it must precede;
+        /// isAfter(element, item) is true when the element sorts after the item.
         /// </summary>
         public static void AddSortItem<T>(this ObservableCollection<T> collection, T item, Func<T, T, bool> isAfter)
         {
+            if (collection.Contains(item)) return;
             for (int i = 0; i < collection.Count; i++)
             {
                 if (isAfter(collection[i], item))

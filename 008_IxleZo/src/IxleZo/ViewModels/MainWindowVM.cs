@@ -1216,6 +1216,7 @@ namespace IxleZo.ViewModels
                 // repeated loads do not add duplicate handlers. A changed FullName is forwarded as
                 // FullUserName on this view model.
                 _userAvatarVM = _serviceProvider.GetService<UserAvatarVM>();
+                this.RaisePropertyChanged(nameof(UserAvatarVM));
                 //пересылаем запрос изменения ФИО на главное окно для перехвата в ViewModel
                 _userAvatarVM.PropertyChanged += (sender, e) =>
                 {

@@ -125,12 +125,18 @@ namespace IxleZo.LayersDataEdit.Models
             return values?.Select(w => new ListItemValueM { Id = w.RefValue, Title = w.RefValueName }) ?? Enumerable.Empty<ListItemValueM>();
         }
 
-        /// <summary>The values to send, by field name (read-only fields are left out).</summary>
+        /// <summary>
+        /// The object's key (the task dialog names the object by it) and the values of its editable
+        /// attributes, by field name.
+        /// </summary>
         public IEnumerable<KeyValuePair<string, object>> GetFieldValue()
         {
-            return (AttributeValues ?? Enumerable.Empty<LayerItemAttributesValueM>())
+            var key = LayerObject.Features.TryGetValue(_layer.PkField, out object id)
+                ? new[] { new KeyValuePair<string, object>(_layer.PkField, id) }
+                : Array.Empty<KeyValuePair<string, object>>();
+            return key.Concat((AttributeValues ?? Enumerable.Empty<LayerItemAttributesValueM>())
                 .Where(w => !w.IsReadOnly)
-                .Select(w => new KeyValuePair<string, object>(w.FieldName, w.GetValue()));
+                .Select(w => new KeyValuePair<string, object>(w.FieldName, w.GetValue())));
         }
 
         /// <summary>

@@ -2313,6 +2313,8 @@ namespace IxleZo.LayersDataEdit.ViewModels
                     {
                         return false;
                     }
+                case LayerFieldType.dictionary:
+                case LayerFieldType.extendeddictionary:
                 case LayerFieldType.Reference:
                 case LayerFieldType.ListReferencePanel:
                 case LayerFieldType.ListReferenceListBox:

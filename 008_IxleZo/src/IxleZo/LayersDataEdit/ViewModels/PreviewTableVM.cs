@@ -271,7 +271,7 @@ internal class PreviewTableVM : ViewModelBase
     /// layer reports this itself. When this is false, GetGeomMatchedField returns no geometry
     /// mapping.
     /// </summary>
-    public bool IsLayer => CreateLayer ? LayerCreateM?.LayerType == SystemCode.geoDataDictionary : _layer.IsLayer;
+    public bool IsLayer => CreateLayer ? LayerCreateM?.IsLayer == true : _layer.IsLayer;
 
     public bool HasChange
     {

@@ -41,6 +41,10 @@ namespace IxleZo.LayersDataEdit.Views
                     new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap)
                 }
             });
+            Styles.Add(new Style(x => x.OfType<Image>().Class("ImageStyle"))
+            {
+                Setters = { new Setter(Layoutable.WidthProperty, 20d), new Setter(Layoutable.HeightProperty, 20d) }
+            });
             // Elements given this class take their text from the localization resource. A text
             // value set or bound directly on the element outranks a style setter, so this only
             // shows where no such value is present.

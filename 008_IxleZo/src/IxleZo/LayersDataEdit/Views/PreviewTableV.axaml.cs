@@ -219,8 +219,17 @@ namespace IxleZo.LayersDataEdit.Views
         private DataGridColumn GetDataColumn(DataColumn dataColumn, int index)
         {
             var column = new DataGridTextColumn();
+            var vm = (PreviewTableVM)DataContext;
 
-            column.Header = dataColumn.Caption;
+            // The header holds the caption and the column's picker that GetDataGridComboBoxes finds: the
+            // layer field it fills, or, for a new layer, the data type of the field it becomes.
+            var picker = vm.CreateLayer
+                ? new Combobox { Name = "typesCombobox", ItemsSource = vm.FielDataTypes, ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<KeyValuePair<string, string>>((type, _) => new TextBlock { Text = type.Value }) }
+                : new Combobox { Name = "fieldsCombobox", ItemsSource = vm.LayerFields, ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<LayerField>((field, _) => new TextBlock { Text = field?.Title }) };
+            picker.MinWidth = 120;
+            if (!vm.CreateLayer)
+                picker.SelectionChanged += fieldsCombobox_SelectionChanged;
+            column.Header = new StackPanel { Children = { new TextBlock { Text = dataColumn.Caption }, picker } };
             // Caps width so long values do not push other columns off screen.
             column.MaxWidth = 200;
             // Each grid row is bound to a row view, so the cell reads the value at this column's
@@ -325,13 +334,6 @@ namespace IxleZo.LayersDataEdit.Views
                 }
 
             }
-            // The last combobox found is hidden, so it does not take part in duplicate checks,
-            // which only count visible comboboxes.
-            var lastrow = comboboxes.LastOrDefault();
-            if (lastrow != null)
-            {
-                lastrow.IsVisible = false;
-            }
         }
 
 
@@ -359,11 +361,6 @@ namespace IxleZo.LayersDataEdit.Views
                 // detected data type for that position.
                 comboboxes[i].SelectedValue = vm.FielDataTypes.FirstOrDefault(w => w.Key == vm.DataTypes[i]);
 
-            }
-            var lastrow = comboboxes.LastOrDefault();
-            if (lastrow != null)
-            {
-                lastrow.IsVisible = false;
             }
 
         }

@@ -1427,6 +1427,7 @@ namespace IxleZo.Schedules.ViewModels
             ActiveTabItemIndex = TasksCount > 0 ? 1 : 0;
 
             this.OnPropertyChanged(() => TemplatesOnly);
+            this.OnPropertyChanged(() => TemplatesCount);
             this.OnPropertyChanged(() => TasksCount);
             this.OnPropertyChanged(() => TasksOnly);
             this.OnPropertyChanged(() => AllTemplatesCount);

@@ -510,7 +510,7 @@ namespace IxleZo.Schedules.ViewModels
                 {
                     // After creating a schedule, a reload is triggered through the filter command
                     // rather than by calling LoadSchedules directly.
-                    ScheduleFilterVM.ApplyFilterCmd.Execute();
+                    ScheduleFilterVM.ApplyFilterCmd.Execute().Subscribe();
                 }
 
                 vm.Dispose();
@@ -608,7 +608,7 @@ namespace IxleZo.Schedules.ViewModels
 
                 // Running the filter command raises FilterApplyChanged, which reloads both the
                 // list and the statistics from the server.
-                ScheduleFilterVM.ApplyFilterCmd.Execute(Unit.Default);
+                ScheduleFilterVM.ApplyFilterCmd.Execute(Unit.Default).Subscribe();
             }
             catch (Exception ex)
             {

@@ -115,7 +115,7 @@ internal class DialogOpenService : IDialogOpenService
         if (!string.IsNullOrWhiteSpace(_selectedFolder))
             ofd.SuggestedStartLocation = await view.StorageProvider.TryGetFolderFromPathAsync(new Uri(_selectedFolder));
         else
-            ofd.SuggestedStartLocation = await view.StorageProvider.TryGetFolderFromPathAsync(new Uri(Environment.GetFolderPath(Environment.SpecialFolder.Desktop)));
+            ofd.SuggestedStartLocation = await view.StorageProvider.TryGetFolderFromPathAsync(new Uri(Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.DoNotVerify)));
 
         var result = await view.StorageProvider.OpenFilePickerAsync(ofd);
         // An empty selection (dialog cancelled) returns null rather than an empty array.
@@ -374,7 +374,7 @@ internal class DialogOpenService : IDialogOpenService
         if (!string.IsNullOrWhiteSpace(_selectedFolder))
             ofd.SuggestedStartLocation = await owner.StorageProvider.TryGetFolderFromPathAsync(new Uri(_selectedFolder));
         else
-            ofd.SuggestedStartLocation = await owner.StorageProvider.TryGetFolderFromPathAsync(new Uri(Environment.GetFolderPath(Environment.SpecialFolder.Desktop)));
+            ofd.SuggestedStartLocation = await owner.StorageProvider.TryGetFolderFromPathAsync(new Uri(Environment.GetFolderPath(Environment.SpecialFolder.Desktop, Environment.SpecialFolderOption.DoNotVerify)));
 
         var result = await owner.StorageProvider.OpenFolderPickerAsync(ofd);
         if (result.Count > 0)

@@ -5,6 +5,7 @@ using CerebellumRestLib.Helpers;
 using IxleZo.Services.ExportToExcelService;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using DesktopCoreLib.Services.LocalizationService;
@@ -74,6 +75,10 @@ namespace IxleZo.Services.ExcelServices
 
 		public virtual ImportedTask GetImportedTask() => new ImportedTask();
 
+		internal static DateTime ParseDate(string value) =>
+			DateTime.TryParseExact(value, new[] { "dd.MM.yyyy HH:mm:ss", "dd.MM.yyyy HH:mm", "dd.MM.yyyy" }, CultureInfo.InvariantCulture,
+				DateTimeStyles.AllowWhiteSpaces, out var date) ? date : DateTime.Parse(value);
+
 		/// <summary>
 		/// Метод для заполнения полей
 		/// </summary>
@@ -90,10 +95,10 @@ namespace IxleZo.Services.ExcelServices
 						Name = fieldsService.CreationDate.Name,
 						ExceptionMessageKey = "ImportExcelValidationErrorCreationDate",
 						Filler = (task, value) => {
-							// DateTime.Parse uses the current culture and throws FormatException
-							// on text it cannot read. The ExceptionMessageKey above names the
-							// message for that failure.
-							var date = DateTime.Parse(value);
+							// The loader and the template write dates as dd.MM.yyyy; other text is
+							// read in the current culture. Text neither can read throws
+							// FormatException, reported with the ExceptionMessageKey above.
+							var date = ParseDate(value);
 							task.TaskUnitCreate.TaskDate = date.GetUnixTime();
 	                    }
 						}
@@ -125,7 +130,7 @@ namespace IxleZo.Services.ExcelServices
 						Name = fieldsService.Deadline.Name,
 						ExceptionMessageKey = "ImportExcelValidationErrorDeadline",
 						Filler = (task, value) => {
-							var deadline = DateTime.Parse(value);
+							var deadline = ParseDate(value);
 							// The deadline is compared with local current time, so a deadline
 							// earlier today is already rejected.
 							if (deadline < DateTime.Now)

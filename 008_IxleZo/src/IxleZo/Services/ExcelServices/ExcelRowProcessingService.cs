@@ -116,7 +116,10 @@ internal class ExcelRowProcessingService
             return;
         try
         {
-            field.Value = field.ConvertValue(value ?? string.Empty);
+            // A date cell holds the sheet's text; the fields' own ConvertValue reads the server's form.
+            field.Value = field is DateCustomFieldValueM or DateOnlyCustomFieldValueM && !string.IsNullOrWhiteSpace(value)
+                ? ExcelFieldsMapplingServices.ParseDate(value)
+                : field.ConvertValue(value ?? string.Empty);
             // Required is checked per work type when the task is sent, not for each cell.
             var error = string.IsNullOrWhiteSpace(value) ? null : field.Error;
             if (!string.IsNullOrWhiteSpace(error))

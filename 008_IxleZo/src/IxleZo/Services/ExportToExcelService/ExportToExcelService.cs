@@ -61,6 +61,9 @@ internal class ExportToExcelService : IExportToExcelService
         if (!await view.ShowDialog<bool>(owner))
             return null;
 
+        // The list loads the custom field values lazily (as the attachments export does).
+        foreach (var task in tasks)
+            await task.SetCustomFields(false, task.CapsRights, task.IdWorkType);
         return await Task.Run(() => CreateWorkbook(tasks, vm.ExportFieldsM, vm.GetExportCustomFields().ToList(), cancellationTokenSource.Token));
     }
 

@@ -78,7 +78,8 @@ namespace IxleZo.TaskCreation.Views
         {
             return new Binding(path)
             {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox), Tree = TreeType.Logical }
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(ListBox), Tree = TreeType.Logical },
+                TypeResolver = ResolveType
             };
         }
 
@@ -104,7 +105,7 @@ namespace IxleZo.TaskCreation.Views
             removeItem.Bind(MenuItem.CommandProperty, CreateFilesBoxBinding("$parent[UserControl].DataContext.DeleteFilesCommand"));
             // The command gets the ListBox's whole selection, not only the right-clicked item, so
             // one removal can cover several files.
-            removeItem.Bind(MenuItem.CommandParameterProperty, new Binding("$parent[ListBox].SelectedItems"));
+            removeItem.Bind(MenuItem.CommandParameterProperty, new Binding("$parent[ListBox].SelectedItems") { TypeResolver = ResolveType });
 
             var openStickerItem = new MenuItem();
             openStickerItem.Bind(MenuItem.HeaderProperty, new Binding("[MoveToGroup]") { Source = localization });

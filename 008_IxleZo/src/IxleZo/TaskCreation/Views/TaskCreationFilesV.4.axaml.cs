@@ -20,7 +20,7 @@ namespace IxleZo.TaskCreation.Views
             {
                 // The tile's DataContext is the file item, so view-model members are reached
                 // through the enclosing UserControl's DataContext.
-                return new Binding("$parent[UserControl].DataContext." + path);
+                return new Binding("$parent[UserControl].DataContext." + path) { TypeResolver = ResolveType };
             }
 
             private static Binding LocalizedBinding(IResourceHost resources, string key)
@@ -57,7 +57,7 @@ namespace IxleZo.TaskCreation.Views
                 removeItem.Bind(MenuItem.CommandProperty, ViewModelBinding("DeleteFilesCommand"));
                 // The parameter is the ListBox's whole selection, so Remove deletes every selected
                 // file, not only the tile that was right-clicked.
-                removeItem.Bind(MenuItem.CommandParameterProperty, new Binding("$parent[ListBox].SelectedItems"));
+                removeItem.Bind(MenuItem.CommandParameterProperty, new Binding("$parent[ListBox].SelectedItems") { TypeResolver = ResolveType });
 
                 var stickerItem = new MenuItem();
                 contextMenu.Items.Add(stickerItem);

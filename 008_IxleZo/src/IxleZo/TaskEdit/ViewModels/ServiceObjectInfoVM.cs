@@ -187,6 +187,7 @@ namespace IxleZo.TaskEdit.ViewModels
                     }
                     break;
 
+                case LayerFieldType.dictionary:
                 case LayerFieldType.PickList:
                 case LayerFieldType.SuggestionTextbox:
                 case LayerFieldType.TreeView:

@@ -35,6 +35,9 @@ public partial class TaskEditFilesV : UserControl
             ConverterParameter = parameter
         };
 
+        // Code bindings have no XAML type table: the "$parent[...]" names are resolved here.
+        Binding Parent(string path) => new Binding(path) { TypeResolver = (_, name) => name == nameof(ListBox) ? typeof(ListBox) : typeof(UserControl) };
+
         var grid = new Grid();
         // The double-tap command is looked up on the enclosing UserControl's DataContext. The
         // tile's own DataContext is the file, and the file itself goes as the parameter.
@@ -53,7 +56,7 @@ public partial class TaskEditFilesV : UserControl
         downloadItem.Bind(MenuItem.CommandProperty, FromFilesBox("SaveFilesCmd"));
         // Download, copy and remove act on every selected file in the list, not just the tile that
         // was right-clicked. Open, information and move-to-group pass only this tile's file.
-        downloadItem.Bind(MenuItem.CommandParameterProperty, new Binding("$parent[ListBox].SelectedItems"));
+        downloadItem.Bind(MenuItem.CommandParameterProperty, Parent("$parent[ListBox].SelectedItems"));
 
         var openItem = new MenuItem();
         contextMenu.Items.Add(openItem);
@@ -65,20 +68,20 @@ public partial class TaskEditFilesV : UserControl
         contextMenu.Items.Add(copyItem);
         copyItem.Bind(MenuItem.HeaderProperty, Localized("Copy"));
         copyItem.Bind(MenuItem.CommandProperty, FromFilesBox("CopyFilesCmd"));
-        copyItem.Bind(MenuItem.CommandParameterProperty, new Binding("$parent[ListBox].SelectedItems"));
+        copyItem.Bind(MenuItem.CommandParameterProperty, Parent("$parent[ListBox].SelectedItems"));
 
         var removeItem = new MenuItem();
         contextMenu.Items.Add(removeItem);
         removeItem.Bind(MenuItem.HeaderProperty, Localized("Remove"));
         removeItem.Bind(MenuItem.CommandProperty, FromFilesBox("DeleteFilesCmd"));
-        removeItem.Bind(MenuItem.CommandParameterProperty, new Binding("$parent[ListBox].SelectedItems"));
+        removeItem.Bind(MenuItem.CommandParameterProperty, Parent("$parent[ListBox].SelectedItems"));
 
         var infoItem = new MenuItem();
         contextMenu.Items.Add(infoItem);
         Binding infoHeader = Localized("Information");
         infoHeader.Mode = BindingMode.OneWay;
         infoItem.Bind(MenuItem.HeaderProperty, infoHeader);
-        infoItem.Bind(MenuItem.CommandProperty, new Binding("$parent[UserControl].DataContext.OpenFileInfoCmd"));
+        infoItem.Bind(MenuItem.CommandProperty, Parent("$parent[UserControl].DataContext.OpenFileInfoCmd"));
         infoItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
         var moveToGroupFormItem = new MenuItem();

@@ -109,7 +109,11 @@ namespace IxleZo.ViewModels.Filter
         public bool IsTemplate
         {
             get => _isTemplate;
-            set => this.RaiseAndSetIfChanged(ref _isTemplate, value);
+            set
+            {
+                this.RaiseAndSetIfChanged(ref _isTemplate, value);
+                FilterChange();
+            }
         }
 
         public DateTime? FromDateTime

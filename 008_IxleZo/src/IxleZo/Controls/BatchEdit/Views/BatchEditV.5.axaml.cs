@@ -20,6 +20,12 @@ namespace IxleZo.Controls.BatchEdit.Views
             /// </summary>
             public static object Build_28(IServiceProvider serviceProvider)
             {
+                // The template is built with no XAML service provider, so "$parent[Grid;n]" becomes a
+                // RelativeSource (level n + 1) and the resource is found through the application.
+                Binding FromGrid(string path, int level) => new Binding(path)
+                {
+                    RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Grid), AncestorLevel = level }
+                };
                 var rowItem = new Border { Name = "rowItem" };
                 var nameScope = new NameScope();
                 NameScope.SetNameScope(rowItem, nameScope);
@@ -56,7 +62,7 @@ namespace IxleZo.Controls.BatchEdit.Views
                 // ancestor, whose DataContext carries DetachCmd. Adding or removing a Grid between
                 // here and that ancestor changes which DataContext is found.
                 unattachBtn.Bind(Button.CommandProperty,
-                    new ReflectionBindingExtension("$parent[Grid;2].DataContext.DetachCmd").ProvideValue(serviceProvider));
+                    FromGrid("DataContext.DetachCmd", 3));
                 // An empty Binding passes the row's own DataContext, so the command receives the
                 // item for this row.
                 unattachBtn.Bind(Button.CommandParameterProperty, new Binding());
@@ -74,7 +80,7 @@ namespace IxleZo.Controls.BatchEdit.Views
                 // "Detach". OneWay means the control never writes back into the service.
                 var detachTip = new Binding("[Detach]")
                 {
-                    Source = new StaticResourceExtension("LocalizationService").ProvideValue(serviceProvider),
+                    Source = Application.Current?.FindResource("LocalizationService"),
                     Mode = BindingMode.OneWay
                 };
                 // The tooltip sits on the icon canvas, not on the button, so it shows only while
@@ -107,7 +113,7 @@ namespace IxleZo.Controls.BatchEdit.Views
                 // same ancestor Grid the detach button reaches with index 2, because the title
                 // button sits one Grid level higher.
                 titleLink.Bind(Button.CommandProperty,
-                    new ReflectionBindingExtension("$parent[Grid;1].DataContext.OpenCmd").ProvideValue(serviceProvider));
+                    FromGrid("DataContext.OpenCmd", 2));
                 titleLink.Bind(Button.CommandParameterProperty, new Binding());
 
                 var titleText = new TextBlock
@@ -131,7 +137,7 @@ namespace IxleZo.Controls.BatchEdit.Views
                 // The box is hidden, not removed, when CustomField.AllowAddNum is false. Column 2
                 // is Auto width, so it then takes no space.
                 numBox.Bind(Visual.IsVisibleProperty,
-                    new ReflectionBindingExtension("$parent[Grid;1].DataContext.CustomField.AllowAddNum").ProvideValue(serviceProvider));
+                    FromGrid("DataContext.CustomField.AllowAddNum", 2));
 
                 return rowItem;
             }

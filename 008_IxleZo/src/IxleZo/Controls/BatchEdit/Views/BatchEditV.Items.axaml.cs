@@ -45,7 +45,7 @@ namespace IxleZo.Controls.BatchEdit.Views
             var panel = new StackPanel { Margin = new Thickness(0, 5, 0, 0) };
             var checkBox = new CheckBox();
             checkBox.Bind(ToggleButton.IsCheckedProperty, new Binding("IsChecked"));
-            checkBox.Bind(ContentControl.ContentProperty, new Binding("Data.CustomField.Name") { Mode = BindingMode.OneWay });
+            checkBox.Bind(ContentControl.ContentProperty, new Binding("Data.CustomField.NameRus") { Mode = BindingMode.OneWay });
             panel.Children.Add(checkBox);
 
             var editor = new ContentControl

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
 using IxleZo.Controls.LayerObjectSearch.ViewModels;
 
 namespace IxleZo.Controls.LayerObjectSearch.Views
@@ -11,11 +12,17 @@ namespace IxleZo.Controls.LayerObjectSearch.Views
         {
             AvaloniaXamlLoader.Load(this);
             // The view model fills its results after a delayed search; the list drops down when they come.
+            // Posted: closing clears the results, which may not happen inside their own change event.
             DataContextChanged += (_, _) =>
             {
                 if (DataContext is LayerObjectSearchVM vm)
                 {
-                    vm.LayerObjectSearches.CollectionChanged += (_, _) => vm.IsOpen = vm.LayerObjectSearches.Count > 0;
+                    vm.LayerObjectSearches.CollectionChanged += (_, _) => Dispatcher.UIThread.Post(() =>
+                    {
+                        var open = vm.LayerObjectSearches.Count > 0;
+                        if (vm.IsOpen != open)
+                            vm.IsOpen = open;
+                    });
                 }
             };
         }

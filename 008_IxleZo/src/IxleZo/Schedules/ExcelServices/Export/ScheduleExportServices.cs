@@ -62,6 +62,10 @@ namespace IxleZo.Schedules.ExcelServices
                 runs.AddRange(preview.Runs.Where(r => DateTime.TryParseExact(r.Date, new[] { "dd.MM.yyyy", "yyyy-MM-dd" }, CultureInfo.InvariantCulture, DateTimeStyles.None, out var d) && d >= start.Date && d <= finish.Date));
             }
 
+            // The list loads the tasks' custom field values lazily.
+            foreach (var task in tasks)
+                await task.SetCustomFields(false, task.CapsRights, task.IdWorkType);
+
             var stream = new MemoryStream();
             using (var document = SpreadsheetDocument.Create(stream, SpreadsheetDocumentType.Workbook))
             {
@@ -76,12 +80,15 @@ namespace IxleZo.Schedules.ExcelServices
                 var tasksPart = AddSheet(workbookPart, 2, _ls["Tasks"] ?? "Tasks");
                 var sheetData = new SheetData();
                 tasksPart.Worksheet = new Worksheet(sheetData);
-                sheetData.AppendChild(TextRow(new[] { _ls["LaunchDate"], _ls["LaunchTime"], "Id", _ls["Title"], _ls["WorkType"], _ls["Priority"] }));
+                // The custom fields chosen in the fields window follow the task's own columns.
+                var fields = exportedCustomFields.ToList();
+                sheetData.AppendChild(TextRow(new[] { _ls["LaunchDate"], _ls["LaunchTime"], "Id", _ls["Title"], _ls["WorkType"], _ls["Priority"] }.Concat(fields.Select(f => f.Name))));
                 foreach (var run in runs)
                 {
                     foreach (var task in tasks)
                     {
-                        sheetData.AppendChild(TextRow(new[] { run.Date, run.Time, task.Id.ToString(), task.Title, task.WorkTypeName, task.PriorityName }));
+                        sheetData.AppendChild(TextRow(new[] { run.Date, run.Time, task.Id.ToString(), task.Title, task.WorkTypeName, task.PriorityName }
+                            .Concat(fields.Select(f => task.CustomFields?.FirstOrDefault(w => w.CustomField?.Id == f.Id)?.Value?.ToString()))));
                     }
                 }
 

@@ -337,7 +337,12 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                 int geomNum = 1;
                 // Coordinates is read in the geometry's own order, and each is copied so that
                 // dragging a vertex point never moves the stored geometry until it is rebuilt.
-                foreach (var coordinate in geomFeature.Geometry.Coordinates)
+                // A polygon's ring repeats its first coordinate at the end; the rebuild closes the
+                // ring again, so the repeat is not painted as a vertex of its own.
+                var coordinates = geomFeature.Geometry is Polygon polygon
+                    ? polygon.ExteriorRing.Coordinates.SkipLast(1)
+                    : geomFeature.Geometry.Coordinates;
+                foreach (var coordinate in coordinates)
                 {
                     var vertexPoint = CreateGeometryFeature(new Point(coordinate.Copy()), _selectedCustomField.CustomField.Id);
                     // Both counters advance once per coordinate, so each vertex gets GeomNum equal

@@ -149,9 +149,10 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
     {
         DataGridTextColumn col = new();
         // The header holds the column's caption and the field picker that GetDataGridComboBoxes finds.
-        Combobox fieldPicker = new() { ItemsSource = (DataContext as ViewModels.ExcelImportPreviewTable)?.Fields, MinWidth = 120, IsClearButtonEnabled = true };
+        Combobox fieldPicker = new() { ItemsSource = (DataContext as ViewModels.ExcelImportPreviewTable)?.Fields, MinWidth = 120, IsClearButtonEnabled = true,
+            ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<ExcelField>((field, _) => new TextBlock { Text = field?.Name }) };
         fieldPicker.SelectionChanged += ColumnFieldSelectionChanged;
-        col.Header = new StackPanel { Children = { new TextBlock { Text = dataColumn.Caption }, fieldPicker } };
+        col.Header = new StackPanel { Children = { new TextBlock { Text = dataColumn.Caption, TextWrapping = Avalonia.Media.TextWrapping.NoWrap, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis }, fieldPicker } };
         col.MaxWidth = 200;
         // Binds by position, so a column name with spaces or dots cannot break the binding path.
         col.Binding = new Binding($"Row.ItemArray[{index}]") { Mode = BindingMode.OneWay };
@@ -250,12 +251,8 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
                         .FirstOrDefault(w => w.Name.ToLower().Equals(dataContext.DataTable.Columns[i].Caption.ToLower()));
             }
         }
-        // The last combo box found in the grid is always hidden after matching.
-        Combobox lastCombobox = comboboxes.LastOrDefault();
-        if (lastCombobox != null)
-        {
-            lastCombobox.IsVisible = false;
-        }
+        // The last combo box hidden here once was the one of the grid's filler header; this grid's headers
+        // (GetDataColumn) hold one picker per sheet column, so every picker stays visible.
 
     }
 

@@ -1,0 +1,357 @@
+using System.Data;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Reflection;
+using ActiveMapLayersRestAPI.Models.Rest;
+using ActiveMapLayersRestAPI.Models.Rest.Result;
+using ActiveMapLayersRestAPI.Services.Abstract;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Threading;
+using Avalonia.VisualTree;
+using ClosedXML.Excel;
+using DesktopCoreLib.Services.LocalizationService;
+using IxleZo.Controls.MapSurferReportGenerator.View;
+using IxleZo.Controls.MapSurferReportGenerator.ViewModels;
+using IxleZo.Fabrics.ProgressBarServiceFabric;
+using IxleZo.LayersDataEdit.Abstract;
+using IxleZo.LayersDataEdit.ViewModels;
+using IxleZo.LayersDataEdit.Views;
+using IxleZo.Services.DialogOpenService;
+using IxleZo.TaskCreation.ViewModels;
+using IxleZo.TaskCreation.Views;
+using Mapsui;
+using Mapsui.Extensions;
+using Newtonsoft.Json.Linq;
+using Mapsui.UI.Avalonia;
+using Microsoft.Extensions.DependencyInjection;
+using Xunit;
+
+namespace IxleZo.Client.Tests;
+
+/// <summary>
+/// The jobs of the layer object table and the object editor as the client opens them (the object
+/// picker, reports, template, linked tasks, files, map selection, geometry, tasks for an object and
+/// a new layer from Excel), on the stand-ins' seed: layer 1 holds the poles L-101..L-103, pole 2
+/// has a photo and task 1; layer 2 holds two polygons.
+/// </summary>
+public class LayerJobTests
+{
+    private static ILayersService Layers => TestApp.Get<ILayersService>();
+    private static ILocalizationService Ls => TestApp.Get<ILocalizationService>();
+
+    /// <summary>The next window of type T that opens.</summary>
+    private static Task<T> NextWindow<T>() where T : Window
+    {
+        var opened = new TaskCompletionSource<T>();
+        IDisposable? subscription = null;
+        subscription = Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (sender, _) =>
+        {
+            if (sender is not T window) return;
+            subscription?.Dispose();
+            opened.TrySetResult(window);
+        });
+        return opened.Task;
+    }
+
+    private static async Task<T> Wait<T>(Task<T> task)
+    {
+        await TestApp.WaitUntil(() => task.IsCompleted, 20000);
+        return await task;
+    }
+
+    /// <summary>
+    /// The App's services as a window of the desktop sees them: headless there is no desktop lifetime, so
+    /// the windows' owner (IViewsService) is the main window, and the dialogs are opened over it.
+    /// </summary>
+    private sealed class Desktop(Window main) : IServiceProvider, IxleZo.Services.ViewsService.IViewsService
+    {
+        private DialogOpenService? _dialogs;
+        public Window GetCurrentOwner(bool needActivate = true) => main;
+        public DialogOpenService Dialogs => _dialogs ??= new DialogOpenService(Ls, this);
+        public object? GetService(Type type) =>
+            type == typeof(IxleZo.Services.ViewsService.IViewsService) ? this
+            : type == typeof(IDialogOpenService) ? Dialogs
+            : TestApp.Services.GetService(type);
+    }
+
+    private static async Task<Desktop> MainWindow() => new(await TestApp.MainWindow());
+
+    /// <summary>The object table of a layer, opened as the Service objects menu opens it.</summary>
+    private static async Task<(LayerItemsV View, LayerItemsVM Vm)> OpenTable(int layerId)
+    {
+        var desktop = await MainWindow();
+        var opened = NextWindow<LayerItemsV>();
+        await desktop.Dialogs.ShowLayerObjectsWindow(layerId);
+        var view = await Wait(opened);
+        var vm = (LayerItemsVM)view.DataContext!;
+        await TestApp.WaitUntil(() => vm.Items?.Count > 0);
+        return (view, vm);
+    }
+
+    /// <summary>Selects the row of an object in the table's grid, as a click on it does.</summary>
+    private static void Select(LayerItemsV view, LayerItemsVM vm, int id)
+    {
+        view.GetVisualDescendants().OfType<DataGrid>().First().SelectedItem = vm.Items!.Cast<DataRowView>().First(r => Convert.ToInt32(r["id"]) == id);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    /// <summary>The editor of an object, opened as DialogOpenService.OpenLayerObject opens it.</summary>
+    private static async Task<(LayerItemEditV View, LayerItemEditVM Vm)> OpenObject(int layerId, int objectId)
+    {
+        var desktop = await MainWindow();
+        var opened = NextWindow<LayerItemEditV>();
+        await desktop.Dialogs.OpenLayerObject(await Layers.GetLayerById(layerId), objectId);
+        var view = await Wait(opened);
+        var vm = (LayerItemEditVM)view.DataContext!;
+        // Loaded when the files are listed and the object's geometry is drawn on the map.
+        await TestApp.WaitUntil(() => vm.FileVM != null && vm.LayerObjectM?.AttributeValues != null && !vm.GeomAddBtnVisible);
+        return (view, vm);
+    }
+
+    /// <summary>A point of the map in screen coordinates of the window that holds it.</summary>
+    private static Point OnScreen(MapControl map, MPoint world)
+    {
+        var screen = map.Map.Navigator.Viewport.WorldToScreen(world);
+        return map.TranslatePoint(new Point(screen.X, screen.Y), TopLevel.GetTopLevel(map)!)!.Value;
+    }
+
+    private static void Tap(Window window, Point at)
+    {
+        Thread.Sleep(350);
+        window.MouseMove(at);
+        window.MouseDown(at, MouseButton.Left);
+        window.MouseUp(at, MouseButton.Left);
+    }
+
+    [AvaloniaFact]
+    public async Task Object_picker_returns_the_chosen_row()
+    {
+        var desktop = await MainWindow();
+        var opened = NextWindow<LayerItemsV>();
+        var pick = desktop.Dialogs.SelectLayerObjectWindow(1);
+        var view = await Wait(opened);
+        var vm = (LayerItemsVM)view.DataContext!;
+        await TestApp.WaitUntil(() => vm.Items?.Count == 3);
+
+        Select(view, vm, 2);
+        vm.SelectRowCmd.Execute(view).Subscribe();
+
+        var chosen = await Wait(pick);
+        Assert.Equal(2, Convert.ToInt32(chosen!["id"]));
+        Assert.StartsWith("L-102", chosen["name"]?.ToString());
+    }
+
+    [AvaloniaFact]
+    public async Task Reports_open_for_the_chosen_objects_of_the_table()
+    {
+        var (view, vm) = await OpenTable(1);
+        Select(view, vm, 1);
+        var opened = NextWindow<MapSurferReportGenerator>();
+        vm.MapSurferReportsShowCmd.Execute(view).Subscribe();
+
+        var reports = await Wait(opened);
+        var reportsVm = (MapSurferReportGeneratorVM)reports.DataContext!;
+        await TestApp.WaitUntil(() => reportsVm.CreateReports?.Count > 0);
+        reports.Close();
+        view.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Template_has_a_column_for_each_field_and_the_coordinates()
+    {
+        await MainWindow();
+        var path = Path.Combine(TestApp.Home, "layer-template.xlsx");
+        var dialogs = ExcelJobTests.Answer<IDialogOpenService>.With(nameof(IDialogOpenService.SaveFileDialog), Task.FromResult<string?>(path));
+        var process = ExcelJobTests.Answer<DesktopCoreLib.Services.ProcessService.IProcessService>.With("Start", null);
+        var template = ActivatorUtilities.CreateInstance<ExcelLayerObjectTemplateVM>(TestApp.Services, dialogs, process, new XLWorkbook());
+
+        await template.ExportTemplate(await Layers.GetLayerById(1), await TestApp.MainWindow());
+
+        var sheet = new XLWorkbook(path).Worksheets.First();
+        var headers = sheet.Row(1).CellsUsed().Select(c => c.GetString()).ToList();
+        Assert.Equal(new[] { "Код", "Номер опоры", "Высота, м", "Тип светильника", "Дата установки", Ls.Loc("Latitude"), Ls.Loc("Longitude") }, headers);
+        Assert.NotEmpty(sheet.Row(2).Cell(6).GetString());
+    }
+
+    [AvaloniaFact]
+    public async Task Linked_tasks_of_an_object_are_listed_on_their_tab()
+    {
+        var (view, vm) = await OpenObject(1, 2);
+        vm.SeletedIndex = 1;
+        // Other tests may link more tasks to this object in the shared store: the seed's task 1 must be among them.
+        await TestApp.WaitUntil(() => vm.LayerObjectTasksVM.RelatedTasks.Any(t => t.Id == 1));
+        Assert.Equal(vm.LayerObjectTasksVM.RelatedTasks.Count, vm.LayerObjectTasksVM.TasksCount);
+        view.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Child_table_lists_the_rows_that_refer_to_the_object()
+    {
+        var (view, vm) = await OpenObject(1, 2);
+        await TestApp.WaitUntil(() => vm.ChildItemsVMs.Count == 1 && vm.ChildItemsVMs[0].ItemsCount == 2);
+        Assert.Equal("Осмотры опор", vm.ChildItemsVMs[0].TabHeader);
+        Assert.Equal(2, vm.ChildItemsVMs[0].ObjectsCount);
+        view.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Files_of_an_object_are_downloaded_and_a_new_one_is_uploaded()
+    {
+        var (view, _) = await OpenObject(1, 2);
+        var download = Path.Combine(TestApp.Home, "pole.jpg");
+        var upload = Path.Combine(TestApp.Home, "note.txt");
+        File.WriteAllText(upload, "checked");
+        var dialogs = Answers<IDialogOpenService>.With(new()
+        {
+            [nameof(IDialogOpenService.SaveFileDialog)] = Task.FromResult<string?>(download),
+            [nameof(IDialogOpenService.OpenFileDialog)] = Task.FromResult<string[]?>(new[] { upload }),
+        });
+        var layer = await Layers.GetLayerById(1);
+        var process = ExcelJobTests.Answer<DesktopCoreLib.Services.ProcessService.IProcessService>.With("Start", null);
+        var files = ActivatorUtilities.CreateInstance<EditLayerItemFileVM>(TestApp.Services, dialogs, process,
+            TestApp.Get<IProgressBarServiceFabric>().CreateProgressBarService(), (IxleZo.Services.WindowOwner.IWindowOwner)view, layer, 2, new Action(() => { }));
+        await files.Load(await Layers.GetLayerObjectFiles(1, 2, null));
+
+        files.SelectedFiles.Add(files.Files.Single());
+        await files.DownloadFilesСmd.Execute(files.SelectedFiles);
+        Assert.True(new FileInfo(download).Length > 0);
+
+        await files.AddFilesCmd.Execute();
+        Assert.Contains(files.GetNewFiles(), f => f.Name == "note.txt");
+        view.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_tap_on_the_map_in_select_mode_keeps_the_objects_around_it()
+    {
+        var (view, vm) = await OpenTable(1);
+        var map = view.GetVisualDescendants().OfType<MapControl>().First();
+        var pole = Mapsui.Projections.SphericalMercator.FromLonLat(37.6184, 55.7512);
+        map.Map.Navigator.CenterOnAndZoomTo(new MPoint(pole.x, pole.y), 1);
+        Dispatcher.UIThread.RunJobs();
+
+        vm.GeomSetFilterRectangleInMapModeCmd.Execute().Subscribe();
+        Tap(view, OnScreen(map, new MPoint(pole.x, pole.y)));
+
+        await TestApp.WaitUntil(() => vm.ExistSelectedInMap && vm.Items?.Count == 1);
+        Assert.Equal(2, Convert.ToInt32(vm.Items![0]["id"]));
+        view.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_vertex_dragged_on_the_map_is_saved_with_the_object()
+    {
+        var (view, vm) = await OpenObject(2, 5);
+        var map = vm.MapControl;
+        var corner = Mapsui.Projections.SphericalMercator.FromLonLat(37.615, 55.749);
+
+        vm.GeomSetNodeMoveModeCmd.Execute().Subscribe();
+        var from = OnScreen(map, new MPoint(corner.x, corner.y));
+        var to = from + new Point(0, 30);
+        view.MouseMove(from);
+        view.MouseDown(from, MouseButton.Left);
+        view.MouseMove(from + new Point(0, 15));
+        view.MouseMove(to);
+        view.MouseUp(to, MouseButton.Left);
+        await TestApp.WaitUntil(() => vm.SaveCmd.CanExecute.FirstAsync().Wait());
+        await vm.SaveCmd.Execute(view);
+
+        var saved = JToken.Parse((await Layers.GetLayerObject(2, 5)).Features["geom"].ToString()!);
+        var coordinates = saved["coordinates"]!;
+        while (coordinates[0]![0] is JArray)
+            coordinates = coordinates[0]!;
+        var ring = coordinates.Select(p => (Lon: (double)p[0]!, Lat: (double)p[1]!)).ToList();
+        Assert.DoesNotContain(ring, p => Math.Abs(p.Lon - 37.615) < 1e-9 && Math.Abs(p.Lat - 55.749) < 1e-9);
+        Assert.Contains(ring, p => Math.Abs(p.Lon - 37.615) < 1e-5 && p.Lat < 55.749);
+    }
+
+    [AvaloniaFact]
+    public async Task Task_for_an_object_opens_the_create_task_dialog_filled_from_it_from_the_table_and_the_editor()
+    {
+        var (view, vm) = await OpenTable(1);
+        Select(view, vm, 1);
+        var opened = NextWindow<TaskCreationV>();
+        vm.CreateTaskCmd.Execute().Subscribe();
+
+        var creation = await Wait(opened);
+        var metadata = ((TaskCreationVM)creation.DataContext!).MetadataVM;
+        await TestApp.WaitUntil(() => metadata.LayerObjectM != null);
+        Assert.Equal(1, metadata.LayerObjectM.Id);
+        Assert.Equal("Опора L-101", metadata.Title);
+        creation.Close();
+        view.Close();
+
+        // The object editor offers the same for the object it shows.
+        var (editor, editVm) = await OpenObject(1, 2);
+        var fromEditor = NextWindow<TaskCreationV>();
+        editVm.CreateTaskCmd.Execute(editor).Subscribe();
+        var second = await Wait(fromEditor);
+        Assert.Equal(2, ((TaskCreationVM)second.DataContext!).MetadataVM.LayerObjectM.Id);
+        second.Close();
+        editor.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task New_layer_is_made_from_an_Excel_sheet_with_its_points()
+    {
+        var owner = await TestApp.MainWindow();
+        var path = Path.Combine(TestApp.Home, "new-layer.xlsx");
+        using (var book = new XLWorkbook())
+        {
+            var sheet = book.Worksheets.Add("Hydrants");
+            sheet.Cell(1, 1).Value = "Номер"; sheet.Cell(1, 2).Value = "Широта"; sheet.Cell(1, 3).Value = "Долгота";
+            sheet.Cell(2, 1).Value = "H-1"; sheet.Cell(2, 2).Value = 55.75; sheet.Cell(2, 3).Value = 37.61;
+            sheet.Cell(3, 1).Value = "H-2"; sheet.Cell(3, 2).Value = 55.76; sheet.Cell(3, 3).Value = 37.62;
+            book.SaveAs(path);
+        }
+        var preview = new PreviewTableVM(null, Ls, TestApp.Get<ILayerObjectsImportService>(), TestApp.Get<IProgressBarServiceFabric>().CreateProgressBarService(),
+            Layers, TestApp.Get<IDialogOpenService>(), TestApp.Get<DesktopCoreLib.Services.AppDictionariesService.IAppDictionariesService>(),
+            TestApp.Get<CerebellumRestLib.Queries.Providers.Abstract.ICurrentUserProvider>(), TestApp.Get<IxleZo.Services.ChangeClusterServices.IChangeClusterServices>(), createLayer: true);
+        Assert.True(await preview.Load(path));
+        var view = new PreviewTableV { DataContext = preview };
+        var result = view.ShowDialog<bool>(owner);
+        await TestApp.WaitUntil(() => view.GetMathedFieldDataType().Count(t => t != null) == 3);
+
+        preview.LayerCreateM.LayerName = "Гидранты";
+        preview.LayerCreateM.LayerType = SystemCode.LAYER;
+        preview.LayerCreateM.SelectGeomType = preview.LayerCreateM.GeomTypes.First(t => t.Contains("Point", StringComparison.OrdinalIgnoreCase));
+        preview.LayerCreateM.SelectLayerGroup ??= preview.LayerCreateM.LayerGroups.First();
+        preview.LatLonFormat = true;
+        preview.SelectedLatitudeField = "Широта";
+        preview.SelectedLongitudeField = "Долгота";
+        preview.ApplyCmd.Execute(view);
+        await TestApp.WaitUntil(() => result.IsCompleted || !string.IsNullOrEmpty(preview.CanCreateText), 20000);
+        Assert.True(string.IsNullOrEmpty(preview.CanCreateText), preview.CanCreateText);
+        Assert.True(await Wait(result));
+
+        var features = await preview.GetLayerObjects();
+        foreach (var feature in features)
+            await Layers.AddFeature(preview.LayerId, feature);
+
+        var layer = await Layers.GetLayerById(preview.LayerId);
+        Assert.Equal("Гидранты", layer.Title);
+        var objects = await Layers.GetLayerObjects(layer.Id, new LayerItemsRequestParams());
+        Assert.Equal(2, objects.Features.Count);
+        Assert.All(objects.Features, f => Assert.NotNull(f["geom"]));
+    }
+
+    /// <summary>Answers the named methods of an interface with the given values, others with null.</summary>
+    public class Answers<T> : DispatchProxy where T : class
+    {
+        private Dictionary<string, object?> _values = new();
+
+        public static T With(Dictionary<string, object?> values)
+        {
+            var proxy = Create<T, Answers<T>>();
+            ((Answers<T>)(object)proxy)._values = values;
+            return proxy;
+        }
+
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
+            targetMethod != null && _values.TryGetValue(targetMethod.Name, out var value) ? value : null;
+    }
+}

@@ -1,0 +1,56 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using CerebellumRestLib.Models.JSON.Entities;
+using DesktopCoreLib.Models.TaskModels;
+using IxleZo.Controls.LayerObjectSearch.ViewModels;
+using IxleZo.Controls.LayerObjectSearch.Views;
+using IxleZo.Models.TaskModels.CustomFields;
+using IxleZo.ViewModels.CustomFields.Interfaces;
+using IxleZo.ViewModels.CustomFields.Tools;
+using MapsuiLayerEdit;
+using NetTopologySuite.Geometries;
+using Xunit;
+
+namespace IxleZo.Client.Tests;
+
+/// <summary>
+/// The search box of the map and the vertex editing of a geometry field, through their views and
+/// App's map controls.
+/// </summary>
+public class MapViewJobTests
+{
+    [AvaloniaFact]
+    public async Task Search_box_drops_down_the_found_objects_and_keeps_its_text()
+    {
+        await TestApp.MainWindow();
+        var vm = TestApp.Get<LayerObjectSearchVM>();
+        vm.LoadAllLayers();
+        var window = new Window { Content = new LayerObjectSearchV { DataContext = vm } };
+        window.Show();
+
+        vm.FindText = "L-10";
+        await TestApp.WaitUntil(() => vm.IsOpen, 15000);
+        Assert.Equal("L-10", vm.FindText);
+        Assert.Equal(3, vm.FindCount);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Polygon_field_is_edited_by_its_corners_only()
+    {
+        await TestApp.MainWindow();
+        var map = TestApp.Get<IxleZo.Services.MapControlWrapper.IMapControl>();
+        map.Init(null);
+        var control = TestApp.Get<ICustomFieldsMapControl>();
+        control.Init(map);
+        var field = new GeometryCustomFieldValueM(new CustomFieldM(new CustomField { Id = 11, Name = "Zone", Format = "geometry" }));
+        var triangle = new Polygon(new LinearRing(new[] { new Coordinate(0, 0), new Coordinate(100, 0), new Coordinate(100, 50), new Coordinate(0, 0) }));
+        field.Value = field.ConvertValue(triangle.SerializeToGeometryCustomField(null).ToString());
+        control.PaintCustomFieldsInMap(new[] { field });
+
+        // The ring's closing repeat of the first corner is no vertex of its own to drag or delete.
+        control.ChangeCursor(EMapActionMode.Move_vertex, field);
+        var vertexes = (Mapsui.Layers.WritableLayer)map.MapControl.Map!.Layers.First(w => w.Name == "VertexesLayerSys");
+        Assert.Equal(3, vertexes.GetFeatures().Count());
+    }
+}
