@@ -63,21 +63,6 @@ public class LayerJobTests
         return await task;
     }
 
-    /// <summary>
-    /// The App's services as a window of the desktop sees them: headless there is no desktop lifetime, so
-    /// the windows' owner (IViewsService) is the main window, and the dialogs are opened over it.
-    /// </summary>
-    private sealed class Desktop(Window main) : IServiceProvider, IxleZo.Services.ViewsService.IViewsService
-    {
-        private DialogOpenService? _dialogs;
-        public Window GetCurrentOwner(bool needActivate = true) => main;
-        public DialogOpenService Dialogs => _dialogs ??= new DialogOpenService(Ls, this);
-        public object? GetService(Type type) =>
-            type == typeof(IxleZo.Services.ViewsService.IViewsService) ? this
-            : type == typeof(IDialogOpenService) ? Dialogs
-            : TestApp.Services.GetService(type);
-    }
-
     private static async Task<Desktop> MainWindow() => new(await TestApp.MainWindow());
 
     /// <summary>The object table of a layer, opened as the Service objects menu opens it.</summary>

@@ -39,19 +39,6 @@ public class MainWindowJobTests
         return item;
     }
 
-    /// <summary>
-    /// The App's services as a desktop window sees them: headless there is no desktop lifetime,
-    /// so the owner of the dialogs (IViewsService) is the main window.
-    /// </summary>
-    private sealed class Desktop(Window main) : IServiceProvider, IViewsService
-    {
-        public Window GetCurrentOwner(bool needActivate = true) => main;
-        public object? GetService(Type type) =>
-            type == typeof(IViewsService) ? this
-            : type == typeof(IDialogOpenService) ? new DialogOpenService(TestApp.Get<ILocalizationService>(), this)
-            : TestApp.Services.GetService(type);
-    }
-
     [AvaloniaFact]
     public async Task Service_objects_menu_lists_the_layers_each_opening_its_objects()
     {

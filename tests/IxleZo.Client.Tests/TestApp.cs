@@ -96,3 +96,19 @@ public static class TestApp
         });
     }
 }
+
+/// <summary>
+/// The App's services as a window of the desktop sees them: headless there is no desktop lifetime, so
+/// the windows' owner (IViewsService) is the main window, and the dialogs are opened over it.
+/// </summary>
+internal sealed class Desktop(Window main) : IServiceProvider, IxleZo.Services.ViewsService.IViewsService
+{
+    private IxleZo.Services.DialogOpenService.DialogOpenService? _dialogs;
+    public Window GetCurrentOwner(bool needActivate = true) => main;
+    public IxleZo.Services.DialogOpenService.DialogOpenService Dialogs =>
+        _dialogs ??= new(TestApp.Get<DesktopCoreLib.Services.LocalizationService.ILocalizationService>(), this);
+    public object? GetService(Type type) =>
+        type == typeof(IxleZo.Services.ViewsService.IViewsService) ? this
+        : type == typeof(IxleZo.Services.DialogOpenService.IDialogOpenService) ? Dialogs
+        : TestApp.Services.GetService(type);
+}
