@@ -15,6 +15,8 @@ public class TaskListTests
     {
         var vm = (MainWindowVM)(await TestApp.MainWindow()).DataContext!;
         var tasks = vm.TasksVM;
+        // From a fresh first page, as after the start: earlier tests change the shared store.
+        await tasks.ReloadTasks();
 
         while (!tasks.IsAllLoaded)
             await tasks.LoadNextTasksAsync();
@@ -28,6 +30,7 @@ public class TaskListTests
     {
         var vm = (MainWindowVM)(await TestApp.MainWindow()).DataContext!;
         var tasksService = TestApp.Get<ITasksServiceV2>();
+        await vm.TasksVM.ReloadTasks();
         try
         {
             foreach (SortType sortType in Enum.GetValues<SortType>())

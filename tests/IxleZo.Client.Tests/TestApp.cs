@@ -11,6 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 [assembly: AvaloniaTestApplication(typeof(IxleZo.Client.Tests.TestApp))]
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace IxleZo.Client.Tests;
 
