@@ -40,8 +40,8 @@ public static class TestApp
     private static Application? _windowApp;
 
     /// <summary>
-    /// The main window with its view model, opened once for the test's application (each test has
-    /// its own) and loaded (the first load of the start).
+    /// The main window with its view model, opened once for the application that all tests share
+    /// (as the user's one running client) and loaded (the first load of the start).
     /// </summary>
     public static async Task<MainWindow> MainWindow()
     {
