@@ -119,6 +119,10 @@ public class ShellTests
         Assert.EndsWith(" 1", idLine);
         var id = idLine.Split(' ')[1];
         Assert.Equal("ok", w.StandardOutput.ReadLine());
+        // "open" warms the first sheet and thumbnail up in the background (the app's pool never sends
+        // it: its own process opens); the jobs wait for that, so that two writers of one cache file
+        // don't meet.
+        Shell.Until(() => Directory.GetFiles(Path.Combine(s.Root, "cache"), "thumbhd-1.jpg", SearchOption.AllDirectories).Length == 1, "the warm-up");
         foreach (var job in new[] { $"sheet {id} 1 0", $"thumb {id} 1", $"text {id} 1", $"ops {id} 1" })
         {
             w.StandardInput.WriteLine(job);
