@@ -1,5 +1,4 @@
 using System.Data;
-using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
@@ -163,8 +162,8 @@ public class ExcelJobTests
     {
         await TestApp.MainWindow();
         var path = Path.Combine(TestApp.Home, "template.xlsx");
-        var dialogs = Answer<IDialogOpenService>.With(nameof(IDialogOpenService.SaveFileDialog), Task.FromResult<string?>(path));
-        var process = Answer<DesktopCoreLib.Services.ProcessService.IProcessService>.With("Start", null);
+        var dialogs = Answers<IDialogOpenService>.With(new() { [nameof(IDialogOpenService.SaveFileDialog)] = Task.FromResult<string?>(path) });
+        var process = Answers<DesktopCoreLib.Services.ProcessService.IProcessService>.With(new() { ["Start"] = null });
         var service = ActivatorUtilities.CreateInstance<ExcelTemplateService>(TestApp.Services, dialogs, process);
 
         await service.SaveExcelTemplate(CancellationToken.None);
@@ -364,25 +363,5 @@ public class ExcelJobTests
         Assert.Equal(0, edit.ErrorList.Length);
         foreach (var task in tasks)
             Assert.All((await Store.GetTask(task.Id)).Attachments, a => Assert.Equal(2, a.Sticker?.Id));
-    }
-
-    /// <summary>
-    /// A stand-in for a service the job asks (a file dialog, the shell): the named method answers the given value.
-    /// </summary>
-    public class Answer<T> : DispatchProxy where T : class
-    {
-        private string _method = "";
-        private object? _value;
-
-        public static T With(string method, object? value)
-        {
-            var proxy = Create<T, Answer<T>>();
-            ((Answer<T>)(object)proxy)._method = method;
-            ((Answer<T>)(object)proxy)._value = value;
-            return proxy;
-        }
-
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
-            targetMethod?.Name == _method ? _value : null;
     }
 }

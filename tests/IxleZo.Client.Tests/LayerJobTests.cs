@@ -1,7 +1,6 @@
 using System.Data;
 using System.Reactive;
 using System.Reactive.Linq;
-using System.Reflection;
 using ActiveMapLayersRestAPI.Models.Rest;
 using ActiveMapLayersRestAPI.Models.Rest.Result;
 using ActiveMapLayersRestAPI.Services.Abstract;
@@ -150,8 +149,8 @@ public class LayerJobTests
     {
         await MainWindow();
         var path = Path.Combine(TestApp.Home, "layer-template.xlsx");
-        var dialogs = ExcelJobTests.Answer<IDialogOpenService>.With(nameof(IDialogOpenService.SaveFileDialog), Task.FromResult<string?>(path));
-        var process = ExcelJobTests.Answer<DesktopCoreLib.Services.ProcessService.IProcessService>.With("Start", null);
+        var dialogs = Answers<IDialogOpenService>.With(new() { [nameof(IDialogOpenService.SaveFileDialog)] = Task.FromResult<string?>(path) });
+        var process = Answers<DesktopCoreLib.Services.ProcessService.IProcessService>.With(new() { ["Start"] = null });
         var template = ActivatorUtilities.CreateInstance<ExcelLayerObjectTemplateVM>(TestApp.Services, dialogs, process, new XLWorkbook());
 
         await template.ExportTemplate(await Layers.GetLayerById(1), await TestApp.MainWindow());
@@ -196,7 +195,7 @@ public class LayerJobTests
             [nameof(IDialogOpenService.OpenFileDialog)] = Task.FromResult<string[]?>(new[] { upload }),
         });
         var layer = await Layers.GetLayerById(1);
-        var process = ExcelJobTests.Answer<DesktopCoreLib.Services.ProcessService.IProcessService>.With("Start", null);
+        var process = Answers<DesktopCoreLib.Services.ProcessService.IProcessService>.With(new() { ["Start"] = null });
         var files = ActivatorUtilities.CreateInstance<EditLayerItemFileVM>(TestApp.Services, dialogs, process,
             TestApp.Get<IProgressBarServiceFabric>().CreateProgressBarService(), (IxleZo.Services.WindowOwner.IWindowOwner)view, layer, 2, new Action(() => { }));
         await files.Load(await Layers.GetLayerObjectFiles(1, 2, null));
@@ -322,21 +321,5 @@ public class LayerJobTests
         var objects = await Layers.GetLayerObjects(layer.Id, new LayerItemsRequestParams());
         Assert.Equal(2, objects.Features.Count);
         Assert.All(objects.Features, f => Assert.NotNull(f["geom"]));
-    }
-
-    /// <summary>Answers the named methods of an interface with the given values, others with null.</summary>
-    public class Answers<T> : DispatchProxy where T : class
-    {
-        private Dictionary<string, object?> _values = new();
-
-        public static T With(Dictionary<string, object?> values)
-        {
-            var proxy = Create<T, Answers<T>>();
-            ((Answers<T>)(object)proxy)._values = values;
-            return proxy;
-        }
-
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
-            targetMethod != null && _values.TryGetValue(targetMethod.Name, out var value) ? value : null;
     }
 }

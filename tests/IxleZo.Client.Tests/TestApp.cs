@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -112,4 +113,20 @@ internal sealed class Desktop(Window main) : IServiceProvider, IxleZo.Services.V
         type == typeof(IxleZo.Services.ViewsService.IViewsService) ? this
         : type == typeof(IxleZo.Services.DialogOpenService.IDialogOpenService) ? Dialogs
         : TestApp.Services.GetService(type);
+}
+
+/// <summary>Answers the named methods of an interface with the given values, others with null.</summary>
+public class Answers<T> : DispatchProxy where T : class
+{
+    private Dictionary<string, object?> _values = new();
+
+    public static T With(Dictionary<string, object?> values)
+    {
+        var proxy = Create<T, Answers<T>>();
+        ((Answers<T>)(object)proxy)._values = values;
+        return proxy;
+    }
+
+    protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
+        targetMethod != null && _values.TryGetValue(targetMethod.Name, out var value) ? value : null;
 }

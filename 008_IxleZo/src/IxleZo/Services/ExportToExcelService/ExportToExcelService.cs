@@ -136,6 +136,6 @@ internal class ExportToExcelService : IExportToExcelService
         return columns;
     }
 
-    private static string CustomValue(TaskM task, CustomField field) =>
+    internal static string CustomValue(TaskM task, CustomField field) =>
         task.CustomFields?.FirstOrDefault(w => w.CustomField?.Id == field.Id)?.Value?.ToString();
 }

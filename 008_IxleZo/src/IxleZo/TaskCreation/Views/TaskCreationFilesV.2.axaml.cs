@@ -178,7 +178,7 @@ namespace IxleZo.TaskCreation.Views
         /// Only ListBox and UserControl appear in the "$parent[...]" paths here; any other name
         /// resolves to UserControl.
         /// </summary>
-        private static Type ResolveType(string ns, string name)
+        internal static Type ResolveType(string ns, string name)
         {
             return name == nameof(ListBox) ? typeof(ListBox) : typeof(UserControl);
         }

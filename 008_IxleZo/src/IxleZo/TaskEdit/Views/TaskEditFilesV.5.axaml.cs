@@ -35,8 +35,8 @@ public partial class TaskEditFilesV : UserControl
             ConverterParameter = parameter
         };
 
-        // Code bindings have no XAML type table: the "$parent[...]" names are resolved here.
-        Binding Parent(string path) => new Binding(path) { TypeResolver = (_, name) => name == nameof(ListBox) ? typeof(ListBox) : typeof(UserControl) };
+        // Code bindings have no XAML type table: the "$parent[...]" names are resolved as in the create dialog's tiles.
+        Binding Parent(string path) => new Binding(path) { TypeResolver = TaskCreation.Views.TaskCreationFilesV.ResolveType };
 
         var grid = new Grid();
         // The double-tap command is looked up on the enclosing UserControl's DataContext. The

@@ -88,7 +88,7 @@ namespace IxleZo.Schedules.ExcelServices
                     foreach (var task in tasks)
                     {
                         sheetData.AppendChild(TextRow(new[] { run.Date, run.Time, task.Id.ToString(), task.Title, task.WorkTypeName, task.PriorityName }
-                            .Concat(fields.Select(f => task.CustomFields?.FirstOrDefault(w => w.CustomField?.Id == f.Id)?.Value?.ToString()))));
+                            .Concat(fields.Select(f => Services.ExportToExcelService.ExportToExcelService.CustomValue(task, f)))));
                     }
                 }
 
