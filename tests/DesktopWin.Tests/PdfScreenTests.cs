@@ -185,7 +185,7 @@ public class PdfScreenTests
     }
 
     /// <summary>A screenshot of the display, measured by ImageMagick's convert with the arguments given.</summary>
-    static string Shot(Shell s, string measure)
+    internal static string Shot(Shell s, string measure)
     {
         var png = Path.Combine(s.Root, "shot.png");
         Run("import", $"-window root {png}", s.Display);
@@ -223,7 +223,7 @@ public class PdfScreenTests
     // ---- generation 2: the "pdf" channel ----
 
     static int rq;
-    static JsonElement Step(Shell s, object o)
+    internal static JsonElement Step(Shell s, object o)
     {
         var id = "p" + Interlocked.Increment(ref rq);
         s.Post(new { dtNatWin1743 = new { ch = "pdf", o }, rq = id });
@@ -259,7 +259,7 @@ public class PdfScreenTests
 
     static object Set(string tool) => new { name = "Set A", tool, sheet = new { id = "s1" }, beam = new { sheets = new[] { new { id = "s1" }, new { id = "s2" } } } };
 
-    static string Screen(Shell s, object[]? marks = null)
+    internal static string Screen(Shell s, object[]? marks = null)
     {
         s.Open();
         var r = Step(s, new { op = "open", set = Set("select"), sheet = new { key = "k1", pdf = TwoPages(), page = 1, author = "Tess" }, req = new { marks = marks ?? Rect, cal = 1 } });

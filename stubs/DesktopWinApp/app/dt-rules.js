@@ -1,7 +1,7 @@
 // Stand-in for the web app's rule script dt-rules.js, which is not in the repository. It is the
 // plainest DTPDF the native PDF screen (Pdf1745Rules) calls: it keeps the screen's state as the
 // page sets it (mode, tool, sheet, ui, ...), offers the tool groups the page's own editor has,
-// picks a sheet of the set by its id, finds words in the texts it is handed, and leaves the
+// picks a sheet of the set by its id (the view with it), finds words in the texts it is handed, and leaves the
 // measurement words and the cloud outlines to the native canvas (an empty answer).
 var DTPDF = (function () {
   var st = { mode: 'review', tool: 'select' };
@@ -27,8 +27,8 @@ var DTPDF = (function () {
     scale: function () { return {}; },
     pick: function (id) {
       var all = sheets();
-      for (var i = 0; i < all.length; i++) if (String(all[i].id) === id) { st.sheet = all[i]; return all[i]; }
-      return st.sheet && String(st.sheet.id) === id ? st.sheet : null;
+      for (var i = 0; i < all.length; i++) if (String(all[i].id) === id) { st.sheet = all[i]; return view(); }
+      return st.sheet && String(st.sheet.id) === id ? view() : null;
     },
     find: function (q, texts, at) {
       var hits = [], want = String(q || '').toLowerCase();

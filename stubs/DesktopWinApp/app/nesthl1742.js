@@ -24,7 +24,8 @@ NESTHL = (function () {
     var sheets = 0, pieces = 0, kg = 0, area = 0, used = 0;
     groups.forEach(function (g) { sheets += g.sheets.length; g.sheets.forEach(function (s) { area += s.w * s.l; used += s.util * s.w * s.l; pieces += s.placements.length; }); });
     var plates = J.plates.map(function (p) {
-      var each = RA.kg(p), fits = groups.every(function (g) { return !(g.thk === num(p.thk) && g.misfit); });
+      var each = RA.kg(p), W = num((J.stock || {}).w, 3000) - 2 * num(J.gap, 10), L = num((J.stock || {}).l, 1500) - 2 * num(J.gap, 10);
+      var fits = num(p.w) <= W && num(p.l) <= L || num(p.l) <= W && num(p.w) <= L;
       kg += each * num(p.qty, 1);
       return { mark: p.mark, desc: p.desc || "", qty: num(p.qty, 1), mat: p.mat || "mild", grade: p.grade || "", thk: num(p.thk), w: num(p.w), l: num(p.l),
         holes: p.holes || [], holesText: holesText(p.holes), kg: RC.round(each, 2),

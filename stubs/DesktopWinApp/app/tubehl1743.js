@@ -4,7 +4,7 @@
  * them; the tail's TUBEHL keeps the functions the desktop's TubeRulesWin/TubeScreenWin call and
  * works everything out from the job it is opened with: each part's hollow section as a mesh, its
  * weight, the editor's cards and fields, and the cutting of all pieces from stock lengths.
- * job: { name, stock, parts: [{ id, mark, profile: "SHS 50x50x3" | "RHS 100x50x3", len, qty, mat,
+ * job: { name, stock, parts: [{ id, mark, profile: "SHS 50x50x3" | "RHS 100x50x3" | "CHS 60.3x3.6", len, qty, mat,
  *        cuts: [{ end: "a" | "b", angle }], holes: [{ at, dia }] }] }
  */
 var TUBEHL = null;
@@ -13,15 +13,25 @@ TUBEHL = (function () {
   var J = null, sel = 0, tool = "select", undoS = [], redoS = [], edits = 0, last = null;
   var PROFILES = ["SHS 50x50x3", "SHS 75x75x4", "SHS 100x100x4", "RHS 100x50x3", "RHS 150x100x5"];
   function num(v, d) { return RC.num(v, d); }
-  function sec(p) { var m = /^(\w+)\s+([\d.]+)x([\d.]+)(?:x([\d.]+))?/.exec(p.profile || ""); if (!m) return { a: 50, b: 50, t: 3 }; return m[4] ? { a: +m[2], b: +m[3], t: +m[4] } : { a: +m[2], b: +m[2], t: +m[3] }; }
-  function kg(p) { var s = sec(p); return num(p.len) * (s.a * s.b - (s.a - 2 * s.t) * (s.b - 2 * s.t)) * 7.85e-6; }
+  function sec(p) { var m = /^(\w+)\s+([\d.]+)x([\d.]+)(?:x([\d.]+))?/.exec(p.profile || ""); if (!m) return { a: 50, b: 50, t: 3 }; return m[4] ? { a: +m[2], b: +m[3], t: +m[4] } : { a: +m[2], b: +m[2], t: +m[3], round: m[1] === "CHS" }; }
+  function kg(p) { var s = sec(p); return num(p.len) * (s.a * s.b - (s.a - 2 * s.t) * (s.b - 2 * s.t)) * (s.round ? Math.PI / 4 : 1) * 7.85e-6; }
   function save() { undoS.push(JSON.stringify(J)); redoS = []; edits++; }
   function fmt(v) { return Math.round(v).toString().replace(/\B(?=(\d{3})+(?!\d))/g, ","); }
-  /* The hollow section along x: outer and inner walls as triangles, the outer edges as lines. */
+  /* The hollow section along x: outer and inner walls as triangles, the outer edges as lines; a
+     round one (CHS) in 24 facets, its outer end circles as lines. */
   function mesh(p) {
     var s = sec(p), L = num(p.len), pos = [], nor = [], lines = [];
     function quad(a, b, c, d, n) { [a, b, c, a, c, d].forEach(function (q) { pos.push(q[0], q[1], q[2]); nor.push(n[0], n[1], n[2]); }); }
-    [[s.a / 2, s.b / 2, 1], [s.a / 2 - s.t, s.b / 2 - s.t, -1]].forEach(function (w) {
+    function at(r, k) { return [Math.cos(k * Math.PI / 12) * r, Math.sin(k * Math.PI / 12) * r]; }
+    if (s.round) for (var k = 0; k < 24; k++) {
+      [[s.a / 2, 1], [s.a / 2 - s.t, -1]].forEach(function (w) {
+        var c = at(w[0], k), n = at(w[0], k + 1), m = at(w[1], k + 0.5);
+        quad([0, c[0], c[1]], [L, c[0], c[1]], [L, n[0], n[1]], [0, n[0], n[1]], [0, m[0], m[1]]);
+      });
+      var c = at(s.a / 2, k), n = at(s.a / 2, k + 1);
+      lines.push(0, c[0], c[1], 0, n[0], n[1], L, c[0], c[1], L, n[0], n[1]);
+    }
+    if (!s.round) [[s.a / 2, s.b / 2, 1], [s.a / 2 - s.t, s.b / 2 - s.t, -1]].forEach(function (w) {
       var y = w[0], z = w[1], k = w[2];
       quad([0, -y, -z], [L, -y, -z], [L, y, -z], [0, y, -z], [0, 0, -k]);
       quad([0, -y, z], [L, -y, z], [L, y, z], [0, y, z], [0, 0, k]);
@@ -29,7 +39,7 @@ TUBEHL = (function () {
       quad([0, y, -z], [L, y, -z], [L, y, z], [0, y, z], [0, k, 0]);
     });
     var y0 = s.a / 2, z0 = s.b / 2;
-    [[-y0, -z0], [y0, -z0], [y0, z0], [-y0, z0]].forEach(function (c, i, all) {
+    if (!s.round) [[-y0, -z0], [y0, -z0], [y0, z0], [-y0, z0]].forEach(function (c, i, all) {
       var n = all[(i + 1) % 4];
       lines.push(0, c[0], c[1], L, c[0], c[1]);
       lines.push(0, c[0], c[1], 0, n[0], n[1], L, c[0], c[1], L, n[0], n[1]);
