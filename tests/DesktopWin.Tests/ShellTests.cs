@@ -57,6 +57,8 @@ public class ShellTests
         Assert.Equal(200, pst);
         var id = JsonDocument.Parse(meta).RootElement.GetProperty("id").GetString();
         Assert.Contains("Hello takeoff", Encoding.UTF8.GetString(s.Fetch($"https://takeoff.desktop/api/pdf12/{id}/text/1").Body));
+        // A page past the last one is missing, as a missing file is.
+        foreach (var call in new[] { "text", "thumb", "ops" }) Assert.Equal(404, s.Fetch($"https://takeoff.desktop/api/pdf12/{id}/{call}/2").Status);
     }
 
     [Fact]

@@ -2,7 +2,7 @@
  * The native core: answers every request of the offline app (https://<host>/...) and the heavy
  * APIs the shell takes over from the online site. It serves the files of the app folder, the
  * shell's own /__n/* calls (info, the files opened with the program, saving a file through the
- * Save dialog), /api/sysinfo, /api/auth/me, the PDF API over PdfEngine (/api/pdf12/*), and the
+ * Save dialog), /api/sysinfo, the PDF API over PdfEngine (/api/pdf12/*), and the
  * model readers (/api/step12/read over StepEngine, /api/occt/read over OcctEngine). Its records (the files opened, not yet taken by
  * the page) live in a SQLite file in the user's data folder.
  */
@@ -125,7 +125,6 @@ public sealed class Native
         if (p == "/__n/file") return OpenedFile(r.Q("id"));
         if (p == "/__n/save") return Save(r);
         if (p == "/api/sysinfo" || p == "/api/app/sysinfo") return Response.Json(SysInfo());
-        if (p == "/api/auth/me" || p == "/api/app/auth/me") return Response.Json(new { user = new { id = "local", name = Environment.UserName, offline = true } });
         if (p.StartsWith("/api/pdf12/") || p.StartsWith("/api/app/pdf12/")) return Pdf(r, p.Substring(p.IndexOf("pdf12/", StringComparison.Ordinal) + 6));
         if (p == "/api/step12/read" || p == "/api/app/step12/read") return Step(r);
         if (p == "/api/occt/read" || p == "/api/app/occt/read") return Occt(r);
@@ -162,9 +161,9 @@ public sealed class Native
             {
                 case "meta": return pdf.Meta(id) is { } m ? Response.Json(m) : Response.Error("no such document", 404, "missing");
                 case "tile": return pdf.Tile(id, I(2), I(3), I(4), I(5)) is { } t ? Response.Raw(t, "image/jpeg") : Response.Error("no such tile", 404, "missing");
-                case "thumb": return Response.Raw(pdf.Thumb(id, I(2)), "image/jpeg");
-                case "text": return Response.Raw(pdf.Text(id, I(2)), "application/json; charset=utf-8");
-                case "ops": return Response.Raw(pdf.Ops(id, I(2)), "application/octet-stream");
+                case "thumb": return pdf.Thumb(id, I(2)) is { } b ? Response.Raw(b, "image/jpeg") : Response.Error("no such page", 404, "missing");
+                case "text": return pdf.Text(id, I(2)) is { } x ? Response.Raw(x, "application/json; charset=utf-8") : Response.Error("no such page", 404, "missing");
+                case "ops": return pdf.Ops(id, I(2)) is { } o ? Response.Raw(o, "application/octet-stream") : Response.Error("no such page", 404, "missing");
                 default: return Response.Error("no such call", 404, "missing");
             }
         }
