@@ -29,26 +29,24 @@ using System.Threading.Tasks;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2WebResourceContext { All, Document, Stylesheet, Image, Media, Font, Script, XmlHttpRequest, Fetch, Other }
-    public enum CoreWebView2PermissionKind { UnknownPermission, Microphone, Camera, Geolocation, Notifications, OtherSensors, ClipboardRead }
-    public enum CoreWebView2PermissionState { Default, Allow, Deny }
-    public enum CoreWebView2WebErrorStatus { Unknown, CertificateCommonNameIsIncorrect, ServerUnreachable, Timeout, ConnectionAborted, ConnectionReset, Disconnected, CannotConnect, HostNameNotResolved, OperationCanceled, RedirectFailed, UnexpectedError }
+    public enum CoreWebView2WebResourceContext { All }
+    public enum CoreWebView2PermissionKind { UnknownPermission, Camera, ClipboardRead }
+    public enum CoreWebView2PermissionState { Default, Allow }
+    public enum CoreWebView2WebErrorStatus { Unknown, CannotConnect, OperationCanceled }
 
-    public sealed class CoreWebView2EnvironmentOptions { public string AdditionalBrowserArguments { get; set; } = ""; }
+    public sealed class CoreWebView2EnvironmentOptions { }
 
     public sealed class CoreWebView2ProcessInfo { public int ProcessId { get; internal set; } }
 
     public sealed class CoreWebView2Environment
     {
-        public string UserDataFolder { get; private set; } = "";
-        public string BrowserVersionString => "stand-in";
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null, CoreWebView2EnvironmentOptions? options = null)
         {
             if (!string.IsNullOrEmpty(userDataFolder)) Directory.CreateDirectory(userDataFolder);
-            return Task.FromResult(new CoreWebView2Environment { UserDataFolder = userDataFolder ?? "" });
+            return Task.FromResult(new CoreWebView2Environment());
         }
         public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream content, int statusCode, string reasonPhrase, string headers) =>
-            new CoreWebView2WebResourceResponse(content, statusCode, reasonPhrase, headers);
+            new CoreWebView2WebResourceResponse(content, statusCode, headers);
         /// <summary>No browser processes run; the shell's own process is the only one.</summary>
         public IReadOnlyList<CoreWebView2ProcessInfo> GetProcessInfos() => new List<CoreWebView2ProcessInfo>();
     }
@@ -60,13 +58,7 @@ namespace Microsoft.Web.WebView2.Core
         public bool IsStatusBarEnabled { get; set; } = true;
         public bool IsGeneralAutofillEnabled { get; set; } = true;
         public bool IsPasswordAutosaveEnabled { get; set; }
-        public bool AreDefaultContextMenusEnabled { get; set; } = true;
-        public bool IsZoomControlEnabled { get; set; } = true;
-        public bool AreBrowserAcceleratorKeysEnabled { get; set; } = true;
-        public bool IsWebMessageEnabled { get; set; } = true;
-        public bool IsScriptEnabled { get; set; } = true;
         public bool AreDefaultScriptDialogsEnabled { get; set; } = true;
-        public bool AreHostObjectsAllowed { get; set; } = true;
     }
 
     public sealed class CoreWebView2Deferral
@@ -79,10 +71,6 @@ namespace Microsoft.Web.WebView2.Core
     public sealed class CoreWebView2HttpRequestHeaders : IEnumerable<KeyValuePair<string, string>>
     {
         readonly Dictionary<string, string> h = new(StringComparer.OrdinalIgnoreCase);
-        public string GetHeader(string name) => h.TryGetValue(name, out var v) ? v : "";
-        public bool Contains(string name) => h.ContainsKey(name);
-        public void SetHeader(string name, string value) => h[name] = value;
-        public void RemoveHeader(string name) => h.Remove(name);
         public IEnumerator<KeyValuePair<string, string>> GetEnumerator() => h.GetEnumerator();
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -98,21 +86,19 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2WebResourceResponse
     {
-        internal CoreWebView2WebResourceResponse(Stream content, int status, string reason, string headers)
-        { Content = content; StatusCode = status; ReasonPhrase = reason; HeaderText = headers; }
+        internal CoreWebView2WebResourceResponse(Stream content, int status, string headers)
+        { Content = content; StatusCode = status; HeaderText = headers; }
         public Stream Content { get; set; }
         public int StatusCode { get; set; }
-        public string ReasonPhrase { get; set; }
         internal string HeaderText;
     }
 
     public sealed class CoreWebView2WebResourceRequestedEventArgs : EventArgs
     {
         internal CoreWebView2Deferral? deferral;
-        internal CoreWebView2WebResourceRequestedEventArgs(CoreWebView2WebResourceRequest r, CoreWebView2WebResourceContext ctx) { Request = r; ResourceContext = ctx; }
+        internal CoreWebView2WebResourceRequestedEventArgs(CoreWebView2WebResourceRequest r) { Request = r; }
         public CoreWebView2WebResourceRequest Request { get; }
         public CoreWebView2WebResourceResponse? Response { get; set; }
-        public CoreWebView2WebResourceContext ResourceContext { get; }
         public CoreWebView2Deferral GetDeferral() => deferral ??= new CoreWebView2Deferral();
     }
 
@@ -121,7 +107,6 @@ namespace Microsoft.Web.WebView2.Core
         readonly string json;
         internal CoreWebView2WebMessageReceivedEventArgs(string source, string json) { Source = source; this.json = json; }
         public string Source { get; }
-        public string WebMessageAsJson => json;
         /// <summary>Like the engine: only a message that is a JSON string can be read as a string.</summary>
         public string TryGetWebMessageAsString()
         {
@@ -133,10 +118,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2WindowFeatures
     {
-        public bool HasPosition { get; internal set; }
         public bool HasSize { get; internal set; }
-        public uint Left { get; internal set; }
-        public uint Top { get; internal set; }
         public uint Width { get; internal set; }
         public uint Height { get; internal set; }
     }
@@ -146,10 +128,7 @@ namespace Microsoft.Web.WebView2.Core
         internal CoreWebView2NewWindowRequestedEventArgs(string uri) { Uri = uri; }
         public string Uri { get; }
         public bool Handled { get; set; }
-        public CoreWebView2? NewWindow { get; set; }
         public CoreWebView2WindowFeatures WindowFeatures { get; } = new();
-        public bool IsUserInitiated => true;
-        public CoreWebView2Deferral GetDeferral() => new();
     }
 
     public sealed class CoreWebView2NavigationStartingEventArgs : EventArgs
@@ -157,17 +136,12 @@ namespace Microsoft.Web.WebView2.Core
         internal CoreWebView2NavigationStartingEventArgs(string uri) { Uri = uri; }
         public string Uri { get; }
         public bool Cancel { get; set; }
-        public bool IsUserInitiated => false;
-        public bool IsRedirected => false;
-        public ulong NavigationId { get; internal set; }
     }
 
     public sealed class CoreWebView2NavigationCompletedEventArgs : EventArgs
     {
         public bool IsSuccess { get; internal set; }
         public CoreWebView2WebErrorStatus WebErrorStatus { get; internal set; }
-        public int HttpStatusCode { get; internal set; }
-        public ulong NavigationId { get; internal set; }
     }
 
     public sealed class CoreWebView2ProcessFailedEventArgs : EventArgs { }
@@ -177,19 +151,16 @@ namespace Microsoft.Web.WebView2.Core
         public string Uri { get; internal set; } = "";
         public CoreWebView2PermissionKind PermissionKind { get; internal set; }
         public CoreWebView2PermissionState State { get; set; }
-        public bool Handled { get; set; }
     }
 
     /// <summary>The engine side of one view. See the file header for what it does and does not do.</summary>
     public sealed class CoreWebView2
     {
-        readonly List<(Regex re, CoreWebView2WebResourceContext ctx)> filters = new();
+        readonly List<Regex> filters = new();
         readonly List<string> docScripts = new();
         static readonly Dictionary<string, string> answers = new();   // shared: the page folder answers for every view of the process
         readonly SynchronizationContext? ui;
         readonly string? pageDir;
-        FileSystemWatcher? watch;
-        ulong navId;
 
         internal CoreWebView2(CoreWebView2Environment env, Action<string> show)
         {
@@ -222,11 +193,8 @@ namespace Microsoft.Web.WebView2.Core
 
         public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ctx)
         {
-            var re = new Regex("^" + Regex.Escape(uri).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase);
-            filters.Add((re, ctx));
+            filters.Add(new Regex("^" + Regex.Escape(uri).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase));
         }
-        public void RemoveWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ctx) =>
-            filters.RemoveAll(f => f.re.ToString() == "^" + Regex.Escape(uri).Replace("\\*", ".*").Replace("\\?", ".") + "$");
 
         public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string js)
         {
@@ -245,37 +213,34 @@ namespace Microsoft.Web.WebView2.Core
         }
 
         public void PostWebMessageAsJson(string json) => Log("post " + OneLine(json, int.MaxValue));
-        public void PostWebMessageAsString(string s) => Log("post " + System.Text.Json.JsonSerializer.Serialize(s));
 
         public void NavigateToString(string html)
         {
             Log("html " + OneLine(html, 200));
             Source = "about:blank";
             SetDocument(html);
-            _ = Completed(true, 200);
+            _ = Completed(true);
         }
 
         public void Navigate(string uri) => _ = NavigateAsync(uri);
         public void Reload() => Navigate(Source);
-        public void Stop() { }
 
         async Task NavigateAsync(string uri)
         {
-            var id = ++navId;
-            var st = new CoreWebView2NavigationStartingEventArgs(uri) { NavigationId = id };
+            var st = new CoreWebView2NavigationStartingEventArgs(uri);
             NavigationStarting?.Invoke(this, st);
             if (st.Cancel) { Log("nav-cancel " + uri); return; }
             Log("nav " + uri);
             Source = uri;
-            var (status, _, body) = await Request(uri, "GET", null, CoreWebView2WebResourceContext.Document);
-            if (status == 0) { Log("nav-fail " + uri); await Completed(false, 0, CoreWebView2WebErrorStatus.CannotConnect); return; }
+            var (status, _, body) = await Request(uri, "GET", null);
+            if (status == 0) { Log("nav-fail " + uri); await Completed(false, CoreWebView2WebErrorStatus.CannotConnect); return; }
             SetDocument(Encoding.UTF8.GetString(body));
-            await Completed(status < 400, status);
+            await Completed(status < 400);
         }
 
-        Task Completed(bool ok, int status, CoreWebView2WebErrorStatus why = CoreWebView2WebErrorStatus.Unknown)
+        Task Completed(bool ok, CoreWebView2WebErrorStatus why = CoreWebView2WebErrorStatus.Unknown)
         {
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = ok, HttpStatusCode = status, WebErrorStatus = why, NavigationId = navId });
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs { IsSuccess = ok, WebErrorStatus = why });
             return Task.CompletedTask;
         }
 
@@ -290,10 +255,10 @@ namespace Microsoft.Web.WebView2.Core
 
         /// <summary>One request as the engine would make it: a filtered URL goes to the shell's handler;
         /// any other URL is not loaded (the stand-in has no network stack). Status 0 means no answer.</summary>
-        async Task<(int status, string headers, byte[] body)> Request(string uri, string method, byte[]? body, CoreWebView2WebResourceContext ctx)
+        async Task<(int status, string headers, byte[] body)> Request(string uri, string method, byte[]? body)
         {
-            if (!filters.Any(f => f.re.IsMatch(uri)) || WebResourceRequested == null) return (0, "", Array.Empty<byte>());
-            var e = new CoreWebView2WebResourceRequestedEventArgs(new CoreWebView2WebResourceRequest(uri, method, body == null ? null : new MemoryStream(body)), ctx);
+            if (!filters.Any(f => f.IsMatch(uri)) || WebResourceRequested == null) return (0, "", Array.Empty<byte>());
+            var e = new CoreWebView2WebResourceRequestedEventArgs(new CoreWebView2WebResourceRequest(uri, method, body == null ? null : new MemoryStream(body)));
             WebResourceRequested.Invoke(this, e);
             if (e.deferral != null) await e.deferral.WaitAsync();
             var r = e.Response;
@@ -346,7 +311,7 @@ namespace Microsoft.Web.WebView2.Core
             {
                 var method = r.TryGetProperty("method", out var m) ? m.GetString() ?? "GET" : "GET";
                 byte[]? body = r.TryGetProperty("body", out var b) ? Encoding.UTF8.GetBytes(b.GetString() ?? "") : null;
-                var (status, headers, resp) = await Request(fetch.GetString() ?? "", method, body, CoreWebView2WebResourceContext.Fetch);
+                var (status, headers, resp) = await Request(fetch.GetString() ?? "", method, body);
                 var o = new MemoryStream();
                 var head = Encoding.UTF8.GetBytes(status + "\r\n" + headers + "\r\n");
                 o.Write(head, 0, head.Length); o.Write(resp, 0, resp.Length);

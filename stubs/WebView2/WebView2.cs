@@ -18,21 +18,13 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public CoreWebView2? CoreWebView2 { get; private set; }
         public Color DefaultBackgroundColor { get => BackColor; set { BackColor = value; Invalidate(); } }
-        public double ZoomFactor { get; set; } = 1.0;
-        public CoreWebView2CreationProperties? CreationProperties { get; set; }
-        public Uri? Source { get => CoreWebView2 == null ? null : new Uri(CoreWebView2.Source); set { if (value != null) CoreWebView2?.Navigate(value.ToString()); } }
-        public event EventHandler<EventArgs>? CoreWebView2InitializationCompleted;
 
         public async Task EnsureCoreWebView2Async(CoreWebView2Environment? environment = null)
         {
             if (CoreWebView2 != null) return;
             environment ??= await CoreWebView2Environment.CreateAsync();
             CoreWebView2 = new CoreWebView2(environment, Show);
-            CoreWebView2InitializationCompleted?.Invoke(this, EventArgs.Empty);
         }
-
-        public Task<string> ExecuteScriptAsync(string js) => CoreWebView2?.ExecuteScriptAsync(js) ?? Task.FromResult("null");
-        public void Reload() => CoreWebView2?.Reload();
 
         void Show(string t)
         {
@@ -47,11 +39,5 @@ namespace Microsoft.Web.WebView2.WinForms
             using var b = new SolidBrush(fg);
             e.Graphics.DrawString(text, Font, b, new RectangleF(16, 16, Math.Max(10, Width - 32), Math.Max(10, Height - 32)));
         }
-    }
-
-    public class CoreWebView2CreationProperties
-    {
-        public string? UserDataFolder { get; set; }
-        public string? BrowserExecutableFolder { get; set; }
     }
 }
