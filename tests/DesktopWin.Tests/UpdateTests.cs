@@ -10,21 +10,23 @@ namespace DesktopWin.Tests;
 public class UpdateTests
 {
     /// <summary>An "installer": a script that writes its arguments beside itself.</summary>
-    static byte[] Installer(string ranFile) => Encoding.ASCII.GetBytes($"#!/bin/sh\necho \"$@\" > '{ranFile}'\n");
+    internal static byte[] Installer(string ranFile) => Encoding.ASCII.GetBytes($"#!/bin/sh\necho \"$@\" > '{ranFile}'\n");
 
-    [Theory]
-    [InlineData(true, true)]
-    [InlineData(false, true)]
-    [InlineData(true, false)]
-    public void Check_for_updates_installs_only_a_signed_list_and_a_matching_download(bool goodSignature, bool goodSum)
+    /// <summary>
+    /// A copy of the program whose edition names a feed on a loopback server and its key. The feed
+    /// serves version 2.0.0's list, signed (or a signature over another list), and an installer that
+    /// writes its arguments to Ran (or a file the list's checksum doesn't match); Asked collects the
+    /// paths asked for.
+    /// </summary>
+    internal static (Shell S, HttpListener Http, List<string> Asked, string Ran) Feed(bool goodSignature = true, bool goodSum = true)
     {
         using var ec = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        using var http = new HttpListener();
+        var http = new HttpListener();
         int port = FreePort();
         http.Prefixes.Add($"http://127.0.0.1:{port}/");
         http.Start();
         var asked = new List<string>();
-        using var s = new Shell(JsonSerializer.Serialize(new { kind = "takeoff", updates = $"http://127.0.0.1:{port}/", updateKey = ec.ExportSubjectPublicKeyInfoPem() }));
+        var s = new Shell(JsonSerializer.Serialize(new { kind = "takeoff", updates = $"http://127.0.0.1:{port}/", updateKey = ec.ExportSubjectPublicKeyInfoPem() }));
         var ran = Path.Combine(s.Root, "installer-ran.txt");
         var setup = Installer(ran);
         var other = Encoding.UTF8.GetBytes("not the installer");
@@ -45,6 +47,18 @@ public class UpdateTests
                 c.Response.Close();
             }
         });
+        return (s, http, asked, ran);
+    }
+
+    [Theory]
+    [InlineData(true, true)]
+    [InlineData(false, true)]
+    [InlineData(true, false)]
+    public void Check_for_updates_installs_only_a_signed_list_and_a_matching_download(bool goodSignature, bool goodSum)
+    {
+        var (shell, listener, asked, ran) = Feed(goodSignature, goodSum);
+        using var s = shell;
+        using var http = listener;
         var log = Path.Combine(s.Root, "update.log");
         var p = s.Start(Array.Empty<string>(), new() { ["DT_WINUPD1745_TEST"] = log });
         Shell.Until(() => s.Log.Contains("resp 200 https://takeoff.desktop/"), "the page to load");
@@ -69,8 +83,10 @@ public class UpdateTests
         }
         else
         {
-            // "Downloading", then "did not match its checksum": two boxes, and nothing installed.
-            Shell.Until(() => s.X("search", "--onlyvisible", "--name", "Driven Takeoff updates").Split('\n').Length == 2, "the checksum refusal");
+            // "Downloading" is acknowledged, then "did not match its checksum" follows; nothing installed.
+            var downloading = s.Window("Driven Takeoff updates");
+            s.Keys("Driven Takeoff updates", "Return");
+            Shell.Until(() => s.X("search", "--onlyvisible", "--name", "Driven Takeoff updates") is var w && w.Length > 0 && w != downloading, "the checksum refusal");
             lock (asked) Assert.Contains("/setup.exe", asked);
             Assert.False(File.Exists(Path.Combine(s.Data(), "update-pending.json")));
             Assert.False(File.Exists(ran));

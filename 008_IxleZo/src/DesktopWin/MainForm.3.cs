@@ -373,4 +373,6 @@ public sealed partial class MainForm : Form
         if (keyData == Keys.Escape && fsOn && !fsPage) { SetFull(false, false); return true; }
         return base.ProcessCmdKey(ref msg, keyData);
     }
+    // A menu's letter opens it only with Alt (Mono takes it bare); plain letters stay with the focused screen.
+    protected override bool ProcessMnemonic(char charCode) => (ModifierKeys & Keys.Alt) != 0 && base.ProcessMnemonic(charCode);
 }

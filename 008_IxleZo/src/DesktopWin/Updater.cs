@@ -4,7 +4,7 @@
  * CheckLastUpdate must run first. It sets DataDir, reads the edition switches and the test hook,
  * and uses the marker to decide whether the last install failed. After that, an instance built
  * from edition.json runs Check from a timer or from the menu, and an interlocked flag stops two
- * checks from running at once. Everything the user sees goes through BeginInvoke onto the form's
+ * checks from running at once. Everything the user sees goes through Invoke onto the form's
  * thread.
  */
 using System;
@@ -300,9 +300,10 @@ public static bool Newer(string a, string b) {
         }
 
 private void Say(string text) {
-            // BeginInvoke moves the box onto the form's thread, because Check may resume on a pool
-            // thread; if the form no longer has a handle, the exception is ignored.
-            try { ui.BeginInvoke(new Action(() => MessageBox.Show(ui, text, name + " updates", MessageBoxButtons.OK, MessageBoxIcon.Information))); }
+            // Invoke moves the box onto the form's thread, because Check may resume on a pool
+            // thread, and waits for its OK, so that no later box opens over it (a form under an open
+            // box can't close); if the form no longer has a handle, the exception is ignored.
+            try { ui.Invoke(new Action(() => MessageBox.Show(ui, text, name + " updates", MessageBoxButtons.OK, MessageBoxIcon.Information))); }
             catch { }
         }
 
@@ -347,9 +348,10 @@ private async void Check(bool manual = false) {
                 await File.WriteAllBytesAsync(path, data);
                 Runnable.Mark(path);
                 var notes = l.TryGetProperty("notes", out var n) ? n.GetString() ?? "" : "";
-                // Everything inside runs on the form's thread; answering No leaves the file on
-                // disk with no marker, so the next check downloads it again.
-                ui.BeginInvoke(new Action(() => {
+                // Everything inside runs on the form's thread, and the check stays busy until it is
+                // answered; answering No leaves the file on disk with no marker, so the next check
+                // downloads it again.
+                ui.Invoke(new Action(() => {
                     if (Ask(ui, (notes.Length > 0 ? notes + "\n\n" : "") + "Restart now to use it. Your work is saved.", name + " " + v + " is ready", MessageBoxButtons.YesNo, MessageBoxIcon.Information, DialogResult.Yes) != DialogResult.Yes) return;
                     if (OldWay) {
                         // The old way starts the installer at once, with no wait for this process
