@@ -326,6 +326,10 @@ public class CadScreensTests
         });
         s.Post(new { dtNatWin1743 = new { ch = "fold", o = new { op = "open", state = job, name = "Job 42 folds", flags = "{}", light = true } }, rq = "f1" });
         Thread.Sleep(4000);
+        // The SECTION pane draws its grid and the profile; the 3D pane's faces are not black.
+        Assert.True(double.Parse(PdfScreenTests.Shot(s, "-crop 280x420+318+205 +repage -fill white -opaque #f0f2f5 -fill black +opaque white -format %[fx:1-mean]")) > 0.08);
+        Assert.True(double.Parse(PdfScreenTests.Shot(s, "-crop 280x420+318+205 +repage -fuzz 3% -fill white -opaque #0d0d12 -fill black +opaque white -format %[fx:mean]")) > 0.004);
+        Assert.True(double.Parse(PdfScreenTests.Shot(s, "-crop 280x420+615+205 +repage -colorspace gray -threshold 25% -format %[fx:1-mean]")) < 0.05);
         s.X("mousemove", "1065", "244", "click", "1", "key", "ctrl+a", "BackSpace", "BackSpace", "BackSpace", "type", "120");   // bend B's angle
         s.X("key", "Return");
         Shell.Until(() => s.Log.Contains("\"fl\":[50,100,50],\"fa\":[120,90],\"up\":[true,true]"), "the bend edit saved to the page");

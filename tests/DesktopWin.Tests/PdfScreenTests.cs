@@ -185,7 +185,7 @@ public class PdfScreenTests
     }
 
     /// <summary>A screenshot of the display, measured by ImageMagick's convert with the arguments given.</summary>
-    static string Shot(Shell s, string measure)
+    internal static string Shot(Shell s, string measure)
     {
         var png = Path.Combine(s.Root, "shot.png");
         Run("import", $"-window root {png}", s.Display);

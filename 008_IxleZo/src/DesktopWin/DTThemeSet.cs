@@ -36,6 +36,8 @@ namespace DesktopWin
             foreach (var (a, b) in new[] { ("--ink-2", "--muted"), ("--line", "--border"), ("--surface-2", "--surfaceHover"), ("--go", "--accent"), ("--go-soft", "--accentSoft"), ("--go-ink", "--onAccent"), ("--go-txt", "--accent"), ("--warn", "--warnTitleBg"), ("--warn-soft", "--warning"), ("--bad", "--nodeRiskAkFg") }) Tok[a] = Tok[b];
             // The fold screen's (FoldScreenWin) --fx-* names for the same palette.
             foreach (var (a, b) in new[] { ("--fx-bg", "--_페이지배경"), ("--fx-top", "--surface"), ("--fx-l", "--border"), ("--fx-l2", "--borderHover"), ("--fx-m", "--muted"), ("--fx-ink", "--fg"), ("--fx-in", "--surfaceAlt"), ("--fx-g", "--accent"), ("--fx-3d", "--_미니") }) Tok[a] = Tok[b];
+            // Its fux.* styles that draw lines and faces (grid, profile, bend lines, the 3D and flat-blank faces): a fill and a border from the palette.
+            foreach (var (k, fill, line, bw) in new[] { ("gm", "", "--fx-l", 1f), ("gM", "", "--fx-l2", 1f), ("prof", "", "--fx-ink", 2.5f), ("flUp", "", "--fx-g", 1f), ("flDn", "", "--bad", 1f), ("fx3f", "--fx-in", "--fx-m", 1f), ("flb", "--fx-in", "--fx-m", 1f) }) StMap["fux." + k] = new DTStyle(13f, 400, 0f, false, fill.Length > 0 ? Tok[fill] : "", "", Tok[line], bw);
             Cols[nameof(D3색)] = D3색.SelectMany(c => { var x = DTTheme.Parse(c) ?? System.Drawing.Color.Black; return new[] { x.R / 255f, x.G / 255f, x.B / 255f }; }).ToArray();
         }
         /// <summary>
