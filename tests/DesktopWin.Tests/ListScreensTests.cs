@@ -164,9 +164,14 @@ public class ListScreensTests
         s.Post(new { dtNatWin1743 = new { ch = "job", o = new { op = "show", on = true, rect = Rect, data = Data("draft") } }, rq = "j2" });
         Shell.Until(() => Regex.IsMatch(s.Log, "\"dtNatWin1743Back\":\"j2\".*\"priced\":true,\"shown\":true.*\"can\":true"), "a draft job, open");
         Thread.Sleep(1000);
+        const string totals = "-crop 390x250+790+190 +repage -format %#";
+        var before = PdfScreenTests.Shot(s, totals);
         Click(s, 148, 482);              // the first line's quantity
         s.X("key", "--clearmodifiers", "End", "BackSpace", "BackSpace", "3", "Return");
         Wait(s, "DT_NATJOB.fromNative({\"op\":\"edit\",\"id\":\"a\",\"k\":\"qty\",\"v\":\"3\"})");
+        // The repriced totals are on screen at once.
+        Thread.Sleep(800);
+        Assert.NotEqual(before, PdfScreenTests.Shot(s, totals));
     }
 
     [Fact]

@@ -53,6 +53,7 @@ public sealed class JobPageWin : NKScreen
                 {
                     t.Tag = t.Text;
                     JobBoxExt.Commit(t)?.Invoke(t.Text);
+                    Invalidate();   // the repriced totals
                 }
             }
             // Leaving the field is what applies the edit, as on the web's "change".
