@@ -39,8 +39,6 @@ namespace Avalonia.Controls.PanAndZoom
         /// <summary>Zoom factor of one wheel step.</summary>
         public double ZoomSpeed { get; set; } = 1.2;
 
-        public double ZoomX => _matrix.M11;
-
         public void ResetMatrix() => SetMatrix(Matrix.Identity);
 
         protected override void OnPointerWheelChanged(PointerWheelEventArgs e)

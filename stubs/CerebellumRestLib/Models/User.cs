@@ -29,31 +29,6 @@ namespace CerebellumRestLib.Models
 
 namespace CerebellumRestLib.Models.JSON.Entities.UserLocation
 {
-    public class UserPoint
-    {
-        public int UserId { get; init; }
-        public double Lon { get; init; }
-        public double Lat { get; init; }
-        public bool Active { get; init; }
-        public DateTime Date { get; init; }
-    }
-
-    public class UserLocation
-    {
-        public int Id { get; init; }
-        public UserPoint Point { get; init; }
-    }
-
-    public class UserGeo4MeLocation
-    {
-        public int UserId { get; set; }
-        public int Geo4MeUserId { get; set; }
-        public double Lon { get; set; }
-        public double Lat { get; set; }
-        public bool Active { get; set; }
-        public DateTime Date { get; set; }
-    }
-
     public class UserTrackPoint
     {
         public double Lat { get; set; }

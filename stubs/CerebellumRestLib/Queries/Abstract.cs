@@ -198,8 +198,6 @@ namespace CerebellumRestLib.Queries.Services.Abstract
 
     public interface IUsersLocationService
     {
-        Task<IEnumerable<UserLocation>> GetUsersLocations();
-
         Task<UserTrackPoint[]> GetUserTrack(int userId, DateTimeOffset start, DateTimeOffset end);
     }
 

@@ -229,9 +229,6 @@ namespace CerebellumRestLib.Queries.Services
 
     public class UsersLocationService : IUsersLocationService
     {
-        public Task<IEnumerable<UserLocation>> GetUsersLocations() =>
-            Task.FromResult<IEnumerable<UserLocation>>(LocalStore.Instance.List<UserLocation>(StoreSections.UserLocations));
-
         public Task<UserTrackPoint[]> GetUserTrack(int userId, DateTimeOffset start, DateTimeOffset end) =>
             Task.FromResult(LocalStore.Instance.List<StoredTrackPoint>(StoreSections.UserTracks)
                 .Where(p => p.UserId == userId && p.Point.Date >= start.ToUnixTimeSeconds() && p.Point.Date <= end.ToUnixTimeSeconds())

@@ -32,7 +32,6 @@ namespace CerebellumRestLib.StandIn
         public const string Files = "files";
         public const string ReadMessages = "readMessages";
         public const string Timetables = "timetables";
-        public const string UserLocations = "userLocations";
         public const string UserTracks = "userTracks";
     }
 

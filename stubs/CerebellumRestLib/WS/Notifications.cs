@@ -4,15 +4,11 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using CerebellumRestLib.Models.JSON.Entities;
-using CerebellumRestLib.Models.JSON.Entities.UserLocation;
 using CerebellumRestLib.Models.JSON.Entities.V2;
-using CerebellumRestLib.Queries.Services.Abstract;
 using CerebellumRestLib.StandIn;
 using CerebellumRestLib.WS.EventArgs;
 using CerebellumRestLib.WS.Models;
-using Microsoft.Extensions.Logging;
 
 namespace CerebellumRestLib.WS.EventArgs
 {
@@ -229,113 +225,6 @@ namespace CerebellumRestLib.WS
             Size = f.Size ?? 0,
             CreateDate = f.CreateDate,
         };
-    }
-
-    /// <summary>
-    /// User location notifications. While connected it raises LocationsReceived whenever the stored
-    /// user locations change.
-    /// </summary>
-    public class UserLocationNotification
-    {
-        private string _uri;
-        private string _token;
-        private int? _clusterId;
-        private bool _connected;
-
-        public UserLocationNotification(string uri, string token, object options)
-        {
-            _uri = uri;
-            _token = token;
-        }
-
-        public event EventHandler<ConnectionStatusChangedArgs> OnConnStatusChange;
-
-        private readonly Subject<UserGeo4MeLocation[]> _locations = new();
-
-        /// <summary>The user locations, each time they change.</summary>
-        public IObservable<UserGeo4MeLocation[]> LocationsObservable => _locations;
-
-        public void SetClusterId(int? clusterId) => _clusterId = clusterId;
-
-        public void Connect()
-        {
-            if (_connected)
-                return;
-            OnConnStatusChange?.Invoke(this, new ConnectionStatusChangedArgs(ConnectionStatus.Connecting));
-            LocalStore.Changed += StoreChanged;
-            _connected = true;
-            OnConnStatusChange?.Invoke(this, new ConnectionStatusChangedArgs(ConnectionStatus.Opened));
-        }
-
-        public void ReConnect(string uri, string token)
-        {
-            Close();
-            _uri = uri;
-            _token = token;
-            Connect();
-        }
-
-        public void Close()
-        {
-            if (!_connected)
-                return;
-            LocalStore.Changed -= StoreChanged;
-            _connected = false;
-            OnConnStatusChange?.Invoke(this, new ConnectionStatusChangedArgs(ConnectionStatus.Closed));
-        }
-
-        private void StoreChanged(object sender, StoreChangedEventArgs e)
-        {
-            if (e.Section == StoreSections.UserLocations)
-                _locations.OnNext(LocalStore.Instance.List<UserLocation>(StoreSections.UserLocations).Select(l => new UserGeo4MeLocation
-                {
-                    UserId = l.Point.UserId,
-                    Geo4MeUserId = l.Id,
-                    Lat = l.Point.Lat,
-                    Lon = l.Point.Lon,
-                    Active = l.Point.Active,
-                    Date = l.Point.Date,
-                }).ToArray());
-        }
-    }
-
-    /// <summary>Loads the user locations on a timer and hands them to the given callback.</summary>
-    public class UserLocationTimerLoader
-    {
-        private readonly IUsersLocationService _service;
-        private readonly ILogger<UserLocationTimerLoader> _logger;
-        private Timer _timer;
-
-        public UserLocationTimerLoader(IUsersLocationService service, ILogger<UserLocationTimerLoader> logger)
-        {
-            _service = service;
-            _logger = logger;
-        }
-
-        private readonly Subject<UserLocation[]> _locations = new();
-
-        /// <summary>The user locations, each time they are loaded.</summary>
-        public IObservable<UserLocation[]> LocationsObservable => _locations;
-
-        public void StartTimer() => _timer ??= new Timer(async _ => await TriggerUserLocationLoading(), null, TimeSpan.Zero, TimeSpan.FromSeconds(30));
-
-        public void StopTimer()
-        {
-            _timer?.Dispose();
-            _timer = null;
-        }
-
-        public async System.Threading.Tasks.Task TriggerUserLocationLoading()
-        {
-            try
-            {
-                _locations.OnNext((await _service.GetUsersLocations()).ToArray());
-            }
-            catch (Exception e)
-            {
-                _logger?.LogError(e, "User locations were not loaded");
-            }
-        }
     }
 
     /// <summary>A plain observable that hands each value to its current subscribers.</summary>
