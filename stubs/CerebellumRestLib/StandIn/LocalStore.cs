@@ -2,9 +2,15 @@
 // stand-in service reads and changes. It is a JSON file in the user's data folder, made from the
 // seed file shipped beside this library on first use. The environment variable IXLEZO_STANDIN_STORE
 // (a path to the JSON file) points it elsewhere, e.g. at a temporary copy for tests.
+// Several processes may share the file (two clients as two users of one server): each change is
+// also logged in the file, and a process reloads the file when another one changed it (looking each
+// second and before each answer and change) and tells its listeners of the logged changes; the
+// session (the signed-in user and cluster) stays per process.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -42,13 +48,19 @@ namespace CerebellumRestLib.StandIn
             NullValueHandling = NullValueHandling.Ignore,
             Converters = { new Newtonsoft.Json.Converters.StringEnumConverter() },
         });
+        private const string ChangesSection = "changes";
+        private readonly List<StoreChangedEventArgs> _pending = new();
+        private readonly Timer _timer;
         private JObject _root;
+        private string _text;
+        private int _seen;
 
         private LocalStore(string path)
         {
             StorePath = path;
             FilesFolder = Path.Combine(Path.GetDirectoryName(path) ?? ".", "files");
             Load();
+            _timer = new Timer(_ => Reload(), null, 1000, 1000);
         }
 
         /// <summary>The store of this process, opened (and seeded when missing) on first use.</summary>
@@ -71,6 +83,7 @@ namespace CerebellumRestLib.StandIn
         {
             lock (InstanceLock)
             {
+                _instance?._timer.Dispose();
                 return _instance = new LocalStore(Path.GetFullPath(path));
             }
         }
@@ -98,7 +111,48 @@ namespace CerebellumRestLib.StandIn
         {
             if (!File.Exists(StorePath))
                 Seed();
-            _root = JObject.Parse(File.ReadAllText(StorePath));
+            _text = File.ReadAllText(StorePath);
+            _root = JObject.Parse(_text);
+            _seen = Changes().Select(c => c.Value<int>("Seq")).DefaultIfEmpty(0).Max();
+        }
+
+        private JArray Changes() => _root[ChangesSection] as JArray ?? new JArray();
+
+        /// <summary>Reads the file again when another process changed it and queues the changes it logged.</summary>
+        private void Refresh()
+        {
+            var text = File.Exists(StorePath) ? File.ReadAllText(StorePath) : _text;
+            if (text == _text)
+                return;
+            var session = _root[StoreSections.Session];
+            _text = text;
+            _root = JObject.Parse(text);
+            if (session != null)
+                _root[StoreSections.Session] = session;
+            foreach (var change in Changes().Where(c => c.Value<int>("Seq") > _seen))
+            {
+                var type = change.Value<string>("Type");
+                _pending.Add(new StoreChangedEventArgs(change.Value<string>("Section"), change.Value<string>("Kind"), change.Value<int>("Id"),
+                    change.Value<int>("UserId"), type == null ? null : change["Item"].ToObject(Type.GetType(type), _serializer)));
+                _seen = change.Value<int>("Seq");
+            }
+        }
+
+        /// <summary>Reloads the file if it changed and tells the listeners of other processes' changes (outside the lock).</summary>
+        private void Reload()
+        {
+            if (Monitor.IsEntered(_lock))
+                return;
+            StoreChangedEventArgs[] pending;
+            lock (_lock)
+            {
+                Refresh();
+                pending = _pending.ToArray();
+                _pending.Clear();
+            }
+
+            foreach (var args in pending)
+                Changed?.Invoke(this, args);
         }
 
         /// <summary>Copies the shipped seed (the JSON and its files) to the store's place.</summary>
@@ -121,6 +175,7 @@ namespace CerebellumRestLib.StandIn
         /// <summary>Reads a section as the given type (a fresh copy: changing it changes nothing stored).</summary>
         public T Get<T>(string section) where T : new()
         {
+            Reload();
             lock (_lock)
             {
                 var token = _root[section];
@@ -135,16 +190,21 @@ namespace CerebellumRestLib.StandIn
             where T : new()
         {
             TResult result;
+            StoreChangedEventArgs args;
             lock (_lock)
             {
+                Refresh();
                 var token = _root[section];
                 var value = token == null || token.Type == JTokenType.Null ? new T() : token.ToObject<T>(_serializer);
                 result = change(value);
                 _root[section] = JToken.FromObject(value, _serializer);
+                args = describe?.Invoke(result);
+                if (args != null)
+                    Log(args);
                 Save();
             }
 
-            var args = describe?.Invoke(result);
+            Reload();
             if (args != null)
                 Changed?.Invoke(this, args);
             return result;
@@ -153,21 +213,40 @@ namespace CerebellumRestLib.StandIn
         /// <summary>Gives the next free id of a counter kept in the store.</summary>
         public int NextId(string counter)
         {
+            int next;
             lock (_lock)
             {
+                Refresh();
                 var counters = _root["counters"] as JObject ?? new JObject();
-                var next = (counters[counter]?.Value<int>() ?? 1000) + 1;
+                next = (counters[counter]?.Value<int>() ?? 1000) + 1;
                 counters[counter] = next;
                 _root["counters"] = counters;
                 Save();
-                return next;
             }
+
+            Reload();
+            return next;
+        }
+
+        /// <summary>Logs a change in the file (the last 50) for the other processes on it.</summary>
+        private void Log(StoreChangedEventArgs args)
+        {
+            var changes = Changes();
+            changes.Add(new JObject
+            {
+                ["Seq"] = ++_seen, ["Section"] = args.Section, ["Kind"] = args.Kind, ["Id"] = args.Id, ["UserId"] = args.UserId,
+                ["Type"] = args.Item?.GetType().AssemblyQualifiedName, ["Item"] = args.Item == null ? null : JToken.FromObject(args.Item, _serializer),
+            });
+            while (changes.Count > 50)
+                changes.RemoveAt(0);
+            _root[ChangesSection] = changes;
         }
 
         private void Save()
         {
             var temp = StorePath + ".tmp";
-            File.WriteAllText(temp, _root.ToString(Formatting.Indented));
+            _text = _root.ToString(Formatting.Indented);
+            File.WriteAllText(temp, _text);
             File.Move(temp, StorePath, true);
         }
 
