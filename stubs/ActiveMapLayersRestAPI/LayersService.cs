@@ -106,7 +106,7 @@ namespace ActiveMapLayersRestAPI.Services
                 filters.TryGetValue(layerId, out var cql);
                 foreach (var feature in Query(layer, new LayerItemsRequestParams { CqlFilter = cql, Limit = int.MaxValue }))
                 {
-                    var points = Points(feature.Geometry).ToList();
+                    var points = StoredGeometry.Points(feature.Geometry).ToList();
                     if (points.Any(p => Inside(p, ring)) || ring.Any(p => Inside(p, BoundingRing(points))))
                     {
                         result.Add(ToValues(layer, feature));
@@ -122,7 +122,7 @@ namespace ActiveMapLayersRestAPI.Services
 
         public Task<BoundingBox> GetBoundingBox(int layerId, LayerItemsRequestParams request)
         {
-            var points = Query(FindLayer(layerId), request).SelectMany(f => Points(f.Geometry)).ToList();
+            var points = Query(FindLayer(layerId), request).SelectMany(f => StoredGeometry.Points(f.Geometry)).ToList();
             var box = points.Count == 0 ? null : new BBox
             {
                 MinX = points.Min(p => p[0]),
@@ -209,7 +209,7 @@ namespace ActiveMapLayersRestAPI.Services
                     values[field.NameDb] = value;
             }
 
-            var points = Points(feature.Geometry).ToList();
+            var points = StoredGeometry.Points(feature.Geometry).ToList();
             if (layer.IsLayer && feature.Geometry != null && points.Count > 0)
             {
                 values[GeomField] = feature.Geometry.ToString(Formatting.None);
@@ -428,28 +428,6 @@ namespace ActiveMapLayersRestAPI.Services
             }
 
             private WebException Error() => new(HttpStatusCode.BadRequest, "Неверный фильтр: " + _text);
-        }
-
-        internal static IEnumerable<double[]> Points(JToken geometry)
-        {
-            var coordinates = geometry?["coordinates"];
-            if (coordinates == null)
-                yield break;
-            foreach (var point in Flatten(coordinates))
-                yield return point;
-        }
-
-        private static IEnumerable<double[]> Flatten(JToken token)
-        {
-            if (token is JArray array && array.Count >= 2 && array[0].Type is JTokenType.Float or JTokenType.Integer)
-            {
-                yield return new[] { array[0].Value<double>(), array[1].Value<double>() };
-                yield break;
-            }
-
-            foreach (var child in token.Children())
-            foreach (var point in Flatten(child))
-                yield return point;
         }
 
         private static List<double[]> BoundingRing(List<double[]> points) => points.Count == 0 ? new List<double[]>() : new List<double[]>

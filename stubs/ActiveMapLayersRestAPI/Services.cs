@@ -139,7 +139,7 @@ namespace ActiveMapLayersRestAPI.Services
                 foreach (var feature in LayersService.Features(layer.Id))
                 {
                     var title = ReportBuilder.Title(layer, feature);
-                    var points = LayersService.Points(feature.Geometry).ToList();
+                    var points = StoredGeometry.Points(feature.Geometry).ToList();
                     if (points.Count == 0 || string.IsNullOrWhiteSpace(text) || !title.Contains(text.Trim(), StringComparison.CurrentCultureIgnoreCase))
                         continue;
                     var point = new GeocodingPoint { Lon = points.Average(p => p[0]), Lat = points.Average(p => p[1]) };

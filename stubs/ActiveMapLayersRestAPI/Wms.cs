@@ -29,7 +29,7 @@ namespace ActiveMapLayersRestAPI.Services
                 .FirstOrDefault(l => l.LayerInfo?.Info?.TypeName == (query["LAYERS"] ?? query["layers"]));
             if (layer != null && box.Length == 4 && box.All(double.IsFinite) && box[2] > box[0] && box[3] > box[1])
             {
-                foreach (var point in LayersService.Query(layer, new LayerItemsRequestParams { CqlFilter = WebUtility.UrlEncode(query["cql_filter"]) }).SelectMany(f => LayersService.Points(f.Geometry)))
+                foreach (var point in LayersService.Query(layer, new LayerItemsRequestParams { CqlFilter = WebUtility.UrlEncode(query["cql_filter"]) }).SelectMany(f => StoredGeometry.Points(f.Geometry)))
                 {
                     var x = point[0] * HalfWorld / 180;
                     var y = Math.Log(Math.Tan((90 + point[1]) * Math.PI / 360)) * HalfWorld / Math.PI;

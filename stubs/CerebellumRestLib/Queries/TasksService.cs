@@ -2,6 +2,7 @@
 // store; lists are filtered, sorted and paged there, and every change is announced by the store.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
@@ -10,10 +11,12 @@ using WebException = CerebellumRestLib.Helpers.WebException;
 using CerebellumRestLib.Models.Base;
 using CerebellumRestLib.Models.Enums;
 using CerebellumRestLib.Models.JSON.Entities;
+using CerebellumRestLib.Models.JSON.Entities.Configurations;
 using CerebellumRestLib.Models.JSON.Entities.V2;
 using CerebellumRestLib.Queries.Providers.Abstract;
 using CerebellumRestLib.Queries.Services.Abstract;
 using CerebellumRestLib.StandIn;
+using Newtonsoft.Json.Linq;
 
 namespace CerebellumRestLib.Queries.Services
 {
@@ -52,6 +55,7 @@ namespace CerebellumRestLib.Queries.Services
         {
             var user = _currentUserProvider.GetCurrentUser();
             var now = DateTime.Now.GetUnixTime();
+            FillFromServiceObject(create);
             var id = Store.NextId("task");
             var statuses = Store.List<Status>(StoreSections.Statuses);
             var task = new TaskEntity
@@ -85,6 +89,34 @@ namespace CerebellumRestLib.Queries.Services
                 return task;
             }, t => new StoreChangedEventArgs(StoreSections.Tasks, StoreChangeKinds.Insert, t.Id, task.UserId, t));
             return GetTask(id);
+        }
+
+        /// <summary>
+        /// For a task of a layer object, fills what the client left to the server: the title, text and custom fields
+        /// that the layer's field mapping makes from the object's attributes, and the point from the object's geometry.
+        /// </summary>
+        private static void FillFromServiceObject(TaskCreate create)
+        {
+            var feature = Store.List<JObject>("features") // the map-layer stand-in's objects
+                .FirstOrDefault(f => (long?)f["LayerId"] == create.ServiceObjectLayerId && (long?)f["Id"] == create.ServiceObjectId);
+            if (feature == null)
+                return;
+            var mapping = Store.List<ServiceObjects>(StoreSections.ServiceObjects).FirstOrDefault(m => m.Layer?.Id == create.ServiceObjectLayerId);
+            string Value(FieldsMapping m) => string.Format(CultureInfo.InvariantCulture, m.Format ?? "{0}",
+                m.Fields.Select(name => feature["Attributes"]?[name]?.ToObject<object>()).ToArray());
+            foreach (var m in mapping?.FieldsMapping ?? new List<FieldsMapping>())
+            {
+                if (m.Type == "Title")
+                    create.Title ??= Value(m);
+                else if (m.Type == "Description")
+                    create.Text ??= Value(m);
+                else if (m.Type == "CustomField" && Store.List<CustomField>(StoreSections.CustomFields).FirstOrDefault(f => f.Id == m.CustomFieldId) is { } field)
+                    (create.Fields ??= new Dictionary<string, CustomFieldValue>()).TryAdd(field.Translit, new CustomFieldValue(field.Id, Value(m)));
+            }
+
+            var points = StoredGeometry.Points(feature["Geometry"]).ToList();
+            if (create.Point == null && points.Count > 0)
+                create.Point = new[] { points.Average(p => p[0]), points.Average(p => p[1]) };
         }
 
         public Task<TaskEntity> EditTask(long taskId, TaskEdit edit, List<string> updateColumns = null)

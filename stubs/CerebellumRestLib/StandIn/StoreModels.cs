@@ -5,6 +5,7 @@ using CerebellumRestLib.Models.Enums;
 using CerebellumRestLib.Models.JSON.Entities;
 using CerebellumRestLib.Models.JSON.Entities.UserLocation;
 using CerebellumRestLib.Models.JSON.Results.Timetables;
+using Newtonsoft.Json.Linq;
 
 namespace CerebellumRestLib.StandIn
 {
@@ -102,5 +103,31 @@ namespace CerebellumRestLib.StandIn
         public int TemplateId { get; set; }
         public int? TaskId { get; set; }
         public string Fail { get; set; }
+    }
+
+    /// <summary>The positions (lon, lat) of a stored GeoJSON geometry (the map-layer stand-in's objects).</summary>
+    public static class StoredGeometry
+    {
+        public static IEnumerable<double[]> Points(JToken geometry)
+        {
+            var coordinates = geometry?["coordinates"];
+            if (coordinates == null)
+                yield break;
+            foreach (var point in Flatten(coordinates))
+                yield return point;
+        }
+
+        private static IEnumerable<double[]> Flatten(JToken token)
+        {
+            if (token is JArray array && array.Count >= 2 && array[0].Type is JTokenType.Float or JTokenType.Integer)
+            {
+                yield return new[] { array[0].Value<double>(), array[1].Value<double>() };
+                yield break;
+            }
+
+            foreach (var child in token.Children())
+            foreach (var point in Flatten(child))
+                yield return point;
+        }
     }
 }
