@@ -739,11 +739,11 @@ namespace IxleZo.Controls.BatchEdit.ViewModels
             if (CustomFields.Any(w => w.IsChecked))
             {
                 var roleId = (int)_currentUserProvider.GetCurrentUser().Role;
-                // Only checked fields that are visible for this task's work type and the user's
-                // role are sent, so different tasks may get different field sets. ToDictionary
-                // throws if two entries share a key.
+                // Only checked fields that are visible for the task's work type (the new one when
+                // this patch changes it) and the user's role are sent, so different tasks may get
+                // different field sets. ToDictionary throws if two entries share a key.
                 taskPatch.Fields = CustomFields
-                    .Where(w => w.IsChecked && w.Data.CustomField.IsVisibleCalc(task.IdWorkType, roleId))
+                    .Where(w => w.IsChecked && w.Data.CustomField.IsVisibleCalc(taskPatch.WorkTypeId ?? task.IdWorkType, roleId))
                     .Select(x => x.Data.CustomEntry)
                     .ToDictionary(w => w.Key, w => new CustomFieldValue(w.Value.FieldId, w.Value.Value));
             }
