@@ -9,6 +9,8 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Platform.Storage;
+using Avalonia.Threading;
 using CerebellumRestLib.Models.Enums;
 using CerebellumRestLib.Queries.Services.Abstract;
 using IxleZo.Models.TaskModels;
@@ -143,6 +145,33 @@ namespace IxleZo.Controls.EditFileStickers.ViewModels
             UserTask userTask = new UserTask(_progressBarService, _localizationService.Loc("ProcessingFiles"), source);
             int ticks = 0;
             void Tick() => userTask.Progress = totalCount == 0 ? 1 : (double)++ticks / totalCount;
+            // A cancel from the progress bar offers to save the errors collected so far and opens
+            // the saved file, then closes the window.
+            source.Token.Register(() => Dispatcher.UIThread.Post(async () =>
+            {
+                if (_errorList.Length > 0)
+                {
+                    string messageBoxText = $"{_localizationService.Loc("editingErrors")}. {_localizationService.Loc("SaveToFile")}?";
+                    if (await _dialogOpenService.Show(messageBoxText, _localizationService.Loc("ChangingFileStickers"), EMessageBoxButton.YesNo, EMessageBoxImage.Question, window) == EMessageBoxResult.Yes)
+                    {
+                        string? path = await _dialogOpenService.SaveFileDialog("CEREBELLUM_editingErrors_", "*.txt", "Text", window);
+                        try
+                        {
+                            if (path is not null)
+                            {
+                                File.WriteAllText(path, _errorList.ToString());
+                                await window.Launcher.LaunchFileInfoAsync(new FileInfo(path));
+                            }
+                        }
+                        catch (Exception ex)
+                        {
+                            _ = _dialogOpenService.Show(ex.Message, _localizationService.Loc("Error"), EMessageBoxButton.OK, EMessageBoxImage.Error, window);
+                        }
+                    }
+                }
+                window.Close();
+            }));
+            await Task.Run(async () =>
             {
                 _progressBarService.AddUserTask(userTask);
                 int existCount = 0;
@@ -200,25 +229,7 @@ namespace IxleZo.Controls.EditFileStickers.ViewModels
                 }
                 // The entry is removed here after the run, cancelled or not.
                 _progressBarService.RemoveUserTask(userTask);
-            }
-
-            // When the run was cancelled from the progress bar, it offers to save the collected errors.
-            if (source.IsCancellationRequested && _errorList.Length > 0)
-            {
-                string messageBoxText = $"{_localizationService.Loc("editingErrors")}. {_localizationService.Loc("SaveToFile")}?";
-                if (await _dialogOpenService.Show(messageBoxText, _localizationService.Loc("ChangingFileStickers"), EMessageBoxButton.YesNo, EMessageBoxImage.Question, window) == EMessageBoxResult.Yes)
-                {
-                    string? path = await _dialogOpenService.SaveFileDialog("CEREBELLUM_editingErrors_", "*.txt", "Text", window);
-                    try
-                    {
-                        if (path is not null) File.WriteAllText(path, _errorList.ToString());
-                    }
-                    catch (Exception ex)
-                    {
-                        _ = _dialogOpenService.Show(ex.Message, _localizationService.Loc("Error"), EMessageBoxButton.OK, EMessageBoxImage.Error, window);
-                    }
-                }
-            }
+            });
         }
 
         /// <summary>
