@@ -1863,9 +1863,9 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 .Select(w => LayersDataTools.GetObjId(w as DataRowView))
                 .ToDictionary(k => k, q => _rowGeoms[q]);
 
-            // A rectangle selection does not replace what is already highlighted on the map. The
-            // other modes do.
-            _mapWrapper.SelectObjectsInMap(selectedIds, CurrMapOperation != EMapActionMode.SelectRectangle);
+            // In the rectangle selection mode (SelectObject) the map stays where it is. The other
+            // modes move it to the selected objects.
+            _mapWrapper.SelectObjectsInMap(selectedIds, CurrMapOperation != EMapActionMode.SelectObject);
         }
 
         /// <summary>
