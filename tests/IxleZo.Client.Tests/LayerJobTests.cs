@@ -43,7 +43,7 @@ public class LayerJobTests
     private static ILocalizationService Ls => TestApp.Get<ILocalizationService>();
 
     /// <summary>The next window of type T that opens.</summary>
-    private static Task<T> NextWindow<T>() where T : Window
+    internal static Task<T> NextWindow<T>() where T : Window
     {
         var opened = new TaskCompletionSource<T>();
         IDisposable? subscription = null;
@@ -56,7 +56,7 @@ public class LayerJobTests
         return opened.Task;
     }
 
-    private static async Task<T> Wait<T>(Task<T> task)
+    internal static async Task<T> Wait<T>(Task<T> task)
     {
         await TestApp.WaitUntil(() => task.IsCompleted, 20000);
         return await task;
@@ -65,7 +65,7 @@ public class LayerJobTests
     private static async Task<Desktop> MainWindow() => new(await TestApp.MainWindow());
 
     /// <summary>The object table of a layer, opened as the Service objects menu opens it.</summary>
-    private static async Task<(LayerItemsV View, LayerItemsVM Vm)> OpenTable(int layerId)
+    internal static async Task<(LayerItemsV View, LayerItemsVM Vm)> OpenTable(int layerId)
     {
         var desktop = await MainWindow();
         var opened = NextWindow<LayerItemsV>();
@@ -77,7 +77,7 @@ public class LayerJobTests
     }
 
     /// <summary>Selects the row of an object in the table's grid, as a click on it does.</summary>
-    private static void Select(LayerItemsV view, LayerItemsVM vm, int id)
+    internal static void Select(LayerItemsV view, LayerItemsVM vm, int id)
     {
         view.GetVisualDescendants().OfType<DataGrid>().First().SelectedItem = vm.Items!.Cast<DataRowView>().First(r => Convert.ToInt32(r["id"]) == id);
         Dispatcher.UIThread.RunJobs();
