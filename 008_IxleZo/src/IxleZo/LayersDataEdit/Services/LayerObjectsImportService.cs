@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading.Tasks;
 using ActiveMapLayersRestAPI.Models.Rest;
 using ClosedXML.Excel;
+using DesktopCoreLib.Services.LayersDictionaryesProvider;
 using DesktopCoreLib.Services.LocalizationService;
 using IxleZo.LayersDataEdit.Abstract;
 using IxleZo.Services.ExcelServices;
@@ -25,12 +26,14 @@ namespace IxleZo.LayersDataEdit.ViewModels
     {
         private readonly ILocalizationService _ls;
         private readonly IExcelFileServices _excelFileServices;
+        private readonly ILayersDictionaryesProvider _layersDictionaryesProvider;
         private readonly StringBuilder _errors = new();
 
-        public LayerObjectsImportService(ILocalizationService ls, IExcelFileServices excelFileServices)
+        public LayerObjectsImportService(ILocalizationService ls, IExcelFileServices excelFileServices, ILayersDictionaryesProvider layersDictionaryesProvider)
         {
             _ls = ls;
             _excelFileServices = excelFileServices;
+            _layersDictionaryesProvider = layersDictionaryesProvider;
         }
 
         public string Errors => _errors.ToString();
@@ -93,7 +96,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
             return result;
         }
 
-        public Task<List<Feature>> GetLayerObjects(DataTable dataTable, Layer layer, Dictionary<string, LayerField> matchedFields,
+        public async Task<List<Feature>> GetLayerObjects(DataTable dataTable, Layer layer, Dictionary<string, LayerField> matchedFields,
             Dictionary<string, string> geomFields, bool isInsert, IProgress<int>? progress = null)
         {
             _errors.Clear();
@@ -114,7 +117,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                                 feature.Id = id;
                             continue;
                         }
-                        feature.Attributes.Add(new AttributeValue { Name = field.NameDb, Value = ConvertValue(field, text) });
+                        feature.Attributes.Add(new AttributeValue { Name = field.NameDb, Value = await ConvertValue(layer, field, text) });
                     }
                     if (!isInsert && !feature.Id.HasValue)
                         throw new Exception(_ls["IdLayerObjectNotSelected"]);
@@ -128,11 +131,11 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 }
                 progress?.Report(rowNumber);
             }
-            return Task.FromResult(features);
+            return features;
         }
 
-        /// <summary>Excel text in the form the server keeps for the field's kind.</summary>
-        private static object ConvertValue(LayerField field, string text)
+        /// <summary>Excel text in the form the server keeps for the field's kind (a dictionary value's id, as the object editor sends it).</summary>
+        private async Task<object> ConvertValue(Layer layer, LayerField field, string text)
         {
             if (string.IsNullOrWhiteSpace(text))
                 return null;
@@ -154,6 +157,11 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 case LayerFieldType.DateTime:
                 case LayerFieldType.datetime:
                     return new DateTimeOffset(DateTime.Parse(text, CultureInfo.CurrentCulture)).ToUnixTimeMilliseconds().ToString(CultureInfo.InvariantCulture);
+                case LayerFieldType.LIST:
+                case LayerFieldType.dictionary:
+                case LayerFieldType.extendeddictionary:
+                    var values = await _layersDictionaryesProvider.GetDictionaryValues(layer.Id, field.NameDb);
+                    return values?.FirstOrDefault(w => w.RefValueName == text.Trim())?.RefValue?.ToString() ?? throw new FormatException($"{field.Title}: {text}");
                 default:
                     return text;
             }
