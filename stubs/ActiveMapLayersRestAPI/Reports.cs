@@ -71,7 +71,8 @@ namespace ActiveMapLayersRestAPI.Services
         public static List<(string Title, List<string> Header, List<List<string>> Rows)> Tables(Report report, ReportParametrs request)
         {
             var layerParam = request.Params?.FirstOrDefault(p => p.Name == "sys_layer_id")?.Value?.ToString();
-            var objectParam = request.Params?.FirstOrDefault(p => p.Name == "sys_object_ids")?.Value?.ToString();
+            var objectValue = request.Params?.FirstOrDefault(p => p.Name == "sys_object_ids")?.Value;
+            var objectParam = objectValue is System.Collections.IEnumerable list and not string ? string.Join(",", list.Cast<object>()) : objectValue?.ToString();
             var objectIds = objectParam?.Split(new[] { ',', ';', ' ', '[', ']' }, StringSplitOptions.RemoveEmptyEntries).Select(s => int.TryParse(s, out var i) ? i : -1).ToHashSet();
             var layerIds = int.TryParse(layerParam, out var one) ? new List<int> { one } : report.References;
             var tables = new List<(string, List<string>, List<List<string>>)>();

@@ -27,6 +27,8 @@ using Mapsui.Extensions;
 using Newtonsoft.Json.Linq;
 using Mapsui.UI.Avalonia;
 using Microsoft.Extensions.DependencyInjection;
+using ReportGeneratorLibrary.Models;
+using ReportGeneratorLibrary.Services;
 using Xunit;
 
 namespace IxleZo.Client.Tests;
@@ -140,6 +142,18 @@ public class LayerJobTests
         var reports = await Wait(opened);
         var reportsVm = (MapSurferReportGeneratorVM)reports.DataContext!;
         await TestApp.WaitUntil(() => reportsVm.CreateReports?.Count > 0);
+
+        // The register of layer objects, made for the chosen object only.
+        var register = reportsVm.CreateReports.First(r => r.Id == 1);
+        await TestApp.WaitUntil(() => register.Parametrs.Parameters.Count == 3);
+        var earlier = reportsVm.AnswerReports.Select(r => r.TaskId).ToList();
+        reportsVm.CreateReportCmd.Execute(register);
+        await TestApp.WaitUntil(() => reportsVm.AnswerReports.OfType<ReportItemM>().Any(r => r.OpenVisibility && !earlier.Contains(r.TaskId)), 20000);
+        var made = reportsVm.AnswerReports.OfType<ReportItemM>().First(r => r.OpenVisibility && !earlier.Contains(r.TaskId));
+        var name = (await TestApp.Get<IReportsService>().GetSavedReports()).Single(r => r.TaskId == made.TaskId).Name;
+        var sheet = new XLWorkbook(await TestApp.Get<IReportService>().DownloadReport(name)).Worksheets.First();
+        var header = sheet.CellsUsed().First(c => c.GetString() == "Id").Address.RowNumber;
+        Assert.Equal(new[] { "1" }, sheet.Column(1).CellsUsed().Where(c => c.Address.RowNumber > header).Select(c => c.GetString()));
         reports.Close();
         view.Close();
     }
