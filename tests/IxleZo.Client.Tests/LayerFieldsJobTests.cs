@@ -46,4 +46,23 @@ public class LayerFieldsJobTests
         Assert.Equal("2", first.Attributes.Single(a => a.Name == "lamp_type").Value);
         Assert.Equal("2: Тип светильника: Ртутный", import.Errors.Trim());
     }
+
+    [AvaloniaFact]
+    public async Task The_task_window_shows_the_chosen_objects_of_a_data_table_field_readably_and_unchanged()
+    {
+        var edit = await TaskEditTests.OpenTask(2);
+        var field = edit.Task.CustomFields.OfType<DataTableCustomFieldValueM>().Single();
+        // The field's stored value, as the task's load hands it over.
+        await field.SetInitValue("{\"TableId\":1,\"Values\":[{\"ObjectId\":1,\"Title\":\"L-101\",\"Num\":2.5}]}", edit.Task);
+        var window = new Window { Content = new TaskEditUcV { DataContext = edit } };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+
+        var title = window.GetVisualDescendants().OfType<TextBlock>().Single(t => t.Text == "L-101");
+        var chip = title.FindAncestorOfType<Button>()!;
+        Assert.NotEqual(((ISolidColorBrush)chip.Background!).Color, ((ISolidColorBrush)title.Foreground!).Color);
+        Assert.Contains(window.GetVisualDescendants().OfType<TextBox>(), t => t.Text == 2.5.ToString());
+        Assert.False(edit.IsChanged);
+        window.Close();
+    }
 }

@@ -32,6 +32,17 @@ public partial class App
         AddTemplate<CompositeCustomFieldValueM>(() => (Control)XamlClosure_1.Build_37(null));
         AddTemplate<FileCustomFieldValueM>(() => (Control)XamlClosure_1.Build_41(null));
         AddTemplate<GeometryCustomFieldValueM>(() => (Control)XamlClosure_1.Build_32(null));
+        AddTemplate<DataTableCustomFieldValueM>(BuildDataTableCustomFieldView);
+    }
+
+    /// <summary>The label and, below it, the layer-object editor that batch edit shows for the field.</summary>
+    private Control BuildDataTableCustomFieldView()
+    {
+        var root = BuildCustomFieldRoot();
+        var editor = Controls.BatchEdit.Views.BatchEditV.BuildLayerObjectFieldTemplate();
+        Grid.SetRow(editor, 1);
+        root.Children.Add(editor);
+        return root;
     }
 
     private void AddTemplate<T>(Func<Control> build)

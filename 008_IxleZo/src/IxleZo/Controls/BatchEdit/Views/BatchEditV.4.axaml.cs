@@ -30,7 +30,7 @@ namespace IxleZo.Controls.BatchEdit.Views
         /// relative paths, so the returned control takes its data from whatever DataContext it
         /// inherits where it is placed.
         /// </summary>
-        private Control BuildLayerObjectFieldTemplate()
+        internal static Control BuildLayerObjectFieldTemplate()
         {
             var root = new Grid();
             // Row 0 takes the remaining height while the value list and footer rows size to their
@@ -76,7 +76,7 @@ namespace IxleZo.Controls.BatchEdit.Views
                 Content = new Image
                 {
                     Height = 21,
-                    Source = this.FindResource("add_icon") as IImage
+                    Source = Application.Current?.FindResource("add_icon") as IImage
                 }
             };
             Grid.SetColumn(addButton, 1);
@@ -134,7 +134,7 @@ namespace IxleZo.Controls.BatchEdit.Views
             // "{0}:" a localized "Count" is shown as "Count:".
             countLabel.Bind(TextBlock.TextProperty, new Binding
             {
-                Source = this.FindResource("LocalizationService"),
+                Source = Application.Current?.FindResource("LocalizationService"),
                 Mode = BindingMode.OneWay,
                 Path = "[Count]",
                 StringFormat = "{0}:"
@@ -156,8 +156,7 @@ namespace IxleZo.Controls.BatchEdit.Views
                 Margin = new Thickness(0),
                 HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Center,
-                Background = new ImmutableSolidColorBrush(0xFF808080),
-                Foreground = new ImmutableSolidColorBrush(0xFF808080)
+                Background = new ImmutableSolidColorBrush(0xFF808080)
             };
             Grid.SetColumn(openInTableButton, 1);
             openInTableButton.Classes.Add("link");
@@ -176,7 +175,7 @@ namespace IxleZo.Controls.BatchEdit.Views
             };
             inTableText.Bind(TextBlock.TextProperty, new Binding
             {
-                Source = this.FindResource("LocalizationService"),
+                Source = Application.Current?.FindResource("LocalizationService"),
                 Mode = BindingMode.OneWay,
                 Path = "[InTable]"
             });

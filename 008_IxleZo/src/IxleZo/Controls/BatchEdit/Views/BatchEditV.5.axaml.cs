@@ -108,7 +108,6 @@ namespace IxleZo.Controls.BatchEdit.Views
                 titleLink.HorizontalAlignment = HorizontalAlignment.Left;
                 titleLink.VerticalAlignment = VerticalAlignment.Center;
                 titleLink.Background = new ImmutableSolidColorBrush(4286611584u);
-                titleLink.Foreground = new ImmutableSolidColorBrush(4286611584u);
                 // From the title button, "$parent[Grid;1]" skips rowGrid (level 0) and reaches the
                 // same ancestor Grid the detach button reaches with index 2, because the title
                 // button sits one Grid level higher.

@@ -77,6 +77,6 @@ namespace IxleZo.Controls.BatchEdit.Views
             _ => BuildDefaultValueEditor()
         };
 
-        private Control BuildValueItemTemplate() => (Control)XamlClosure_3.Build_28(null);
+        private static Control BuildValueItemTemplate() => (Control)XamlClosure_3.Build_28(null);
     }
 }

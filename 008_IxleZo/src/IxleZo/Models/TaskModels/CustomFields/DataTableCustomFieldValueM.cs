@@ -108,7 +108,8 @@ internal class DataTableCustomFieldValueM : CustomFieldValueM
             foreach (var sValue in data.Values)
             {
                 var v = new DataTableCustomFieldValue(sValue.ObjectId, sValue.Title);
-                v.NumObj = sValue.Num;
+                // Kept as the text its number box shows, so the box writing it back is no change.
+                v.NumObj = sValue.Num?.ToString();
                 _initValues.Add(v);
                 var i = v.Clone() as DataTableCustomFieldValue;
                 // Only the loaded clones are subscribed. Records added later by Select do not
