@@ -28,6 +28,7 @@ public sealed class DictationController
     private readonly object _backendGate = new();
     private DictationBackendBundle? _backend;
     private CancellationTokenSource? _downloadCts;
+    private string? _modelDownloadMessage;
     private bool _settingsFocused;
 
     public DictationController(string appDataDirectory)
@@ -61,7 +62,12 @@ public sealed class DictationController
     public bool IsListening { get; private set; }
     public string? StatusMessage { get; private set; }
     public bool IsModelDownloading { get; private set; }
-    public string? ModelDownloadMessage { get; private set; }
+    /// <summary>Dropped once the model file is there, however it came (a press fetches it too).</summary>
+    public string? ModelDownloadMessage
+    {
+        get => IsModelDownloading || !File.Exists(_models.ResolveModelPath(Settings.WhisperModel)) ? _modelDownloadMessage : null;
+        private set => _modelDownloadMessage = value;
+    }
     public double ModelDownloadFraction { get; private set; }
 
     /// <summary>Registers the hotkey when the stored settings have dictation on.</summary>
