@@ -8,25 +8,31 @@ namespace DesktopCoreLib.Models.Enums
         /// <summary>
         /// Точка
         /// </summary>
-        POINT,
+        MultiPoint, 
         
         /// <summary>
         /// Линия
         /// </summary>
-        LINE,
+        LineString, 
         
         /// <summary>
         /// Область
         /// </summary>
-        POLYGON,
+        Polygon, 
         
         /// <summary>
         /// Маршрут
         /// </summary>
-        MULTILINE,
-        point = POINT,
-        line = LINE,
-        polygon = POLYGON,
-        LINE_MULTI = MULTILINE
+        MultiLineString,
+
+        // The names the client uses for the same kinds; ToString gives the names above.
+        POINT = MultiPoint,
+        LINE = LineString,
+        POLYGON = Polygon,
+        MULTILINE = MultiLineString,
+        point = MultiPoint,
+        line = LineString,
+        polygon = Polygon,
+        LINE_MULTI = MultiLineString
     }
 }

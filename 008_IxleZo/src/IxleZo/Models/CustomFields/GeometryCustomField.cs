@@ -17,7 +17,7 @@ namespace IxleZo.Models.CustomFields
         [JsonProperty("type")]
         public string TypeName
         {
-            get => Type == VectorType.LINE_MULTI ? "MULTILINE" : Type.ToString().ToUpperInvariant();
+            get => Type switch { VectorType.POINT => "POINT", VectorType.LINE => "LINE", VectorType.POLYGON => "POLYGON", _ => "MULTILINE" };
             set => Type = Enum.Parse<VectorType>(value, true);
         }
 

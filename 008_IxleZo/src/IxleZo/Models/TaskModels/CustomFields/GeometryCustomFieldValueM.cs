@@ -55,16 +55,16 @@ public class GeometryCustomFieldValueM : CustomFieldValueM {
             // The checks run in this order because "MULTILINE" contains "LINE": testing for LINE
             // first would deserialize a multiline as a single line. Any text that mentions none of
             // the four kinds, or fails to deserialize, gives null.
-            if (System.Convert.ToString(val).Contains(DesktopCoreLib.Models.Enums.VectorType.POLYGON.ToString())) {
+            if (System.Convert.ToString(val).Contains(nameof(DesktopCoreLib.Models.Enums.VectorType.POLYGON))) {
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<GeometryCustomFieldPolygon>(val);
             }
-            if (System.Convert.ToString(val).Contains(DesktopCoreLib.Models.Enums.VectorType.MULTILINE.ToString())) {
+            if (System.Convert.ToString(val).Contains(nameof(DesktopCoreLib.Models.Enums.VectorType.MULTILINE))) {
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<GeometryCustomFieldMultiLine>(val);
             }
-            if (System.Convert.ToString(val).Contains(DesktopCoreLib.Models.Enums.VectorType.LINE.ToString())) {
+            if (System.Convert.ToString(val).Contains(nameof(DesktopCoreLib.Models.Enums.VectorType.LINE))) {
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<GeometryCustomFieldLine>(val);
             }
-            if (System.Convert.ToString(val).Contains(DesktopCoreLib.Models.Enums.VectorType.POINT.ToString())) {
+            if (System.Convert.ToString(val).Contains(nameof(DesktopCoreLib.Models.Enums.VectorType.POINT))) {
                 return Newtonsoft.Json.JsonConvert.DeserializeObject<GeometryCustomFieldPoint>(val);
             }
 
