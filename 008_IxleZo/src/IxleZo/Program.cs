@@ -63,8 +63,8 @@ namespace IxleZo
                 Console.Error.WriteLine(ex);
                 if (OperatingSystem.IsWindows())
                     ShowCriticalErrorMessageBox(ex.Message);
-                // Exit code 1 tells the caller that start-up failed; it runs only after the user
-                // closes the message box.
+                // Exit code 1 tells the caller that start-up failed; on Windows it runs only after the
+                // user closes the message box.
                 Environment.Exit(1);
             }
         }

@@ -79,8 +79,8 @@ internal class MMLoggerService : IMMLoggerService
     #region Public
     public Task GetLogWebServiceLocation()
     {
-        // The endpoint is fixed here; both send methods do nothing until this has run, since they
-        // return early while the URI is null.
+        // The endpoint is the brand's StatsLogUrl; both send methods do nothing until this has run,
+        // since they return early while the URI is null.
         _logServiceUri = new Uri(_brandProperties.StatsLogUrl);
         return Task.CompletedTask;
     }

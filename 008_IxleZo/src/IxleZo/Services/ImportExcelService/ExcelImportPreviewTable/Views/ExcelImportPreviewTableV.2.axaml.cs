@@ -21,8 +21,8 @@ namespace IxleZo.Services.ImportExcelService.ExcelImportPreviewTable.Views;
 public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
 {
     /// <summary>
-    /// Calling InitializeComponent first means the controls and bindings exist before a DataContext
-    /// is assigned in the other constructor.
+    /// Calling InitializeComponent first means the controls and bindings exist before
+    /// InitializeColumnMatching hooks the grid and before a DataContext is assigned.
     /// </summary>
     public ExcelImportPreviewTableV()
     {

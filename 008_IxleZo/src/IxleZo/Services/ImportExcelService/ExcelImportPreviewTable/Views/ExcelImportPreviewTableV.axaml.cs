@@ -267,7 +267,7 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
     #endregion
     #region Constructors
     /// <summary>
-    /// Конструктор
+    /// Подписка на открытие окна и события таблицы, список обязательных полей (из конструктора)
     /// </summary>
     private void InitializeColumnMatching()
     {
