@@ -104,13 +104,14 @@ namespace CerebellumRestLib.Queries.Services
             var mapping = Store.List<ServiceObjects>(StoreSections.ServiceObjects).FirstOrDefault(m => m.Layer?.Id == create.ServiceObjectLayerId);
             string Value(FieldsMapping m) => string.Format(CultureInfo.InvariantCulture, m.Format ?? "{0}",
                 m.Fields.Select(name => feature["Attributes"]?[name]?.ToObject<object>()).ToArray());
+            var customFields = Store.List<CustomField>(StoreSections.CustomFields);
             foreach (var m in mapping?.FieldsMapping ?? new List<FieldsMapping>())
             {
                 if (m.Type == "Title")
                     create.Title ??= Value(m);
                 else if (m.Type == "Description")
                     create.Text ??= Value(m);
-                else if (m.Type == "CustomField" && Store.List<CustomField>(StoreSections.CustomFields).FirstOrDefault(f => f.Id == m.CustomFieldId) is { } field)
+                else if (m.Type == "CustomField" && customFields.FirstOrDefault(f => f.Id == m.CustomFieldId) is { } field)
                     (create.Fields ??= new Dictionary<string, CustomFieldValue>()).TryAdd(field.Translit, new CustomFieldValue(field.Id, Value(m)));
             }
 

@@ -138,15 +138,19 @@ namespace CerebellumRestLib.StandIn
             }
         }
 
-        /// <summary>Reloads the file if it changed and tells the listeners of other processes' changes (outside the lock).</summary>
-        private void Reload()
+        /// <summary>
+        /// Reloads the file if it changed (unless the caller has just done so under the lock) and tells the listeners of
+        /// other processes' changes (outside the lock).
+        /// </summary>
+        private void Reload(bool refresh = true)
         {
             if (Monitor.IsEntered(_lock))
                 return;
             StoreChangedEventArgs[] pending;
             lock (_lock)
             {
-                Refresh();
+                if (refresh)
+                    Refresh();
                 pending = _pending.ToArray();
                 _pending.Clear();
             }
@@ -204,7 +208,7 @@ namespace CerebellumRestLib.StandIn
                 Save();
             }
 
-            Reload();
+            Reload(refresh: false);
             if (args != null)
                 Changed?.Invoke(this, args);
             return result;
@@ -224,7 +228,7 @@ namespace CerebellumRestLib.StandIn
                 Save();
             }
 
-            Reload();
+            Reload(refresh: false);
             return next;
         }
 
