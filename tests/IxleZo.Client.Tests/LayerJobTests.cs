@@ -105,7 +105,7 @@ public class LayerJobTests
         return map.TranslatePoint(new Point(screen.X, screen.Y), TopLevel.GetTopLevel(map)!)!.Value;
     }
 
-    private static void Tap(Window window, Point at)
+    internal static void Tap(Window window, Point at)
     {
         Thread.Sleep(350);
         window.MouseMove(at);
