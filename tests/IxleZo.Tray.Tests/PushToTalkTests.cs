@@ -55,7 +55,8 @@ public class PushToTalkTests
         await TestShell.WaitUntil(() => dictation.IsListening);
         Run("sh", "-c \"espeak-ng --stdout 'hello world' | paplay -d spk\"");
         Run("xdotool", "keyup ctrl+shift+F8");
-        await TestShell.WaitUntil(() => dictation.StatusMessage?.StartsWith("Injected") == true, seconds: 120);
+        // The coordinator reports the injection before it takes the listening indicator down.
+        await TestShell.WaitUntil(() => dictation.StatusMessage?.StartsWith("Injected") == true && listening.LastOrDefault(true) == false, seconds: 120);
 
         // Under load the stop may be reported twice; what counts is on, then off, and never on again.
         Assert.Equal(new[] { true, false }, listening.Where((on, i) => i == 0 || on != listening[i - 1]));
