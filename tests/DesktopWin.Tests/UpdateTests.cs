@@ -10,7 +10,7 @@ namespace DesktopWin.Tests;
 public class UpdateTests
 {
     /// <summary>An "installer": a script that writes its arguments beside itself.</summary>
-    internal static byte[] Installer(string ranFile) => Encoding.ASCII.GetBytes($"#!/bin/sh\necho \"$@\" > '{ranFile}'\n");
+    static byte[] Installer(string ranFile) => Encoding.ASCII.GetBytes($"#!/bin/sh\necho \"$@\" > '{ranFile}'\n");
 
     /// <summary>
     /// A copy of the program whose edition names a feed on a loopback server and its key. The feed
