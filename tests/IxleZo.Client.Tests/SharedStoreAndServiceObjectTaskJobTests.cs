@@ -85,6 +85,7 @@ public class SharedStoreAndServiceObjectTaskJobTests
         Assert.Equal("Высота 8 м", created.Text);
         Assert.Equal(name, created.CustomFieldDictionary["nomer_opory"].Value?.ToString());
         Assert.Equal((37.622, 55.754), (created.Longitude, created.Latitude));
+        Assert.Equal((name, "Опоры освещения"), (created.ServiceObjectTitle, created.ServiceObjectLayerTitle));
         await tasks.DeleteTask(created.Id); // the store is shared by the tests of this run
     }
 }

@@ -33,17 +33,31 @@ public class TaskEditTests
     {
         var edit = await OpenTask(2);
         var priority = edit.Priorities.First(w => w.Id != edit.Task.IdPriority);
+        var tasks = TestApp.Get<ITasksServiceV2>();
+        var old = await tasks.GetTask(2);
+        var stage = edit.Stages.First(w => w.Id != old.StatusId);
+        async Task<List<CerebellumRestLib.Models.JSON.Entities.Comment>> History() => (await tasks.GetTaskCommentsList(2, 1, 1000)).Where(w => w.Type == 2).ToList();
+        var history = (await History()).Count;
 
         edit.Title = "Edited in the editor";
         edit.SelectedPriority = priority;
+        edit.SelectedStage = stage;
         Field(edit.Task.CustomFields, "nomer_opory").Value = "A-17";
         await edit.SaveCmd.Execute();
 
-        var stored = await TestApp.Get<ITasksServiceV2>().GetTask(2);
+        var stored = await tasks.GetTask(2);
         Assert.Equal("Edited in the editor", stored.Title);
         Assert.Equal(priority.Id, stored.PriorityId);
         Assert.Equal("A-17", stored.CustomFieldDictionary["nomer_opory"].Value?.ToString());
         Assert.True(edit.HasChange);
+        var notes = await History();
+        Assert.Equal(history + 1, notes.Count);
+        var note = notes.MaxBy(w => w.Id)!;
+        Assert.Contains($"<b>Заголовок</b>: {old.Title} → Edited in the editor", note.UpdateText);
+        Assert.Equal((old.StatusId, stage.Id), (note.Diff.OldAssignedStatus.Id, note.Diff.NewAssignedStatus.Id));
+
+        await edit.SaveCmd.Execute(); // nothing changed since
+        Assert.Equal(history + 1, (await History()).Count);
     }
 
     [AvaloniaFact]

@@ -122,9 +122,14 @@ namespace CerebellumRestLib.Queries.Services
 
         public Task<TaskEntity> EditTask(long taskId, TaskEdit edit, List<string> updateColumns = null)
         {
-            Store.Update<List<TaskEntity>, TaskEntity>(StoreSections.Tasks, tasks =>
+            var view = new TaskView();
+            (string Field, string Value)[] before = null;
+            var oldStatusId = 0;
+            var saved = Store.Update<List<TaskEntity>, TaskEntity>(StoreSections.Tasks, tasks =>
             {
                 var task = tasks.FirstOrDefault(t => t.Id == taskId) ?? throw new WebException(HttpStatusCode.NotFound, "Такого задания не существует!");
+                before = view.Shown(task);
+                oldStatusId = task.StatusId;
                 if (edit.Title != null) task.Title = edit.Title;
                 if (edit.Text != null) task.Text = edit.Text;
                 if (edit.WorkTypeId.HasValue) task.WorkTypeId = edit.WorkTypeId.Value;
@@ -158,6 +163,14 @@ namespace CerebellumRestLib.Queries.Services
                 task.UpdateDate = DateTime.Now.GetUnixTime();
                 return task;
             }, t => new StoreChangedEventArgs(StoreSections.Tasks, StoreChangeKinds.Update, t.Id, CurrentUserId, t));
+            // An edit that changed what the user sees is written into the task's history, as the server does.
+            // The stage change goes into both pairs of the diff: the client's comments (DesktopCoreLib's CommentM) read OldStatus/NewStatus.
+            var changes = before.Zip(view.Shown(saved), (o, n) => (o.Field, Old: o.Value, New: n.Value)).Where(c => (c.Old ?? "") != (c.New ?? "")).ToList();
+            if (changes.Count > 0)
+                AddHistory((int)taskId, _currentUserProvider.GetCurrentUser(), 2, "",
+                    "<ul>" + string.Concat(changes.Select(c => $"<li><b>{c.Field}</b>: {c.Old} → {c.New}</li>")) + "</ul>", null,
+                    oldStatusId == saved.StatusId ? null : new CommentDiff { OldStatus = view.Status(oldStatusId), NewStatus = view.Status(saved.StatusId),
+                        OldAssignedStatus = view.Status(oldStatusId), NewAssignedStatus = view.Status(saved.StatusId) });
             return GetTask(taskId);
         }
 
@@ -355,6 +368,8 @@ namespace CerebellumRestLib.Queries.Services
         private readonly List<StoredComment> _comments;
         private readonly List<StoredReadMessage> _read;
         private readonly Dictionary<int, TaskEntity> _tasks;
+        private readonly List<JObject> _layers;
+        private readonly List<JObject> _features;
 
         public TaskView()
         {
@@ -369,6 +384,8 @@ namespace CerebellumRestLib.Queries.Services
             _comments = store.List<StoredComment>(StoreSections.Comments);
             _read = store.List<StoredReadMessage>(StoreSections.ReadMessages);
             _tasks = store.List<TaskEntity>(StoreSections.Tasks).ToDictionary(t => t.Id);
+            _layers = store.List<JObject>("layers"); // the map-layer stand-in's layers and objects
+            _features = store.List<JObject>("features");
         }
 
         public static TaskEntity Complete(TaskEntity task, int userId) => new TaskView().Fill(task, userId);
@@ -383,6 +400,16 @@ namespace CerebellumRestLib.Queries.Services
             task.PriorityName = _priorities.FirstOrDefault(p => p.Id == task.PriorityId)?.Name;
             task.WorkTypeName = _workTypes.FirstOrDefault(w => w.Id == task.WorkTypeId)?.Name;
             task.ContractTitle = _contracts.FirstOrDefault(c => c.Id == task.ContractId)?.Title;
+            if (task.ServiceObjectId.HasValue && _layers.FirstOrDefault(l => (long?)l["Id"] == task.ServiceObjectLayerId) is { } layer)
+            {
+                // The object's title from the layer's title fields, as the map-layer stand-in's ReportBuilder.Title makes it.
+                var attributes = _features.FirstOrDefault(f => (long?)f["LayerId"] == task.ServiceObjectLayerId && (long?)f["Id"] == task.ServiceObjectId)?["Attributes"];
+                var parts = (layer.SelectToken("TitleFields.Fields")?.Values<string>() ?? Enumerable.Empty<string>())
+                    .Select(n => attributes?[n] is JValue { Value: not null } v ? v.ToString() : null).Where(v => v != null).ToList();
+                task.ServiceObjectLayerTitle = (string)layer["Title"];
+                task.ServiceObjectTitle = parts.Count > 0 ? string.Join(" ", parts) : "#" + task.ServiceObjectId;
+            }
+
             task.Attachments = _files[task.Id].OrderBy(f => f.Num).ToList();
             var read = _read.Where(m => m.UserId == userId && m.ChatId == task.Id).Select(m => m.MessageId).DefaultIfEmpty(0).Max();
             task.UnreadMessageCount = _comments.Count(c => c.TaskId == task.Id && c.Comment.UserId != userId && c.Comment.ChatMessageNumber > read);
@@ -412,6 +439,17 @@ namespace CerebellumRestLib.Queries.Services
 
             return task;
         }
+
+        /// <summary>The fields of a task that a user edits, by the names the client shows, with their shown values.</summary>
+        public (string Field, string Value)[] Shown(TaskEntity t) => new[]
+        {
+            ("Заголовок", t.Title), ("Текст задачи", t.Text), ("Вид работ", _workTypes.FirstOrDefault(w => w.Id == t.WorkTypeId)?.Name),
+            ("Приоритет", _priorities.FirstOrDefault(p => p.Id == t.PriorityId)?.Name), ("Организация исполнителя", Org(t.AssignedTo)),
+            ("Исполнитель", Fio(t.AssignedToUser)), ("Статус", Status(t.StatusId)?.Name),
+            ("Состояние", new[] { "Отклонено", "В работе", "Выполнено" }[(int)t.ConfirmedType]), ("Срок", t.Deadline?.ToLocalTime().ToString("dd.MM.yyyy")),
+        };
+
+        public Status Status(int id) => _statuses.FirstOrDefault(s => s.Id == id);
 
         private string Org(int? id) => _orgs.FirstOrDefault(o => o.Id == id)?.Name;
 
