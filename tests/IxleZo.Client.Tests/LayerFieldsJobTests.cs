@@ -45,6 +45,7 @@ public class LayerFieldsJobTests
         var first = features.Single(f => f.Id == Convert.ToInt32(table.Rows[0]["Код"]));
         Assert.Equal("2", first.Attributes.Single(a => a.Name == "lamp_type").Value);
         Assert.Equal("2: Тип светильника: Ртутный", import.Errors.Trim());
+        Assert.DoesNotContain(features, f => f.RemoveGeometry);
     }
 
     [AvaloniaFact]

@@ -4,6 +4,7 @@ using ActiveMapLayersRestAPI.Models.Rest;
 using ActiveMapLayersRestAPI.Models.Rest.Result;
 using ActiveMapLayersRestAPI.Services.Abstract;
 using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
 using DesktopCoreLib.Services.LayersDataServices.Models;
 using DesktopCoreLib.Services.LocalizationService;
 using IxleZo.Fabrics.ProgressBarServiceFabric;
@@ -115,8 +116,14 @@ public class LayersDataTests
         view.DataContext = vm;
         view.Show();
         await vm.FilesLoad(view, view);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(await vm.SaveCmd.CanExecute.FirstAsync());
+        vm.LayerObjectM.AttributeValues.First(a => a.FieldName == "height").Value = "abc";
+        Assert.False(await vm.SaveCmd.CanExecute.FirstAsync());
+        vm.LayerObjectM.AttributeValues.First(a => a.FieldName == "height").Value = "8";
 
         vm.LayerObjectM.AttributeValues.First(a => a.FieldName == "name").Value = "L-103a";
+        Assert.True(await vm.SaveCmd.CanExecute.FirstAsync());
         await vm.SaveCmd.Execute(view);
 
         Assert.Equal("L-103a", (await Layers.GetLayerObject(1, 3)).Features["name"]?.ToString());

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.ComponentModel;
+using System.Linq;
 using ActiveMapLayersRestAPI.Models.Rest;
 using ReactiveUI;
 
@@ -14,6 +15,7 @@ namespace IxleZo.LayersDataEdit.Models
     {
         private readonly Action _hasChange;
         private object _value;
+        private string _loadedText;
 
         protected LayerItemAttributesValueM(LayerField layerField, Action hasChange)
         {
@@ -37,7 +39,7 @@ namespace IxleZo.LayersDataEdit.Models
             set
             {
                 this.RaiseAndSetIfChanged(ref _value, value);
-                HasChange = true;
+                HasChange = Shown(value) != _loadedText;
                 _hasChange?.Invoke();
                 ErrorsChanged?.Invoke(this, new DataErrorsChangedEventArgs(nameof(Value)));
                 this.RaisePropertyChanged(nameof(Error));
@@ -63,8 +65,12 @@ namespace IxleZo.LayersDataEdit.Models
                 _value = shown;
                 this.RaisePropertyChanged(nameof(Value));
             }
+            _loadedText = Shown(shown);
             HasChange = false;
         }
+
+        /// <summary>The text a value shows as (a list shows its items), to tell a change from a write-back of the loaded value.</summary>
+        private static string Shown(object value) => value is IEnumerable items and not string ? string.Join(", ", items.Cast<object>()) : value?.ToString() ?? "";
 
         public bool HasErrors => !string.IsNullOrEmpty(this[nameof(Value)]);
 

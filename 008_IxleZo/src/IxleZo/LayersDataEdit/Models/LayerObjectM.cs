@@ -70,7 +70,8 @@ namespace IxleZo.LayersDataEdit.Models
 
         private async Task<LayerItemAttributesValueM> CreateAttribute(LayerField field)
         {
-            Action changed = () => HasChange = true;
+            // Flipped on every edit (the editor writes loaded values back on opening), so Save's test runs again after each one.
+            Action changed = () => HasChange = !HasChange;
             switch (field.FieldType)
             {
                 case LayerFieldType.Int:

@@ -122,7 +122,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                     if (!isInsert && !feature.Id.HasValue)
                         throw new Exception(_ls["IdLayerObjectNotSelected"]);
                     feature.Geometry = GetGeometry(row, geomFields);
-                    feature.RemoveGeometry = feature.Geometry == null && !isInsert;
+                    feature.RemoveGeometry = !isInsert && geomFields?.Count > 0 && geomFields.Values.All(column => string.IsNullOrWhiteSpace(row[column]?.ToString()));
                     features.Add(feature);
                 }
                 catch (Exception e)

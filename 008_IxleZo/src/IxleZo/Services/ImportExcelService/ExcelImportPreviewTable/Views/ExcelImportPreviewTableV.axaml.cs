@@ -251,9 +251,6 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
                         .FirstOrDefault(w => w.Name.ToLower().Equals(dataContext.DataTable.Columns[i].Caption.ToLower()));
             }
         }
-        // The last combo box hidden here once was the one of the grid's filler header; this grid's headers
-        // (GetDataColumn) hold one picker per sheet column, so every picker stays visible.
-
     }
 
     private void ImportGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
