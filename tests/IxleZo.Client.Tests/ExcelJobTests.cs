@@ -350,6 +350,11 @@ public class ExcelJobTests
             TestApp.Get<IAttachmentsService>(), TestApp.Get<IAppDictionariesService>(), Ls,
             ((MainWindowVM)window.DataContext!).ProgressHelper, TestApp.Get<IDialogOpenService>());
         edit.Reload(tasks);
+        // From "Without sticker" the photo carrying "До работ" stays as it was; only the file without one moves.
+        (edit.OldSelectedFileGroup, edit.NewSelectedFileGroup) = (edit.FileGroups.First(w => w.Id == 0), edit.FileGroups.First(w => w.Id == 2));
+        await edit.Start(window);
+        Assert.Equal(new int?[] { 1, 2 }, (await Store.GetTask(1)).Attachments.Take(2).Select(a => a.Sticker?.Id));
+        edit.Reload(tasks);
         using var answer = OnWindow<EditFileStickersV>(view =>
         {
             edit.NewSelectedFileGroup = edit.NewFileGroups.First(w => w.Id == 2);

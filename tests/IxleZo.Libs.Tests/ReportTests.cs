@@ -49,6 +49,8 @@ public class ReportTests
         rate.Value = "x1";
         Assert.Equal("It's not a double", rate.Error);
         Assert.Equal(new[] { 1, 2 }, (IEnumerable<int>)objects.StringValue);
+        // Opened from a layer table with nothing selected the object ids are null and read as empty.
+        Assert.Equal("", new ParametrsCollection(report, _reportService, new ReportFilters(7, null)).Parameters[3].StringValue);
     }
 
     [Fact]

@@ -525,9 +525,9 @@ namespace ReportGeneratorLibrary.Models.Parametrs
         {
             get
             {
-                if (!string.IsNullOrWhiteSpace(Value.ToString()))
+                if (!string.IsNullOrWhiteSpace(Value?.ToString()))
                 {
-                    var valueStr = Value.ToString().Replace(".", ",");
+                    var valueStr = Value?.ToString().Replace(".", ",");
                     // A piece with a space or other non-digit characters makes int.Parse throw
                     // when this is read.
                     return valueStr.Split(',').Where(w => !string.IsNullOrWhiteSpace(w)).Select(w => int.Parse(w));
