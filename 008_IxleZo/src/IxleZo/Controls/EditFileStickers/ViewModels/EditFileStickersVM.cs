@@ -185,7 +185,9 @@ namespace IxleZo.Controls.EditFileStickers.ViewModels
                         {
                             try
                             {
-                                if (!_fileTypes.Any(t => t.IsChecked && t.Data.FileType == file.FileType))
+                                // Skips what SelectedTotalFiles leaves out: unchecked types and files without the source group.
+                                if (!_fileTypes.Any(t => t.IsChecked && t.Data.FileType == file.FileType)
+                                    || OldSelectedFileGroup != null && file.Sticker?.Id != (OldSelectedFileGroup.Id > 0 ? OldSelectedFileGroup.Id : (int?)null))
                                 {
                                     Tick();
                                     continue;
