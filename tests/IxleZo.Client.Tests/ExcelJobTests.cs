@@ -350,10 +350,13 @@ public class ExcelJobTests
             TestApp.Get<IAttachmentsService>(), TestApp.Get<IAppDictionariesService>(), Ls,
             ((MainWindowVM)window.DataContext!).ProgressHelper, TestApp.Get<IDialogOpenService>());
         edit.Reload(tasks);
-        // From "Without sticker" the photo carrying "До работ" stays as it was; only the file without one moves.
+        // From "Without sticker" the photo carrying "До работ" stays as it was; only files without one move.
+        async Task<List<FileEntry>> Files() => (await Store.GetTask(1)).Attachments.Concat((await Store.GetTask(3)).Attachments).ToList();
+        var before = (await Files()).ToDictionary(a => a.Id, a => a.Sticker?.Id);
         (edit.OldSelectedFileGroup, edit.NewSelectedFileGroup) = (edit.FileGroups.First(w => w.Id == 0), edit.FileGroups.First(w => w.Id == 2));
         await edit.Start(window);
-        Assert.Equal(new int?[] { 1, 2 }, (await Store.GetTask(1)).Attachments.Take(2).Select(a => a.Sticker?.Id));
+        Assert.Contains(1, before.Values);
+        Assert.All(await Files(), a => Assert.Equal(before[a.Id] ?? 2, a.Sticker?.Id));
         edit.Reload(tasks);
         using var answer = OnWindow<EditFileStickersV>(view =>
         {
