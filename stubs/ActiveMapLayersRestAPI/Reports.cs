@@ -61,11 +61,8 @@ namespace ActiveMapLayersRestAPI.Services
     /// <summary>Builds report files from the stored layer objects.</summary>
     internal static class ReportBuilder
     {
-        public static string Title(Layer layer, StoredFeature f)
-        {
-            var parts = (layer.TitleFields?.Fields ?? Array.Empty<string>()).Select(n => f.Attributes.TryGetValue(n, out var v) ? v?.ToString() : null).Where(v => v != null).ToList();
-            return parts.Count > 0 ? string.Join(" ", parts) : "#" + f.Id;
-        }
+        public static string Title(Layer layer, StoredFeature f) =>
+            StoredObjectTitle.Of(layer.TitleFields?.Fields, n => f.Attributes.TryGetValue(n, out var v) ? v : null, f.Id);
 
         /// <summary>Rows of the report: one table per referenced layer, optionally only the chosen objects.</summary>
         public static List<(string Title, List<string> Header, List<List<string>> Rows)> Tables(Report report, ReportParametrs request)

@@ -402,12 +402,10 @@ namespace CerebellumRestLib.Queries.Services
             task.ContractTitle = _contracts.FirstOrDefault(c => c.Id == task.ContractId)?.Title;
             if (task.ServiceObjectId.HasValue && _layers.FirstOrDefault(l => (long?)l["Id"] == task.ServiceObjectLayerId) is { } layer)
             {
-                // The object's title from the layer's title fields, as the map-layer stand-in's ReportBuilder.Title makes it.
                 var attributes = _features.FirstOrDefault(f => (long?)f["LayerId"] == task.ServiceObjectLayerId && (long?)f["Id"] == task.ServiceObjectId)?["Attributes"];
-                var parts = (layer.SelectToken("TitleFields.Fields")?.Values<string>() ?? Enumerable.Empty<string>())
-                    .Select(n => attributes?[n] is JValue { Value: not null } v ? v.ToString() : null).Where(v => v != null).ToList();
                 task.ServiceObjectLayerTitle = (string)layer["Title"];
-                task.ServiceObjectTitle = parts.Count > 0 ? string.Join(" ", parts) : "#" + task.ServiceObjectId;
+                task.ServiceObjectTitle = StoredObjectTitle.Of(layer.SelectToken("TitleFields.Fields")?.Values<string>(),
+                    n => attributes?[n] is JValue { Value: { } v } ? v : null, task.ServiceObjectId.Value);
             }
 
             task.Attachments = _files[task.Id].OrderBy(f => f.Num).ToList();

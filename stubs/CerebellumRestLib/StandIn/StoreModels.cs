@@ -1,6 +1,7 @@
 // Stand-in for the task server: the shapes in which the local store keeps what the server would.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using CerebellumRestLib.Models.Enums;
 using CerebellumRestLib.Models.JSON.Entities;
 using CerebellumRestLib.Models.JSON.Entities.UserLocation;
@@ -128,6 +129,16 @@ namespace CerebellumRestLib.StandIn
             foreach (var child in token.Children())
             foreach (var point in Flatten(child))
                 yield return point;
+        }
+    }
+
+    /// <summary>The title of a map-layer object: the values of its layer's title fields joined by spaces, or "#id" without any.</summary>
+    public static class StoredObjectTitle
+    {
+        public static string Of(IEnumerable<string> titleFields, Func<string, object> attribute, long id)
+        {
+            var parts = (titleFields ?? Enumerable.Empty<string>()).Select(n => attribute(n)?.ToString()).Where(v => v != null).ToList();
+            return parts.Count > 0 ? string.Join(" ", parts) : "#" + id;
         }
     }
 }
