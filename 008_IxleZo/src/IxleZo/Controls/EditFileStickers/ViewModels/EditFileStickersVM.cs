@@ -25,6 +25,7 @@ using ReactiveUI;
 using IxleZo.Services.DialogOpenService;
 using DesktopCoreLib.Models.Files;
 using CerebellumRestLib.Helpers;
+using CerebellumRestLib.Models.JSON.Entities;
 using DesktopCoreLib.Services.LocalizationService;
 using DesktopCoreLib.Services.AppDictionariesService;
 
@@ -102,24 +103,15 @@ namespace IxleZo.Controls.EditFileStickers.ViewModels
         /// </summary>
         public int TotalFiles => _tasks?.Select(w => w.Attachments)?.Sum(w => w.Count()) ?? 0;
 
-        public int SelectedTotalFiles
-        {
-            get
-            {
-                // Keeps only attachments whose type is checked; with all four boxes cleared the
-                // result is zero.
-                var files = _tasks?.Select(w => w.Attachments.Where(f =>
-                _fileTypes.Any(t => t.IsChecked && t.Data.FileType == f.FileType)));
-                if (OldSelectedFileGroup != null)
-                {
-                    // A group with Id 0 or less is treated as "no sticker", so it matches
-                    // attachments whose Sticker is null or has no Id.
-                    var oldStikerId = OldSelectedFileGroup?.Id > 0 ? OldSelectedFileGroup : null;
-                    files = files!.Select(w => w.Where(f => f?.Sticker?.Id == oldStikerId?.Id));
-                }
-                return files?.Sum(w => w.Count()) ?? 0;
-            }
-        }
+        public int SelectedTotalFiles => _tasks?.Sum(w => w.Attachments.Count(IsSelected)) ?? 0;
+
+        /// <summary>
+        /// Keeps only attachments whose type is checked (with all four boxes cleared none is kept)
+        /// and, once a source group is chosen, that carry it. A group with Id 0 or less is treated as
+        /// "no sticker", so it matches attachments whose Sticker is null. Start skips the others.
+        /// </summary>
+        bool IsSelected(FileEntry f) => _fileTypes.Any(t => t.IsChecked && t.Data.FileType == f.FileType)
+            && (OldSelectedFileGroup == null || f.Sticker?.Id == (OldSelectedFileGroup.Id > 0 ? OldSelectedFileGroup.Id : (int?)null));
 
         /// <summary>
         /// Resets both selections before rebuilding the type filters, so a previous source group
@@ -185,9 +177,7 @@ namespace IxleZo.Controls.EditFileStickers.ViewModels
                         {
                             try
                             {
-                                // Skips what SelectedTotalFiles leaves out: unchecked types and files without the source group.
-                                if (!_fileTypes.Any(t => t.IsChecked && t.Data.FileType == file.FileType)
-                                    || OldSelectedFileGroup != null && file.Sticker?.Id != (OldSelectedFileGroup.Id > 0 ? OldSelectedFileGroup.Id : (int?)null))
+                                if (!IsSelected(file))
                                 {
                                     Tick();
                                     continue;
