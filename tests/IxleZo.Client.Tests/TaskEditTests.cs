@@ -55,6 +55,7 @@ public class TaskEditTests
         var note = notes.MaxBy(w => w.Id)!;
         Assert.Contains($"<b>Заголовок</b>: {old.Title} → Edited in the editor", note.UpdateText);
         Assert.Equal((old.StatusId, stage.Id), (note.Diff.OldAssignedStatus.Id, note.Diff.NewAssignedStatus.Id));
+        Assert.Equal((old.StatusId, stage.Id), (note.Diff.OldStatus.Id, note.Diff.NewStatus.Id)); // the pair the client's comments read
 
         await edit.SaveCmd.Execute(); // nothing changed since
         Assert.Equal(history + 1, (await History()).Count);
