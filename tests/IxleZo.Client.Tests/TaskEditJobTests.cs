@@ -4,6 +4,8 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using CerebellumRestLib.Models.Enums;
+using CerebellumRestLib.Models.JSON.Entities;
+using CerebellumRestLib.Queries;
 using CerebellumRestLib.Queries.Services.Abstract;
 using IxleZo.Services.EnterTaskLocationService.ViewModels;
 using IxleZo.Services.EnterTaskLocationService.Views;
@@ -49,6 +51,34 @@ public class TaskEditJobTests
         await TestApp.WaitUntil(() => edit.FilesVM.DocumentsVM.Files.Count == 0);
         Assert.Empty(await attachments.GetFiles(1, FileType.File));
         Assert.True(edit.HasChange);
+    }
+
+    [AvaloniaFact]
+    public async Task A_file_moved_to_a_sticker_leaves_the_stickers_of_the_task_s_other_files()
+    {
+        var vm = (MainWindowVM)(await TestApp.MainWindow()).DataContext!;
+        var tasks = TestApp.Get<ITasksServiceV2>();
+        var attachments = TestApp.Get<IAttachmentsService>();
+        var existing = await tasks.GetTask(1);
+        var id = (await tasks.AddTask(new TaskCreate { Title = "Stickers", WorkTypeId = existing.WorkTypeId, PriorityId = existing.PriorityId,
+            StatusId = existing.StatusId, AssignedOrganizationId = existing.AssignedOrganizationId })).Id;
+        var files = new List<Attachment>();
+        foreach (var sticker in new int?[] { 1, 2, null })
+        {
+            var path = Path.Combine(TestApp.Home, $"sticker-{sticker}.txt");
+            File.WriteAllText(path, "act");
+            files.AddRange(await attachments.UploadFiles(new FileModel[] { new() { FileInfo = new FileInfo(path), FileType = FileType.File, StickerId = sticker } }, null!, default));
+        }
+        await attachments.AssignAttachments(id, files);
+        vm.MainFilterVM.ApplyFilterCmd.Execute().Subscribe();
+        await TestApp.WaitUntil(() => vm.TasksVM.Tasks.Any(w => w.Id == id));
+        var edit = await TaskEditTests.OpenTask(id);
+
+        edit.FilesVM.SelectedFiles.Add(edit.FilesVM.AllFiles.Single(f => f.Id == files[2].Id));
+        edit.FilesVM.SetStickerCmd.Execute(edit.FilesVM.CurrentFileGroups.First(g => g.Id == 1));
+
+        await TestApp.WaitUntil(() => attachments.GetFiles(id, FileType.File).Result.Single(f => f.Id == files[2].Id).Sticker?.Id == 1);
+        Assert.Equal(new int?[] { 1, 2, 1 }, (await attachments.GetFiles(id, FileType.File)).Select(f => f.Sticker?.Id));
     }
 
     [AvaloniaFact]

@@ -46,7 +46,7 @@ namespace IxleZo.Models.TaskModels
             _type = type;
             Task = task;
             FileInfo = fileInfo;
-            _group = fileGroups?.FirstOrDefault(w => w.Id == ReadDescription<int?>("groupId")) ?? fileGroups?.FirstOrDefault();
+            _group = fileGroups?.FirstOrDefault(w => w.Id == _fileEntry.Sticker?.Id) ?? fileGroups?.FirstOrDefault();
         }
 
         public int Id => _fileEntry.Id;
