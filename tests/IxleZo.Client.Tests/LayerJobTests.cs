@@ -6,6 +6,7 @@ using ActiveMapLayersRestAPI.Models.Rest.Result;
 using ActiveMapLayersRestAPI.Services.Abstract;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Dialogs.Internal;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
@@ -161,13 +162,19 @@ public class LayerJobTests
     [AvaloniaFact]
     public async Task Template_has_a_column_for_each_field_and_the_coordinates()
     {
-        await MainWindow();
-        var path = Path.Combine(TestApp.Home, "layer-template.xlsx");
-        var dialogs = Answers<IDialogOpenService>.With(new() { [nameof(IDialogOpenService.SaveFileDialog)] = Task.FromResult<string?>(path) });
+        var desktop = await MainWindow();
         var process = Answers<DesktopCoreLib.Services.ProcessService.IProcessService>.With(new() { ["Start"] = null });
-        var template = ActivatorUtilities.CreateInstance<ExcelLayerObjectTemplateVM>(TestApp.Services, dialogs, process, new XLWorkbook());
+        var template = ActivatorUtilities.CreateInstance<ExcelLayerObjectTemplateVM>(TestApp.Services, desktop.Dialogs, process, new XLWorkbook());
+        var chooser = NextWindow<Window>();
 
-        await template.ExportTemplate(await Layers.GetLayerById(1), await TestApp.MainWindow());
+        var export = template.ExportTemplate(await Layers.GetLayerById(1), await TestApp.MainWindow());
+        // The save picker's suggested name ("LayerObjectsTemplate") is accepted unchanged in a folder of the test's own.
+        var picker = (ManagedFileChooserViewModel)((Control)(await chooser).Content!).DataContext!;
+        var folder = Directory.CreateDirectory(Path.Combine(TestApp.Home, "layer-template")).FullName;
+        picker.Navigate(folder, picker.FileName);
+        picker.Ok();
+        var path = Path.Combine(folder, "LayerObjectsTemplate.xlsx");
+        await TestApp.WaitUntil(() => export.IsCompleted && File.Exists(path));
 
         var sheet = new XLWorkbook(path).Worksheets.First();
         var headers = sheet.Row(1).CellsUsed().Select(c => c.GetString()).ToList();

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Reflection;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Dialogs;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -30,7 +31,8 @@ public static class TestApp
         Environment.SetEnvironmentVariable("IXLEZO_STANDIN_STORE", Path.Combine(Home, "store", "store.json"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
         Environment.CurrentDirectory = AppContext.BaseDirectory;
-        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        // The file pickers are Avalonia's own, as the client gets them on Linux without GTK 3 or a file chooser portal.
+        return AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).UseManagedSystemDialogs();
     }
 
     public static IServiceProvider Services => ((App)Application.Current!).Services;

@@ -191,6 +191,8 @@ internal class DialogOpenService : IDialogOpenService
         var sfd = new FilePickerSaveOptions
         {
             SuggestedFileName = fileName,
+            // The first pattern without "*." ("*.xlsx" gives "xlsx", "*" gives none) is added to a name given without extension.
+            DefaultExtension = defaultExt?.Split("|")[0].TrimStart('*', '.'),
             FileTypeChoices = GetFilter(defaultExt, filterName)
         };
 
