@@ -1,6 +1,7 @@
 using System.Data;
 using System.Reactive;
 using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using ActiveMapLayersRestAPI.Models.Rest;
 using ActiveMapLayersRestAPI.Models.Rest.Result;
 using ActiveMapLayersRestAPI.Services.Abstract;
@@ -22,6 +23,8 @@ using IxleZo.LayersDataEdit.Views;
 using IxleZo.Services.DialogOpenService;
 using IxleZo.TaskCreation.ViewModels;
 using IxleZo.TaskCreation.Views;
+using IxleZo.ViewModels;
+using Microsoft.Extensions.Logging;
 using Mapsui;
 using Mapsui.Extensions;
 using Newtonsoft.Json.Linq;
@@ -35,9 +38,9 @@ namespace IxleZo.Client.Tests;
 
 /// <summary>
 /// The jobs of the layer object table and the object editor as the client opens them (the object
-/// picker, reports, template, linked tasks, files, map selection, geometry, tasks for an object and
-/// a new layer from Excel), on the stand-ins' seed: layer 1 holds the poles L-101..L-103, pole 2
-/// has a photo and task 1; layer 2 holds two polygons.
+/// picker, reports, template, linked tasks, files, map selection, geometry, tasks for an object, a
+/// new layer from Excel and an update of locations from Excel), on the stand-ins' seed: layer 1 holds
+/// the poles L-101..L-103, pole 2 has a photo and task 1; layer 2 holds two polygons.
 /// </summary>
 public class LayerJobTests
 {
@@ -336,4 +339,50 @@ public class LayerJobTests
         Assert.Equal(2, objects.Features.Count);
         Assert.All(objects.Features, f => Assert.NotNull(f["geom"]));
     }
+
+    [AvaloniaFact]
+    public async Task Update_from_Excel_stores_a_new_point_and_clears_an_empty_location_of_rows_without_other_changes()
+    {
+        var owner = await TestApp.MainWindow();
+        // Two poles of the test's own, so the seed's poles keep their places for the other tests.
+        var point = new PointFeatureGeom { Type = "Point", Coordinates = new[] { 37.6, 55.75 } };
+        var (moved, cleared) = ((await Layers.AddFeature(1, new Feature { Geometry = point })).Id, (await Layers.AddFeature(1, new Feature { Geometry = point })).Id);
+        var path = Path.Combine(TestApp.Home, "locations.xlsx");
+        using (var book = new XLWorkbook())
+        {
+            var sheet = book.Worksheets.Add("Locations");
+            sheet.Cell(1, 1).Value = "id"; sheet.Cell(1, 2).Value = Ls.Loc("Geometry");
+            sheet.Cell(2, 1).Value = moved; sheet.Cell(2, 2).Value = "{\"type\":\"Point\",\"coordinates\":[37.7,55.7]}";
+            sheet.Cell(3, 1).Value = cleared;
+            book.SaveAs(path);
+        }
+        var dialogs = Answers<IDialogOpenService>.With(new() { [nameof(IDialogOpenService.OpenFileDialog)] = Task.FromResult<string[]?>(new[] { path }),
+            [nameof(IDialogOpenService.Show)] = Task.FromResult(EMessageBoxResult.OK) });
+        var services = new AnsweredServices(t => t == typeof(IDialogOpenService) ? dialogs : TestApp.Services.GetService(t));
+        var vm = new LayerItemsVM(1, services, new LayerMapWrapper(TestApp.Get<ILogger<LayerMapWrapper>>(), services), TestApp.Get<IProgressBarServiceFabric>().CreateProgressBarService(), TestApp.Get<TasksVM>());
+        try
+        {
+            await vm.Load();
+            var opened = NextWindow<PreviewTableV>();
+            var update = vm.UpdateLayerObjectsFromExcelCmd.Execute(owner).ToTask();
+            var view = await Wait(opened);
+            await TestApp.WaitUntil(() => view.GetMatchedFields().ContainsKey("id"));
+            ((PreviewTableVM)view.DataContext!).ApplyCmd.Execute(view);
+            await Wait(update);
+
+            Assert.Contains("[37.7,55.7]", (await Layers.GetLayerObject(1, moved)).Features["geom"]?.ToString());
+            Assert.False((await Layers.GetLayerObject(1, cleared)).Features.ContainsKey("geom"));
+        }
+        finally
+        {
+            await Layers.DeleteObject(1, moved);
+            await Layers.DeleteObject(1, cleared);
+        }
+    }
+}
+
+/// <summary>The client's services with some of them answered by the given function.</summary>
+internal sealed class AnsweredServices(Func<Type, object?> get) : IServiceProvider
+{
+    public object? GetService(Type type) => get(type);
 }

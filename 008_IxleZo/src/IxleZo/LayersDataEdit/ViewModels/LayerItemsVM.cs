@@ -1309,7 +1309,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                         importTask.Progress = index / (double)features.Count();
                         if (!feature.Id.HasValue)
                             continue;
-                        bool hasHanges = false;
+                        bool hasHanges = feature.Geometry != null || feature.RemoveGeometry;
                         LayerObject layerObject = await _layersService.GetLayerObject(_layerId, feature.Id.Value);
                         if (layerObject.Features == null)
                             continue;
