@@ -365,7 +365,7 @@ public class LayerJobTests
         }
         var dialogs = Answers<IDialogOpenService>.With(new() { [nameof(IDialogOpenService.OpenFileDialog)] = Task.FromResult<string[]?>(new[] { path }),
             [nameof(IDialogOpenService.Show)] = Task.FromResult(EMessageBoxResult.OK) });
-        var services = new AnsweredServices(t => t == typeof(IDialogOpenService) ? dialogs : TestApp.Services.GetService(t));
+        var services = new Desktop(owner, dialogs);
         var vm = new LayerItemsVM(1, services, new LayerMapWrapper(TestApp.Get<ILogger<LayerMapWrapper>>(), services), TestApp.Get<IProgressBarServiceFabric>().CreateProgressBarService(), TestApp.Get<TasksVM>());
         try
         {
@@ -386,10 +386,4 @@ public class LayerJobTests
             await Layers.DeleteObject(1, cleared);
         }
     }
-}
-
-/// <summary>The client's services with some of them answered by the given function.</summary>
-internal sealed class AnsweredServices(Func<Type, object?> get) : IServiceProvider
-{
-    public object? GetService(Type type) => get(type);
 }

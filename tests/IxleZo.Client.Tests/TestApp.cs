@@ -103,9 +103,10 @@ public static class TestApp
 
 /// <summary>
 /// The App's services as a window of the desktop sees them: headless there is no desktop lifetime, so
-/// the windows' owner (IViewsService) is the main window, and the dialogs are opened over it.
+/// the windows' owner (IViewsService) is the main window, and the dialogs are opened over it (or answered by
+/// the given dialogs).
 /// </summary>
-internal sealed class Desktop(Window main) : IServiceProvider, IxleZo.Services.ViewsService.IViewsService
+internal sealed class Desktop(Window main, IxleZo.Services.DialogOpenService.IDialogOpenService? answered = null) : IServiceProvider, IxleZo.Services.ViewsService.IViewsService
 {
     private IxleZo.Services.DialogOpenService.DialogOpenService? _dialogs;
     public Window GetCurrentOwner(bool needActivate = true) => main;
@@ -113,7 +114,7 @@ internal sealed class Desktop(Window main) : IServiceProvider, IxleZo.Services.V
         _dialogs ??= new(TestApp.Get<DesktopCoreLib.Services.LocalizationService.ILocalizationService>(), this);
     public object? GetService(Type type) =>
         type == typeof(IxleZo.Services.ViewsService.IViewsService) ? this
-        : type == typeof(IxleZo.Services.DialogOpenService.IDialogOpenService) ? Dialogs
+        : type == typeof(IxleZo.Services.DialogOpenService.IDialogOpenService) ? answered ?? Dialogs
         : TestApp.Services.GetService(type);
 }
 
