@@ -166,12 +166,14 @@ namespace DesktopCoreLib.Domain.Schedule
                     .OrderBy(w => w).ToList();
 
                 Yearly = weekday.YearlyPatterns.FirstOrDefault();
-                // "dd.MM" has no year, so the current year is assumed; "29.02" throws in a
-                // non-leap year. Only three dates are kept.
+                // "dd.MM" has no year, so the current year is used; "29.02" keeps a leap year
+                // when the current year has no such day. Only three dates are kept.
                 _yearlyes = Yearly?.Value?.Take(3).Select(w =>
-                    DateTime.ParseExact(w, "dd.MM",
+                    DateTime.ParseExact(w + ".2000", "dd.MM.yyyy",
                     new CultureInfo("ru-RU")))
-                    .OrderBy(w => w).ToList();
+                    .Select(d => d.Day <= DateTime.DaysInMonth(DateTime.Today.Year, d.Month)
+                        ? new DateTime(DateTime.Today.Year, d.Month, d.Day) : d)
+                    .OrderBy(w => w.Month).ThenBy(w => w.Day).ToList();
 
                 Randoms = weekday.RandomPatterns.FirstOrDefault();
                 // Full dates must match "dd.MM.yyyy" exactly or parsing throws; only the first
