@@ -150,7 +150,7 @@ namespace DesktopCoreLib.Models.Schedule.Import
                 {
                     try
                     {
-                        if (_currentTask?.PriorityId != _importedTask.TaskUnitCreate?.ParentId)
+                        if (_currentTask?.Parent?.Id != _importedTask.TaskUnitCreate?.ParentId)
                         {
                             // Writing ParentId needs the capability flag, and without it a
                             // difference only logs CantUpdateParentTask.
