@@ -262,8 +262,8 @@ namespace DesktopCoreLib.Services.AppDictionariesService
             
             _workTypeGroups = await _dictionariesService.GetWorkTypeGroups(true);
             var wtListResponse = await _dictionariesService.GetWorkTypesCompressed(true);
-            this._workTypes = new List<WorkTypeM>();
-            _workTypesAll = new List<WorkTypeM>();
+            var workTypes = new List<WorkTypeM>();
+            var workTypesAll = new List<WorkTypeM>();
 
             foreach (var workType in wtListResponse.List)
             {
@@ -308,14 +308,16 @@ namespace DesktopCoreLib.Services.AppDictionariesService
                     // the try block and drops every work type. _workTypes keeps only the types the
                     // current role may use, while _workTypesAll keeps them all.
                     if(workType.RoleIds.Contains(_currentUserInfo.RoleId))
-                        _workTypes.Add(new WorkTypeM(workType, group, icon, iconOffline));
-                    _workTypesAll.Add(new WorkTypeM(workType, group, icon, iconOffline));
+                        workTypes.Add(new WorkTypeM(workType, group, icon, iconOffline));
+                    workTypesAll.Add(new WorkTypeM(workType, group, icon, iconOffline));
                 }
                 catch (Exception e)
                 {
                     _logger.LogError(e, "Error in ReloadWorkTypesAsync");
                 }
             }
+            this._workTypes = workTypes;
+            _workTypesAll = workTypesAll;
         }
 
         private async Task ReloadFileGroups()
