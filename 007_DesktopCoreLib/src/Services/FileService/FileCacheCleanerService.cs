@@ -12,6 +12,7 @@ namespace DesktopCoreLib.Services.FileService
         private readonly ILogger<FileCacheCleanerService> _logger;
         private readonly Dictionary<string, bool> _threads;
         private double _cacheSize;
+        [ThreadStatic] private static double _threadCacheSize;
         private readonly string _mapLayersCacheFolder;
 
         public FileCacheCleanerService(ILogger<FileCacheCleanerService> logger, string mapLayersCacheFolder)
@@ -49,18 +50,25 @@ namespace DesktopCoreLib.Services.FileService
         {
             _logger.LogInformation($"Start: {cacheFolder} {cacheSize}");
             _cacheSize = cacheSize;
-            var th = new Thread(StartFileCacheService);
+            var th = new Thread(o =>
+            {
+                _threadCacheSize = cacheSize;
+                StartFileCacheService(o);
+            });
             th.IsBackground = true;
             th.Priority = ThreadPriority.Lowest;
             // Setting the flag to true also revives a folder that was stopped but whose thread has
             // not exited yet.
-            if (!_threads.ContainsKey(cacheFolder))
+            lock (_threads)
             {
-                _threads.Add(cacheFolder, true);
-            }
-            else
-            {
-                _threads[cacheFolder] = true;
+                if (!_threads.ContainsKey(cacheFolder))
+                {
+                    _threads.Add(cacheFolder, true);
+                }
+                else
+                {
+                    _threads[cacheFolder] = true;
+                }
             }
 
             th.Start(cacheFolder);
@@ -73,9 +81,12 @@ namespace DesktopCoreLib.Services.FileService
         public void Stop(string cacheFolder)
         {
             _logger.LogInformation($"Stop: {cacheFolder}");
-            if (_threads.ContainsKey(cacheFolder))
+            lock (_threads)
             {
-                _threads[cacheFolder] = false;
+                if (_threads.ContainsKey(cacheFolder))
+                {
+                    _threads[cacheFolder] = false;
+                }
             }
         }
 
@@ -99,7 +110,7 @@ namespace DesktopCoreLib.Services.FileService
                     }
                 }
 
-                while (_threads.TryGetValue(cacheFolderStr, out var res) && res)
+                while (IsRunning(cacheFolderStr))
                 {
                     try
                     {
@@ -107,7 +118,7 @@ namespace DesktopCoreLib.Services.FileService
 
                         // Deletes files oldest first until the total falls below the limit; files
                         // under department_files are never counted or deleted.
-                        while (cacheSizeMBytes >= _cacheSize)
+                        if (cacheSizeMBytes >= _threadCacheSize)
                         {
                             var d = new DirectoryInfo(cacheFolderStr);
                             var filesList = new List<FileInfo>();
@@ -119,24 +130,23 @@ namespace DesktopCoreLib.Services.FileService
                                     continue;
                                 }
 
-                                // The file that brings the total below the limit is not added, so
-                                // that one file is kept.
+                                // The file that brings the total below the limit is also added, so
+                                // the total ends below the limit.
                                 cacheSizeMBytes -= file.Length / 1024.0 / 1024.0;
-                                if (cacheSizeMBytes < _cacheSize)
+                                filesList.Add(file);
+                                if (cacheSizeMBytes < _threadCacheSize)
                                 {
                                     break;
                                 }
-
-                                filesList.Add(file);
                             }
 
                             foreach (var file in filesList)
                             {
                                 try
                                 {
-                                    // res was read before the loop and never updated here, so this
-                                    // check sees only its starting value.
-                                    if (!res)
+                                    // The flag is read again before each deletion so that Stop
+                                    // takes effect here.
+                                    if (!IsRunning(cacheFolderStr))
                                     {
                                         return;
                                     }
@@ -164,10 +174,21 @@ namespace DesktopCoreLib.Services.FileService
             finally
             {
                 // Removing the entry lets a later Start for the same folder add it again.
-                if (_threads.ContainsKey(cacheFolderStr))
+                lock (_threads)
                 {
-                    _threads.Remove(cacheFolderStr);
+                    if (_threads.TryGetValue(cacheFolderStr, out var running) && !running)
+                    {
+                        _threads.Remove(cacheFolderStr);
+                    }
                 }
+            }
+        }
+
+        private bool IsRunning(string cacheFolderStr)
+        {
+            lock (_threads)
+            {
+                return _threads.TryGetValue(cacheFolderStr, out var running) && running;
             }
         }
 
