@@ -160,6 +160,7 @@ namespace DesktopCoreLib.Services.FileService
             else
                 completedCallBack?.Invoke(true);
 
+            fileInfo.Refresh();
             SetReadOnly(fileInfo);
             return fileInfo.FullName;
         }
@@ -192,6 +193,7 @@ namespace DesktopCoreLib.Services.FileService
             else
                 completedCallBack?.Invoke(true);
 
+            fileInfo.Refresh();
             SetReadOnly(fileInfo);
 
             // The stream is opened read-only and the caller must dispose it; until then, other
@@ -230,7 +232,7 @@ namespace DesktopCoreLib.Services.FileService
                         completedCallBack?.Invoke(e.Error == null);
                         // Both public methods treat an existing file as a complete cache hit, so
                         // removing the partial file on error lets the next call download it again.
-                        // This cleanup runs only when a completion callback was supplied.
+                        // Without a completion callback, the same cleanup runs where the download is awaited.
                         if (e.Error != null && File.Exists(filePath))
                         {
                             try
@@ -254,7 +256,24 @@ namespace DesktopCoreLib.Services.FileService
                         client.CancelAsync();
                 }))
                 {
-                    await client.DownloadFileTaskAsync(requestUri, filePath);
+                    try
+                    {
+                        await client.DownloadFileTaskAsync(requestUri, filePath);
+                    }
+                    catch
+                    {
+                        try
+                        {
+                            if (File.Exists(filePath))
+                                File.Delete(filePath);
+                        }
+                        catch (Exception ex)
+                        {
+                            _logger.LogError(ex,
+                                "Error in DownloadFileAsync on File.Delete: " + Environment.NewLine + ex.StackTrace);
+                        }
+                        throw;
+                    }
                 }
             }
         }
@@ -308,10 +327,19 @@ namespace DesktopCoreLib.Services.FileService
                 contentResponse.EnsureSuccessStatusCode();
                 using (var contentStream = await contentResponse.Content.ReadAsStreamAsync())
                 {
-                    using (var stream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None,
-                        4096, true))
+                    try
                     {
-                        await contentStream.CopyToAsync(stream);
+                        using (var stream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None,
+                            4096, true))
+                        {
+                            await contentStream.CopyToAsync(stream);
+                        }
+                    }
+                    catch
+                    {
+                        if (File.Exists(filename))
+                            File.Delete(filename);
+                        throw;
                     }
                 }
             }
