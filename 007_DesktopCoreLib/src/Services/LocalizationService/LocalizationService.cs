@@ -138,7 +138,8 @@ namespace DesktopCoreLib.Services.LocalizationService
             string name = Enum.GetName(type, enumValue);
             string resName = "enum_" + type.Name + "_" + name;
 
-            return Localize(resName) ?? enumValue.ToString();
+            string localized = Localize(resName);
+            return string.IsNullOrEmpty(localized) || localized == resName ? enumValue.ToString() : localized;
         }
 
         //
