@@ -90,14 +90,14 @@ namespace DesktopCoreLib.Services.LoggerManager
                 if (File.Exists(fileName))
                     File.Delete(fileName);
 
-                var zip = ZipFile.Open(fileName, ZipArchiveMode.Create);
-
-                foreach (var logFile in logFiles)
+                using (var zip = ZipFile.Open(fileName, ZipArchiveMode.Create))
                 {
-                    zip.CreateEntryFromFile(logFile.FullName, logFile.Name);
+                    foreach (var logFile in logFiles)
+                    {
+                        zip.CreateEntryFromFile(logFile.FullName, logFile.Name);
+                    }
                 }
 
-                zip.Dispose();
                 _processService.Start(Path.GetDirectoryName(fileName));
                 _logger.LogDebug("Export complited: " + fileName);
             }
