@@ -72,7 +72,7 @@ namespace DesktopCoreLib.Services.PluginsDownloader
             var versions = new List<PluginVersions>();
             const string charsVersion = "0123456789.";
 
-            foreach (var link in htmlPage.DocumentNode.SelectNodes("//a[@href]"))
+            foreach (var link in htmlPage.DocumentNode.SelectNodes("//a[@href]") ?? Enumerable.Empty<HtmlNode>())
             {
                 var hrefValue = link.Attributes["href"];
                 string version = null;
@@ -100,11 +100,7 @@ namespace DesktopCoreLib.Services.PluginsDownloader
                     }
                     catch
                     {
-                        versions.Add(new PluginVersions
-                        {
-                            PVersion = new Version("0.0.0.0"),
-                            AppVersion = new Version("0.0.0.0")
-                        });
+                        // Версия без корректного файла совместимости не учитывается
                     }
                     finally
                     {
@@ -115,8 +111,9 @@ namespace DesktopCoreLib.Services.PluginsDownloader
 
             return versions
                 .Where(x => x.AppVersion <= appVersion)
+                .OrderBy(x => x.PVersion)
                 .LastOrDefault()
-                .PVersion.ToString();
+                ?.PVersion.ToString();
         }
 
         /// <summary>
@@ -171,6 +168,7 @@ namespace DesktopCoreLib.Services.PluginsDownloader
                         }
 
                         var version = await GetLastVersion(currentPluginName, appVersion);
+                        if (version == null) return;
                         await DownloadPluginFromRepo(currentPluginName, currentPluginDirectory, filePath, version, extension);
                     }
                 }
