@@ -18,9 +18,9 @@ namespace DesktopCoreLib.Services.PluginsDownloader.Services
         {
             var directoryCreatePath = Path.GetDirectoryName(destPath);
 
-            if (!Directory.Exists(directoryCreatePath))
+            if (!string.IsNullOrEmpty(directoryCreatePath) && !Directory.Exists(directoryCreatePath))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(directoryCreatePath));
+                Directory.CreateDirectory(directoryCreatePath);
             }
 
             var extension = Path.GetExtension(path);
