@@ -6,13 +6,16 @@ namespace DesktopCoreLib.Services.ProcessService
     {
         public void Start(string cmd)
         {
-            new Process
+            using (var process = new Process
             {
                 StartInfo = new ProcessStartInfo(cmd)
                 {
                     UseShellExecute = true
                 }
-            }.Start();
+            })
+            {
+                process.Start();
+            }
         }
     }
 }
