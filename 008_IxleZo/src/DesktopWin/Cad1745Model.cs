@@ -522,6 +522,7 @@ internal sealed class Cad1745Model : INCRules1745
     public void TypedChanged()
     {
         Rules.Do("typed", Typed);
+        Rules.Settle();
         Refresh();
     }
 
@@ -919,7 +920,7 @@ internal sealed class Cad1745Model : INCRules1745
                 case NIKind.Arc:
                 case NIKind.Circ:
                     {
-                        // Pool holds centre, radius and, for arcs, start and end angles in
+                        // Pool holds centre, radius and, for arcs, start angle and sweep in
                         // degrees.
                         var cx = d.Pool[it.Off]; var cy = d.Pool[it.Off + 1];
                         var r = d.Pool[it.Off + 2];
