@@ -21,6 +21,8 @@ internal sealed class D3Over : Control
     { this.s = s; this.draw = draw; SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.UserPaint
         | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true); }
     public void Hit(RectangleF r, Action go, string? t = null) => hits.Add((r, go, t));
+    protected override void Dispose(bool disposing)
+    { if (disposing) {tip.Dispose();} base.Dispose(disposing); }
     protected override void OnPaint(PaintEventArgs e)
     {
         hits.Clear(); var g = e.Graphics; NK.Smooth(g);
