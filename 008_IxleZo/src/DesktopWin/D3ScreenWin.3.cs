@@ -152,7 +152,8 @@ public sealed partial class D3ScreenWin : NKScreen
         var nameW = NK.T(g, NK.S(gq["name"]), nameSt, Px, x + 20 * Px, y + (r.Height - NK.LineH(nameSt, Px)) / 2, w - 34 * Px - infoW);
         NK.T(g, info, infoSt, Px, x + 28 * Px + nameW, y + (r.Height - NK.LineH(infoSt, Px)) / 2);
         // Clicking a group header selects all of its members at once.
-        Hit(r, () => Pick(ids), null, null);
+        if (y + r.Height > listTop && y < listR.Bottom)
+            Hit(r, () => Pick(ids), null, null);
         return y + r.Height + 2 * Px;
     }
 
