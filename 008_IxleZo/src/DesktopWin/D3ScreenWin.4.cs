@@ -79,6 +79,7 @@ public sealed partial class D3ScreenWin : NKScreen
         // Content starts shifted up by propsScroll; top keeps that shifted start, so propsH below
         // measures content height regardless of scroll.
         float x0 = r.X + 16 * Px, w = r.Width - 32 * Px; float y = propsR.Y + 12 * Px - propsScroll; float top = y;
+        foldId = null;                                 // only a track drawn this frame stays live
         if (Tab == "mass") y = Mass(g, x0, y, w);
         else if (Picked is { } p) y = PartPanel(g, p, x0, y, w);
         else T(g, "Pick a part to change it, or add one from the ribbon.", St("label"), Px, x0, y, w);
