@@ -59,7 +59,7 @@ public static class DTSvg
             switch (tag)
             {
                 case "path":
-                    if (att.TryGetValue("d", out var d)) gp = PathOf(d);
+                    if (att.TryGetValue("d", out var d)) { gp.Dispose(); gp = PathOf(d); }
                     break;
                 case "circle":
                     // Attr reads a missing or unparseable attribute as 0, so a circle without r
