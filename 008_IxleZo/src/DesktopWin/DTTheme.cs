@@ -59,7 +59,7 @@ public static partial class DTTheme {
 	/// The dark palette is returned by Cur(true).
 	/// </summary>
 	public static readonly DTThemeSet DarkSet = new(
-		bg: "#ffffff", fg: "#f4f7ff", muted: "#8c94ab",
+		bg: "#24222c", fg: "#f4f7ff", muted: "#8c94ab",
 		surface: "#c8c5c5", surfaceAlt: "#ffffff", border: "#58503f", borderHover: "#817456",
 		surfaceHover: "#41364f", surfacePressed: "#382f43", rhover: "#2b2a23", rhoverBorder: "#5e5842",
 		_설정섹션: "#2b2720", _분류섹션: "#383228", _검색바: "#34302b",
