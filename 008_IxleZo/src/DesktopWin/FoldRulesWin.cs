@@ -30,6 +30,7 @@ public sealed class FoldRulesWin : IDisposable {
         string[] parts = rules.Split("/*@@RULES@@*/");
         if (parts.Length != 2) throw new InvalidDataException("foldhl1743.js has no rules marker");
         J = new DTJs("foldhl1743");
+        try {
         // The host logger takes every message and does nothing with it, so logging from the
         // scripts produces no output.
         J.E.AddHostObject("__hl_log", new Action<string>(_ => { }));
@@ -44,6 +45,7 @@ public sealed class FoldRulesWin : IDisposable {
         // errors the engine collected.
         if (!J.Has("FOLDHL"))
             throw new InvalidDataException("the rules did not load: " + string.Join(" | ", J.Errors.Take(3)));
+        } catch { J.Dispose(); throw; }
         LoadMs = DTJs.Ms(t0);
     }
     // The `core` and `app` ranges of index.html (line endings as LF), as given by
