@@ -89,7 +89,10 @@ public sealed class HLModelWin
     /// </summary>
     public void ViewSave(string name, bool delete = false)
     {
-        var all = ViewsAll();
+        JsonObject all;
+        try { all = File.Exists(ViewsFile) ? JsonNode.Parse(File.ReadAllText(ViewsFile)) as JsonObject ?? [] : []; }
+        catch (JsonException) { all = []; }
+        catch { return; } // a file that can't be read right now must not be overwritten
         var arr = new JsonArray();
         foreach (var v in Views().Where(v => !string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase)))
             arr.Add(new JsonObject { ["name"] = v.Name, ["f"] = new JsonObject(v.F.Select(p => KeyValuePair.Create<string, JsonNode>(p.Key, JsonValue.Create(p.Value)))) });
