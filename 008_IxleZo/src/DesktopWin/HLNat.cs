@@ -46,6 +46,7 @@ internal sealed class NatWinHL1743
     /// </summary>
     private string bootedWs = "";
     private DateTime bootedAt = DateTime.MinValue;
+    private int bootGen;
 
     public NatWinHL1743(MainForm f) { this.f = f; }
 
@@ -126,6 +127,7 @@ internal sealed class NatWinHL1743
         rules?.Dispose();
         rules = null;
         model.Rules = null;
+        int gen = ++bootGen;
 
         // The rules file sits next to the program.
         string src; try { src = File.ReadAllText(Path.Combine(f.NatWinAppDir, "dt-rules.js")); }
@@ -144,7 +146,7 @@ internal sealed class NatWinHL1743
             // A null response parses as an empty object, and a parse failure leaves profile null;
             // both are reported as not signed in.
             try { profile = JsonNode.Parse(me ?? "{}")?["profile"] as JsonObject; } catch { }
-            if (model == null) { R.Dispose(); return; }   // closed before it booted
+            if (model == null || gen != bootGen) { R.Dispose(); return; }   // closed before it booted
             if (profile == null || profile.Count == 0)
             {
                 model.Err = "Not signed in: " + (err ?? "?");
@@ -155,8 +157,8 @@ internal sealed class NatWinHL1743
             // boot leaves rules null, so the next show tries again.
             R.Boot(profile, ws, null, e =>
             {
-                if (model == null) { R.Dispose(); return; }
-                if (e != null) { model.Err = e; view?.Changed(); return; }
+                if (model == null || gen != bootGen) { R.Dispose(); return; }
+                if (e != null) { model.Err = e; view?.Changed(); R.Dispose(); return; }
                 rules = R; bootedWs = ws; bootedAt = DateTime.UtcNow;
                 model.Rules = R;
                 model.Refresh();
@@ -218,6 +220,7 @@ internal sealed class NatWinNest1743
         // void, the answer travels only through back.
         try { rules = await Rules(); }
         catch (Exception e) { loading = null; back(null, "the rules did not load: " + e.Message); return; }
+        if (screen != null) { back(null, "already open"); return; }
 
         var s = new NestScreenWin(rules, NK.S(o["name"]))
             { Light = NK.B(o["light"]), Dark = !NK.B(o["light"]) };
@@ -506,7 +509,8 @@ internal sealed class NatWinCad1745
     private System.Threading.Tasks.Task<CadRulesWin> Rules()
     {
         // A failed load is retried on the next call rather than remembered.
-        return sharedT = sharedT != null && (!sharedT.IsCompleted || sharedT.Result != null)
+        return sharedT = sharedT != null && (!sharedT.IsCompleted
+                || (sharedT.Status == System.Threading.Tasks.TaskStatus.RanToCompletion && sharedT.Result != null))
             ? sharedT
             : System.Threading.Tasks.Task.Run(() =>
             {
