@@ -246,7 +246,7 @@ public sealed class Tube3DWin
         byte B8(float gy) => (byte)Math.Clamp(Math.Round(gy * 255), 0, 255);
         // ss also sizes the wire stamp and the downsampling box below.
         int ss = scale < 1.5 ? 2 : 1;         // screen supersampling = buffer:present ratio
-        int AW = Math.Max(1, w * ss), AH = Math.Max(1, h * ss);
+        int AW = Math.Max(1, w) * ss, AH = Math.Max(1, h) * ss;
         double asp = (double)w / Math.Max(h, 1);
         // Camera distance grows with Span and shrinks with zoom; in portrait windows it is
         // multiplied by 1/asp so the model still fits the narrower width.
@@ -390,7 +390,7 @@ public sealed class Tube3DWin
         }
         // Box-average the coverage down to present resolution.
         int OW = AW / ss, OH = AH / ss;
-        // The output size is exactly w×h because AW and AH are multiples of ss.
+        // The output size is w×h (at least 1×1) because AW and AH are multiples of ss.
         var outBmp = new Bitmap(OW, OH, System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
         var bd = outBmp.LockBits(new Rectangle(0, 0, OW, OH), System.Drawing.Imaging.ImageLockMode.WriteOnly,
                                  System.Drawing.Imaging.PixelFormat.Format32bppPArgb);
