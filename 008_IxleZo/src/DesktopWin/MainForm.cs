@@ -445,6 +445,7 @@ public sealed partial class MainForm : Form
         }
         // Placed far off screen at -32000,-32000 with zero opacity and no border, at 1280 by 900,
         // so pages lay out at that size while the window stays unseen.
+        AdsClose();
         adsForm = new Form {
             ShowInTaskbar = false,
             FormBorderStyle = FormBorderStyle.None,
