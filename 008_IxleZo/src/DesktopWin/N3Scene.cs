@@ -505,7 +505,7 @@ internal sealed class N3Scene
 
 			// A shape is gathered once however many parts use it, taken from the change when it
 			// has that id and from this window otherwise.
-			if (part.Sid > 0)
+			if (part.M is not null)
 			{
 				if (!shapeAt.ContainsKey(part.Sid))
 				{
@@ -568,7 +568,7 @@ internal sealed class N3Scene
 				Label = image.Label, Sec = image.Sec, T = image.T, Fixed = image.Fixed,
 				See = image.See, Size = image.Size
 			};
-			if (part.Sid > 0)
+			if (part.M is not null)
 			{
 				var sh = Shapes[part.Sid];
 				p.Sid = part.Sid;
