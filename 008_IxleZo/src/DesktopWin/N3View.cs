@@ -689,6 +689,14 @@ internal sealed class N3View : Control
     }
     private void CaptureLost()
     {
+        // A handle gesture still in hand is ended where the pointer is now.
+        string st = S3.Ptr; S3.Ptr = "";
+        if (st == "mv" || st == "ring")
+        {
+            var p = PointToClient(MousePosition);
+            var me = new MouseEventArgs(MouseButtons.None, 0, p.X, p.Y, 0);
+            S3.Ask?.Invoke(st == "mv" ? Ptr3("mvptr", "up", me) : Ptr3("ring", "end", me), false);
+        }
         if (!dragging) return;
         dragging = false; dragId = null;
         // Ends the carry at the last position a move reached, with no modifiers.
