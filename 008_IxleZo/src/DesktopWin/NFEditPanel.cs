@@ -42,6 +42,14 @@ internal sealed class NFEditPanel : Panel
     /// Show with edit data always builds the list.
     /// </summary>
     private string lastKey = "";
+    private readonly List<Font> made = new List<Font>();
+
+    private Font Bold()
+    {
+        var f = new Font(Font, FontStyle.Bold);
+        made.Add(f);
+        return f;
+    }
 
     public NFEditPanel()
     {
@@ -71,7 +79,7 @@ internal sealed class NFEditPanel : Panel
         Text = t,
         AutoSize = true,
         MaximumSize = new Size(W, 0),
-        Font = bold ? new Font(Font, FontStyle.Bold) : Font,
+        Font = bold ? Bold() : Font,
         ForeColor = c ?? SystemColors.ControlText,
         Margin = new Padding(0, bold ? 10 : 2, 0, 2),
     };
@@ -85,7 +93,7 @@ internal sealed class NFEditPanel : Panel
     private Button B(string t, Action a, bool on = false, bool enabled = true)
     {
         var b = new Button { Text = t, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Enabled = enabled, Margin = new Padding(2, 0, 2, 0) };
-        if (on) b.Font = new Font(Font, FontStyle.Bold);
+        if (on) b.Font = Bold();
         b.Click += (_, _) => a();
         return b;
     }
@@ -129,8 +137,10 @@ internal sealed class NFEditPanel : Panel
         // matching resumes.
         SuspendLayout();
         list.SuspendLayout();
-        foreach (Control c in list.Controls) c.Dispose();
+        for (var i = list.Controls.Count - 1; i >= 0; i--) list.Controls[i].Dispose();
         list.Controls.Clear();
+        foreach (var f in made) f.Dispose();
+        made.Clear();
         var g = SystemColors.GrayText;
 
         list.Controls.Add(L("The part", bold: true));
