@@ -82,7 +82,8 @@ internal sealed class NTFlatView : Control
         // same length/face count = a reload of the same panel (a save did it) - keep the view; a different panel starts fit.
         var same = d != null && d.L == lastL && d.Faces.Count == lastN;
         Data = d; lastL = d?.L ?? -1; lastN = d?.Faces.Count ?? -1;
-        if (!same) Fit(); else Invalidate();
+        if (!same) Fit();
+        Invalidate();
     }
 
     /// <summary>
