@@ -110,7 +110,7 @@ internal sealed class NatWinD3_1745
             });
             // The kernel starts after the rules parse ends, not alongside it, and it starts
             // whether or not the parse succeeded.
-            spare.ContinueWith(_ => WarmOcc());
+            spare.ContinueWith(_ => f.BeginInvoke(() => WarmOcc()));
         }
         catch { spare = null; }
     }
@@ -248,7 +248,11 @@ internal sealed class NatWinD3_1745
             s.Anchor = AnchorStyles.Left | AnchorStyles.Top | AnchorStyles.Right | AnchorStyles.Bottom;
         }
         if (full && !hidWeb) { Cover(s, f.NatWinWeb); hidWeb = true; }
-        else s.Refresh();
+        else
+        {
+            if (!full && hidWeb) { f.NatWinWeb.Visible = true; hidWeb = false; s.Anchor = AnchorStyles.Left | AnchorStyles.Top; }
+            s.Refresh();
+        }
         s.Focus();
     }
 
