@@ -469,7 +469,7 @@ sealed class Native3DWindow : Form
     readonly bool stage2;
     /// <summary>
     /// syncing is set while code changes the stage-2 controls, so their change handlers send
-    /// nothing. sliding is true from the first slider scroll until the mouse comes up, so replies
+    /// nothing. sliding is true from a slider scroll made with a mouse button down until the mouse comes up, so replies
     /// do not move the slider under the user.
     /// </summary>
     bool syncing, sliding;
@@ -527,7 +527,7 @@ sealed class Native3DWindow : Form
         atBar.Scroll += (_, _) =>
         {
             if (syncing) return;
-            sliding = true;
+            sliding = MouseButtons != MouseButtons.None;
             var c = View.Clip;
             c.At = atBar.Value; c.V = N3Clip.Vec(c.Ax, c.At, c.Flip);
             atLbl!.Text = "Where: " + N3M.Fmt(c.At, 0) + " mm";
@@ -673,6 +673,7 @@ sealed class Native3DWindow : Form
                 // With no move open, Enter returns false and falls through to the window's Enter,
                 // which closes.
                 if (!stage3 || !mvOn) break;
+                if (mvBox!.Any(b => b.Focused) || angBox!.Focused) MvSet();
                 Ask(new JsonObject { ["op"] = "mv", ["how"] = "ok" }, false);
                 return true;
             case Keys.Escape:
@@ -693,6 +694,7 @@ sealed class Native3DWindow : Form
             case Keys.Down:
                 // Arrow and page keys go to the page under their DOM KeyboardEvent key names, and
                 // returning true keeps them from moving the focus.
+                if ((key == Keys.Left || key == Keys.Right) && Typing3()) return false;
                 string name = key switch
                 {
                     Keys.Left => "ArrowLeft",
@@ -707,6 +709,9 @@ sealed class Native3DWindow : Form
         }
         return false;
     }
+
+    bool Typing3() => stage3 && new[] { turnBox, gapBox, angBox }.Concat(moveBox!).Concat(mvBox!).Concat(offBox!)
+        .Any(b => b != null && b.Focused);
 
     /// <summary>
     /// Sends the camera and the view size in device-independent units. At Dpi 1.5, 1500 pixels
@@ -725,7 +730,8 @@ sealed class Native3DWindow : Form
         // The view is stamped when the request is queued, not when it is sent.
         o["view"] = ViewJson();
         // A drag or a slide keeps only its newest step waiting.
-        if (coalesce && asks.Count > 0 && N3J.Str(asks[^1]["op"]) == N3J.Str(o["op"]) && N3J.Str(asks[^1]["ph"]) == N3J.Str(o["ph"]))
+        if (coalesce && asks.Count > 0 && N3J.Str(asks[^1]["op"]) == N3J.Str(o["op"]) && N3J.Str(asks[^1]["ph"]) == N3J.Str(o["ph"])
+            && (asks[^1]["at"] == null) == (o["at"] == null))
             asks[^1] = o;
         else asks.Add(o);
         // The drain loop starts only when none is running; new requests from later calls join the
