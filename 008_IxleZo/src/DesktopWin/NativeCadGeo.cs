@@ -416,7 +416,7 @@ namespace DesktopWin
 				// part in nearest and intersection below.
 				if (e.Proxy) continue;
 				if (e.T == 2) foreach (var ax in new[] { 0.0, 90, 180, 270 }) { double px, py; OnC(e.V[0], e.V[1], e.V[2], ax, out px, out py); Consider(px, py, 3); }
-				else if (e.T == 3) foreach (var ax in new[] { 0.0, 90, 180, 270 }) if (InArc(ax, e.V[3], e.V[4], TOL)) { double px, py; OnC(e.V[0], e.V[1], e.V[2], ax, out px, out py); Consider(px, py, 3); }
+				else if (e.T == 3) foreach (var ax in new[] { 0.0, 90, 180, 270 }) { if (InArc(ax, e.V[3], e.V[4], TOL)) { double px, py; OnC(e.V[0], e.V[1], e.V[2], ax, out px, out py); Consider(px, py, 3); } }
 				else if (e.T == 5) Consider(e.V[0], e.V[1], 7);
 			}
 			foreach (var e in near)
@@ -664,7 +664,7 @@ namespace DesktopWin
 			{
 				if (e.Proxy) continue;
 				if (e.T == 2) foreach (var ax in new[] { 0.0, 90, 180, 270 }) { double px, py; OnC(e.V[0], e.V[1], e.V[2], ax, out px, out py); Consider(px, py, 3); }
-				else if (e.T == 3) foreach (var ax in new[] { 0.0, 90, 180, 270 }) if (InArc(ax, e.V[3], e.V[4], TOL)) { double px, py; OnC(e.V[0], e.V[1], e.V[2], ax, out px, out py); Consider(px, py, 3); }
+				else if (e.T == 3) foreach (var ax in new[] { 0.0, 90, 180, 270 }) { if (InArc(ax, e.V[3], e.V[4], TOL)) { double px, py; OnC(e.V[0], e.V[1], e.V[2], ax, out px, out py); Consider(px, py, 3); } }
 				else if (e.T == 5) Consider(e.V[0], e.V[1], 7);
 			}
 			foreach (var e in near)
