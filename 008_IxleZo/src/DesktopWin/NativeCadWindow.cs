@@ -20,7 +20,7 @@ namespace DesktopWin;
 ///  view and the measurements go back through OnDone.</summary>
 sealed class NativeCadWindow : Form
 {
-    readonly NativeCadDrawing d;
+    NativeCadDrawing d;
     readonly NativeCadCanvas view;
     /// <summary>
     /// Returns the program's memory in MB. It is read at the first paint, every two seconds by
@@ -325,6 +325,7 @@ sealed class NativeCadWindow : Form
         // The canvas takes the new drawing before the layer list is rebuilt, so FillLayers reads
         // the canvas's updated LayerOn.
         view.Replace(n);
+        d = n;
         FillLayers();
         Text = d.Name + " · " + product + " (native view)";
         MeasurePaint();
