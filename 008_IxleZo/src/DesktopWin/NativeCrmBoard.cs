@@ -108,8 +108,8 @@ internal sealed class NativeCrmBoard : ScrollableControl
         using var mute = new SolidBrush(L.Mute);
         using var headBr = new SolidBrush(L.HeadFg);
         using var sumBr = new SolidBrush(L.SumFg);
-        var cp = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center };
-        var cc = new StringFormat(cp) { Alignment = StringAlignment.Center };
+        using var cp = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center };
+        using var cc = new StringFormat(cp) { Alignment = StringAlignment.Center };
 
         // Each board's head line, where it has one.
         foreach (var bd in Lay.Boards)
