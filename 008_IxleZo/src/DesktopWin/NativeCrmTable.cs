@@ -155,8 +155,8 @@ internal sealed class NativeCrmTable : Control
 
         // Single-line, ellipsis-trimmed and centred vertically; the right-aligned copy is used for
         // numeric columns.
-        StringFormat l1 = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center };
-        StringFormat l1r = new StringFormat(l1) { Alignment = StringAlignment.Far };
+        using StringFormat l1 = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center };
+        using StringFormat l1r = new StringFormat(l1) { Alignment = StringAlignment.Far };
 
         // rows
         int first = Math.Max(0, top / rh), last = Math.Min(Ix.Length - 1, (top + Height - hh) / rh + 1);
