@@ -237,11 +237,11 @@ public static class NativeJobsOrder
                 // With all cells present and dir -1, values 3 and 7 and the text n/a order as 7,
                 // 3, n/a: the numbers flip, but the number-before-text result does not.
                 if (ca != null && cb != null && ca.HasV && cb.HasV) r = ca.V.CompareTo(cb.V);
-                else if (ca != null && ca.HasV != (cb != null && cb.HasV)) r = ca.HasV ? -1 : 1;
+                else if ((ca != null && ca.HasV) != (cb != null && cb.HasV)) r = ca != null && ca.HasV ? -1 : 1;
                 else r = string.CompareOrdinal((ca?.T ?? "").ToLowerInvariant(), (cb?.T ?? "").ToLowerInvariant());
                 // A cell with a number stays ahead of one without in either direction;
                 // ties keep source order.
-                if (r != 0 && (ca == null || ca.HasV == (cb != null && cb.HasV))) r *= dir;
+                if (r != 0 && (ca != null && ca.HasV) == (cb != null && cb.HasV)) r *= dir;
                 if (r == 0) return rows[a].Web.CompareTo(rows[b].Web);
                 return r;
             });
