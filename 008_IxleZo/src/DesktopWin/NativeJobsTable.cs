@@ -197,9 +197,9 @@ sealed class NativeJobsTable : Control
         var widths = Widths(Width);
         float padX = 10 * K;
         int rh = RowH, hh = HeadH;
-        var fmt = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center };
+        using var fmt = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center };
         // Despite its name, this format right-aligns; numeric columns use it.
-        var center = new StringFormat(fmt) { Alignment = StringAlignment.Far };
+        using var center = new StringFormat(fmt) { Alignment = StringAlignment.Far };
 
         // Only rows that meet the view paint, plus one past the bottom for a partly visible row;
         // top 100 with 34 px rows gives first 2.
@@ -335,9 +335,9 @@ sealed class NativeJobsTable : Control
         using var hoverFill = new SolidBrush(Color.FromArgb(6, 0, 0, 0));
         // The pen is null when the look has no line or a zero width, and then no outline is drawn.
         using var border = k.HasLine && k.Bw > 0 ? new Pen(k.Line, Math.Max(1, k.Bw * px)) : null;
-        var fmt = new StringFormat(StringFormatFlags.NoWrap)
+        using var fmt = new StringFormat(StringFormatFlags.NoWrap)
         { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Near };
-        var center = new StringFormat(fmt) { Alignment = StringAlignment.Far };
+        using var center = new StringFormat(fmt) { Alignment = StringAlignment.Far };
         // Width is converted to CSS-px to compare with the look's column positions.
         float cssW = (float)Width / Math.Max(0.01f, px);
         int rh = RowH;
