@@ -168,7 +168,10 @@ internal sealed class NativeJobsView : UserControl
         if (!same) { Table.SortCol = -1; Table.SortDir = 0; }
 
         // Layout is suspended so the panel arranges once after all buttons are rebuilt.
-        tabs.SuspendLayout(); tabs.Controls.Clear();
+        tabs.SuspendLayout();
+        var old = tabs.Controls.Cast<Control>().ToArray();
+        tabs.Controls.Clear();
+        foreach (var oc in old) oc.Dispose();
         foreach (var t in n.Tabs)
         {
             // Copied into a local so each click handler keeps its own tab key.
