@@ -277,7 +277,14 @@ sealed class NativeNestWindow : Form
         nextB.Enabled = view.Sheet < d.Sheets.Count - 1;
         for (int i = 0; i < tabs.Items.Count; i++)
         {
-            if (tabs.Items[i] is ToolStripButton b) { b.Checked = i == view.Sheet; b.Font = new Font(Font, i == view.Sheet ? FontStyle.Bold : FontStyle.Regular); }
+            if (tabs.Items[i] is ToolStripButton b)
+            {
+                b.Checked = i == view.Sheet;
+                var old = b.Font;
+                b.Font = new Font(Font, i == view.Sheet ? FontStyle.Bold : FontStyle.Regular);
+                // A font the button inherited belongs to the strip or the form and is kept.
+                if (!ReferenceEquals(old, tabs.Font) && !ReferenceEquals(old, Font)) old.Dispose();
+            }
         }
         StatusSoon();
     }
