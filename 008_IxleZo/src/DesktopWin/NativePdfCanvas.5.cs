@@ -175,7 +175,7 @@ sealed partial class NativePdfCanvas : Control
         }
         // Redrawn before showing, because the selection may have just changed, and again on close.
         Invalidate();
-        cm.Closed += (_, _) => Invalidate();
+        cm.Closed += (_, _) => { Invalidate(); BeginInvoke(new Action(cm.Dispose)); };
         cm.Show(this, at);
     }
 
@@ -197,6 +197,7 @@ sealed partial class NativePdfCanvas : Control
             // An opened polygon becomes a polyline, an opened area or perimeter becomes a
             // polylength, and any other closed kind becomes a polyline.
             m.K = m.K == "polygon" ? "polyline" : m.K is "area" or "perim" ? "poly" : "polyline";
+            Changed?.Invoke();
             return;
         }
         // For example, with 5 points and i = 1, a is [0, 1] and b is [2, 3, 4]. With i = 0, a has
@@ -217,6 +218,7 @@ sealed partial class NativePdfCanvas : Control
         else if (a.Count >= 2) m.Pts = a;
         else if (b.Count >= 2) m.Pts = b;
         else { Marks.Remove(m); Sels.Clear(); }
+        Changed?.Invoke();
     }
 
     protected override void OnMouseMove(MouseEventArgs e)
