@@ -188,6 +188,9 @@ namespace DesktopWin {
             if (disposing) {
                 settle.Dispose();
                 low?.Dispose(); sharp?.Dispose(); overlay?.Dispose();
+                cmp4?.Dispose(); cmp4 = null;
+                foreach (var pic in lpics4) pic.png?.Dispose();
+                lpics4.Clear();
                 // The images are nulled after disposal so nothing later reaches a disposed bitmap.
                 low = sharp = overlay = null;
             }
