@@ -103,7 +103,7 @@ sealed partial class NativePdfCanvas : Control
         foreach (var m in sel) {
             // The kinds treated as closed here, so rounding also works on the corner where the
             // last point meets the first.
-            bool closed = m.K is "area" or "polygon" or "perim" or "cloud";
+            bool closed = m.K is "area" or "polygon" or "perim" or "vol" or "cloud";
             var np = NativePdfPanels.Round(m.P, closed, u, which);
             // A markup changes and is counted only when Round returns a different array with more
             // points than it has now. Otherwise it is left alone.
