@@ -260,6 +260,7 @@ internal sealed partial class NativePdfCanvas : Control
             g.DrawString(m.Text, font, br, new RectangleF(bx + 2, by + 2, Math.Max(1, bw - 4), Math.Max(1, bh - 4)),
                 StringFormat.GenericTypographic);
         }
+        DrawMarkOp(m);
     }
 
     // Restore full opacity after a mark is drawn.
