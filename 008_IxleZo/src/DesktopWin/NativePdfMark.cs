@@ -194,15 +194,20 @@ internal sealed class NativePdfMark
   public bool HasSlope { get => !string.IsNullOrEmpty(SlopeKind); }
 
   /// <summary>
-  /// The "rise" kind writes rise and run; every other kind writes v only. Null when no kind is set,
+  /// The "rise" kind writes rise and run; every other kind writes v only; unset numbers are left
+  /// out. Null when no kind is set,
   /// which Diff sends to clear the slope.
   /// </summary>
   public System.Text.Json.Nodes.JsonNode SlopeJson()
   {
     if (!HasSlope) return null;
     var o = new System.Text.Json.Nodes.JsonObject { ["kind"] = SlopeKind };
-    if (SlopeKind == "rise") { o["rise"] = SlopeRise; o["run"] = SlopeRun; }
-    else o["v"] = SlopeV;
+    if (SlopeKind == "rise")
+    {
+      if (!double.IsNaN(SlopeRise)) o["rise"] = SlopeRise;
+      if (!double.IsNaN(SlopeRun)) o["run"] = SlopeRun;
+    }
+    else if (!double.IsNaN(SlopeV)) o["v"] = SlopeV;
     return o;
   }
 
