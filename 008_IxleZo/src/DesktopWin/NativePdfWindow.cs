@@ -112,6 +112,7 @@ internal sealed class NativePdfWindow : Form
     /// only once.
     /// </summary>
     private bool finding, finished;
+    private string findQ = "";                     // the text the current hits were found for
     /// <summary>
     /// Started when the first picture is on screen. It refreshes the status line every two seconds
     /// so the memory figure stays current; Finish stops it and OnFormClosed disposes it.
@@ -548,7 +549,7 @@ internal sealed class NativePdfWindow : Form
     {
         pageLbl.Text = $"Page {view.Page + 1} of {view.PageCount}";
         prev.Enabled = view.Page > 0; next.Enabled = view.Page < view.PageCount - 1;
-        foreach (var kv in tools) if (kv.Key is not "hand" and not "select") kv.Value.Enabled = view.OnSheetPage;
+        foreach (var kv in tools) if (kv.Key is not "hand" and not "select") kv.Value.Enabled = view.OnSheetPage && !view.Locked4;
         if (!view.OnSheetPage && view.Tool is not ("hand" or "select")) SetTool("hand");
         // Before the first picture the status still reads "Opening…", so there is nothing to
         // refresh.
@@ -684,6 +685,7 @@ internal sealed class NativePdfWindow : Form
     private async void FindNext()
     {
         string q = find.Text.Trim(); if (q.Length == 0 || finding) return;
+        if (q != findQ) { view.Hits = new(); view.Hit = -1; findQ = q; }
         if (view.Hits.Count > 0 && view.Hit < view.Hits.Count - 1)
         { view.Hit++; view.Show(view.Hits[view.Hit]); Say($"{view.Hit + 1} of {view.Hits.Count} on this page"); return; }
         for (int tries = 1; tries <= view.PageCount; tries++)
@@ -735,7 +737,8 @@ internal sealed class NativePdfWindow : Form
     {
         // As with the web screen: nothing for a screen you are not looking at,
         // nothing while a sheet is still drawing, nothing for the find box.
-        if (!MainForm.EmbedActive(this) || find.Focused || (view.Drawing && view.ContainsFocus && !view.Focused))
+        if (!MainForm.EmbedActive(this) || find.Focused || q4 is { Focused: true } || cq4 is { Focused: true }
+            || (view.Drawing && view.ContainsFocus && !view.Focused))
             return base.ProcessCmdKey(ref msg, keyData);
         // The is-pattern binds to Tool, so this reads Drawing && (Tool is "poly" or "area"): A
         // starts an arc segment only while a polylength or area is being drawn, and otherwise
@@ -1055,9 +1058,10 @@ internal sealed class NativePdfWindow : Form
         Controls.Add(panels4);
         panels4.BringToFront();
         view.BringToFront();
-        // The panel repaints when shown and after each canvas change. A new pick only repaints the
-        // Markups list, and only while that tab is on screen.
+        // The panel repaints when shown, on a tab change and after each canvas change. A new pick
+        // only repaints the Markups list, and only while that tab is on screen.
         panB.CheckedChanged += (_, _) => { panels4.Visible = panB.Checked; if (panB.Checked) Refresh4(); };
+        panels4.SelectedIndexChanged += (_, _) => Refresh4();
         view.Changed += Refresh4;
         view.Picked += () => { if (panels4.Visible && panels4.SelectedIndex == 0) PaintList4(); };
     }
@@ -1069,12 +1073,12 @@ internal sealed class NativePdfWindow : Form
         // their count.
         if (Ask4 == null) { Say("Compare needs the page: close and use Compare on the web screen."); return; }
         Say("Comparing with " + label + "…");
-        Ask4("compare", new JsonObject { ["sheet"] = view.Req4?["sheet4"]?.ToString(), ["with"] = with }, r => BeginInvoke(() =>
+        Ask4("compare", new JsonObject { ["sheet"] = view.Req4?["sheet4"]?.ToString(), ["with"] = with }, r => { if (IsDisposed) return; try { BeginInvoke(() =>
         {
             if (r == null || r["error"] != null) { Say("Couldn't compare: " + (r?["error"]?.ToString() ?? "no answer")); return; }
             view.SetCmp4(r);
             Say($"Compared with {label}: red is only in the older drawing, blue only in this one · {view.CmpBoxes4.Count} change{(view.CmpBoxes4.Count == 1 ? "" : "s")} boxed (Compare ▸ Next change)");
-        }));
+        }); } catch (InvalidOperationException) { } });
     }
 
     private void Refresh4()
