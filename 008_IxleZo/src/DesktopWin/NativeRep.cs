@@ -116,6 +116,12 @@ internal sealed class NativeRepCanvas : Control
         // resize because each box depends on the width passed in.
         boxes = NativeRepLayout.Lay(D, W, K, out cards, out contentH);
         int h = Height;
+        // Showing or hiding the bar changes W, so the layout runs again at the new width.
+        if (vs.Visible != contentH > h)
+        {
+            vs.Visible = contentH > h;
+            boxes = NativeRepLayout.Lay(D, W, K, out cards, out contentH);
+        }
         vs.Minimum = 0;
         // LargeChange equals the viewport height and Maximum is contentH - 1, so the highest value
         // user scrolling reaches is contentH - height, the same limit used for top. Example:
