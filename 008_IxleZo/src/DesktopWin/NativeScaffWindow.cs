@@ -250,7 +250,7 @@ internal sealed class NativeScaffWindow : Form
     {
         // Falls back to whichever view exists; the constructor makes sure at least one does.
         if (t == "3d" && View3 == null) t = "plan";
-        if (t == "plan" && scaff.Sheets.Count == 0) t = "3d";
+        if (t == "plan" && scaff.Sheets.Count == 0 && View3 != null) t = "3d";
         tab = t;
         Sheets.Visible = t == "plan";
         if (View3 != null) View3.Visible = t == "3d";
@@ -290,10 +290,11 @@ internal sealed class NativeScaffWindow : Form
             View3.Hover = null;
             ApplyView(o["view"]);
         }
+        else if (!delta) { at.Clear(); SCDelta.Read(o["meta"]?["parts"] as JsonArray, at); }
         Names();
         EditInfo();
-        // Drops picked ids that the new scene no longer names.
-        sel = sel.Where(names.ContainsKey).ToList();
+        // With a 3D view, drops picked ids that the new scene no longer names.
+        if (View3 != null) sel = sel.Where(names.ContainsKey).ToList();
         if (View3 != null) { View3.SelOrder = sel.ToList(); View3.Invalidate(); }
         Sheets.Sel = new HashSet<string>(sel);
         FillSheets();
