@@ -122,6 +122,10 @@ sealed class NativeTubeWindow : WF.Form
     /// ShowHover falls back to it when nothing is hovered.
     /// </summary>
     string readout = "";
+    /// <summary>
+    /// The bold font of the edit panel's heading, made once and reused on every rebuild.
+    /// </summary>
+    System.Drawing.Font? headFont;
 
     /// <param name="scene">The page's own built mesh — drawn here as it is.</param>
     /// <param name="cam">The page's own rotation, so the window opens as the part is being
@@ -480,7 +484,7 @@ sealed class NativeTubeWindow : WF.Form
         editBox.Controls.Clear(); editBox.RowStyles.Clear(); editBox.RowCount = 0;
         // The heading wraps at the box's width minus 20, or at 300 while the box is still 40 or
         // narrower.
-        Row(new WF.Label { Text = name, AutoSize = true, Font = new(Font, System.Drawing.FontStyle.Bold), MaximumSize = new((editBox.Width > 40 ? editBox.Width - 20 : 300), 0), Margin = new(0, 2, 0, 6) }, null);
+        Row(new WF.Label { Text = name, AutoSize = true, Font = headFont ??= new(Font, System.Drawing.FontStyle.Bold), MaximumSize = new((editBox.Width > 40 ? editBox.Width - 20 : 300), 0), Margin = new(0, 2, 0, 6) }, null);
         if (e.Note.Length > 0) Row(new WF.Label { Text = e.Note, AutoSize = true, ForeColor = System.Drawing.SystemColors.GrayText, MaximumSize = new(300, 0) }, null);
         foreach (var f in flds)
         {
@@ -626,9 +630,9 @@ sealed class NativeTubeWindow : WF.Form
     /// hasn't the focus. Escape leaves the measuring, then the tool, then the pick.</summary>
     protected override bool ProcessCmdKey(ref WF.Message msg, WF.Keys keyData)
     {
-        // Keys go to the base handler when another embedding is active or the list has focus, so
-        // the list keeps its own keys.
-        if (!MainForm.EmbedActive(this) || list.Focused) return base.ProcessCmdKey(ref msg, keyData);
+        // Keys go to the base handler when another embedding is active or the list or a text box
+        // has focus, so those keep their own keys.
+        if (!MainForm.EmbedActive(this) || list.Focused || ActiveControl is WF.TextBox) return base.ProcessCmdKey(ref msg, keyData);
         switch (keyData)
         {
             case WF.Keys.F: Act("fit"); return true;
