@@ -259,6 +259,7 @@ public sealed class NestScreenWin : NKScreen
         said = msg.Length > 0 ? msg : (NK.B(res?["ok"]) ? "Done." : "Nothing changed.");
         // Lets the canvas leave whatever waiting state it entered for this op.
         canvas?.ClearWait();
+        SyncFields();
         Invalidate();
     }
 
@@ -267,7 +268,7 @@ public sealed class NestScreenWin : NKScreen
     /// digit: with m "B12", "B12" and "B12-3" match but "B123" and "B12a" don't.
     /// </summary>
     private static bool IsMark(string k, string m) => k == m
-        || (k.StartsWith(m) && k.Length > m.Length && !char.IsLetterOrDigit(k[m.Length]));
+        || (k.StartsWith(m, StringComparison.Ordinal) && k.Length > m.Length && !char.IsLetterOrDigit(k[m.Length]));
 
     // The first sheet the selected plate sits on, counted through the engine's groups.
     private int? SheetOfPick()
@@ -722,8 +723,9 @@ public sealed class NestScreenWin : NKScreen
              addR.Y + (addR.Height - NK.LineH(add, Px)) / 2);
         Hit(addR, () =>
         {
-            // The engine adds the part first; the new plate is then taken to be the last one and
-            // selected.
+            // Sel points past the end before the engine adds the part, so Run's clamp selects the
+            // new last plate before reporting; it is then taken to be the last one and selected.
+            Sel = Plates.Count;
             Run("add", true);
             Sel = Math.Max(0, Plates.Count - 1);
             SyncFields();
