@@ -71,7 +71,7 @@ public sealed class PdfPool
                 h = all.FirstOrDefault(x => !x.Busy && !x.P.HasExited);
                 if (h == null)
                 {
-                    all.RemoveAll(x => x.P.HasExited);
+                    all.RemoveAll(x => { if (x.Busy || !x.P.HasExited) return false; x.P.Dispose(); return true; });
                     h = Start();
                     if (h != null) all.Add(h);
                 }
@@ -119,7 +119,7 @@ public sealed class Pdf1745Rules : IDisposable
     {
         long t = Stopwatch.GetTimestamp();
         J = new("dt-rules-pdf");
-        J.RunCached(source, "dt-rules.js", "dtrules-pdf1745");
+        try { J.RunCached(source, "dt-rules.js", "dtrules-pdf1745"); } catch { J.Dispose(); throw; }
         LoadMs = DTJs.Ms(t);
     }
     public static Pdf1745Rules Make(string source)
