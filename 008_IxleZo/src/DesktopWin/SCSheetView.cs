@@ -171,6 +171,7 @@ internal sealed class SCSheetView : Control
                 // below 3·Dpi px is skipped, and the font is capped at 400 px.
                 float pt = (float)(it.H * s * 1.35);
                 if (pt < 3 * dpi) continue;
+                pt = Math.Min(400, pt);
                 var at = At(it.At[0], it.At[1]);
                 using var f = new Font(SystemFonts.MessageBoxFont.FontFamily, Math.Min(400, pt), GraphicsUnit.Pixel);
                 using var tb = new SolidBrush(col);
