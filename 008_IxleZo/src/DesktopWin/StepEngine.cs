@@ -140,7 +140,9 @@ public sealed class StepEngine
             if (!parallel) (answer, parts) = ReadWhole(text, src2);
             else (answer, parts) = ReadParallel(text, src2);
             // A failed write only loses the cache entry; the answer made is still returned.
-            try { File.WriteAllBytes(path, answer); } catch { }
+            string tmp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            try { File.WriteAllBytes(tmp, answer); File.Move(tmp, path, true); }
+            catch { try { File.Delete(tmp); } catch { } }
             // Sweep runs only after a fresh read, never on a cache hit.
             Sweep();
             return (answer, false, (int)watch.ElapsedMilliseconds, parts);
@@ -158,14 +160,22 @@ public sealed class StepEngine
             // DisableGlobalMembers keeps the engine's globals to what the scripts themselves
             // define.
             E = new V8ScriptEngine(V8ScriptEngineFlags.DisableGlobalMembers);
-            // Declared before the shim runs so the name exists as a global whatever the shim does;
-            // it is set after the shim.
-            E.Execute("var __callJ = null;");
-            E.Execute(shim);
-            // The message crosses as a JSON string and is parsed inside V8, so callers pass plain
-            // .NET dictionaries.
-            E.Execute("__callJ = function (s) { return __call(JSON.parse(s)); };");
-            E.Execute(src);
+            try
+            {
+                // Declared before the shim runs so the name exists as a global whatever the shim does;
+                // it is set after the shim.
+                E.Execute("var __callJ = null;");
+                E.Execute(shim);
+                // The message crosses as a JSON string and is parsed inside V8, so callers pass plain
+                // .NET dictionaries.
+                E.Execute("__callJ = function (s) { return __call(JSON.parse(s)); };");
+                E.Execute(src);
+            }
+            catch
+            {
+                E.Dispose();
+                throw;
+            }
         }
 
         public object Call(object msg)
