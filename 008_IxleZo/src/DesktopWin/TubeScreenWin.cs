@@ -783,9 +783,9 @@ public sealed class TubeScreenWin : NKScreen
 			var o = tb.Tag as string ?? "";
 			if (tb.Text != o) { tb.Tag = tb.Text; JobBoxExt.Commit(tb)?.Invoke(tb.Text); }
 		}
-		// Set on every paint, so a commit always goes through Edit, which sends the selection
-		// current at commit time.
-		JobBoxExt.SetCommit(tb, v => Edit(k, v));
+		// Set on every paint, so a commit sends the part this box was last drawn for.
+		var part = Sel;
+		JobBoxExt.SetCommit(tb, v => Run("edit", true, part, k, v));
 		// Syncs when it isn't the box being typed in.
 		if (!tb.Focused && (string)tb.Tag != val) { tb.Tag = val; tb.Text = val; }
 		tb.Font = ins.Font(Px);
