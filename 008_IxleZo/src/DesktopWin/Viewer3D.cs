@@ -159,6 +159,8 @@ internal static class N3Math
     public static string? Pick(N3Scene scene, N3Cam cam, double x, double y, double w, double h)
     {
         (V3 o, V3 d) = cam.Ray(x, y, w, h);
+        // Ortho draws geometry behind the eye plane too, so the ray starts behind the whole scene box.
+        if (cam.Ortho && double.IsFinite(scene.Lo.X)) o -= d * ((o - (scene.Lo + scene.Hi) / 2).Length + (scene.Hi - scene.Lo).Length);
         string? bestId = null; double best = double.PositiveInfinity;
         float[] pos = scene.Pos; uint[] idx = scene.Idx;
         foreach (N3Part pt in scene.Parts)
