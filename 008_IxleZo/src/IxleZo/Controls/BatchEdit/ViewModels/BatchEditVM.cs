@@ -250,6 +250,7 @@ namespace IxleZo.Controls.BatchEdit.ViewModels
             {
                 this.OnPropertyChanged(ref _needChangeOrg, value, () => NeedChangeOrg);
                 this.OnPropertyChanged(() => CanAssignOrg);
+                this.OnPropertyChanged(() => CanAssignPerformer);
             }
         }
     
@@ -327,7 +328,7 @@ namespace IxleZo.Controls.BatchEdit.ViewModels
                 (_, _, _, _, _, _, _, _, _, _, _, _) =>
                 {
                     return CanSave();
-                });
+                }).Merge(this.WhenAny(w => w.NeedChangePriority, _ => CanSave()));
         }
 
         private bool CanSave()
@@ -377,7 +378,8 @@ namespace IxleZo.Controls.BatchEdit.ViewModels
         {
             Configuration config = _configurationProvider.GetCerebellumConfigSynchronously();
             var infos = _modelDictionariesProvider.GetWorkTypes()
-                 .OrderBy(x => config.DesktopTasks.UseCustomWorkTypesSort ? x.OrderKey.ToString() : x.TypeName)
+                 .OrderBy(x => config.DesktopTasks.UseCustomWorkTypesSort ? x.OrderKey : 0)
+                 .ThenBy(x => config.DesktopTasks.UseCustomWorkTypesSort ? string.Empty : x.TypeName)
                  .ToArray();
 
             WorkTypes = new ObservableCollection<WorkTypeM>();
@@ -828,6 +830,7 @@ namespace IxleZo.Controls.BatchEdit.ViewModels
             // that performer is not in the new list.
             PerformerM selected = SelectedPerformer;
             AvailablePerformers.Clear();
+            SelectedPerformer = null;
             // With no organisation, the performer list is left empty.
             if (org is null) return;
 
