@@ -48,7 +48,8 @@ namespace IxleZo.Controls.BatchEdit.Views
 		{
 			var textBox = new TextBox
 			{
-				TextWrapping = TextWrapping.Wrap
+				TextWrapping = TextWrapping.Wrap,
+				AcceptsReturn = true
 			};
 			textBox.Bind(TextBox.TextProperty, new Binding("Value"));
 			return textBox;
