@@ -259,9 +259,9 @@ public class Combobox : SelectingItemsControl
                 }
                 else
                 {
-                    // Items count as the same when their hash codes match, so two distinct items
-                    // with equal hashes do not replace the content.
-                    if (_contentControl.Content.GetHashCode() != change.NewValue.GetHashCode())
+                    // Items count as the same when they are equal, so an equal item does not
+                    // replace the content.
+                    if (!Equals(_contentControl.Content, change.NewValue))
                     {
                         _contentControl.Content = change.NewValue;
                         _itemsPresenter.SelectedItem = _contentControl.Content;
@@ -299,7 +299,7 @@ public class Combobox : SelectingItemsControl
                 // Compared by type name, so any attribute class with this name counts.
                 foreach (var attribure in property.CustomAttributes.Where(w => w.AttributeType.Name == "SearchAttribure"))
                 {
-                    return property.GetValue(item).ToString().Contains(SearchText);
+                    return property.GetValue(item)?.ToString()?.Contains(SearchText) ?? false;
                 }
             }
         }
