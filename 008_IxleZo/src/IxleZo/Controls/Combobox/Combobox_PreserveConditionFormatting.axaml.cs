@@ -16,6 +16,12 @@ public class Combobox_PreserveConditionFormatting : Combobox
     {
         base.OnAttachedToLogicalTree(e);
 
-        SelectionChanged += (sender, _) => SelectionChangedHandler(sender);
+        SelectionChanged -= OnSelectionChanged;
+        SelectionChanged += OnSelectionChanged;
+    }
+
+    private void OnSelectionChanged(object? sender, SelectionChangedEventArgs e)
+    {
+        SelectionChangedHandler(sender);
     }
 }
