@@ -356,7 +356,7 @@ namespace IxleZo.Controls.CreateTasksBySerivceObjects.ViewModels
                 // A group with no types accepts any work type. Otherwise the selected work type
                 // must appear in at least one group. With no groups, or no contract, any work type
                 // passes.
-                if (!group.Types.Any() || group.Types.Any(w => w.Id == SelectedWorkType.Id))
+                if (!group.Types.Any() || SelectedWorkType == null || group.Types.Any(w => w.Id == SelectedWorkType.Id))
                 {
                     return true;
                 }
