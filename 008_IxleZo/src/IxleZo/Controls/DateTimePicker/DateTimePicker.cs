@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Avalonia;
 using Avalonia.Collections;
 using Avalonia.Controls;
@@ -232,9 +233,10 @@ namespace IxleZo.Controls.DateTimePicker
 
         private void SetTextBoxDateTime(Avalonia.Interactivity.Interactive source)
         {
-            // Parsing uses the current culture, not FormatString. Unparseable text is replaced
+            // Parsing tries FormatString first, then the current culture. Unparseable text is replaced
             // with the current time rather than rejected.
-            if (System.DateTime.TryParse((source as TextBox).Text, out DateTime dt))
+            if (System.DateTime.TryParseExact((source as TextBox).Text, FormatString, CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces, out DateTime dt)
+                || System.DateTime.TryParse((source as TextBox).Text, out dt))
                 this.DateTime = dt;
             else
                 this.DateTime = System.DateTime.Now;
