@@ -84,7 +84,7 @@ internal class FilterItemSearchVM : ViewModelBase
     {
         // ToList takes a snapshot, so View is not re-evaluated lazily on each read.
         return _filterItems
-            .Where(w => _findFunc.Invoke(w, FindText))
+            .Where(w => _findFunc.Invoke(w, filter))
             .ToList();
     }
 }
