@@ -54,8 +54,8 @@ internal class MapObject : ViewModelBase
         {
             if (values.TryGetValue(field.NameDb, out var value))
             {
-                // A null attribute value would throw here through ToString.
-                featureList.Add(new MapObjectField(field.Title, GetValue(field, value.ToString())));
+                // A null attribute value is passed on as empty text.
+                featureList.Add(new MapObjectField(field.Title, GetValue(field, value?.ToString() ?? string.Empty)));
             }
         }
 
