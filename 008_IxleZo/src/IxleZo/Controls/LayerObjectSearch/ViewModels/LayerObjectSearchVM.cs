@@ -227,9 +227,18 @@ internal class LayerObjectSearchVM : ViewModelBase
                 return;
             }
 
-            var layer = new LayerM(serviceLayer);
-            SelectedLayers.Add(layer);
-            Layers.Add(layer);
+            var layer = UnSelectedLayers.FirstOrDefault(w => w.Id == serviceLayer.Id);
+            if (layer != null)
+            {
+                UnSelectedLayers.Remove(layer);
+                SelectedLayers.Add(layer);
+            }
+            else
+            {
+                layer = new LayerM(serviceLayer);
+                SelectedLayers.Add(layer);
+                Layers.Add(layer);
+            }
         }
 
         this.RaisePropertyChanged(nameof(SelectedLayers));
@@ -334,14 +343,16 @@ internal class LayerObjectSearchVM : ViewModelBase
                 }
             }
 
-            // Reached only on success; after an error or cancellation VisibleProgress stays true.
+            // Reached only on success; the catch blocks hide the progress after an error or cancellation.
             VisibleProgress = false;
         }
         catch (OperationCanceledException)
         {
+            VisibleProgress = false;
         }
         catch (Exception ex)
         {
+            VisibleProgress = false;
             _logger.LogError(ex, "Error in GetLayersObjects");
         }
 
