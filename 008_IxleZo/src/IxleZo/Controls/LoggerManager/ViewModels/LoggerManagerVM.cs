@@ -218,6 +218,7 @@ namespace IxleZo.Controls.LoggerManager.ViewModels
             }
 
             this.RaisePropertyChanged(nameof(LogFiles));
+            HasChecked = false;
         }
         /// <summary>
         /// HasChecked is recomputed over the whole list, so unchecking one file keeps it true while
@@ -276,6 +277,7 @@ namespace IxleZo.Controls.LoggerManager.ViewModels
                 // read, unlike the zero and empty string of an empty file.
                 LogFileData = null;
                 _logFileLineCount = null;
+                this.RaisePropertyChanged(nameof(LogFileLineCount));
             }
         }
     }
