@@ -126,12 +126,12 @@ internal class MapTasksVM : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// Only the tap handler is detached here. The FilterChanged subscription made in the
-    /// constructor stays in place.
+    /// Detaches the tap handler and the FilterChanged subscription made in the constructor.
     /// </summary>
     public void Dispose()
     {
         _mapControlWrapper.TappedPointEvent -= MapControlWrapTappedPointEvent;
+        _mainFilterVM.FilterChanged -= MainFilterFilterChanged;
     }
 
     public void Init(IWindowOwner? owner)
