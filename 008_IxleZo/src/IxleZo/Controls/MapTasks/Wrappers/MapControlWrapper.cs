@@ -234,6 +234,8 @@ namespace IxleZo.Controls.MapTasks.Wrappers
             _mapSurferLayersProvider.LayerChecked -= MapSurferLayersProviderLayerChecked;
             _restLayersVM.ChangeBaselayer -= RestLayersVM_ChangeBaselayer;
             _mapControl.AttachedToVisualTree -= MapControlAttachedToVisualTree;
+            _mapControl.Map.Info -= MapInfoHandler;
+            _mapControl.DoubleTapped -= MapControlDoubleTapped;
             _mapControl.Tapped -= MapControlTapped;
             _mapControl.PointerMoved -= MapPanel_PointerMoved;
         }
@@ -386,6 +388,7 @@ namespace IxleZo.Controls.MapTasks.Wrappers
         private async void MapControlAttachedToVisualTree( object? sender, Avalonia.VisualTreeAttachmentEventArgs e)
         {
             _logger.LogDebug("MapControlAttachedToVisualTree IMapControlWrapper");
+            _mapControl.AttachedToVisualTree -= MapControlAttachedToVisualTree;
             // Waits 50 ms after the attach event before applying the current user's stored map
             // extent.
             await Task.Delay(50);
