@@ -57,7 +57,7 @@ namespace IxleZo.Controls.OrgSelected.ViewModels {
 		public ReactiveCommand<Window, Unit> ApplyCmd {
 			get {
 				return _applyCmd ?? (_applyCmd = ReactiveCommand.Create<Window>(Apply,
-					this.WhenAny(x => x.SelectedOrg, selected => selected != null)));
+					this.WhenAny(x => x.SelectedOrg, selected => selected.Value != null)));
 			}
 		}
 
