@@ -131,6 +131,7 @@ namespace IxleZo.Controls.RelatedTasks.Services
 
         public async Task GetFilterResult()
         {
+            var requestText = FindTask;
             try
             {
                 // Convert.ToInt64 throws on text that is not a number or is out of range. The
@@ -140,6 +141,10 @@ namespace IxleZo.Controls.RelatedTasks.Services
                     No = Convert.ToInt64(FindTask),
                     Limit = 1,
                 });
+
+                // A response for text that has since changed is outdated and is dropped.
+                if (requestText != FindTask)
+                    return;
 
                 if (result?.List != null && result.List.Any())
                 {
@@ -157,6 +162,8 @@ namespace IxleZo.Controls.RelatedTasks.Services
             }
             catch (Exception e)
             {
+                if (requestText != FindTask)
+                    return;
                 Task = null;
                 IsOpen = false;
             }
