@@ -180,8 +180,8 @@ namespace IxleZo.Controls.RelatedTasks.ViewModels
                     _logger.LogDebug($"Create child task complited");
                 }
 
-                // HasChange stays false when the dialog is cancelled.
-                HasChange = result;
+                // HasChange is left as it was when the dialog is cancelled.
+                HasChange = HasChange || result;
             }
             catch (Exception cte)
             {
@@ -325,7 +325,7 @@ namespace IxleZo.Controls.RelatedTasks.ViewModels
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Error in {nameof(DeleteTask)}. Selected realated task ID = '{SelectRelatedTask.Id}'");
+                _logger.LogError(ex, $"Error in {nameof(DeleteTask)}. Selected realated task ID = '{SelectRelatedTask?.Id}'");
                 await _messageBoxService.Show(
                     ex.Message,
                     _ls["Error"],
@@ -595,6 +595,7 @@ namespace IxleZo.Controls.RelatedTasks.ViewModels
             }
 
             RelatedTasks.Clear();
+            RelatedTasksCount = 0;
             var filter = BuildFilter();
             var relatedTasks = await _tasksService.GetTasks(filter);
             _logger.LogDebug($"Related tasks count {relatedTasks?.Count}");
