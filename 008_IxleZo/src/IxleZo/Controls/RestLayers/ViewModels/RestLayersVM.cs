@@ -387,7 +387,7 @@ namespace IxleZo.Controls.RestLayers.ViewModels
             return GetCollectionView()
                 .Where(w =>
                 {
-                    w.Filter = Filter;
+                    w.Filter = filter;
                     return w.LayersView.Any();
                 });
         }
