@@ -159,10 +159,22 @@ namespace IxleZo.Controls.UserAvatar.ViewModels
         {
             // FileMode.Create overwrites any partial file left under the same name by an earlier
             // failed write.
-            using (FileStream stream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
-                await file.CopyToAsync(stream);
-            // The source stream is closed here after copying; callers must not use it again.
-            file.Close();
+            try
+            {
+                using (FileStream stream = new FileStream(filePath, FileMode.Create, FileAccess.Write))
+                    await file.CopyToAsync(stream);
+            }
+            catch
+            {
+                if (File.Exists(filePath))
+                    File.Delete(filePath);
+                throw;
+            }
+            finally
+            {
+                // The source stream is closed here after copying; callers must not use it again.
+                file.Close();
+            }
         }
 
         private void LoadUserTags(List<Tag> userTags)
