@@ -209,8 +209,7 @@ internal class UserProfileEditVM : ViewModelBase, IDataErrorInfo
 	private ReactiveCommand<Window, Unit>? _saveCmd;
 	/// <summary>
 	/// Tag edits replace no property, so HasChange is watched to re-run CanSave after each add or
-	/// remove. SelectedUserType is not watched; changing it alone re-evaluates only when another
-	/// watched value changes.
+	/// remove. SelectedUserType is watched as well, so changing it alone re-runs CanSave.
 	/// </summary>
 	public ReactiveCommand<Window, Unit> SaveCmd  => _saveCmd ??= ReactiveCommand.CreateFromTask<Window>(Save,
 		this.WhenAnyValue(
@@ -220,7 +219,8 @@ internal class UserProfileEditVM : ViewModelBase, IDataErrorInfo
 			w=>w.Phone,
 			w=>w.SelectedUserTags,
 			w=>w.HasChange,
-			(_, _, _, _, _, _) => CanSave()));
+			w=>w.SelectedUserType,
+			(_, _, _, _, _, _, _) => CanSave()));
         
 	/// <summary>
 	/// Any single real change allows saving, but a null user type always blocks it. A new password
@@ -247,7 +247,7 @@ internal class UserProfileEditVM : ViewModelBase, IDataErrorInfo
 
 		// When the password is unchanged or blank the stored one is passed on, so the edit always
 		// carries a password value.
-		if (!string.IsNullOrWhiteSpace(Password) && _currentUser.Password?.Equals(Password) == false)
+		if (!string.IsNullOrWhiteSpace(Password) && Password.Length >= 8 && Password != _currentUser.Password)
 			_editedPassword = Password;
 		else
 			_editedPassword = _currentUser.Password;
