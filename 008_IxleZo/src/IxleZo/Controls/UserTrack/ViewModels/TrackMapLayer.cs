@@ -220,6 +220,7 @@ namespace IxleZo.Controls.UserTrack.ViewModels
       // Short label of day, month, hour and minute without the year; the current-point marker uses
       // a longer format that includes the year.
       feature[LABEL_NAME] = point.PointDateTime.ToString("dd.MM HH.mm");
+      feature.Styles.Add(CreateLabelStyle());
 
       return feature;
     }
