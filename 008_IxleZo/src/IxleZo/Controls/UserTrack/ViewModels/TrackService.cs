@@ -33,6 +33,7 @@ internal class TrackService : ViewModelBase, IDisposable
     private readonly object _locker = new();
     private bool _selectedInMap;
     private bool _isLoading;
+    private bool _reloadPending;
     private bool _isActive;
     private Guid _last;
 
@@ -110,9 +111,11 @@ internal class TrackService : ViewModelBase, IDisposable
     {
         _logger.LogDebug("ReloadTrackPointsAsync");
         // If a reload is already holding the semaphore, this call returns at once instead of
-        // queuing, so a burst of filter changes does not stack up requests.
+        // queuing and only marks one further reload, so a burst of filter changes does not stack
+        // up requests.
         if (_reloadAsyncLock.CurrentCount == 0)
         {
+            _reloadPending = true;
             return;
         }
 
@@ -122,6 +125,7 @@ internal class TrackService : ViewModelBase, IDisposable
             // The 300 ms pause runs while the semaphore is held, so filter changes arriving in
             // that window are dropped by the CurrentCount check above.
             await Task.Delay(300);
+            _reloadPending = false;
             IsLoading = true;
             if (IsActive)
             {
@@ -140,6 +144,11 @@ internal class TrackService : ViewModelBase, IDisposable
         {
             IsLoading = false;
             _reloadAsyncLock.Release();
+        }
+
+        if (_reloadPending)
+        {
+            await ReloadTrackPointsAsync();
         }
     }
 
