@@ -62,7 +62,9 @@ namespace IxleZo.LayersDataEdit.Models
 
             // This strips the extension from the file name, e.g. "roads.csv" becomes "roads".
             // Replace removes every occurrence, so "a.csv.csv" becomes "a".
-            LayerName = fileInfo.Name.Replace(fileInfo.Extension, "");
+            LayerName = string.IsNullOrEmpty(fileInfo.Extension)
+                ? fileInfo.Name
+                : fileInfo.Name.Replace(fileInfo.Extension, "");
             _geomTypes = new List<string> { "Point", "Line", "Polygon" };
             var selectGeomType = GetGeomType(dataTable);
             // Only one of the three known names is accepted here. GetGeomType returns "" when
@@ -114,7 +116,12 @@ namespace IxleZo.LayersDataEdit.Models
         public string SelectGeomType
         {
             get => _geomType;
-            set => OnPropertyChanged(ref _geomType, value, () => SelectGeomType);
+            set
+            {
+                OnPropertyChanged(ref _geomType, value, () => SelectGeomType);
+                this.RaisePropertyChanged(nameof(IsPoint));
+                this.RaisePropertyChanged(nameof(IsPolygon));
+            }
         }
 
         public IEnumerable<string> GeomTypes => _geomTypes;
@@ -164,8 +171,8 @@ namespace IxleZo.LayersDataEdit.Models
         
         public bool IsLayer => LayerType is SystemCode.LAYER;
         /// <summary>
-        /// IsPoint and IsPolygon are not re-raised when SelectGeomType changes. Views bound to them
-        /// keep their first value.
+        /// IsPoint and IsPolygon are derived from SelectGeomType and are re-raised whenever it
+        /// changes.
         /// </summary>
         public bool IsPoint => SelectGeomType is "Point";
         public bool IsPolygon => SelectGeomType is "Polygon";
