@@ -45,13 +45,13 @@ internal class DataAreaSelectionVM : ViewModelBase
         { 
             OnPropertyChanged(ref _selectWorkSheet, value, () => SelectWorkSheet);
 
-            // RangeUsed returns null for an empty sheet, and the row lookups below then fail.
+            // RangeUsed returns null for an empty sheet, which leaves both addresses null.
             var used = SelectWorkSheet.RangeUsed();
 
             // Switching sheet resets both addresses to that sheet's used area, discarding any
             // typed values.
-            HeaderRow = used.FirstRowUsed().RangeAddress.FirstAddress.ToString();
-            EndRow = used.LastRowUsed().RangeAddress.LastAddress.ToString();
+            HeaderRow = used?.FirstRowUsed().RangeAddress.FirstAddress.ToString();
+            EndRow = used?.LastRowUsed().RangeAddress.LastAddress.ToString();
             this.RaisePropertyChanged("HasChanged");
         }
     }
