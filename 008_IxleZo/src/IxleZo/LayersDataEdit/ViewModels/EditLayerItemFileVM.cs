@@ -64,8 +64,8 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 	private readonly Action _filesActions;
 
 	/// <summary>
-	/// Backing list that every add and remove touches. Files is a separate copy built once in
-	/// InitCollections, so later changes to this list do not show in Files.
+	/// Backing list that every add and remove touches. InitCollections exposes this same instance
+	/// as Files, so later changes to this list show in Files.
 	/// </summary>
 	private ObservableCollection<LayerItemFileM> _allFiles;
 
@@ -130,8 +130,7 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 
 	/// <summary>
 	/// Resets all pending add/remove lists after loading, so calling Load again discards unsaved
-	/// changes. If loading throws, the error is only logged and the lists stay as they were, null
-	/// on a first call.
+	/// changes. If loading throws, the error is only logged; the lists are still reset.
 	/// </summary>
 	public async Task Load(IEnumerable<LayerObjectFile> files)
 	{
@@ -139,13 +138,13 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 		try
 		{
 			_progressBarService.AddUserTask(loadTask);
-			await InitCollections(files);
 			_addedFiles = new List<FeatureFile>();
 			_addedPhotos = new List<FeatureFile>();
 			_addedPages = new List<FeaturePage>();
 			_removeFiles = new List<string>();
 			_removePhotos = new List<string>();
 			_removePages = new List<string>();
+			await InitCollections(files);
 			_progressBarService.RemoveUserTask(loadTask);
 		}
 		catch (Exception ex)
@@ -425,6 +424,7 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 		catch (Exception errorMessage2)
 		{
 			_logger.LogError(errorMessage2, "Error in DownloadFiles");
+			await _dialogOpenService.Show(errorMessage2.Message, _localizationService["Error"], EMessageBoxButton.OK, EMessageBoxImage.Error, _windowOwner.GetWindow());
 		}
 	}
 
@@ -485,8 +485,8 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 		case EMessageBoxResult.Yes:
 			foreach (LayerItemFileM item in missingFiles)
 			{
-				// Cache path has the form cacheFolder/layerId/objectId/"{Id}-{FullName}".
-				await _layerObjectFilesService.DownloadFileInCache(Path.Combine(_layerObjectFileCacheFolder, _layer.Id.ToString(), _layerObjectId.ToString(), $"{item.Id}-{item.FullName}"), item);
+				// The cache path is the item's FullName, as in OpenFile.
+				await _layerObjectFilesService.DownloadFileInCache(item.FullName ?? "", item);
 			}
 			return true;
 		default:
@@ -573,9 +573,9 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 		{
 			_allFiles.Add(objectFile);
 		}
-		// Takes a snapshot of _allFiles for binding; the property change event makes the view pick
+		// Binds Files to _allFiles itself; the property change event makes the view pick
 		// up the new instance.
-		Files = new ObservableCollection<LayerItemFileM>(_allFiles);
+		Files = _allFiles;
 		this.RaisePropertyChanged("Files");
 	}
 
