@@ -217,7 +217,7 @@ internal class ExcelLayerObjectTemplateVM
                 // The "@" text format stops Excel from converting sample values such as dates or
                 // numbers when the cell is displayed or edited.
                 ws.Cell(hiddenRow, i + 1).Style.NumberFormat.Format = "@";
-                ws.Cell(hiddenRow, i + 1).GetDataValidation().List(hiddenWS.Range(hiddenWS.Cell(hiddenRow, i + 1), hiddenWS.Cell(tempHiddenRow, i + 1)));
+                ws.Cell(hiddenRow, i + 1).GetDataValidation().List(hiddenWS.Range(hiddenWS.Cell(hiddenRow, i + 1), hiddenWS.Cell(Math.Max(hiddenRow, tempHiddenRow - 1), i + 1)));
                 ws.Cell(hiddenRow, i + 1).Value = refValues.FirstOrDefault();
             }
             else
