@@ -975,7 +975,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
 						row[i] =
 							await ConvertValue(item[_layer.PkField].ToString(), LayerFieldType.Int);
 					}
-					else if (item.TryGetValue(column.ColumnName, out var value))
+					else if (item.TryGetValue(column.ColumnName, out var value) && value != null)
 					{
 						// Features lacking a column's key leave that cell empty.
 						row[i] = await ConvertValue(value.ToString(), _fieldTypes[column.ColumnName]);
