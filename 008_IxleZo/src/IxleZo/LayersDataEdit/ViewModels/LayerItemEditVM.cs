@@ -738,7 +738,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                     childFilterM.LayerRefRealValueFiledId = refFieldInfo.Id;
 
                     LayerField layerFieldRef = _layer.Fields.FirstOrDefault(w => w.Id == refFieldInfo.RefInfo.FieldId);
-                    if (layerFieldRef == null) break;
+                    if (layerFieldRef == null) continue;
 
                     childFilterM.LayerRefFieldId = refFieldInfo.Id;
 
@@ -870,9 +870,10 @@ namespace IxleZo.LayersDataEdit.ViewModels
             {
                 _progressBarService.AddUserTask(task);
 
-                var feature = LayerObjectM.GetFeature(isNew: true);
+                var feature = LayerObjectM.GetFeature(isNew: false);
                 feature.RemoveFiles = FileVM.GetRemoveFiles();
                 feature.RemovePhotos = FileVM.GetRemovePhotos();
+                feature.RemovePages = FileVM.GetRemovePages();
                 feature.Files = FileVM.GetNewFiles();
                 feature.Photos = FileVM.GetNewPhotos();
                 feature.Pages = FileVM.GetNewPages();
@@ -957,7 +958,14 @@ namespace IxleZo.LayersDataEdit.ViewModels
             // Uses the feature passed to Load when there is one. Otherwise it repaints the loaded
             // object's own geometry within the initial extent. After painting, every child list
             // gets the resulting map extent.
-            SetPoint(_geometryFeature);
+            try
+            {
+                SetPoint(_geometryFeature);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error in MapControl_AttachedToLogicalTree");
+            }
             _mapEditWrapper.MapControl.AttachedToLogicalTree -= MapControl_AttachedToLogicalTree;
         }
 
