@@ -72,6 +72,10 @@ namespace IxleZo.LayersDataEdit.ViewModels
             catch (Exception ex)
             {
                 _logger.LogError(ex, "Error in DownloadFile");
+                if (File.Exists(fileName))
+                {
+                    File.Delete(fileName);
+                }
             }
         }
 
@@ -79,8 +83,8 @@ namespace IxleZo.LayersDataEdit.ViewModels
         {
             try
             {
-                // An existing cached file is reused as is, so a partial file left by an earlier
-                // failed download is never refetched.
+                // An existing cached file is reused as is; a failed download removes its partial
+                // file, so it is fetched again on a later call.
                 if (File.Exists(fileName))
                 {
                     if (layerObjectFile is PhotoLayerItemFileM photoFile)
