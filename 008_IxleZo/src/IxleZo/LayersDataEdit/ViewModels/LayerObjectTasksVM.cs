@@ -131,6 +131,11 @@ internal class LayerObjectTasksVM : ViewModelBase
     /// </summary>
     private bool _isLoaded;
 
+    /// <summary>
+    /// Номер страницы, строки которой сейчас показаны
+    /// </summary>
+    private int _loadedPage;
+
     #endregion Поля
 
     public LayerObjectTasksVM(
@@ -268,8 +273,8 @@ internal class LayerObjectTasksVM : ViewModelBase
         RelatedTasks = new ObservableCollection<TaskM>();
 
         // Subscribed once, because the _isLoaded guard prevents Load from running again. From then
-        // on every filter change reloads the list without resetting the current page.
-        _filterVM.FilterChanged += async (object sender, EventArgs e) => await LoadLayerObjectTasks(false);
+        // on every filter change reloads the list from page 1.
+        _filterVM.FilterChanged += async (object sender, EventArgs e) => await LoadLayerObjectTasks(true);
         await _filterVM.LoadFiters();
 
         await LoadLayerObjectTasks(false);
@@ -307,6 +312,7 @@ internal class LayerObjectTasksVM : ViewModelBase
             {
                 RelatedTasks.Add(new TaskM(taskEntity.ConvertToTaskUnit(), _serviceProvider));
             }
+            _loadedPage = _page;
             this.RaisePropertyChanged(nameof(RelatedTasks));
             this.RaisePropertyChanged(nameof(Page));
             this.RaisePropertyChanged(nameof(Pages));
@@ -320,11 +326,17 @@ internal class LayerObjectTasksVM : ViewModelBase
         catch (Exception ex)
         {
             _logger.LogError(ex, "Error in LoadLayerObjectTasks");
+            if (_loadedPage > 0)
+                _page = _loadedPage;
+            this.RaisePropertyChanged(nameof(Page));
+            await _dialogOpenService.Show(ex.Message, _localizationService.Loc("TasksLoading"),
+                EMessageBoxButton.OK,
+                EMessageBoxImage.Error, _ownerWin.GetWindow());
         }
         finally
         {
             // The global progress indicator is removed even when loading fails. Errors are logged
-            // and swallowed, so the grid keeps whatever state was reached before the failure.
+            // and shown, and the grid keeps whatever state was reached before the failure.
             _progressBarService.RemoveUserTask(userTask);
         }
         (MovePageCmd as AsyncCommand)?.OnCanExecuteChanged();
@@ -334,6 +346,7 @@ internal class LayerObjectTasksVM : ViewModelBase
 
     public void Dispose()
     {
+        _appEvents.OnSendedEvent -= AppEventsOnSendedEvent;
         FilterVM.Dispose();
     }
 
@@ -845,10 +858,11 @@ internal class LayerObjectTasksVM : ViewModelBase
     private int GetListAfterId()
     {
         // Keyset paging: the server gets the Id of the last loaded row as AfterId only when the
-        // current page was full. On page 1, or when fewer than _tasksLimit rows came back, AfterId
-        // is 0 and the server relies on Page alone. For example, with a limit of 50 and 50 rows
-        // shown on page 2, moving forward sends the Id of row 50.
-        if (Page == 1 || (RelatedTasks?.Count < _tasksLimit))
+        // current page was full and the next page is requested. On page 1, for any other page, or
+        // when fewer than _tasksLimit rows came back, AfterId is 0 and the server relies on Page
+        // alone. For example, with a limit of 50 and 50 rows shown on page 2, moving forward
+        // sends the Id of row 50.
+        if (Page == 1 || Page != _loadedPage + 1 || (RelatedTasks?.Count < _tasksLimit))
             return 0;
         return RelatedTasks?.LastOrDefault()?.Id ?? 0;
     }
