@@ -97,6 +97,8 @@ internal class NewFileLayerItemVM : ViewModelBase, IFileLayerItemVM
             _logger.LogDebug($"Upload {file.Name}");
             var userTask = new UserTask(_progressBarService, _localizationService.Localize("ProgressUploadDownloadFileName", file.Name));
             _progressBarService.AddUserTask(userTask);
+            try
+            {
             // The image/file split is recomputed from the extension rather than read from the
             // entry's FileType, so an entry stored as IMAGE by the default branch of
             // GetLayerItemFileM can still land in _addedFiles.
@@ -120,10 +122,14 @@ internal class NewFileLayerItemVM : ViewModelBase, IFileLayerItemVM
                     Uuid = result.Data.FirstOrDefault()
                 });
             }
-            // The progress task is removed only after a successful upload; if UploadFile or
-            // result.Data throws, the exception leaves the loop and the task stays on the progress
-            // bar. Files already uploaded remain in the added lists.
+            }
+            finally
+            {
+            // The progress task is removed whether or not the upload succeeds; if UploadFile or
+            // result.Data throws, the exception still leaves the loop. Files already uploaded
+            // remain in the added lists.
             _progressBarService.RemoveUserTask(userTask);
+            }
         }
     }
 
