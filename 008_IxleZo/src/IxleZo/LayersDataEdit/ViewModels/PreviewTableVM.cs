@@ -303,6 +303,7 @@ internal class PreviewTableVM : ViewModelBase
         // lets the user pick another one.
         IXLWorksheet worksheet = excelFile.Worksheets.FirstOrDefault();
         IXLRange range = worksheet.RangeUsed();
+        if (range == null) return false;
         IXLRangeRow firstRow = range.FirstRowUsed();
         IXLRangeRow lastRow = range.LastRowUsed();
         _dataAreaSelectionVM = new DataAreaSelectionVM(excelFile.Worksheets, worksheet, firstRow, lastRow);
@@ -544,7 +545,7 @@ internal class PreviewTableVM : ViewModelBase
             })).Select((w => w.Caption));
             // Geometry columns are found from the first preview row in which any cell contains
             // "coord", as in a GeoJSON "coordinates" member. Columns are then chosen by what that
-            // single row holds. If no such row exists, _geomFields keeps its previous value.
+            // single row holds. If no such row exists, no geometry columns are offered.
             var geoms = _dataTable.Rows.Cast<DataRow>()
                 .Where((w => w.ItemArray.Any((i => i.ToString().Contains("coord")))))
                 .FirstOrDefault()?.ItemArray;
@@ -558,6 +559,11 @@ internal class PreviewTableVM : ViewModelBase
                 // A column is preselected only when its caption equals the localized "Geometry"
                 // name exactly. The same rule applies to latitude and longitude below.
                 SelectedGeomField = GeomFields.FirstOrDefault((w => w.Equals(_localizationService.Loc("Geometry"))));
+            }
+            else
+            {
+                _geomFields = Enumerable.Empty<string>();
+                SelectedGeomField = null;
             }
 
             SelectedLatitudeField = LatLonFields.FirstOrDefault((w => w.Equals(_localizationService.Loc("Latitude"))));
