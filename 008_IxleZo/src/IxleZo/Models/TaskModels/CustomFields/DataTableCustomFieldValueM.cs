@@ -310,7 +310,7 @@ internal class DataTableCustomFieldValueM : CustomFieldValueM
 
     /// <summary>
     /// Only results from this field's own data table are linked. Duplicates are ignored, and when
-    /// no title is given the label is used. The change callback is not invoked here.
+    /// no title is given the label is used. The change callback is invoked after a record is linked.
     /// </summary>
     private void SearchLayersObjectsVM_SelectedLayerObjectSearch(object? sender, LayerObjectSearchM e)
     {
@@ -325,6 +325,9 @@ internal class DataTableCustomFieldValueM : CustomFieldValueM
 
                 this.RaisePropertyChanged(nameof(HasChange));
                 this.RaisePropertyChanged(nameof(ShowAddControls));
+
+                ChangeNotification?.Invoke(HasChange);
+                SelectCmd.OnCanExecuteChanged();
             }
         }
     }
