@@ -76,7 +76,7 @@ public class DateOnlyCustomFieldValueM : CustomFieldValueM
 
             // Only the exact form yyyy-MM-dd is accepted, e.g. "2020-03-07". A value with a time
             // part yields "".
-            if (DateTime.TryParseExact(value.ToString(), "yyyy-MM-dd", Thread.CurrentThread.CurrentCulture, DateTimeStyles.None, out var dt))
+            if (DateTime.TryParseExact(value.ToString(), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var dt))
                 return dt;
 
             return "";
@@ -92,7 +92,7 @@ public class DateOnlyCustomFieldValueM : CustomFieldValueM
     /// number.
     /// </summary>
     public override string StringValue => Value != null && !string.IsNullOrEmpty(Value.ToString())
-                                              ? "\"" + Convert.ToDateTime(Value).ToString("yyyy-MM-dd") + "\""
+                                              ? "\"" + Convert.ToDateTime(Value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + "\""
                                               : null;
 
     public override KeyValuePair<string, CustomFieldValue> CustomEntry
@@ -100,6 +100,6 @@ public class DateOnlyCustomFieldValueM : CustomFieldValueM
         get => new(CustomField.NameTranslit,
                    Value == null || string.IsNullOrEmpty(Value.ToString())
                        ? null
-                       : new CustomFieldValue(CustomField.Id, Convert.ToDateTime(Value).ToString("yyyy-MM-dd")));
+                       : new CustomFieldValue(CustomField.Id, Convert.ToDateTime(Value).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
     }
 }
