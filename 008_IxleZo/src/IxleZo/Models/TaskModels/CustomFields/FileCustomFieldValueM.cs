@@ -117,6 +117,7 @@ internal class FileCustomFieldValueM : CustomFieldValueM
     public override async Task SetInitValue(object initValue, TaskM taskM)
     {
         FieldFiles.Clear();
+        _initFiles.Clear();
 
         _taskM = taskM;
         var taskFiles = _taskM?.Attachments ?? new List<FileEntry>();
@@ -133,8 +134,12 @@ internal class FileCustomFieldValueM : CustomFieldValueM
         {
             groups = groups.Where(w => CustomField.StickerIds.Any(q => q == w.Id)).ToList();
             // Group Id 0 is put back at the front after filtering by sticker Ids, so the "no
-            // sticker" choice stays available. If no group has Id 0, a null entry is inserted.
-            groups.Insert(0, tempGroups.FirstOrDefault(w => w.Id == 0));
+            // sticker" choice stays available. If no group has Id 0, nothing is inserted.
+            var zeroGroup = tempGroups.FirstOrDefault(w => w.Id == 0);
+            if (zeroGroup != null)
+            {
+                groups.Insert(0, zeroGroup);
+            }
         }
         
         groups.ForEach(w =>
@@ -566,7 +571,11 @@ internal class FileCustomFieldValueM : CustomFieldValueM
                 saveList.Add(item);
             }
 
-            saveList.ForEach(w => { FieldFiles.Remove(w as IFileM); });
+            saveList.ForEach(w =>
+            {
+                FieldFiles.Remove(w as IFileM);
+                ((w as LocalCustomFieldFileM)?.File as IDisposable)?.Dispose();
+            });
         }
 
         OnPropertyChanged(() => CanAddGeneral);
@@ -615,10 +624,10 @@ internal class FileCustomFieldValueM : CustomFieldValueM
                     taskLocation.Lat = _taskM.Latitude.Value;
                     taskLocation.Lon = _taskM.Longitude.Value;
                 }
-                // The viewer gets every image in the field, ordered by Id, so the user can page
+                // The viewer gets every server image in the field, ordered by Id, so the user can page
                 // through them.
                 _dialogOpenService.OpenImage(file as PhotoFileM,
-                    _fieldFiles.Where(w => w.Type == FileType.IMAGE).Select(w => w as PhotoFileM).OrderBy(w => w.Id),
+                    _fieldFiles.Where(w => w.Type == FileType.IMAGE).OfType<PhotoFileM>().OrderBy(w => w.Id),
                     _osProcessService, null, taskLocation);
             }
             else
