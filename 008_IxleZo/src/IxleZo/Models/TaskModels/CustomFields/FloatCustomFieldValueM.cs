@@ -35,6 +35,7 @@ public class FloatCustomFieldValueM : CustomFieldValueM {
                         // simply does not use it.
                         if (!InFilter) {
                             errorMessage += LocalizationService.Current["ConstraintFieldNotEmpty"] + System.Environment.NewLine;
+                            return errorMessage;
                         } else {
                             return null;
                         }
