@@ -59,11 +59,11 @@ public class StringCustomFieldValueM : CustomFieldValueM {
                         errorMessage += LocalizationService.Current.Localize("ConstraintRegEx",
                             CustomField.NameRus) + System.Environment.NewLine;
                     } else {
-                        // IsMatch is enough to find the pattern anywhere in the text, so the first
-                        // match must also equal the whole text. With "\d+", "12a" matches only
+                        // IsMatch is enough to find the pattern anywhere in the text, so the
+                        // pattern must also match the whole text. With "\d+", "12a" matches only
                         // "12" and is rejected.
-                        var m = r.Match(str).Value;
-                        if (m != str) {
+                        var m = Regex.IsMatch(str, @"\A(?:" + CustomField.Regexp.Trim('/') + @")\z");
+                        if (!m) {
                             errorMessage += LocalizationService.Current.Localize("ConstraintRegEx",
                             CustomField.NameRus) + System.Environment.NewLine;
                         }
