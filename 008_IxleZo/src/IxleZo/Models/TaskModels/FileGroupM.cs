@@ -31,11 +31,10 @@ internal class FileGroupM : IComparable
 
     public int CompareTo(object? obj)
     {
-        // Returns -1 even when the other object also has Id 0, so two such groups never compare as
-        // equal.
+        // Two groups with Id 0 compare as equal; otherwise a group with Id 0 comes first.
         if (Id == 0)
         {
-            return -1;
+            return obj is FileGroupM z && z.Id == 0 ? 0 : -1;
         }
 
         // this is never null inside an instance method, so only the obj == null branch can be
