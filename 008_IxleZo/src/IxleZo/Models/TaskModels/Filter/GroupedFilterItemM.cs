@@ -27,6 +27,7 @@ internal class GroupedFilterItemM : ViewModelBase, IFilterItem, IDisposable
     readonly IAppEvents _appEvents;
     readonly ObservableAsPropertyHelper<IEnumerable<FilterItemM>> _searchResults;
     string _filterChangeEventName;
+    readonly List<FilterItemM> _subscribedItems = new();
 
     public IEnumerable<FilterItemM> View => _searchResults.Value;
 
@@ -204,15 +205,24 @@ internal class GroupedFilterItemM : ViewModelBase, IFilterItem, IDisposable
 
 
     /// <summary>
-    /// A Reset, such as from Clear, carries no old items, so cleared children stay subscribed.
+    /// A Reset, such as from Clear, carries no old items, so the tracked children are detached there.
     /// </summary>
     private void FilterItems_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
     {
+        if (e.Action == NotifyCollectionChangedAction.Reset)
+        {
+            foreach (var itm in _subscribedItems)
+            {
+                itm.OnCheckedStatusChanged -= ChildItemCheckedStatusChangedHandler;
+            }
+            _subscribedItems.Clear();
+        }
         if (e.OldItems != null)
         {
             foreach (FilterItemM itm in e.OldItems)
             {
                 itm.OnCheckedStatusChanged -= ChildItemCheckedStatusChangedHandler;
+                _subscribedItems.Remove(itm);
             }
         }
         if (e.NewItems != null)
@@ -220,6 +230,7 @@ internal class GroupedFilterItemM : ViewModelBase, IFilterItem, IDisposable
             foreach (FilterItemM itm in e.NewItems)
             {
                 itm.OnCheckedStatusChanged += ChildItemCheckedStatusChangedHandler;
+                _subscribedItems.Add(itm);
             }
         }
     }
