@@ -706,7 +706,7 @@ public class TaskM : ViewModelBase, IDataErrorInfo, ITaskM
 
                 if (mainPhoto != null)
                 {
-                    var res = await _fileCacheService.GetTaskFileStream(new TaskFileInfoM
+                    using var res = await _fileCacheService.GetTaskFileStream(new TaskFileInfoM
                     {
                         Id = mainPhoto.Id,
                         SystemName = mainPhoto.FileName,
