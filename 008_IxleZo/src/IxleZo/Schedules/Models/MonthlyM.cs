@@ -76,9 +76,9 @@ internal class MonthlyM : MonthBase, IDisposable
     {
         if (_pattern != null)
         {
-            // Reports a change only when On differs or none of the current dates were in the
-            // initial set; adding or removing dates alongside an initial one does not count.
-            return On != _pattern.On || !SelectedDates.Any(w => _initDates.Contains(w));
+            // Reports a change when On differs or the selected days differ from the saved values.
+            return On != _pattern.On
+                   || !new HashSet<string>(SelectedDates.Select(w => w.Day.ToString())).SetEquals(_pattern.Value);
         }
 
         return SelectedDates?.Any() == true;
