@@ -120,9 +120,9 @@ public class WeeklyM : ViewModelBase, IDisposable
     {
         if (_pattern != null)
         {
-            // For an existing pattern, any checked day counts as a change, even if it matches the
-            // saved selection.
-            return On != _pattern.On || WeeklyPatterns.Any(w => w.IsChecked);
+            // For an existing pattern, a day counts as a change only when its checked state differs
+            // from the saved selection.
+            return On != _pattern.On || WeeklyPatterns.Any(w => w.IsChecked != _pattern.Value.Contains(w.DayOfWeek.ToString().ToUpper()));
         }
 
         return WeeklyPatterns?.Any(w => w.IsChecked) == true;
