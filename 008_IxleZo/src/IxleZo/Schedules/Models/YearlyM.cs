@@ -77,9 +77,10 @@ class YearlyM : ViewModelBase, IDisposable
     {
         if (_pattern != null)
         {
-            // For an existing pattern, a change is reported when On differs or when none of the
-            // selected dates come from the saved set.
-            return On != _pattern.On || !SelectedDates.Any(w => _initDates.Contains(w));
+            // For an existing pattern, a change is reported when On differs or when the
+            // selected dates differ from the saved set.
+            return On != _pattern.On || !new HashSet<string>(_pattern.Value)
+                .SetEquals(SelectedDates.Select(w => w.ToString("dd.MM")));
         }
 
         return SelectedDates?.Any() == true;
