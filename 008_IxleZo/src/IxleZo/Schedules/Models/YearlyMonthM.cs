@@ -43,7 +43,7 @@ namespace IxleZo.Schedules.Models
             {
                 var day = FirstDate.AddDays(week);
                 // The pattern is matched on "dd.MM" alone, so a saved day applies to any year.
-                bool checkDate = _pattern != null && _pattern.Value.Contains(day.ToString("dd.MM"));
+                bool checkDate = _pattern != null && day.Year == FirstDate.Year && _pattern.Value.Contains(day.ToString("dd.MM"));
                 var date = new DateM(FirstDate.Month, day, _changeDateSelected, checkDate, false) { IsOld = checkDate };
 
                 if (checkDate)
