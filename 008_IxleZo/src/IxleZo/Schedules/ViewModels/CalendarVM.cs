@@ -59,12 +59,11 @@ namespace IxleZo.Schedules.ViewModels
 
         public bool HasChange
         {
-            // For an existing pattern, this reports a change when On differs or when no selected
-            // date belongs to the original set. Added or removed dates alongside a kept one do not
-            // count.
+            // For an existing pattern, this reports a change when On differs or when the selected
+            // dates differ from the saved values.
             get => _pattern == null ?
                 SelectedDates?.Any() == true :
-                On != _pattern.On || !SelectedDates.Any(w => _initDates.Contains(w));
+                On != _pattern.On || !new HashSet<string>(SelectedDates.Select(w => w.ToString("dd.MM.yyyy"))).SetEquals(_pattern.Value);
         }
 
         public void Dispose()
