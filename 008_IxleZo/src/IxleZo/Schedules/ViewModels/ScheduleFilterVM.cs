@@ -391,9 +391,16 @@ namespace IxleZo.Schedules.ViewModels
                     w.IsChecked = false;
                 });
 
+            Contracts.ToList().ForEach(
+                w =>
+                {
+                    w.IsChecked = false;
+                });
+
             AssignedScheduleUsers.Clear();
             AssignedScheduleOrgs.Clear();
             AssignedScheduleTaskOrgs.Clear();
+            FilterChange();
         }
 
         #endregion
@@ -623,6 +630,7 @@ namespace IxleZo.Schedules.ViewModels
         private void ScheduleFilterVM_PropertyChanged(object? sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == nameof(WorkTypes) || e.PropertyName == nameof(Priorites) ||
+                e.PropertyName == nameof(Contracts) ||
                 e.PropertyName == nameof(AssignedScheduleUsers) ||
                 e.PropertyName == nameof(AssignedScheduleOrgs) ||
                 e.PropertyName == nameof(AssignedScheduleTaskOrgs))
