@@ -241,9 +241,9 @@ internal class ScheduleTasksFilterVM : ViewModelBase, IFilterChangeable, IDispos
                      : _modelDictionariesProvider.GetWorkTypes().Where(static g => g.Group == null)
                          .OrderBy(static x => x.TypeName))
         {
-            // Work types are created with EFilterType.User, not Task.
+            // Work types are created with EFilterType.Task.
             // GetAnyOtherSelectedFilterItem handles work types only under Task.
-            _workTypes.Add(new FilterItemM(workType.Id, workType.TypeName, EFilterType.User,
+            _workTypes.Add(new FilterItemM(workType.Id, workType.TypeName, EFilterType.Task,
                 workType, this));
         }
 
@@ -280,7 +280,7 @@ internal class ScheduleTasksFilterVM : ViewModelBase, IFilterChangeable, IDispos
             {
                 newGroup.FilterItems.Add(
                     new FilterItemM(workType.Id, workType.TypeName,
-                        EFilterType.User, workType, this));
+                        EFilterType.Task, workType, this));
             }
 
             _workTypes.Add(newGroup);
