@@ -132,7 +132,14 @@ namespace IxleZo.Schedules.ViewModels.SchedulesStat
 
                 // This starts the timer instead of loading at once, so quickly scrolling through
                 // runs triggers one request, not one per row.
-                _timerService?.Start();
+                if (value != null)
+                {
+                    _timerService?.Start();
+                }
+                else
+                {
+                    _timerService?.Stop();
+                }
             }
         }
 
