@@ -70,7 +70,17 @@ namespace IxleZo.Schedules.ViewModels
                     // Created only once; the reload callback captures this call's request, so
                     // later reloads from the month reuse it even if a different request is passed
                     // afterwards.
-                    SchedulesStatMonth = new SchedulesStatMonth(ChangeDateSelected, async () => await LoadStat(timetablesStatsRequest));
+                    SchedulesStatMonth = new SchedulesStatMonth(ChangeDateSelected, async () =>
+                    {
+                        try
+                        {
+                            await LoadStat(timetablesStatsRequest);
+                        }
+                        catch (Exception)
+                        {
+                            // Already logged in LoadStat; nothing awaits this callback.
+                        }
+                    });
                 }
 
                 var filter = GetFilter(timetablesStatsRequest);
