@@ -50,7 +50,7 @@ internal class CerebellumConfigurationProvider : ICerebellumConfigurationProvide
                     UseDefaultSearch = "geo4me",
                     DefaultRastrLayer = new DefaultRastrLayer
                     {
-                        TmsUrl = "https://abasemap|bbasemap|cbasemap.geo4.me/worldmap/$(x)/$(x)/$(y).png",
+                        TmsUrl = "https://abasemap|bbasemap|cbasemap.geo4.me/worldmap/$(z)/$(x)/$(y).png",
                         ProjExternalLayer = "+proj=merc +a=6378137 +b=6378137 +lat_ts=0.0 +lon_0=0.0 +x_0=0.0 +y_0=0 +k=1.0 +units=m +nadgrids=@null +no_defs",
                         MapCacheFolder = "mapcachegeo4me",
                     },
