@@ -106,12 +106,12 @@ internal class ClipboardService : IClipboardService
                             {
                                 if (!string.IsNullOrWhiteSpace(r.Trim()))
                                 {
-                                    // Each listed path is added once per file found beneath it, so
-                                    // a folder holding three files gives three identical entries.
+                                    // Each listed path is expanded to the files found beneath it,
+                                    // so a folder holding three files gives those three paths.
                                     var all = IoHelpers.GetAllFilesRecursively(new List<string> { r.Trim() });
                                     foreach (var a in all)
                                     {
-                                        collection.Add(r.Trim());
+                                        collection.Add(a);
                                     }
                                 }
                             }
