@@ -39,9 +39,10 @@ internal class DataAreaSelectionVM : ViewModelBase
         set
         {
             this.OnPropertyChanged(ref _selectWorkSheet, value, () => SelectWorkSheet);
-            // Assumes the chosen sheet has used cells; on an empty sheet RangeUsed gives nothing
-            // and the next lines throw.
+            // On an empty sheet RangeUsed gives nothing, so the current rows are kept.
             var used = SelectWorkSheet.RangeUsed();
+            if (used == null)
+                return;
             HeaderRow = used.FirstRowUsed()!.RangeAddress.FirstAddress.ToString();
             EndRow = used.LastRowUsed()!.RangeAddress.LastAddress.ToString();
         }
