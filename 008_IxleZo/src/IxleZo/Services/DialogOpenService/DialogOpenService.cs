@@ -121,9 +121,9 @@ internal class DialogOpenService : IDialogOpenService
         // An empty selection (dialog cancelled) returns null rather than an empty array.
         if (result.Count > 0)
         {
-            // Only the first file's path is remembered as the next start location, even with
+            // Only the first file's folder is remembered as the next start location, even with
             // multiselect.
-            _selectedFolder = result[0].Path.LocalPath.ToString();
+            _selectedFolder = System.IO.Path.GetDirectoryName(result[0].Path.LocalPath.ToString());
             return result.Select(w => w.Path.LocalPath.ToString()).ToArray();
         }
         else
