@@ -263,6 +263,11 @@ namespace IxleZo.Services.ExcelServices
 
 								var point = adress.Items.FirstOrDefault();
 
+								if (point == null)
+								{
+									return null;
+								}
+
 								return new TaskUnitPoint { Lat = point.Point.Lat, Lon = point.Point.Lon };
 							}
 
@@ -342,11 +347,11 @@ namespace IxleZo.Services.ExcelServices
         }
 
 		/// <summary>
-		/// Both '.' and ',' are replaced with the current culture's currency decimal separator.
+		/// Both '.' and ',' are replaced with the current culture's number decimal separator.
 		/// With a "," separator, "37.61" and "37,61" both give 37.61. Text with a thousands
 		/// separator also has it replaced, so it does not parse as intended.
 		/// </summary>
 		private double ParseDouble(string input) => double.Parse(Regex.Replace
-			(input, @"[\.\,]", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator));
+			(input, @"[\.\,]", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator));
 	}
 }
