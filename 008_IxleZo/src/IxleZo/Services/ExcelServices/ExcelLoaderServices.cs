@@ -81,11 +81,12 @@ namespace IxleZo.Services.ExcelServices
                 }
 
                 dataTable.Rows.Add();
-                // Cells(false) gives every cell in the row, including empty ones. Each one's
-                // column must be in refDics, or the lookup throws.
+                // Cells(false) gives every cell in the row, including empty ones. Cells whose
+                // column is not in refDics are skipped.
                 foreach (var cell in row.Cells(false))
                 {
-                    dataTable.Rows[dataTable.Rows.Count - 1][refDics[cell.Address.ColumnNumber]] = GetCellValue(cell, dates.Any(x => x == cell.Address.ColumnNumber));
+                    if (refDics.TryGetValue(cell.Address.ColumnNumber, out var columnIndex))
+                        dataTable.Rows[dataTable.Rows.Count - 1][columnIndex] = GetCellValue(cell, dates.Any(x => x == cell.Address.ColumnNumber));
                 }
             }
 
@@ -129,8 +130,8 @@ namespace IxleZo.Services.ExcelServices
                 case XLDataType.Number:
                     break;
                 case XLDataType.Boolean:
-                    // A boolean cell whose text is "0" gives FALSE; any other text gives TRUE.
-                    if (value == "0")
+                    // A boolean cell whose value is false gives FALSE; otherwise TRUE.
+                    if (!cell.GetBoolean())
                         value = "FALSE";
                     else
                         value = "TRUE";
