@@ -144,7 +144,7 @@ namespace IxleZo.Services.ExcelServices
 
         /// <summary>
         /// Two rows count as the same task when every listed field matches. The custom-field check
-        /// is one-sided, so the match may not hold in both directions.
+        /// requires the same set of fields on both rows, so the match holds in both directions.
         /// </summary>
         private Func<ScheduleImportedTask, bool> GetFilter(ScheduleImportedTask scheduleImportedTask)
         {
@@ -171,9 +171,9 @@ namespace IxleZo.Services.ExcelServices
             Dictionary<string, CerebellumRestLib.Models.JSON.Entities.V2.CustomFieldValue>? item1, 
             Dictionary<string, CerebellumRestLib.Models.JSON.Entities.V2.CustomFieldValue>? item2)
         {
-            // A row with no custom fields matches any other row on this check.
-            if (item1 == null) { return true; }            
-            return item1.All(w => item2 != null && item2.TryGetValue(w.Key, out var val) 
+            // A row with no custom fields matches only another row with no custom fields.
+            if (item1 == null || item1.Count == 0) { return item2 == null || item2.Count == 0; }            
+            return item2 != null && item1.Count == item2.Count && item1.All(w => item2 != null && item2.TryGetValue(w.Key, out var val) 
             && (w.Value.Value == null && val.Value == null || w.Value.Value?.ToString() == val.Value?.ToString()));
         }
 
