@@ -169,6 +169,7 @@ namespace IxleZo.Services.ExportFiles.ExportFileGroupping.ViewModels
             SelectExportField = null;
             OnPropertyChanged(() => SelectedExportGroupping);
             OnPropertyChanged(() => ExamplePaths);
+            ReloadExportFields();
         }
 
         /// <summary>
@@ -189,8 +190,8 @@ namespace IxleZo.Services.ExportFiles.ExportFileGroupping.ViewModels
             _selectedExportGroupping.Remove(exportField);
             OnPropertyChanged(() => SelectedExportGroupping);
             OnPropertyChanged(() => ExamplePaths);
-            // The available list is rebuilt only on removal; an added field is not taken out of
-            // ExportFields here.
+            // The available list is rebuilt on removal as on adding, so a selected field is never
+            // listed in ExportFields.
             ReloadExportFields();
         }
 
