@@ -221,7 +221,9 @@ namespace IxleZo.Services.ExportFiles
                                             // CheckUniqueFile picks a name that does not exist
                                             // yet, so the overwrite flag only matters if another
                                             // file appears between the check and the copy.
-                                            fileService.Copy(sourcePath, CheckUniqueFile(destPath, attachment.Name), overwrite: true);
+                                            string destFile = CheckUniqueFile(destPath, attachment.Name);
+                                            fileService.Copy(sourcePath, destFile, overwrite: true);
+                                            filesPaths.Add(destFile);
 
                                             if (isReadOnly)
                                             {
@@ -258,8 +260,8 @@ namespace IxleZo.Services.ExportFiles
                                 errorList.AppendLine($"\t{ex.Message}\n\n");
                                 continue;
                             }
-                            // The folder is recorded for deletion on cancel. The same folder can
-                            // be listed more than once.
+                            // The folder is recorded too, but only copied files are deleted on
+                            // cancel. The same folder can be listed more than once.
                             filesPaths.Add(destPath);
                             continue;
                         }
@@ -282,16 +284,15 @@ namespace IxleZo.Services.ExportFiles
 
                 progressBarService.RemoveUserTask(userTask);
 
-                // On cancel, every folder that received a file is deleted recursively. This also
-                // deletes files that were there before the export. No error or summary dialog is
-                // shown.
+                // On cancel, every file copied by this export is deleted. Files that were there
+                // before the export are kept. No error or summary dialog is shown.
                 if (cancellationTokenSource.IsCancellationRequested)
                 {
                     _logger.LogDebug("Export tasks cancelled");
                     foreach (var filesPath in filesPaths)
                     {
-                        if (Directory.Exists(filesPath))
-                            Directory.Delete(filesPath, recursive: true);
+                        if (File.Exists(filesPath))
+                            File.Delete(filesPath);
                     }
                     return;
                 }
@@ -324,8 +325,9 @@ namespace IxleZo.Services.ExportFiles
             }
             catch (Exception ex)
             {
-                // Errors that reach this point are logged and not shown to the user.
+                // Errors that reach this point are logged and shown to the user.
                 _logger.LogError(ex, "Error in StartExport: " + ex.Message + Environment.NewLine + ex.StackTrace);
+                await _dialogOpenService.Show(ex.Message, _localizationService.Loc("ExportFilesButton"), EMessageBoxButton.OK, EMessageBoxImage.Error, window);
                 return;
             }
             finally
@@ -353,7 +355,7 @@ namespace IxleZo.Services.ExportFiles
             while (File.Exists(path))
             {
                 string name = Path.GetFileNameWithoutExtension(path) + "_" + attempt;
-                string filePath = Path.ChangeExtension(name, extension);
+                string filePath = name + extension;
                 path = Path.Combine(folder, filePath);
                 attempt++;
             }
