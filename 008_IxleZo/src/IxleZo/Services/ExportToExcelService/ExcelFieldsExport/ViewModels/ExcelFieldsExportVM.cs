@@ -132,9 +132,9 @@ internal class ExcelFieldsExportVM: ViewModelBase
         var config = ExportFieldsM.GetConfig();
 
         var setNameView = new SetSavedConfigNameV();
-        // Duplicate names are checked against every entry except the selected one, including the
+        // Duplicate names are checked against every entry, including the
         // system entry's name.
-        var vm = new SetSavedConfigNameVM("", Configs.Where(w => w != SelectedConfig).Select(w => w.Name));
+        var vm = new SetSavedConfigNameVM("", Configs.Select(w => w.Name));
         setNameView.DataContext = vm;
         var isOk = await setNameView.ShowDialog<bool>(window);
 
