@@ -132,7 +132,7 @@ internal class ExcelTemplateService
             .Where(w => w.CustomField.Format != "geometry" && w.CustomField.Format != "dataTableObjects").ToList();
 
         headers.AddRange(doubleCustomField
-			.Select(x => x.CustomField.NameRus))
+			.Select(x => x.CustomField.NameRus + (x.CustomField.IsRequired ? "*" : "")))
             ;
 
 		values[ETypeExample.CorrectFull]
