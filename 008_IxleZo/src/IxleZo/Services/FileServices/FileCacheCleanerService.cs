@@ -18,6 +18,7 @@ namespace IxleZo.Services.FileServices {
         private double _cacheSize;
         private ILogger<FileCacheCleanerService> _logger;
         private Dictionary<string, bool> _threads;
+        private readonly object _lock = new object();
 
         public FileCacheCleanerService(ILogger<FileCacheCleanerService> logger) {
             _logger = logger;
@@ -34,9 +35,11 @@ namespace IxleZo.Services.FileServices {
 
             // Setting the flag back to true lets a folder be restarted after Stop; a second Start
             // on a running folder adds another thread.
-            if(!_threads.ContainsKey(cacheFolder)) {
-                _threads.Add(cacheFolder, true);
-            } else _threads[cacheFolder] = true;
+            lock (_lock) {
+                if(!_threads.ContainsKey(cacheFolder)) {
+                    _threads.Add(cacheFolder, true);
+                } else _threads[cacheFolder] = true;
+            }
 
             th.Start(cacheFolder);
         }
@@ -44,16 +47,24 @@ namespace IxleZo.Services.FileServices {
         public void Stop(string cacheFolder) {
             // Stop only clears the flag; the thread notices it before the next deletion or after
             // its hourly sleep.
-            if (_threads.ContainsKey(cacheFolder)) _threads[cacheFolder] = false;
+            lock (_lock) {
+                if (_threads.ContainsKey(cacheFolder)) _threads[cacheFolder] = false;
+            }
+        }
+
+        private bool IsRunning(string folder) {
+            lock (_lock) {
+                return _threads.TryGetValue(folder, out var run) && run;
+            }
         }
 
         private void StartFileCacheService(object cacheFolder) {
             var strCacheFolder = cacheFolder.ToString();
             try {
-                while (_threads.ContainsKey(strCacheFolder) && _threads[strCacheFolder]) {
+                while (IsRunning(strCacheFolder)) {
                     try {
                         double cacheCurSize = GetTotalCacheSize(strCacheFolder);
-                        while (cacheCurSize >= _cacheSize) {
+                        if (cacheCurSize >= _cacheSize) {
                             var directory = new DirectoryInfo(strCacheFolder);
                             var deleteInfos = new List<FileInfo>();
                             foreach (FileInfo fi in directory.EnumerateFiles("*.*", SearchOption.AllDirectories).OrderBy(p => p.CreationTime).ToList()) {
@@ -75,7 +86,7 @@ namespace IxleZo.Services.FileServices {
                                 try {
                                     // Checked before each deletion so Stop takes effect in the
                                     // middle of a large cleanup.
-                                    if (!_threads[strCacheFolder]) return;
+                                    if (!IsRunning(strCacheFolder)) return;
                                     deleteF.IsReadOnly = false;
                                     deleteF.Delete();
                                 } catch (Exception e) {
@@ -94,7 +105,9 @@ namespace IxleZo.Services.FileServices {
             } finally {
                 // Removing the entry here means a later Stop for this folder does nothing until
                 // Start runs again.
-                if (_threads.ContainsKey(strCacheFolder)) _threads.Remove(strCacheFolder);
+                lock (_lock) {
+                    if (_threads.TryGetValue(strCacheFolder, out var run) && !run) _threads.Remove(strCacheFolder);
+                }
             }
         }
 
