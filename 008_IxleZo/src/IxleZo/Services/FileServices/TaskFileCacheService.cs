@@ -67,15 +67,17 @@ namespace IxleZo.Services.FileServices {
                     throw new ArgumentException("File path is outside of the cache folder.", nameof(fileName));
                 if (!Directory.Exists(localPath)) Directory.CreateDirectory(localPath);
                 if (localFile.Exists) {
-                    FileStream fs = File.OpenRead(localFile.FullName);
-                    // A zero-length cached file yields null instead of a bitmap.
-                    if(fs.Length == 0) return null;
-                    return new Bitmap(fs);
+                    using (FileStream fs = File.OpenRead(localFile.FullName)) {
+                        // A zero-length cached file yields null instead of a bitmap.
+                        if(fs.Length == 0) return null;
+                        return new Bitmap(fs);
+                    }
                 }
 
                 string downloadURI = _currentUserProvider.GetCurrentUser().Uri + webSubPath + fileName;
                 await Download(new Uri(downloadURI), localFile.FullName);
-                return new Bitmap(localFile.OpenRead());
+                using (FileStream downloaded = localFile.OpenRead())
+                    return new Bitmap(downloaded);
             } catch(Exception) {
                 return null;
             }
@@ -124,12 +126,11 @@ namespace IxleZo.Services.FileServices {
                         progressChange?.Invoke((double)e.BytesReceived / e.TotalBytesToReceive);
                     };
                 }
-                if (completedCallBack != null) {
+                {
                     client.DownloadFileCompleted += (sender, e) => {
                         completedCallBack?.Invoke(e.Error == null);
-                        // A failed download leaves no partial file behind, but only when a
-                        // completion callback was given.
-                        if (e.Error != null && File.Exists(filePath)) {
+                        // A failed or cancelled download leaves no partial file behind.
+                        if ((e.Error != null || e.Cancelled) && File.Exists(filePath)) {
                             try {
                                 File.Delete(filePath);
                             } catch (Exception ex) {
@@ -165,6 +166,7 @@ namespace IxleZo.Services.FileServices {
         }
 
         private void SetReadOnly(FileInfo fi) {
+            fi.Refresh();
             if (!fi.Exists) return;
             fi.IsReadOnly = true;
             File.SetAttributes(fi.FullName, FileAttributes.ReadOnly);
@@ -177,7 +179,8 @@ namespace IxleZo.Services.FileServices {
             HttpClient client = _serviceProvider.GetRequiredService<HttpClient>();
 
             using (var request = new HttpRequestMessage(HttpMethod.Get, requestUri))
-            using (Stream contentStream = await (await client.SendAsync(request)).Content.ReadAsStreamAsync())
+            using (HttpResponseMessage response = await client.SendAsync(request))
+            using (Stream contentStream = await response.EnsureSuccessStatusCode().Content.ReadAsStreamAsync())
             using (Stream stream = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.None, 4096, true))
                 await contentStream.CopyToAsync(stream);
         }
