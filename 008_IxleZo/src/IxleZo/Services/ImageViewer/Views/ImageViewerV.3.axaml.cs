@@ -44,11 +44,16 @@ namespace IxleZo.Services.ImageViewer.Views
 
             // The bitmap is loaded from an embedded avares asset on every call, so each header
             // gets its own Bitmap instance.
+            Bitmap bitmap;
+            using (var stream = AssetLoader.Open(new Uri("avares://IxleZo/Assets/arrow_sans_down.png")))
+            {
+                bitmap = new Bitmap(stream);
+            }
             var image = new Image
             {
                 Name = "Image",
                 VerticalAlignment = VerticalAlignment.Center,
-                Source = new Bitmap(AssetLoader.Open(new Uri("avares://IxleZo/Assets/arrow_sans_down.png"))),
+                Source = bitmap,
                 Width = 15
             };
             Grid.SetColumn(image, 1);
