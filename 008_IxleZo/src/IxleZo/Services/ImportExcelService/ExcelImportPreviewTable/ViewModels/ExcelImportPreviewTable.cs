@@ -135,10 +135,10 @@ internal abstract class ExcelImportPreviewTable : ViewModelBase
     {
         get
         {
-            // The apply button re-evaluates CanApply only when the organisation or either field
-            // error changes; coordinate selections do not trigger it.
-            _applyCmd ??= ReactiveCommand.Create<object>(Apply, this.WhenAny(w => w.SelectedOrganisation, w => w.RequiredFieldsError, w => w.RepeatFieldsError,
-                (_, _, _) => CanApply()));
+            // The apply button re-evaluates CanApply only when the organisation, either field
+            // error or the load errors change; coordinate selections do not trigger it.
+            _applyCmd ??= ReactiveCommand.Create<object>(Apply, this.WhenAny(w => w.SelectedOrganisation, w => w.RequiredFieldsError, w => w.RepeatFieldsError, w => w.Errors,
+                (_, _, _, _) => CanApply()));
             return _applyCmd;
         }
     }
@@ -181,6 +181,11 @@ internal abstract class ExcelImportPreviewTable : ViewModelBase
 
         var worksheet = excelFile.Worksheets.FirstOrDefault();
         var range = worksheet.RangeUsed();
+        if (range == null)
+        {
+            Errors = _ls["DataRangeCouldNotDefined"];
+            return;
+        }
         // With a start cell given, the first row is the one whose top-left address equals it, for
         // example "B3"; no matching row makes FirstRow throw.
         var firstRow = string.IsNullOrWhiteSpace(startExcelCell) ? range.FirstRowUsed() : range.FirstRow(w => w.RangeAddress.FirstAddress.ToString() == startExcelCell);
@@ -224,15 +229,14 @@ internal abstract class ExcelImportPreviewTable : ViewModelBase
         }
 
         // For new tasks a missing creating organisation overrides any other message, and the
-        // latitude and longitude check below is skipped.
+        // latitude and longitude check below is then skipped.
         if(IsInsert)
         {
             if (SelectedOrganisation is null)
             {
                 CanApplyErrorText = _ls["TaskCreatorOrgRequired"];
+                return string.IsNullOrWhiteSpace(CanApplyErrorText);
             }
-
-            return string.IsNullOrWhiteSpace(CanApplyErrorText);
         }
 
         if (ExportCoordinates.LatLonFormat && ExportCoordinates.SelectedLatitudeField is not null)
@@ -395,19 +399,20 @@ internal abstract class ExcelImportPreviewTable : ViewModelBase
     }
 
     /// <summary>
-    /// Runs its body once: after organisations are filled, later reloads return early, so Columns
-    /// stays as first loaded even if the data area changes.
+    /// Refreshes Columns on every load; the rest runs once: after organisations are filled, later
+    /// reloads return early.
     /// </summary>
     private void LoadExcelFields()
     {
-        if (Organisations.Any())
-        {
-            return;
-        }
-
         if (_dataTable != null)
         {
             _columns = _dataTable.Columns.Cast<DataColumn>().ToList();
+        }
+
+        if (Organisations.Any())
+        {
+            OnPropertyChanged(() => Columns);
+            return;
         }
 
         var organisations = _dictionaryService.GetOrganisations().Select(x => new OrgM(x));
