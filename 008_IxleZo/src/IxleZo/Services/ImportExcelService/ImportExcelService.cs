@@ -251,8 +251,7 @@ internal partial class ImportExcelService : IImportExcelService
 
     /// <summary>
     /// Returns the required custom fields for task type id, or for every type when IsForAll is set.
-    /// A field is added once for each matching entry in NewsTypeIds. That means an IsForAll field
-    /// with three type ids appears three times, and an IsForAll field with no ids never appears.
+    /// Each matching field is added once, whatever NewsTypeIds holds.
     /// </summary>
     private List<CustomField> GetCustomFields(int id)
     {
@@ -261,12 +260,18 @@ internal partial class ImportExcelService : IImportExcelService
         foreach (CustomField field in _modelDictionariesProvider.GetCustomFields().Select(x => x.GetModel()))
         {
             if (!field.IsRequired) continue;
+            if (field.IsForAll == true)
+            {
+                requiredFields.Add(field);
+                continue;
+            }
             foreach (int taskType in field.NewsTypeIds)
             {
                 if (field.IsForAll == true ||
                     taskType == id)
                 {
                     requiredFields.Add(field);
+                    break;
                 }
             }
         }
