@@ -28,8 +28,8 @@ namespace IxleZo.Services.LayersDictionaryesProvider {
             if (_dictionaryValues.TryGetValue(layerId, out var value)) {
                 if (!value.TryGetValue(dictionaryName, out var enumerable)) {
                     dictionaryValues = await _layersService.GetDictionaryValues(layerId, dictionaryName);
-                    // A null service result is cached as an empty list, but this call still
-                    // returns null; later calls return the empty list.
+                    // A null service result is cached as an empty list, and every call
+                    // returns an empty list for it.
                     _dictionaryValues[layerId].Add(dictionaryName, dictionaryValues ?? new List<LayerDictionaryValue>());
                 } else {
                     dictionaryValues = enumerable;
@@ -41,7 +41,7 @@ namespace IxleZo.Services.LayersDictionaryesProvider {
                 });
             }
 
-            return dictionaryValues;
+            return dictionaryValues ?? new List<LayerDictionaryValue>();
         }
 
         /// <summary>
