@@ -103,9 +103,11 @@ internal class MMLoggerService : IMMLoggerService
                 "application/json");
             var response = await httpClient.PostAsync(fullUri, exceptionDto);
             // After a success the stored URI becomes the URI the request ended at, so a redirect
-            // is followed for later calls; for the error post this stores the "/error" path as the
-            // new base.
-            if (response.IsSuccessStatusCode) _logServiceUri = response.RequestMessage.RequestUri;
+            // is followed for later calls; for the error post the "/error" path is removed before
+            // it is stored as the new base.
+            var finalUri = response.RequestMessage.RequestUri.AbsoluteUri;
+            if (response.IsSuccessStatusCode && finalUri.EndsWith("/error"))
+                _logServiceUri = new Uri(finalUri.Substring(0, finalUri.Length - "/error".Length));
         }
         catch
         {
@@ -123,8 +125,7 @@ internal class MMLoggerService : IMMLoggerService
                 JsonConvert.SerializeObject(GetSystemInfo()),
                 Encoding.UTF8,
                 "application/json");
-            // Posts to the base URI; if a previous error report succeeded, this base already ends
-            // in "/error".
+            // Posts to the base URI.
             var response = await httpClient.PostAsync(_logServiceUri, start);
             if (response.IsSuccessStatusCode) _logServiceUri = response.RequestMessage.RequestUri;
         }
