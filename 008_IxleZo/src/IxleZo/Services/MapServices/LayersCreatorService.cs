@@ -164,10 +164,10 @@ namespace IxleZo.Services.MapServices
         {
             var authInfo = _mapSurferUserProvider.GetCurrentUser();
             var token = authInfo.Token;
-            // The token and filter are appended as they are, without URL encoding, so a filter
-            // containing "&", "#" or spaces changes the query string. An empty or whitespace
+            // The token is URL encoded before being appended; the filter comes URL encoded from
+            // its caller. An empty or whitespace
             // filter leaves cql_filter out entirely.
-            var url = authInfo.Url + "service/wms?token=" + token + (string.IsNullOrWhiteSpace(cqlFilter) ? "" : "&cql_filter=" + cqlFilter);
+            var url = authInfo.Url + "service/wms?token=" + Uri.EscapeDataString(token ?? "") + (string.IsNullOrWhiteSpace(cqlFilter) ? "" : "&cql_filter=" + cqlFilter);
 
             var globalSphericalMercator = new GlobalSphericalMercator
             {
