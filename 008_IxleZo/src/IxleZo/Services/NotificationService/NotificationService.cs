@@ -208,27 +208,30 @@ namespace IxleZo.Services.NotificationService
 
                     if (comment.Diff?.FilesAdded != null && comment.Diff.FilesAdded.Count > 0 || comment.Diff?.FilesDeleted != null && comment.Diff.FilesDeleted.Count > 0)
                     {
-                        try
+                        if (comment.Diff.FilesAdded != null)
                         {
                             foreach (FilesChange item in comment.Diff.FilesAdded)
                             {
-                                notifyModel.File.Add(new FileEntry
+                                try
                                 {
-                                    CreateDate = item.CreateDate,
-                                    FileName = item.FileName,
-                                    Id = int.Parse(item.Id),
-                                    Link = item.Link,
-                                    Name = item.Name,
-                                    Num = int.Parse(item.Num),
-                                    FileType = this.ConvertFromString(item.Type),
-                                    Description = item.Description,
-                                    Size = item.Size
-                                });
+                                    notifyModel.File.Add(new FileEntry
+                                    {
+                                        CreateDate = item.CreateDate,
+                                        FileName = item.FileName,
+                                        Id = int.Parse(item.Id),
+                                        Link = item.Link,
+                                        Name = item.Name,
+                                        Num = int.Parse(item.Num),
+                                        FileType = this.ConvertFromString(item.Type),
+                                        Description = item.Description,
+                                        Size = item.Size
+                                    });
+                                }
+                                catch (Exception ex)
+                                {
+                                    this._logger.LogError(ex, "Error in processing web socket files");
+                                }
                             }
-                        }
-                        catch (Exception ex)
-                        {
-                            this._logger.LogError(ex, "Error in processing web socket files");
                         }
                     }
                     else
@@ -236,10 +239,10 @@ namespace IxleZo.Services.NotificationService
                         // тип операции
                         if (comment.Type == 2)
                         {
-                            if (comment.CommentText.Trim().ToLower() == "Исполнитель покинул зону действия задания.".ToLower()
-                                || comment.CommentText.Trim().ToLower() == "Исполнитель вошел в зону действия задания.".ToLower()
-                                || comment.CommentText.Trim().ToLower() == "Исполнитель находится вне зоны действия задания.".ToLower()
-                                || comment.CommentText.Trim().ToLower() == "Исполнитель находится внутри зоны действия задания.".ToLower())
+                            if (comment.CommentText?.Trim().ToLower() == "Исполнитель покинул зону действия задания.".ToLower()
+                                || comment.CommentText?.Trim().ToLower() == "Исполнитель вошел в зону действия задания.".ToLower()
+                                || comment.CommentText?.Trim().ToLower() == "Исполнитель находится вне зоны действия задания.".ToLower()
+                                || comment.CommentText?.Trim().ToLower() == "Исполнитель находится внутри зоны действия задания.".ToLower())
                             {
                                 notifyModel.NotifyOperationType = ENotifyOperationType.EnteringAndExitingTheRadius;
                             }
