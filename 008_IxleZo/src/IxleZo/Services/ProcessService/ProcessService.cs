@@ -19,12 +19,12 @@ namespace IxleZo.Services.ProcessService {
                 UseShellExecute = true
             };
 
-            var process = new Process
+            using var process = new Process
             {
                 StartInfo = processInfo
             };
 
-            // The Process object is not kept or disposed, and the call does not wait for exit.
+            // The Process object is disposed on return, and the call does not wait for exit.
             process.Start();
         }
     }
