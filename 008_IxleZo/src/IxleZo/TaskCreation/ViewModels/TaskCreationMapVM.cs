@@ -161,12 +161,19 @@ namespace IxleZo.TaskCreation.ViewModels;
         /// </summary>
         private async void MapControlWrapTappedPointEvent(MapPoint point)
         {
-            await SearchObjectInMap.LoadFoundObjects(point);
-            // An object is opened only when search is enabled and at least one object was found at
-            // the tapped point. An empty result leaves the map unchanged.
-            if (SearchObjectInMap.IsSearchEnabled && SearchObjectInMap.FoundObjectsOnMap.Count > 0)
+            try
             {
-                SearchObjectInMap.OpenObject();
+                await SearchObjectInMap.LoadFoundObjects(point);
+                // An object is opened only when search is enabled and at least one object was found at
+                // the tapped point. An empty result leaves the map unchanged.
+                if (SearchObjectInMap.IsSearchEnabled && SearchObjectInMap.FoundObjectsOnMap.Count > 0)
+                {
+                    SearchObjectInMap.OpenObject();
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error in TappedPointEvent");
             }
         }
     }
