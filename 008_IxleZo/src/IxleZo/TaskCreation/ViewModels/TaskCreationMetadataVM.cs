@@ -61,6 +61,7 @@ partial class TaskCreationMetadataVM : ViewModelBase
     readonly CapabilityRights _caps;
     List<WorkTypeM> _workTypes;
     TaskUnit _parentTask;
+    int? _createdOrgId;
     DateTime? _deadline;
     DateTime _issueDate;
     string _text;
@@ -334,7 +335,7 @@ partial class TaskCreationMetadataVM : ViewModelBase
         LayerObjectM = null;
     }
 
-    public ICommand SelectServiceObjectCmd => _selectServiceObjectCmd ??= ReactiveCommand.Create<Task>(SelectServiceObject);
+    public ICommand SelectServiceObjectCmd => _selectServiceObjectCmd ??= ReactiveCommand.CreateFromTask(SelectServiceObject);
 
     /// <summary>
     /// The dialog returns a tuple of layer id and attribute values. A missing id or missing values
@@ -342,14 +343,23 @@ partial class TaskCreationMetadataVM : ViewModelBase
     /// </summary>
     async Task SelectServiceObject()
     {
-        var result = await _dialogOpenService.GetSelectLayerObject();
-        if (!result.Item1.HasValue || result.Item2 == null)
+        try
         {
-            return;
-        }
+            var result = await _dialogOpenService.GetSelectLayerObject();
+            if (!result.Item1.HasValue || result.Item2 == null)
+            {
+                return;
+            }
 
-        var layer = _mapSurferLayersProvider.GetLayers().FirstOrDefault(w => w.Id == result.Item1);
-        SetServiceObjectValues(layer, result.Item2);
+            var layer = _mapSurferLayersProvider.GetLayers().FirstOrDefault(w => w.Id == result.Item1);
+            SetServiceObjectValues(layer, result.Item2);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Error in SelectServiceObject");
+            await _dialogOpenService.Show(ex.Message, _ls["Error"], EMessageBoxButton.OK,
+                EMessageBoxImage.Error, _windowOwner.GetWindow());
+        }
     }
 
     /// <summary>
@@ -370,6 +380,7 @@ partial class TaskCreationMetadataVM : ViewModelBase
         _setCustomFieldValue = setCustomFieldValue;
         _setPoint = setPoint;
         _parentTask = parentTask;
+        _createdOrgId = createdOrgId;
         _taskFieldsManager = taskFieldsManager;
 
         var configuration = await _cerebellumConfigurationProvider.GetCerebellumConfig();
@@ -513,6 +524,7 @@ partial class TaskCreationMetadataVM : ViewModelBase
         if (LayerObjectM is null) return;
         if (LayerObjectM.LayerId is null) return;
         var obj = await _layersService.GetLayerObject(LayerObjectM.LayerId.Value, LayerObjectM.Id);
+        if (!ReferenceEquals(LayerObjectM, e)) return;
         var values = LayerObjectHelper.GetSelectedObject(obj);
         var serviceObjectConfig =
             _serviceObjectsConfigs.FirstOrDefault(w => w?.Layer?.Id == LayerObjectM.LayerId.Value);
@@ -751,7 +763,8 @@ partial class TaskCreationMetadataVM : ViewModelBase
     void LoadWorkTypes(Configuration configuration)
     {
         var workTypes = _dictionariesService.GetWorkTypes()
-            .OrderBy(x => configuration.DesktopTasks.UseCustomWorkTypesSort ? x.OrderKey.ToString() : x.TypeName)
+            .OrderBy(x => configuration.DesktopTasks.UseCustomWorkTypesSort ? x.OrderKey : default)
+            .ThenBy(x => configuration.DesktopTasks.UseCustomWorkTypesSort ? "" : x.TypeName)
             .ToArray();
         WorkTypes = [];
 
@@ -1099,12 +1112,13 @@ partial class TaskCreationMetadataVM : ViewModelBase
         var user = _currentUserProvider.GetCurrentUser();
         var defaultValues = configuration.DesktopTasks.DefaultValues;
         // The configured creator organisation applies only to Administrator and Manager roles. It
-        // is looked up in _organizations, not in _createdOrganizations.
+        // is looked up in _createdOrganizations, and a creator passed to Load takes priority.
         if (defaultValues.CreaterOrgId.HasValue)
         {
-            if (user.Role is UserRole.Administrator or UserRole.Manager)
+            if (user.Role is UserRole.Administrator or UserRole.Manager
+                && (_createdOrgId is null || SelectedCreatorOrganisation?.Id != _createdOrgId))
             {
-                SelectedCreatorOrganisation = _organizations.FirstOrDefault(w => w.Id == defaultValues.CreaterOrgId.Value);
+                SelectedCreatorOrganisation = _createdOrganizations.FirstOrDefault(w => w.Id == defaultValues.CreaterOrgId.Value);
             }
         }
         if (defaultValues.PriorityId.HasValue)
