@@ -107,7 +107,7 @@ namespace IxleZo.TaskCreation.Wrappers
         private void MapContolDoubleTapped(object sender, RoutedEventArgs e) {
             MPoint viewportPostion = new() { X = _point.X, Y = _point.Y };
             MapInfo mapInfo = _mapControl.GetMapInfo(viewportPostion);
-            var mapPoint = new Viewport().ScreenToWorld(mapInfo.WorldPosition);
+            var mapPoint = mapInfo.WorldPosition;
             MPoint sphmerc = SphericalMercator.ToLonLat(mapPoint);
             // Negative coordinates are made positive. Unlike the edit wrapper, no marker is drawn
             // here; subscribers must call SetMapPoint themselves.
