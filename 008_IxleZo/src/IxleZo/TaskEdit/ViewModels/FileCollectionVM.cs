@@ -87,6 +87,7 @@ internal class FileCollectionVM : ViewModelBase
         // Format: group name, rounded percent, used count, then total photos in the group.
         var UsagePhotoPercent = "{0} {1} % ({2} " + _localizationService.Loc("CounterOutOf") + " {3})";
         var photos = _collection.OfType<PhotoFileM>().ToList();
+        UsageStatictic = null;
 
         // пройтись по списку групп фотографий
         foreach (var group in _fileGroups)
@@ -99,7 +100,7 @@ internal class FileCollectionVM : ViewModelBase
                 // A photo counts as used when any photo names it as its template, either by Name
                 // or by RemoteFileName. Each photo counts once, however many photos refer to it.
                 var templateImg = photos.FirstOrDefault(w => w.ParentTemplateName == img.Name
-                                                          || w.ParentTemplateName == img.RemoteFileName);
+                                                          || img.RemoteFileName != null && w.ParentTemplateName == img.RemoteFileName);
 
                 if (templateImg != null)
                 {
@@ -115,7 +116,7 @@ internal class FileCollectionVM : ViewModelBase
             }
 
             // Created on the first group with usage, so it stays null when no group has any. Lines
-            // are never removed, so a line from an earlier Refresh remains if its counts change.
+            // from an earlier Refresh are dropped before the groups are counted.
             UsageStatictic ??= new List<string>();
             // Worked example: 3 used out of 8 photos gives 3 / 0.08 = 37.5, which Math.Round turns
             // into 38 by rounding to even.
