@@ -334,9 +334,9 @@ namespace IxleZo.TaskEdit.ViewModels
                         return;
                     }
                     var fileName = string.Join("", file.Name.ToCharArray().Select(x => Path.GetInvalidFileNameChars().Any(y => y == x) ? ' ' : x));
-                    // Trailing and leading backslashes are trimmed so joining the folder and the
+                    // Trailing backslashes are trimmed so joining the folder and the
                     // name gives exactly one separator.
-                    var target = folderPath.Trim('\\') + "\\" + fileName;
+                    var target = folderPath.TrimEnd('\\') + "\\" + fileName;
                     await SaveFile(file, target, cancelTokenSource);
                 }
                 catch (CerebellumRestLib.Helpers.WebException ex) when (ex.StatusCode == HttpStatusCode.BadGateway || ex.StatusCode == HttpStatusCode.GatewayTimeout)
@@ -408,7 +408,7 @@ namespace IxleZo.TaskEdit.ViewModels
                             if (isReadOnly)
                             {
                                 file.FileInfo.IsReadOnly = true;
-                                _fileService.SetAttributes(file.FilePath, FileAttributes.Normal);
+                                _fileService.SetAttributes(file.FilePath, FileAttributes.ReadOnly);
                             }
 
                             _logger.LogDebug($"Save file '{file.Id}' complited!");
@@ -669,10 +669,11 @@ namespace IxleZo.TaskEdit.ViewModels
             if (!cancelTokenSource.IsCancellationRequested)
             {
                 _logger.LogDebug("Save files complited!");
-                // For a multi-file save filePath is the folder itself, so GetDirectoryName gives
-                // its parent. After a failed single save filePath stays empty.
-                var path = Path.GetDirectoryName(filePath);
-                _osProcessService.Start(path);
+                // For a multi-file save filePath is the folder itself and is opened as is. After a
+                // failed single save filePath stays empty and nothing is opened.
+                var path = files.Count() > 1 ? filePath : Path.GetDirectoryName(filePath);
+                if (!string.IsNullOrEmpty(path))
+                    _osProcessService.Start(path);
             }
         }
 
