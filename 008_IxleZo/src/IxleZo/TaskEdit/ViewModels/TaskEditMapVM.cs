@@ -192,6 +192,7 @@ namespace IxleZo.TaskEdit.ViewModels
             _mapControl.TappedPointEvent -= MapControlWrapTappedPointEvent;
             _mapControl.SelectedPointEvent -= MapControlWrapSelectedPointEvent;
             _mapControl.SelectedFileEvent -= MapControlWrapSelectedFileEvent;
+            _fileLoadedSubscribe?.Dispose();
             _mapControl.Dispose();
             _customFieldsMapControl.Dispose();
             // The track layer is disposed separately from TrackService itself.
@@ -202,7 +203,7 @@ namespace IxleZo.TaskEdit.ViewModels
         /// <summary>
         /// Команда - Указать место
         /// </summary>
-        public ICommand EnterTaskLocationCmd => _enterTaskLocationCmd ?? (_enterTaskLocationCmd = ReactiveCommand.Create(EnterTaskLocation));       
+        public ICommand EnterTaskLocationCmd => _enterTaskLocationCmd ?? (_enterTaskLocationCmd = ReactiveCommand.CreateFromTask(EnterTaskLocation));       
 
         #endregion
 
@@ -213,18 +214,26 @@ namespace IxleZo.TaskEdit.ViewModels
         /// </summary>
         private async Task EnterTaskLocation()
         {
-            // The dialog starts from the current map point. A cancelled choice returns no value
-            // and leaves the map unchanged.
-            var inputLocation = await _enterTaskPoint.EnterTaskLocation(_mapControl.GetMapPoint(), _taskM.Title);
-            if (!inputLocation.HasValue)
+            try
             {
-                return;
+                // The dialog starts from the current map point. A cancelled choice returns no value
+                // and leaves the map unchanged.
+                var inputLocation = await _enterTaskPoint.EnterTaskLocation(_mapControl.GetMapPoint(), _taskM.Title);
+                if (!inputLocation.HasValue)
+                {
+                    return;
+                }
+                _mapControl.SetMapPoint(inputLocation.Value);
+                _mapControl.MoveToPoint(inputLocation.Value);
+                // The point is set and centred before the change is raised, so listeners see the new
+                // location.
+                _mapControl.RaiseTaskPointChange();
             }
-            _mapControl.SetMapPoint(inputLocation.Value);
-            _mapControl.MoveToPoint(inputLocation.Value);
-            // The point is set and centred before the change is raised, so listeners see the new
-            // location.
-            _mapControl.RaiseTaskPointChange();
+            catch (Exception ex)
+            {
+                _logger.LogError(ex, "Error in EnterTaskLocation");
+                await _dialogOpenService.Show(ex.Message, _ls["Error"], EMessageBoxButton.OK, EMessageBoxImage.Error, _windowOwner.GetWindow());
+            }
         }
 
         #region Photopoints
