@@ -47,7 +47,10 @@ namespace IxleZo.TaskEdit.Views
             image.SetValue(Layoutable.VerticalAlignmentProperty, VerticalAlignment.Center, BindingPriority.Template);
             // The asset is read once, when the header is built, and must be compiled in as an
             // avares resource or the Bitmap constructor throws.
-            image.SetValue(Image.SourceProperty, (IImage)new Bitmap(AssetLoader.Open(new Uri("avares://IxleZo/Assets/arrow_sans_down.png"))), BindingPriority.Template);
+            using (var arrowStream = AssetLoader.Open(new Uri("avares://IxleZo/Assets/arrow_sans_down.png")))
+            {
+                image.SetValue(Image.SourceProperty, (IImage)new Bitmap(arrowStream), BindingPriority.Template);
+            }
             image.SetValue(Layoutable.WidthProperty, 15d, BindingPriority.Template);
 
             return grid;
