@@ -166,13 +166,12 @@ namespace IxleZo.TaskEdit.Wrappers {
             _logger.LogDebug($"{e?.RoutedEvent?.Name} {_point.X}-{_point.Y}");
             MPoint viewportPostion = new() { X = _point.X, Y = _point.Y };
             MapInfo mapInfo = _mapControl.GetMapInfo(viewportPostion);
-            // Converts the world position again through a fresh default Viewport before converting
-            // to longitude and latitude.
-            var mapPoint = new Viewport().ScreenToWorld(mapInfo.WorldPosition);
+            // Takes the world position of the tap before converting to longitude and latitude.
+            var mapPoint = mapInfo.WorldPosition;
             MPoint sphmerc = SphericalMercator.ToLonLat(mapPoint);
-            // Negative coordinates are turned positive, so a point west or south of zero is
-            // mirrored. An existing task keeps its title; a new one gets a default label.
-            _mapPoint = new MapPoint(ConvertNegativePoint(sphmerc.X), ConvertNegativePoint(sphmerc.Y), _oldTaskPoint?.Title ?? "Задание тут");
+            // Coordinates keep their sign. An existing task keeps its title; a new one gets a
+            // default label.
+            _mapPoint = new MapPoint(sphmerc.X, sphmerc.Y, _oldTaskPoint?.Title ?? "Задание тут");
             SetMapPoint(_mapPoint.Value);
 
             SelectedPointEvent?.Invoke(_mapPoint.Value);
