@@ -6,6 +6,7 @@
  * ConvertToDouble folds into decimal degrees.
  */
 using System;
+using System.Globalization;
 using System.IO;
 using ExifLib;
 
@@ -32,10 +33,12 @@ public static class ExifHelper
                 if (lon.Length == 0 || double.IsNaN(lon[0]) || lat.Length == 0 || double.IsNaN(lat[0]))
                     return null;
 
+                reader.GetTagValue<string>(ExifTags.GPSLatitudeRef, out var latRef);
+                reader.GetTagValue<string>(ExifTags.GPSLongitudeRef, out var lonRef);
                 return new ExifPoint
                 {
-                    Lat = ConvertToDouble(lat),
-                    Lon = ConvertToDouble(lon)
+                    Lat = latRef?.Trim('\0', ' ').ToUpper() == "S" ? -ConvertToDouble(lat) : ConvertToDouble(lat),
+                    Lon = lonRef?.Trim('\0', ' ').ToUpper() == "W" ? -ConvertToDouble(lon) : ConvertToDouble(lon)
                 };
             }
         }
@@ -125,7 +128,7 @@ public static class ExifHelper
             {
                 // EXIF stores the date with colons between year, month and day, which is why this
                 // exact pattern is used. A value in any other shape throws and ends as null.
-                return DateTime.ParseExact(value, "yyyy:MM:dd HH:mm:ss", null);
+                return DateTime.ParseExact(value, "yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
         }
         catch (Exception e)
