@@ -25,8 +25,8 @@ namespace IxleZo.Tools
         /// </summary>
         public static string Translit(this string source)
         {
-            // Because FormD splits й and ё into a base letter plus a mark, they reach the lookup
-            // as и and е. Their own dictionary entries are therefore not hit by this path.
+            // Because FormD splits й and ё into a base letter plus a mark, the mark is folded back
+            // into the letter so that their own dictionary entries are hit.
             string normalizedString = source.Normalize(System.Text.NormalizationForm.FormD);
             System.Text.StringBuilder stringBuilder = new System.Text.StringBuilder();
             for (int i = 0; i < normalizedString.Length; i++)
@@ -35,6 +35,14 @@ namespace IxleZo.Tools
                 if (System.Globalization.CharUnicodeInfo.GetUnicodeCategory(c) != System.Globalization.UnicodeCategory.NonSpacingMark)
                 {
                     stringBuilder.Append(c);
+                }
+                else if (i > 0 && c == '\u0306' && (normalizedString[i - 1] == 'и' || normalizedString[i - 1] == 'И'))
+                {
+                    stringBuilder[stringBuilder.Length - 1] = 'й';
+                }
+                else if (i > 0 && c == '\u0308' && (normalizedString[i - 1] == 'е' || normalizedString[i - 1] == 'Е'))
+                {
+                    stringBuilder[stringBuilder.Length - 1] = 'ё';
                 }
             }
             source = stringBuilder.ToString().ToLower();
@@ -114,7 +122,7 @@ namespace IxleZo.Tools
         { 'б', "b" },
         { 'ю', "ju" },
         { 'ё', "jo" },
-        { 'ß', "jo" }
+        { 'ß', "ss" }
     };
         }
     }
