@@ -198,6 +198,7 @@ internal class GeometryCustomFieldsVM : ViewModelBase, IGeometryCustomFieldsVM, 
             // Marks the field as changed, so HasChange reports it even though the value is now
             // null.
             fieldValue.HasGeomChange = true;
+            this.RaisePropertyChanged(nameof(HasChange));
         }
     }
 
@@ -410,7 +411,7 @@ internal class GeometryCustomFieldsVM : ViewModelBase, IGeometryCustomFieldsVM, 
                         EMessageBoxButton.YesNo,
                         EMessageBoxImage.Question,
                         owner);
-                if (dResult == EMessageBoxResult.No)
+                if (dResult != EMessageBoxResult.Yes)
                 {
                     return;
                 }
