@@ -110,9 +110,9 @@ internal static class GeometryTools
 
         if (geometry is Polygon polygon)
         {
-            // Polygon.Coordinates runs over the shell and then every hole as one flat list, so
-            // hole points end up in the single stored ring.
-            return BuildGeometryCustomFieldPolygon(polygon.Coordinates.Select(w => w.GetNormalPoint()).ToList(), oldGeometryCustom, polygon.Area);
+            // Only the shell is taken, since the stored form holds a single ring, so holes are
+            // not written.
+            return BuildGeometryCustomFieldPolygon(polygon.ExteriorRing.Coordinates.Select(w => w.GetNormalPoint()).ToList(), oldGeometryCustom, polygon.Area);
         }
 
         return null;
