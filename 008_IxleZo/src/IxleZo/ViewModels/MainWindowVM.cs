@@ -288,8 +288,8 @@ namespace IxleZo.ViewModels
                 _logger.LogDebug("Open MapTasks");
 
 
-                // The map window is created once and then reused. Later calls only show it again
-                // or bring it to the front.
+                // The map window is created once and then reused. Later calls give a hidden window
+                // a fresh view model and show it again, or bring it to the front.
                 if (_mapTasksWindow == null)
                 {
 
@@ -309,6 +309,10 @@ namespace IxleZo.ViewModels
                 {
                     if (_mapTasksWindow.IsVisible == false)
                     {
+                        _mapTasksVM = new MapTasksVM(_serviceProvider);
+                        _mapTasksVM.Init(_currentWindow);
+                        _mapTasksWindow.DataContext = _mapTasksVM;
+                        await _mapTasksVM.Load();
 
                         _mapTasksWindow.Show(_currentWindow.GetWindow());
                     }
@@ -563,17 +567,16 @@ namespace IxleZo.ViewModels
             // Visibility is enforced only through OpenSchedulesCmdVisible.
             if (!CanOpenSchedules()) return;
             var loadTask = new UserTask(_progressHelper, _ls.Loc("Loading"));
+            ScheduleListVM scheduleVM = null;
             try
             {
                 var scheduleV = new ScheduleListV();
-                var scheduleVM = new ScheduleListVM(_serviceProvider, _ls, _dialogOpenService, _appDictionariesService, _serviceProvider.GetService<ITasksServiceV2>(), _serviceProvider.GetService<ITaskCreationWindowFabric>(), _serviceProvider.GetService<ITaskModelFabric>(), _currentUserProvider, _progressBarServiceFabric, _serviceProvider.GetService<ISchedulesStat>(), _tasks, _settingsManagerService, true);
+                scheduleVM = new ScheduleListVM(_serviceProvider, _ls, _dialogOpenService, _appDictionariesService, _serviceProvider.GetService<ITasksServiceV2>(), _serviceProvider.GetService<ITaskCreationWindowFabric>(), _serviceProvider.GetService<ITaskModelFabric>(), _currentUserProvider, _progressBarServiceFabric, _serviceProvider.GetService<ISchedulesStat>(), _tasks, _settingsManagerService, true);
                 _progressHelper.AddUserTask(loadTask);
                 await scheduleVM.Load(_serviceProvider.GetService<ILogger<ScheduleFilterVM>>(), _serviceProvider.GetService<ITimeService>(), _currentWindow);
                 scheduleV.DataContext = scheduleVM;
                 _progressHelper.RemoveUserTask(loadTask);
                 await scheduleV.ShowDialog(_currentWindow.GetWindow());
-                // The view model is disposed only after the modal dialog closes.
-                scheduleVM.Dispose();
             }
             catch (Exception e)
             {
@@ -584,6 +587,8 @@ namespace IxleZo.ViewModels
             finally
             {
                 _progressHelper.RemoveUserTask(loadTask);
+                // The view model is disposed after the modal dialog closes or an error occurs.
+                scheduleVM?.Dispose();
             }
         }
 
