@@ -255,9 +255,8 @@ namespace IxleZo.ViewModels
                 {
                     return false;
                 }
-                // Accepts 2 through 65534 only: 1 and 65535 are rejected along with anything
-                // outside the 16-bit range.
-                return Port <= 1 || Port >= 65535 ? false : true;
+                // Accepts 1 through 65535 only: anything outside the 16-bit range is rejected.
+                return Port < 1 || Port > 65535 ? false : true;
             }
             catch
             {
