@@ -205,10 +205,11 @@ namespace IxleZo.ViewModels
         private async Task SetSelectedTask(TaskM newValue, bool fromMap = false)
         {
             // Non-blocking try-enter: if another selection is still loading, this call returns at
-            // once instead of queuing. The request is not lost; the finally block below re-raises
-            // SelectedTaskModel when it no longer matches the loaded task.
+            // once instead of queuing. The request is not lost; the debounce timer is restarted so
+            // the current SelectedTaskModel is loaded after the running selection finishes.
             if (!_taskSelectionSemaphore.Wait(0))
             {
+                _timerService?.Start();
                 return;
             }
 
@@ -242,21 +243,21 @@ namespace IxleZo.ViewModels
                 }
 
                 int tabControlSelectedIndex = _tabControlIndexService.GetTabIndex();
-                // Tab index 4 is the service-object info tab. It only exists for tasks with
-                // ServiceObjectInfoVM, so other tasks fall back to tab 0.
-                if (tabControlSelectedIndex == 4)//выбрана вкладка Информация для служебного
-                {
-                    // если задача не служебная, то переходим на первую вкладку
-                    if (_selectedTask?.ServiceObjectInfoVM == null)
-                    {
-                        _tabControlIndexService.SetTabIndex(0);
-                    }
-                }
 
                 if (taskVM != null)
                 {
                     _selectedTask = taskVM;
                     await _selectedTask.Load();
+                    // Tab index 4 is the service-object info tab. It only exists for tasks with
+                    // ServiceObjectInfoVM, which Load builds, so other tasks fall back to tab 0.
+                    if (tabControlSelectedIndex == 4)//выбрана вкладка Информация для служебного
+                    {
+                        // если задача не служебная, то переходим на первую вкладку
+                        if (taskVM.ServiceObjectInfoVM == null)
+                        {
+                            _tabControlIndexService.SetTabIndex(0);
+                        }
+                    }
                     // Tab index 1 is the map tab. A task whose map is hidden would otherwise open
                     // on an invisible tab.
                     if (tabControlSelectedIndex == 1 && !taskVM.TaskFieldsManager.IsVisibleMap)
@@ -1130,7 +1131,10 @@ namespace IxleZo.ViewModels
                 _serviceProvider.GetService<DesktopCoreLib.Services.TimeService.ITimeService>(),
                 window as IWindowOwner);
             if (!await scheduleV.ShowDialog<bool>(window))
+            {
+                scheduleVM.Dispose();
                 return;
+            }
 
              // Without a selected schedule, a new empty timetable is opened.
              await OpenScheduleEdit(window, scheduleVM?.SelectedSchedule?.Timetable ?? new Timetable());
