@@ -45,7 +45,7 @@ namespace IxleZo.Views
         private async void ScrollChanged(object sender, ScrollChangedEventArgs e)
         {
             ScrollViewer? sv = e.Source as ScrollViewer;
-            double offsetY = sv!.Offset.Length;
+            double offsetY = sv!.Offset.Y;
             double extentHeight = sv.Extent.Height;
             double viewportHeight = sv.Viewport.Height;
 
