@@ -126,8 +126,15 @@ namespace ReportGeneratorLibrary.Models
                 // use the declared default.
                 if (parameter.Lib)
                 {
-                    var result = await _reportService.GetParametrValues(_report.Id, parameter.Id);
-                    parameterM.Value = parameterM.ConvertValue(result);
+                    try
+                    {
+                        var result = await _reportService.GetParametrValues(_report.Id, parameter.Id);
+                        parameterM.Value = parameterM.ConvertValue(result);
+                    }
+                    catch (System.Exception)
+                    {
+                        parameterM.Value = parameterM.ConvertValue(parameter.DefaultValue);
+                    }
                 }
                 else
                     parameterM.Value = parameterM.ConvertValue(parameter.DefaultValue);
