@@ -95,7 +95,7 @@ namespace ReportGeneratorLibrary.Models
         {
             _logger.LogDebug("OpenFile");
             var link = await _reportService.DownloadReport(_reportItem.Name);
-            var process = new Process();
+            using var process = new Process();
             _logger.LogDebug("OpenFile: "+ link);
             process.StartInfo = new ProcessStartInfo(link) { UseShellExecute = true };
             process.Start();
