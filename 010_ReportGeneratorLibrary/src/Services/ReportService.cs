@@ -89,12 +89,16 @@ namespace ReportGeneratorLibrary.Services
             }
             catch (Exception e)
             {
-                // Only a socket that is not open gets one reconnect and resend; any other failure,
-                // or a second failure, is swallowed without logging.
+                // Only a socket that is not open gets one reconnect and resend; any other failure
+                // is logged.
                 if (e.Message == "WebSocket is not opened")
                 {
                     _webSocketReports.ReConnect(_lang);
                     _webSocketReports.SendCancelReport(taskId);
+                }
+                else
+                {
+                    _logger.LogError(e.Message);
                 }
             }
         }
@@ -112,6 +116,10 @@ namespace ReportGeneratorLibrary.Services
                     _webSocketReports.ReConnect(_lang);
                     _webSocketReports.SendDeleteReport(taskId);
                 }
+                else
+                {
+                    _logger.LogError(e.Message);
+                }
             }
         }
 
@@ -127,6 +135,10 @@ namespace ReportGeneratorLibrary.Services
                 {
                     _webSocketReports.ReConnect(_lang);
                     _webSocketReports.SendGetReport(reportParametrs);
+                }
+                else
+                {
+                    _logger.LogError(e.Message);
                 }
             }
         }
@@ -148,16 +160,32 @@ namespace ReportGeneratorLibrary.Services
             }
 
             // A file that already exists is treated as downloaded and reused without fetching it
-            // again, even if it is only partly written.
+            // again; downloads are written to a temporary file first, so it is always complete.
             if (System.IO.File.Exists(path))
             {
                 return path;
             }
 
-            using (Stream streamFile = await _reportsService.DownloadReport(fileName))
-            using (var stream = new FileStream(path, FileMode.Create, FileAccess.Write))
+            string tempPath = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
+            try
             {
-                await streamFile.CopyToAsync(stream);
+                using (Stream streamFile = await _reportsService.DownloadReport(fileName))
+                using (var stream = new FileStream(tempPath, FileMode.CreateNew, FileAccess.Write))
+                {
+                    await streamFile.CopyToAsync(stream);
+                }
+                System.IO.File.Move(tempPath, path);
+            }
+            catch (IOException) when (System.IO.File.Exists(path))
+            {
+                // Another download of the same report finished first.
+            }
+            finally
+            {
+                if (System.IO.File.Exists(tempPath))
+                {
+                    System.IO.File.Delete(tempPath);
+                }
             }
 
             return path;
