@@ -131,11 +131,12 @@ public class TaskServerTests
         var cleaner = new FileCacheCleanerService(NullLogger<FileCacheCleanerService>.Instance, folder);
 
         cleaner.Start(folder, 2);
-        for (var i = 0; i < 50 && File.Exists(files[0]); i++)
+        for (var i = 0; i < 50 && File.Exists(files[1]); i++)
             await Task.Delay(100);
         cleaner.Stop(folder);
 
-        Assert.Equal(new[] { false, true, true }, files.Select(File.Exists));
+        // 3 MB against a 2 MB limit: cleaning ends below the limit.
+        Assert.Equal(new[] { false, false, true }, files.Select(File.Exists));
     }
 
     [Fact]
