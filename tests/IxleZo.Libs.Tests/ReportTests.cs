@@ -51,6 +51,9 @@ public class ReportTests
         Assert.Equal(new[] { 1, 2 }, (IEnumerable<int>)objects.StringValue);
         // Opened from a layer table with nothing selected the object ids are null and read as empty.
         Assert.Equal("", new ParametrsCollection(report, _reportService, new ReportFilters(7, null)).Parameters[3].StringValue);
+        // A library parameter whose values the server does not give keeps its default.
+        report.Parameters = new[] { new ReportParameter { Id = 5, Name = "street", ParameterType = "int", Lib = true, DefaultValue = "3" } };
+        Assert.Equal(3, new ParametrsCollection(report, _reportService, new ReportFilters(7, null)).Parameters.Single().Value);
     }
 
     [Fact]
