@@ -258,6 +258,9 @@ public class ScheduleTests
         Assert.Equal(new[] { "3", "15", "20" }, monthly.GetCreatePattern().Value);
 
         Assert.Equal(new[] { "31.12" }, new YearlyM(new TimetablePattern { On = true, Value = new() { "31.12" } }).GetCreatePattern().Value);
+        // A yearly 29 February is listed in a year without that day too.
+        var leapDay = new DesktopCoreLib.Domain.Schedule.TimetableM(new Timetable { Weekdays = new() { new Day { YearlyPatterns = new() { new TimetablePattern { On = true, Value = new() { "01.03", "29.02" } } } } } });
+        Assert.Equal(new[] { "29.02", "01.03" }, leapDay.YearlyDays.Select(d => d.ToString("dd.MM")));
 
         // One-off dates already past are dropped when the schedule is saved.
         var today = DateTime.Today;
