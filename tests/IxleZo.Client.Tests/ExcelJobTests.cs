@@ -278,6 +278,21 @@ public class ExcelJobTests
     }
 
     [AvaloniaFact]
+    public async Task Update_from_a_sheet_moves_a_task_to_the_parent_it_names()
+    {
+        var window = await TestApp.MainWindow();
+        // Task 4 has parent 1; the new parent's id is the same number as the task's priority id.
+        var parentId = (await Store.GetTask(4)).PriorityId;
+        var preview = await Preview(Sheet(new object[] { "ID", Ls["ParentTask"] }, new object[] { 4, parentId }), false);
+        using var answerMessageBoxes = OnWindow<IxleZo.Views.MainWindow>(_ => { });
+
+        await TestApp.Get<IImportExcelService>().UpdateTasksFromExcel(preview.AllData, preview.MatchedFields,
+            preview.MatchedGeomFields, window, preview.ProgressBarService, false);
+
+        Assert.Equal(parentId, (await Store.GetTask(4)).Parent?.Id);
+    }
+
+    [AvaloniaFact]
     public async Task Batch_edit_sets_stage_performer_and_a_custom_field_on_the_checked_tasks()
     {
         var window = await TestApp.MainWindow();
