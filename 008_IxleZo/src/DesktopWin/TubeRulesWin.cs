@@ -31,8 +31,9 @@ public sealed class TubeRulesWin : IDisposable {
         J.RunCached(core, "tubehl1743://core", "tubehl1743-core");
         J.RunCached(app, "tubehl1743://app", "tubehl1743-app");
         J.Run(parts[1], "tubehl1743://tail");
-        if (!J.Has("TUBEHL"))
-            throw new InvalidDataException("the rules did not load: " + string.Join(" | ", J.Errors.Take(3)));
+        if (!J.Has("TUBEHL")) {
+            J.Dispose(); throw new InvalidDataException("the rules did not load: " + string.Join(" | ", J.Errors.Take(3)));
+        }
         LoadMs = DTJs.Ms(t0);
     }
 
