@@ -250,7 +250,7 @@ public sealed class NestRulesWin : IDisposable
         J.RunCached(coreJs, "nesthl1742://core", "nm-core"); J.RunCached(appJs, "nesthl1742://app", "nm-app");
         J.Run(parts[1], "nesthl1742://tail");
         // Up to three recorded errors go into the message.
-        if (!J.Has("NESTHL")) throw new InvalidDataException("the rules did not load: " + string.Join(" | ", J.Errors.Take(3)));
+        if (!J.Has("NESTHL")) { J.Dispose(); throw new InvalidDataException("the rules did not load: " + string.Join(" | ", J.Errors.Take(3))); }
         LoadMs = DTJs.Ms(sw);
     }
     int Settle()
