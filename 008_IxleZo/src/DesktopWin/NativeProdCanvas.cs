@@ -72,8 +72,8 @@ sealed class NativeProdCanvas : Control
         using var fg = new SolidBrush(L.Fg);
         using var mute = new SolidBrush(L.Mute);
         using var line = new Pen(L.Line, Math.Max(1, k));
-        var fmt = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center };
-        var right = new StringFormat(fmt) { Alignment = StringAlignment.Far };
+        using var fmt = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center };
+        using var right = new StringFormat(fmt) { Alignment = StringAlignment.Far };
 
         // The grouped panels: a caption, then one line per item with its action buttons.
         float y = -top;
