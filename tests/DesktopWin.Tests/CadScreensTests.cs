@@ -270,6 +270,29 @@ public class CadScreensTests
     }
 
     [Fact]
+    public void The_CAD_window_counts_the_objects_of_a_drawing_swapped_in()
+    {
+        using var s = new Shell();
+        s.Open();
+        object Head(string op) => new { op, id = "D1", name = "Plate.dxf", edit = true, cur = 0, layers = new[] { new { id = "0", name = "0", color = "#ffffff", on = true } } };
+        object Line(int id, int y) => new { id, t = 1, v = new[] { 0, y, 200, y }, l = 0 };
+        s.Post(new { dtNativeCad = Head("begin"), rq = "c1" });
+        s.Post(new { dtNativeCad = new { op = "chunk", id = "D1", ents = new[] { Line(1, 0), Line(2, 50) } }, rq = "c2" });
+        s.Post(new { dtNativeCad = new { op = "show", id = "D1" }, rq = "c3" });
+        Shell.Until(() => s.Log.Contains("\"op\":\"hello\""), "the window");
+        // A new version of the drawing, built aside and then swapped into the open window.
+        s.Post(new { dtNativeCad = Head("update"), rq = "c4" });
+        s.Post(new { dtNativeCad = new { op = "chunk", id = "D1", ents = new[] { Line(1, 0), Line(2, 50), Line(3, 100) } }, rq = "c5" });
+        s.Post(new { dtNativeCad = new { op = "swap", id = "D1", win = "D1" }, rq = "c6" });
+        Assert.True(Reply(s, "dtNativeCadBack", "c6").GetProperty("result").GetProperty("ok").GetBoolean());
+        Thread.Sleep(1500);
+        s.X("mousemove", "1200", "55", "click", "1"); Thread.Sleep(700);     // the toolbar's overflow
+        s.X("mousemove", "1164", "135", "click", "1");                      // Done
+        var r = Reply(s, "dtNativeCadBack", "c3").GetProperty("result");
+        Assert.Equal(3, r.GetProperty("stats").GetProperty("objects").GetInt32());
+    }
+
+    [Fact]
     public void The_DrivenCAD_screen_draws_snaps_offsets_fillets_and_sends_the_drawing_back()
     {
         using var s = new Shell();
