@@ -270,16 +270,23 @@ public class CadScreensTests
     }
 
     [Fact]
-    public void The_CAD_window_counts_the_objects_of_a_drawing_swapped_in()
+    public void The_CAD_window_snaps_to_a_texts_insertion_and_counts_the_objects_of_a_drawing_swapped_in()
     {
         using var s = new Shell();
         s.Open();
         object Head(string op) => new { op, id = "D1", name = "Plate.dxf", edit = true, cur = 0, layers = new[] { new { id = "0", name = "0", color = "#ffffff", on = true } } };
         object Line(int id, int y) => new { id, t = 1, v = new[] { 0, y, 200, y }, l = 0 };
         s.Post(new { dtNativeCad = Head("begin"), rq = "c1" });
-        s.Post(new { dtNativeCad = new { op = "chunk", id = "D1", ents = new[] { Line(1, 0), Line(2, 50) } }, rq = "c2" });
+        s.Post(new { dtNativeCad = new { op = "chunk", id = "D1", ents = new object[] { Line(1, 0), Line(2, 100), new { id = 3, t = 5, v = new[] { 10, 110, 8, 0, 1 }, l = 0, s = "PLATE" } } }, rq = "c2" });
         s.Post(new { dtNativeCad = new { op = "show", id = "D1" }, rq = "c3" });
         Shell.Until(() => s.Log.Contains("\"op\":\"hello\""), "the window");
+        Thread.Sleep(1500);
+        // A line from near the text's insertion point starts on it.
+        s.X("mousemove", "273", "55", "click", "1"); Thread.Sleep(700);
+        s.X("mousemove", "166", "203", "click", "1"); Thread.Sleep(700);
+        s.X("mousemove", "520", "400", "click", "1"); Thread.Sleep(700);
+        s.X("key", "Escape");
+        Shell.Until(() => s.Log.Contains("\"what\":\"line\",\"add\":[{\"id\":4,\"t\":1,\"v\":[10,110,"), "the line from the text's insertion point");
         // A new version of the drawing, built aside and then swapped into the open window.
         s.Post(new { dtNativeCad = Head("update"), rq = "c4" });
         s.Post(new { dtNativeCad = new { op = "chunk", id = "D1", ents = new[] { Line(1, 0), Line(2, 50), Line(3, 100) } }, rq = "c5" });
