@@ -1054,7 +1054,7 @@ namespace DesktopWin
                 Txt(g, no, shNo, x0 + s.PadX + sh.PadX + 1 + (shNo.W - TW(g, no, shNo)) / 2, y + (sh.H - shNo.H) / 2, shNo.H);
                 float tx = x0 + s.PadX + sh.PadX + 1 + shNo.W + sh.Gap;
                 float tw = rowW - (tx - x0 - s.PadX) - sh.PadX;
-                Txt(g, S(sheet?["title"]), shT, tx, y + sh.PadY + 1, shT.H > 0 ? shT.H : 15, tw);
+                Txt(g, S(sheet?["title"]), shT, tx, y + sh.PadY + 1, shT.H > 0 ? shT.H : 15, tw, isOn ? sh.FgC : null);
                 Txt(g, S(sheet?["rev"]) + S(sheet?["sub"]), shSub, tx, y + sh.PadY + 1 + (shT.H > 0 ? shT.H : 15), (shSub.H > 0 ? shSub.H : 14), tw);
                 Hit(rr, () => Act("sheet", id), S(sheet?["title"]));
                 y += sh.H + 4;
