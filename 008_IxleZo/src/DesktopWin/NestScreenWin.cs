@@ -705,6 +705,8 @@ public sealed class NestScreenWin : NKScreen
             // jumps to the plate's first sheet; the status text is the hover tip.
             Hit(row, () =>
             {
+                // Focus leaves a field box first, so what was typed there commits to its own plate.
+                Focus();
                 Sel = idx;
                 SyncFields();
                 if (Mode == "sheet") LoadSheets(true);
