@@ -134,6 +134,16 @@ public class PdfScreenTests
     }
 
     [Fact]
+    public void A_markup_whose_slope_lacks_its_numbers_is_duplicated_and_sent_back()
+    {
+        using var s = new Shell();
+        var w = Review(s, marks: new object[] { new { id = "m1", k = "len", pts = new[] { new[] { 100.0, 100 }, new[] { 200.0, 100 } }, slope1570 = new { kind = "rise" } } });
+        s.Keys("Plan", "ctrl+a", "ctrl+d");
+        var dup = Assert.Single(Done(s, w).GetProperty("marks").EnumerateArray());
+        Assert.Equal("rise", dup.GetProperty("slope1570").GetProperty("kind").GetString());
+    }
+
+    [Fact]
     public void The_view_zooms_and_pans_and_markups_stay_on_the_sheets_own_page()
     {
         using var s = new Shell();
