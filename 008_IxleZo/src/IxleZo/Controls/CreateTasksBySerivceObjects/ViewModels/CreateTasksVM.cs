@@ -921,7 +921,8 @@ namespace IxleZo.Controls.CreateTasksBySerivceObjects.ViewModels
             // The configuration chooses between ordering by the custom order key and ordering by
             // name.
             WorkTypeM[] types = _modelDictionariesProvider.GetWorkTypes().OrderBy
-                 (x => configuration.DesktopTasks.UseCustomWorkTypesSort ? x.OrderKey.ToString() : x.TypeName).ToArray();
+                 (x => configuration.DesktopTasks.UseCustomWorkTypesSort ? x.OrderKey : 0)
+                 .ThenBy(x => configuration.DesktopTasks.UseCustomWorkTypesSort ? string.Empty : x.TypeName).ToArray();
             WorkTypes = new ObservableCollection<WorkTypeM>();
             foreach (WorkTypeM type in types)
             {
