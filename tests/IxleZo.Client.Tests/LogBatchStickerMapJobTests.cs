@@ -1,8 +1,10 @@
+using System.Globalization;
 using System.Reactive.Linq;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using CerebellumRestLib.Models.JSON.Entities;
@@ -98,6 +100,36 @@ public class LogBatchStickerMapJobTests
 
         await TestApp.WaitUntil(() => ids.All(id =>
             Store.GetTask(id).Result.CustomFieldDictionary.GetValueOrDefault("kolichestvo")?.Value?.ToString() == "12"));
+    }
+
+    [AvaloniaFact]
+    public async Task Batch_edit_reads_a_typed_deadline_day_first_under_a_month_first_culture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("en-US");
+        try
+        {
+            var main = (MainWindowVM)(await TestApp.MainWindow()).DataContext!;
+            foreach (var task in main.TasksVM.Tasks)
+                task.IsChecked = task == main.TasksVM.Tasks[0];
+            var opened = LayerJobTests.NextWindow<BatchEditV>();
+            main.TasksVM.BatchEditCommand.Execute(null);
+            var view = await LayerJobTests.Wait(opened);
+            var edit = (BatchEditVM)view.DataContext!;
+            edit.NeedChangeDeadline = true;
+            Dispatcher.UIThread.RunJobs();
+            var box = view.GetVisualDescendants().OfType<TextBox>().First(t => t.Name == "PART_TextBoxInputDateTime");
+            box.Focus();
+            box.Text = "05.03.2030 10:00:00";
+            view.KeyPress(Key.Enter, RawInputModifiers.None, PhysicalKey.Enter, null);
+
+            Assert.Equal(new DateTime(2030, 3, 5, 10, 0, 0), edit.SelectedDeadLine);
+            view.Close();
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [AvaloniaFact]
