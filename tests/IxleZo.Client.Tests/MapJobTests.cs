@@ -118,6 +118,16 @@ public class MapJobTests
     }
 
     [AvaloniaFact]
+    public void A_found_object_with_an_empty_attribute_lists_it_as_empty_text()
+    {
+        var layer = new ActiveMapLayersRestAPI.Models.Rest.Layer { Id = 2, Fields = { new() { NameDb = "name", Title = "Name" } } };
+
+        var found = new IxleZo.Controls.FoundLayerObjectsMap.Models.MapObject("L-101", new() { ["id"] = 5, ["name"] = null! }, layer);
+
+        Assert.Equal("", Assert.Single(found.Fields).Value);
+    }
+
+    [AvaloniaFact]
     public void Geometry_field_keeps_a_drawn_line_and_polygon_with_their_length_and_area()
     {
         var line = new LineString(new[] { new Coordinate(0, 0), new Coordinate(300, 400) });
