@@ -35,6 +35,7 @@ public class IntCustomFieldValueM : CustomFieldValueM {
                     if (string.IsNullOrEmpty(str) && string.IsNullOrEmpty(str)) {
                         if (!InFilter) {
                             errorMessage += LocalizationService.Current["ConstraintFieldNotEmpty"] + System.Environment.NewLine;
+                            return errorMessage;
                         } else {
                             return null;
                         }
