@@ -2195,7 +2195,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                     {
                         row[i] = await ConvertValue(item[_layer.PkField].ToString(), LayerFieldType.Int);
                     }
-                    else if (item.TryGetValue(column.ColumnName, out object val))
+                    else if (item.TryGetValue(column.ColumnName, out object val) && val != null)
                     {
                         row[i] = await ConvertValue(val.ToString(), _fieldTypes[column.ColumnName]);
                     }
