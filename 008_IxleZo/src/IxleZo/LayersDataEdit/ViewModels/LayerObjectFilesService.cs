@@ -15,7 +15,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
     
     /// <summary>
     /// Builds view models for files attached to a layer object and keeps their contents under a
-    /// per-layer, per-object cache folder; download errors are logged, not thrown.
+    /// per-layer, per-object cache folder; cache download errors are logged, not thrown.
     /// </summary>
     class LayerObjectFilesService : ILayerObjectFilesService
     {
@@ -76,6 +76,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 {
                     File.Delete(fileName);
                 }
+                throw;
             }
         }
 
@@ -93,8 +94,8 @@ namespace IxleZo.LayersDataEdit.ViewModels
                     }
                     return;
                 }
-                // Errors here are logged inside the inner overload, so execution continues and the
-                // preview is attempted on whatever file exists.
+                // Errors here are logged inside the inner overload and passed on to the catch below,
+                // so no preview is attempted.
                 await DownloadFile(fileName, layerObjectFile.Url);
                 if (layerObjectFile is PhotoLayerItemFileM photoLayerObjectFileM)
                 {
