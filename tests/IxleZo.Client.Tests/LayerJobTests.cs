@@ -217,6 +217,7 @@ public class LayerJobTests
         {
             [nameof(IDialogOpenService.SaveFileDialog)] = Task.FromResult<string?>(download),
             [nameof(IDialogOpenService.OpenFileDialog)] = Task.FromResult<string[]?>(new[] { upload }),
+            [nameof(IDialogOpenService.Show)] = Task.FromResult(EMessageBoxResult.Yes),
         });
         var layer = await Layers.GetLayerById(1);
         var process = Answers<DesktopCoreLib.Services.ProcessService.IProcessService>.With(new() { ["Start"] = null });
@@ -230,6 +231,10 @@ public class LayerJobTests
 
         await files.AddFilesCmd.Execute();
         Assert.Contains(files.GetNewFiles(), f => f.Name == "note.txt");
+
+        // A deleted attachment leaves the list the view shows.
+        await ((ReactiveUI.ReactiveCommand<System.Collections.IList, Unit>)files.DeleteFilesCmd).Execute(files.SelectedFiles);
+        Assert.Empty(files.Files);
         view.Close();
     }
 
