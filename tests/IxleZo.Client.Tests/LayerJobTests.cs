@@ -324,6 +324,10 @@ public class LayerJobTests
         var preview = new PreviewTableVM(null, Ls, TestApp.Get<ILayerObjectsImportService>(), TestApp.Get<IProgressBarServiceFabric>().CreateProgressBarService(),
             Layers, TestApp.Get<IDialogOpenService>(), TestApp.Get<DesktopCoreLib.Services.AppDictionariesService.IAppDictionariesService>(),
             TestApp.Get<CerebellumRestLib.Queries.Providers.Abstract.ICurrentUserProvider>(), TestApp.Get<IxleZo.Services.ChangeClusterServices.IChangeClusterServices>(), createLayer: true);
+        // A workbook whose first sheet is empty is refused.
+        var empty = Path.Combine(TestApp.Home, "empty.xlsx");
+        using (var book = new XLWorkbook()) { book.Worksheets.Add("Empty"); book.SaveAs(empty); }
+        Assert.False(await preview.Load(empty));
         Assert.True(await preview.Load(path));
         var view = new PreviewTableV { DataContext = preview };
         var result = view.ShowDialog<bool>(owner);
