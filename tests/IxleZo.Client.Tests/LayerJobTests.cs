@@ -329,6 +329,10 @@ public class LayerJobTests
         using (var book = new XLWorkbook()) { book.Worksheets.Add("Empty"); book.SaveAs(empty); }
         Assert.False(await preview.Load(empty));
         Assert.True(await preview.Load(path));
+        // A file name without an extension is the layer name as it is.
+        var plain = new IxleZo.LayersDataEdit.Models.LayerCreateM(preview.LayerCreateM.LayerGroups, Path.Combine(TestApp.Home, "hydrants"), new DataTable(), preview.LayerCreateM.Fields,
+            new List<string>(), preview.LayerCreateM.Clusters, TestApp.Get<CerebellumRestLib.Queries.Providers.Abstract.ICurrentUserProvider>(), TestApp.Get<IxleZo.Services.ChangeClusterServices.IChangeClusterServices>());
+        Assert.Equal("hydrants", plain.LayerName);
         var view = new PreviewTableV { DataContext = preview };
         var result = view.ShowDialog<bool>(owner);
         await TestApp.WaitUntil(() => view.GetMathedFieldDataType().Count(t => t != null) == 3);
