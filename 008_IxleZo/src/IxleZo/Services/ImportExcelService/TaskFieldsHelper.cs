@@ -275,6 +275,11 @@ namespace IxleZo.Services.ImportExcelService
                             }
 
                             var point = coordinate.Items.FirstOrDefault();
+                            if (point == null)
+                            {
+                                return null;
+                            }
+
                             return new TaskUnitPoint() { Lat = point.Point.Lat, Lon = point.Point.Lon };
                         }
 
@@ -450,11 +455,11 @@ namespace IxleZo.Services.ImportExcelService
         private double ParseDouble(string input)
         {
             // Both '.' and ',' are treated as the decimal mark and replaced with the current
-            // culture's currency separator. Because of this, a value that contains a thousands
+            // culture's number separator. Because of this, a value that contains a thousands
             // separator as well as a decimal mark, such as "1,234.5", fails to parse.
             return double.Parse(Regex.Replace(input,
                 "[\\.\\,]",
-                CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator));
+                CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator));
         }
     }
 }
