@@ -203,6 +203,25 @@ public class ScheduleTests
     }
 
     [AvaloniaFact]
+    public async Task Import_keeps_a_row_with_custom_fields_after_an_equal_row_without_them()
+    {
+        await MainWindow();
+        DesktopCoreLib.Models.Import.ScheduleImportedTask Row() => new()
+        {
+            TaskUnitCreate = new TaskCreate { Title = "Imported pole check" },
+            LaunchDate = new DateTime(2027, 1, 11),
+            Time = new TimeSpan(9, 0, 0),
+        };
+        var rows = new[] { Row(), Row() };
+        rows[1].TaskUnitCreate.Fields["nomer_opory"] = new CerebellumRestLib.Models.JSON.Entities.V2.CustomFieldValue(1, "A-1");
+
+        var schedules = Get<IxleZo.Services.ExcelServices.IProcesingScheduleImportedTask>().Processing(rows, new CancellationTokenSource());
+
+        Assert.Equal(2, schedules.Count);
+        Assert.Contains(schedules, s => s.Schedules.Single().TaskUnitCreate.Fields.ContainsKey("nomer_opory"));
+    }
+
+    [AvaloniaFact]
     public void Run_status_follows_the_created_task_its_failure_and_the_run_time()
     {
         TimetableTaskInfo RunOf(DateTime at, TimetableTask? task = null, string? fail = null) => new()
