@@ -178,6 +178,19 @@ public class ExcelJobTests
     }
 
     [AvaloniaFact]
+    public async Task Preview_reads_a_false_cell_as_FALSE_and_skips_a_column_without_a_header()
+    {
+        await TestApp.MainWindow();
+        var path = Sheet(new object[] { Ls["Title"], null!, "Flag" }, new object[] { "Import flag", "no header", false });
+        var preview = TestApp.Get<IExcelImportPreviewTableVMFabric>().GetPreviewTableVM(true);
+
+        await preview.LoadTasksFromExcel(path);
+
+        Assert.Null(preview.Errors);
+        Assert.Equal("FALSE", preview.AllData.Rows[0][1]);
+    }
+
+    [AvaloniaFact]
     public async Task Import_refuses_a_file_with_a_bad_value_and_names_its_row()
     {
         await TestApp.MainWindow();
