@@ -191,6 +191,24 @@ public class ExcelJobTests
     }
 
     [AvaloniaFact]
+    public async Task Preview_of_a_workbook_whose_first_sheet_is_empty_reports_no_data_range()
+    {
+        await TestApp.MainWindow();
+        var path = Path.Combine(TestApp.Home, Guid.NewGuid() + ".xlsx");
+        using (var workbook = new XLWorkbook())
+        {
+            workbook.Worksheets.Add("Empty");
+            workbook.Worksheets.Add("Tasks").Cell(1, 1).Value = Ls["Title"];
+            workbook.SaveAs(path);
+        }
+        var preview = TestApp.Get<IExcelImportPreviewTableVMFabric>().GetPreviewTableVM(true);
+
+        await preview.LoadTasksFromExcel(path);
+
+        Assert.Equal(Ls["DataRangeCouldNotDefined"], preview.Errors);
+    }
+
+    [AvaloniaFact]
     public async Task Import_refuses_a_file_with_a_bad_value_and_names_its_row()
     {
         await TestApp.MainWindow();
