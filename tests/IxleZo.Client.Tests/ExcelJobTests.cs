@@ -388,6 +388,25 @@ public class ExcelJobTests
     }
 
     [AvaloniaFact]
+    public async Task Attachment_exported_beside_a_file_of_its_name_gets_a_suffix_before_its_extension()
+    {
+        var window = await TestApp.MainWindow();
+        var task = (await TasksWithFiles())[0];
+        var attachment = task.Attachments.First();
+        attachment.Name = "фонарь.2026.jpg";
+        var folder = Path.Combine(TestApp.Home, "export-" + Guid.NewGuid());
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, attachment.Name), "before");
+        using var answer = OnWindow<ExportGrouppingV>(view => ((ExportFileGroupping)view.DataContext!).ApplyCmd.Execute(view).Subscribe());
+
+        await TestApp.Get<IExportFiles>().StartExport(new List<TaskM> { task }, folder, new CancellationTokenSource(), window,
+            ((MainWindowVM)window.DataContext!).ProgressHelper);
+
+        Assert.Equal("before", File.ReadAllText(Path.Combine(folder, attachment.Name)));
+        Assert.True(File.Exists(Path.Combine(folder, "фонарь.2026_1.jpg")));
+    }
+
+    [AvaloniaFact]
     public async Task Stickers_of_the_files_of_several_tasks_are_changed()
     {
         var window = await TestApp.MainWindow();
