@@ -1,5 +1,6 @@
 // Stand-in for ExifLib (not served by any registry): reads the EXIF tags the client asks for
-// (GPS position as degrees/minutes/seconds, date taken) through MetadataExtractor.
+// (GPS position as degrees/minutes/seconds and its N/S, E/W references, date taken) through
+// MetadataExtractor.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,6 +14,8 @@ namespace ExifLib
     {
         GPSLatitude,
         GPSLongitude,
+        GPSLatitudeRef,
+        GPSLongitudeRef,
         DateTime,
     }
 
@@ -39,6 +42,8 @@ namespace ExifLib
             {
                 ExifTags.GPSLatitude => Rationals<GpsDirectory>(GpsDirectory.TagLatitude),
                 ExifTags.GPSLongitude => Rationals<GpsDirectory>(GpsDirectory.TagLongitude),
+                ExifTags.GPSLatitudeRef => _directories.OfType<GpsDirectory>().FirstOrDefault()?.GetString(GpsDirectory.TagLatitudeRef),
+                ExifTags.GPSLongitudeRef => _directories.OfType<GpsDirectory>().FirstOrDefault()?.GetString(GpsDirectory.TagLongitudeRef),
                 ExifTags.DateTime => _directories.OfType<ExifIfd0Directory>().FirstOrDefault()?.GetString(ExifDirectoryBase.TagDateTime)
                                      ?? _directories.OfType<ExifSubIfdDirectory>().FirstOrDefault()?.GetString(ExifDirectoryBase.TagDateTimeOriginal),
                 _ => null,
