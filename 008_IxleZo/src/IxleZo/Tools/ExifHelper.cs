@@ -63,10 +63,12 @@ public static class ExifHelper
             if (reader.GetTagValue<double[]>(ExifTags.GPSLongitude, out var lon) &&
                 reader.GetTagValue<double[]>(ExifTags.GPSLatitude, out var lat))
             {
+                reader.GetTagValue<string>(ExifTags.GPSLatitudeRef, out var latRef);
+                reader.GetTagValue<string>(ExifTags.GPSLongitudeRef, out var lonRef);
                 return new ExifPoint
                 {
-                    Lat = ConvertToDouble(lat),
-                    Lon = ConvertToDouble(lon)
+                    Lat = latRef?.Trim('\0', ' ').ToUpper() == "S" ? -ConvertToDouble(lat) : ConvertToDouble(lat),
+                    Lon = lonRef?.Trim('\0', ' ').ToUpper() == "W" ? -ConvertToDouble(lon) : ConvertToDouble(lon)
                 };
             }
         }
