@@ -158,7 +158,7 @@ namespace IxleZo.Schedules.ViewModels
         {
             return _pattern == null ?
                 SelectedDates?.Any() == true :
-                On != _pattern.On || !SelectedDates.Any(w => _initDates.Contains(w));
+                On != _pattern.On || !new HashSet<string>(SelectedDates.Select(w => w.ToString("dd.MM.yyyy"))).SetEquals(_pattern.Value);
         }
 
         private void GenerateMonths(int year)
