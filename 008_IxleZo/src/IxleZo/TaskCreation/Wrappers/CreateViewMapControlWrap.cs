@@ -109,9 +109,9 @@ namespace IxleZo.TaskCreation.Wrappers
             MapInfo mapInfo = _mapControl.GetMapInfo(viewportPostion);
             var mapPoint = mapInfo.WorldPosition;
             MPoint sphmerc = SphericalMercator.ToLonLat(mapPoint);
-            // Negative coordinates are made positive. Unlike the edit wrapper, no marker is drawn
-            // here; subscribers must call SetMapPoint themselves.
-            _mapPoint = new MapPoint(ConvertNegativePoint(sphmerc.X), ConvertNegativePoint(sphmerc.Y), "Задание тут");
+            // Coordinates keep their sign. Unlike the edit wrapper, no marker is drawn here;
+            // subscribers must call SetMapPoint themselves.
+            _mapPoint = new MapPoint(sphmerc.X, sphmerc.Y, "Задание тут");
             SelectedPointEvent?.Invoke(_mapPoint.Value);
         }
 
