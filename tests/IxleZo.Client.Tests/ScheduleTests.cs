@@ -288,6 +288,27 @@ public class ScheduleTests
     }
 
     [AvaloniaFact]
+    public void A_saved_pattern_reports_a_change_only_when_its_days_differ()
+    {
+        Assert.False(new WeeklyM(new TimetablePattern { On = true, Value = new() { "MONDAY" } }).HasChange());
+
+        var monthly = new MonthlyM(new TimetablePattern { On = true, Value = new() { "3" } });
+        monthly.Dates[19].IsChecked = true;
+        Assert.True(monthly.HasChange());
+
+        var yearly = new YearlyM(new TimetablePattern { On = true, Value = new() { "01.01" } });
+        yearly.Months[0].Dates[14].IsChecked = true;
+        Assert.True(yearly.HasChange());
+
+        var year = DateTime.Today.Year;
+        var calendar = new CalendarVM(year, new TimetablePattern { On = true, Value = new() { $"01.01.{year}", $"02.01.{year}" } });
+        calendar.SetDates(new[] { new DateTime(year, 1, 3) });
+        Assert.True(calendar.HasChange);
+        calendar.ClearAllCmd.Execute("True").Subscribe();
+        Assert.True(calendar.HasChange);
+    }
+
+    [AvaloniaFact]
     public void Review_period_splits_seconds_into_days_hours_minutes_and_keeps_the_others_on_change()
     {
         var period = new PeriodOfReviewM(90061);
