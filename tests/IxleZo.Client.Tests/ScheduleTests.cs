@@ -67,6 +67,17 @@ public class ScheduleTests
     }
 
     [AvaloniaFact]
+    public async Task Clearing_the_schedule_filter_unticks_its_contracts()
+    {
+        var (vm, view) = await OpenList();
+        vm.ScheduleFilterVM.Contracts.First().IsChecked = true;
+
+        vm.ScheduleFilterVM.ClearFilterCmd.Execute().Subscribe();
+        Assert.Empty(vm.ScheduleFilterVM.GetRequestList().ContractIds);
+        view.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Run_count_calendar_counts_the_seed_schedule_runs_of_the_month()
     {
         var (vm, view) = await OpenList();
