@@ -249,6 +249,28 @@ public class MapJobTests
     }
 
     [AvaloniaFact]
+    public void A_photo_taken_south_and_west_has_negative_gps_coordinates()
+    {
+        var path = Path.Combine(TestApp.Home, "gps-photo-sw.jpg");
+        using (var image = new Image<Rgba32>(64, 48))
+        {
+            var exif = new ExifProfile();
+            exif.SetValue(ExifTag.GPSLatitude, new[] { new Rational(22, 1), new Rational(54, 1), new Rational(0, 1) });
+            exif.SetValue(ExifTag.GPSLatitudeRef, "S");
+            exif.SetValue(ExifTag.GPSLongitude, new[] { new Rational(43, 1), new Rational(12, 1), new Rational(0, 1) });
+            exif.SetValue(ExifTag.GPSLongitudeRef, "W");
+            image.Metadata.ExifProfile = exif;
+            image.SaveAsJpeg(path);
+        }
+
+        var point = IxleZo.Tools.ExifHelper.GetCoordinate(path);
+        Assert.Equal((-22.9, -43.2), (Math.Round(point.Lat, 4), Math.Round(point.Lon, 4)));
+        using var stream = File.OpenRead(path);
+        point = IxleZo.Tools.ExifHelper.GetCoordinate(stream);
+        Assert.Equal((-22.9, -43.2), (Math.Round(point.Lat, 4), Math.Round(point.Lon, 4)));
+    }
+
+    [AvaloniaFact]
     public void File_info_shows_the_attachment_and_its_link()
     {
         var file = new DefaultFileM(new FileEntry { Id = 2, Name = "act.txt", FileName = "seed-act-1.txt", FileType = CerebellumRestLib.Models.Enums.FileType.DifFile },
