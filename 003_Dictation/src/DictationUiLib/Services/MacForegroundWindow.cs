@@ -1,4 +1,4 @@
-// macOS only: cannot run on Linux; written from its callers so part 003 compiles whole.
+// macOS only: cannot run on Linux; written from its callers so the dictation library compiles whole.
 using Dictation.Input;
 
 namespace DictationUiLib.Services;

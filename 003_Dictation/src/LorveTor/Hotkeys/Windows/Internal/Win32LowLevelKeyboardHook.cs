@@ -1,4 +1,4 @@
-// Windows only: cannot run on Linux; written from its callers so part 003 compiles whole.
+// Windows only: cannot run on Linux; written from its callers so the dictation library compiles whole.
 using System.Runtime.InteropServices;
 using LorveTor.Core.Hotkeys;
 
