@@ -10,7 +10,7 @@ public class MicrophoneTests
     [Fact]
     public async Task Lists_the_pulse_microphone_and_records_speech_played_into_it()
     {
-        var choices = MicrophoneDeviceMagic.ListDevices();
+        var choices = MicrophoneDeviceChoices.ListDevices();
         Assert.Equal(string.Empty, choices[0].Id);
         Assert.Contains(choices, c => c.Id == "virtmic");
         Assert.DoesNotContain(choices, c => c.Id.EndsWith(".monitor"));

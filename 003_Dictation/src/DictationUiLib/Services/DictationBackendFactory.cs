@@ -1,5 +1,5 @@
 /*
- * Creates the dictation backend bundle from settings through DictationServiceMagic, substituting a
+ * Creates the dictation backend bundle from settings through PlatformDictationBackend, substituting a
  * DefaultDictationExperimentHost when the caller passes no host.
  */
 using Dictation.Core.Ports;
@@ -9,12 +9,12 @@ using LorveTor.Core.Settings;
 namespace DictationUiLib.Services;
 
 /// <summary>
-/// Default app wiring for the dictation module (wires <see cref="DictationServiceMagic"/>).
+/// Default app wiring for the dictation module (wires <see cref="PlatformDictationBackend"/>).
 /// </summary>
 public static class DictationBackendFactory
 {
     public static DictationBackendBundle Create(
         DictationSettings settings,
         IDictationExperimentHost? host = null)
-        => DictationServiceMagic.Create(settings, host ?? new DefaultDictationExperimentHost());
+        => PlatformDictationBackend.Create(settings, host ?? new DefaultDictationExperimentHost());
 }

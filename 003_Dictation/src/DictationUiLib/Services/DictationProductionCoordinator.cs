@@ -33,7 +33,7 @@ public sealed class DictationProductionCoordinator : IAsyncDisposable
     {
         _getService = getService;
         _getFocusInjector = getFocusInjector;
-        _listeningIndicator = ListeningIndicatorMagic.Create();
+        _listeningIndicator = ListeningIndicatorFactory.Create();
     }
 
     public event Action<string>? StatusChanged;

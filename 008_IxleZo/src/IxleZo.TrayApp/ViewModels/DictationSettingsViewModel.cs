@@ -134,7 +134,7 @@ public sealed partial class DictationSettingsViewModel : ObservableObject
         // On macOS devices are never enumerated here. The fixed default choices are used instead.
         if (OperatingSystem.IsMacOS())
         {
-            Microphones = new ObservableCollection<DictationSettingChoice>(MicrophoneDeviceMagic.DefaultChoices);
+            Microphones = new ObservableCollection<DictationSettingChoice>(MicrophoneDeviceChoices.DefaultChoices);
         }
         else
         {
@@ -142,11 +142,11 @@ public sealed partial class DictationSettingsViewModel : ObservableObject
             // window still opens.
             try
             {
-                Microphones = new ObservableCollection<DictationSettingChoice>(MicrophoneDeviceMagic.ListDevices());
+                Microphones = new ObservableCollection<DictationSettingChoice>(MicrophoneDeviceChoices.ListDevices());
             }
             catch
             {
-                Microphones = new ObservableCollection<DictationSettingChoice>(MicrophoneDeviceMagic.DefaultChoices);
+                Microphones = new ObservableCollection<DictationSettingChoice>(MicrophoneDeviceChoices.DefaultChoices);
             }
         }
 
@@ -289,11 +289,11 @@ public sealed partial class DictationSettingsViewModel : ObservableObject
         IReadOnlyList<DictationSettingChoice> choices;
         try
         {
-            choices = MicrophoneDeviceMagic.ListDevices();
+            choices = MicrophoneDeviceChoices.ListDevices();
         }
         catch
         {
-            choices = MicrophoneDeviceMagic.DefaultChoices;
+            choices = MicrophoneDeviceChoices.DefaultChoices;
         }
 
         // An empty id means nothing is selected. Find then returns null and the first device is

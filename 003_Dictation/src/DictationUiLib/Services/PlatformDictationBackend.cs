@@ -9,7 +9,7 @@ namespace DictationUiLib.Services;
 /// <summary>
 /// Wires the production dictation stack for the current platform (PTT + focus injection).
 /// </summary>
-internal static class DictationServiceMagic
+internal static class PlatformDictationBackend
 {
     public static DictationBackendBundle Create(
         DictationSettings settings,
@@ -22,19 +22,19 @@ internal static class DictationServiceMagic
         if (OperatingSystem.IsWindows())
         {
             DictationUiLog.Info("Dictation backend factory: Windows");
-            return DictationServiceMagicWindows.Create(settings, host);
+            return WindowsDictationBackend.Create(settings, host);
         }
 
         if (OperatingSystem.IsMacOS())
         {
             DictationUiLog.Info("Dictation backend factory: macOS");
-            return DictationServiceMagicMac.Create(settings, host);
+            return MacDictationBackend.Create(settings, host);
         }
 
         if (OperatingSystem.IsLinux())
         {
             DictationUiLog.Info("Dictation backend factory: Linux");
-            return DictationServiceMagicLinux.Create(settings, host);
+            return LinuxDictationBackend.Create(settings, host);
         }
 
         DictationUiLog.Warning("Dictation backend factory: unavailable on this operating system");

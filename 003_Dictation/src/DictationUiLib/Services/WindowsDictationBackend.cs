@@ -9,7 +9,7 @@ using LorveTor.Core.Settings;
 
 namespace DictationUiLib.Services;
 
-internal static class DictationServiceMagicWindows
+internal static class WindowsDictationBackend
 {
     public static DictationBackendBundle Create(
         DictationSettings settings,

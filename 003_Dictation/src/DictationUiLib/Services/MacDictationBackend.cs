@@ -1,5 +1,5 @@
 using System;
-using Dictation.Audio.Linux;
+using Dictation.Audio.MacOs;
 using Dictation.Core.Ports;
 using Dictation.Core.Services;
 using Dictation.Input;
@@ -9,7 +9,7 @@ using LorveTor.Core.Settings;
 
 namespace DictationUiLib.Services;
 
-internal static class DictationServiceMagicLinux
+internal static class MacDictationBackend
 {
     public static DictationBackendBundle Create(
         DictationSettings settings,
@@ -20,11 +20,11 @@ internal static class DictationServiceMagicLinux
 
         WhisperModelCatalog.SyncResolvedModel(settings);
 
-        IAudioCapture capture = new PulseAudioCapture(settings.MicrophoneDeviceId);
+        IAudioCapture capture = new MacAudioCapture(settings.MicrophoneDeviceId);
 
         var repository = WhisperGgmlModelRepository.CreateDefault();
         var modelPath = repository.ResolveModelPath(settings.WhisperModel);
-        DictationUiLog.Info($"Dictation UI: Linux backend modelPath={modelPath}");
+        DictationUiLog.Info($"Dictation UI: macOS backend modelPath={modelPath}");
         ISpeechToText speech = new WhisperSpeechToText(new WhisperSpeechToTextOptions
         {
             ModelPath = modelPath,
@@ -44,7 +44,7 @@ internal static class DictationServiceMagicLinux
         return new DictationBackendBundle
         {
             Service = service,
-            FocusInjector = new LinuxTextInjector(),
+            FocusInjector = new MacOsTextInjector(),
             CaptureDisposable = capture
         };
     }

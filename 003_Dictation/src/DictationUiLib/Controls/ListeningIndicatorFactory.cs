@@ -6,7 +6,7 @@ using DictationUiLib.Views;
 namespace DictationUiLib.Controls;
 
 /// <summary>Creates the listening overlay: an <see cref="IListeningIndicator"/> over <see cref="ListeningIndicatorWindow"/>.</summary>
-public static class ListeningIndicatorMagic
+public static class ListeningIndicatorFactory
 {
     public static IListeningIndicator Create() => new WindowListeningIndicator();
 

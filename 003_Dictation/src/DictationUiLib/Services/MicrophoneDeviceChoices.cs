@@ -6,7 +6,7 @@ using DictationUiLib.Models;
 namespace DictationUiLib.Services;
 
 /// <summary>Microphone choices for settings: the system default, then the OS capture devices.</summary>
-public static class MicrophoneDeviceMagic
+public static class MicrophoneDeviceChoices
 {
     public static IReadOnlyList<DictationSettingChoice> DefaultChoices { get; } =
         [new DictationSettingChoice(string.Empty, "System default")];

@@ -1,5 +1,5 @@
 using System;
-using Dictation.Audio.MacOs;
+using Dictation.Audio.Linux;
 using Dictation.Core.Ports;
 using Dictation.Core.Services;
 using Dictation.Input;
@@ -9,7 +9,7 @@ using LorveTor.Core.Settings;
 
 namespace DictationUiLib.Services;
 
-internal static class DictationServiceMagicMac
+internal static class LinuxDictationBackend
 {
     public static DictationBackendBundle Create(
         DictationSettings settings,
@@ -20,11 +20,11 @@ internal static class DictationServiceMagicMac
 
         WhisperModelCatalog.SyncResolvedModel(settings);
 
-        IAudioCapture capture = new MacAudioCapture(settings.MicrophoneDeviceId);
+        IAudioCapture capture = new PulseAudioCapture(settings.MicrophoneDeviceId);
 
         var repository = WhisperGgmlModelRepository.CreateDefault();
         var modelPath = repository.ResolveModelPath(settings.WhisperModel);
-        DictationUiLog.Info($"Dictation UI: macOS backend modelPath={modelPath}");
+        DictationUiLog.Info($"Dictation UI: Linux backend modelPath={modelPath}");
         ISpeechToText speech = new WhisperSpeechToText(new WhisperSpeechToTextOptions
         {
             ModelPath = modelPath,
@@ -44,7 +44,7 @@ internal static class DictationServiceMagicMac
         return new DictationBackendBundle
         {
             Service = service,
-            FocusInjector = new MacOsTextInjector(),
+            FocusInjector = new LinuxTextInjector(),
             CaptureDisposable = capture
         };
     }
