@@ -50,7 +50,7 @@ namespace DesktopCoreLib.Domain.Schedule
         public Time GetEditTime()
         {
             // The Id is kept only when the source object is actually a Time; otherwise it is null.
-            var editTime = (object)_createTime as Time;
+            var editTime = _createTime as Time;
             return new Time
             {
                 Id = editTime?.Id,

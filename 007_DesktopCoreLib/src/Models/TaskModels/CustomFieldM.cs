@@ -93,7 +93,7 @@ namespace DesktopCoreLib.Models.TaskModels
 
     public int MaxCount => this._customField.MaxCount;
 
-    public System.Collections.Generic.IEnumerable<Models.TaskModels.CustomFieldM> Subfields => (System.Collections.Generic.IEnumerable<Models.TaskModels.CustomFieldM>)this._subfields;
+    public System.Collections.Generic.IEnumerable<Models.TaskModels.CustomFieldM> Subfields => this._subfields;
 
     public int? MinSize => this._customField.MinSize;
 
@@ -101,13 +101,13 @@ namespace DesktopCoreLib.Models.TaskModels
 
     public bool AutoApplySticker => this._customField.AutoApplySticker;
 
-    public System.Collections.Generic.IEnumerable<string> FileTypes => (System.Collections.Generic.IEnumerable<string>)this._customField.FileTypes;
+    public System.Collections.Generic.IEnumerable<string> FileTypes => this._customField.FileTypes;
 
-    public System.Collections.Generic.IEnumerable<string> FileSemantics => (System.Collections.Generic.IEnumerable<string>)this._customField.FileSemantics;
+    public System.Collections.Generic.IEnumerable<string> FileSemantics => this._customField.FileSemantics;
 
-    public System.Collections.Generic.IEnumerable<int> StickerIds => (System.Collections.Generic.IEnumerable<int>)this._customField.StickerIds;
+    public System.Collections.Generic.IEnumerable<int> StickerIds => this._customField.StickerIds;
 
-    public System.Collections.Generic.IEnumerable<Binding> Bindings => (System.Collections.Generic.IEnumerable<Binding>)this._customField.Bindings;
+    public System.Collections.Generic.IEnumerable<Binding> Bindings => this._customField.Bindings;
 
     public CustomField GetModel() => this._customField;
 

@@ -24,6 +24,6 @@ namespace DesktopCoreLib.Models.TaskModels
 
     public Priority GetModel() => this._priority;
 
-    public override string ToString() => string.Format("{0} - {1}", (object)this.Id, (object)this.Name);
+    public override string ToString() => string.Format("{0} - {1}", this.Id, this.Name);
   }
 }

@@ -29,6 +29,6 @@ namespace DesktopCoreLib.Models.TaskModels
     /// <summary>
     /// Shown as "id - name", e.g. "3 - Done".
     /// </summary>
-    public override string ToString() => string.Format("{0} - {1}", (object)this.Id, (object)this.Name);
+    public override string ToString() => string.Format("{0} - {1}", this.Id, this.Name);
   }
 }
