@@ -1,11 +1,12 @@
 using Dictation.Core.Ports;
+using Dictation.Whisper.Audio;
 using Dictation.Whisper.Internal;
 
 namespace Dictation.Whisper;
 
 public sealed class WhisperSpeechToText : ISpeechToText
 {
-    private const int ExpectedSampleRate = 16000;
+    private const int ExpectedSampleRate = Pcm16LeAudio.WhisperSampleRate;
 
     private readonly string _modelPath;
     private readonly string? _languageHint;

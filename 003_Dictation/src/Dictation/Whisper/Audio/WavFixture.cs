@@ -19,7 +19,7 @@ public static class WavFixture
             Directory.CreateDirectory(dir);
         }
 
-        const int sampleRate = 16000;
+        const int sampleRate = Pcm16LeAudio.WhisperSampleRate;
         const short bitsPerSample = 16;
         const short channels = 1;
         var byteRate = sampleRate * channels * (bitsPerSample / 8);
