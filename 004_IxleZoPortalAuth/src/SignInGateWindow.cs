@@ -61,9 +61,8 @@ internal sealed class SignInGateWindow : Window
             },
         };
 
-        Border root = panel;
-        root.Bind(Border.BackgroundProperty, new DynamicResourceExtension("AppBackgroundBrush"));
-        Content = root;
+        panel.Bind(Border.BackgroundProperty, new DynamicResourceExtension("AppBackgroundBrush"));
+        Content = panel;
         Closing += OnClosing;
     }
 

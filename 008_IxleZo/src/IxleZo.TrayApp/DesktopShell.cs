@@ -148,8 +148,7 @@ sealed class DesktopShell : IDesktopShell
 
     public Stream OpenBrandingIcon()
     {
-        var uri = new Uri("avares://IxleZo/Assets/branding/app.ico");
-        return AssetLoader.Open(uri);
+        return AssetLoader.Open(new Uri("avares://IxleZo/Assets/branding/app.ico"));
     }
 
     public void OpenBrowser(string url)

@@ -23,8 +23,7 @@ namespace DesktopCoreLib.Models.TaskModels
       var subfieldsEdit = this._customField.Subfields;
       if (subfieldsEdit != null && subfieldsEdit.Any())
       {
-        var list = subfieldsEdit.Select(field => new Models.TaskModels.CustomFieldM(field)).ToList();
-        this._subfields.AddRange(list);
+        this._subfields.AddRange(subfieldsEdit.Select(field => new Models.TaskModels.CustomFieldM(field)));
       }
     }
 
