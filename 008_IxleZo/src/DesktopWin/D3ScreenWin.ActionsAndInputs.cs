@@ -1,5 +1,5 @@
 /*
- * The modelling screen's sixth piece: the actions the top bar and the navigation bar call, and
+ * The actions the modelling screen's top bar and navigation bar call, and
  * the properties panel's building blocks (headings, inputs, buttons, pickers, chips and the
  * sheet-metal and placing editors). Inputs bind to the picked part's body through PartField;
  * commands go to the rules as one "cmd" call (Send) or the whole body (Push), and the page hears
