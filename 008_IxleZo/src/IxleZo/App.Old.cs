@@ -1,7 +1,8 @@
 /*
  * Older versions of App's start (Initialize and OnFrameworkInitializationCompleted a second, third and
- * fourth time, from App.2.cs, App.5.axaml.cs and App.7.axaml.cs): App.axaml.cs holds the fullest ones,
- * so these are left out of the build (README).
+ * fourth time, from App.HorizontalItemsPanel.cs, App.ComboboxAndCheckBoxFields.axaml.cs and
+ * App.SubfieldsGroup.axaml.cs): App.axaml.cs holds the fullest ones, so these are left out of the build
+ * (README).
  */
 using Avalonia;
 using Avalonia.Controls;
@@ -17,13 +18,13 @@ namespace IxleZo
 {
     public partial class App
     {
-        // from App.5.axaml.cs
+        // from App.ComboboxAndCheckBoxFields.axaml.cs
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);        
     }
 
-        // from App.7.axaml.cs
+        // from App.SubfieldsGroup.axaml.cs
         public override void Initialize()
         {
             AvaloniaXamlLoader.Load(this);
@@ -41,7 +42,7 @@ namespace IxleZo
             base.OnFrameworkInitializationCompleted();
         }
 
-        // from App.2.cs
+        // from App.HorizontalItemsPanel.cs
         public override void Initialize()
         {
             // Loads the styles this class declares before the framework reports initialization
