@@ -1,5 +1,5 @@
 /*
- * The photo viewer's resources and item templates that ImageViewerV.2 builds its view with: the
+ * The photo viewer's resources and item templates that ImageViewerV.Layout builds its view with: the
  * converters, the dark background, the thumbnail strip (a selected thumbnail gets a blue frame) and
  * the child-photo column, and the statistics toggle; the named parts the handlers of
  * ImageViewerV.axaml.cs reach (zoom, CurrentImage).

@@ -10,7 +10,7 @@ using Avalonia.Media;
 namespace IxleZo.LayersDataEdit.Views;
 
 /// <summary>
-/// The item templates and the colour converter that the layout (LayerObjectTasksV.2) names.
+/// The item templates and the colour converter that the layout (LayerObjectTasksV.Layout) names.
 /// </summary>
 public partial class LayerObjectTasksV : UserControl
 {
