@@ -15,9 +15,10 @@ namespace IxleZo
 	public partial class App : Application
 	{
 		/// <summary>
-		/// Main Stack panel and keys dropdown list
+		/// One entry of a file list: a 64x64 thumbnail, the name and the group label, with a menu to open,
+		/// remove, inspect or move the file to a group.
 		/// </summary>
-		public Control Bild_StackPanel()
+		public Control BuildFileListEntry()
 		{
 			// Builds one entry of a file list; the DataContext here is the entry itself, so
 			// commands are reached through the enclosing ListBox's DataContext.

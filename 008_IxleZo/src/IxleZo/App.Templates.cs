@@ -59,6 +59,6 @@ public partial class App
         public static object Build_42(IServiceProvider serviceProvider) => BuildHorizontalPanel();
 
         /// <summary>One file of a file field.</summary>
-        public static object Build_43(IServiceProvider serviceProvider) => ((App)Current).Bild_StackPanel();
+        public static object Build_43(IServiceProvider serviceProvider) => ((App)Current).BuildFileListEntry();
     }
 }
