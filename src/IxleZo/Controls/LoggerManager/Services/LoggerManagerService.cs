@@ -24,7 +24,7 @@ namespace IxleZo.Controls.LoggerManager.ViewModels
     }
 
     /// <summary>
-    /// The log manager of the window: 007's LoggerManager with the save dialog in front of the export.
+    /// The log manager of the window: DesktopCoreLib's LoggerManager with the save dialog in front of the export.
     /// </summary>
     class LoggerManagerService : ILoggerManagerService
     {
