@@ -323,13 +323,13 @@ namespace DesktopCoreLib.Services.AppDictionariesService
         private async Task ReloadFileGroups()
         {
             _logger.LogDebug("Reload file groups");
-            var person = await _attachmentsService.GetStickers();
+            var stickers = await _attachmentsService.GetStickers();
             this._fileGroups = new List<FileGroupM>();
 
             // The entry for files without a sticker always comes first, with Id 0. It is built by
             // Create with no argument.
             _fileGroups.Add(Create());
-            foreach (var sticker in person)
+            foreach (var sticker in stickers)
             {
                 this._fileGroups.Add(Create(sticker));
             }
