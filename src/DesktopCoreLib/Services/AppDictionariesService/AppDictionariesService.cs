@@ -204,13 +204,12 @@ namespace DesktopCoreLib.Services.AppDictionariesService
         private void ReloadStadiums()
         {
             // Stadium ids 0, 1 and 2 are fixed here and are not loaded from the server.
-            var stadiums = new List<StadiumM>
+            _stadiums = new List<StadiumM>
             {
                 new StadiumM(0, _ls.Loc("StadiumRejected")),
                 new StadiumM(1, _ls.Loc("StadiumInProgress")),
                 new StadiumM(2, _ls.Loc("StadiumDone"))
             };
-            _stadiums = stadiums;
         }
         private async Task ReloadCustomFieldsAsync()
         {
@@ -408,8 +407,7 @@ namespace DesktopCoreLib.Services.AppDictionariesService
 
             // Every stage colour gets an alpha of 200 out of 255, whatever alpha it was parsed or
             // looked up with.
-            color = Color.FromArgb(200, color.R, color.G, color.B);
-            return color;
+            return Color.FromArgb(200, color.R, color.G, color.B);
         }
 
         public bool TryParseColor(string colorStr, out Color color)
