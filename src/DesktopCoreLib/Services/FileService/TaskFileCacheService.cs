@@ -49,12 +49,12 @@ namespace DesktopCoreLib.Services.FileService
         {
             get
             {
-                string userName = _currentUserProvider.GetCurrentUser().Uri.ToString()
+                string userFolderName = _currentUserProvider.GetCurrentUser().Uri.ToString()
                     .Replace("http://", "")
                     .Replace("https://", "")
                     .Replace("/", "")
                     .Replace(":", "_");
-                return Path.Combine(GlobalCacheFolder, userName);
+                return Path.Combine(GlobalCacheFolder, userFolderName);
             }
         }
 
@@ -112,15 +112,15 @@ namespace DesktopCoreLib.Services.FileService
 
                 if (localFile.Exists)
                 {
-                    var fileExists = File.OpenRead(localFile.FullName);
+                    var cachedImage = File.OpenRead(localFile.FullName);
                     // A zero-length cached file is treated as unusable and yields null; the file
                     // is left in place.
-                    if (fileExists.Length == 0)
+                    if (cachedImage.Length == 0)
                     {
-                        fileExists.Dispose();
+                        cachedImage.Dispose();
                         return null;
                     }
-                    return fileExists;
+                    return cachedImage;
                 }
 
                 // The URL is plain concatenation with no separators added, so both the user URI
