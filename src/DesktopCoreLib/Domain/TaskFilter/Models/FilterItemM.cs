@@ -20,11 +20,11 @@ namespace DesktopCoreLib.Domain.TaskFilter.Models
         private int _count;
         private bool? _is_checked = false;
 
-        public FilterItemM(int id, string name, EFilterType typeUser, object data, IFilterChangeable filterChangeable)
+        public FilterItemM(int id, string name, EFilterType typeFilter, object data, IFilterChangeable filterChangeable)
         {
             _id = id;
             _name = name;
-            _typeFilter = typeUser;
+            _typeFilter = typeFilter;
             _data = data;
             _filterChangeable = filterChangeable;
         }

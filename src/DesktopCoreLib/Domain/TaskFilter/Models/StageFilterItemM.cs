@@ -11,7 +11,7 @@ namespace DesktopCoreLib.Domain.TaskFilter.Models
     {
         public Color BackgroundBrush { get; }
 
-        public StageFilterItemM(int id, string name, EFilterType typeUser, object data, IFilterChangeable filterChangeable, Color backgroundBrush) : base(id, name, typeUser, data, filterChangeable)
+        public StageFilterItemM(int id, string name, EFilterType typeFilter, object data, IFilterChangeable filterChangeable, Color backgroundBrush) : base(id, name, typeFilter, data, filterChangeable)
         {
             BackgroundBrush = backgroundBrush;
         }
