@@ -77,11 +77,11 @@ namespace DesktopCoreLib.Services.PluginsDownloader
                 var hrefValue = link.Attributes["href"];
                 string version = null;
 
-                foreach (var u in hrefValue.Value)
+                foreach (var ch in hrefValue.Value)
                 {
-                    if (charsVersion.Contains(u))
+                    if (charsVersion.Contains(ch))
                     {
-                        version += u.ToString();
+                        version += ch.ToString();
                     }
                 }
 
@@ -121,12 +121,12 @@ namespace DesktopCoreLib.Services.PluginsDownloader
         /// </summary>
         /// <param name="appVersion">Версия приложения для загрузки определненной версии плагина если не определена версия плагина</param>
         /// <param name="serverHost">Имя сервера</param>
-        /// <param name="plugins">Плагин</param>
+        /// <param name="plugin">Плагин</param>
         /// <param name="extension">Расширение плагина</param>
         /// <returns>Task на загрузку плагина</returns>
-        private async Task LoadPlugin(Version appVersion, string serverHost, Plugin plugins, string extension)
+        private async Task LoadPlugin(Version appVersion, string serverHost, Plugin plugin, string extension)
         {
-            var currentPluginName = plugins.Name.Trim().ToLower();
+            var currentPluginName = plugin.Name.Trim().ToLower();
             var serverPluginsFolder = System.IO.Path.GetFullPath(System.IO.Path.Combine(".", _folder, serverHost));
             var currentPluginDirectory = System.IO.Path.Combine(_folder, serverHost, currentPluginName);
             var filePath = System.IO.Path.Combine(currentPluginDirectory, currentPluginName + extension);
@@ -136,19 +136,19 @@ namespace DesktopCoreLib.Services.PluginsDownloader
                 return;
             }
 
-            if (plugins.EnabledPlugin == true)
+            if (plugin.EnabledPlugin == true)
             {
                 try
                 {
-                    if (!string.IsNullOrWhiteSpace(plugins.Version))
+                    if (!string.IsNullOrWhiteSpace(plugin.Version))
                     {
                         if (System.IO.Directory.Exists(currentPluginDirectory))
                         {
                             var fileInfo = new System.IO.FileInfo(System.IO.Path.Combine(currentPluginDirectory, "version"));
 
-                            if (!plugins.Version.Equals(_fileServices.OpenFileAsync(fileInfo.FullName)))
+                            if (!plugin.Version.Equals(_fileServices.OpenFileAsync(fileInfo.FullName)))
                             {
-                                await DownloadPluginFromRepo(currentPluginName, currentPluginDirectory, filePath, plugins.Version, extension);
+                                await DownloadPluginFromRepo(currentPluginName, currentPluginDirectory, filePath, plugin.Version, extension);
                                 return;
                             }
                         }
@@ -156,7 +156,7 @@ namespace DesktopCoreLib.Services.PluginsDownloader
                         {
                             System.IO.Directory.CreateDirectory(currentPluginDirectory);
 
-                            await DownloadPluginFromRepo(currentPluginName, currentPluginDirectory, filePath, plugins.Version, extension);
+                            await DownloadPluginFromRepo(currentPluginName, currentPluginDirectory, filePath, plugin.Version, extension);
                             return;
                         }
                     }
