@@ -40,7 +40,7 @@ namespace DesktopCoreLib.Models.Files
 
         public int Minor => _beacon.Minor;
 
-        public double? Rssi => _parentBeacon ? null : (double?) _beacon.Rssi;
+        public double? Rssi => _parentBeacon ? null : _beacon.Rssi;
 
         public double? ParentRssi => _parentRssi;
 
