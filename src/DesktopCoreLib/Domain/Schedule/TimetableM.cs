@@ -154,8 +154,8 @@ namespace DesktopCoreLib.Domain.Schedule
             {
                 Weekly = weekday.WeeklyPatterns.FirstOrDefault();
                 // Day names are parsed ignoring case, so "monday" and "Monday" both work; an
-                // unknown name throws FormatException... actually ArgumentException from
-                // Enum.Parse. Sorting follows DayOfWeek, so Sunday comes first.
+                // unknown name makes Enum.Parse throw ArgumentException. Sorting follows
+                // DayOfWeek, so Sunday comes first.
                 _weekly = Weekly?.Value?.Select(w => (DayOfWeek)Enum.Parse(typeof(DayOfWeek), w, true))
                     .OrderBy(w => w).ToList();
 
