@@ -19,9 +19,7 @@ namespace DesktopCoreLib.Domain.About.VersionsInfo
             {
                 // The file is resolved against the current working directory, not the executable
                 // folder, so a different start directory leaves the history empty.
-                string version_file_path = Path.Combine(Directory.GetCurrentDirectory(), "version_history.txt");
-
-                _historyText = File.ReadAllText(version_file_path);
+                _historyText = File.ReadAllText(Path.Combine(Directory.GetCurrentDirectory(), "version_history.txt"));
             }
             catch (Exception ex)
             {
