@@ -32,10 +32,10 @@ namespace DesktopCoreLib.Services.LocalizationService
             _culture = CultureInfo.DefaultThreadCurrentUICulture ?? CultureInfo.CurrentUICulture;
             Console.WriteLine("CurrentUICulture: " + _culture.TwoLetterISOLanguageName);
 
-            string clFile = "./Localization/" + _culture.TwoLetterISOLanguageName + ".lang";
-            string blFile = "./Localization/" + _backLang + ".lang";
-            _data = GetResources(clFile);
-            _dataBackLang = GetResources(blFile);
+            string currentLangFile = "./Localization/" + _culture.TwoLetterISOLanguageName + ".lang";
+            string backLangFile = "./Localization/" + _backLang + ".lang";
+            _data = GetResources(currentLangFile);
+            _dataBackLang = GetResources(backLangFile);
         }
 
         //
