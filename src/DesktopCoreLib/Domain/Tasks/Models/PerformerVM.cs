@@ -39,10 +39,10 @@ namespace DesktopCoreLib.Domain.Tasks.Models
         /// </summary>
         public override bool Equals(object obj)
         {
-            var b = obj as PerformerVM;
+            var other = obj as PerformerVM;
             
-            return b != null
-                && Performer.Id == b.Performer.Id;
+            return other != null
+                && Performer.Id == other.Performer.Id;
         }
 
         public override int GetHashCode()
