@@ -20,10 +20,10 @@ namespace DesktopCoreLib.Models.TaskModels
     {
       this._customField = customField;
       this._subfields = new System.Collections.Generic.List<Models.TaskModels.CustomFieldM>();
-      var subfieldsEdit = this._customField.Subfields;
-      if (subfieldsEdit != null && subfieldsEdit.Any())
+      var sourceSubfields = this._customField.Subfields;
+      if (sourceSubfields != null && sourceSubfields.Any())
       {
-        this._subfields.AddRange(subfieldsEdit.Select(field => new Models.TaskModels.CustomFieldM(field)));
+        this._subfields.AddRange(sourceSubfields.Select(field => new Models.TaskModels.CustomFieldM(field)));
       }
     }
 
