@@ -42,7 +42,7 @@ namespace DesktopCoreLib.Services.AppDictionariesService
         
         private List<PriorityM> _priorities;
         private List<StadiumM> _stadiums;
-        private List<Organization> _organization;
+        private List<Organization> _organizations;
         private List<OrgM> _organisationModels;
         private List<DepUser> _depUsers;
         private List<StageM> _stages;
@@ -120,7 +120,7 @@ namespace DesktopCoreLib.Services.AppDictionariesService
 
         public IEnumerable<Organization> GetOrganisations()
         {
-            return _organization;
+            return _organizations;
         }
         public IEnumerable<OrgM> GetOrganisationModels()
         {
@@ -280,7 +280,7 @@ namespace DesktopCoreLib.Services.AppDictionariesService
                     // list of departments ends up empty.
                     if (workType.Default)
                     {
-                        workType.Departments = _organization != null ? _organization.Select(w => w.Id).ToList() : new List<int>();
+                        workType.Departments = _organizations != null ? _organizations.Select(w => w.Id).ToList() : new List<int>();
                     }
                     else if (workType.IncludedOrganizations.Count > 0)
                     {
@@ -290,7 +290,7 @@ namespace DesktopCoreLib.Services.AppDictionariesService
                     else if (workType.ExcludedOrganizations.Count > 0)
                     {
                         //// Если работа доступна для всех организаций, кроме выбранных:
-                        workType.Departments = _organization != null ? _organization.Where(w => !workType.ExcludedOrganizations.Contains(w.Id)).Select(w => w.Id).ToList() : new List<int>();
+                        workType.Departments = _organizations != null ? _organizations.Where(w => !workType.ExcludedOrganizations.Contains(w.Id)).Select(w => w.Id).ToList() : new List<int>();
                     }
                     else if (workType.Departments == null)
                     {
@@ -476,11 +476,11 @@ namespace DesktopCoreLib.Services.AppDictionariesService
         private async Task ReloadOrganisationsAsync()
         {
             _logger.LogDebug("Reload priorities");
-            _organization = await _organizationsService.GetOrganizations(childOrg: true);
+            _organizations = await _organizationsService.GetOrganizations(childOrg: true);
             
-            // The models are sorted by name, but the raw _organization list keeps the server's
+            // The models are sorted by name, but the raw _organizations list keeps the server's
             // order.
-            _organisationModels = _organization.Select(x => new OrgM(x)).OrderBy(w => w.OrgName).ToList();
+            _organisationModels = _organizations.Select(x => new OrgM(x)).OrderBy(w => w.OrgName).ToList();
         }
 
         /// <summary>
