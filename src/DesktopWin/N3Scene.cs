@@ -279,14 +279,14 @@ internal sealed class N3Scene
 			// Same skip rule as the sizing pass, so the cursors here match the sizes allocated
 			// above.
 			if (nv2 <= 0 || ni2 <= 0) continue;
-			Buffer.BlockCopy(raw, (int)Off(o_!["pos"], nv2 * 3L, ""), Pos, w * 4, nv2 * 12);
-			Buffer.BlockCopy(raw, (int)Off(o_!["nor"], nv2 * 3L, ""), Nor, w * 4, nv2 * 12);
-			Buffer.BlockCopy(raw, (int)Off(o_!["idx"], ni2, ""), Idx, wi * 4, ni2 * 4);
+			Buffer.BlockCopy(raw, Off(o_!["pos"], nv2 * 3L, ""), Pos, w * 4, nv2 * 12);
+			Buffer.BlockCopy(raw, Off(o_!["nor"], nv2 * 3L, ""), Nor, w * 4, nv2 * 12);
+			Buffer.BlockCopy(raw, Off(o_!["idx"], ni2, ""), Idx, wi * 4, ni2 * 4);
 			// An index past the shape's corners is set to 0, its first corner, so a triangle never
 			// reaches into a neighbour's mesh.
 			for (var k = wi; k < wi + ni2; k++)
 				if (Idx[k] >= nv2) Idx[k] = 0;
-			if (ne2 > 0) Buffer.BlockCopy(raw, (int)Off(o_!["edge"], ne2 * 3L, ""), Edge, we * 4, ne2 * 12);
+			if (ne2 > 0) Buffer.BlockCopy(raw, Off(o_!["edge"], ne2 * 3L, ""), Edge, we * 4, ne2 * 12);
 			// The stored index count is trimmed to whole triangles while wi still moves by the
 			// full count. A missing sid is keyed as 0, and a repeated sid replaces the earlier
 			// entry.
@@ -363,14 +363,14 @@ internal sealed class N3Scene
 				// Ni is trimmed to whole triangles, for example 8 to 6, yet wi advances by all 8
 				// so the stream matches the sizing pass.
 				r.Ni = ni - ni % 3;
-				Buffer.BlockCopy(raw, (int)Off(p!["pos"], nv * 3L, ""), Pos, w * 4, nv * 12);
-				Buffer.BlockCopy(raw, (int)Off(p["nor"], nv * 3L, ""), Nor, w * 4, nv * 12);
-				Buffer.BlockCopy(raw, (int)Off(p["idx"], ni, ""), Idx, wi * 4, ni * 4);
+				Buffer.BlockCopy(raw, Off(p!["pos"], nv * 3L, ""), Pos, w * 4, nv * 12);
+				Buffer.BlockCopy(raw, Off(p["nor"], nv * 3L, ""), Nor, w * 4, nv * 12);
+				Buffer.BlockCopy(raw, Off(p["idx"], ni, ""), Idx, wi * 4, ni * 4);
 				for (var k = wi; k < wi + ni; k++)
 					if (Idx[k] >= nv) Idx[k] = 0;
 				r.EStart = we / 3;
 				r.Ne = ne;
-				if (ne > 0) Buffer.BlockCopy(raw, (int)Off(p["edge"], ne * 3L, ""), Edge, we * 4, ne * 12);
+				if (ne > 0) Buffer.BlockCopy(raw, Off(p["edge"], ne * 3L, ""), Edge, we * 4, ne * 12);
 				// The box is worked out from the part's own corners, already copied into Pos at w.
 				var lo = V3.Inf;
 				var hi = V3.NegInf;
@@ -410,7 +410,7 @@ internal sealed class N3Scene
 			// extras beyond four are dropped.
 			var col = (cl?.Select(Num).Where(v => v.HasValue).Select(v => (float)v!.Value).ToArray()
 			           ?? Array.Empty<float>());
-			var off = (int)Off(g!["off"], n * 3L, "");
+			var off = Off(g!["off"], n * 3L, "");
 			Buffer.BlockCopy(raw, off, Grid, wg * 4, n * 12);
 			Lines.Add(new N3Lines
 			{
@@ -591,16 +591,16 @@ internal sealed class N3Scene
 			{
 				// Own meshes follow the shapes in list order; indices stay local to each part, so
 				// they copy as they are.
-				p.VStart = (int)(cv / 3);
+				p.VStart = cv / 3;
 				p.Nv = part.Nv;
-				p.IStart = (int)cI;
+				p.IStart = cI;
 				p.Ni = part.Ni;
-				p.EStart = (int)cE / 3;
+				p.EStart = cE / 3;
 				p.Ne = part.Ne;
-				Array.Copy(src.Pos, part.VStart * 3, Pos, (int)cv, part.Nv * 3);
-				Array.Copy(src.Nor, part.VStart * 3, Nor, (int)cv, part.Nv * 3);
-				Array.Copy(src.Idx, part.IStart, Idx, (int)cI, part.Ni);
-				if (part.Ne > 0) Array.Copy(src.Edge, part.EStart * 3, Edge, (int)cE, part.Ne * 3);
+				Array.Copy(src.Pos, part.VStart * 3, Pos, cv, part.Nv * 3);
+				Array.Copy(src.Nor, part.VStart * 3, Nor, cv, part.Nv * 3);
+				Array.Copy(src.Idx, part.IStart, Idx, cI, part.Ni);
+				if (part.Ne > 0) Array.Copy(src.Edge, part.EStart * 3, Edge, cE, part.Ne * 3);
 				if (!p.Hidden && !p.Tool)
 				{
 					Tris += p.Ni / 3;
