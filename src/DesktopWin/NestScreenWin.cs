@@ -1164,7 +1164,7 @@ public sealed class NestScreenWin : NKScreen
             // Four tiles, filled left to right then down: sheets and weight on top, laser hours
             // and pieces below.
             int n = (int)NK.N(fig["sheets"]);
-            var used = (string)(NK.S(w?["used"]));
+            var used = NK.S(w?["used"]);
             var tiles = new (string, string)[] {
                 ($"{n} sheet{(n == 1 ? "" : "s")}", "to buy"),
                 (NK.S(w?["kg"]), "plate" + (used.Length > 0 ? " · " + used : "")),
