@@ -283,7 +283,7 @@ internal sealed class Cad1745Model : INCRules1745
         // before it is disposed.
         var v = Canvas;
         Canvas = null; drawing = null;
-        if (v != null) { v.Rules = null; ((Component)v).Dispose(); }
+        if (v != null) { v.Rules = null; v.Dispose(); }
     }
 
     // Runs the open sequence once on a minimal drawing (open, tool catalogue,
