@@ -347,9 +347,9 @@ public sealed class Tube3DWin
         // toward the camera. ---
         for (int i = 0; i + 5 < Lines.Length; i += 6)
         {
-            if (!Proj(((double)Lines[i], (double)Lines[i + 1], (double)Lines[i + 2]), out var sx, out var sy, out _, out var sa))
+            if (!Proj((Lines[i], Lines[i + 1], Lines[i + 2]), out var sx, out var sy, out _, out var sa))
                 continue;
-            if (!Proj(((double)Lines[i + 3], (double)Lines[i + 4], (double)Lines[i + 5]), out var sx2, out var sy2, out _, out var sb))
+            if (!Proj((Lines[i + 3], Lines[i + 4], Lines[i + 5]), out var sx2, out var sy2, out _, out var sb))
                 continue;
             // One sample per buffer pixel along the longer screen axis, so lines have no gaps.
             int steps = Math.Max(1, (int)Math.Ceiling(Math.Max(Math.Abs(sx2 - sx), Math.Abs(sy2 - sy))));
