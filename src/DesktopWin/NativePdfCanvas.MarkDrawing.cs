@@ -446,8 +446,7 @@ internal sealed partial class NativePdfCanvas
         // The arc label comes first, so it sits above the lines from Caption.
         if (m.K == "arc" && m.Am != null && m.Pts.Count == 3)
         {
-            var a0 = m.Am;
-            var label = NativePdfEdit.ArcLabel(m.P, Cal, a0);
+            var label = NativePdfEdit.ArcLabel(m.P, Cal, m.Am);
             if (label.Length > 0)
             {
                 lines.Add(label);
@@ -502,8 +501,7 @@ internal sealed partial class NativePdfCanvas
                 // left edge.
                 m.Translate((float)(x - (middle ? bounds.Width / 2 : 0f)), (float)(y - ascent));
                 path.Transform(m);
-                var haloPen = new Pen(System.Drawing.Color.FromArgb((int)Math.Round(255 * fade), 255, 255, 255), (float)halo) { LineJoin = LineJoin.Round };
-                using (var pen = haloPen)
+                using (var pen = new Pen(System.Drawing.Color.FromArgb((int)Math.Round(255 * fade), 255, 255, 255), (float)halo) { LineJoin = LineJoin.Round })
                 {
                     // The halo is stroked before the fill. The fill then covers the inner half of
                     // the stroke, leaving a white outline whose alpha follows fade.
