@@ -158,8 +158,7 @@ public sealed partial class MainForm
     view.BringToFront();
     nativeRep = view;
     // The hello message is sent only after nativeRep is set.
-    var send = view.Send;
-    send(new JsonObject
+    view.Send(new JsonObject
     {
       ["op"] = "hello",
       ["can"] = new JsonArray("open", "act", "search"),
