@@ -195,7 +195,7 @@ public sealed partial class MainForm : Form
                 return;
             }
             if (op == "parts") {
-                // 5.14.8: a streamed chunk landing while the window is still there is
+                // A streamed chunk landing while the window is still there is
                 // added to it. If the user closed it mid-stream the chunk is dropped.
                 if (curWin == null) { Back(new JsonObject { ["ok"] = false }, null); return; }
                 try {
@@ -210,7 +210,7 @@ public sealed partial class MainForm : Form
                 return;
             }
             if (op == "scene") {
-                // 5.14.8: first chunk of a streamed open. It replaces the scene of the
+                // The first chunk of a streamed open. It replaces the scene of the
                 // window that is open; the parts that follow are added to it.
                 if (curWin == null) { Back(new JsonObject { ["ok"] = false }, null); return; }
                 try {
@@ -240,7 +240,7 @@ public sealed partial class MainForm : Form
             // answered only when the window reports back.
             w.OnDone = o => Back(o, null);
             w.FormClosed += (_, _) => { };
-            // 5.14.6: the 3D model takes the app's place, with the 3D's own pop on
+            // The 3D model takes the app's place, with the 3D's own pop on
             // top, instead of opening a window over it.
             Embed.Hook("d3", up =>
             {
@@ -264,7 +264,7 @@ public sealed partial class MainForm : Form
         } catch (Exception ex) { Back(null, ex.Message); }
     }
 
-    // ===== 4.38.17: the native 2D CAD viewer =================================
+    // ===== The native 2D CAD viewer ==========================================
     //
     // Same shape as the 3D connector: the page sends a drawing in chunks under
     // an id, then asks for it to be shown or swapped into an open window.
@@ -332,21 +332,21 @@ public sealed partial class MainForm : Form
                 nativeCadWins.Add(win);
                 win.OnDone = o => Back(o, null);
                 win.Page = from;
-                // 5.14.6: embedded like the 3D model, with the CAD's own pop on top.
+                // Embedded like the 3D model, with the CAD's own pop on top.
                 Embed.Hook("cad", up => { }, o =>
                 {
                     win.SyncSize();
                     win.SyncOverlay(o);
                     if (o != null && o.ContainsKey("ui")) win.Refresh();
                 }, popRight: 10, under: () => win.UnderPop());
-                // 9.3.3: view changes in the window go back to the page.
+                // View changes in the window go back to the page.
                 win.Canvas.OnView = o => from.PostWebMessageAsJson(new JsonObject
                     { ["dtNativeCad"] = new JsonObject { ["view"] = o } }.ToJsonString());
                 Embed.Show("cad", win);
                 break;
             }
             case "update": {
-                // 4.38.32: a live drawing being written. Build the new version off to
+                // A live drawing being written. Build the new version off to
                 // the side; the window is switched over only when it's complete.
                 if (nativeCadPending.Count > 4) nativeCadPending.Clear();
                 nativeCadPending[id] = new NativeCadDrawing(req, 0);
@@ -372,7 +372,7 @@ public sealed partial class MainForm : Form
                 break;
             }
             case "did": {
-                // 4.38.33: a drawing step, replayed live. "ok" is false for a window
+                // A drawing step, replayed live. "ok" is false for a window
                 // that's gone – the page drops back to a whole send.
                 string win = req["win"]?.ToString() ?? id;
                 var doc = nativeCadWins.FirstOrDefault(w => w.DrawingId == win);
@@ -396,7 +396,7 @@ public sealed partial class MainForm : Form
     }
 
 
-    // ===== 4.38.24: the native CRM list ======================================
+    // ===== The native CRM list ===============================================
     //
     // Same shape as the CAD connector: a list is begun, filled with chunks of
     // rows under a sequence number, then committed to the native view.
