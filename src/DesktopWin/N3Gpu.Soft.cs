@@ -1,6 +1,6 @@
 /*
- * STAND-IN: the second piece of N3Gpu. Direct3D 11 (d3d11.dll, d3dcompiler_47.dll) is a Windows
- * renderer that can't run here, so this piece draws the same frame in software: a depth-buffered
+ * STAND-IN: the software half of N3Gpu. Direct3D 11 (d3d11.dll, d3dcompiler_47.dll) is a Windows
+ * renderer that can't run here, so this half draws the same frame in software: a depth-buffered
  * triangle rasteriser with the lit-face, line and radial background rules of the HLSL string in
  * N3Gpu.cs, into a bitmap that is put on the window. Buffers are the scene's own arrays, read at
  * Render; the handles Buffer gives out only count them.
