@@ -202,7 +202,7 @@ internal sealed class NativePdfDoc : IDisposable
                 if (page == IntPtr.Zero) return null!;
                 // The PDFium bitmap wraps the locked GDI+ pixel buffer and its stride, so
                 // rendering writes straight into bmp.
-                var fbmp = NativePdfium.FPDFBitmap_CreateEx(W, H, 4, data.Scan0, data.Stride);
+                var fbmp = NativePdfium.FPDFBitmap_CreateEx(W, H, NativePdfium.BGRA, data.Scan0, data.Stride);
                 try
                 {
                     // The bitmap is filled opaque white first, so the page is drawn on white
@@ -212,8 +212,8 @@ internal sealed class NativePdfDoc : IDisposable
                     // The clip is the whole bitmap, so the matrix alone decides which part of the
                     // page shows.
                     var clip = new Pdfium.FS_RECTF { left = 0, top = 0, right = W, bottom = H };
-                    // 1 = annotations, 2 = LCD text.
-                    Pdfium.FPDF_RenderPageBitmapWithMatrix(fbmp, page, ref mtx, ref clip, (NoAnnots ? 0 : 1) | 2);
+                    // Annotations (unless NoAnnots) and LCD text.
+                    Pdfium.FPDF_RenderPageBitmapWithMatrix(fbmp, page, ref mtx, ref clip, (NoAnnots ? 0 : NativePdfium.ANNOT) | NativePdfium.LCD_TEXT);
                     ok = true;
                 }
                 finally { Pdfium.FPDFBitmap_Destroy(fbmp); Pdfium.FPDF_ClosePage(page); }
