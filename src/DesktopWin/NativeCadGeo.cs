@@ -700,7 +700,7 @@ namespace DesktopWin
 			// Clk decides which kinds may win: the Osm switches normally, only nearest under the
 			// parallel overrule so the parallel search below can run, and otherwise just the
 			// overruled kind.
-			bool Clk(int k) { if (ov == OvrNone) return c.Osm[k]; if (ov == KPar) return k == 6; return k == ov; }
+			bool Clk(int k) { if (ov == OvrNone) return c.Osm[k]; if (ov == KPar) return k == KNea; return k == ov; }
 			double DistToCursor(double x, double y) { return double.Hypot(wx - x, wy - y); }
 			// Disabled kinds get a 1e9 rank, far above any real score.
 			var rk = new double[14]; for (int k = 0; k < 14; k++) rk[k] = Clk(k) ? Rank3[k] : 1e9;
@@ -739,7 +739,7 @@ namespace DesktopWin
 						var dtr = double.Hypot(px - wx, py - wy);
 						// Score holds the plain distance here and is re-ranked with rk after both
 						// arms.
-						if (dtr <= tol) cand.Add(new NCSnapHit { Ok = true, X = px, Y = py, Kind = 8, Score = dtr });
+						if (dtr <= tol) cand.Add(new NCSnapHit { Ok = true, X = px, Y = py, Kind = KTan, Score = dtr });
 					}
 				}
 			// ext arm — extensions of lines ending at an acquired point, tried
@@ -776,7 +776,7 @@ namespace DesktopWin
 							var dist = double.Hypot(sx - wx, sy - wy);
 							// From, Fx and Fy record the end the extension leaves from: A when the
 							// projection lies before the segment, B when after.
-							if (dist <= tol * 0.6) cand.Add(new NCSnapHit { Ok = true, X = sx, Y = sy, Kind = 9, Score = dist, From = true, Fx = t < 0 ? s.Ax : s.Bx, Fy = t < 0 ? s.Ay : s.By });
+							if (dist <= tol * 0.6) cand.Add(new NCSnapHit { Ok = true, X = sx, Y = sy, Kind = KExt, Score = dist, From = true, Fx = t < 0 ? s.Ax : s.Bx, Fy = t < 0 ? s.Ay : s.By });
 						}
 				}
 			}
@@ -1003,7 +1003,7 @@ namespace DesktopWin
 			var pt = sh.Ok ? new double[] { sh.X, sh.Y } : Constrain3(wx, wy, box, ortho, polar, polarInc, gsnap, gstep, c);
 			// Tracking may still replace a nearest or perpendicular snap, or fill in when nothing
 			// snapped.
-			if (!sh.Ok || sh.Kind == KNea || sh.Kind == 5)
+			if (!sh.Ok || sh.Kind == KNea || sh.Kind == KPer)
 			{
 				if (c.Otrack && c.Acq.Count > 0)
 				{
