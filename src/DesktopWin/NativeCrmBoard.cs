@@ -192,7 +192,7 @@ internal sealed class NativeCrmBoard : ScrollableControl
             g.DrawPath(pen, p);
         }
 
-        var x = r.X + 7; var y = r.Y + 7; var right = r.Right - 7;
+        var x = r.X + NativeCrmLayout.CardPad; var y = r.Y + NativeCrmLayout.CardPad; var right = r.Right - NativeCrmLayout.CardPad;
         // text is where the first two lines must stop, left of the avatar and the tick; later
         // lines run to right.
         var text = right;
@@ -213,7 +213,7 @@ internal sealed class NativeCrmBoard : ScrollableControl
         using var fmt = new StringFormat(StringFormatFlags.NoWrap) { Trimming = StringTrimming.EllipsisCharacter, LineAlignment = StringAlignment.Center };
         for (var i = 0; i < k.Lines.Count; i++)
         {
-            const float h = 18;
+            const float h = NativeCrmLayout.LineH;
             var line = k.Lines[i];
             var lr = new RectangleF(x, y, (i < 2 ? text : right) - x, h);
             var font = line.Mono ? fm : line.Bold ? fb : f;
@@ -240,8 +240,8 @@ internal sealed class NativeCrmBoard : ScrollableControl
         // Repeats CardDraw's geometry: x is the right edge of the text area before the tick was
         // placed. With an avatar on a card whose right edge is 233, x is 205, so the hit area runs
         // from 186 to 207 across and down to 27 units below the card's top.
-        var x = lc.R.Right - 7 - (lc.Card.A.Length > 0 ? 22 + 6 : 0);
-        return p.X >= x - 15 - 4 && p.X <= x + 2 && p.Y <= lc.R.Y + 7 + 20;
+        var x = lc.R.Right - NativeCrmLayout.CardPad - (lc.Card.A.Length > 0 ? 22 + 6 : 0);
+        return p.X >= x - 15 - 4 && p.X <= x + 2 && p.Y <= lc.R.Y + NativeCrmLayout.CardPad + 20;
     }
 
     protected override void OnMouseDown(MouseEventArgs e)
