@@ -160,7 +160,7 @@ internal sealed class N3Scene
 	private N3Scene(JsonNode o, byte[]? bytes, bool partOfChange)
 	{
 		var meta = o?["meta"] as JsonObject ?? throw new N3Error("no parts");
-		if (meta["parts"] is not JsonArray parts_) throw new N3Error("no parts");
+		if (meta["parts"] is not JsonArray parts) throw new N3Error("no parts");
 		Design = N3J.Str(meta["design"]) ?? "";
 		Name = N3J.Str(meta["name"]) ?? N3J.Str(o!["name"]) ?? "Design";
 		var raw = bytes;
@@ -200,28 +200,28 @@ internal sealed class N3Scene
 		// Sizes are summed as longs in float or index units so that a huge count can't wrap before
 		// the check against int.MaxValue.
 		long pos = 0, idx = 0, edge = 0, grid = 0;
-		foreach (var part in parts_)
+		foreach (var part in parts)
 		{
 			var nv = (int?)Num(part?["nv"]) ?? 0;
-			var ni_ = (int?)Num(part?["ni"]) ?? 0;
+			var ni = (int?)Num(part?["ni"]) ?? 0;
 			var ne = (int?)Num(part?["ne"]) ?? 0;
 			// Outlines are pairs of ends, so an odd count drops its last corner; 7 becomes 6,
 			// which is 18 floats.
 			ne -= ne % 2;
-			if (nv > 0 && ni_ > 0)
+			if (nv > 0 && ni > 0)
 			{
 				// Only a part with both corners and indices is checked and counted, and each block
 				// must lie inside the buffer before any copy uses its offset.
 				Off(part!["pos"], nv * 3L, "a block is outside the model");
 				Off(part!["nor"], nv * 3L, "a block is outside the model");
-				Off(part!["idx"], ni_, "indices outside the model");
+				Off(part!["idx"], ni, "indices outside the model");
 				if (ne > 0) Off(part!["edge"], ne * 3L, "a block is outside the model");
 				pos += nv * 3L;
-				idx += ni_;
+				idx += ni;
 				edge += ne * 3L;
 			}
 
-			each.Add((part, nv, ni_, ne));
+			each.Add((part, nv, ni, ne));
 		}
 
 		// And the bursts' shared mesh, once each.
@@ -229,17 +229,17 @@ internal sealed class N3Scene
 		foreach (var s in shapes)
 		{
 			var nv = (int?)Num(s?["nv"]) ?? 0;
-			var ni_ = (int?)Num(s?["ni"]) ?? 0;
+			var ni = (int?)Num(s?["ni"]) ?? 0;
 			var ne = (int?)Num(s?["ne"]) ?? 0;
 			ne -= ne % 2;
-			if (nv > 0 && ni_ > 0)
+			if (nv > 0 && ni > 0)
 			{
 				Off(s!["pos"], nv * 3L, "a block is outside the model");
 				Off(s!["nor"], nv * 3L, "a block is outside the model");
-				Off(s!["idx"], ni_, "indices outside the model");
+				Off(s!["idx"], ni, "indices outside the model");
 				if (ne > 0) Off(s!["edge"], ne * 3L, "a block is outside the model");
 				pos += nv * 3L;
-				idx += ni_;
+				idx += ni;
 				edge += ne * 3L;
 			}
 		}
@@ -270,27 +270,27 @@ internal sealed class N3Scene
 		var wi = 0;
 		var we = 0;
 		var wg = 0;
-		foreach (var o_ in shapes)
+		foreach (var s in shapes)
 		{
-			var nv2 = (int?)Num(o_?["nv"]) ?? 0;
-			var ni2 = (int?)Num(o_?["ni"]) ?? 0;
-			var ne2 = (int?)Num(o_?["ne"]) ?? 0;
+			var nv2 = (int?)Num(s?["nv"]) ?? 0;
+			var ni2 = (int?)Num(s?["ni"]) ?? 0;
+			var ne2 = (int?)Num(s?["ne"]) ?? 0;
 			ne2 -= ne2 % 2;
 			// Same skip rule as the sizing pass, so the cursors here match the sizes allocated
 			// above.
 			if (nv2 <= 0 || ni2 <= 0) continue;
-			Buffer.BlockCopy(raw, Off(o_!["pos"], nv2 * 3L, ""), Pos, w * 4, nv2 * 12);
-			Buffer.BlockCopy(raw, Off(o_!["nor"], nv2 * 3L, ""), Nor, w * 4, nv2 * 12);
-			Buffer.BlockCopy(raw, Off(o_!["idx"], ni2, ""), Idx, wi * 4, ni2 * 4);
+			Buffer.BlockCopy(raw, Off(s!["pos"], nv2 * 3L, ""), Pos, w * 4, nv2 * 12);
+			Buffer.BlockCopy(raw, Off(s!["nor"], nv2 * 3L, ""), Nor, w * 4, nv2 * 12);
+			Buffer.BlockCopy(raw, Off(s!["idx"], ni2, ""), Idx, wi * 4, ni2 * 4);
 			// An index past the shape's corners is set to 0, its first corner, so a triangle never
 			// reaches into a neighbour's mesh.
 			for (var k = wi; k < wi + ni2; k++)
 				if (Idx[k] >= nv2) Idx[k] = 0;
-			if (ne2 > 0) Buffer.BlockCopy(raw, Off(o_!["edge"], ne2 * 3L, ""), Edge, we * 4, ne2 * 12);
+			if (ne2 > 0) Buffer.BlockCopy(raw, Off(s!["edge"], ne2 * 3L, ""), Edge, we * 4, ne2 * 12);
 			// The stored index count is trimmed to whole triangles while wi still moves by the
 			// full count. A missing sid is keyed as 0, and a repeated sid replaces the earlier
 			// entry.
-			Shapes[(int)(Num(o_?["sid"]) ?? 0)] = (w / 3, nv2, wi, ni2 - ni2 % 3, we / 3, ne2);
+			Shapes[(int)(Num(s?["sid"]) ?? 0)] = (w / 3, nv2, wi, ni2 - ni2 % 3, we / 3, ne2);
 			w += nv2 * 3;
 			wi += ni2;
 			we += ne2 * 3;
