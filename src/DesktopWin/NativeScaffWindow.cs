@@ -152,10 +152,10 @@ internal sealed class NativeScaffWindow : Form
         done.Click += (_, _) => Act("done");
         toolbar.Items.Add(done);
 
-        var footer = new StatusStrip { SizingGrip = false };
-        footer.Items.Add(info = new ToolStripStatusLabel("") { Spring = true, TextAlign = ContentAlignment.MiddleLeft });
-        var footer2 = new StatusStrip { SizingGrip = true };
-        footer2.Items.Add(status = new ToolStripStatusLabel("Opening…") { Spring = true, TextAlign = ContentAlignment.MiddleLeft });
+        var infoStrip = new StatusStrip { SizingGrip = false };
+        infoStrip.Items.Add(info = new ToolStripStatusLabel("") { Spring = true, TextAlign = ContentAlignment.MiddleLeft });
+        var statusStrip = new StatusStrip { SizingGrip = true };
+        statusStrip.Items.Add(status = new ToolStripStatusLabel("Opening…") { Spring = true, TextAlign = ContentAlignment.MiddleLeft });
 
         // Both views share one fill panel; SetTab makes only one visible.
         var holder = new Panel { Dock = DockStyle.Fill };
@@ -169,11 +169,11 @@ internal sealed class NativeScaffWindow : Form
         Controls.Add(holder);
         Controls.Add(editPanel);
         // The holder, added first, is docked last and fills what the toolbar, edit panel and
-        // footers leave; footer2, added last, sits at the very bottom, below footer.
+        // footers leave; statusStrip, added last, sits at the very bottom, below infoStrip.
         Controls.Add(toolbar);
-        Controls.Add(footer);
-        Controls.Add(footer2);
-        toolbar.Dock = DockStyle.Top; footer2.Dock = DockStyle.Bottom; footer.Dock = DockStyle.Bottom;
+        Controls.Add(infoStrip);
+        Controls.Add(statusStrip);
+        toolbar.Dock = DockStyle.Top; statusStrip.Dock = DockStyle.Bottom; infoStrip.Dock = DockStyle.Bottom;
 
         // Part id -> item and part, for the edit panel.
         SCDelta.Read(o["meta"]?["parts"] as JsonArray, at);
