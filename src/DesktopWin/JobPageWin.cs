@@ -174,8 +174,7 @@ public sealed class JobPageWin : NKScreen
                 using (var br = new SolidBrush(ts.BorderC))
                     g.FillRectangle(br, fx + ts.PadX * Px, y + th - ts.Bw * Px,
                                     tw - ts.PadX * 2 * Px, ts.Bw * Px);
-            string key = k;
-            if (k != "quote") Hit(new RectangleF(fx, y, tw, th), () => M.Do("tab", "k", key));
+            if (k != "quote") Hit(new RectangleF(fx, y, tw, th), () => M.Do("tab", "k", k));
             fx += tw;
             bottom = Math.Max(bottom, y + th);
         }
@@ -230,8 +229,7 @@ public sealed class JobPageWin : NKScreen
                 NK.T(g, note, new DTStyle(11f, caps: false), Px,
                   circ.Right + 10 * Px, ty + L(s), 200 * Px, Color.FromArgb(180, s.FgC));
 
-            string key = k;
-            if (!here) Hit(box, () => M.Do("step", "k", key));
+            if (!here) Hit(box, () => M.Do("step", "k", k));
             sx += sw + 10 * Px;
         }
         return y + rowH;
@@ -680,8 +678,7 @@ public sealed class JobPageWin : NKScreen
                     NK.Box(g, or, os, Px, optRow ? T.Color("--go-soft") : null);
                     NK.T(g, lab, os, Px, or.X + os.PadX * Px, or.Y + os.PadY * Px);
                 }
-                string rkey = key;
-                Hit(or, () => M.Do("qopt", "key", rkey));
+                Hit(or, () => M.Do("qopt", "key", key));
             }
             y += h;
         }
