@@ -1216,8 +1216,7 @@ public sealed class FoldScreenWin : NKScreen
                             var rr2 = new RectangleF(gr.X + udG.Bw * Px + (sgg == 1 ? 0 : half), gr.Y + udG.Bw * Px, half, bh - 2 * udG.Bw * Px);
                             if (bbtn.HasBg) using (var bb2 = new SolidBrush(bbtn.BgC)) g.FillRectangle(bb2, rr2);
                             T(g, lab, bbtn, Px, rr2.X + (half - Tw(g, lab, bbtn)) / 2, rr2.Y + (rr2.Height - Lh(bbtn)) / 2);
-                            int ii = idx; int sg = sgg;
-                            Hit(rr2, () => Op("ud", ("i", ii), ("v", sg)));
+                            Hit(rr2, () => Op("ud", ("i", idx), ("v", sgg)));
                         }
                         g.Restore(save);
                         Box(g, gr, new DTStyle(udG.Size, udG.Weight, 0, false, udG.Fg, "", udG.Border, udG.Bw, udG.Radius), Px);
