@@ -547,8 +547,7 @@ sealed class Native3DWindow : Form
         foreach (var (m, t) in new[] { ("shade", "Shaded with edges"), ("xray", "See-through"), ("wire", "Edges only") })
         {
             var mi = new ToolStripMenuItem(t) { Tag = m };
-            string mode = m;
-            mi.Click += (_, _) => Ask(new JsonObject { ["op"] = "disp", ["disp"] = mode }, false);
+            mi.Click += (_, _) => Ask(new JsonObject { ["op"] = "disp", ["disp"] = m }, false);
             dispBtn.DropDownItems.Add(mi);
         }
 
