@@ -807,16 +807,15 @@ public sealed class TubeScreenWin : NKScreen
 		if (dl != null && show)
 		{
 			Chevron(g, br.Right - ins.PadX * Px - 4 * Px, br.Y + bh / 2, 6 * Px, ins.FgC);
-			var none = tb;
 			Hit(new RectangleF(br.Right - dlW - ins.PadX * Px, br.Y, dlW + ins.PadX * Px, bh), () =>
 			{
 				// Filtered by what is typed, unless it is still the saved value.
-				var q = none.Text;
-				var cur = none.Tag as string ?? "";
+				var q = tb.Text;
+				var cur = tb.Tag as string ?? "";
 				// The list is filtered by the typed text unless the box is empty or still holds
 				// the saved value, in which case all entries show; at most 80 are offered.
 				var items = dl.Where(s => q.Length == 0 || q == cur || s.Contains(q, StringComparison.OrdinalIgnoreCase))
-					.Take(80).Select(s => (s, s == cur, new Action(() => { none.Text = s; none.Tag = s; if (s != val) Edit(k, s); }))).ToList();
+					.Take(80).Select(s => (s, s == cur, new Action(() => { tb.Text = s; tb.Tag = s; if (s != val) Edit(k, s); }))).ToList();
 				Pop(this, items, new Point((int)br.X, (int)br.Bottom));
 			});
 		}
