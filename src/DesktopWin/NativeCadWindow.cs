@@ -171,10 +171,9 @@ sealed class NativeCadWindow : Form
             var more = new ToolStripDropDownButton("More") { ToolTipText = "More of DrivenCAD's commands (each carried out by DrivenCAD's own)" };
             foreach (var nm in NativeCadCanvas.Scripts.Keys)
             {
-                string nm2 = nm;
                 // A script is not a toolbar tool, so every tool button is unchecked before the
                 // canvas starts the named script with no argument.
-                more.DropDownItems.Add(nm, null, (_, _) => { foreach (var b in toolB.Values) b.Checked = false; view.StartScript(nm2, null); view.Focus(); });
+                more.DropDownItems.Add(nm, null, (_, _) => { foreach (var b in toolB.Values) b.Checked = false; view.StartScript(nm, null); view.Focus(); });
             }
             tb.Items.Add(more);
             tb.Items.Add(new ToolStripSeparator());
