@@ -218,8 +218,7 @@ internal sealed class NativePdfWindow : Form
             if (key is "pen" or "len") bar.Items.Add(new ToolStripSeparator());
             var b = new ToolStripButton(label) { ToolTipText = label + " (" + keys + ")",
                                                  Checked = key == "hand" };
-            string k = key;
-            b.Click += (_, _) => SetTool(k);
+            b.Click += (_, _) => SetTool(key);
             tools[key] = b;
             bar.Items.Add(b);
             if (key == "stamp")
@@ -1266,9 +1265,8 @@ internal sealed class NativePdfWindow : Form
         var menu = new ContextMenuStrip();
         foreach (string s in offered.Distinct())
         {
-            string label = s;
             var item = new ToolStripMenuItem("Status: " + s) { Checked = m.Status == s };
-            item.Click += (_, _) => { view.SetStatus4(m, label); Paint2(); PaintList4(); };
+            item.Click += (_, _) => { view.SetStatus4(m, s); Paint2(); PaintList4(); };
             menu.Items.Add(item);
         }
         menu.Show(list4, at);
