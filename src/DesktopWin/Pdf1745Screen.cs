@@ -786,8 +786,7 @@ namespace DesktopWin
                 if (At("bmMb" + name) is RectangleF a) { x = a.X; w = a.Width; }
                 var r = R(x, top, w, s.H);
                 Txt(g, name, m, x + m.PadX, top, s.H);
-                var nn = name;
-                Hit(r, () => ShowMenu(nn, r), null);
+                Hit(r, () => ShowMenu(name, r), null);
                 x += w + s.Gap;
             }
             x += 8;
