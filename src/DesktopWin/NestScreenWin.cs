@@ -985,11 +985,10 @@ public sealed class NestScreenWin : NKScreen
             {
                 NK.T(g, grey, inp, Px, field.X, frame.Y + (ih - NK.LineH(inp, Px)) / 2, field.Width,
                      Color.FromArgb(140, inp.FgC));
-                var tt = t;
                 Hit(frame, () =>
                 {
-                    tt.Visible = true;
-                    tt.Focus();
+                    t.Visible = true;
+                    t.Focus();
                 }, cursor: Cursors.IBeam);
             }
             t.Visible = !ghost;
