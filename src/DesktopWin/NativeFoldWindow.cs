@@ -3,7 +3,7 @@
  * flat blank, the 3D folded part and the brake section. All three share a single step index. The
  * constructor builds the views and strips, and it falls back to the flat tab when the 3D view
  * cannot be built. Every step change goes through ShowState, which pushes the index into each view
- * and the toolbar. Refresh2 rebuilds the status line from the measure text, frame timing and
+ * and the toolbar. StatusPaint rebuilds the status line from the measure text, frame timing and
  * memory. Edits leave as script calls to the embedded page, and Did applies the page's reply to
  * undo and redo. Finish runs once, on either close path, and hands the result to OnDone.
  */
@@ -42,7 +42,7 @@ sealed class NativeFoldWindow : Form {
     int state;
     string tab = "folded";
     /// <summary>
-    /// Holds the message of any exception from building or starting the 3D view; Refresh2 appends
+    /// Holds the message of any exception from building or starting the 3D view; StatusPaint appends
     /// it to the status line while it is non-empty.
     /// </summary>
     string gpuNote = "";
@@ -112,7 +112,7 @@ sealed class NativeFoldWindow : Form {
 
         Flat = new NFFlatView(part) { Dock = DockStyle.Fill };
         Flat.OnFrame = Frame;
-        Flat.OnMeasure = t => { measText = t; Refresh2(); };
+        Flat.OnMeasure = t => { measText = t; StatusPaint(); };
         Brake = new NFBrakeView(part) { Dock = DockStyle.Fill, Visible = false };
         Brake.OnFrame = Frame;
         editPanel = new NFEditPanel { Dock = DockStyle.Right, Width = (int)(320 * dpr),
@@ -293,7 +293,7 @@ sealed class NativeFoldWindow : Form {
         try { WebView?.ExecuteScriptAsync(js); didText = "Sent to DrivenFold…"; }
         catch (Exception ex) { didText = "Couldn't reach DrivenFold: " + ex.Message; }
         editPanel.Note(didText, false);
-        Refresh2();
+        StatusPaint();
     }
 
     // DrivenFold's answer to one op: applied or refused.
@@ -306,7 +306,7 @@ sealed class NativeFoldWindow : Form {
         editPanel.Note(didText, !ok);
         // Missing counts become 0, which disables both buttons.
         Undo((int)(N3J.Num(o?["undo"]) ?? 0), (int)(N3J.Num(o?["redo"]) ?? 0));
-        Refresh2();
+        StatusPaint();
     }
 
     // Undo, redo and measure are hidden unless the part can be edited.
@@ -344,7 +344,7 @@ sealed class NativeFoldWindow : Form {
         backBtn.Enabled = state > 0; nextBtn.Enabled = state < part.Steps.Count;
         stepLbl.Text = part.StepLine(state);
         head.Text = part.Head;
-        Refresh2();
+        StatusPaint();
     }
 
     // ---------------------------------------------------------------- views
@@ -365,14 +365,14 @@ sealed class NativeFoldWindow : Form {
         frames++; lastMs = ms; worstMs = Math.Max(worstMs, ms);
         // A frame sets this only while it is still 0, but the Shown handler always overwrites it.
         if (openMs == 0) openMs = Math.Max(1, (int)((Stopwatch.GetTimestamp() - t0) * 1000.0 / Stopwatch.Frequency));
-        Refresh2();
+        StatusPaint();
     }
 
     /// <summary>
     /// The measure text shows only on the flat tab, though it is kept across tab switches until
     /// measuring stops.
     /// </summary>
-    void Refresh2() { status.Text = (measText.Length > 0 && tab == "flat" ? measText + "   ·   " : "") + part.Status(lastMs, memMB(), MemBefore) + (gpuNote.Length > 0 ? " · 3D: " + gpuNote : ""); }
+    void StatusPaint() { status.Text = (measText.Length > 0 && tab == "flat" ? measText + "   ·   " : "") + part.Status(lastMs, memMB(), MemBefore) + (gpuNote.Length > 0 ? " · 3D: " + gpuNote : ""); }
 
     // The folded view takes focus when clicked, which would send every key above
     // into it instead. This is the whole window's keymap; typing in a number box
@@ -423,7 +423,7 @@ sealed class NativeFoldWindow : Form {
             Flat.Measuring = !Flat.Measuring;
             measBtn.Checked = Flat.Measuring;
             if (!Flat.Measuring) measText = "";
-            Refresh2();
+            StatusPaint();
             break;
         default: Frame3D(a); break;
         }
