@@ -24,7 +24,7 @@ namespace DesktopWin;
 internal sealed class NativeScaffWindow : Form
 {
     /// <summary>
-    /// Always built, even with no sheets, because SetTab, Refresh2 and Finish use it
+    /// Always built, even with no sheets, because SetTab, StatusPaint and Finish use it
     /// unconditionally.
     /// </summary>
     public readonly SCSheetView Sheets;
@@ -203,7 +203,7 @@ internal sealed class NativeScaffWindow : Form
             View3.View("iso");
         }
         InfoLine(null);
-        Refresh2();
+        StatusPaint();
         SetTab(tab);
     }
 
@@ -300,7 +300,7 @@ internal sealed class NativeScaffWindow : Form
         FillSheets();
         bPlan.Enabled = fresh.Sheets.Count > 0;
         Text = fresh.Name + " · DrivenScaff (native view)";
-        InfoLine(null); Refresh2();
+        InfoLine(null); StatusPaint();
     }
 
     private void Hovered(string id) => InfoLine(id);
@@ -354,7 +354,7 @@ internal sealed class NativeScaffWindow : Form
     {
         // The page's reply to an op goes to the edit panel, then the status line is refreshed.
         editPanel.Did(o);
-        Refresh2();
+        StatusPaint();
     }
 
     private void Picked(List<string> ids)
@@ -379,14 +379,14 @@ internal sealed class NativeScaffWindow : Form
         // Frame is fed by both views, so the counts cover the sheets and the 3D view alike.
         frames++; lastMs = ms; worstMs = Math.Max(worstMs, ms);
         if (openMs == 0) openMs = Math.Max(1, (int)((Stopwatch.GetTimestamp() - t0) * 1000.0 / Stopwatch.Frequency));
-        Refresh2();
+        StatusPaint();
     }
 
     /// <summary>
     /// The draw-call count appears only when the GPU started and the scene is batched; any 3D error
     /// message is appended.
     /// </summary>
-    private void Refresh2() =>
+    private void StatusPaint() =>
         status.Text = scaff.Status(lastMs, memMB(), MemBefore) + (View3?.Gpu != null && View3.Scene.Batch ? $" · {View3.Gpu.Draws} draw calls" : "") + (gpuNote.Length > 0 ? " · 3D: " + gpuNote : "");
 
     protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
