@@ -55,7 +55,7 @@ internal sealed class NativePdfWindow : Form
     /// </summary>
     private readonly Func<int> memMB;
     /// <summary>
-    /// Its text comes from view.Counts() on each Paint2.
+    /// Its text comes from view.Counts() on each BarsPaint.
     /// </summary>
     private readonly ToolStripLabel count = new("No changes") { Alignment = ToolStripItemAlignment.Right, ForeColor = SystemColors.GrayText };
     private readonly ToolStripLabel pageLbl = new("");
@@ -301,10 +301,10 @@ internal sealed class NativePdfWindow : Form
         counterBox.SelectedIndexChanged += (_, _) =>
         { view.CountItem = counterBox.SelectedIndex >= 0 ? counterIds[counterBox.SelectedIndex] : null; view.CancelDraw(); view.Focus(); };
 
-        // Paint2 after each action brings the Undo, Redo and Delete enabled states up to date.
-        undoB.Click += (_, _) => { view.Undo(); Paint2(); };
-        redoB.Click += (_, _) => { view.Redo(); Paint2(); };
-        delB.Click += (_, _) => { view.DeleteSel(); Paint2(); };
+        // BarsPaint after each action brings the Undo, Redo and Delete enabled states up to date.
+        undoB.Click += (_, _) => { view.Undo(); BarsPaint(); };
+        redoB.Click += (_, _) => { view.Redo(); BarsPaint(); };
+        delB.Click += (_, _) => { view.DeleteSel(); BarsPaint(); };
 
         var zoomOut = new ToolStripButton("−") { ToolTipText = "Zoom out (Ctrl+−)" };
         var zoomFit = new ToolStripButton("Fit") { ToolTipText = "Fit the page (Ctrl+0)" };
@@ -361,7 +361,7 @@ internal sealed class NativePdfWindow : Form
         foreach (int n in new[] { 50, 100, 200, 500 })
         {
             var m = new ToolStripMenuItem($"1:{n} on this sheet");
-            m.Click += (_, _) => { view.SetScale(NativePdfMeasure.CalFromRatio(n), "1:" + n, $"Scale 1:{n}"); Paint2(); };
+            m.Click += (_, _) => { view.SetScale(NativePdfMeasure.CalFromRatio(n), "1:" + n, $"Scale 1:{n}"); BarsPaint(); };
             scale.DropDownItems.Add(m);
         }
         var scalem = new ToolStripMenuItem("Another scale (1:N)…");
@@ -376,7 +376,7 @@ internal sealed class NativePdfWindow : Form
             if (t.StartsWith("1:")) t = t[2..];
             if (double.TryParse(t, System.Globalization.NumberStyles.Float,
                     System.Globalization.CultureInfo.InvariantCulture, out double n) && n > 0)
-            { view.SetScale(NativePdfMeasure.CalFromRatio(n), "1:" + n.ToString(System.Globalization.CultureInfo.InvariantCulture), "Scale 1:" + n.ToString(System.Globalization.CultureInfo.InvariantCulture)); Paint2(); }
+            { view.SetScale(NativePdfMeasure.CalFromRatio(n), "1:" + n.ToString(System.Globalization.CultureInfo.InvariantCulture), "Scale 1:" + n.ToString(System.Globalization.CultureInfo.InvariantCulture)); BarsPaint(); }
             else Say("Type a scale such as 1:250.");
         };
         scale.DropDownItems.Add(scalem);
@@ -386,7 +386,7 @@ internal sealed class NativePdfWindow : Form
         void Add(ToolStripDropDownButton dd, string t, Action a, string? key = null)
         {
             var m = new ToolStripMenuItem(t) { ShortcutKeyDisplayString = key };
-            m.Click += (_, _) => { a(); Paint2(); view.Focus(); };
+            m.Click += (_, _) => { a(); BarsPaint(); view.Focus(); };
             dd.DropDownItems.Add(m);
         }
         // Radius and Arc length both use the arc tool. ArcAm is set after SetTool, and SetTool
@@ -421,10 +421,10 @@ internal sealed class NativePdfWindow : Form
         view.AskHeight += AskHeight;
         view.AskSlope += AskSlope;
         var strip = new StatusStrip { SizingGrip = true };
-        // The Snap and Crosshair status labels work as toggles, and Paint2 redraws their text and
+        // The Snap and Crosshair status labels work as toggles, and BarsPaint redraws their text and
         // sunken border.
-        snapLbl.Click += (_, _) => { view.ToggleSnap(); Paint2(); };
-        xhLbl.Click += (_, _) => { view.ToggleXhair(); Paint2(); };
+        snapLbl.Click += (_, _) => { view.ToggleSnap(); BarsPaint(); };
+        xhLbl.Click += (_, _) => { view.ToggleXhair(); BarsPaint(); };
         strip.Items.AddRange(new ToolStripItem[] { status, snapLbl, xhLbl, shiftLbl, scaleLbl,
             new ToolStripStatusLabel("Native screens: switch back to the web screens in Settings ▸ You") { ForeColor = SystemColors.GrayText } });
 
@@ -444,8 +444,8 @@ internal sealed class NativePdfWindow : Form
         bar.Dock = DockStyle.Top; bar2.Dock = DockStyle.Top; strip.Dock = DockStyle.Bottom;
         // The canvas events drive the repaints. ToolChanged passes fromView=true so SetTool only
         // updates the buttons and does not call back into view.SetTool.
-        view.Changed += Paint2;
-        view.Picked += Paint2;
+        view.Changed += BarsPaint;
+        view.Picked += BarsPaint;
         view.Say += Say;
         view.ToolChanged += () => SetTool(view.Tool, true);
         view.PageChanged += PagePaint;
@@ -454,7 +454,7 @@ internal sealed class NativePdfWindow : Form
         Setup4(bar, bar2);
 
         // Page label and toolbar state are painted once before any canvas event arrives.
-        PagePaint(); Paint2();
+        PagePaint(); BarsPaint();
         view.FirstPicture += () =>
         {
             // Converts Stopwatch ticks to milliseconds. A gap of 2.5 × Frequency ticks gives
@@ -512,12 +512,12 @@ internal sealed class NativePdfWindow : Form
         }
         if (t != "arc") view.ArcAm = null;                // a new tool says what you measure
         foreach (var kv in tools) kv.Value.Checked = kv.Key == t;
-        if (fromView) { Paint2(); return; }
+        if (fromView) { BarsPaint(); return; }
         if (t == "cal") Say("Calibrate: click two points a known distance apart.");
         else if (NativePdfCanvas.NeedsScale(t) && !(view.Cal > 0)) Say("Set the scale first: Scale ▸ Calibrate, or pick 1:100.");
         else Say("");
         view.Focus();
-        Paint2();
+        BarsPaint();
     }
 
     /// <summary>
@@ -525,7 +525,7 @@ internal sealed class NativePdfWindow : Form
     /// is no scale, so the status label shows that text as is, or "Scale 1:100", and the toolbar
     /// button shows "Scale" or "Scale 1:100".
     /// </summary>
-    private void Paint2()
+    private void BarsPaint()
     {
         count.Text = view.Counts();
         undoB.Enabled = view.CanUndo; redoB.Enabled = view.CanRedo; delB.Enabled = view.Sel != null;
@@ -597,7 +597,7 @@ internal sealed class NativePdfWindow : Form
         if (f == null) return;
         int n = view.Multiply(D(f[0]), D(f[1]), Math.Max(1, (int)D(f[2]) == 0 ? 1 : (int)D(f[2])));
         Say($"{n} cop{(n == 1 ? "y" : "ies")} made");
-        Paint2();
+        BarsPaint();
     }
 
     /// "Apply to pages": put the picked markups on their page (same place) on
@@ -619,7 +619,7 @@ internal sealed class NativePdfWindow : Form
         string k = PageKeys[Math.Max(0, Array.IndexOf(PageWays, f[0]))];
         if (k == "range" && f[1].Trim().Length == 0) { Say("Type the pages, e.g. 1-5, 8."); return; }
         view.ApplyPages(k, f[1]);
-        Paint2();
+        BarsPaint();
     }
 
     /// "Height for wall area" and "Slope": the web app's prompts, with the
@@ -643,7 +643,7 @@ internal sealed class NativePdfWindow : Form
         double.TryParse(f[0], System.Globalization.NumberStyles.Float,
             System.Globalization.CultureInfo.InvariantCulture, out double v);
         view.SetHeight(v);
-        Paint2();
+        BarsPaint();
     }
 
     private void AskSlope()
@@ -672,7 +672,7 @@ internal sealed class NativePdfWindow : Form
         // not parse are sent as 0.
         string? k = SlopeKeys[Math.Max(0, Array.IndexOf(SlopeWays, f[0]))];
         view.SetSlope(k, D(f[1]), D(f[2]), D(f[3]));
-        Paint2();
+        BarsPaint();
     }
 
     /// <summary>
@@ -748,29 +748,29 @@ internal sealed class NativePdfWindow : Form
             // Enter ends the shape being drawn. Failing that, it opens the words of a single
             // picked dimension, callout or text markup. Failing both, it acts as Done.
             case Keys.Enter:
-                if (view.Drawing) { view.Finish(); Paint2(); }
+                if (view.Drawing) { view.Finish(); BarsPaint(); }
                 else if (view.Sel is { K: "dim" or "callbox" or "text" } && view.Sels.Count == 1)
                     view.BeginEditSel();                            // type the words into the markup
                 else Finish(true);
                 return true;
             // Every handled key repaints where the canvas state may have changed, then returns
             // true so no control also handles it.
-            case Keys.Control | Keys.Z: view.Undo(); Paint2(); return true;
-            case Keys.Control | Keys.Y: case Keys.Control | Keys.Shift | Keys.Z: view.Redo(); Paint2(); return true;
+            case Keys.Control | Keys.Z: view.Undo(); BarsPaint(); return true;
+            case Keys.Control | Keys.Y: case Keys.Control | Keys.Shift | Keys.Z: view.Redo(); BarsPaint(); return true;
             case Keys.Control | Keys.F: find.Focus(); return true;
             case Keys.Control | Keys.Oemplus: case Keys.Control | Keys.Add: view.ZoomBy(1.25); return true;
             case Keys.Control | Keys.OemMinus: case Keys.Control | Keys.Subtract: view.ZoomBy(0.8); return true;
             case Keys.Control | Keys.D0: case Keys.Control | Keys.NumPad0: view.Fit(); return true;
-            case Keys.Control | Keys.A: SetTool("select"); view.SelectAll(); Paint2(); return true;
-            case Keys.Control | Keys.C: view.Copy(false); Paint2(); return true;
-            case Keys.Control | Keys.X: view.Copy(true); Paint2(); return true;
-            case Keys.Control | Keys.V: view.Paste(false); Paint2(); return true;
-            case Keys.Control | Keys.Shift | Keys.V: view.Paste(true); Paint2(); return true;
-            case Keys.Control | Keys.D: view.Duplicate(); Paint2(); return true;
-            case Keys.Control | Keys.G: view.Group(); Paint2(); return true;
-            case Keys.Control | Keys.Shift | Keys.G: view.Ungroup(); Paint2(); return true;
-            case Keys.S: view.ToggleSnap(); Paint2(); return true;
-            case Keys.X: view.ToggleXhair(); Paint2(); return true;
+            case Keys.Control | Keys.A: SetTool("select"); view.SelectAll(); BarsPaint(); return true;
+            case Keys.Control | Keys.C: view.Copy(false); BarsPaint(); return true;
+            case Keys.Control | Keys.X: view.Copy(true); BarsPaint(); return true;
+            case Keys.Control | Keys.V: view.Paste(false); BarsPaint(); return true;
+            case Keys.Control | Keys.Shift | Keys.V: view.Paste(true); BarsPaint(); return true;
+            case Keys.Control | Keys.D: view.Duplicate(); BarsPaint(); return true;
+            case Keys.Control | Keys.G: view.Group(); BarsPaint(); return true;
+            case Keys.Control | Keys.Shift | Keys.G: view.Ungroup(); BarsPaint(); return true;
+            case Keys.S: view.ToggleSnap(); BarsPaint(); return true;
+            case Keys.X: view.ToggleXhair(); BarsPaint(); return true;
             case Keys.V: SetTool("select"); return true;
             case Keys.P: SetTool("pen"); return true;
             case Keys.H: SetTool("hl"); return true;
@@ -930,7 +930,7 @@ internal sealed class NativePdfWindow : Form
         // Each Arrange item shows the message Arrange4 returns, then repaints.
         void Pick(string t, string how, string? key = null)
         { var m = new ToolStripMenuItem(t) { ShortcutKeyDisplayString = key };
-          m.Click += (_, _) => { Say(view.Arrange4(how)); Paint2(); view.Focus(); }; arrange.DropDownItems.Add(m); }
+          m.Click += (_, _) => { Say(view.Arrange4(how)); BarsPaint(); view.Focus(); }; arrange.DropDownItems.Add(m); }
         Pick("Bring to front", "front", "Ctrl+]");
         Pick("Send to back", "back", "Ctrl+[");
         arrange.DropDownItems.Add(new ToolStripSeparator());
@@ -958,10 +958,10 @@ internal sealed class NativePdfWindow : Form
                         ["sym"] = so["sym"]?.DeepClone(), ["every"] = so["every"]?.DeepClone()
                     };
                     var m = new ToolStripMenuItem(so["name"]?.ToString() ?? "Style");
-                    m.Click += (_, _) => { Say(view.StyleSel4(clean.ToJsonString(), null, true) ?? "Pick lines first to give them a style."); Paint2(); };
+                    m.Click += (_, _) => { Say(view.StyleSel4(clean.ToJsonString(), null, true) ?? "Pick lines first to give them a style."); BarsPaint(); };
                     linem.DropDownItems.Add(m);
                 }
-        { var m = new ToolStripMenuItem("Plain line"); m.Click += (_, _) => { Say(view.StyleSel4(null, null, true) ?? "Pick lines first."); Paint2(); }; linem.DropDownItems.Add(m); }
+        { var m = new ToolStripMenuItem("Plain line"); m.Click += (_, _) => { Say(view.StyleSel4(null, null, true) ?? "Pick lines first."); BarsPaint(); }; linem.DropDownItems.Add(m); }
         var hatchm = new ToolStripMenuItem("Hatch");
         style.DropDownItems.Add(hatchm);
         // Hatch names come from hatch4. When it is missing, the Hatch menu holds only "None".
@@ -984,11 +984,11 @@ internal sealed class NativePdfWindow : Form
                 string col = view.Sel?.Color ?? "#000000";
                 Say(view.StyleSel4(null, new JsonObject { ["p"] = pat, ["sc"] = sc, ["ang"] = ang, ["col"] = col }.ToJsonString(), false)
                     ?? "Pick a rectangle, ellipse, cloud or area first.");
-                Paint2();
+                BarsPaint();
             };
             hatchm.DropDownItems.Add(m);
         }
-        { var m = new ToolStripMenuItem("None"); m.Click += (_, _) => { Say(view.StyleSel4(null, null, false) ?? "Pick an outline first."); Paint2(); }; hatchm.DropDownItems.Add(m); }
+        { var m = new ToolStripMenuItem("None"); m.Click += (_, _) => { Say(view.StyleSel4(null, null, false) ?? "Pick an outline first."); BarsPaint(); }; hatchm.DropDownItems.Add(m); }
         { var m = new ToolStripMenuItem("Round corners…");
           m.Click += (_, _) =>
           {
@@ -1007,7 +1007,7 @@ internal sealed class NativePdfWindow : Form
                         .Select(t => int.TryParse(t, out int i) ? i - 1 : -1).Where(i => i >= 0).ToArray()
                   : Array.Empty<int>();
               Say(view.RoundSel4(rad, which));
-              Paint2();
+              BarsPaint();
           };
           style.DropDownItems.Add(m); }
 
@@ -1266,7 +1266,7 @@ internal sealed class NativePdfWindow : Form
         foreach (string s in offered.Distinct())
         {
             var item = new ToolStripMenuItem("Status: " + s) { Checked = m.Status == s };
-            item.Click += (_, _) => { view.SetStatus4(m, s); Paint2(); PaintList4(); };
+            item.Click += (_, _) => { view.SetStatus4(m, s); BarsPaint(); PaintList4(); };
             menu.Items.Add(item);
         }
         menu.Show(list4, at);
@@ -1358,7 +1358,7 @@ internal sealed class NativePdfWindow : Form
         moveB.Click += (_, _) =>
         {
             if (lay4.SelectedItems.Count == 0) return;
-            Say(view.ToLayer4((lay4.SelectedItems[0].Tag as NativePdfLayer4)?.N)); Paint2();
+            Say(view.ToLayer4((lay4.SelectedItems[0].Tag as NativePdfLayer4)?.N)); BarsPaint();
         };
         addB.Click += (_, _) =>
         {
@@ -1371,7 +1371,7 @@ internal sealed class NativePdfWindow : Form
         {
             if (busy4 || e.Item.Tag is not NativePdfLayer4 l) return;
             view.LayerShow4(l, e.Item.Checked);
-            Paint2();
+            BarsPaint();
         };
         bar.Controls.AddRange(new Control[] { lockB, moveB, addB });
         page.Controls.Add(lay4);
@@ -1419,7 +1419,7 @@ internal sealed class NativePdfWindow : Form
             if (string.IsNullOrWhiteSpace(n)) return;
             view.ChestAdd4.Add(new JsonObject { ["ref"] = view.Ref4(m), ["name"] = n!.Trim() });
             Say(n!.Trim() + " goes in the Tool Chest on Done");
-            Paint2();
+            BarsPaint();
         };
         cq4.TextChanged += (_, _) => PaintChest4();
         chest4.ItemActivate += (_, _) => UseChest4();
