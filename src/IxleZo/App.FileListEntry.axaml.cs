@@ -22,24 +22,24 @@ namespace IxleZo
 		{
 			// Builds one entry of a file list; the DataContext here is the entry itself, so
 			// commands are reached through the enclosing ListBox's DataContext.
-			var StaPanel1 = new StackPanel();
-			StaPanel1.Margin = new Thickness(0,0,0,0);
-			StaPanel1.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
+			var entryPanel = new StackPanel();
+			entryPanel.Margin = new Thickness(0,0,0,0);
+			entryPanel.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
 			// Double-tap runs the same open command as the menu's Open item, with the entry as
 			// parameter.
-			StaPanel1.Bind(IxleZo.Tools.DoubleTappedBehav.CommandProperty, new Binding("$parent[ListBox].DataContext.OpenFileCmd"));
-			StaPanel1.Bind(IxleZo.Tools.DoubleTappedBehav.CommandParameterProperty, new Binding());
-			var keysdd = new ContextMenu();
-			StaPanel1.ContextMenu = keysdd;
+			entryPanel.Bind(IxleZo.Tools.DoubleTappedBehav.CommandProperty, new Binding("$parent[ListBox].DataContext.OpenFileCmd"));
+			entryPanel.Bind(IxleZo.Tools.DoubleTappedBehav.CommandParameterProperty, new Binding());
+			var contextMenu = new ContextMenu();
+			entryPanel.ContextMenu = contextMenu;
 
 			var openItem = new MenuItem();
-			keysdd.Items.Add(openItem);
+			contextMenu.Items.Add(openItem);
 			openItem.Bind(HeaderedSelectingItemsControl.HeaderProperty, new Binding("[Open]") { Source = Application.Current.Resources["LocalizationService"] });
 			openItem.Bind(MenuItem.CommandProperty, new Binding("$parent[ListBox].DataContext.OpenFileCmd"));
 			openItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
 			var removeItem = new MenuItem();
-			keysdd.Items.Add(removeItem);
+			contextMenu.Items.Add(removeItem);
 			removeItem.Bind(HeaderedSelectingItemsControl.HeaderProperty, new Binding("[Remove]") { Source = Application.Current.Resources["LocalizationService"] });
 			removeItem.Bind(MenuItem.CommandProperty, new Binding("$parent[ListBox].DataContext.RemoveCmd"));
 			// Remove takes the ListBox's whole selection rather than the clicked entry, so several
@@ -47,13 +47,13 @@ namespace IxleZo
 			removeItem.Bind(MenuItem.CommandParameterProperty, new Binding("$parent[ListBox].SelectedItems"));
 
 			var infoItem = new MenuItem();
-			keysdd.Items.Add(infoItem);
+			contextMenu.Items.Add(infoItem);
 			infoItem.Bind(HeaderedSelectingItemsControl.HeaderProperty, new Binding("[Information]") { Source = Application.Current.Resources["LocalizationService"], Mode = BindingMode.OneWay });
 			infoItem.Bind(MenuItem.CommandProperty, new Binding("$parent[ListBox].DataContext.OpenFileInfoCmd"));
 			infoItem.Bind(MenuItem.CommandParameterProperty, new Binding());
 
 			var moveFrmItem = new MenuItem();
-			keysdd.Items.Add(moveFrmItem);
+			contextMenu.Items.Add(moveFrmItem);
 			moveFrmItem.Bind(HeaderedSelectingItemsControl.HeaderProperty, new Binding("[MoveToGroup]") { Source = Application.Current.Resources["LocalizationService"] });
 			moveFrmItem.Bind(MenuItem.CommandProperty, new Binding("$parent[ListBox].DataContext.SetStickerFrmCmd"));
 			moveFrmItem.Bind(MenuItem.CommandParameterProperty, new Binding());
@@ -62,7 +62,7 @@ namespace IxleZo
 			moveFrmItem.Bind(MenuItem.IsVisibleProperty, new Binding("$parent[ListBox].DataContext.DefaultSelectFileGroups") { Converter = (BooleanResultConverter)Application.Current.Resources["BooleanResultConverter"], ConverterParameter = "false" });
 
 			var moveItem = new MenuItem();
-			keysdd.Items.Add(moveItem);
+			contextMenu.Items.Add(moveItem);
 			moveItem.Bind(HeaderedSelectingItemsControl.HeaderProperty, new Binding("[MoveToGroup]") { Source = Application.Current.Resources["LocalizationService"] });
 			// The sub-items are generated from CurrentFileGroups; each one's DataContext is a
 			// group, not the file.
@@ -81,60 +81,60 @@ namespace IxleZo
 
 			// A fixed 64x64 cell keeps every thumbnail the same size whatever the image's
 			// proportions.
-			Grid middleKey = new Grid() { Width = 64, Height = 64 };
-			StaPanel1.Children.Add(middleKey);
-			middleKey.Bind(ToolTip.TipProperty, new Binding("Name"));
-			middleKey.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
-			Border border11 = new Border();
-			middleKey.Children.Add(border11);
-			border11.BorderBrush = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.FromArgb(255, 0xd3, 0xd3, 0xd3));
-			border11.BorderThickness = new Thickness(1, 1, 1, 1);
+			Grid thumbnailCell = new Grid() { Width = 64, Height = 64 };
+			entryPanel.Children.Add(thumbnailCell);
+			thumbnailCell.Bind(ToolTip.TipProperty, new Binding("Name"));
+			thumbnailCell.VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center;
+			Border thumbnailBorder = new Border();
+			thumbnailCell.Children.Add(thumbnailBorder);
+			thumbnailBorder.BorderBrush = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.FromArgb(255, 0xd3, 0xd3, 0xd3));
+			thumbnailBorder.BorderThickness = new Thickness(1, 1, 1, 1);
 
 
-			var image11 = new Avalonia.Controls.Image();
-			border11.Child = image11;
-			image11.Margin = new Thickness(0, 0, 0, 0);
+			var thumbnail = new Avalonia.Controls.Image();
+			thumbnailBorder.Child = thumbnail;
+			thumbnail.Margin = new Thickness(0, 0, 0, 0);
 			// UniformToFill fills the whole cell and crops the overflow, so no letterbox gaps
 			// appear inside the border.
-			image11.Stretch = Avalonia.Media.Stretch.UniformToFill;
-			image11.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
+			thumbnail.Stretch = Avalonia.Media.Stretch.UniformToFill;
+			thumbnail.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
 			// An empty binding path passes the whole entry to the converter, which produces the
 			// thumbnail source.
-			image11.Bind(Avalonia.Controls.Image.SourceProperty, new Binding() { Converter = (FileMToImageSourceConverter)Application.Current.Resources["FileMToImageSourceConverter"] });
+			thumbnail.Bind(Avalonia.Controls.Image.SourceProperty, new Binding() { Converter = (FileMToImageSourceConverter)Application.Current.Resources["FileMToImageSourceConverter"] });
 
-			var textBlock11 = new TextBlock();
-			StaPanel1.Children.Add(textBlock11);
-			textBlock11.TextWrapping = Avalonia.Media.TextWrapping.NoWrap;
-			textBlock11.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
-			textBlock11.Bind(TextBlock.TextProperty, new Binding("Name"));
+			var nameText = new TextBlock();
+			entryPanel.Children.Add(nameText);
+			nameText.TextWrapping = Avalonia.Media.TextWrapping.NoWrap;
+			nameText.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
+			nameText.Bind(TextBlock.TextProperty, new Binding("Name"));
 			// Together with NoWrap and CharacterEllipsis, this caps long names to one trimmed
 			// line; the tooltip still shows the full name.
-			textBlock11.MaxWidth = 105;
-			textBlock11.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis;
-			textBlock11.FontSize = 10;
-			textBlock11.Bind(ToolTip.TipProperty, new Binding("Name"));
+			nameText.MaxWidth = 105;
+			nameText.TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis;
+			nameText.FontSize = 10;
+			nameText.Bind(ToolTip.TipProperty, new Binding("Name"));
 			// With parameter "!photo" the caption is meant to show only for entries whose Type is
 			// not a photo.
-			textBlock11.Bind(TextBlock.IsVisibleProperty, new Binding("Type") { Converter = (FileTypeToVisibleConverter)Application.Current.Resources["FileTypeToVisibleConverter"], ConverterParameter = "!photo" });
+			nameText.Bind(TextBlock.IsVisibleProperty, new Binding("Type") { Converter = (FileTypeToVisibleConverter)Application.Current.Resources["FileTypeToVisibleConverter"], ConverterParameter = "!photo" });
 
 
-			var border21 = new Border();
-			StaPanel1.Children.Add(border21);
+			var groupLabelBorder = new Border();
+			entryPanel.Children.Add(groupLabelBorder);
 			// Same width cap as the caption, so the group label does not widen the entry; here the
 			// text wraps instead of trimming.
-			border21.MaxWidth = 105;
-			border21.Background = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.FromArgb(255, 0, 0x85, 0xa6));
-			border21.Bind(Avalonia.Controls.Border.IsVisibleProperty, new Binding("StickerName") { Converter = (FileStickerNameVisibleConverter)Application.Current.Resources["FileStickerNameVisibleConverter"] });
-			var textBlock21 = new TextBlock();
-			border21.Child = textBlock21;
-			textBlock21.Bind(TextBlock.TextProperty, new Binding("StickerName"));
-			textBlock21.FontSize = 13;
-			textBlock21.Foreground = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.FromArgb(0xff, 0xff, 0xff, 255));
-			textBlock21.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
-			textBlock21.Padding = new Thickness(2, 0, 2, 0);
-			textBlock21.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
+			groupLabelBorder.MaxWidth = 105;
+			groupLabelBorder.Background = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.FromArgb(255, 0, 0x85, 0xa6));
+			groupLabelBorder.Bind(Avalonia.Controls.Border.IsVisibleProperty, new Binding("StickerName") { Converter = (FileStickerNameVisibleConverter)Application.Current.Resources["FileStickerNameVisibleConverter"] });
+			var groupLabelText = new TextBlock();
+			groupLabelBorder.Child = groupLabelText;
+			groupLabelText.Bind(TextBlock.TextProperty, new Binding("StickerName"));
+			groupLabelText.FontSize = 13;
+			groupLabelText.Foreground = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Avalonia.Media.Color.FromArgb(0xff, 0xff, 0xff, 255));
+			groupLabelText.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center;
+			groupLabelText.Padding = new Thickness(2, 0, 2, 0);
+			groupLabelText.TextWrapping = Avalonia.Media.TextWrapping.Wrap;
 
-			return StaPanel1;
+			return entryPanel;
 		}
 	}
 }
