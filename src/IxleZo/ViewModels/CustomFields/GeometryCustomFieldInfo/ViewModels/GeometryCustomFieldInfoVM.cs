@@ -88,21 +88,21 @@ namespace IxleZo.ViewModels.CustomFields.GeometryCustomFieldInfo.ViewModels
             // "{}". Each check runs in turn, so a value matching several types takes the Points of
             // the last match.
             object coordinates = new object();
-            if(_fieldValueM.Value is GeometryCustomFieldPoint geomMoel)
+            if(_fieldValueM.Value is GeometryCustomFieldPoint point)
             {
-                coordinates =geomMoel.Points;
+                coordinates =point.Points;
             }
-            if (_fieldValueM.Value is GeometryCustomFieldLine geomMoel1)
+            if (_fieldValueM.Value is GeometryCustomFieldLine line)
             {
-                coordinates =geomMoel1.Points;
+                coordinates =line.Points;
             }
-            if (_fieldValueM.Value is GeometryCustomFieldPolygon geomMoel2)
+            if (_fieldValueM.Value is GeometryCustomFieldPolygon polygon)
             {
-                coordinates=geomMoel2.Points;
+                coordinates=polygon.Points;
             }
-            if (_fieldValueM.Value is GeometryCustomFieldMultiLine geomMoel3)
+            if (_fieldValueM.Value is GeometryCustomFieldMultiLine multiLine)
             {
-                coordinates=geomMoel3.Points;
+                coordinates=multiLine.Points;
             }
             return JsonConvert.SerializeObject(coordinates);
         }
@@ -113,11 +113,11 @@ namespace IxleZo.ViewModels.CustomFields.GeometryCustomFieldInfo.ViewModels
         /// <returns></returns>
         private string GetDistance()
         {
-            if (_fieldValueM.Value is GeometryCustomFieldLine geomMoel5)
+            if (_fieldValueM.Value is GeometryCustomFieldLine line)
             {
                 // Distance is multiplied by 1000 and rounded to two decimals, so 1.234567 becomes
                 // "1234.57 м.". Values of other types give an empty string.
-                double? distance = geomMoel5.Distance * 1000;
+                double? distance = line.Distance * 1000;
 
                 return $"{Math.Round((double)distance, 2)} м.";
             }
