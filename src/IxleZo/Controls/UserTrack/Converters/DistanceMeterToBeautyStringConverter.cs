@@ -13,21 +13,21 @@ internal class DistanceMeterToBeautyStringConverter : IValueConverter
 {
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
-        if (value is double devedOnInt)
+        if (value is double meters)
         {
-            if (devedOnInt == 0d)
+            if (meters == 0d)
             {
                 return "";
             }
 
             // Below 1000 only metres are shown, e.g. 250 gives "250 m"; 1500.5 gives "1 km 500.5
             // m".
-            if ((int)(devedOnInt / 1000) == 0)
+            if ((int)(meters / 1000) == 0)
             {
-                return $"{devedOnInt % 1000} m";
+                return $"{meters % 1000} m";
             }
 
-            return $"{(int)(devedOnInt / 1000)} km {devedOnInt % 1000} m";
+            return $"{(int)(meters / 1000)} km {meters % 1000} m";
         }
 
         return "";
