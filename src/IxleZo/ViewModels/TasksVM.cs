@@ -1069,7 +1069,7 @@ namespace IxleZo.ViewModels
                     {
                         // Progress is the fraction in 0..1 of tasks processed so far. For example,
                         // 3 of 12 gives 0.25. It is updated even when that task failed.
-                        tasksDeleting.Progress = (double)processedCount / (double)totalCount;
+                        tasksDeleting.Progress = (double)processedCount / totalCount;
                     }
                 }
 
