@@ -113,8 +113,7 @@ namespace IxleZo.Services.FileServices {
 
         private double GetTotalCacheSize(string cacheFolderStr) {
             var filesInCache = Directory.EnumerateFiles(cacheFolderStr, "*.*", SearchOption.AllDirectories);
-            var cacheCurSize = filesInCache.Sum(x => new FileInfo(x).Length) / 1024d / 1024d;
-            return cacheCurSize;
+            return filesInCache.Sum(x => new FileInfo(x).Length) / 1024d / 1024d;
         }
     }
 }
