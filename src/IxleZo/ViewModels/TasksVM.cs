@@ -600,7 +600,7 @@ namespace IxleZo.ViewModels
             }
         }
 
-        private async Task<CountableList<TaskEntity>> LoadTaskList(long afterId = 0, bool reset = false, int limit = 100)
+        private async Task<CountableList<TaskEntity>> LoadTaskList(long afterId = 0, bool reset = false, int limit = MessageMaxCount)
         {
             var filter = _lastTaskListRequest;
             // _lastTaskListRequest is mutated in place. Paging, limit and sort written here stay
