@@ -24,7 +24,7 @@ public partial class App : Application
     private IMMLoggerService _mMLoggerService;
     private static Action<object> amo;
 
-    private string _httpUserAgetn;
+    private string _httpUserAgent;
     /// <summary>
     /// Order matters: the culture is set before services are built, and the services are built
     /// before the brand properties and the logger service are read from the provider.
@@ -32,7 +32,7 @@ public partial class App : Application
     public override void Initialize()
     {
         AssemblyName assemblyName = Assembly.GetExecutingAssembly().GetName();
-        _httpUserAgetn = $"{assemblyName.Name}/{assemblyName.Version}";
+        _httpUserAgent = $"{assemblyName.Name}/{assemblyName.Version}";
         // A blank or whitespace SelectedCulture leaves the system UI culture in place.
         SetupUICulture();
         ReactiveUI.RxApp.MainThreadScheduler = Tools.AvaloniaScheduler.Instance;

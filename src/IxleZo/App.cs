@@ -125,12 +125,12 @@ namespace IxleZo
                 loggingBuilder.AddNLog();
             });
 
-            services.AddHttpClient("CerebellumHttp", httpClint =>
+            services.AddHttpClient("CerebellumHttp", httpClient =>
                 {
                     // A thirty-minute timeout lets large file and report transfers finish instead
                     // of being cut off by the default timeout.
-                    httpClint.Timeout = TimeSpan.FromMinutes(30);
-                    httpClint.DefaultRequestHeaders.UserAgent.ParseAdd(_httpUserAgetn);
+                    httpClient.Timeout = TimeSpan.FromMinutes(30);
+                    httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(_httpUserAgent);
                 })
                 .ConfigurePrimaryHttpMessageHandler(c => new HttpClientHandler
                 {
@@ -138,13 +138,13 @@ namespace IxleZo
                     Proxy = WebRequest.DefaultWebProxy
                 });
 
-            services.AddHttpClient("GsAppBuilderHttp", httpClint =>
+            services.AddHttpClient("GsAppBuilderHttp", httpClient =>
                 {
-                    httpClint.Timeout = TimeSpan.FromMinutes(30);
-                    httpClint.DefaultRequestHeaders.UserAgent.ParseAdd(_httpUserAgetn);
+                    httpClient.Timeout = TimeSpan.FromMinutes(30);
+                    httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(_httpUserAgent);
                     // This lambda runs when the named client is first created, not here, so a
                     // malformed UpdateServer value surfaces at that point as a UriFormatException.
-                    httpClint.BaseAddress = new Uri(_appSettings.UpdateServer);
+                    httpClient.BaseAddress = new Uri(_appSettings.UpdateServer);
                 })
                 .ConfigurePrimaryHttpMessageHandler(c => new HttpClientHandler
                 {
@@ -162,7 +162,7 @@ namespace IxleZo
                     AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate
                 });
                 client.Timeout = TimeSpan.FromMinutes(30);
-                client.DefaultRequestHeaders.UserAgent.ParseAdd(_httpUserAgetn);
+                client.DefaultRequestHeaders.UserAgent.ParseAdd(_httpUserAgent);
                 return client;
             });
 
