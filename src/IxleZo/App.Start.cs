@@ -30,7 +30,7 @@ public partial class App
     /// this call into the generated one, so it stays a direct call on this) and puts the services
     /// the markup looks up by key into the resources.
     /// </summary>
-    private void amy(App app)
+    private void LoadXamlAndResources(App app)
     {
         AvaloniaXamlLoader.Load(this);
         app.Resources["LocalizationService"] = _serviceProvider.GetRequiredService<ILocalizationService>();

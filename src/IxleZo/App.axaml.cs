@@ -37,7 +37,7 @@ public partial class App : Application
         SetupUICulture();
         ReactiveUI.RxApp.MainThreadScheduler = Tools.AvaloniaScheduler.Instance;
         InitializeServices();
-        amy(this);
+        LoadXamlAndResources(this);
         BrandProperties = _serviceProvider.GetService<IBrandProperties>();
         _mMLoggerService.GetLogWebServiceLocation();
 
