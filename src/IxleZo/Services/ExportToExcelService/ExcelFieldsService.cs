@@ -188,11 +188,11 @@ internal class ExcelFieldsService
 
         // The sample coordinates are the centre of the current user's map extent, so the example
         // row lands inside the area that user works in.
-        var centroind = MapHelper.GetCentroind(_currentUserProvider.GetCurrentUser().MapExtent);
+        var centroid = MapHelper.GetCentroind(_currentUserProvider.GetCurrentUser().MapExtent);
         FieldsDictionary["Coordinates"].ExampleValues.Clear();
         // Written as "Y, X", so the vertical coordinate comes first; anything reading this cell
         // back has to use the same order.
-        FieldsDictionary["Coordinates"].ExampleValues.Add(ETypeExample.Green, $"{centroind.Y}, {centroind.X}");
+        FieldsDictionary["Coordinates"].ExampleValues.Add(ETypeExample.Green, $"{centroid.Y}, {centroid.X}");
         FieldsDictionary["Coordinates"].ExampleValues.Add(ETypeExample.Default, ""); 
         
 

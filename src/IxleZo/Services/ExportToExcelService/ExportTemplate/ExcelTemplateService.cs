@@ -152,13 +152,13 @@ internal class ExcelTemplateService
 		if (token.IsCancellationRequested)
 			return;
 
-		var tepmpFile = await _dialogOpenService.SaveFileDialog("Template", "*.xlsx", "MS Excel", _viewsService.GetCurrentOwner(true));
+		var templateFile = await _dialogOpenService.SaveFileDialog("Template", "*.xlsx", "MS Excel", _viewsService.GetCurrentOwner(true));
 
 		// An empty or whitespace path means the dialog was cancelled, and nothing is saved.
-		if (!string.IsNullOrWhiteSpace(tepmpFile))
+		if (!string.IsNullOrWhiteSpace(templateFile))
 		{
-			excel.SaveAs(tepmpFile);
-			var path = Path.GetDirectoryName(tepmpFile);
+			excel.SaveAs(templateFile);
+			var path = Path.GetDirectoryName(templateFile);
 			// The folder holding the saved file is opened, not the file itself.
 			_processService.Start(path);
 		}
