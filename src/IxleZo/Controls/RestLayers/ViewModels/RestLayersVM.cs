@@ -130,9 +130,9 @@ namespace IxleZo.Controls.RestLayers.ViewModels
 
             foreach (LayerGroup lg in GroupLayers)
             {
-                LayerGroup nlyr = new LayerGroup(lg?.Name, false);
-                LayerGroup ndic = new LayerGroup(lg?.Name, false);
-                LayerGroup ntbl = new LayerGroup(lg?.Name, false);
+                LayerGroup layersGroup = new LayerGroup(lg?.Name, false);
+                LayerGroup dictionariesGroup = new LayerGroup(lg?.Name, false);
+                LayerGroup tablesGroup = new LayerGroup(lg?.Name, false);
                                 
                 foreach (RestLayer item in lg.Layers)
                 {
@@ -144,13 +144,13 @@ namespace IxleZo.Controls.RestLayers.ViewModels
                     switch (item.SystemCode)
                     {
                         case SystemCode.LAYERS:
-                            nlyr.AddLayer(item);
+                            layersGroup.AddLayer(item);
                             break;
                         case SystemCode.DICTIONARIES:
-                            ndic.AddLayer(item);
+                            dictionariesGroup.AddLayer(item);
                             break;
                         case SystemCode.TABLES:
-                            ntbl.AddLayer(item);
+                            tablesGroup.AddLayer(item);
                             break;
                         default:
                             break;
@@ -159,19 +159,19 @@ namespace IxleZo.Controls.RestLayers.ViewModels
 
                 // Groups with no layers of a kind are skipped, so each tab lists only non-empty
                 // groups under the same group name.
-                if (nlyr.Layers.Count != 0)
+                if (layersGroup.Layers.Count != 0)
                 {
-                    resultLyr.Add(nlyr);
+                    resultLyr.Add(layersGroup);
                 }
 
-                if (ndic.Layers.Count != 0)
+                if (dictionariesGroup.Layers.Count != 0)
                 {
-                    resultDic.Add(ndic);
+                    resultDic.Add(dictionariesGroup);
                 }
 
-                if (ntbl.Layers.Count != 0)
+                if (tablesGroup.Layers.Count != 0)
                 {
-                    resultTbl.Add(ntbl);
+                    resultTbl.Add(tablesGroup);
                 }
             }
 
