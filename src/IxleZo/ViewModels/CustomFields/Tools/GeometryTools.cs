@@ -118,7 +118,7 @@ internal static class GeometryTools
         return null;
     }
 
-    private static GeometryCustomFieldPoint BuildGeometryCustomFieldPoint(List<double[]> pointds, GeometryCustomField OldGeometryCustom)
+    private static GeometryCustomFieldPoint BuildGeometryCustomFieldPoint(List<double[]> points, GeometryCustomField OldGeometryCustom)
     {
         var val = new GeometryCustomFieldPoint
         {
@@ -127,18 +127,18 @@ internal static class GeometryTools
             Description = OldGeometryCustom?.Description,
         };
 
-        val.Points = new double[pointds.Count()][];
-        for (int i = 0; i < pointds.Count(); i++)
+        val.Points = new double[points.Count()][];
+        for (int i = 0; i < points.Count(); i++)
         {
             val.Points[i] = new double[2];
-            val.Points[i][0] = pointds[i][0];
-            val.Points[i][1] = pointds[i][1];
+            val.Points[i][0] = points[i][0];
+            val.Points[i][1] = points[i][1];
         }
         val.PointsCount = val.Points.Count();
         return val;
     }
 
-    private static GeometryCustomFieldLine BuildGeometryCustomFieldLine(List<double[]> pointds, GeometryCustomField OldGeometryCustom, double distance)
+    private static GeometryCustomFieldLine BuildGeometryCustomFieldLine(List<double[]> points, GeometryCustomField OldGeometryCustom, double distance)
     {
         var val = new GeometryCustomFieldLine
         {
@@ -147,19 +147,19 @@ internal static class GeometryTools
             Description = OldGeometryCustom?.Description,
         };
 
-        val.Points = new double[pointds.Count()][];
-        for (int i = 0; i < pointds.Count(); i++)
+        val.Points = new double[points.Count()][];
+        for (int i = 0; i < points.Count(); i++)
         {
             val.Points[i] = new double[2];
-            val.Points[i][0] = pointds[i][0];
-            val.Points[i][1] = pointds[i][1];
+            val.Points[i][0] = points[i][0];
+            val.Points[i][1] = points[i][1];
         }
         val.PointsCount = val.Points.Count();
         val.Distance = distance;
         return val;
     }
 
-    private static GeometryCustomFieldPolygon BuildGeometryCustomFieldPolygon(List<double[]> pointds, GeometryCustomField OldGeometryCustom, double area)
+    private static GeometryCustomFieldPolygon BuildGeometryCustomFieldPolygon(List<double[]> points, GeometryCustomField OldGeometryCustom, double area)
     {
         var val = new GeometryCustomFieldPolygon
         {
@@ -170,19 +170,19 @@ internal static class GeometryTools
 
         // The stored polygon always holds exactly one ring, so holes are never written.
         val.Points = new double[1][][];
-        var onedgespoint = new List<double[]>();
-        for (int i = 0; i < pointds.Count; i++)
+        var ringPoints = new List<double[]>();
+        for (int i = 0; i < points.Count; i++)
         {
-            var pointd = new double[2];
-            pointd[0] = pointds[i][0];
-            pointd[1] = pointds[i][1];
-            onedgespoint.Add(pointd);
+            var point = new double[2];
+            point[0] = points[i][0];
+            point[1] = points[i][1];
+            ringPoints.Add(point);
         }
 
-        var first = pointds.FirstOrDefault();
-        var end = pointds.LastOrDefault();
+        var first = points.FirstOrDefault();
+        var end = points.LastOrDefault();
         // An empty list skips closing, because first and end are null here.
-        if (pointds.Count > 0)
+        if (points.Count > 0)
         {
             // Closes the ring by repeating the first point when the last differs, since
             // NetTopologySuite rings must end where they start. Exact double comparison, so a last
@@ -192,16 +192,16 @@ internal static class GeometryTools
                 var lastPoint = new double[2];
                 lastPoint[0] = first[0];
                 lastPoint[1] = first[1];
-                onedgespoint.Add(lastPoint);
+                ringPoints.Add(lastPoint);
             }
         }
 
-        val.Points[0] = onedgespoint.ToArray();
+        val.Points[0] = ringPoints.ToArray();
         // Counts the ring as stored before any closing point is added, minus one, so for an
         // already closed ring this is its distinct vertex count. Example: five stored points
         // A,B,C,D,A give 4. If the closing point was added here, the count is one less than the
         // distinct vertices.
-        val.PointsCount = pointds.Count - 1;
+        val.PointsCount = points.Count - 1;
         val.Area = area;
         return val;
     }
