@@ -143,7 +143,7 @@ internal class MMLoggerService : IMMLoggerService
     /// </summary>
     private CrossLog GetSystemInfo()
     {
-        var crossLog = new CrossLog
+        return new CrossLog
         {
             OSId = GetOsId(),
             AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(),
@@ -155,7 +155,6 @@ internal class MMLoggerService : IMMLoggerService
             Server = _currentUserProvider.GetCurrentUser().Uri.ToString(),
             UserName = _currentUserProvider.GetCurrentUser().Username
         };
-        return crossLog;
     }
 
     /// <summary>
