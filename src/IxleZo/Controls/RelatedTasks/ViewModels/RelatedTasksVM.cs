@@ -619,11 +619,10 @@ namespace IxleZo.Controls.RelatedTasks.ViewModels
         private TaskListRequest BuildFilter()
         {
             int parentTaskId = _currentTask?.Id ?? 0;
-            var filter = new TaskListRequest(0, 1000)
+            return new TaskListRequest(0, 1000)
             {
                 ParentId = new[] { parentTaskId }
             };
-            return filter;
         }
 
         /// <summary>
