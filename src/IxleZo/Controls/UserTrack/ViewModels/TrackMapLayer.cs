@@ -256,7 +256,7 @@ namespace IxleZo.Controls.UserTrack.ViewModels
 
     private LabelStyle CreateLabelStyle() 
     {
-      var style = new LabelStyle
+      return new LabelStyle
       {
         Font = new Font() { FontFamily = "Arial", Bold = false, Italic = true, Size = 12 },
         BackColor = new Brush(Color.Transparent),
@@ -268,7 +268,6 @@ namespace IxleZo.Controls.UserTrack.ViewModels
         LabelColumn = LABEL_NAME,
         CollisionDetection = true
       };
-      return style;
     }
 
     private VectorStyle GetPointVectorStyle()
