@@ -178,8 +178,8 @@ public partial class ExcelImportPreviewTableV : Window, IExportTaskFieldsService
             .GroupBy(w => w.SelectedValue as ExcelField);
         if (comboboxes.Any(w => w.Count() > 1))
         {
-            IEnumerable<IGrouping<ExcelField, Combobox>> comboboxes2 = comboboxes.Where(w => w.Count() > 1);
-            RepeatFieldsError = string.Join(", ", comboboxes2.Select(w => w.Key.Name));
+            IEnumerable<IGrouping<ExcelField, Combobox>> repeatedFields = comboboxes.Where(w => w.Count() > 1);
+            RepeatFieldsError = string.Join(", ", repeatedFields.Select(w => w.Key.Name));
         }
         else if (RepeatFieldsError == null &&
         (DataContext as ViewModels.ExcelImportPreviewTable).IsInsert)
