@@ -87,14 +87,14 @@ namespace IxleZo.Services.ProgressBarService
                         // Удяляем задачи, хэш которых есть в списке. Такое может быть из-за задержки в AddUserTask()
                         if (_removedHashes.Any())
                         {
-                            UserTask hashrow =
+                            UserTask removedTask =
                                 UserTasks.FirstOrDefault(x => _removedHashes.Contains(x.GetHashCode()));
-                            while (hashrow is not null)
+                            while (removedTask is not null)
                             {
-                                UserTasks.Remove(hashrow);
+                                UserTasks.Remove(removedTask);
                                 _logger.LogTrace($"{this.GetHashCode()} RemoveUserTask:[{userTask.GetHashCode()}]{userTask.Caption} " +
                                                  $"WHILE -> UserTasks.Remove({userTask.GetHashCode()}) UserTasks:{UserTasks.Count}");
-                                hashrow = UserTasks.FirstOrDefault(x => _removedHashes.Contains(x.GetHashCode()));
+                                removedTask = UserTasks.FirstOrDefault(x => _removedHashes.Contains(x.GetHashCode()));
                             }
                         }
                     }
