@@ -81,7 +81,7 @@ namespace IxleZo.Services.MapControlWrapper
             _layersService = layersService;
             _restLayersVM = restLayersVM;
 
-            _mapControl.DoubleTapped += MapContolDoubleTapped;
+            _mapControl.DoubleTapped += MapControlDoubleTapped;
             _mapControl.PointerMoved += MapPanel_PointerMoved;
             _mapControl.Tapped += MapControlTapped;
 
@@ -237,7 +237,7 @@ namespace IxleZo.Services.MapControlWrapper
         {
             _mapSurferLayersProvider.LayerChecked -= MapSurferLayersProviderLayerChecked;
             _restLayersVM.ChangeBaselayer -= RestLayersVM_ChangeBaselayer;
-            _mapControl.DoubleTapped -= MapContolDoubleTapped;
+            _mapControl.DoubleTapped -= MapControlDoubleTapped;
             _mapControl.PointerMoved -= MapPanel_PointerMoved;
             _mapControl.Tapped -= MapControlTapped;
             _mapControl.Info -= OnMapInfo;
@@ -356,7 +356,7 @@ namespace IxleZo.Services.MapControlWrapper
             _point = e.GetPosition(_mapControl);
         }
 
-        private void MapContolDoubleTapped(object sender, RoutedEventArgs e)
+        private void MapControlDoubleTapped(object sender, RoutedEventArgs e)
         {
             _logger.LogDebug($"{e?.RoutedEvent?.Name} {_point.X}-{_point.Y}");
 

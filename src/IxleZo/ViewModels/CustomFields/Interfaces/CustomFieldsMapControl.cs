@@ -102,7 +102,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             _mapControl.MapControl.PointerPressed += MapControlPointerPressed;
             _mapControl.MapControl.Tapped += MapControlTapped;
             _mapControl.MapControl.Map.Info += MapControlInfo;
-            _mapControl.MapControl.DoubleTapped += MapContolDoubleTapped;
+            _mapControl.MapControl.DoubleTapped += MapControlDoubleTapped;
         }
 
         public Action<(int iD, GeometryFeature feature)>? EditedGeom { get; set; }
@@ -252,7 +252,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             _mapControl.MapControl.PointerPressed -= MapControlPointerPressed;
             _mapControl.MapControl.Tapped -= MapControlTapped;
             _mapControl.MapControl.Map.Info -= MapControlInfo;
-            _mapControl.MapControl.DoubleTapped -= MapContolDoubleTapped;
+            _mapControl.MapControl.DoubleTapped -= MapControlDoubleTapped;
         }
 
         /// <summary>
@@ -742,7 +742,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             return layer.GetFeatures().FirstOrDefault(w => int.Parse(w[CUSTOM_FIELD_ID].ToString()) == customFieldId) as GeometryFeature;
         }
 
-        private void MapContolDoubleTapped(object? sender, TappedEventArgs e)
+        private void MapControlDoubleTapped(object? sender, TappedEventArgs e)
         {
             _logger.LogInformation($"MapControlDoubleTapped: {_currentCursorPosition}");
             if (_mapControl.CurrentCursor == EMapActionMode.Create_multiline)
