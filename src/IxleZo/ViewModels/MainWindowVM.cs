@@ -228,7 +228,7 @@ namespace IxleZo.ViewModels
         private ICommand _createLayerCmd;
         private ICommand _checkAllLoadedCommand;
         private ICommand _loadAllTaskCmd;
-        private ICommand _importSсhedules;
+        private ICommand _importSchedules;
         private ICommand _changeClusterCmd;
 
                 
@@ -965,16 +965,16 @@ namespace IxleZo.ViewModels
             }
         }
 
-        public ICommand ImportSсhedulesCmd => _importSсhedules ??= ReactiveCommand.CreateFromTask<Window>(ImportSсhedules,
-                this.WhenAny(w => w.User, _ => CanImportSсhedules()));
-        private bool CanImportSсhedules()
+        public ICommand ImportSсhedulesCmd => _importSchedules ??= ReactiveCommand.CreateFromTask<Window>(ImportSchedules,
+                this.WhenAny(w => w.User, _ => CanImportSchedules()));
+        private bool CanImportSchedules()
         {
             // Every role except ICWorker and Executor may import schedules. With no user, the
             // command is disabled.
             return User!=null && (User.Role != UserRole.ICWorker && User.Role!=UserRole.Executor);
         }
 
-        public async Task ImportSсhedules(Window window)
+        public async Task ImportSchedules(Window window)
         {
             try
             {
@@ -992,7 +992,7 @@ namespace IxleZo.ViewModels
             }
             catch (Exception e)
             {
-                _logger.LogError(e, "Error in ImportSсhedules");
+                _logger.LogError(e, "Error in ImportSchedules");
                 await _dialogOpenService.Show(e.Message, _ls["Error"], EMessageBoxButton.OK, EMessageBoxImage.Error, window);
             }
         }
