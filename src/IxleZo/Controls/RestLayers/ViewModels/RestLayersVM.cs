@@ -222,7 +222,7 @@ namespace IxleZo.Controls.RestLayers.ViewModels
         /// </summary>
         public IEnumerable<int> DisableLayers()
         {
-            List<int> names = new List<int>();          
+            List<int> uncheckedIds = new List<int>();          
             // Only the view of the active tab is searched, because LayerByGroupsView holds the
             // active tab's groups. Checked layers on other tabs stay checked. The returned IDs are
             // meant for a later call to SetCheckLayers.
@@ -230,10 +230,10 @@ namespace IxleZo.Controls.RestLayers.ViewModels
                 .Where(w => w.IsChecked))
             {
                 lyr.IsChecked = false;
-                names.Add(lyr.ID);
+                uncheckedIds.Add(lyr.ID);
             }
 
-            return names;
+            return uncheckedIds;
         }
 
         public void SetCheckLayers(IEnumerable<int> ids)
@@ -311,7 +311,7 @@ namespace IxleZo.Controls.RestLayers.ViewModels
 
         private async Task OpenSelectedLayerTable()
         {
-            RestLayer rlayer = null;
+            RestLayer selectedLayer = null;
             try
             {
                 // The search goes through LayersView, so only layers that pass the current filter
@@ -321,24 +321,24 @@ namespace IxleZo.Controls.RestLayers.ViewModels
                 {
                 
 
-                    foreach (RestLayer restlyr in layerGroup.LayersView)
+                    foreach (RestLayer layer in layerGroup.LayersView)
                     {
-                        if (restlyr.IsSelected)
+                        if (layer.IsSelected)
                         {
-                            rlayer = restlyr;
+                            selectedLayer = layer;
                             break;
                         }
                     }
 
-                    if (rlayer != null)
+                    if (selectedLayer != null)
                     {
                         break;
                     }
                 }
               
-                if (rlayer != null)
+                if (selectedLayer != null)
                 {
-                    await _dialogOpenService.ShowLayerObjectsWindow(rlayer.ID);
+                    await _dialogOpenService.ShowLayerObjectsWindow(selectedLayer.ID);
                 }             
             }
             catch (Exception ex)
