@@ -966,16 +966,16 @@ namespace IxleZo.Controls.CreateTasksBySerivceObjects.ViewModels
                     continue;
                 }
 
-                bool isVivible = true;
+                bool isVisible = true;
                 if (SelectedCreatorOrganisation != null)
                 {
-                    isVivible = workType.AvailableOrganisationIds.Contains(SelectedCreatorOrganisation.Id);
+                    isVisible = workType.AvailableOrganisationIds.Contains(SelectedCreatorOrganisation.Id);
                 }
-                if (SelectedOrganisation != null & isVivible)
+                if (SelectedOrganisation != null & isVisible)
                 {
-                    isVivible = workType.AvailableOrganisationIds.Contains(SelectedOrganisation.Id);
+                    isVisible = workType.AvailableOrganisationIds.Contains(SelectedOrganisation.Id);
                 }
-                if (isVivible)
+                if (isVisible)
                 {
                     WorkTypes.AddSortItem(workType, (w, x) => string.Compare(w.TypeName, x.TypeName) > 0);
                 }
