@@ -15,7 +15,7 @@ internal class ExportCoordinatesM : ViewModelBase
     private DataColumn _selectedLongitudeField;
     private DataColumn _selectedLatLonField;
     private DataColumn _selectedAddressField;
-    private bool _сombinedLatLonFormat = true;
+    private bool _combinedLatLonFormat = true;
 
     public bool AddressGeocodingFormat
     {
@@ -51,7 +51,7 @@ internal class ExportCoordinatesM : ViewModelBase
     {
         // The backing field name begins with a Cyrillic letter, so a Latin-typed reference to it
         // will not compile.
-        get => _сombinedLatLonFormat;
+        get => _combinedLatLonFormat;
 
         set
         {
@@ -60,7 +60,7 @@ internal class ExportCoordinatesM : ViewModelBase
                 AddressGeocodingFormat = false;
                 LatLonFormat = false;
             }
-            this.OnPropertyChanged(ref _сombinedLatLonFormat, value, () => CombinedLatLonFormat);
+            this.OnPropertyChanged(ref _combinedLatLonFormat, value, () => CombinedLatLonFormat);
         }
     }
 
