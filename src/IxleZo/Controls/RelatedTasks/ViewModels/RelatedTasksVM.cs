@@ -183,9 +183,9 @@ namespace IxleZo.Controls.RelatedTasks.ViewModels
                 // HasChange is left as it was when the dialog is cancelled.
                 HasChange = HasChange || result;
             }
-            catch (Exception cte)
+            catch (Exception ex)
             {
-                _logger.LogError(cte, $"Error in {nameof(CreateTask)}");
+                _logger.LogError(ex, $"Error in {nameof(CreateTask)}");
             }
         }
 
