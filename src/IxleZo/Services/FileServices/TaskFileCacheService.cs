@@ -41,9 +41,9 @@ namespace IxleZo.Services.FileServices {
 
         public string CacheFolder {
             get {
-                string currenUserUri = _currentUserProvider.GetCurrentUser().Uri.ToString();
-                currenUserUri = currenUserUri.Replace("http://", "").Replace("https://", "").Replace("/", "").Replace(":", "_");
-                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data/filecache", currenUserUri);
+                string currentUserUri = _currentUserProvider.GetCurrentUser().Uri.ToString();
+                currentUserUri = currentUserUri.Replace("http://", "").Replace("https://", "").Replace("/", "").Replace(":", "_");
+                return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data/filecache", currentUserUri);
             }
         }
 
