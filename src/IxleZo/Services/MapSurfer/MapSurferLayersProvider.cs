@@ -153,12 +153,12 @@ internal class MapSurferLayersProvider : IMapSurferLayersProvider
         try
         {
             // Ticked IDs are captured before Clear discards the groups, so ticks survive a reload.
-            var allchekedLayers = new List<int>();
+            var allCheckedLayers = new List<int>();
             if (_layerGroups is not null)
             {
                 foreach (var layerGroup in _layerGroups)
                 {
-                    allchekedLayers.AddRange(layerGroup.Layers.Where(w => w.IsChecked).Select(w => w.ID));
+                    allCheckedLayers.AddRange(layerGroup.Layers.Where(w => w.IsChecked).Select(w => w.ID));
                 }
             }
             Clear();
@@ -177,7 +177,7 @@ internal class MapSurferLayersProvider : IMapSurferLayersProvider
                 //получаем все слои из "слоёв", которые лежат в текущей группе 
                 foreach (var glayer in _allTables.Where(w => w.Access.Read && w.GroupInfo.GroupId == group.Id))
                 {
-                    var restLayer = GetRestLayer(glayer, allchekedLayers);
+                    var restLayer = GetRestLayer(glayer, allCheckedLayers);
                     currentgroup.AddLayer(restLayer);
                 }
                 // Groups with no readable layers are left out.
@@ -191,7 +191,7 @@ internal class MapSurferLayersProvider : IMapSurferLayersProvider
             // it is non-empty.
             foreach (var glayer in _allTables.Where(w => w.Access.Read && w.GroupInfo.GroupId == null))
             {
-                var restLayer = GetRestLayer(glayer, allchekedLayers);
+                var restLayer = GetRestLayer(glayer, allCheckedLayers);
                 lonelyGroup.AddLayer(restLayer);
             }
             if (lonelyGroup.Layers.Any())
