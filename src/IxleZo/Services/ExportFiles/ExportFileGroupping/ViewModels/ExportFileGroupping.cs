@@ -67,7 +67,7 @@ namespace IxleZo.Services.ExportFiles.ExportFileGroupping.ViewModels
             // the path is folder/Title/NotSelected.
             var path = _selectedExportGroupping.Select(w => GetPropertyValue(taskM, file, w)?.ToString() ?? _localizationService.Loc("NotSelected"));
             // With nothing selected this gives _folderPath itself. The file name is not added
-            // here; only BuildExamplPath appends it.
+            // here; only BuildExamplePaths appends it.
             return Path.Combine(_folderPath, Path.Combine(path.ToArray()));
         }
 
@@ -112,7 +112,7 @@ namespace IxleZo.Services.ExportFiles.ExportFileGroupping.ViewModels
         /// Rebuilt on every read, so the view sees current values only after a property-changed
         /// notification for ExamplePaths.
         /// </summary>
-        public List<string> ExamplePaths => BuildExamplPath();
+        public List<string> ExamplePaths => BuildExamplePaths();
 
         public int TotalFiles => _tasks.Select(w => w.Attachments).Sum(w => w.Count());
         #endregion
@@ -286,7 +286,7 @@ namespace IxleZo.Services.ExportFiles.ExportFileGroupping.ViewModels
             return pTaskM.ToString()?.ConvertValidFilePath();
         }
 
-        private List<string> BuildExamplPath()
+        private List<string> BuildExamplePaths()
         {
             var exportPaths = new List<string>();
             // Only the first five tasks, each with its first attachment, are shown as samples.
