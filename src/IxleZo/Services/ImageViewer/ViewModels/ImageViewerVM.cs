@@ -263,16 +263,16 @@ namespace IxleZo.Services.ImageViewer.ViewModels
 
         public ICommand ReturnOldCurrentImageCmd =>
             _returnOldCurrentImageCmd ?? (_returnOldCurrentImageCmd = ReactiveCommand.Create(ReturnOldCurrentImage,
-                this.WhenAny(w => w.ParentFile, _ => CanReturnOldCurrenImage())));
+                this.WhenAny(w => w.ParentFile, _ => CanReturnOldCurrentImage())));
 
-        private bool CanReturnOldCurrenImage()
+        private bool CanReturnOldCurrentImage()
         {
             return ParentFile != null;
         }
 
         private void ReturnOldCurrentImage()
         {
-            if (!CanReturnOldCurrenImage())
+            if (!CanReturnOldCurrentImage())
             {
                 return;
             }
