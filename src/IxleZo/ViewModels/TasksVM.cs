@@ -345,7 +345,7 @@ namespace IxleZo.ViewModels
                     }
 
                     Tasks.FirstOrDefault(w => w.Id == value.Id)?.UpdateModel(value.GetModel());
-                     taskVM = _tasksVMFabric.CreateTaskEditVM(value, _ownerWin, _progressHelper,null,ReloadSavedTask, ReloadChengedFiles);
+                     taskVM = _tasksVMFabric.CreateTaskEditVM(value, _ownerWin, _progressHelper,null,ReloadSavedTask, ReloadChangedFiles);
                 }
                 catch (Exception exp) when (exp.Message == "Такого задания не существует!" || exp.Message == "У вас нет прав для просмотра этого задания!")
                 {
@@ -620,7 +620,7 @@ namespace IxleZo.ViewModels
             await ReloadTasks();
         }
 
-        private  void ReloadChengedFiles(int taskId)
+        private  void ReloadChangedFiles(int taskId)
         {
             _= ReloadTaskFiles(taskId);
         }
