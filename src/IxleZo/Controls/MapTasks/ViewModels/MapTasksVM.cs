@@ -223,8 +223,8 @@ internal class MapTasksVM : ViewModelBase, IDisposable
     {
         _logger.LogDebug("RePaintTasks");
 
-        var cts1 = new CancellationTokenSource();
-        var progressTask = new UserTask(ProgressBarService, _localizationService["GetDataProcess"], cts1);
+        var repaintCts = new CancellationTokenSource();
+        var progressTask = new UserTask(ProgressBarService, _localizationService["GetDataProcess"], repaintCts);
 
         try
         {
@@ -234,7 +234,7 @@ internal class MapTasksVM : ViewModelBase, IDisposable
             lock (_locker)
             {
                 _cts?.Cancel();
-                _cts = cts1;
+                _cts = repaintCts;
             }
 
             // Counters, layer and legend are reset before the first page loads. A cancelled
