@@ -494,17 +494,15 @@ namespace IxleZo.TaskEdit.ViewModels
             var memberSortProp = _userSettings.FileMemberSort;
             const string idProp = "Id";
             var idOption = new SortOption(_localizationService.Localize("SortById"), idProp, memberSortProp == idProp);
-            // The constant names do not match their values. The option labels and settings follow
-            // the values: "Name" sorts by name and "CreationDateTime" by date.
-            const string dateProp = "Name";
-            var dateOption = new SortOption(_localizationService.Localize("SortByName"), dateProp, memberSortProp == dateProp);
-            const string nameProp = "CreationDateTime";
-            var nameOption = new SortOption(_localizationService.Localize("SortByCreationDate"), nameProp, memberSortProp == nameProp);
+            const string nameProp = "Name";
+            var nameOption = new SortOption(_localizationService.Localize("SortByName"), nameProp, memberSortProp == nameProp);
+            const string dateProp = "CreationDateTime";
+            var dateOption = new SortOption(_localizationService.Localize("SortByCreationDate"), dateProp, memberSortProp == dateProp);
             const string groupProp = "Group";
             var groupOption = new SortOption(_localizationService.Localize("SortBySticker"), groupProp, memberSortProp == groupProp);
             SortOptions.Add(idOption);
-            SortOptions.Add(dateOption);
             SortOptions.Add(nameOption);
+            SortOptions.Add(dateOption);
             SortOptions.Add(groupOption);
         }
 
