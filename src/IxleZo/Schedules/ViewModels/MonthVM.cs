@@ -28,7 +28,7 @@ namespace IxleZo.Schedules.ViewModels
             // Sunday is DayOfWeek 0, mapped to 7 so weeks start Monday. Example: a month starting
             // on Wednesday (3) gives an offset of -2, so the first cell falls on the Monday two
             // days earlier.
-            firstDayOfWeek = (int)(firstDayOfWeek == 0 ? 7 : firstDayOfWeek);
+            firstDayOfWeek = firstDayOfWeek == 0 ? 7 : firstDayOfWeek;
             var dayOfWeek = 1 - firstDayOfWeek;
 
             for (int i = 0; i < 42; i++)
