@@ -678,7 +678,7 @@ namespace IxleZo.Schedules.ViewModels
                 {
                     // The group's items are reselected from all work types so they can be sorted
                     // by the same key as the ungrouped list.
-                    var gWorkBytes = (!config.DesktopTasks.UseCustomWorkTypesSort)
+                    var groupWorkTypes = (!config.DesktopTasks.UseCustomWorkTypesSort)
                         ? _modelDictionariesProvider.GetWorkTypes().Where(g => g.Group?.Id == gr.Id)
                             .OrderBy(x => x.TypeName)
                         : _modelDictionariesProvider.GetWorkTypes().Where(g => g.Group?.Id == gr.Id)
@@ -690,7 +690,7 @@ namespace IxleZo.Schedules.ViewModels
                         gr.Name,
                         EFilterType.TaskType, gr, this, _servicesProvider, "ScheduleTasksFilterChange");
 
-                    foreach (var wt in gWorkBytes)
+                    foreach (var wt in groupWorkTypes)
                         subWT.FilterItems.Add(new DesktopCoreLib.Domain.TaskFilter.Models.FilterItemM(wt.Id, wt.TypeName,
                             EFilterType.TaskType, wt, this));
 

@@ -126,12 +126,12 @@ namespace IxleZo.Schedules.ViewModels
             // Converts .NET's Sunday-first DayOfWeek to a Monday-first offset, with Sunday as 7.
             // Example: the 1st is a Wednesday (3), so startDay is -2 and the grid starts on the
             // Monday two days earlier.
-            var monthSchedule = (int)_date.DayOfWeek;
+            var firstDayOfWeek = (int)_date.DayOfWeek;
             // A month starting on Monday gets offset 1, so the grid opens with a whole week of the
             // previous month.
-            monthSchedule = monthSchedule == 0 ? 7 : monthSchedule;
+            firstDayOfWeek = firstDayOfWeek == 0 ? 7 : firstDayOfWeek;
 
-            var startDay = 1 - monthSchedule;
+            var startDay = 1 - firstDayOfWeek;
 
             // 42 cells is six full weeks, enough for any month with the offsets above.
             for (int i = 0; i < 42; i++)
