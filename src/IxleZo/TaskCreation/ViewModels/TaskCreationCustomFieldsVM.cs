@@ -99,7 +99,7 @@ internal class TaskCreationCustomFieldsVM: ViewModelBase
             }
             else if (customFieldValueM is CompositeCustomFieldValueM complexValue)
             {
-                cox(complexValue, ref result);
+                AddLocalFilesOfComposite(complexValue, ref result);
             }
         }
 
@@ -196,7 +196,7 @@ internal class TaskCreationCustomFieldsVM: ViewModelBase
     /// Appends local files from file subfields, recursing through nested composite subfields to any
     /// depth.
     /// </summary>
-    internal static void cox(CompositeCustomFieldValueM field, ref List<LocalCustomFieldFileM> list)
+    internal static void AddLocalFilesOfComposite(CompositeCustomFieldValueM field, ref List<LocalCustomFieldFileM> list)
     {
         foreach (var groupSubfieldValue in field.GroupSubfieldValues)
         {
@@ -210,7 +210,7 @@ internal class TaskCreationCustomFieldsVM: ViewModelBase
                 }
                 else if (customFieldValueM is CompositeCustomFieldValueM complexValue)
                 {
-                    cox(complexValue, ref list);
+                    AddLocalFilesOfComposite(complexValue, ref list);
                 }
             }
         }
