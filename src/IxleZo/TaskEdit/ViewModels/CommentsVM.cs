@@ -406,16 +406,16 @@ internal class CommentsVM : ViewModelBase, IDisposable
 
     private bool CommentsFilter(object obj)
     {
-        var mvvm = obj as CommentM;
+        var comment = obj as CommentM;
 
-        if (mvvm is not null)
+        if (comment is not null)
         {
             if (!FilterByUserIsChecked)
             {
                 return true;
             }
 
-            return mvvm.Type == 1;
+            return comment.Type == 1;
         }
 
         return false;
