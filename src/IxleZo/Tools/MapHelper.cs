@@ -173,9 +173,9 @@ namespace IxleZo.Tools
                 if (lr != null)
                     mapControl.Map.Layers.Remove(lr);
 
-                var _l = layersService.CreateLayerMapSurferWMS(null, layer);
+                var wmsLayer = layersService.CreateLayerMapSurferWMS(null, layer);
 
-                AddLayer(mapControl, _l);
+                AddLayer(mapControl, wmsLayer);
             }
             else
             {
