@@ -299,26 +299,26 @@ public partial class LayerItemEditV : Window, IWindowOwner, IDisposable
         var layerObjectM = layerChildItemsVM.LayerObjectM;
 
         // Єдиний контрол для карти
-        var mmc = new MapControlForEdit();
-        mmc.Margin = new Avalonia.Thickness(1);
-        mmc.DataContext = layerChildItemsVM;
+        var mapControl = new MapControlForEdit();
+        mapControl.Margin = new Avalonia.Thickness(1);
+        mapControl.DataContext = layerChildItemsVM;
 
 
-        mmc.Init();
+        mapControl.Init();
 
-        mmc.Tag = layerObjectM;
-        mmc.MaxZoom = 20;
-        mmc.IsDebugEnabled = false;
+        mapControl.Tag = layerObjectM;
+        mapControl.MaxZoom = 20;
+        mapControl.IsDebugEnabled = false;
 
 
         // Subscribe before MapControlCreated and loading, so any update raised while the object
         // loads reaches the view model.
-        mmc.MapObjectUpdate += layerChildItemsVM.OnMapControlItemUpdate;
-        layerChildItemsVM.MapControlCreated(mmc);
+        mapControl.MapObjectUpdate += layerChildItemsVM.OnMapControlItemUpdate;
+        layerChildItemsVM.MapControlCreated(mapControl);
 
-        layerChildItemsVM.LoadLayerObjectOnMap(mmc.mapInternal);
+        layerChildItemsVM.LoadLayerObjectOnMap(mapControl.mapInternal);
 
-        return mmc;
+        return mapControl;
 
     }
 }
