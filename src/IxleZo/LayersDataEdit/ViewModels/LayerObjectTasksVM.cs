@@ -214,7 +214,7 @@ internal class LayerObjectTasksVM : ViewModelBase
     /// <summary>
     /// Количество страниц - вычислимое поле
     /// </summary>
-    public int Pages => (int)Math.Ceiling((double)_tasksCount / (double)_tasksLimit);
+    public int Pages => (int)Math.Ceiling((double)_tasksCount / _tasksLimit);
 
     /// <summary>
     /// Общее количество найденных заявок
@@ -685,7 +685,7 @@ internal class LayerObjectTasksVM : ViewModelBase
                         // Progress is updated in finally so it still advances when a delete fails.
                         // processedCount is incremented before the call, so a failed task still
                         // counts toward the 0..1 ratio.
-                        tasksDeleting.Progress = (double)processedCount / (double)totalCount;
+                        tasksDeleting.Progress = (double)processedCount / totalCount;
 
                     }
 
