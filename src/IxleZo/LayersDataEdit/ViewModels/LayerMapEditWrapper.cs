@@ -113,8 +113,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
             if (!_layer.IsLayer) return new FeatureGeom();
 
             var type = _layer.LayerInfo.GeometryType;
-            var mapGeom = _geometry.GetFeatureGeometry(type);
-            return mapGeom;
+            return _geometry.GetFeatureGeometry(type);
         }
 
         /// <summary>

@@ -446,8 +446,7 @@ internal class NewFileLayerItemVM : ViewModelBase, IFileLayerItemVM
                 file.LoadIcon();
                 return file;
             case FileType.URL:
-                var page = new PageFileLayerItemFileM(layerObjectFile);
-                return page;
+                return new PageFileLayerItemFileM(layerObjectFile);
             // IMAGE and every unlisted type become a photo, so a local file is required here.
             // Opening its stream fails for an unreadable file, and the exception reaches the
             // calling command's catch.

@@ -536,8 +536,7 @@ namespace IxleZo.LayersDataEdit.Views
             // The box always offers OK and Cancel. Callers get back whichever ButtonResult the
             // user picks.
             var msgBoxWindow = MessageBoxManager.GetMessageBoxStandard(title, message, ButtonEnum.OkCancel);
-            var result = await msgBoxWindow.ShowAsync();
-            return result;
+            return await msgBoxWindow.ShowAsync();
         }
     }
 }
