@@ -160,8 +160,7 @@ namespace IxleZo.TaskCreation.Views
 
         private static Binding VideosBoxBinding(string path)
         {
-            var binding = ParentBinding(path);
-            return binding;
+            return ParentBinding(path);
         }
 
         private static Binding ParentBinding(string path)
