@@ -90,7 +90,7 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 	private ReactiveCommand<Unit, Unit> _addFilesCmd;
 	private ReactiveCommand<Unit, Unit> _addPageCmd;
 	private ICommand _deleteFilesCmd;
-	private ReactiveCommand<IList, Unit> _downloadFilesСmd;
+	private ReactiveCommand<IList, Unit> _downloadFilesCmd;
 	private ICommand _copyFilesCmd;
 	private ReactiveCommand<LayerItemFileM, Unit> _openFileCmd;
 	private ICommand _filePasteCmd;
@@ -349,7 +349,7 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 		}
 	}
 
-	public ReactiveCommand<IList, Unit> DownloadFilesСmd => _downloadFilesСmd ?? (_downloadFilesСmd = ReactiveCommand.CreateFromTask<IList>(DownloadFiles, this.WhenAny((EditLayerItemFileVM w) => w._layer.EisTable, (EditLayerItemFileVM w) => w.SelectedFiles.Count, (_, _) => CanDownloadFiles())));
+	public ReactiveCommand<IList, Unit> DownloadFilesСmd => _downloadFilesCmd ?? (_downloadFilesCmd = ReactiveCommand.CreateFromTask<IList>(DownloadFiles, this.WhenAny((EditLayerItemFileVM w) => w._layer.EisTable, (EditLayerItemFileVM w) => w.SelectedFiles.Count, (_, _) => CanDownloadFiles())));
 
 	private bool CanDownloadFiles()
 	{

@@ -80,7 +80,7 @@ internal class PreviewTableVM : ViewModelBase
 
     private bool _geoJsonFormat;
     private bool _latLonFormat;
-    private bool _сombinedLatLonFormat;
+    private bool _combinedLatLonFormat;
     private bool _resetEmptyFields;
     private string _canCreateText;
     private bool _addressGeocodingFormat;
@@ -214,7 +214,7 @@ internal class PreviewTableVM : ViewModelBase
 
     public bool CombinedLatLonFormat
     {
-        get => _сombinedLatLonFormat;
+        get => _combinedLatLonFormat;
         set
         {
             if (value)
@@ -223,7 +223,7 @@ internal class PreviewTableVM : ViewModelBase
                 LatLonFormat = false;
                 AddressGeocodingFormat = false;
             }
-            this.OnPropertyChanged(ref _сombinedLatLonFormat, value, () => CombinedLatLonFormat);
+            this.OnPropertyChanged(ref _combinedLatLonFormat, value, () => CombinedLatLonFormat);
         }
     }
 
