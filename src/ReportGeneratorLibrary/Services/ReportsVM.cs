@@ -164,20 +164,21 @@ namespace ReportGeneratorLibrary.Services
         }
 
         /// <summary>
-        /// Turns a numeric status into the matching answer command. Statuses 0, 1, 3 and any
-        /// unknown value all count as ready, 2 as in work and 4 as queued.
+        /// Turns a numeric status into the matching answer command. GeneratedError, Successfully,
+        /// Canceled and any unknown value all count as ready, ProcessGenerating as in work and
+        /// QueuesGeneration as queued.
         /// </summary>
         private Command GetCommandName(ReportItem reportItem)
         {
             switch (reportItem.Status)
             {
-                case 0:
-                case 1:
-                case 3:
+                case (int)ReportStatus.GeneratedError:
+                case (int)ReportStatus.Successfully:
+                case (int)ReportStatus.Canceled:
                     return new AnswerReportReady() { Data = reportItem };
-                case 2:
+                case (int)ReportStatus.ProcessGenerating:
                     return new AnswerReportInWork() { Data = reportItem };
-                case 4:
+                case (int)ReportStatus.QueuesGeneration:
                     return new AnswerReportInQueue() { Data = reportItem };
             }
             return new AnswerReportReady() { Data = reportItem };
