@@ -735,8 +735,8 @@ namespace ReportGeneratorLibrary.Models.Parametrs
                     start = startCurentMonth.AddMonths(-1);
                     // First day of the month after start, so one second earlier is the last second
                     // of last month, e.g. 31 Jan at 23:59:59.
-                    var endNow = new SystemTime(start.Year, start.Month, 1).AddMonths(1);
-                    end = endNow.AddSeconds(-1);
+                    var nextMonthStart = new SystemTime(start.Year, start.Month, 1).AddMonths(1);
+                    end = nextMonthStart.AddSeconds(-1);
                     break;
 
                 default:
