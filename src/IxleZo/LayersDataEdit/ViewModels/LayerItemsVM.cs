@@ -1062,7 +1062,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 return;
             }
             List<int> ids = new List<int>();
-            var np = 0;
+            var pageItemCount = 0;
             var page = 1;
             var userTask = new UserTask(_progressBarService, _ls["GetDataProcess"]);
             try
@@ -1074,7 +1074,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 do
                 {
 
-                    np = 0;
+                    pageItemCount = 0;
                     var param = GetRequestParams();
                     param.PageNumber = page;
                     var features = await _layersService.GetLayerObjects(_layerId, param);
@@ -1085,8 +1085,8 @@ namespace IxleZo.LayersDataEdit.ViewModels
                         ids.Add(Convert.ToInt32(item[_layer.PkField]));
                     }
                     page++;
-                    np = features.Features.Count();
-                } while (np == LIMIT_IN_PAGE);
+                    pageItemCount = features.Features.Count();
+                } while (pageItemCount == LIMIT_IN_PAGE);
                 _progressBarService.RemoveUserTask(userTask);
             }
             catch (Exception ex)
@@ -1405,21 +1405,21 @@ namespace IxleZo.LayersDataEdit.ViewModels
         {
             if (value == null)
                 return null;
-            object val_;
+            object serverValue;
             if (field.FieldType == LayerFieldType.Date)
             {
                 if (!string.IsNullOrWhiteSpace(value?.ToString()))
                 {
-                    val_ = Convert.ToInt64(value).ToLocalTimeFromMS().ToString("MM.dd.yyyy");
+                    serverValue = Convert.ToInt64(value).ToLocalTimeFromMS().ToString("MM.dd.yyyy");
                 }
                 else
                 {
-                    val_ = null;
+                    serverValue = null;
                 }
             }
             else if (field.FieldType == LayerFieldType.DateTime)
             {
-                val_ = value;
+                serverValue = value;
             }
             else if (field.FieldType == LayerFieldType.Double)
             {
@@ -1427,18 +1427,18 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 {
                     // The Replace calls assume a culture whose decimal separator is a comma. Under
                     // a dot culture, "3.5" is parsed as 35.
-                    val_ = double.Parse(value?.ToString()?.Replace('.', ',')).ToString().Replace(',', '.');
+                    serverValue = double.Parse(value?.ToString()?.Replace('.', ',')).ToString().Replace(',', '.');
                 }
                 else
                 {
-                    val_ = null;
+                    serverValue = null;
                 }
             }
             else
             {
-                val_ = await ConvertValue(value, field.FieldType.Value);
+                serverValue = await ConvertValue(value, field.FieldType.Value);
             }
-            return val_;
+            return serverValue;
         }
 
         public ReactiveCommand<Window, Unit> RemoveObjectsByAllCmd
@@ -1467,7 +1467,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
 
             CancellationTokenSource cts = new CancellationTokenSource();
             List<int> ids = new List<int>();
-            var np = 0;
+            var pageItemCount = 0;
             var page = 1;
             var userTask = new UserTask(_progressBarService, _ls["GetDataProcess"]);
             try
@@ -1477,7 +1477,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 // shift the later pages, so objects would be skipped.
                 do
                 {
-                    np = 0;
+                    pageItemCount = 0;
                     var param = GetRequestParams();
                     param.PageNumber = page;
                     var features = await _layersService.GetLayerObjects(_layerId, param);
@@ -1486,8 +1486,8 @@ namespace IxleZo.LayersDataEdit.ViewModels
                         ids.Add(Convert.ToInt32(item[_layer.PkField]));
                     }
                     page++;
-                    np = features.Features.Count();
-                } while (np == LIMIT_IN_PAGE);
+                    pageItemCount = features.Features.Count();
+                } while (pageItemCount == LIMIT_IN_PAGE);
                 _progressBarService.RemoveUserTask(userTask);
             }
             catch (Exception ex)
@@ -1917,21 +1917,21 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 try
                 {
                     var map = new LayerMapEditWrapper(_serviceProvider);
-                    var view_ = new LayerItemEditV();
+                    var editView = new LayerItemEditV();
                     LayerItemEditVM itemVM = GetLayerItemEditVM(map);
-                    view_.DataContext = itemVM;
-                    await itemVM.Load(view_, geometryFeature);       
-                    view_.Opened += async(object? o, EventArgs e) =>
+                    editView.DataContext = itemVM;
+                    await itemVM.Load(editView, geometryFeature);       
+                    editView.Opened += async(object? o, EventArgs e) =>
                     {
-                        await itemVM.FilesLoad(view ,view_);
+                        await itemVM.FilesLoad(view ,editView);
                     };
-                    view_.Closed += async (object? o, EventArgs e) =>
+                    editView.Closed += async (object? o, EventArgs e) =>
                     {
                         map.Dispose();
-                        view_.Dispose();
+                        editView.Dispose();
                         await ClosedView(itemVM);
                     };
-                    view_.Show(view);
+                    editView.Show(view);
                     _mapWrapper.SetNoneInMapCursor();
                     this.RaisePropertyChanged(nameof(CurrMapOperation));
                 }
