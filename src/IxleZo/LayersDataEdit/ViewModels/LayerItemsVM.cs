@@ -1565,8 +1565,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
             {
                 if (objValues.TryGetValue(item.FieldName, out var value))
                 {
-                    var val_ = item.ConvertValue(value);
-                    item.Value = val_;
+                    item.Value = item.ConvertValue(value);
                 }
             }
         }
