@@ -225,10 +225,10 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 				filesActions();
 			}
 		}
-		catch (Exception errorMessage2)
+		catch (Exception ex)
 		{
-			_logger.LogError(errorMessage2, "Error in AddFiles");
-			await _dialogOpenService.Show(errorMessage2.Message, _localizationService["Error"], EMessageBoxButton.OK, EMessageBoxImage.Error, _windowOwner.GetWindow());
+			_logger.LogError(ex, "Error in AddFiles");
+			await _dialogOpenService.Show(ex.Message, _localizationService["Error"], EMessageBoxButton.OK, EMessageBoxImage.Error, _windowOwner.GetWindow());
 		}
 		finally
 		{
@@ -309,14 +309,14 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 			_logger.LogDebug("Delete layer objects files");
 			// Matches the selection against Files first and then against _allFiles by Id, so an
 			// item counts only if it is in both.
-			IEnumerable<LayerItemFileM> files2 = from w in Files.Cast<LayerItemFileM>()
+			IEnumerable<LayerItemFileM> shownFiles = from w in Files.Cast<LayerItemFileM>()
 				where files.Contains(w)
 				select w;
 			ObservableCollection<LayerItemFileM> removeFiles = new ObservableCollection<LayerItemFileM>();
 			foreach (LayerItemFileM file in _allFiles)
 			{
 				// Items with the same Id are all removed together.
-				if (files2.Any((LayerItemFileM w) => w.Id == file.Id))
+				if (shownFiles.Any((LayerItemFileM w) => w.Id == file.Id))
 				{
 					removeFiles.Add(file);
 				}
@@ -343,9 +343,9 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 				filesActions();
 			}
 		}
-		catch (Exception errorMessage2)
+		catch (Exception ex)
 		{
-			_logger.LogError(errorMessage2, "Error in DeleteFiles");
+			_logger.LogError(ex, "Error in DeleteFiles");
 		}
 	}
 
@@ -421,10 +421,10 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 				_processService.Start(selectedFolder);
 			}
 		}
-		catch (Exception errorMessage2)
+		catch (Exception ex)
 		{
-			_logger.LogError(errorMessage2, "Error in DownloadFiles");
-			await _dialogOpenService.Show(errorMessage2.Message, _localizationService["Error"], EMessageBoxButton.OK, EMessageBoxImage.Error, _windowOwner.GetWindow());
+			_logger.LogError(ex, "Error in DownloadFiles");
+			await _dialogOpenService.Show(ex.Message, _localizationService["Error"], EMessageBoxButton.OK, EMessageBoxImage.Error, _windowOwner.GetWindow());
 		}
 	}
 
@@ -454,13 +454,13 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 		// files already cached; choosing Yes downloads the missing ones into the cache first.
 		if (await CheckMissingFiles(files))
 		{
-			List<LayerItemFileM> files2 = (from x in files
+			List<LayerItemFileM> existingFiles = (from x in files
 				where x.Exists.Value
 				select x).ToList();
-			if (files2.Any())
+			if (existingFiles.Any())
 			{
 				StringCollection filesPath = new StringCollection();
-				foreach (LayerItemFileM item in files2)
+				foreach (LayerItemFileM item in existingFiles)
 				{
 					filesPath.Add(item.FullName);
 				}
@@ -514,10 +514,10 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 			}
 			_processService.Start(file.FullName);
 		}
-		catch (Exception errorMessage2)
+		catch (Exception ex)
 		{
-			_logger.LogError(errorMessage2, "Error in OpenFile");
-			await _dialogOpenService.Show(errorMessage2.Message, _localizationService["Error"], EMessageBoxButton.OK, EMessageBoxImage.Error, _windowOwner.GetWindow());
+			_logger.LogError(ex, "Error in OpenFile");
+			await _dialogOpenService.Show(ex.Message, _localizationService["Error"], EMessageBoxButton.OK, EMessageBoxImage.Error, _windowOwner.GetWindow());
 		}
 	}
 
@@ -557,10 +557,10 @@ internal class EditLayerItemFileVM : ViewModelBase, IFileLayerItemVM
 			_filesActions?.Invoke();
 			_logger.LogDebug("File paste complited!");
 		}
-		catch (Exception errorMessage2)
+		catch (Exception ex)
 		{
-			_logger.LogError(errorMessage2, "Error in FilePaste");
-			await _dialogOpenService.Show(errorMessage2.Message, _localizationService.Localize("Error"), EMessageBoxButton.OK, EMessageBoxImage.Error, _windowOwner.GetWindow());
+			_logger.LogError(ex, "Error in FilePaste");
+			await _dialogOpenService.Show(ex.Message, _localizationService.Localize("Error"), EMessageBoxButton.OK, EMessageBoxImage.Error, _windowOwner.GetWindow());
 		}
 	}
 
