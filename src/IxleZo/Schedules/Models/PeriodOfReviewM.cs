@@ -53,14 +53,14 @@ internal class PeriodOfReviewM : ViewModelBase
             if (_periodOfReviewInSec.HasValue)
             {
                 var startVal = _periodOfReviewInSec.Value;
-                var val1 = Days * 60 * 60 * 24;
+                var daysInSeconds = Days * 60 * 60 * 24;
 
 
                 // Days is never null, so this branch does not return.
-                if (val1 == null) return null;
-                var val2 = (startVal - val1.Value);
+                if (daysInSeconds == null) return null;
+                var remainingSeconds = (startVal - daysInSeconds.Value);
 
-                return val2 / 60 / 60;
+                return remainingSeconds / 60 / 60;
             }
 
             return 0;
@@ -86,14 +86,14 @@ internal class PeriodOfReviewM : ViewModelBase
             {
                 var startVal = _periodOfReviewInSec.Value;
 
-                var val1 = Days * 60 * 60 * 24;
-                var val2 = Hours * 60 * 60;
-                if (val1 == null || val2 == null) return null;
+                var daysInSeconds = Days * 60 * 60 * 24;
+                var hoursInSeconds = Hours * 60 * 60;
+                if (daysInSeconds == null || hoursInSeconds == null) return null;
 
-                var val3 = val1.Value + val2.Value;
+                var daysAndHoursInSeconds = daysInSeconds.Value + hoursInSeconds.Value;
 
-                var val4 = (startVal - val3);
-                return val4 / 60;
+                var remainingSeconds = (startVal - daysAndHoursInSeconds);
+                return remainingSeconds / 60;
             }
 
             return 0;
