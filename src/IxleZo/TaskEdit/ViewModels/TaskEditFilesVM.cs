@@ -1477,8 +1477,7 @@ namespace IxleZo.TaskEdit.ViewModels
             try
             {
                 _logger.LogDebug($"Reload video fromModel = '{fromModel}'");
-                var vid = VideosVM;
-                vid.Loading = true;
+                VideosVM.Loading = true;
                 var fileInfos = fromModel
                     ? _task.Attachments.Where(w => w.FileType == FileType.Video).ToList()
                     : await _attachmentsService.GetFiles(_task.Id, FileType.Video);
@@ -1500,8 +1499,7 @@ namespace IxleZo.TaskEdit.ViewModels
             try
             {
                 _logger.LogDebug($"Reload audio fromModel = '{fromModel}'");
-                var aud = AudiosVM;
-                aud.Loading = true;
+                AudiosVM.Loading = true;
                 var fileInfos = fromModel
                     ? _task.Attachments.Where(w => w.FileType == FileType.Audio).ToList()
                     : await _attachmentsService.GetFiles(_task.Id, FileType.Audio);
@@ -1546,8 +1544,7 @@ namespace IxleZo.TaskEdit.ViewModels
             try
             {
                 _logger.LogDebug($"Reload photos fromModel = '{fromModel}'");
-                var ph = PhotosVM;
-                ph.Loading = true;
+                PhotosVM.Loading = true;
                 var fileInfos = fromModel
                     ? _task.Attachments.Where(w => w.FileType == FileType.Photo).ToList()
                     : await _attachmentsService.GetFiles(_task.Id, FileType.Photo);
