@@ -114,8 +114,8 @@ internal class TaskCreationCustomFieldsVM: ViewModelBase
     {
         foreach (var customFieldValueM in CustomFields)
         {
-            var v = customFieldValueM["Value"];
-            if (customFieldValueM.IsVisible && !string.IsNullOrEmpty(v)) return v;
+            var error = customFieldValueM["Value"];
+            if (customFieldValueM.IsVisible && !string.IsNullOrEmpty(error)) return error;
         }
         return null;
     }
