@@ -1603,7 +1603,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
             try
             {
                 var param = GetRequestParams();
-                var t = await _layersService.GetBoundingBox(_layerId, param);
+                await _layersService.GetBoundingBox(_layerId, param);
             }
             catch (Exception ex)
             {
