@@ -559,7 +559,7 @@ namespace IxleZo.LayersDataEdit.Views
             // This does work only when the DataContext is a LayerItemsVM, and only touches the
             // owner's Closed event when an owner is set.
             if (DataContext != null
-               && DataContext as LayerItemsVM is LayerItemsVM vm)
+               && DataContext is LayerItemsVM vm)
             {
                 //обнуление привязки к главному окну навигатора
                 if (Owner != null)
@@ -588,7 +588,7 @@ namespace IxleZo.LayersDataEdit.Views
             // This runs only when the window is bound to a LayerItemsVM, since ObjectsOnMap comes
             // from that view model.
             if (DataContext == null) return;
-            if (DataContext as LayerItemsVM is not LayerItemsVM vm_owner) return;
+            if (DataContext is not LayerItemsVM vm_owner) return;
 
             // The FoundObjectV views are collected into a list first and handled in a second pass.
             // That way the logical tree is not being enumerated while RemoveSelectedInMapUI runs.
@@ -596,7 +596,7 @@ namespace IxleZo.LayersDataEdit.Views
 
             foreach (var item in this.GetLogicalDescendants())
             {
-                if (item as FoundObjectV is FoundObjectV foundedObjects)
+                if (item is FoundObjectV foundedObjects)
                 {
                     temp.Add(foundedObjects);
                 }
@@ -604,7 +604,7 @@ namespace IxleZo.LayersDataEdit.Views
 
             foreach (var item in temp)
             {
-                if (item.DataContext as SearchObjectInMap is SearchObjectInMap vm)
+                if (item.DataContext is SearchObjectInMap vm)
                 {
                     // Each found-objects view model removes the objects that this window placed on
                     // the map from the map display.
