@@ -14,7 +14,7 @@ namespace IxleZo.TaskCreation.Views
     {
         private partial class FileTemplates
         {
-            private const string FilesBoxName = "AudiosBox";
+            private const string AudiosBoxName = "AudiosBox";
 
             private static Binding ViewModelBinding(string path)
             {
