@@ -84,13 +84,13 @@ namespace IxleZo.Schedules.ExcelServices.Export
         /// Writes the text into the top-left cell only and records the merge range separately; the
         /// other cells in the range are not created.
         /// </summary>
-        private void AddMergeCell(string cell,string cellReference,string text, Row row, MergeCells mergeCells)
+        private void AddMergeCell(string cell,string mergeRange,string text, Row row, MergeCells mergeCells)
         {
             var cell1 = new Cell { StyleIndex = 1, DataType = CellValues.String, CellReference = cell };
             var cell2 = new CellValue { Text = text };
             cell1.Append(cell2);
             row.AppendChild(cell1);
-            mergeCells.Append(new MergeCell{Reference = cellReference});
+            mergeCells.Append(new MergeCell{Reference = mergeRange});
         }
     }
 }
