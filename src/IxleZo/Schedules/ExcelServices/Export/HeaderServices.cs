@@ -87,8 +87,7 @@ namespace IxleZo.Schedules.ExcelServices.Export
         private void AddMergeCell(string cell,string mergeRange,string text, Row row, MergeCells mergeCells)
         {
             var cell1 = new Cell { StyleIndex = 1, DataType = CellValues.String, CellReference = cell };
-            var cell2 = new CellValue { Text = text };
-            cell1.Append(cell2);
+            cell1.Append(new CellValue { Text = text });
             row.AppendChild(cell1);
             mergeCells.Append(new MergeCell{Reference = mergeRange});
         }
