@@ -515,12 +515,10 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 cqlFilter = $"(\"{layerAttibute.NameDb}\" IN ('{(attributesValueM.Value as ListItemValueM).Id}'))";
             }
 
-            var layerObjectsParams = new LayerItemsRequestParams()
+            return new LayerItemsRequestParams()
             {
                 CqlFilter = HttpUtility.UrlEncode(cqlFilter)
             };
-
-            return layerObjectsParams;
         }
 
 

@@ -768,8 +768,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
         private LayerItemEditVM GetLayerItemEditVM(ILayerMapEditWrapper map, int? idObject = null)
         {
             User user = _currentUserProvider.GetCurrentUser();
-            LayerItemEditVM data = new LayerItemEditVM(_serviceProvider, _progressBarServiceFabric.CreateProgressBarService(), map, _layer, idObject, user.MapExtent, IsSelectMode, null, IsVisibleReportMenu);
-            return data;
+            return new LayerItemEditVM(_serviceProvider, _progressBarServiceFabric.CreateProgressBarService(), map, _layer, idObject, user.MapExtent, IsSelectMode, null, IsVisibleReportMenu);
         }
 
         public ReactiveCommand<Window, Unit> ExportCmd
@@ -2216,7 +2215,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
         /// </summary>
         private LayerItemsRequestParams GetRequestParams()
         {
-            LayerItemsRequestParams request = new LayerItemsRequestParams
+            return new LayerItemsRequestParams
             {
                 Limit = LIMIT_IN_PAGE,
                 PageNumber = PageNumber,
@@ -2224,7 +2223,6 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 OrderBy = SelectedSortOptions?.PropertyPath == _layer.PkField ? null : SelectedSortOptions?.PropertyPath,
                 ASC = SortDirection == 0
             };
-            return request;
         }
 
         /// <summary>
