@@ -252,12 +252,11 @@ namespace IxleZo.TaskCreation.ViewModels
                     .Where(x => x.Exists)
                     .Select(x =>
                     {
-                        var file = new LocalFileModel
+                        return new LocalFileModel
                         {
                             FileType = fileType == FileType.FILE ? fileType : FileFormatHelper.GetType(x.Extension),
                             FileInfo = x,
                         };
-                        return file;
                     });
 
                 var enumerable = convertList as LocalFileModel[] ?? convertList.ToArray();
