@@ -36,7 +36,7 @@ namespace IxleZo.TaskEdit.Views
             canvas.Children.Add(chartPath);
             chartPath.SetValue(Avalonia.Controls.Shapes.Path.DataProperty, Geometry.Parse(ChartIconGeometry), BindingPriority.Template);
             // The fill is a packed ARGB value, so the alpha byte comes first in the number.
-            chartPath.SetValue(Shape.FillProperty, (IBrush)new ImmutableSolidColorBrush(4279944471u), BindingPriority.Template);
+            chartPath.SetValue(Shape.FillProperty, new ImmutableSolidColorBrush(4279944471u), BindingPriority.Template);
 
             var image = new Image { Name = "Image" };
             grid.Children.Add(image);
@@ -49,7 +49,7 @@ namespace IxleZo.TaskEdit.Views
             // avares resource or the Bitmap constructor throws.
             using (var arrowStream = AssetLoader.Open(new Uri("avares://IxleZo/Assets/arrow_sans_down.png")))
             {
-                image.SetValue(Image.SourceProperty, (IImage)new Bitmap(arrowStream), BindingPriority.Template);
+                image.SetValue(Image.SourceProperty, new Bitmap(arrowStream), BindingPriority.Template);
             }
             image.SetValue(Layoutable.WidthProperty, 15d, BindingPriority.Template);
 
