@@ -659,22 +659,22 @@ namespace IxleZo.Schedules.ViewModels
 
             // GroupBy keeps first-appearance order, so the OrderBy before it decides the order of
             // the groups.
-            var subT = (config.DesktopTasks.UseCustomWorkTypesSort)
+            var groupedWorkTypes = (config.DesktopTasks.UseCustomWorkTypesSort)
                 ? _modelDictionariesProvider.GetWorkTypes().Where(x => x.Group != null).OrderBy(x => x.OrderKey)
                     .GroupBy(x => x.Group!.Id)
                 : _modelDictionariesProvider.GetWorkTypes().Where(x => x.Group != null).OrderBy(x => x.Group!.Name)
                     .GroupBy(x => x.Group!.Id);
 
-            foreach (var workType in subT)
+            foreach (var workTypesOfGroup in groupedWorkTypes)
             {
-                var groupId = workType.Key;
+                var groupId = workTypesOfGroup.Key;
 
                 var gr = _modelDictionariesProvider.GetWorkTypeGroups()
                     .FirstOrDefault(w => w.Id == groupId);
 
                 // A group id not found among the work-type groups is skipped together with its
                 // types, so those types never appear in the filter.
-                if (gr != null && workType.Any())
+                if (gr != null && workTypesOfGroup.Any())
                 {
                     // The group's items are reselected from all work types so they can be sorted
                     // by the same key as the ungrouped list.
@@ -686,15 +686,15 @@ namespace IxleZo.Schedules.ViewModels
 
                     // The grouped item is given the service provider and a message name that it
                     // uses for its own change notifications.
-                    var subWT = new GroupedFilterItemM(gr.Id,
+                    var groupItem = new GroupedFilterItemM(gr.Id,
                         gr.Name,
                         EFilterType.TaskType, gr, this, _servicesProvider, "ScheduleTasksFilterChange");
 
                     foreach (var wt in groupWorkTypes)
-                        subWT.FilterItems.Add(new DesktopCoreLib.Domain.TaskFilter.Models.FilterItemM(wt.Id, wt.TypeName,
+                        groupItem.FilterItems.Add(new DesktopCoreLib.Domain.TaskFilter.Models.FilterItemM(wt.Id, wt.TypeName,
                             EFilterType.TaskType, wt, this));
 
-                    _workTypes.Add(subWT);
+                    _workTypes.Add(groupItem);
                 }
             }
 
