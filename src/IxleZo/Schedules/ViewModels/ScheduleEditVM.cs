@@ -785,11 +785,11 @@ namespace IxleZo.Schedules.ViewModels
                 _progressBarService.AddUserTask(userTask);
                 if (_schedule?.Id > 0)
                 {
-                    var temp = GetTimetableEdit();
+                    var timetableEdit = GetTimetableEdit();
 
-                    temp.Templates = await BuildEditTemplates();
+                    timetableEdit.Templates = await BuildEditTemplates();
 
-                    await _timetableServices.EditTimeTable(_schedule.Id, temp);
+                    await _timetableServices.EditTimeTable(_schedule.Id, timetableEdit);
                 }
                 else
                 {
@@ -804,10 +804,10 @@ namespace IxleZo.Schedules.ViewModels
                             .Where(w => w.Task != null && !w.Task.IsTemplate)
                             .Select(w => w.Task)));
 
-                    var temp = GetCreateTimetable();
-                    temp.Templates = templates;
+                    var newTimetable = GetCreateTimetable();
+                    newTimetable.Templates = templates;
 
-                    await _timetableServices.AddNewTimeTable(temp);
+                    await _timetableServices.AddNewTimeTable(newTimetable);
                 }
 
                 (win as Window).Close(true);
