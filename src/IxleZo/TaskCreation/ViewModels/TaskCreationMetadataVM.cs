@@ -628,15 +628,13 @@ partial class TaskCreationMetadataVM : ViewModelBase
         {
             if (item.Type == "Description")
             {
-                var txt = string.Format(item.Format, item.Fields.Select(w =>
+                Text = string.Format(item.Format, item.Fields.Select(w =>
                     LayerObjectHelper.GetLayerObjectText(values, w, layer)).ToArray());
-                Text = txt;
             }
             else if (item.Type == "Title")
             {
-                var txt = string.Format(item.Format, item.Fields.Select(w =>
+                Title = string.Format(item.Format, item.Fields.Select(w =>
                     LayerObjectHelper.GetLayerObjectText(values, w, layer)).ToArray());
-                Title = txt;
             }
             else if (item.Type == "Priority")
             {
