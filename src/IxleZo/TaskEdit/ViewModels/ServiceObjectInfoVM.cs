@@ -32,20 +32,20 @@ namespace IxleZo.TaskEdit.ViewModels
         private readonly IViewsService _viewsService;
         private readonly int _id;
         private readonly long _taskId;
-        private readonly double[] _extend;
+        private readonly double[] _extent;
 
         private Dictionary<string, string> _layerObjectFeatures;
         private Dictionary<string, string> _sortedLayerObjectFeatures;
 
         private bool _enableEmptyFields;
 
-        public ServiceObjectInfoVM(IServiceProvider serviceProvider, Layer layer, LayerObject layerObject, long taskId, double[] extend = null)
+        public ServiceObjectInfoVM(IServiceProvider serviceProvider, Layer layer, LayerObject layerObject, long taskId, double[] extent = null)
         {
             _serviceProvider = serviceProvider;
             _layer = layer;
             _layerObject = layerObject;
             _taskId = taskId;
-            _extend = extend;
+            _extent = extent;
 
             _dialogOpenService = _serviceProvider.GetRequiredService<IDialogOpenService>();
             _localizationService = _serviceProvider.GetRequiredService<ILocalizationService>();
@@ -104,7 +104,7 @@ namespace IxleZo.TaskEdit.ViewModels
                     return;
                 }
 
-                await _dialogOpenService.OpenLayerObject(_layer, _id, _extend, _taskId);
+                await _dialogOpenService.OpenLayerObject(_layer, _id, _extent, _taskId);
             }
             catch (Exception ex)
             {
