@@ -592,17 +592,17 @@ namespace IxleZo.LayersDataEdit.Views
 
             // The FoundObjectV views are collected into a list first and handled in a second pass.
             // That way the logical tree is not being enumerated while RemoveSelectedInMapUI runs.
-            List<Controls.FoundLayerObjectsMap.Views.FoundObjectV> temp = new List<FoundObjectV>();
+            List<Controls.FoundLayerObjectsMap.Views.FoundObjectV> foundObjectViews = new List<FoundObjectV>();
 
             foreach (var item in this.GetLogicalDescendants())
             {
-                if (item is FoundObjectV foundedObjects)
+                if (item is FoundObjectV foundObjectView)
                 {
-                    temp.Add(foundedObjects);
+                    foundObjectViews.Add(foundObjectView);
                 }
             }
 
-            foreach (var item in temp)
+            foreach (var item in foundObjectViews)
             {
                 if (item.DataContext is SearchObjectInMap vm)
                 {
