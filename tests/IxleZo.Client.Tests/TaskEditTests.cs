@@ -1,9 +1,11 @@
 using System.Reactive.Linq;
 using Avalonia.Headless.XUnit;
+using CerebellumRestLib.Models.JSON.Entities;
 using CerebellumRestLib.Queries.Services.Abstract;
 using DesktopCoreLib.Services.AppDictionariesService;
 using IxleZo.Fabrics.TaskEditVMFabric;
 using IxleZo.Models.TaskModels.CustomFields;
+using IxleZo.Services.DialogOpenService;
 using IxleZo.Services.WindowOwner;
 using IxleZo.TaskCreation.ViewModels;
 using IxleZo.TaskEdit.ViewModels;
@@ -88,6 +90,23 @@ public class TaskEditTests
         var tasksService = TestApp.Get<ITasksServiceV2>();
         await TestApp.WaitUntil(() => edit.CommentsVM.Comments.Any(w => w.CommentText == "Comment from the editor"));
         Assert.Contains(await tasksService.GetTaskCommentsList(4, 1, 100), w => w.CommentText == "Comment from the editor");
+
+        // A comment the server fails to add stays typed in the box, and the task is not marked changed.
+        var window = await TestApp.MainWindow();
+        var refusing = Answers<ITasksServiceV2>.With(new() { ["AddComment"] = Task.FromException<Comment>(new HttpRequestException("refused")),
+            ["GetTaskCommentsList"] = Task.FromResult(Enumerable.Empty<Comment>()) });
+        var comments = new CommentsVM(edit.Task, new Serving(new Desktop(window, Answers<IDialogOpenService>.With(new() { ["Show"] = Task.FromResult(EMessageBoxResult.OK) })), refusing));
+        await comments.Load((IWindowOwner)window, ((MainWindowVM)window.DataContext!).ProgressHelper);
+        comments.AddCommentText = "Refused comment";
+        await ((ReactiveUI.ReactiveCommand<Avalonia.Controls.ScrollViewer, System.Reactive.Unit>)comments.AddCommentCmd).Execute(null!);
+        comments.Dispose();
+        Assert.Equal("Refused comment", comments.AddCommentText);
+        Assert.False(comments.HasChange);
+    }
+
+    private sealed class Serving(IServiceProvider services, ITasksServiceV2 tasks) : IServiceProvider
+    {
+        public object? GetService(Type type) => type == typeof(ITasksServiceV2) ? tasks : services.GetService(type);
     }
 
     [AvaloniaFact]

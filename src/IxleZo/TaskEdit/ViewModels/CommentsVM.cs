@@ -137,9 +137,10 @@ internal class CommentsVM : ViewModelBase, IDisposable
 
     private async Task<Unit> AddComment(ScrollViewer arg)
     {
-        // The text is cleared and HasChange set even if the inner AddComment logged an error, so
-        // failed text is not kept in the box.
-        await AddComment(AddCommentText);
+        // The text is cleared and HasChange set only after the inner AddComment succeeded, so
+        // text that failed to be added is kept in the box.
+        if (!await AddComment(AddCommentText))
+            return Unit.Default;
         AddCommentText = string.Empty;
         HasChange = true;
         arg?.ScrollToEnd();
@@ -373,13 +374,13 @@ internal class CommentsVM : ViewModelBase, IDisposable
     /// Добавляет комментарий
     /// </summary>
     /// <param name="comment">Текст комментария без ФИО</param>
-    private async Task AddComment(string comment)
+    private async Task<bool> AddComment(string comment)
     {
         // An empty string is ignored here. AddCommentCmd is already disabled for whitespace-only
         // text.
         if (string.IsNullOrEmpty(comment))
         {
-            return;
+            return false;
         }
 
         try
@@ -397,10 +398,16 @@ internal class CommentsVM : ViewModelBase, IDisposable
             _commentsList.Add(newCommentM);
 
             ClearSelectComment();
+            return true;
         }
         catch (Exception e)
         {
             _logger.LogError(e, "Error in AddComment");
+            await _dialogOpenService.Show(e.Message, _ls["Error"],
+                                          EMessageBoxButton.OK,
+                                          EMessageBoxImage.Error,
+                                          _windowOwner.GetWindow());
+            return false;
         }
     }
 
