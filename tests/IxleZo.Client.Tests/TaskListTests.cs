@@ -67,5 +67,14 @@ public class TaskListTests
         Assert.True(vm.TasksVM.ShowGroupActionsPanel);
         foreach (var task in vm.TasksVM.Tasks)
             task.IsChecked = false;
+
+        // An event raised at once leaves nothing behind that would drop the next delayed one.
+        await Task.Delay(300);
+        await TestApp.Get<DesktopCoreLib.Services.AppEvents.IAppEvents>().CreateEvent("CheckedTask", 0);
+        var hasChecked = vm.TasksVM.HasCheckedTasks;
+        vm.TasksVM.Tasks[0].IsChecked = true;
+        await TestApp.WaitUntil(() => vm.TasksVM.HasCheckedTasks != hasChecked, 2000);
+        vm.TasksVM.Tasks[0].IsChecked = false;
+        await Task.Delay(300);
     }
 }

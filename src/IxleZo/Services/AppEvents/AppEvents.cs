@@ -74,12 +74,12 @@ internal partial class AppEvents : IAppEvents
         _logger.LogDebug($"CreateEvent: {eventName} delayMilisecond:{delayMilisecond}");
 
         var lastDate = DateTime.Now;
-        // The update lambda keeps the stored value, so a second call made while one is pending
-        // does not replace the earlier time. The later call then finds a mismatch and does not
-        // fire; the first fires after its own delay.
-        _delayEvents.AddOrUpdate(eventName, lastDate, (key, value) => value);
         if (delayMilisecond > 0)
         {
+            // The update lambda keeps the stored value, so a second call made while one is pending
+            // does not replace the earlier time. The later call then finds a mismatch and does not
+            // fire; the first fires after its own delay.
+            _delayEvents.AddOrUpdate(eventName, lastDate, (key, value) => value);
             await Task.Delay(delayMilisecond);
             // DateTime.Now equality decides the match, so two calls in the same tick share a
             // timestamp and could both fire.
