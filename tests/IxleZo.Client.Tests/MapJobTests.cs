@@ -246,6 +246,9 @@ public class MapJobTests
         Assert.Equal(1, viewer.IncrementZoom);
         Assert.Equal(90, viewer.RotateAngle);
         window.Close();
+        // A thumbnail is framed only against a current photo; a null value leaves it unframed.
+        var frame = new IxleZo.Services.ImageViewer.Converters.PhotoListBoxSelectedItemBorederBrushColorConverter();
+        Assert.Same(Avalonia.Media.Brushes.Transparent, frame.Convert(new object?[] { 77, null }, typeof(Avalonia.Media.IBrush), null!, System.Globalization.CultureInfo.InvariantCulture));
     }
 
     [AvaloniaFact]
