@@ -474,12 +474,13 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         {
             if (mapInfo.Layer == _vertexesLayer)
             {
-                var count = _vertexesLayer.GetFeatures().Count();
+                var count = _vertexesLayer.GetFeatures().Count(w => Equals(w["geomnum"], mapInfo.Feature["geomnum"]) && Equals(w["holenum"], mapInfo.Feature["holenum"]));
                 var geom = _writableLayer.GetFeatures().FirstOrDefault() as Nts.GeometryFeature;
-                // Counts refer to the vertex layer, not to a single ring. A line keeps at least 2
-                // vertices and a polygon at least 3 before any can be removed.
+                // Counts refer to the ring or line part of the tapped vertex. A line part keeps at
+                // least 2 vertices and a polygon outline at least 3 before any can be removed. A
+                // hole may always lose a vertex, as a hole left with fewer than 3 is dropped.
                 if ((geom.NormalizeGeomType().Contains("line") && count > 2) ||
-                    (geom.NormalizeGeomType().Contains("polygon") && count > 3))
+                    (geom.NormalizeGeomType().Contains("polygon") && (count > 3 || mapInfo.Feature["holenum"] != null)))
                 {
                     if (_vertexesLayer.TryRemove(mapInfo.Feature))
                     {

@@ -95,5 +95,13 @@ public class LayerEditManagerTests
             Wkt("POLYGON ((0 0, 50 2, 150 -50, 100 100, 0 0))"),
             Wkt("POLYGON ((0 0, 50 2, 150 -50, 0 0))"),
         }, _edited);
+
+        // A two-point part of a multi-line keeps both points; the three-point part can lose one.
+        _manager.Mode = EMapActionMode.None;
+        _manager.SetEditGeom(Wkt("MULTILINESTRING ((-100 -100, -50 -100), (0 -100, 50 -100, 100 -100))"));
+        _manager.Mode = EMapActionMode.RemoveNode;
+        Tap(-100, -100);
+        Tap(100, -100);
+        Assert.Equal(Wkt("MULTILINESTRING ((-100 -100, -50 -100), (0 -100, 50 -100))"), _edited.Last());
     }
 }
