@@ -251,13 +251,13 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         if (width <= 0) return;
         if (height <= 0) return;
 
-        // The fallback sizes 377 by 369 are used only while the control has no explicit positive
-        // Width or Height.
+        // The fallback sizes 377 by 369 are used only while the control has not been laid out
+        // yet.
         double resolution = ZoomHelper.CalculateResolutionForWorldSize(
             worldWidth: width,
             worldHeight: height,
-            screenWidth: MapControl.Width > 0 ? MapControl.Bounds.Width : 377,
-            screenHeight: MapControl.Height > 0 ? MapControl.Bounds.Height : 369,
+            screenWidth: MapControl.Bounds.Width > 0 ? MapControl.Bounds.Width : 377,
+            screenHeight: MapControl.Bounds.Height > 0 ? MapControl.Bounds.Height : 369,
             boxFit: MBoxFit.Fit);
         // The computed resolution is snapped to one of the navigator's levels via
         // ZoomHelper.GetResolutionToZoomIn.

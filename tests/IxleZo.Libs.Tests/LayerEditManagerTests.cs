@@ -104,4 +104,13 @@ public class LayerEditManagerTests
         Tap(100, -100);
         Assert.Equal(Wkt("MULTILINESTRING ((-100 -100, -50 -100), (0 -100, 50 -100))"), _edited.Last());
     }
+
+    [AvaloniaFact]
+    public void SetMapExtent_fits_the_extent_to_the_laid_out_control()
+    {
+        var navigator = _manager.MapControl.Map.Navigator;
+        _manager.SetMapExtent(new[] { 0.0, 0.0, 1.0, 0.1 });
+        var width = Mapsui.Projections.SphericalMercator.FromLonLat(1, 0).x;
+        Assert.Equal(Mapsui.Utilities.ZoomHelper.GetResolutionToZoomIn(navigator.Resolutions, width / 400), navigator.Viewport.Resolution, 6);
+    }
 }
