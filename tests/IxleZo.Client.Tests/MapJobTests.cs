@@ -77,6 +77,16 @@ public class MapJobTests
     }
 
     [AvaloniaFact]
+    public void A_map_extent_is_fitted_to_the_laid_out_map()
+    {
+        var control = new Mapsui.UI.Avalonia.MapControl();
+        new Window { Width = 400, Height = 400, Content = control }.Show();
+        IxleZo.Tools.MapHelper.SetMapExtent(control, new[] { 0.0, 0.0, 1.0, 0.1 });
+        var width = Mapsui.Projections.SphericalMercator.FromLonLat(1, 0).x;
+        Assert.Equal(Mapsui.Utilities.ZoomHelper.GetResolutionToZoomIn(control.Map.Navigator.Resolutions, width / 400), control.Map.Navigator.Viewport.Resolution, 6);
+    }
+
+    [AvaloniaFact]
     public async Task Layers_panel_turns_a_layer_on_and_off_on_the_map_and_saves_the_base_layer()
     {
         var map = await OpenMap();

@@ -140,13 +140,13 @@ namespace IxleZo.Tools
             if(height <= 0)
                 return;
 
-            // The size check reads Width and Height, but the size passed on is Bounds. When no
-            // explicit size is set, the fixed 650 x 1200 fallback is used instead.
+            // The fixed 650 x 1200 fallback is used only while the control has not been laid out
+            // yet.
             var zoom = Mapsui.Utilities.ZoomHelper.CalculateResolutionForWorldSize(
                 width,
                 height,
-                mapControl.Width > 0 ? mapControl.Bounds.Width : 650,
-                mapControl.Height > 0 ? mapControl.Bounds.Height : 1200,
+                mapControl.Bounds.Width > 0 ? mapControl.Bounds.Width : 650,
+                mapControl.Bounds.Height > 0 ? mapControl.Bounds.Height : 1200,
                 Mapsui.MBoxFit.Fit);
 
             // Snaps the fitted resolution to one of the navigator's resolution levels.
