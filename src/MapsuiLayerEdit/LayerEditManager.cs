@@ -251,13 +251,13 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         if (width <= 0) return;
         if (height <= 0) return;
 
-        // The fallback sizes 377 by 369 are used only while the control has no explicit positive
-        // Width or Height.
+        // The fallback sizes 377 by 369 are used only while the control has not been laid out
+        // yet.
         double resolution = ZoomHelper.CalculateResolutionForWorldSize(
             worldWidth: width,
             worldHeight: height,
-            screenWidth: MapControl.Width > 0 ? MapControl.Bounds.Width : 377,
-            screenHeight: MapControl.Height > 0 ? MapControl.Bounds.Height : 369,
+            screenWidth: MapControl.Bounds.Width > 0 ? MapControl.Bounds.Width : 377,
+            screenHeight: MapControl.Bounds.Height > 0 ? MapControl.Bounds.Height : 369,
             boxFit: MBoxFit.Fit);
         // The computed resolution is snapped to one of the navigator's levels via
         // ZoomHelper.GetResolutionToZoomIn.
@@ -474,12 +474,13 @@ public class LayerEditManager : ILayerEditManager, IDisposable
         {
             if (mapInfo.Layer == _vertexesLayer)
             {
-                var count = _vertexesLayer.GetFeatures().Count();
+                var count = _vertexesLayer.GetFeatures().Count(w => Equals(w["geomnum"], mapInfo.Feature["geomnum"]) && Equals(w["holenum"], mapInfo.Feature["holenum"]));
                 var geom = _writableLayer.GetFeatures().FirstOrDefault() as Nts.GeometryFeature;
-                // Counts refer to the vertex layer, not to a single ring. A line keeps at least 2
-                // vertices and a polygon at least 3 before any can be removed.
+                // Counts refer to the ring or line part of the tapped vertex. A line part keeps at
+                // least 2 vertices and a polygon outline at least 3 before any can be removed. A
+                // hole may always lose a vertex, as a hole left with fewer than 3 is dropped.
                 if ((geom.NormalizeGeomType().Contains("line") && count > 2) ||
-                    (geom.NormalizeGeomType().Contains("polygon") && count > 3))
+                    (geom.NormalizeGeomType().Contains("polygon") && (count > 3 || mapInfo.Feature["holenum"] != null)))
                 {
                     if (_vertexesLayer.TryRemove(mapInfo.Feature))
                     {
