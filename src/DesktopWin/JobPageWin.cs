@@ -477,6 +477,7 @@ public sealed class JobPageWin : NKScreen
                 var or = new RectangleF(ix + iw - okW, cy - 4 * Px, okW, L(os) + 8 * Px);
                 NK.Box(g, or, os, Px, NK.B(opt["on"]) ? T.Color("--go-soft") : null);
                 NK.T(g, NK.S(opt["t"]), os, Px, or.X + Math.Max(os.PadX, 8) * Px, or.Y + 4 * Px);
+                Hit(or, () => M.Do("opt", "id", id));
             }
             NK.T(g, NK.S(o?["money"]), St("lineSub"), Px, ix + iw - (okW > 0 ? okW + 10 * Px : 0), cy, 1e6f, null, true);
             cy += L(St("lineSub")) + 8 * Px;

@@ -156,7 +156,7 @@ public class ListScreensTests
         s.Open();
         object Data(string status) => new { S = new { job = new { name = "Farm shed", no = "J-204", client = "Acme", status },
             mlines = new object[] { new { id = "a", desc = "Portal frame", qty = 2, unit = "ea", rate = 1500 }, new { id = "b", desc = "Roofing", qty = 40, unit = "m2", mat = 30, lab = 12 } } },
-            lf = new[] { new[] { "rate" }, new[] { "mat", "lab" } }, ed = "lines", ui = new { } };
+            lf = new[] { new[] { "rate" }, new[] { "mat", "lab" } }, ed = "lines", ui = new { rows = new[] { new { id = "a", opt = new { t = "Optional", on = false } } } } };
         s.Post(new { dtNatWin1743 = new { ch = "job", o = new { op = "show", on = true, rect = Rect, data = new { ui = new { } } } }, rq = "j0" });
         Wait(s, "{\"dtNatWin1743Back\":\"j0\",\"result\":{\"ok\":true,\"priced\":false,\"shown\":false,\"why\":\"the data holds no job\"}}");
         s.Post(new { dtNatWin1743 = new { ch = "job", o = new { op = "show", on = true, rect = Rect, data = Data("sent") } }, rq = "j1" });
@@ -172,6 +172,8 @@ public class ListScreensTests
         // The repriced totals are on screen at once.
         Thread.Sleep(800);
         Assert.NotEqual(before, PdfScreenTests.Shot(s, totals));
+        Click(s, 648, 509);              // its Optional toggle
+        Wait(s, "DT_NATJOB.fromNative({\"op\":\"opt\",\"id\":\"a\"})");
     }
 
     [Fact]
