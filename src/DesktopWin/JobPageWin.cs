@@ -740,7 +740,7 @@ public sealed class JobPageWin : NKScreen
         for (int i = 0; i < acts.Count; i++)
         {
             var ai = acts[i];
-            var bs = NK.B(ai?["go"]) ? St("") : i == 1 ? St("btnWhite") : St("btnLine");
+            var bs = NK.B(ai?["go"]) ? St("btnGo") : i == 1 ? St("btnWhite") : St("btnLine");
             var br = new RectangleF(cx, cy, cw, 40 * Px);
             NK.Box(g, br, bs, Px);
             string label = NK.S(ai?["t"]);
