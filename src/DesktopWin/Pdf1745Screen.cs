@@ -273,7 +273,8 @@ namespace DesktopWin
                 foreach (var g in NK.A(M.V?["groups"]))
                     bs.Add(new Bar1745(S(g?["g"]), S(g?["label"]),
                         S(g?["where"]) is { Length: > 0 } w ? w : "left", null,
-                        NK.A(g?["tools"]).ToList()));
+                        NK.A(g?["tools"]).ToList())
+                    { All = NK.A(g?["tools"]).Select(t => (S(t?["k"]), S(t?["label"]), false)).ToList() });
                 return bs;
             }
             foreach (var b in saved)

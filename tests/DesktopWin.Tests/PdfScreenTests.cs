@@ -301,6 +301,19 @@ public class PdfScreenTests
     }
 
     [Fact]
+    public void The_tool_chooser_of_a_bar_never_laid_out_lists_its_tools_and_hides_one_unticked()
+    {
+        using var s = new Shell();
+        Screen(s);
+        s.X("mousemove", "891", "204", "click", "1");                           // the first bar's grip
+        Thread.Sleep(1000);
+        s.X("mousemove", "1000", "334", "click", "1");                          // Choose and order the tools…
+        Thread.Sleep(1500);
+        s.X("mousemove", "505", "250", "click", "1");                           // its second tool, Pan
+        Shell.Until(() => s.Log.Contains("\\u0022hide\\u0022:[\\u0022pan\\u0022]"), "the unticked tool told to the page");
+    }
+
+    [Fact]
     public void A_click_picks_a_line_only_near_it_and_its_words_are_edited_in_place()
     {
         using var s = new Shell();
