@@ -533,7 +533,10 @@ public sealed class PdfEngine
             int nchar = Math.Min(Pdfium.FPDFText_CountChars(tp), 400_000);
             for (int i = 0; i < nchar; i++)
             {
-                uint u = Pdfium.FPDFText_GetUnicode(tp, i);
+                uint u = Pdfium.FPDFText_GetUnicode(tp, i), lo;
+                // A character past 0xFFFF comes as its two UTF-16 halves, one index each, with one box.
+                if (u is >= 0xD800 and <= 0xDBFF && i + 1 < nchar && (lo = Pdfium.FPDFText_GetUnicode(tp, i + 1)) is >= 0xDC00 and <= 0xDFFF)
+                { u = 0x10000 + ((u - 0xD800) << 10) + (lo - 0xDC00); i++; }
                 Pdfium.FPDFText_GetCharBox(tp, i, out var l, out var rr, out var b, out var t);
                 Pdfium.FPDFText_GetCharOrigin(tp, i, out var ox, out var oy);
                 // Only raw data is gathered while the lock is held. Grouping into runs happens

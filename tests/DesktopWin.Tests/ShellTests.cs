@@ -57,6 +57,9 @@ public class ShellTests
         Assert.Equal(200, pst);
         var id = JsonDocument.Parse(meta).RootElement.GetProperty("id").GetString();
         Assert.Contains("Hello takeoff", Encoding.UTF8.GetString(s.Fetch($"https://takeoff.desktop/api/pdf12/{id}/text/1").Body));
+        // A character past 0xFFFF, which pdfium gives as two halves.
+        var smile = JsonDocument.Parse(s.Fetch("https://takeoff.desktop/api/pdf12/open", "POST", Pdf.Make("Smile A", "<41> <D83DDE00>")).Body).RootElement.GetProperty("id").GetString();
+        Assert.Contains(@"Smile \uD83D\uDE00", Encoding.UTF8.GetString(s.Fetch($"https://takeoff.desktop/api/pdf12/{smile}/text/1").Body));
         // A page past the last one is missing, as a missing file is.
         foreach (var call in new[] { "text", "thumb", "ops" }) Assert.Equal(404, s.Fetch($"https://takeoff.desktop/api/pdf12/{id}/{call}/2").Status);
     }
