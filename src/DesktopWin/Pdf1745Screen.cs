@@ -731,7 +731,7 @@ namespace DesktopWin
                 var o = top.FirstOrDefault(n => S(n?["k"]) == k);
                 if (o == null) continue;
                 var label = S(o["label"]); var path = S(o["path"]);
-                var s = k == "quote" ? St("btnConv") : k == "min" ? St("btnMin") : k == "done" ? St("") : St("iconBtn");
+                var s = k == "quote" ? St("btnConv") : k == "min" ? St("btnMin") : k == "done" ? St("btnGo") : St("iconBtn");
                 if (k == "apps" && path.Length == 0) path = "M5 5h5v5H5zM14 5h5v5h-5zM5 14h5v5H5zM14 14h5v5h-5z";
                 if (k == "theme" && path.Length == 0) path = "M12 3a9 9 0 1 0 9 9 7 7 0 0 1-9-9z";
                 float bw = string.IsNullOrEmpty(label) ? (s.W > 0 && s.W < 60 ? s.W : s.H)
