@@ -846,7 +846,7 @@ namespace DesktopWin
             float top = St("top").H + St("menubar").H;
             BarBg(g, s, 0, top, W, s.H, lineBottom: true, lineLeft: false, lineRight: false);
             var pbtn = St("pbtn");
-            var plain = St(""); var sel = St("select");
+            var plain = St("pbtnOn"); var sel = St("select");
             float x = s.PadX;
             float y = top + (s.H - pbtn.H) / 2;
             // the measured places of the buttons in the first three groups
@@ -1182,8 +1182,8 @@ namespace DesktopWin
             var s = St("stat"); float h = s.H;
             Fill(g, R(x0, y, w, h), s.BgC);
             if (s.HasBorder) Fill(g, R(x0, y, w, Math.Max(1, s.Bw)), s.BorderC);
-            var btn = St("sbtn"); var plain = St("");
-            var input = St("stxt"); var plain2 = St("");
+            var btn = St("sbtn"); var plain = St("sbtnOn");
+            var input = St("stxt"); var plain2 = St("stxtOn");
             var sinput = St("sinput");
             var spg = St("spg");   // the "Page" and "of" words
             var spn = St("spn");   // the page number box

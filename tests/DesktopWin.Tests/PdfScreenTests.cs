@@ -283,6 +283,8 @@ public class PdfScreenTests
     {
         using var s = new Shell();
         Screen(s);
+        // Nothing is filled, so the No fill button beside the swatches shows as on.
+        Assert.True(double.Parse(Shot(s, "-crop 16x30+104+126 +repage -fuzz 10% -fill white -opaque rgb(57,181,74) -fill black +opaque white -format %[fx:mean*w*h]")) > 0);
         var st = Step(s, new { op = "state" });
         Assert.True(st.GetProperty("open").GetBoolean() && st.GetProperty("up").GetBoolean());
         Assert.Equal(1, st.GetProperty("marks").GetInt32());
