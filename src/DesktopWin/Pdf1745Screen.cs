@@ -273,7 +273,8 @@ namespace DesktopWin
                 foreach (var g in NK.A(M.V?["groups"]))
                     bs.Add(new Bar1745(S(g?["g"]), S(g?["label"]),
                         S(g?["where"]) is { Length: > 0 } w ? w : "left", null,
-                        NK.A(g?["tools"]).ToList()));
+                        NK.A(g?["tools"]).ToList())
+                    { All = NK.A(g?["tools"]).Select(t => (S(t?["k"]), S(t?["label"]), false)).ToList() });
                 return bs;
             }
             foreach (var b in saved)
@@ -730,7 +731,7 @@ namespace DesktopWin
                 var o = top.FirstOrDefault(n => S(n?["k"]) == k);
                 if (o == null) continue;
                 var label = S(o["label"]); var path = S(o["path"]);
-                var s = k == "quote" ? St("btnConv") : k == "min" ? St("btnMin") : k == "done" ? St("") : St("iconBtn");
+                var s = k == "quote" ? St("btnConv") : k == "min" ? St("btnMin") : k == "done" ? St("btnGo") : St("iconBtn");
                 if (k == "apps" && path.Length == 0) path = "M5 5h5v5H5zM14 5h5v5h-5zM5 14h5v5H5zM14 14h5v5h-5z";
                 if (k == "theme" && path.Length == 0) path = "M12 3a9 9 0 1 0 9 9 7 7 0 0 1-9-9z";
                 float bw = string.IsNullOrEmpty(label) ? (s.W > 0 && s.W < 60 ? s.W : s.H)
@@ -845,7 +846,7 @@ namespace DesktopWin
             float top = St("top").H + St("menubar").H;
             BarBg(g, s, 0, top, W, s.H, lineBottom: true, lineLeft: false, lineRight: false);
             var pbtn = St("pbtn");
-            var plain = St(""); var sel = St("select");
+            var plain = St("pbtnOn"); var sel = St("select");
             float x = s.PadX;
             float y = top + (s.H - pbtn.H) / 2;
             // the measured places of the buttons in the first three groups
@@ -1181,8 +1182,8 @@ namespace DesktopWin
             var s = St("stat"); float h = s.H;
             Fill(g, R(x0, y, w, h), s.BgC);
             if (s.HasBorder) Fill(g, R(x0, y, w, Math.Max(1, s.Bw)), s.BorderC);
-            var btn = St("sbtn"); var plain = St("");
-            var input = St("stxt"); var plain2 = St("");
+            var btn = St("sbtn"); var plain = St("sbtnOn");
+            var input = St("stxt"); var plain2 = St("stxtOn");
             var sinput = St("sinput");
             var spg = St("spg");   // the "Page" and "of" words
             var spn = St("spn");   // the page number box

@@ -283,6 +283,8 @@ public class PdfScreenTests
     {
         using var s = new Shell();
         Screen(s);
+        // Nothing is filled, so the No fill button beside the swatches shows as on.
+        Assert.True(double.Parse(Shot(s, "-crop 16x30+104+126 +repage -fuzz 10% -fill white -opaque rgb(57,181,74) -fill black +opaque white -format %[fx:mean*w*h]")) > 0);
         var st = Step(s, new { op = "state" });
         Assert.True(st.GetProperty("open").GetBoolean() && st.GetProperty("up").GetBoolean());
         Assert.Equal(1, st.GetProperty("marks").GetInt32());
@@ -298,6 +300,19 @@ public class PdfScreenTests
         Assert.Equal(JsonValueKind.Object, Step(s, new { op = "flush" }).ValueKind);
         Step(s, new { op = "close" });
         Assert.False(Step(s, new { op = "state" }).GetProperty("open").GetBoolean());
+    }
+
+    [Fact]
+    public void The_tool_chooser_of_a_bar_never_laid_out_lists_its_tools_and_hides_one_unticked()
+    {
+        using var s = new Shell();
+        Screen(s);
+        s.X("mousemove", "891", "204", "click", "1");                           // the first bar's grip
+        Thread.Sleep(1000);
+        s.X("mousemove", "1000", "334", "click", "1");                          // Choose and order the tools…
+        Thread.Sleep(1500);
+        s.X("mousemove", "505", "250", "click", "1");                           // its second tool, Pan
+        Shell.Until(() => s.Log.Contains("\\u0022hide\\u0022:[\\u0022pan\\u0022]"), "the unticked tool told to the page");
     }
 
     [Fact]
