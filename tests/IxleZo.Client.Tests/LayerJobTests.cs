@@ -256,6 +256,48 @@ public class LayerJobTests
     }
 
     [AvaloniaFact]
+    public async Task Tasks_for_all_and_remove_all_after_a_map_selection_take_only_the_selected_objects()
+    {
+        var owner = await TestApp.MainWindow();
+        Feature Pole(double lon) => new() { Attributes = { new AttributeValue { Name = "name", Value = "RM-" + lon } }, Geometry = new PointFeatureGeom { Type = "Point", Coordinates = new[] { lon, 55.8 } } };
+        var (inside, outside) = ((await Layers.AddFeature(1, Pole(37.7))).Id, (await Layers.AddFeature(1, Pole(37.71))).Id);
+        var services = new Desktop(owner, Answers<IDialogOpenService>.With(new() { [nameof(IDialogOpenService.Show)] = Task.FromResult(EMessageBoxResult.Yes) }));
+        var vm = new LayerItemsVM(1, services, new LayerMapWrapper(TestApp.Get<ILogger<LayerMapWrapper>>(), services), TestApp.Get<IProgressBarServiceFabric>().CreateProgressBarService(), TestApp.Get<TasksVM>());
+        await vm.Load();
+        var view = new LayerItemsV { DataContext = vm };
+        view.Show();
+        var filter = vm.Filters.OfType<DesktopCoreLib.Services.LayersDataServices.Models.ItemFilterM>().First();
+        filter.SelectedField = filter.Fields.First(f => f.NameDb == "name");
+        filter.SelectedOperator = filter.Operators.First(o => o.OperatorName == Ls["OperationContain"]);
+        filter.Value = "RM-";
+        await vm.ApplyFilterCmd.Execute();
+        await TestApp.WaitUntil(() => vm.Items?.Count == 2);
+
+        // Only the first of the two poles that the filter keeps is selected on the map.
+        var map = view.GetVisualDescendants().OfType<MapControl>().First();
+        var pole = Mapsui.Projections.SphericalMercator.FromLonLat(37.7, 55.8);
+        map.Map.Navigator.CenterOnAndZoomTo(new MPoint(pole.x, pole.y), 1);
+        Dispatcher.UIThread.RunJobs();
+        vm.GeomSetFilterRectangleInMapModeCmd.Execute().Subscribe();
+        Tap(view, OnScreen(map, new MPoint(pole.x, pole.y)));
+        await TestApp.WaitUntil(() => vm.ExistSelectedInMap && vm.Items?.Count == 1);
+
+        var opened = NextWindow<IxleZo.Controls.CreateTasksBySerivceObjects.Views.CreateTasksV>();
+        var create = vm.CreateTasksByAllCmd.Execute(view).ToTask();
+        var tasks = await Wait(opened);
+        Assert.Equal(1, ((IxleZo.Controls.CreateTasksBySerivceObjects.ViewModels.CreateTasksVM)tasks.DataContext!).ObjectCount);
+        tasks.Close();
+        await Wait(create);
+
+        await vm.RemoveObjectsByAllCmd.Execute(view);
+        var left = (await Layers.GetLayerObjects(1, new LayerItemsRequestParams())).Features.Select(f => Convert.ToInt32(f["id"])).ToList();
+        if (left.Contains(outside)) await Layers.DeleteObject(1, outside);
+        Assert.DoesNotContain(inside, left);
+        Assert.Contains(outside, left);
+        view.Close();
+    }
+
+    [AvaloniaFact]
     public async Task A_vertex_dragged_on_the_map_is_saved_with_the_object()
     {
         var (view, vm) = await OpenObject(2, 5);

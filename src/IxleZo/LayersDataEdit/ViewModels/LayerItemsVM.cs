@@ -1069,14 +1069,14 @@ namespace IxleZo.LayersDataEdit.ViewModels
                 _progressBarService.AddUserTask(userTask);
                 // Fetches every page with the current filter and sort, stopping at the first page
                 // that is not full. When the total is an exact multiple of 100, one extra request
-                // returns an empty page.
+                // returns an empty page. A map selection repeats the polygon query once instead.
                 do
                 {
 
                     pageItemCount = 0;
                     var param = GetRequestParams();
                     param.PageNumber = page;
-                    var features = await _layersService.GetLayerObjects(_layerId, param);
+                    var features = ExistSelectedInMap ? await GetAllLayerObjects(CancellationToken.None) : await _layersService.GetLayerObjects(_layerId, param);
                     foreach (var item in features.Features)
                     {
                         // Object ids are read from the primary-key attribute and converted to int.
@@ -1085,7 +1085,7 @@ namespace IxleZo.LayersDataEdit.ViewModels
                     }
                     page++;
                     pageItemCount = features.Features.Count();
-                } while (pageItemCount == LIMIT_IN_PAGE);
+                } while (!ExistSelectedInMap && pageItemCount == LIMIT_IN_PAGE);
                 _progressBarService.RemoveUserTask(userTask);
             }
             catch (Exception ex)
@@ -1479,14 +1479,14 @@ namespace IxleZo.LayersDataEdit.ViewModels
                     pageItemCount = 0;
                     var param = GetRequestParams();
                     param.PageNumber = page;
-                    var features = await _layersService.GetLayerObjects(_layerId, param);
+                    var features = ExistSelectedInMap ? await GetAllLayerObjects(cts.Token) : await _layersService.GetLayerObjects(_layerId, param);
                     foreach (var item in features.Features)
                     {
                         ids.Add(Convert.ToInt32(item[_layer.PkField]));
                     }
                     page++;
                     pageItemCount = features.Features.Count();
-                } while (pageItemCount == LIMIT_IN_PAGE);
+                } while (!ExistSelectedInMap && pageItemCount == LIMIT_IN_PAGE);
                 _progressBarService.RemoveUserTask(userTask);
             }
             catch (Exception ex)
