@@ -291,6 +291,9 @@ public class ScheduleTests
         // A yearly 29 February is listed in a year without that day too.
         var leapDay = new DesktopCoreLib.Domain.Schedule.TimetableM(new Timetable { Weekdays = new() { new Day { YearlyPatterns = new() { new TimetablePattern { On = true, Value = new() { "01.03", "29.02" } } } } } });
         Assert.Equal(new[] { "29.02", "01.03" }, leapDay.YearlyDays.Select(d => d.ToString("dd.MM")));
+        var leapYearly = new YearlyM(new TimetablePattern { On = true, Value = new() { "29.02", "01.03" } });
+        Assert.Equal(new[] { "01.03", "29.02" }, leapYearly.GetCreatePattern().Value.Order());
+        Assert.False(leapYearly.HasChange());
         // December's grid runs into next January; an early-January day is still written once.
         Assert.Equal(new[] { "05.01" }, new YearlyM(new TimetablePattern { On = true, Value = new() { "05.01" } }).GetCreatePattern().Value);
 

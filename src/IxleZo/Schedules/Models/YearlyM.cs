@@ -31,9 +31,11 @@ class YearlyM : ViewModelBase, IDisposable
         _months = new List<YearlyMonthM>();
         _selectedDates = new ObservableCollection<DateTime>();
         // Saved dates are parsed with the ru-RU culture and get the current year, so comparisons
-        // match on day and month only within that year.
+        // match on day and month only within that year; "29.02" keeps a leap year when the
+        // current year has no such day.
         _initDates = pattern == null ? new List<DateTime>() : pattern.Value
-            .Select(w => DateTime.ParseExact(w, "dd.MM", new CultureInfo("ru-RU"))).ToList();
+            .Select(w => DateTime.ParseExact(w + ".2000", "dd.MM.yyyy", new CultureInfo("ru-RU")))
+            .Select(d => d.Day <= DateTime.DaysInMonth(DateTime.Now.Year, d.Month) ? new DateTime(DateTime.Now.Year, d.Month, d.Day) : d).ToList();
         
         if (pattern != null)
         {
@@ -41,6 +43,8 @@ class YearlyM : ViewModelBase, IDisposable
         }
         
         GenerateMonths();
+        // A saved day the current year has no cell for stays selected.
+        _initDates.Where(w => w.Year != DateTime.Now.Year).ToList().ForEach(w => _selectedDates.Add(w));
         // The callback is assigned after the months are built, so date selections restored during
         // construction do not report a change.
         _changeAction = changeAction;
