@@ -113,6 +113,11 @@ public class ScheduleTests
         Assert.True(reopened.WeeklyM.WeeklyPatterns.Single(p => p.DayOfWeek == DayOfWeek.Tuesday).IsChecked);
         Assert.Contains(reopened.TimesM.Times, t => t.Time == new TimeSpan(10, 30, 0));
         await timetables.DeleteTimetable(saved.Id);
+
+        // Opened after it was deleted: loading fails, and closing the editor still disposes it.
+        var deleted = NewEditor(saved);
+        await deleted.Init();
+        deleted.Dispose();
     }
 
     [AvaloniaFact]

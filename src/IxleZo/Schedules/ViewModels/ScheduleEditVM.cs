@@ -200,8 +200,8 @@ namespace IxleZo.Schedules.ViewModels
         #endregion
 
         /// <summary>
-        /// The repeat editors are created in Init by LoadTimes, so disposing before Init has run
-        /// throws on the first of them.
+        /// The repeat editors are created in Init by LoadTimes, so they are null when Init has not
+        /// reached it.
         /// </summary>
         public void Dispose()
         {
@@ -211,25 +211,25 @@ namespace IxleZo.Schedules.ViewModels
             _appEvents.OnSendedEvent -= _appEvents_OnSendedEvent;
 
             // Fields are nulled after disposal so the properties stop exposing disposed editors.
-            MonthVM.Dispose();
+            MonthVM?.Dispose();
             _monthVM = null;
 
-            MonthHolidayM.Dispose();
+            MonthHolidayM?.Dispose();
             _monthHolidayVM = null;
 
-            TimesM.Dispose();
+            TimesM?.Dispose();
             _timesM = null;
 
-            WeeklyM.Dispose();
+            WeeklyM?.Dispose();
             _weeklyM = null;
 
-            WeeklyHolidayM.Dispose();
+            WeeklyHolidayM?.Dispose();
             _weeklyHolidayM = null;
 
-            YearlyM.Dispose();
+            YearlyM?.Dispose();
             _yearlyM = null;
 
-            YearlyHolidayM.Dispose();
+            YearlyHolidayM?.Dispose();
             _yearlyHolidayM = null;
         }
 
