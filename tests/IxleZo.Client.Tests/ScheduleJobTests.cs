@@ -94,6 +94,36 @@ public class ScheduleJobTests
     }
 
     [AvaloniaFact]
+    public async Task Save_of_a_new_schedule_whose_task_was_deleted_meanwhile_shows_the_error_and_keeps_the_editor_open()
+    {
+        await MainWindow();
+        var tasks = Get<ITasksServiceV2>();
+        var existing = await tasks.GetTask(1);
+        var task = Get<ITaskModelFabric>().CreateTaskM(await tasks.AddTask(new TaskCreate { Title = "Deleted before the save", WorkTypeId = existing.WorkTypeId,
+            PriorityId = existing.PriorityId, StatusId = existing.StatusId, AssignedOrganizationId = existing.AssignedOrganizationId }));
+        var editor = new ScheduleEditVM(new Timetable(), new[] { task }, Get<ILogger<ScheduleEditVM>>(), Get<ILocalizationService>(), Get<IDialogOpenService>(),
+            Get<ITasksServiceV2>(), Get<IAppDictionariesService>(), Get<ITaskCreationWindowFabric>(), Get<ITaskModelFabric>(),
+            Get<IProgressBarServiceFabric>().CreateProgressBarService(), Get<ICurrentUserProvider>(), TestApp.Services);
+        var window = new ScheduleEditV { DataContext = editor };
+        window.Show();
+        await editor.Init();
+        await tasks.DeleteTask(task.Id);
+        editor.Name = "Schedule of a deleted task";
+        editor.WeeklyM.WeeklyPatterns.First(p => p.DayOfWeek == DayOfWeek.Friday).IsChecked = true;
+
+        var error = false;
+        using (Opened<Window>(w => error |= w.Title == Get<ILocalizationService>()["Error"]))
+        using (AnswerDialogs())
+        {
+            editor.SaveCmd.Execute(window);
+            await WaitUntil(() => error);
+        }
+        Assert.True(window.IsVisible);
+        Assert.Empty((await Get<ITimetableServices>().GetTimeTables(new() { ScheduleSearch = "Schedule of a deleted task" })).List);
+        window.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Preview_calendar_shows_the_run_times_of_the_pattern_and_leaves_holidays_without_runs()
     {
         await MainWindow();

@@ -794,8 +794,8 @@ namespace IxleZo.Schedules.ViewModels
                 else
                 {
                     // On creation, existing templates are attached by Id directly, while plain
-                    // tasks are first turned into templates. A task whose conversion throws is
-                    // left out of the new schedule.
+                    // tasks are first turned into templates. A task whose conversion throws stops
+                    // the save.
                     var templates = new List<Template>(_templates
                         .Where(w => w.ScheduleTemplate != null || (w.Task != null && w.Task.IsTemplate))
                         .Select(w => new Template { Id = w.Id.Value }));
@@ -847,8 +847,8 @@ namespace IxleZo.Schedules.ViewModels
 
             if (tasks.Any())
             {
-                // Converting flips IsTemplate on the server. Tasks that fail to convert are only
-                // logged inside TasksToTemplates and are still sent in Add below.
+                // Converting flips IsTemplate on the server. A task that fails to convert stops
+                // the save before Add is sent.
                 await TasksToTemplates(tasks.Select(w => w.Task));
             }
 
@@ -1342,8 +1342,8 @@ namespace IxleZo.Schedules.ViewModels
 
         /// <summary>
         /// Converts each non-template task into a template on the server, one request per task.
-        /// Failures are logged and skipped, so the result may be shorter than the input; tasks that
-        /// are already templates are passed through unchanged.
+        /// A failure is logged and thrown on to the caller; tasks that are already templates are
+        /// passed through unchanged.
         /// </summary>
         private async Task<IEnumerable<Template>> TasksToTemplates(IEnumerable<TaskM> tasks)
         {
@@ -1367,6 +1367,8 @@ namespace IxleZo.Schedules.ViewModels
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, $"Error in {nameof(TasksToTemplates)}" + Environment.NewLine + ex.StackTrace);
+                    _progressBarService.RemoveUserTask(userTask);
+                    throw;
                 }
             }
 
