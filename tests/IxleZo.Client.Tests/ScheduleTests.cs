@@ -49,8 +49,8 @@ public class ScheduleTests
         return (vm, view);
     }
 
-    private static ScheduleEditVM NewEditor(Timetable timetable) =>
-        new(timetable, null, Get<ILogger<ScheduleEditVM>>(), Get<ILocalizationService>(), Get<IDialogOpenService>(), Get<ITasksServiceV2>(),
+    private static ScheduleEditVM NewEditor(Timetable timetable, IEnumerable<Models.TaskModels.TaskM>? tasks = null) =>
+        new(timetable, tasks, Get<ILogger<ScheduleEditVM>>(), Get<ILocalizationService>(), Get<IDialogOpenService>(), Get<ITasksServiceV2>(),
             Get<IAppDictionariesService>(), Get<ITaskCreationWindowFabric>(), Get<ITaskModelFabric>(),
             Get<IProgressBarServiceFabric>().CreateProgressBarService(), Get<ICurrentUserProvider>(), TestApp.Services);
 
@@ -118,6 +118,21 @@ public class ScheduleTests
         var deleted = NewEditor(saved);
         await deleted.Init();
         deleted.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task Select_all_in_the_editor_checks_only_the_rows_of_the_open_tab()
+    {
+        await MainWindow();
+        var tasks = Get<ITasksServiceV2>();
+        var fabric = Get<ITaskModelFabric>();
+        // A template task and a plain one: the editor opens on the tasks tab, the template is on the other.
+        var editor = NewEditor(new Timetable(), new[] { fabric.CreateTaskM(await tasks.GetTask(5)), fabric.CreateTaskM(await tasks.GetTask(1)) });
+        await editor.Init();
+
+        editor.CheckAllLoadedCommand.Execute().Subscribe();
+        Assert.Equal(editor.TasksOnly, editor.Templates.Where(t => t.IsChecked));
+        editor.Dispose();
     }
 
     [AvaloniaFact]

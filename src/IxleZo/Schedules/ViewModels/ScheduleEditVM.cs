@@ -1059,10 +1059,8 @@ namespace IxleZo.Schedules.ViewModels
 
         private void CheckAllLoaded()
         {
-            // On tab 0 only entries not flagged IsNew are checked, and on tab 1 only the IsNew
-            // ones; the IsNew flag stands in for the tab split here rather than the filter in
-            // TemplatesFilter.
-            foreach (var template in Templates.Where(w => ActiveTabItemIndex == 0 ? !w.IsNew : w.IsNew))
+            // Only the entries the active tab shows are checked, split as in TemplatesFilter.
+            foreach (var template in TemplatesFilter(ActiveTabItemIndex))
             {
                 template.IsChecked = true;
             }
