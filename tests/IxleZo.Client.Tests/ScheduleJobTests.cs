@@ -94,6 +94,32 @@ public class ScheduleJobTests
     }
 
     [AvaloniaFact]
+    public async Task Remove_deletes_the_checked_schedules_and_leaves_the_selected_unchecked_one_in_the_list()
+    {
+        var timetables = Get<ITimetableServices>();
+        foreach (var title in new[] { "Checked to delete one", "Checked to delete two", "Checked to keep" })
+            await timetables.AddNewTimeTable(new TimetablesCreate { Title = title, On = true });
+        var (vm, view) = await ScheduleTests.OpenList();
+        vm.ScheduleFilterVM.ScheduleTitle = "Checked to";
+        vm.ScheduleFilterVM.ApplyFilterCmd.Execute().Subscribe();
+        await WaitUntil(() => vm.Schedules.Count == 3);
+        var removed = new List<object>();
+        vm.Schedules.CollectionChanged += (_, e) => removed.AddRange(e.OldItems?.Cast<object>() ?? []);
+
+        foreach (var schedule in vm.Schedules.Where(s => s.Title.Contains("delete")))
+            schedule.IsChecked = true;
+        var kept = vm.SelectedSchedule = vm.Schedules.First(s => s.Title == "Checked to keep");
+        using (AnswerDialogs())
+        {
+            vm.RemoveScheduleCmd.Execute(view).Subscribe();
+            await WaitUntil(() => vm.Schedules.Count == 1 && vm.TotalScheduleCount == 1);
+        }
+        Assert.DoesNotContain(kept, removed);
+        await timetables.DeleteTimetable(kept.Timetable.Id);
+        view.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Save_of_a_new_schedule_whose_task_was_deleted_meanwhile_shows_the_error_and_keeps_the_editor_open()
     {
         await MainWindow();

@@ -604,7 +604,7 @@ namespace IxleZo.Schedules.ViewModels
                     EMessageBoxImage.Information,
                     window);
 
-                _schedules.Remove(SelectedSchedule);
+                removeTimetables.ForEach(w => _schedules.Remove(w));
 
                 // Running the filter command raises FilterApplyChanged, which reloads both the
                 // list and the statistics from the server.
