@@ -49,8 +49,8 @@ public class ScheduleTests
         return (vm, view);
     }
 
-    private static ScheduleEditVM NewEditor(Timetable timetable) =>
-        new(timetable, null, Get<ILogger<ScheduleEditVM>>(), Get<ILocalizationService>(), Get<IDialogOpenService>(), Get<ITasksServiceV2>(),
+    private static ScheduleEditVM NewEditor(Timetable timetable, IEnumerable<Models.TaskModels.TaskM>? tasks = null) =>
+        new(timetable, tasks, Get<ILogger<ScheduleEditVM>>(), Get<ILocalizationService>(), Get<IDialogOpenService>(), Get<ITasksServiceV2>(),
             Get<IAppDictionariesService>(), Get<ITaskCreationWindowFabric>(), Get<ITaskModelFabric>(),
             Get<IProgressBarServiceFabric>().CreateProgressBarService(), Get<ICurrentUserProvider>(), TestApp.Services);
 
@@ -113,6 +113,26 @@ public class ScheduleTests
         Assert.True(reopened.WeeklyM.WeeklyPatterns.Single(p => p.DayOfWeek == DayOfWeek.Tuesday).IsChecked);
         Assert.Contains(reopened.TimesM.Times, t => t.Time == new TimeSpan(10, 30, 0));
         await timetables.DeleteTimetable(saved.Id);
+
+        // Opened after it was deleted: loading fails, and closing the editor still disposes it.
+        var deleted = NewEditor(saved);
+        await deleted.Init();
+        deleted.Dispose();
+    }
+
+    [AvaloniaFact]
+    public async Task Select_all_in_the_editor_checks_only_the_rows_of_the_open_tab()
+    {
+        await MainWindow();
+        var tasks = Get<ITasksServiceV2>();
+        var fabric = Get<ITaskModelFabric>();
+        // A template task and a plain one: the editor opens on the tasks tab, the template is on the other.
+        var editor = NewEditor(new Timetable(), new[] { fabric.CreateTaskM(await tasks.GetTask(5)), fabric.CreateTaskM(await tasks.GetTask(1)) });
+        await editor.Init();
+
+        editor.CheckAllLoadedCommand.Execute().Subscribe();
+        Assert.Equal(editor.TasksOnly, editor.Templates.Where(t => t.IsChecked));
+        editor.Dispose();
     }
 
     [AvaloniaFact]
@@ -291,6 +311,9 @@ public class ScheduleTests
         // A yearly 29 February is listed in a year without that day too.
         var leapDay = new DesktopCoreLib.Domain.Schedule.TimetableM(new Timetable { Weekdays = new() { new Day { YearlyPatterns = new() { new TimetablePattern { On = true, Value = new() { "01.03", "29.02" } } } } } });
         Assert.Equal(new[] { "29.02", "01.03" }, leapDay.YearlyDays.Select(d => d.ToString("dd.MM")));
+        var leapYearly = new YearlyM(new TimetablePattern { On = true, Value = new() { "29.02", "01.03" } });
+        Assert.Equal(new[] { "01.03", "29.02" }, leapYearly.GetCreatePattern().Value.Order());
+        Assert.False(leapYearly.HasChange());
         // December's grid runs into next January; an early-January day is still written once.
         Assert.Equal(new[] { "05.01" }, new YearlyM(new TimetablePattern { On = true, Value = new() { "05.01" } }).GetCreatePattern().Value);
 

@@ -200,8 +200,8 @@ namespace IxleZo.Schedules.ViewModels
         #endregion
 
         /// <summary>
-        /// The repeat editors are created in Init by LoadTimes, so disposing before Init has run
-        /// throws on the first of them.
+        /// The repeat editors are created in Init by LoadTimes, so they are null when Init has not
+        /// reached it.
         /// </summary>
         public void Dispose()
         {
@@ -211,25 +211,25 @@ namespace IxleZo.Schedules.ViewModels
             _appEvents.OnSendedEvent -= _appEvents_OnSendedEvent;
 
             // Fields are nulled after disposal so the properties stop exposing disposed editors.
-            MonthVM.Dispose();
+            MonthVM?.Dispose();
             _monthVM = null;
 
-            MonthHolidayM.Dispose();
+            MonthHolidayM?.Dispose();
             _monthHolidayVM = null;
 
-            TimesM.Dispose();
+            TimesM?.Dispose();
             _timesM = null;
 
-            WeeklyM.Dispose();
+            WeeklyM?.Dispose();
             _weeklyM = null;
 
-            WeeklyHolidayM.Dispose();
+            WeeklyHolidayM?.Dispose();
             _weeklyHolidayM = null;
 
-            YearlyM.Dispose();
+            YearlyM?.Dispose();
             _yearlyM = null;
 
-            YearlyHolidayM.Dispose();
+            YearlyHolidayM?.Dispose();
             _yearlyHolidayM = null;
         }
 
@@ -794,8 +794,8 @@ namespace IxleZo.Schedules.ViewModels
                 else
                 {
                     // On creation, existing templates are attached by Id directly, while plain
-                    // tasks are first turned into templates. A task whose conversion throws is
-                    // left out of the new schedule.
+                    // tasks are first turned into templates. A task whose conversion throws stops
+                    // the save.
                     var templates = new List<Template>(_templates
                         .Where(w => w.ScheduleTemplate != null || (w.Task != null && w.Task.IsTemplate))
                         .Select(w => new Template { Id = w.Id.Value }));
@@ -847,8 +847,8 @@ namespace IxleZo.Schedules.ViewModels
 
             if (tasks.Any())
             {
-                // Converting flips IsTemplate on the server. Tasks that fail to convert are only
-                // logged inside TasksToTemplates and are still sent in Add below.
+                // Converting flips IsTemplate on the server. A task that fails to convert stops
+                // the save before Add is sent.
                 await TasksToTemplates(tasks.Select(w => w.Task));
             }
 
@@ -1059,10 +1059,8 @@ namespace IxleZo.Schedules.ViewModels
 
         private void CheckAllLoaded()
         {
-            // On tab 0 only entries not flagged IsNew are checked, and on tab 1 only the IsNew
-            // ones; the IsNew flag stands in for the tab split here rather than the filter in
-            // TemplatesFilter.
-            foreach (var template in Templates.Where(w => ActiveTabItemIndex == 0 ? !w.IsNew : w.IsNew))
+            // Only the entries the active tab shows are checked, split as in TemplatesFilter.
+            foreach (var template in TemplatesFilter(ActiveTabItemIndex))
             {
                 template.IsChecked = true;
             }
@@ -1342,8 +1340,8 @@ namespace IxleZo.Schedules.ViewModels
 
         /// <summary>
         /// Converts each non-template task into a template on the server, one request per task.
-        /// Failures are logged and skipped, so the result may be shorter than the input; tasks that
-        /// are already templates are passed through unchanged.
+        /// A failure is logged and thrown on to the caller; tasks that are already templates are
+        /// passed through unchanged.
         /// </summary>
         private async Task<IEnumerable<Template>> TasksToTemplates(IEnumerable<TaskM> tasks)
         {
@@ -1367,6 +1365,8 @@ namespace IxleZo.Schedules.ViewModels
                 catch (Exception ex)
                 {
                     _logger.LogError(ex, $"Error in {nameof(TasksToTemplates)}" + Environment.NewLine + ex.StackTrace);
+                    _progressBarService.RemoveUserTask(userTask);
+                    throw;
                 }
             }
 
