@@ -1,5 +1,7 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using CerebellumRestLib.Models.JSON.Entities;
 using DesktopCoreLib.Models.TaskModels;
 using IxleZo.Controls.LayerObjectSearch.ViewModels;
@@ -7,6 +9,9 @@ using IxleZo.Controls.LayerObjectSearch.Views;
 using IxleZo.Models.TaskModels.CustomFields;
 using IxleZo.ViewModels.CustomFields.Interfaces;
 using IxleZo.ViewModels.CustomFields.Tools;
+using Mapsui;
+using Mapsui.Extensions;
+using Mapsui.Nts;
 using MapsuiLayerEdit;
 using NetTopologySuite.Geometries;
 using Xunit;
@@ -52,5 +57,28 @@ public class MapViewJobTests
         control.ChangeCursor(EMapActionMode.Move_vertex, field);
         var vertexes = (Mapsui.Layers.WritableLayer)map.MapControl.Map!.Layers.First(w => w.Name == "VertexesLayerSys");
         Assert.Equal(3, vertexes.GetFeatures().Count());
+
+        // Moving the whole field moves its shape, also after a double tap.
+        var edited = new List<(int id, GeometryFeature feature)>();
+        control.EditedGeom = edited.Add;
+        control.ChangeCursor(EMapActionMode.Move_object, field);
+        var window = new Window { Width = 400, Height = 400, Content = map.MapControl };
+        window.Show();
+        await Task.Delay(300);
+        map.MapControl.Map.Navigator.CenterOnAndZoomTo(new MPoint(50, 0), 1, 0);
+        void Press(double x, double y, double dx = 0)
+        {
+            var at = map.MapControl.Map.Navigator.Viewport.WorldToScreen(x, y);
+            window.MouseMove(new Avalonia.Point(at.X, at.Y));
+            window.MouseDown(new Avalonia.Point(at.X, at.Y), MouseButton.Left);
+            window.MouseMove(new Avalonia.Point(at.X + dx / 2, at.Y));
+            window.MouseMove(new Avalonia.Point(at.X + dx, at.Y));
+            window.MouseUp(new Avalonia.Point(at.X + dx, at.Y), MouseButton.Left);
+        }
+        Press(75, 10);
+        Press(75, 10);
+        Thread.Sleep(600);
+        Press(75, 10, 30);
+        Assert.Equal(30, edited.Last().feature.Geometry.Coordinates[0].X, 3);
     }
 }

@@ -758,6 +758,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                     _coordinates.Clear();
                     _mapControl.ChangeCursor(EMapActionMode.Default);
                     _wasDbClick = true;
+                    _selectedCustomField = null;
                 }
             }
             else if (_mapControl.CurrentCursor == EMapActionMode.Create_polygon || _mapControl.CurrentCursor == EMapActionMode.Create_multipolygon)
@@ -783,13 +784,14 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                     _coordinates.Clear();
                     _mapControl.ChangeCursor(EMapActionMode.Default);
                     _wasDbClick = true;
+                    _selectedCustomField = null;
                 }
             }
-            // Runs on every double tap whatever the mode. It drops the preview and the field
-            // selection, so the next creation needs ChangeCursor with a field again.
+            // Runs on every double tap whatever the mode and drops the preview. The field selection
+            // is dropped above only when a shape was finished, so the next creation needs
+            // ChangeCursor with a field again.
             _createGeomLayer.Clear();
             _createGeomLayer.DataHasChanged();
-            _selectedCustomField = null;
         }
 
         /// <summary>
