@@ -58,7 +58,10 @@ public class MapViewJobTests
         var vertexes = (Mapsui.Layers.WritableLayer)map.MapControl.Map!.Layers.First(w => w.Name == "VertexesLayerSys");
         Assert.Equal(3, vertexes.GetFeatures().Count());
 
-        // Moving the whole field moves its shape, also after a double tap.
+        // Moving the whole field moves only the selected field's shape, also after a double tap.
+        var path = new GeometryCustomFieldValueM(new CustomFieldM(new CustomField { Id = 12, Name = "Path", Format = "geometry" }));
+        path.Value = path.ConvertValue(new LineString(new[] { new Coordinate(0, -100), new Coordinate(100, -100) }).SerializeToGeometryCustomField(null).ToString());
+        control.PaintCustomFieldsInMap(new[] { field, path });
         var edited = new List<(int id, GeometryFeature feature)>();
         control.EditedGeom = edited.Add;
         control.ChangeCursor(EMapActionMode.Move_object, field);
@@ -75,10 +78,13 @@ public class MapViewJobTests
             window.MouseMove(new Avalonia.Point(at.X + dx, at.Y));
             window.MouseUp(new Avalonia.Point(at.X + dx, at.Y), MouseButton.Left);
         }
+        Press(50, -100, 30);
+        Assert.Empty(edited);
         Press(75, 10);
         Press(75, 10);
         Thread.Sleep(600);
         Press(75, 10, 30);
+        Assert.All(edited, w => Assert.Equal(11, w.id));
         Assert.Equal(30, edited.Last().feature.Geometry.Coordinates[0].X, 3);
     }
 }

@@ -608,8 +608,8 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
         private void MapControlPointerPressed(object? sender, PointerPressedEventArgs e)
         {
             _logger.LogInformation($"MapControlPointerPressed: {_currentCursorPosition}");
-            // Hit test within _vertexRadius pixels (12) of the last screen position. The result is
-            // kept as the drag target until release.
+            // Hit test within _vertexRadius pixels (12) of the last screen position. A hit on the
+            // selected field is kept as the drag target until release; any other press drags nothing.
             _draggingGeom = DefaultRendererFactory.GetRenderer().GetMapInfo(_currentScreenCursorPosition, _mapControl.MapControl.Map.Navigator.Viewport, InfoLayers, _mapControl.MapControl.Map.RenderService, _vertexRadius);
             // Every feature hit must carry a CustomFieldId, or int.Parse throws. Panning is locked
             // only when the hit belongs to the selected field and a move mode is active, so the
@@ -620,6 +620,10 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                 _mapControl.MapControl.Map.Navigator.PanLock =
                     _mapControl.CurrentCursor == EMapActionMode.Move_object ||
                     _mapControl.CurrentCursor == EMapActionMode.Move_vertex;
+            }
+            else
+            {
+                _draggingGeom = null;
             }
             // Set on every press, even when nothing was hit. The move handlers also check
             // _draggingGeom before changing anything.
