@@ -58,13 +58,15 @@ public class MapViewJobTests
         var vertexes = (Mapsui.Layers.WritableLayer)map.MapControl.Map!.Layers.First(w => w.Name == "VertexesLayerSys");
         Assert.Equal(3, vertexes.GetFeatures().Count());
 
-        // Moving the whole field moves only the selected field's shape, also after a double tap.
+        // Moving the whole field drops the corner markers and moves only the selected field's shape,
+        // also after a double tap.
         var path = new GeometryCustomFieldValueM(new CustomFieldM(new CustomField { Id = 12, Name = "Path", Format = "geometry" }));
         path.Value = path.ConvertValue(new LineString(new[] { new Coordinate(0, -100), new Coordinate(100, -100) }).SerializeToGeometryCustomField(null).ToString());
         control.PaintCustomFieldsInMap(new[] { field, path });
         var edited = new List<(int id, GeometryFeature feature)>();
         control.EditedGeom = edited.Add;
         control.ChangeCursor(EMapActionMode.Move_object, field);
+        Assert.Empty(vertexes.GetFeatures());
         var window = new Window { Width = 400, Height = 400, Content = map.MapControl };
         window.Show();
         await Task.Delay(300);

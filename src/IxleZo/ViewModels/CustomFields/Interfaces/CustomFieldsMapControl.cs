@@ -132,6 +132,8 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                 else if (eCursor == EMapActionMode.Move_object)
                 {
                     MoveToGeometry(_selectedCustomField);
+                    _createGeomLayer.Clear();
+                    _vertexesLayer.Clear();
                     _coordinates.Clear();
                     _createGeomLayer.DataHasChanged();
                     _vertexesLayer.DataHasChanged();
