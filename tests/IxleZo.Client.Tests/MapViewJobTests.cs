@@ -88,5 +88,15 @@ public class MapViewJobTests
         Press(75, 10, 30);
         Assert.All(edited, w => Assert.Equal(11, w.id));
         Assert.Equal(30, edited.Last().feature.Geometry.Coordinates[0].X, 3);
+
+        // A node is added only to the selected field's shape.
+        control.ChangeCursor(EMapActionMode.Create_point_vertex, field);
+        edited.Clear();
+        Thread.Sleep(600);
+        Press(50, -100);
+        Assert.Empty(edited);
+        Thread.Sleep(600);
+        Press(80, 0);
+        Assert.Equal(5, Assert.Single(edited).feature.Geometry.Coordinates.Length);
     }
 }

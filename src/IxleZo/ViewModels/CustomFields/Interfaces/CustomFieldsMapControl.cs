@@ -685,7 +685,10 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             }
             else if (_mapControl.CurrentCursor == EMapActionMode.Create_point_vertex)
             {
-                if (e.GetMapInfo(InfoLayers).TryInsertCoordinate(_vertexRadius))
+                // Only the selected field's shape takes the new vertex.
+                var mapInfo = e.GetMapInfo(InfoLayers);
+                if (mapInfo.Feature != null && int.Parse(mapInfo.Feature[CUSTOM_FIELD_ID].ToString()) == _selectedCustomField?.CustomField.Id &&
+                    mapInfo.TryInsertCoordinate(_vertexRadius))
                 {
                     if (_selectedCustomField.Value is not GeometryCustomField geometry)
                     {
