@@ -132,6 +132,8 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                 else if (eCursor == EMapActionMode.Move_object)
                 {
                     MoveToGeometry(_selectedCustomField);
+                    _createGeomLayer.Clear();
+                    _vertexesLayer.Clear();
                     _coordinates.Clear();
                     _createGeomLayer.DataHasChanged();
                     _vertexesLayer.DataHasChanged();
@@ -608,8 +610,8 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
         private void MapControlPointerPressed(object? sender, PointerPressedEventArgs e)
         {
             _logger.LogInformation($"MapControlPointerPressed: {_currentCursorPosition}");
-            // Hit test within _vertexRadius pixels (12) of the last screen position. The result is
-            // kept as the drag target until release.
+            // Hit test within _vertexRadius pixels (12) of the last screen position. A hit on the
+            // selected field is kept as the drag target until release; any other press drags nothing.
             _draggingGeom = DefaultRendererFactory.GetRenderer().GetMapInfo(_currentScreenCursorPosition, _mapControl.MapControl.Map.Navigator.Viewport, InfoLayers, _mapControl.MapControl.Map.RenderService, _vertexRadius);
             // Every feature hit must carry a CustomFieldId, or int.Parse throws. Panning is locked
             // only when the hit belongs to the selected field and a move mode is active, so the
@@ -620,6 +622,10 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                 _mapControl.MapControl.Map.Navigator.PanLock =
                     _mapControl.CurrentCursor == EMapActionMode.Move_object ||
                     _mapControl.CurrentCursor == EMapActionMode.Move_vertex;
+            }
+            else
+            {
+                _draggingGeom = null;
             }
             // Set on every press, even when nothing was hit. The move handlers also check
             // _draggingGeom before changing anything.
@@ -679,7 +685,10 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             }
             else if (_mapControl.CurrentCursor == EMapActionMode.Create_point_vertex)
             {
-                if (e.GetMapInfo(InfoLayers).TryInsertCoordinate(_vertexRadius))
+                // Only the selected field's shape takes the new vertex.
+                var mapInfo = e.GetMapInfo(InfoLayers);
+                if (mapInfo.Feature != null && int.Parse(mapInfo.Feature[CUSTOM_FIELD_ID].ToString()) == _selectedCustomField?.CustomField.Id &&
+                    mapInfo.TryInsertCoordinate(_vertexRadius))
                 {
                     if (_selectedCustomField.Value is not GeometryCustomField geometry)
                     {
@@ -758,6 +767,7 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                     _coordinates.Clear();
                     _mapControl.ChangeCursor(EMapActionMode.Default);
                     _wasDbClick = true;
+                    _selectedCustomField = null;
                 }
             }
             else if (_mapControl.CurrentCursor == EMapActionMode.Create_polygon || _mapControl.CurrentCursor == EMapActionMode.Create_multipolygon)
@@ -783,13 +793,14 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
                     _coordinates.Clear();
                     _mapControl.ChangeCursor(EMapActionMode.Default);
                     _wasDbClick = true;
+                    _selectedCustomField = null;
                 }
             }
-            // Runs on every double tap whatever the mode. It drops the preview and the field
-            // selection, so the next creation needs ChangeCursor with a field again.
+            // Runs on every double tap whatever the mode and drops the preview. The field selection
+            // is dropped above only when a shape was finished, so the next creation needs
+            // ChangeCursor with a field again.
             _createGeomLayer.Clear();
             _createGeomLayer.DataHasChanged();
-            _selectedCustomField = null;
         }
 
         /// <summary>
