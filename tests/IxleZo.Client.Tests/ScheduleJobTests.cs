@@ -127,9 +127,7 @@ public class ScheduleJobTests
         var existing = await tasks.GetTask(1);
         var task = Get<ITaskModelFabric>().CreateTaskM(await tasks.AddTask(new TaskCreate { Title = "Deleted before the save", WorkTypeId = existing.WorkTypeId,
             PriorityId = existing.PriorityId, StatusId = existing.StatusId, AssignedOrganizationId = existing.AssignedOrganizationId }));
-        var editor = new ScheduleEditVM(new Timetable(), new[] { task }, Get<ILogger<ScheduleEditVM>>(), Get<ILocalizationService>(), Get<IDialogOpenService>(),
-            Get<ITasksServiceV2>(), Get<IAppDictionariesService>(), Get<ITaskCreationWindowFabric>(), Get<ITaskModelFabric>(),
-            Get<IProgressBarServiceFabric>().CreateProgressBarService(), Get<ICurrentUserProvider>(), TestApp.Services);
+        var editor = ScheduleTests.NewEditor(new Timetable(), new[] { task });
         var window = new ScheduleEditV { DataContext = editor };
         window.Show();
         await editor.Init();

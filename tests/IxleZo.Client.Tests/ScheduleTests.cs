@@ -49,7 +49,7 @@ public class ScheduleTests
         return (vm, view);
     }
 
-    private static ScheduleEditVM NewEditor(Timetable timetable, IEnumerable<Models.TaskModels.TaskM>? tasks = null) =>
+    internal static ScheduleEditVM NewEditor(Timetable timetable, IEnumerable<Models.TaskModels.TaskM>? tasks = null) =>
         new(timetable, tasks, Get<ILogger<ScheduleEditVM>>(), Get<ILocalizationService>(), Get<IDialogOpenService>(), Get<ITasksServiceV2>(),
             Get<IAppDictionariesService>(), Get<ITaskCreationWindowFabric>(), Get<ITaskModelFabric>(),
             Get<IProgressBarServiceFabric>().CreateProgressBarService(), Get<ICurrentUserProvider>(), TestApp.Services);
