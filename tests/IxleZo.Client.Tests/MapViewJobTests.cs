@@ -40,14 +40,21 @@ public class MapViewJobTests
         window.Close();
     }
 
-    [AvaloniaFact]
-    public async Task Polygon_field_is_edited_by_its_corners_only()
+    /// <summary>The map and the geometry fields' control on it, as App joins them.</summary>
+    private static async Task<(IxleZo.Services.MapControlWrapper.IMapControl Map, ICustomFieldsMapControl Control)> FieldsMap()
     {
         await TestApp.MainWindow();
         var map = TestApp.Get<IxleZo.Services.MapControlWrapper.IMapControl>();
         map.Init(null);
         var control = TestApp.Get<ICustomFieldsMapControl>();
         control.Init(map);
+        return (map, control);
+    }
+
+    [AvaloniaFact]
+    public async Task Polygon_field_is_edited_by_its_corners_only()
+    {
+        var (map, control) = await FieldsMap();
         var field = new GeometryCustomFieldValueM(new CustomFieldM(new CustomField { Id = 11, Name = "Zone", Format = "geometry" }));
         var triangle = new Polygon(new LinearRing(new[] { new Coordinate(0, 0), new Coordinate(100, 0), new Coordinate(100, 50), new Coordinate(0, 0) }));
         field.Value = field.ConvertValue(triangle.SerializeToGeometryCustomField(null).ToString());
@@ -98,5 +105,28 @@ public class MapViewJobTests
         Thread.Sleep(600);
         Press(80, 0);
         Assert.Equal(5, Assert.Single(edited).feature.Geometry.Coordinates.Length);
+    }
+
+    [AvaloniaFact]
+    public async Task A_point_field_is_created_where_the_map_is_tapped()
+    {
+        var (map, control) = await FieldsMap();
+        var field = new GeometryCustomFieldValueM(new CustomFieldM(new CustomField { Id = 13, Name = "Well", Format = "geometry" }));
+        var created = new List<(int id, GeometryFeature feature)>();
+        control.CreatedGeom = created.Add;
+        control.ChangeCursor(EMapActionMode.Create_point, field);
+        var window = new Window { Width = 400, Height = 400, Content = map.MapControl };
+        window.Show();
+        await Task.Delay(300);
+        map.MapControl.Map!.Navigator.CenterOnAndZoomTo(new MPoint(50, 0), 1, 0);
+        var at = map.MapControl.Map.Navigator.Viewport.WorldToScreen(70, 20);
+
+        window.MouseMove(new Avalonia.Point(at.X, at.Y));
+        window.MouseDown(new Avalonia.Point(at.X, at.Y), MouseButton.Left);
+        window.MouseUp(new Avalonia.Point(at.X, at.Y), MouseButton.Left);
+        var point = Assert.Single(created).feature.Geometry!.Coordinate;
+        Assert.Equal(70, point.X, 3);
+        Assert.Equal(20, point.Y, 3);
+        window.Close();
     }
 }

@@ -120,6 +120,30 @@ public class ScheduleJobTests
     }
 
     [AvaloniaFact]
+    public async Task Opening_a_schedule_deleted_meanwhile_shows_the_error()
+    {
+        var timetables = Get<ITimetableServices>();
+        await timetables.AddNewTimeTable(new TimetablesCreate { Title = "Deleted before opening", On = true });
+        var (vm, view) = await ScheduleTests.OpenList();
+        vm.ScheduleFilterVM.ScheduleTitle = "Deleted before opening";
+        vm.ScheduleFilterVM.ApplyFilterCmd.Execute().Subscribe();
+        await WaitUntil(() => vm.Schedules.Count == 1);
+        var schedule = vm.SelectedSchedule = vm.Schedules[0];
+        await timetables.DeleteTimetable(schedule.Timetable.Id);
+
+        var error = false;
+        using (Opened<ScheduleEditV>(w => Dispatcher.UIThread.Post(async () => { await WaitUntil(() => error); w.Close(); })))
+        using (Opened<Window>(w => error |= w.Title == Get<ILocalizationService>()["Error"]))
+        using (AnswerDialogs())
+        {
+            vm.SelectedSchedule = schedule;
+            vm.OpenScheduleCmd.Execute(view).Subscribe();
+            await WaitUntil(() => error);
+        }
+        view.Close();
+    }
+
+    [AvaloniaFact]
     public async Task Save_of_a_new_schedule_whose_task_was_deleted_meanwhile_shows_the_error_and_keeps_the_editor_open()
     {
         await MainWindow();

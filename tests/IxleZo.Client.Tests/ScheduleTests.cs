@@ -114,9 +114,9 @@ public class ScheduleTests
         Assert.Contains(reopened.TimesM.Times, t => t.Time == new TimeSpan(10, 30, 0));
         await timetables.DeleteTimetable(saved.Id);
 
-        // Opened after it was deleted: loading fails, and closing the editor still disposes it.
+        // Opened after it was deleted: loading fails and says so, and closing the editor still disposes it.
         var deleted = NewEditor(saved);
-        await deleted.Init();
+        await Assert.ThrowsAnyAsync<Exception>(deleted.Init);
         deleted.Dispose();
     }
 

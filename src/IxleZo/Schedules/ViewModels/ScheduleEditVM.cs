@@ -1270,8 +1270,8 @@ namespace IxleZo.Schedules.ViewModels
         /// <summary>
         /// Order matters: organisations are loaded before templates so each template's org check
         /// uses SelectedOrg, and the repeat editors exist before ChangeAction recomputes SaveCmd.
-        /// If anything throws, the error is only logged and later steps, including
-        /// TasksFilterVM.Init, are skipped.
+        /// If anything throws, the error is logged, later steps, including TasksFilterVM.Init, are
+        /// skipped, and it is thrown on for the caller to show.
         /// </summary>
         public async Task Init()
         {
@@ -1301,6 +1301,7 @@ namespace IxleZo.Schedules.ViewModels
             {
                 _logger.LogError(ex, $"Error in {nameof(Init)}. {ex.Message}{Environment.NewLine}{ex.StackTrace}");
                 _progressBarService.RemoveUserTask(userTask);
+                throw;
             }
         }
 

@@ -637,15 +637,9 @@ namespace IxleZo.ViewModels.CustomFields.Interfaces
             _logger.LogInformation($"MapControlTapped: {_currentCursorPosition}");
             if (_mapControl.CurrentCursor == EMapActionMode.Create_point)
             {
-                // _prevCursorPosition is already in world coordinates, taken from ScreenToWorld in
-                // MapControlPointerMoved. The point is therefore created at the last position seen
-                // before the one current at the tap. It throws if the pointer never moved over the
-                // map.
-                var screenPos = new MPoint()
-                {
-                    X = _prevCursorPosition.X,
-                    Y = _prevCursorPosition.Y
-                };
+                // The tap's own screen position, turned into world coordinates as in
+                // MapControlPointerMoved.
+                var screenPos = _mapControl.MapControl.Map.Navigator.Viewport.ScreenToWorld(e.GetPosition(_mapControl.MapControl).ToScreenPosition());
                 var geometryFeature = CreateGeometryFeature(screenPos.ToPoint(), _selectedCustomField.CustomField.Id);
                 _logger.LogInformation($"AddPoint: {geometryFeature.Geometry}");
                 CreatedGeom?.Invoke((_selectedCustomField.CustomField.Id, geometryFeature));
