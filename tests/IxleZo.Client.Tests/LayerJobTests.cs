@@ -109,6 +109,18 @@ public class LayerJobTests
         return map.TranslatePoint(new Point(screen.X, screen.Y), TopLevel.GetTopLevel(map)!)!.Value;
     }
 
+    /// <summary>Centres the table's map on a point, selects there in select mode and waits until one row is left.</summary>
+    private static async Task SelectOnMap(LayerItemsV view, LayerItemsVM vm, double lon, double lat)
+    {
+        var map = view.GetVisualDescendants().OfType<MapControl>().First();
+        var at = Mapsui.Projections.SphericalMercator.FromLonLat(lon, lat);
+        map.Map.Navigator.CenterOnAndZoomTo(new MPoint(at.x, at.y), 1);
+        Dispatcher.UIThread.RunJobs();
+        vm.GeomSetFilterRectangleInMapModeCmd.Execute().Subscribe();
+        Tap(view, OnScreen(map, new MPoint(at.x, at.y)));
+        await TestApp.WaitUntil(() => vm.ExistSelectedInMap && vm.Items?.Count == 1);
+    }
+
     internal static void Tap(Window window, Point at)
     {
         Thread.Sleep(350);
@@ -242,15 +254,7 @@ public class LayerJobTests
     public async Task A_tap_on_the_map_in_select_mode_keeps_the_objects_around_it()
     {
         var (view, vm) = await OpenTable(1);
-        var map = view.GetVisualDescendants().OfType<MapControl>().First();
-        var pole = Mapsui.Projections.SphericalMercator.FromLonLat(37.6184, 55.7512);
-        map.Map.Navigator.CenterOnAndZoomTo(new MPoint(pole.x, pole.y), 1);
-        Dispatcher.UIThread.RunJobs();
-
-        vm.GeomSetFilterRectangleInMapModeCmd.Execute().Subscribe();
-        Tap(view, OnScreen(map, new MPoint(pole.x, pole.y)));
-
-        await TestApp.WaitUntil(() => vm.ExistSelectedInMap && vm.Items?.Count == 1);
+        await SelectOnMap(view, vm, 37.6184, 55.7512);
         Assert.Equal(2, Convert.ToInt32(vm.Items![0]["id"]));
         view.Close();
     }
@@ -274,13 +278,7 @@ public class LayerJobTests
         await TestApp.WaitUntil(() => vm.Items?.Count == 2);
 
         // Only the first of the two poles that the filter keeps is selected on the map.
-        var map = view.GetVisualDescendants().OfType<MapControl>().First();
-        var pole = Mapsui.Projections.SphericalMercator.FromLonLat(37.7, 55.8);
-        map.Map.Navigator.CenterOnAndZoomTo(new MPoint(pole.x, pole.y), 1);
-        Dispatcher.UIThread.RunJobs();
-        vm.GeomSetFilterRectangleInMapModeCmd.Execute().Subscribe();
-        Tap(view, OnScreen(map, new MPoint(pole.x, pole.y)));
-        await TestApp.WaitUntil(() => vm.ExistSelectedInMap && vm.Items?.Count == 1);
+        await SelectOnMap(view, vm, 37.7, 55.8);
 
         var opened = NextWindow<IxleZo.Controls.CreateTasksBySerivceObjects.Views.CreateTasksV>();
         var create = vm.CreateTasksByAllCmd.Execute(view).ToTask();
